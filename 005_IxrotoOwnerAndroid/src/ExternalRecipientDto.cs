@@ -1,0 +1,15 @@
+using System;
+
+namespace Ixroto.Owner.Android;
+
+/// <summary>
+/// DTO zewnętrznego odbiorcy (hurtownia, szpital, gabinet).
+/// </summary>
+public sealed record ExternalRecipientDto(
+    Guid Id,
+    string Name,
+    string Address,
+    string Phone,
+    string Note,
+    bool IsArchived,
+    DateTimeOffset CreatedAtUtc);

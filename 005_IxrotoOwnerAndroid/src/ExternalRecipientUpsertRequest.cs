@@ -1,0 +1,11 @@
+namespace Ixroto.Owner.Android;
+
+/// <summary>
+/// One record serves both create and update; only Name is non-nullable.
+/// </summary>
+public sealed record ExternalRecipientUpsertRequest(
+    string Name,
+    string? Address,
+    string? Phone,
+    string? Note,
+    bool? IsArchived);

@@ -1,0 +1,10 @@
+namespace Ixroto.Mobile.Shared
+{
+    public class Resource : _Microsoft.Android.Resource.Designer.Resource
+    {
+        
+        public Resource()
+        {
+        }
+    }
+}

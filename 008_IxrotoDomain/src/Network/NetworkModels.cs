@@ -1,0 +1,38 @@
+namespace Ixroto.Domain.Network;
+
+public enum PharmacyNodeKind
+{
+    Pharmacy,
+    CentralWarehouse,
+    LocalWarehouse,
+    Branch
+}
+
+/// <summary>
+/// Stock at one node is split between these two places.
+/// </summary>
+public enum StockLocation
+{
+    Warehouse,
+    SalesFloor
+}
+
+/// <summary>
+/// Members have implicit numbering, so keep existing positions when adding states.
+/// </summary>
+public enum TransferStatus
+{
+    Draft,
+    Requested,
+    Accepted,
+    Rejected,
+    Cancelled
+}
+
+public enum SyncConnectionStatus
+{
+    Online,
+    Offline,
+    Warning,
+    Blocked
+}
