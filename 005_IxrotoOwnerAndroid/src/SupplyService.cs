@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Ixroto.Application.Suppliers;
 
 namespace Ixroto.Owner.Android
 {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.Maui.Controls;
+using Ixroto.Application.Catalog;
 
 namespace Ixroto.Owner.Android;
 

@@ -84,7 +84,8 @@ public enum SyncEventType
     AuditEvent,
     InventoryCorrection,
     ReferenceDataChanged,
-    VisitorSample
+    VisitorSample,
+    VisitorHourlyAdded
 }
 
 public enum SyncEventStatus

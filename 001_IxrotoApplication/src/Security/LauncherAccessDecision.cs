@@ -1,5 +1,3 @@
-using Ixroto.Domain.Users;
-
 namespace Ixroto.Application.Security;
 
 /// <summary>

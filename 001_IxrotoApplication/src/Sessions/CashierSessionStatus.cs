@@ -1,8 +1,4 @@
-using Ixroto.Core;
-using Ixroto.Domain.Users;
-using Ixroto.Domain.Sessions;
 using System.Text.Json;
-using Ixroto.Application.Tenant;
 
 namespace Ixroto.Application.Sessions;
 

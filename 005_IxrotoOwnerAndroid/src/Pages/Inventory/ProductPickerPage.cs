@@ -1,6 +1,7 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Ixroto.Owner.Android.Pages.Pos;
+using Ixroto.Application.Catalog;
 
 namespace Ixroto.Owner.Android.Pages.Inventory;
 

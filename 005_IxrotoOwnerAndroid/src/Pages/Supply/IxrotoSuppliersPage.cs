@@ -1,4 +1,5 @@
 using Ixroto.Mobile.Shared;
+using Ixroto.Application.Suppliers;
 
 namespace Ixroto.Owner.Android.Pages.Supply;
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net.Http.Json;
 using Ixroto.Contracts;
 using Microsoft.Maui.Controls;
+using Ixroto.Application.Suppliers;
 
 namespace Ixroto.Owner.Android.Pages.Supply;
 

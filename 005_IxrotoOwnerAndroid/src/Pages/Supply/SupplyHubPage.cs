@@ -2,6 +2,7 @@ using Ixroto.Mobile.Shared;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using Ixroto.Application.Suppliers;
 
 namespace Ixroto.Owner.Android.Pages.Supply;
 

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net.Http.Json;
 using Microsoft.Maui.Controls.Shapes;
+using Ixroto.Application.Catalog;
 
 namespace Ixroto.Owner.Android.Pages.Inventory;
 

@@ -2,6 +2,7 @@ using Ixroto.Owner.Android.Pages.Supply;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using static Ixroto.Owner.Android.UI;
+using Ixroto.Application.Suppliers;
 
 namespace Ixroto.Owner.Android.Pages.Inventory;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Ixroto.Owner.Android;
+namespace Ixroto.Application.Suppliers;
 
 /// <summary>
 /// MinOrderTotal is optional and stays null when not supplied.

@@ -1,4 +1,4 @@
-namespace Ixroto.Owner.Android;
+namespace Ixroto.Application.Suppliers;
 
 /// <summary>
 /// Product name and barcode are both optional here, unlike ExternalOrderLineDto, where both are

@@ -1,4 +1,4 @@
-namespace Ixroto.Owner.Android;
+namespace Ixroto.Application.Suppliers;
 
 /// <summary>
 /// One record serves both create and update; only Name is non-nullable.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Ixroto.Owner.Android;
+namespace Ixroto.Application.Suppliers;
 
 /// <summary>
 /// DTO zewnętrznego odbiorcy (hurtownia, szpital, gabinet).

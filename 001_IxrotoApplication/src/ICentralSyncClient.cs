@@ -1,0 +1,120 @@
+using Ixroto.Application.AiOnboarding;
+using Ixroto.Application.Catalog;
+using Ixroto.Application.Chat;
+using Ixroto.Application.Erp;
+using Ixroto.Application.Mobile;
+using Ixroto.Application.Sessions;
+using Ixroto.Application.Suppliers;
+
+namespace Ixroto.Application;
+
+/// <summary>
+/// The central server as the desktop programs see it: one member per server call, plus the
+/// sign-in state. HttpCentralSyncClient is the implementation.
+/// </summary>
+public interface ICentralSyncClient
+{
+    bool IsAuthenticated { get; }
+    void ClearAuth();
+    string BaseAddressText { get; }
+    Task<LoginResult> LoginAsync(LoginRequest request, CancellationToken cancellationToken);
+    Task<LoginResult> LoginErpAsync(ErpLoginRequest request, CancellationToken cancellationToken);
+    Task<SyncPushResult> PushLogoutAsync(SyncPushRequest request, CancellationToken cancellationToken);
+    Task<StartCashierSessionResult> StartSessionAsync(StartCashierSessionRequest request, CancellationToken cancellationToken);
+    Task<CashierSessionDto> HeartbeatSessionAsync(CashierSessionHeartbeatRequest request, CancellationToken cancellationToken);
+    Task<CashierSessionDto> EndSessionAsync(EndCashierSessionRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<UserManagementDto>> GetUsersAsync(Guid storeId, CancellationToken cancellationToken);
+    Task<UserManagementDto> CreateUserAsync(CreateStoreUserRequest request, CancellationToken cancellationToken);
+    Task<UserManagementDto> UpdateUserAsync(Guid userId, UpdateStoreUserRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<CashierSessionDto>> GetCashierSessionsAsync(Guid storeId, int days, CancellationToken cancellationToken);
+    Task<IReadOnlyList<CashierAnalyticsDto>> GetCashierAnalyticsAsync(Guid storeId, int days, CancellationToken cancellationToken);
+    Task<IReadOnlyList<SpecialOperationDto>> GetSpecialOperationsAsync(Guid storeId, int days, CancellationToken cancellationToken);
+    Task<IReadOnlyList<PlanLimitDto>> GetPlanLimitsAsync(CancellationToken cancellationToken);
+    Task<ErpDashboardSummaryDto> GetErpDashboardAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<RegionDto>> GetRegionsAsync(CancellationToken cancellationToken);
+    Task<RegionDto> CreateRegionAsync(CreateRegionRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<CityDto>> GetCitiesAsync(CancellationToken cancellationToken);
+    Task<CityDto> CreateCityAsync(CreateCityRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<PharmacyDto>> GetPharmaciesAsync(CancellationToken cancellationToken);
+    Task<PharmacyDto> CreatePharmacyAsync(CreatePharmacyRequest request, CancellationToken cancellationToken);
+    Task<PharmacyDto> SetPharmacyStateAsync(Guid storeId, SetPharmacyStateRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<SyncHealthDto>> GetSyncHealthAsync(CancellationToken cancellationToken);
+    Task<SyncHealthDto> UpdateSyncHealthAsync(UpdateSyncHealthRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<TransferDto>> GetTransfersAsync(CancellationToken cancellationToken);
+    Task<TransferDto> CreateTransferAsync(CreateTransferRequest request, CancellationToken cancellationToken);
+    Task<TransferDto> ResolveTransferAsync(Guid transferId, AcceptTransferRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<TransferTaskDto>> GetTransferTasksAsync(CancellationToken cancellationToken);
+    Task<TransferTaskBadgeDto> GetTransferTaskBadgeAsync(CancellationToken cancellationToken);
+    Task<TransferTaskDto> CreateTransferTaskAsync(CreateTransferTaskRequest request, CancellationToken cancellationToken);
+    Task<TransferTaskDto> ApproveTransferTaskAsync(Guid taskId, CancellationToken cancellationToken);
+    Task<TransferTaskDto> DeclineTransferTaskAsync(Guid taskId, DeclineTransferTaskRequest request, CancellationToken cancellationToken);
+    Task<TransferTaskDto> StartPickingTransferTaskAsync(Guid taskId, CancellationToken cancellationToken);
+    Task SetTransferTaskLinePickedAsync(Guid taskId, Guid lineId, SetPickedLineRequest request, CancellationToken cancellationToken);
+    Task<TransferTaskDto> ReadyTransferTaskAsync(Guid taskId, CancellationToken cancellationToken);
+    Task<TransferTaskDto> CancelTransferTaskAsync(Guid taskId, CancellationToken cancellationToken);
+    Task UploadTransferTaskPhotoAsync(Guid taskId, string kind, byte[] jpeg, CancellationToken cancellationToken);
+    Task<byte[]?> GetTransferTaskPhotoAsync(Guid taskId, Guid photoId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<ManagerFeaturesDto>> GetManagerFeaturesAsync(CancellationToken cancellationToken);
+    Task SetManagerFeaturesAsync(Guid userId, UpdateManagerFeaturesRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<StockThresholdDto>> GetThresholdsAsync(CancellationToken cancellationToken);
+    Task<StockThresholdDto> UpsertThresholdAsync(UpsertStockThresholdRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<CatalogSearchItemDto>> SearchCatalogAsync(string query, int limit, CancellationToken cancellationToken);
+    Task<CatalogSubmitResult?> SubmitCatalogAsync(string name, decimal referencePrice, int packSize, string manufacturer, CancellationToken cancellationToken);
+    Task PushCameraRegistryAsync(Guid storeId, IReadOnlyList<CameraRegistryEntry> cameras, CancellationToken cancellationToken);
+    Task PushCameraFrameAsync(Guid storeId, Guid cameraId, byte[] jpeg, CancellationToken cancellationToken);
+    Task<ChainSummaryDto> GetChainSummaryAsync(int days, CancellationToken cancellationToken);
+    Task<IReadOnlyList<StockSearchItemDto>> SearchChainStockAsync(string query, int limit, CancellationToken cancellationToken);
+    Task<ReplenishmentPlanDto> GetReplenishmentPlanAsync(Guid warehouseId, int days, CancellationToken cancellationToken);
+    Task<ApplyReplenishmentResult> ApplyReplenishmentAsync(ApplyReplenishmentRequest request, CancellationToken cancellationToken);
+    Task<PricePushResult> PushPricesAsync(PricePushRequest request, CancellationToken cancellationToken);
+    Task<ErpAnalyticsSummaryDto> GetErpAnalyticsAsync(int days, CancellationToken cancellationToken);
+    Task<IReadOnlyList<StoreStaffDto>> GetStaffByStoreAsync(CancellationToken cancellationToken);
+    Task<StaffRosterDto> GetStaffRosterAsync(int days, CancellationToken cancellationToken);
+    Task<UserManagementDto> UpdateEmployeeAsync(Guid userId, UpdateStoreUserRequest request, CancellationToken cancellationToken);
+    Task<UserManagementDto> CreateEmployeeAsync(CreateStoreUserRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<ChatThreadDto>> ListChatThreadsAsync(CancellationToken cancellationToken);
+    Task<ChatThreadDto> CreateChatThreadAsync(CreateChatThreadRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<ChatMessageDto>> ListChatMessagesAsync(Guid threadId, long afterSeq, int limit, CancellationToken cancellationToken);
+    Task<ChatMessageDto> SendChatMessageAsync(Guid threadId, SendChatMessageRequest request, CancellationToken cancellationToken);
+    Task MarkChatReadAsync(Guid threadId, MarkChatReadRequest request, CancellationToken cancellationToken);
+    Task<ChatUnreadDto> GetChatUnreadAsync(CancellationToken cancellationToken);
+    Task<ChatMessageDto> SendChatAttachmentAsync(Guid threadId, int kind, string fileName, string contentType, byte[] bytes, int? durationSeconds, CancellationToken cancellationToken);
+    Task<byte[]?> GetChatAttachmentAsync(Guid attachmentId, CancellationToken cancellationToken);
+    Task<SupplierLinkInviteResult> CreateSupplierInviteAsync(CreateSupplierLinkInviteRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<ErpSupplierLinkDto>> ListSupplierLinksAsync(CancellationToken cancellationToken);
+    Task<ErpSupplierLinkDto> RevokeSupplierLinkAsync(Guid linkId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<DistributionOrderDto>> ListDistributionOrdersAsync(int limit, int offset, CancellationToken cancellationToken);
+    Task<DistributionOrderDto> ResolveDistributionOrderAsync(Guid orderId, ResolveDistributionOrderRequest request, CancellationToken cancellationToken);
+    Task<SupplierModeStatusDto> GetSupplierModeAsync(CancellationToken cancellationToken);
+    Task<SupplierModeStatusDto> EnableSupplierModeAsync(EnableSupplierModeRequest request, CancellationToken cancellationToken);
+    Task<SupplierModeStatusDto> DisableSupplierModeAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<SupplierCatalogOfferDto>> ListSupplyCatalogAsync(CancellationToken cancellationToken);
+    Task<SupplierCatalogOfferDto> CreateSupplyOfferAsync(SupplierCatalogOfferUpsertRequest request, CancellationToken cancellationToken);
+    Task<SupplierCatalogOfferDto> UpdateSupplyOfferAsync(Guid offerId, SupplierCatalogOfferUpsertRequest request, CancellationToken cancellationToken);
+    Task DeleteSupplyOfferAsync(Guid offerId, CancellationToken cancellationToken);
+    Task<SupplierLinkDto> RedeemSupplyInviteAsync(RedeemSupplierInviteRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<SupplierLinkDto>> ListSupplyLinksAsync(CancellationToken cancellationToken);
+    Task RevokeSupplyLinkAsync(Guid linkId, CancellationToken cancellationToken);
+    Task<DistributionOrderDto> CreateSupplyOrderAsync(CreateDistributionOrderRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<DistributionOrderDto>> ListSupplyOrdersAsync(int limit, int offset, CancellationToken cancellationToken);
+    Task CancelSupplyOrderAsync(Guid orderId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<ExternalRecipientDto>> ListExternalRecipientsAsync(CancellationToken cancellationToken);
+    Task<ExternalRecipientDto> CreateExternalRecipientAsync(ExternalRecipientUpsertRequest request, CancellationToken cancellationToken);
+    Task<ExternalRecipientDto> UpdateExternalRecipientAsync(Guid recipientId, ExternalRecipientUpsertRequest request, CancellationToken cancellationToken);
+    Task<ExternalOrderDto> CreateExternalOrderAsync(CreateExternalOrderRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<ExternalOrderDto>> ListExternalOrdersAsync(int limit, int offset, CancellationToken cancellationToken);
+    Task<ExternalOrderDto> DeliverExternalOrderAsync(Guid orderId, CancellationToken cancellationToken);
+    Task<ExternalOrderDto> CancelExternalOrderAsync(Guid orderId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<MarketplaceSupplierDto>> ListMarketplaceSuppliersAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<SupplierCatalogOfferDto>> ListMarketplaceSupplierOffersAsync(Guid supplierId, CancellationToken cancellationToken);
+    Task<MarketplaceOrderDto> CreateMarketplaceOrderAsync(CreateMarketplaceOrderRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<MarketplaceOrderDto>> ListMarketplaceOrdersAsync(int limit, int offset, CancellationToken cancellationToken);
+    Task<MarketplaceOrderDto> CancelMarketplaceOrderAsync(Guid orderId, CancellationToken cancellationToken);
+    Task<AiPairingGenerateResult> GenerateAiPairingKeyAsync(Guid storeId, CancellationToken cancellationToken);
+    Task<StoreContactDto> GetStoreContactAsync(Guid storeId, CancellationToken cancellationToken);
+    Task<StoreContactDto> UpdateStoreContactAsync(Guid storeId, UpdateStoreContactRequest request, CancellationToken cancellationToken);
+    Task<IReadOnlyList<MarketplaceOrderDto>> ListMarketplaceRequestsAsync(int limit, int offset, CancellationToken cancellationToken);
+    Task<MarketplaceBadgeDto> GetMarketplaceRequestsBadgeAsync(CancellationToken cancellationToken);
+    Task<MarketplaceOrderDto> ConfirmMarketplaceRequestAsync(Guid orderId, CancellationToken cancellationToken);
+    Task<MarketplaceOrderDto> DeclineMarketplaceRequestAsync(Guid orderId, DeclineMarketplaceOrderRequest request, CancellationToken cancellationToken);
+}
