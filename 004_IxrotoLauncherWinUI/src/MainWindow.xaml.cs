@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
     }
 
     private void ConfigureWindowSizing() =>
-        IxrotoWindowSizing.Apply(this, "launcher", preferredWidth: 1280, preferredHeight: 840, minWidth: 900, minHeight: 640);
+        IxrotoWindowSizing.Apply(this, "launcher", logicalWidth: 1280, logicalHeight: 840, logicalMinWidth: 900, logicalMinHeight: 640);
 
     private string ApiBase => (Environment.GetEnvironmentVariable("IXROTO_API_URL") ?? "https://launcher.example").Trim().TrimEnd('/');
 
@@ -1275,7 +1275,7 @@ del ""%~f0""";
         SetStatus($"Обновление {version} применяется. Программа перезапустится автоматически.");
         // Exiting is what lets the script's wait loop finish. Any code after this line must not
         // depend on the window.
-        Application.Current.Exit();
+        Microsoft.UI.Xaml.Application.Current.Exit();
     }
 
     private static void StartUpdateProcess(string fileName)

@@ -23,7 +23,9 @@ public enum SubscriptionStatus
     PastDue,
     Canceled,
     Suspended,
-    Expired
+    Expired,
+    Trial = Trialing,
+    Cancelled = Canceled
 }
 
 /// <summary>
