@@ -1,0 +1,215 @@
+// Stand-in for the Ixroto central server, which is not in this repo: cashier shifts, the logout
+// sync push, store users and employees, and the shift analytics computed from stored shifts.
+using System.Text.Json;
+using Ixroto.Application.Recommendations;
+
+namespace Ixroto.Stubs.CentralServer;
+
+public static class SessionRoutes
+{
+    private static readonly JsonSerializerOptions PayloadJson = new(JsonSerializerDefaults.Web);
+
+    public static void MapSessionRoutes(this WebApplication app)
+    {
+        app.MapPost("/api/sessions/start", (StartCashierSessionRequest request, Caller me, ServerState state) => state.Run(() =>
+        {
+            me.Business.Store(request.StoreId);
+            if (me.Account.StoreId != Guid.Empty && me.Account.StoreId != request.StoreId)
+                throw new ApiError(403, "This account works at another store.");
+            if (request.SessionId == Guid.Empty) throw new ApiError(400, "SessionId is required.");
+            // The till picks the session id, so a repeated start returns the same shift.
+            if (me.Business.Sessions.TryGetValue(request.SessionId, out var existing))
+            {
+                if (existing.UserId != me.UserId) throw new ApiError(409, "This session id belongs to another cashier.");
+                return Results.Ok(new StartCashierSessionResult(existing));
+            }
+
+            var session = new CashierSessionDto(request.SessionId, request.StoreId, me.UserId, me.Name,
+                request.DeviceName ?? "", state.Now, null, CashierSessionStatus.Active, 0, null);
+            me.Business.Sessions[session.Id] = session;
+            return Results.Ok(new StartCashierSessionResult(session));
+        }));
+
+        app.MapPost("/api/sessions/heartbeat", (CashierSessionHeartbeatRequest request, Caller me, ServerState state) => state.Run(() =>
+        {
+            var session = OwnSession(me, request.SessionId);
+            if (session.Status != CashierSessionStatus.Active) throw new ApiError(409, "The session is closed.");
+            return Results.Ok(me.Business.Sessions[session.Id] = session with { PendingEventCount = Math.Max(0, request.PendingSales) });
+        }));
+
+        // A shift ended with sales still queued waits in PendingClose until its logout push arrives.
+        app.MapPost("/api/sessions/end", (EndCashierSessionRequest request, Caller me, ServerState state) => state.Run(() =>
+        {
+            var session = OwnSession(me, request.SessionId);
+            if (session.Status is CashierSessionStatus.Closed) throw new ApiError(409, "The session is already closed.");
+            var pending = Math.Max(0, request.PendingSales);
+            return Results.Ok(me.Business.Sessions[session.Id] = session with
+            {
+                ClosedAtUtc = session.ClosedAtUtc ?? state.Now,
+                Status = pending == 0 ? CashierSessionStatus.Closed : CashierSessionStatus.PendingClose,
+                PendingEventCount = pending,
+            });
+        }));
+
+        // Stores the pushed events once per idempotency key; VisitorHourlyAdded events feed the
+        // visitor counts. A PendingClose shift of this session closes.
+        app.MapPost("/api/sync/logout", (SyncPushRequest request, Caller me, ServerState state) => state.Run(() =>
+        {
+            var business = me.Business;
+            business.Store(request.StoreId);
+            var rejected = new List<Guid>();
+            var messages = new List<string>();
+            int stored = 0, repeated = 0;
+            foreach (var e in request.Events ?? [])
+            {
+                var problem = e.StoreId != request.StoreId ? $"Event {e.Id} belongs to store {e.StoreId}."
+                    : string.IsNullOrWhiteSpace(e.IdempotencyKey) ? $"Event {e.Id} has no idempotency key."
+                    : null;
+                if (problem is null && business.SyncEvents.ContainsKey(e.IdempotencyKey))
+                {
+                    repeated++;
+                    continue;
+                }
+
+                if (problem is null && e.Type == SyncEventType.VisitorHourlyAdded) problem = ApplyVisitors(business, e);
+                if (problem is not null)
+                {
+                    rejected.Add(e.Id);
+                    messages.Add(problem);
+                    continue;
+                }
+
+                business.SyncEvents[e.IdempotencyKey] = e;
+                stored++;
+            }
+
+            if (business.Sessions.TryGetValue(request.SessionId, out var session) && session.Status == CashierSessionStatus.PendingClose)
+                business.Sessions[session.Id] = session with { Status = CashierSessionStatus.Closed, PendingEventCount = 0 };
+            messages.Insert(0, $"{stored} event(s) stored, {repeated} already received.");
+            return Results.Ok(new SyncPushResult(true, state.Now, rejected, messages));
+        }));
+
+        app.MapGet("/api/users", (Guid storeId, Caller me, ServerState state) => state.Run(() =>
+        {
+            me.Demand(me.Account.ManagesStaff, "list users");
+            me.Business.Store(storeId);
+            return Results.Ok(state.Accounts.Values
+                .Where(a => a.BusinessId == me.Business.Id && a.StoreId == storeId)
+                .OrderBy(a => a.DisplayName).Select(a => a.ToDto()).ToList());
+        }));
+        app.MapPost("/api/users", (CreateStoreUserRequest request, Caller me, ServerState state) =>
+            state.Run(() => Results.Ok(CreateUser(state, me, request).ToDto())));
+        app.MapPut("/api/users/{userId:guid}", (Guid userId, UpdateStoreUserRequest request, Caller me, ServerState state) =>
+            state.Run(() => Results.Ok(UpdateUser(state, me, userId, request).ToDto())));
+        app.MapPost("/api/mobile/users", (CreateStoreUserRequest request, Caller me, ServerState state) =>
+            state.Run(() => Results.Ok(new MobileCreateUserResult(CreateUser(state, me, request).ToDto()))));
+        app.MapPut("/api/mobile/users/{userId:guid}", (Guid userId, UpdateStoreUserRequest request, Caller me, ServerState state) =>
+            state.Run(() => Results.Ok(UpdateUser(state, me, userId, request).ToDto())));
+
+        app.MapGet("/api/cashier-sessions", (Guid storeId, int days, Caller me, ServerState state) => state.Run(() =>
+            Results.Ok(SessionsOf(state, me, storeId, days).OrderByDescending(s => s.StartedAtUtc).ToList())));
+
+        // Worked time, overtime and early closes come from the stored shifts against the shift
+        // length; sales figures stay zero because no route carries sales yet.
+        app.MapGet("/api/analytics/cashiers", (Guid storeId, int days, Caller me, ServerState state) => state.Run(() =>
+            Results.Ok(SessionsOf(state, me, storeId, days).GroupBy(s => s.UserId).Select(g =>
+            {
+                var lengths = g.Select(s => (s, length: (s.ClosedAtUtc ?? state.Now) - s.StartedAtUtc)).ToList();
+                return new CashierAnalyticsDto(g.Key, g.OrderByDescending(s => s.StartedAtUtc).First().CashierName, g.Count(),
+                    g.Count(s => s.Status == CashierSessionStatus.Active),
+                    TimeSpan.FromTicks(lengths.Sum(x => x.length.Ticks)),
+                    TimeSpan.FromTicks(lengths.Sum(x => Math.Max(0, (x.length - state.ShiftLength).Ticks))),
+                    lengths.Count(x => x.s.ClosedAtUtc is not null && x.length < state.ShiftLength),
+                    g.Count(s => s.Status == CashierSessionStatus.FailedClose),
+                    SaleCount: 0, Revenue: 0m, Discounts: 0m, AverageReceipt: 0m);
+            }).OrderBy(a => a.CashierName).ToList())));
+
+        // No route carries discounts, withdrawals or returns yet, so there is nothing to list.
+        app.MapGet("/api/analytics/special-operations", (Guid storeId, int days, Caller me, ServerState state) => state.Run(() =>
+        {
+            SessionsOf(state, me, storeId, days);
+            return Results.Ok(Array.Empty<SpecialOperationDto>());
+        }));
+    }
+
+    private static CashierSessionDto OwnSession(Caller me, Guid sessionId) =>
+        me.Business.Sessions.TryGetValue(sessionId, out var session) && session.UserId == me.UserId
+            ? session
+            : throw new ApiError(404, $"Session {sessionId} is not a session of this account.");
+
+    private static IEnumerable<CashierSessionDto> SessionsOf(ServerState state, Caller me, Guid storeId, int days)
+    {
+        me.Demand(me.Account.ManagesStaff, "view shift reports");
+        me.Business.Store(storeId);
+        var from = state.Now.AddDays(-Math.Max(1, days));
+        return me.Business.Sessions.Values.Where(s => s.StoreId == storeId && s.StartedAtUtc >= from).ToList();
+    }
+
+    private static string? ApplyVisitors(Business business, SyncEventEnvelope e)
+    {
+        VisitorHourlySample? sample;
+        try { sample = JsonSerializer.Deserialize<VisitorHourlySample>(e.PayloadJson, PayloadJson); }
+        catch (JsonException) { sample = null; }
+        if (sample is null || sample.StoreId != e.StoreId || sample.VisitorsIn < 0) return $"Event {e.Id} has no valid visitor sample.";
+        var hour = sample.HourUtc.ToUniversalTime();
+        // The till sends each hour's running total, so the count replaces the stored one.
+        business.Visitors[(sample.StoreId, new DateTimeOffset(hour.Year, hour.Month, hour.Day, hour.Hour, 0, 0, TimeSpan.Zero))] = sample.VisitorsIn;
+        return null;
+    }
+
+    private static Account CreateUser(ServerState state, Caller me, CreateStoreUserRequest request)
+    {
+        CheckStaffAccess(me, request.StoreId, request.Role);
+        var account = state.AddAccount(me.Business.Id, request.StoreId, request.UserName, request.DisplayName, request.Password, request.Role);
+        account.Phone = request.Phone;
+        account.Position = request.Position;
+        account.Salary = request.Salary;
+        account.SalaryCurrency = request.SalaryCurrency;
+        account.WorkSchedule = request.WorkSchedule;
+        account.HireDate = request.HireDate;
+        account.Comment = request.Comment;
+        return account;
+    }
+
+    /// <summary>Null profile fields keep their value; a blank NewPassword keeps the password.</summary>
+    private static Account UpdateUser(ServerState state, Caller me, Guid userId, UpdateStoreUserRequest request)
+    {
+        if (!state.Accounts.TryGetValue(userId, out var account) || account.BusinessId != me.Business.Id)
+            throw new ApiError(404, $"User {userId} is not a user of this business.");
+        CheckStaffAccess(me, account.StoreId, account.Role);
+        if (account.Id == me.UserId && !request.IsActive) throw new ApiError(400, "You cannot disable your own account.");
+        account.IsActive = request.IsActive;
+        if (!string.IsNullOrWhiteSpace(request.NewPassword)) account.SetPassword(request.NewPassword);
+        account.Phone = request.Phone ?? account.Phone;
+        account.Position = request.Position ?? account.Position;
+        account.Salary = request.Salary ?? account.Salary;
+        account.SalaryCurrency = request.SalaryCurrency ?? account.SalaryCurrency;
+        account.WorkSchedule = request.WorkSchedule ?? account.WorkSchedule;
+        account.HireDate = request.HireDate ?? account.HireDate;
+        account.Comment = request.Comment ?? account.Comment;
+        if (!account.IsActive)
+        {
+            foreach (var token in state.Tokens.Where(t => t.Value.AccountId == account.Id).Select(t => t.Key).ToList())
+                state.Tokens.Remove(token);
+        }
+
+        return account;
+    }
+
+    /// <summary>
+    /// Owners and administrators manage every store; a manager bound to a store manages that
+    /// store only. Only an administrator grants the administrator role, and a manager cannot grant
+    /// owner.
+    /// </summary>
+    private static void CheckStaffAccess(Caller me, Guid storeId, UserRole role)
+    {
+        var my = me.Account;
+        me.Demand(my.ManagesStaff, "manage users");
+        if (storeId != Guid.Empty) me.Business.Store(storeId);
+        else me.Demand(my.Role is UserRole.Owner or UserRole.Administrator, "manage business-level accounts");
+        if (my.StoreId != Guid.Empty && my.StoreId != storeId) throw new ApiError(403, "You manage another store.");
+        if (role == UserRole.Administrator && my.Role != UserRole.Administrator
+            || role == UserRole.Owner && my.Role == UserRole.Manager)
+            throw new ApiError(403, $"{my.Role} may not manage a user with role {role}.");
+    }
+}

@@ -1,0 +1,164 @@
+// Stand-in for the Ixroto central server, which is not in this repo: chain stock (what the stores
+// received through accepted supplier orders and transfers), thresholds, replenishment, price push,
+// and the chain summary and analytics computed from it. No route carries sales yet, so revenue and
+// receipt figures are zero; visitors come from the tills' pushed VisitorHourlyAdded events.
+namespace Ixroto.Stubs.CentralServer;
+
+public static class StockRoutes
+{
+    /// <summary>Stock expiring within this many days counts as expiring soon (the till's amber band).</summary>
+    public const int ExpiringSoonDays = 45;
+
+    public static void MapStockRoutes(this WebApplication app)
+    {
+        app.MapGet("/api/erp/thresholds", (Caller me, ServerState state) => state.Run(() =>
+            Results.Ok(me.Business.Thresholds.Values.OrderBy(t => t.StoreId).ThenBy(t => t.ProductId).ToList())));
+        app.MapPost("/api/erp/thresholds", (UpsertStockThresholdRequest request, Caller me, ServerState state) => state.Run(() =>
+        {
+            NetworkRoutes.OwnStore(me, request.StoreId);
+            if (request.MinimumQuantityBase < 0 || request.SuggestedReorderQuantityBase < 0)
+                throw new ApiError(400, "Threshold quantities cannot be negative.");
+            var id = me.Business.Thresholds.Values.FirstOrDefault(t => t.StoreId == request.StoreId && t.ProductId == request.ProductId)?.Id ?? Guid.NewGuid();
+            return Results.Ok(me.Business.Thresholds[id] = new StockThresholdDto(id, request.StoreId, request.ProductId,
+                request.MinimumQuantityBase, request.SuggestedReorderQuantityBase, request.IsActive));
+        }));
+
+        app.MapGet("/api/erp/stock/search", (string q, int? limit, Caller me, ServerState state) => state.Run(() =>
+        {
+            var business = me.Business;
+            var words = q.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return Results.Ok(business.Stock
+                .Where(s => business.Pharmacies.ContainsKey(s.StoreId) && s.QuantityBase > 0
+                    && (words.All(w => s.Name.Contains(w, StringComparison.OrdinalIgnoreCase)) || s.Barcode == q.Trim()))
+                .OrderBy(s => s.Name).ThenBy(s => business.StoreName(s.StoreId)).Take(Math.Clamp(limit ?? 50, 1, 500))
+                .Select(s =>
+                {
+                    var store = business.Pharmacies[s.StoreId];
+                    return new StockSearchItemDto(s.ProductId, s.Name, store.Id, store.Name, store.Type, s.QuantityBase, s.NearestExpiry);
+                }).ToList());
+        }));
+
+        // For each enabled pharmacy under an active threshold: bring it back up (to at least the
+        // suggested reorder quantity), as far as the warehouse holds the product. days would weigh
+        // sales velocity, which no route feeds yet.
+        app.MapGet("/api/erp/replenishment", (Guid warehouseId, int days, Caller me, ServerState state) => state.Run(() =>
+        {
+            var business = me.Business;
+            business.Store(warehouseId);
+            if (days < 1) throw new ApiError(400, "days must be at least 1.");
+            var pharmacies = new List<ReplenishmentPharmacyDto>();
+            foreach (var store in NetworkRoutes.Stores(business).Where(s => s.Id != warehouseId && s.IsEnabled && !s.IsWarehouse))
+            {
+                var lines = new List<ReplenishmentLineDto>();
+                foreach (var threshold in business.Thresholds.Values.Where(t => t.StoreId == store.Id && t.IsActive))
+                {
+                    var stock = business.StockOf(store.Id, threshold.ProductId);
+                    var available = business.StockOf(warehouseId, threshold.ProductId);
+                    if (stock >= threshold.MinimumQuantityBase || available <= 0) continue;
+                    var suggest = Math.Min(Math.Max(threshold.SuggestedReorderQuantityBase, threshold.MinimumQuantityBase - stock), available);
+                    var urgency = threshold.MinimumQuantityBase == 0 ? 1d : (double)((threshold.MinimumQuantityBase - stock) / threshold.MinimumQuantityBase);
+                    lines.Add(new ReplenishmentLineDto(threshold.ProductId, business.ProductName(threshold.ProductId, state), suggest, stock, available,
+                        urgency, stock <= 0 ? "Critical" : urgency >= 0.5 ? "High" : "Medium"));
+                }
+
+                if (lines.Count > 0) pharmacies.Add(new ReplenishmentPharmacyDto(store.Id, store.Name, [.. lines.OrderByDescending(l => l.Urgency)]));
+            }
+
+            var all = pharmacies.SelectMany(p => p.Lines).ToList();
+            return Results.Ok(new ReplenishmentPlanDto(new ReplenishmentSummaryDto(warehouseId, pharmacies.Count, all.Count, all.Sum(l => l.SuggestQtyBase)), pharmacies));
+        }));
+
+        // One transfer (Requested) per pharmacy, from the warehouse.
+        app.MapPost("/api/erp/replenishment/apply", (ApplyReplenishmentRequest request, Caller me, ServerState state) => state.Run(() =>
+        {
+            var business = me.Business;
+            business.Store(request.WarehouseId);
+            var lines = request.Lines ?? [];
+            if (lines.Count == 0 || lines.Any(l => l.QuantityBase <= 0)) throw new ApiError(400, "At least one line with a positive quantity is required.");
+            foreach (var line in lines)
+            {
+                if (business.Store(line.PharmacyId).Id == request.WarehouseId) throw new ApiError(400, "A line cannot go to the warehouse itself.");
+            }
+
+            var groups = lines.GroupBy(l => l.PharmacyId).ToList();
+            foreach (var group in groups)
+            {
+                TransferRoutes.NewTransfer(business, me.UserId, request.WarehouseId, group.Key, state.Now,
+                    group.Select(l => new TransferLineDto(Guid.NewGuid(), l.ProductId, null, l.QuantityBase)).ToList());
+            }
+
+            return Results.Ok(new ApplyReplenishmentResult(groups.Count, lines.Count, $"{groups.Count} transfer(s) requested."));
+        }));
+
+        // Sets the sale price of the named stores' stock items of each product.
+        app.MapPost("/api/erp/price-push", (PricePushRequest request, Caller me, ServerState state) => state.Run(() =>
+        {
+            NetworkRoutes.DemandOwner(me);
+            var business = me.Business;
+            var storeIds = (request.StoreIds ?? []).Distinct().ToList();
+            if (storeIds.Count == 0 || (request.Items ?? []).Count == 0) throw new ApiError(400, "Stores and items are required.");
+            if (request.Items!.Any(i => i.SalePrice < 0)) throw new ApiError(400, "A price cannot be negative.");
+            foreach (var id in storeIds) business.Store(id);
+            var results = storeIds.Select(storeId =>
+            {
+                var applied = 0;
+                foreach (var item in request.Items!)
+                {
+                    foreach (var stock in business.Stock.Where(s => s.StoreId == storeId && s.ProductId == item.ProductId))
+                    {
+                        stock.SalePrice = item.SalePrice;
+                        applied++;
+                    }
+                }
+
+                return new PricePushStoreResult(storeId, applied);
+            }).ToList();
+            return Results.Ok(new PricePushResult(results.Sum(r => r.AppliedCount), results));
+        }));
+
+        app.MapGet("/api/erp/chain/summary", (int days, Caller me, ServerState state) => state.Run(() =>
+        {
+            var business = me.Business;
+            var period = Math.Max(1, days);
+            var soon = DateOnly.FromDateTime(state.Now.UtcDateTime).AddDays(ExpiringSoonDays);
+            var stores = NetworkRoutes.Stores(business).Select(s => new ChainStoreSummaryDto(s.Id, s.Name, s.Type,
+                RevenueToday: 0m, RevenuePeriod: 0m, ReceiptsCount: 0,
+                LowStockCount: business.Thresholds.Values.Count(t => t.StoreId == s.Id && t.IsActive && business.StockOf(s.Id, t.ProductId) < t.MinimumQuantityBase),
+                ExpiringSoonCount: business.Stock.Count(i => i.StoreId == s.Id && i.QuantityBase > 0 && i.NearestExpiry <= soon),
+                StaffCount: state.Accounts.Values.Count(a => a.StoreId == s.Id && a.IsActive))).ToList();
+            // Only stores with revenue are ranked.
+            var ranked = stores.Where(s => s.RevenuePeriod > 0).OrderByDescending(s => s.RevenuePeriod).ToList();
+            var best = ranked.FirstOrDefault();
+            var worst = ranked.LastOrDefault();
+            return Results.Ok(new ChainSummaryDto(stores.Count, period, stores.Sum(s => s.RevenueToday), stores.Sum(s => s.RevenuePeriod),
+                stores.Sum(s => s.ReceiptsCount), stores.Sum(s => s.LowStockCount), stores.Sum(s => s.ExpiringSoonCount), stores.Sum(s => s.StaffCount),
+                best?.StoreId, best?.Name, best?.RevenuePeriod ?? 0m, worst?.StoreId, worst?.Name, worst?.RevenuePeriod ?? 0m, stores));
+        }));
+
+        app.MapGet("/api/erp/analytics/summary", (int days, Caller me, ServerState state) => state.Run(() =>
+        {
+            var business = me.Business;
+            var period = Math.Max(1, days);
+            var from = state.Now.AddDays(-period);
+            const int receipts = 0; // no route carries sales yet
+            var stores = NetworkRoutes.Stores(business).Select(s =>
+            {
+                var hours = business.Visitors.Where(v => v.Key.StoreId == s.Id && v.Key.HourUtc >= from).ToList();
+                var hasCamera = business.Visitors.Keys.Any(k => k.StoreId == s.Id);
+                var visitors = hours.Sum(v => v.Value);
+                var staff = state.Accounts.Values.Where(a => a.StoreId == s.Id && a.IsActive).OrderBy(a => a.DisplayName)
+                    .Select(a => new ErpAnalyticsStaffDto(a.Id, a.DisplayName, 0m, receipts, 0m, hasCamera && visitors > 0 ? (double)receipts / visitors : null)).ToList();
+                return new ErpAnalyticsStoreDto(s.Id, s.Name, s.Type, Revenue: 0m, receipts, visitors, hasCamera,
+                    RevenueByDay: [], ReceiptsByHour: [.. new int[24]],
+                    VisitorsByHour: hasCamera ? [.. Enumerable.Range(0, 24).Select(h => hours.Where(v => v.Key.HourUtc.Hour == h).Sum(v => v.Value))] : null,
+                    TopProducts: [], staff);
+            }).ToList();
+            var totalVisitors = stores.Sum(s => s.Visitors);
+            var totals = new ErpAnalyticsTotalsDto(0m, receipts, 0m, totalVisitors,
+                stores.Any(s => s.HasVisitorCamera) && totalVisitors > 0 ? receipts * 100d / totalVisitors : null);
+            // The network is still collecting while it is younger than the asked period.
+            var dayN = (int)(state.Now - business.CreatedAtUtc).TotalDays + 1;
+            return Results.Ok(new ErpAnalyticsSummaryDto(period, totals, stores, dayN < period ? new ErpAnalyticsCollectionDto(dayN, period) : null));
+        }));
+    }
+}
