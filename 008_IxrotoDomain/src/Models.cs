@@ -11,7 +11,9 @@ public enum UserRole
     Cashier,
     Manager,
     Warehouse,
-    Distributor
+    Distributor,
+    Admin = Administrator,
+    Pharmacist = Cashier
 }
 
 public enum Permission
@@ -40,7 +42,9 @@ public enum SaleLineKind
 {
     Sale,
     OwnerWithdrawal,
-    Return
+    Return,
+    Owner = OwnerWithdrawal,
+    Service = OwnerWithdrawal
 }
 
 public enum UnitKind
@@ -125,5 +129,6 @@ public enum AuditAction
     DatabaseRepair,
     UserChanged,
     SyncConflict,
-    TransferTaskChanged
+    TransferTaskChanged,
+    UserUpdated = UserChanged
 }

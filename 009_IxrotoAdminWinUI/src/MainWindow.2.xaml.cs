@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         [
             new EnumOption<PromoCodeKind>(PromoCodeKind.PercentDiscount, "Процентная скидка"),
             new EnumOption<PromoCodeKind>(PromoCodeKind.AmountDiscount, "Скидка суммой"),
-            new EnumOption<PromoCodeKind>(PromoCodeKind.TrialDays, "Дополнительный trial"),
+            new EnumOption<PromoCodeKind>(PromoCodeKind.ExtraTrialDays, "Дополнительный trial"),
             new EnumOption<PromoCodeKind>(PromoCodeKind.FreeAccess, "Бесплатный доступ")
         ];
         promoTierOptions =
@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
         [
             new EnumOption<UserRole>(UserRole.Cashier, "Кассир"),
             new EnumOption<UserRole>(UserRole.Manager, "Менеджер"),
-            new EnumOption<UserRole>(UserRole.WarehouseManager, "Склад"),
+            new EnumOption<UserRole>(UserRole.Warehouse, "Склад"),
             new EnumOption<UserRole>(UserRole.Admin, "Администратор")
         ];
         catalogStatusOptions =
@@ -290,6 +290,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async void ExtendYear_Click(object sender, RoutedEventArgs e) => await ExtendSubscriptionAsync(12);
 
+#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy: it saves through SaveSubscription_ClickCore and SubscriptionEndBox, which this window does not read; ExtendSubscriptionAsync in MainWindow.6.xaml.cs is the one built.
     private async Task ExtendSubscriptionAsync(int months) =>
         await RunAsync(async () =>
         {
@@ -306,6 +307,7 @@ public sealed partial class MainWindow : Window
             SubscriptionEndBox.Text = baseline.AddMonths(months).LocalDateTime.ToString("dd.MM.yyyy HH:mm");
             await SaveSubscription_ClickCore(business);
         });
+#endif
 
     private async void ApproveManualPayment_Click(object sender, RoutedEventArgs e) =>
         await ReviewSelectedManualPaymentAsync(approve: true);
@@ -322,12 +324,12 @@ public sealed partial class MainWindow : Window
             var note = string.IsNullOrWhiteSpace(ManualPaymentAdminNoteBox.Text)
                 ? null
                 : ManualPaymentAdminNoteBox.Text.Trim();
-            var dto = await PostAsync<ReviewManualPaymentRequest, ManualPaymentDto>(
+            var dto = await PostAsync<ReviewManualPaymentRequest, ManualPaymentRequestDto>(
                 $"/api/admin/manual-payments/{payment.Id}/review",
                 new ReviewManualPaymentRequest(approve, note));
             // The message follows the status the server returns, not the approve flag; any status
-            // other than Paid is reported as rejected.
-            SetStatus(dto.Status == ManualPaymentStatus.Paid ? "Перевод подтвержден." : "Перевод отклонен.");
+            // other than Approved is reported as rejected.
+            SetStatus(dto.Status == ManualPaymentRequestStatus.Approved ? "Перевод подтвержден." : "Перевод отклонен.");
             await RefreshManualPaymentsAsync();
             // This runs after the payment list refresh and only acts if a business is selected.
             await ReloadSelectedBusinessIfAnyAsync();

@@ -185,7 +185,7 @@ public sealed partial class MainWindow : Window
         manualPayments = dtos.Select(ManualPaymentView.From).ToList();
         ManualPaymentsList.ItemsSource = manualPayments;
         ManualPaymentsSummaryText.Text =
-            $"Всего: {manualPayments.Count}; ожидают: {manualPayments.Count(x => x.Status == ManualPaymentRequestStatus.Pending)}; подтверждено: {manualPayments.Count(x => x.Status == ManualPaymentRequestStatus.Confirmed)}.";
+            $"Всего: {manualPayments.Count}; ожидают: {manualPayments.Count(x => x.Status == ManualPaymentRequestStatus.Pending)}; подтверждено: {manualPayments.Count(x => x.Status == ManualPaymentRequestStatus.Approved)}.";
         // An existing selection is kept. Otherwise the first pending request is chosen, or the
         // first request of any status.
         if (ManualPaymentsList.SelectedItem is null)
@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Window
     {
         await RunAsync(async () =>
         {
-            var kind = (PromoKindBox.SelectedItem as EnumOption<PromoCodeKind>)?.Value ?? PromoCodeKind.AppTrial;
+            var kind = (PromoKindBox.SelectedItem as EnumOption<PromoCodeKind>)?.Value ?? PromoCodeKind.ExtraTrialDays;
             // A null tier is sent when "any tariff" is checked, whatever PromoPlanBox still shows.
             var tier = PromoAnyTariffBox.IsChecked != true
                 ? (PromoPlanBox.SelectedItem as EnumOption<SubscriptionPlanTier>)?.Value

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Ixroto.Application.Admin;
-using Ixroto.Application.Auth;
 using Ixroto.Application.Billing;
 using Ixroto.Application.Erp;
 using Ixroto.Application.Sessions;
@@ -83,10 +82,10 @@ public sealed partial class MainWindow
         {
             SubscriptionCurrentText.Text = "Текущая подписка: отсутствует — назначьте тариф, статус и срок.";
             SubscriptionInfoText.Text = "У бизнеса пока нет подписки.";
-            // Defaults offered for a new subscription: ends one month from now, status Pending,
+            // Defaults offered for a new subscription: ends one month from now, status Active,
             // first plan in the list.
             SubscriptionEndsPicker.Date = DateTimeOffset.UtcNow.AddMonths(1);
-            SelectEnum(SubscriptionStatusBox, subscriptionStatusOptions, SubscriptionStatus.Pending);
+            SelectEnum(SubscriptionStatusBox, subscriptionStatusOptions, SubscriptionStatus.Active);
             SubscriptionPlanBox.SelectedItem = plans.FirstOrDefault();
             return;
         }
@@ -151,10 +150,10 @@ public sealed partial class MainWindow
         IReadOnlyList<CashierAnalyticsDto> analytics,
         IReadOnlyList<SpecialOperationDto> operations)
     {
-        var activeSessions = sessions.Count(x => x.Status == CashierSessionStatus.Open);
+        var activeSessions = sessions.Count(x => x.Status == CashierSessionStatus.Active);
         // Each session is counted once, even when several of these conditions hold for it.
         var stuckSessions = sessions.Count(x =>
-            x.Status is CashierSessionStatus.Closing or CashierSessionStatus.Failed ||
+            x.Status is CashierSessionStatus.PendingClose or CashierSessionStatus.FailedClose ||
             !string.IsNullOrWhiteSpace(x.CloseError) ||
             x.PendingEventCount > 0);
         var revenue = analytics.Sum(x => x.Revenue);

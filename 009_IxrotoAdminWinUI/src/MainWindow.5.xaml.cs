@@ -1,5 +1,3 @@
-using Ixroto.Admin.Client;
-using Ixroto.Admin.WinUI.App;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using System;
@@ -23,5 +21,5 @@ public sealed partial class MainWindow
     private static readonly string SettingsPath = Path.Combine(AdminDataRoot, "settings.json");
     private static readonly string AdminUpdatesDir = Path.Combine(AdminDataRoot, "updates");
 
-    private sealed record AdminSettings(string ApiBase, string AdminKeyProtected);
+    private sealed partial record AdminSettings(string ApiBase, string AdminKeyProtected);
 }

@@ -18,7 +18,7 @@ public sealed partial class MainWindow
     private async void EditCatalogItem_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is not CatalogItemView view) return;
-        var request = await ShowCatalogItemDialogAsync(view.Item);
+        var request = await ShowCatalogEditorAsync("Изменить товар", view.Item);
         if (request is null) return;
         await RunAsync(async () =>
         {
@@ -87,6 +87,7 @@ public sealed partial class MainWindow
 
     // ── Заявки на ручную оплату ──
 
+#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy of the manual-payment review (PUT /api/admin/manual-payments/{id}); ReviewSelectedManualPaymentAsync in MainWindow.2.xaml.cs is the one built and hooked.
     private Task ReviewManualPaymentAsync(bool approve) => RunAsync(async () =>
     {
         var payment = ManualPaymentsList.SelectedItem as ManualPaymentView
@@ -102,4 +103,5 @@ public sealed partial class MainWindow
         // subscription.
         await RefreshBusinessesAsync(result.Request.BusinessId);
     });
+#endif
 }

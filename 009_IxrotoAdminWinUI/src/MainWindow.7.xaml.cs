@@ -3,17 +3,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.ApplicationModel.DataTransfer;
-using Ixroto.Application.Auth;
 using Ixroto.Application.Catalog;
-using Ixroto.Application.Channel;
-using Ixroto.Application.Notifications;
-using Ixroto.Application.Obligations;
-using Ixroto.Application.Partners;
-using Ixroto.Application.Payments;
 using Ixroto.Application.Suppliers;
-using Ixroto.Application.Updates;
-using Ixroto.Domain.Common;
-using Ixroto.Domain.Pricing;
 
 namespace Ixroto.Admin.WinUI;
 
@@ -35,10 +26,10 @@ public sealed partial class MainWindow : Window
 
         await RunAsync(async () =>
         {
-            await CatalogEndpoints.UpdateAsync(Client, view.Item.CatalogItemId, request);
+            await PutAsync<AdminCatalogUpsertRequest, AdminCatalogItemDto>($"/api/admin/catalog/{view.Item.Id}", request);
             // Runs only once the update call has returned; the reload task is discarded so this
             // action does not wait for the list to refresh.
-            _ = UiFlow.Run(LoadCatalogAsync, Log);
+            _ = RunAsync(RefreshCatalogAsync);
         });
     }
 
@@ -51,10 +42,10 @@ public sealed partial class MainWindow : Window
 
         await RunAsync(async () =>
         {
-            await CatalogEndpoints.SetApprovalAsync(Client, view.Item.CatalogItemId, new CatalogApprovalRequest(approve));
+            await PostAsync<object, AdminCatalogItemDto>($"/api/admin/catalog/{view.Item.Id}/{(approve ? "approve" : "reject")}", new { });
             // Same as after editing: the list reloads only after approval was sent, without being
             // awaited.
-            _ = UiFlow.Run(LoadCatalogAsync, Log);
+            _ = RunAsync(RefreshCatalogAsync);
         });
     }
 
@@ -100,7 +91,7 @@ public sealed partial class MainWindow : Window
         {
             // Pack size is parsed as a decimal in the current culture and later cut down with
             // decimal.ToInt32, which drops the fraction, so 2.7 becomes 2.
-            if (!MoneyParser.TryParse(priceBox.Text, out var amount)
+            if (!TryParsePrice(priceBox.Text, out var amount)
                 || !decimal.TryParse(packBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var packSize)
                 || packSize <= 0)
             {

@@ -12,17 +12,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Ixroto.Application.Billing;
 using Ixroto.Application.Catalog;
-using Ixroto.Application.Install;
-using Ixroto.Application.Fitting;
-using Ixroto.Application.Merchant;
 using Ixroto.Application.Security;
-using Ixroto.Application.Support;
-using Ixroto.Application.Translations;
-using Ixroto.Application.Users;
-using Ixroto.Check.Core;
 using Ixroto.Domain.Billing;
-using Ixroto.Domain.Catalog;
-using Ixroto.Domain.Merchant;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
 
@@ -713,6 +704,7 @@ public sealed partial class MainWindow
         CatalogEmptyText.Visibility = catalogViews.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
+#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy (retail fields: category, prices, SKU, image); ShowCatalogEditorAsync in MainWindow.7.xaml.cs, which fits the medicine catalog and CatalogItemView, is the one built.
     private async Task<AdminCatalogUpsertRequest?> ShowCatalogEditorAsync(string title, AdminCatalogItemDto? existing)
     {
         var status = new ComboBox
@@ -845,6 +837,7 @@ public sealed partial class MainWindow
         pendingCatalogRequest = null;
         return request;
     }
+#endif
 
     private static bool TryParsePrice(string text, out decimal value) =>
         decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)

@@ -15,14 +15,14 @@ public sealed partial class MainWindow : Window
     // ---- Updates ----
     private const string AdminUpdateChannel = "admin";
     /// <summary>
-    /// Each option pairs an enum value with its Serbian display label; only these three billing
+    /// Each option pairs an enum value with its Serbian display label; only these two billing
     /// intervals are offered.
     /// </summary>
     private readonly List<EnumOption<BillingInterval>> intervalOptions = new()
     {
         new EnumOption<BillingInterval>(BillingInterval.Month, "Mesečno"),
         new EnumOption<BillingInterval>(BillingInterval.Year, "Godišnje"),
-        new EnumOption<BillingInterval>(BillingInterval.Lifetime, "Doživotna licenca")
+        // new EnumOption<BillingInterval>(BillingInterval.Lifetime, "Doživotna licenca") — BillingInterval has no lifetime member in this version
     };
     /// <summary>
     /// The labels carry their own "1)" to "4)" numbering, so adding or reordering kinds means
@@ -30,19 +30,19 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private readonly List<EnumOption<PromoCodeKind>> promoKindOptions = new()
     {
-        new EnumOption<PromoCodeKind>(PromoCodeKind.Trial, "1) Trial radnja — probni period"),
-        new EnumOption<PromoCodeKind>(PromoCodeKind.FreeDays, "2) Besplatni dani"),
-        new EnumOption<PromoCodeKind>(PromoCodeKind.Percentage, "3) Procenat popusta"),
-        new EnumOption<PromoCodeKind>(PromoCodeKind.Amount, "4) Fiksni iznos popusta (RSD)"),
+        new EnumOption<PromoCodeKind>(PromoCodeKind.ExtraTrialDays, "1) Trial radnja — probni period"),
+        new EnumOption<PromoCodeKind>(PromoCodeKind.FreeAccess, "2) Besplatni dani"),
+        new EnumOption<PromoCodeKind>(PromoCodeKind.PercentDiscount, "3) Procenat popusta"),
+        new EnumOption<PromoCodeKind>(PromoCodeKind.AmountDiscount, "4) Fiksni iznos popusta (RSD)"),
     };
     /// <summary>
     /// Promo codes can target only these three tiers, listed in this order.
     /// </summary>
     private readonly List<EnumOption<SubscriptionPlanTier>> promoTierOptions = new()
     {
-        new EnumOption<SubscriptionPlanTier>(SubscriptionPlanTier.Start, "Start"),
+        new EnumOption<SubscriptionPlanTier>(SubscriptionPlanTier.Starter, "Start"),
         new EnumOption<SubscriptionPlanTier>(SubscriptionPlanTier.Business, "Business"),
-        new EnumOption<SubscriptionPlanTier>(SubscriptionPlanTier.Multi, "Multi"),
+        new EnumOption<SubscriptionPlanTier>(SubscriptionPlanTier.Enterprise, "Multi"),
     };
     /// <summary>
     /// All five subscription statuses are listed, so Canceled and Suspended can be chosen as well
@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
     private readonly List<EnumOption<PharmacyNodeKind>> pharmacyKindOptions = new()
     {
         new EnumOption<PharmacyNodeKind>(PharmacyNodeKind.Pharmacy, "Apoteka"),
-        new EnumOption<PharmacyNodeKind>(PharmacyNodeKind.ShopStore, "Prodavnica / corner")
+        new EnumOption<PharmacyNodeKind>(PharmacyNodeKind.Branch, "Prodavnica / corner")
     };
     private readonly List<EnumOption<UserRole>> cashierRoleOptions = new()
     {

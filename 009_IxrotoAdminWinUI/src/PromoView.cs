@@ -19,10 +19,10 @@ public sealed record PromoView(
         // name.
         var reward = promo.IsLifetimeAccess ? "пожизненный доступ" : promo.Kind switch
         {
-            Ixroto.Domain.Billing.PromoCodeKind.Percent => $"{promo.PercentOff:0.##}% скидка",
-            Ixroto.Domain.Billing.PromoCodeKind.Amount => $"{promo.AmountOff:0.##} {promo.Currency} скидка",
-            Ixroto.Domain.Billing.PromoCodeKind.Trial => $"+{promo.ExtraTrialDays} дней trial",
-            Ixroto.Domain.Billing.PromoCodeKind.Access => $"{promo.FreeAccessDays} дней бесплатно",
+            Ixroto.Domain.Billing.PromoCodeKind.PercentDiscount => $"{promo.PercentOff:0.##}% скидка",
+            Ixroto.Domain.Billing.PromoCodeKind.AmountDiscount => $"{promo.AmountOff:0.##} {promo.Currency} скидка",
+            Ixroto.Domain.Billing.PromoCodeKind.ExtraTrialDays => $"+{promo.ExtraTrialDays} дней trial",
+            Ixroto.Domain.Billing.PromoCodeKind.FreeAccess => $"{promo.FreeAccessDays} дней бесплатно",
             _ => promo.Kind.ToString()
         };
         var period = !promo.IsLifetimeAccess && promo.GrantedAccessEndsAtUtc is { } endsAt

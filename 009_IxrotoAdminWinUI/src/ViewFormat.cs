@@ -47,15 +47,15 @@ internal static class ViewFormat {
     public static string SyncStatus(SyncConnectionStatus status) => status switch {
         SyncConnectionStatus.Online => "Онлайн",
         SyncConnectionStatus.Offline => "Офлайн",
-        SyncConnectionStatus.Degraded => "Внимание",
+        SyncConnectionStatus.Warning => "Внимание",
         SyncConnectionStatus.Blocked => "Заблокирована",
         _ => status.ToString()
     };
     public static string CashierStatus(CashierSessionStatus status) => status switch {
-        CashierSessionStatus.Open => "Работает",
-        CashierSessionStatus.Closing => "Закрывается",
+        CashierSessionStatus.Active => "Работает",
+        CashierSessionStatus.PendingClose => "Закрывается",
         CashierSessionStatus.Closed => "Закрыта",
-        CashierSessionStatus.CloseFailed => "Ошибка закрытия",
+        CashierSessionStatus.FailedClose => "Ошибка закрытия",
         _ => status.ToString()
     };
     public static string UserRole(UserRole role) => role switch {
@@ -78,7 +78,7 @@ internal static class ViewFormat {
     };
     public static string TransferStatus(TransferStatus status) => status switch {
         Ixroto.Domain.Network.TransferStatus.Draft => "Черновик",
-        Ixroto.Domain.Network.TransferStatus.Pending => "Ожидает",
+        Ixroto.Domain.Network.TransferStatus.Requested => "Ожидает",
         Ixroto.Domain.Network.TransferStatus.Accepted => "Принято",
         Ixroto.Domain.Network.TransferStatus.Rejected => "Отклонено",
         Ixroto.Domain.Network.TransferStatus.Cancelled => "Отменено",

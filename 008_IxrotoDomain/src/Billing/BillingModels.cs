@@ -13,7 +13,9 @@ public enum SubscriptionPlanTier
 public enum BillingInterval
 {
     Monthly,
-    Annual
+    Annual,
+    Month = Monthly,
+    Year = Annual
 }
 
 public enum SubscriptionStatus

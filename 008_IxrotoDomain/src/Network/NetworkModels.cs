@@ -5,7 +5,9 @@ public enum PharmacyNodeKind
     Pharmacy,
     CentralWarehouse,
     LocalWarehouse,
-    Branch
+    Branch,
+    Warehouse = CentralWarehouse,
+    Filial = Branch
 }
 
 /// <summary>
@@ -14,7 +16,8 @@ public enum PharmacyNodeKind
 public enum StockLocation
 {
     Warehouse,
-    SalesFloor
+    SalesFloor,
+    Floor = SalesFloor
 }
 
 /// <summary>
@@ -26,7 +29,8 @@ public enum TransferStatus
     Requested,
     Accepted,
     Rejected,
-    Cancelled
+    Cancelled,
+    Completed = Accepted
 }
 
 public enum SyncConnectionStatus
