@@ -7,7 +7,7 @@ using Windows.Foundation;
 
 namespace Ixroto.Erp.WinUI;
 
-internal static class IxrotoErpUi
+internal static partial class IxrotoErpUi
 {
     public static readonly FontFamily IconFont = new("Segoe Fluent Icons, Segoe MDL2 Assets");
 
@@ -29,7 +29,7 @@ internal static class IxrotoErpUi
     /// Throws if the key is absent from application resources or is not a Brush, so every key used
     /// here must exist in App resources.
     /// </summary>
-    public static Brush Res(string key) => (Brush)Application.Current.Resources[key];
+    public static Brush Res(string key) => (Brush)Microsoft.UI.Xaml.Application.Current.Resources[key];
 
     public static Border Card(FrameworkElement content, double padding = 18)
     {

@@ -302,7 +302,7 @@ public sealed partial class MainWindow
             // 10.5 = 21.
             var sum = new TextBlock
             {
-                Text = $"{IxrotoErpUi.FmtQty(line.QuantityBase)} × {line.UnitPrice:0.##} = {line.QuantityBase * line.UnitPrice:0.##}",
+                Text = $"{IxrotoErpUi.FmtQty((double)line.QuantityBase)} × {line.UnitPrice:0.##} = {line.QuantityBase * line.UnitPrice:0.##}",
                 FontWeight = FontWeights.SemiBold,
                 Foreground = IxrotoErpUi.Res("IxrotoAccentDarkBrush"),
                 FontSize = 13,
@@ -320,35 +320,6 @@ public sealed partial class MainWindow
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch
         };
-    }
-
-    private async Task ConfirmSupplyRequestAsync(MarketplaceOrderDto request, Button confirmButton, Button declineButton)
-    {
-        // Without an admin-capable gateway the click does nothing, and no message is shown.
-        if (supplyGateway is not ISupplyAdminGateway admin) return;
-        SetSupplyActionState(confirmButton, declineButton, enabled: true, declineButton.Content as string);
-        await RunActionAsync("Подтверждаем заявку…", async () =>
-        {
-            await admin.ConfirmMarketplaceRequestAsync(request.OrderId);
-            // The list is reloaded after the server call so the card shows the new status and
-            // loses its buttons.
-            await RefreshSupplyRequestsAsync();
-        });
-    }
-
-    private async Task DeclineSupplyRequestAsync(MarketplaceOrderDto request, Button confirmButton, Button declineButton)
-    {
-        if (supplyGateway is not ISupplyAdminGateway admin) return;
-        // Only null from the dialog aborts; any other returned text, including an empty one, is
-        // sent as the reason, which the pharmacy sees.
-        var reason = await AskTextAsync("Отклонить заявку", "Укажите причину отказа (видна аптеке):");
-        if (reason is null) return;
-        SetSupplyActionState(confirmButton, declineButton, enabled: false, declineButton.Content as string);
-        await RunActionAsync("Отклоняем заявку…", async () =>
-        {
-            await admin.DeclineMarketplaceRequestAsync(request.OrderId, reason);
-            await RefreshSupplyRequestsAsync();
-        });
     }
 
     private void StartSupplyRequestsBadgePolling()
@@ -383,7 +354,7 @@ public sealed partial class MainWindow
 
         try
         {
-            var badge = await supplyGateway.GetMarketplaceRequestsBadgeAsync();
+            var badge = await supplyGateway.GetMarketplaceRequestsBadgeAsync(CancellationToken.None);
             UpdateSupplyRequestsBadge(badge.Requested);
         }
         catch

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Ixroto.Application;
-using Ixroto.Application.Analytics;
 using Ixroto.Application.Billing;
 using Ixroto.Domain;
 using Microsoft.UI;

@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
             var deferral = args.GetDeferral();
             try
             {
-                await syncClient.UpdateStoreContactAsync(storeId, address, phone, CancellationToken.None);
+                await syncClient.UpdateStoreContactAsync(storeId, new UpdateStoreContactRequest(address, phone), CancellationToken.None);
                 saved = true;
             }
             catch (Exception ex)

@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            await syncClient.SetPharmacyStateAsync(targetStoreId, new SetPharmacyStateRequest(enable));
+            await syncClient.SetPharmacyStateAsync(targetStoreId, new SetPharmacyStateRequest(enable), CancellationToken.None);
             ShowAction(enable
                 ? $"«{storeName}» включена и снова видна в сети."
                 : $"«{storeName}» отключена — данные сохранены.");
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
         externalDraftSubmitButton.IsEnabled = false;
         try
         {
-            var created = await supplyGateway.CreateExternalOrderAsync(new CreateExternalOrderRequest(recipientId, NullIfBlank(externalDraftNoteBox?.Text), lines));
+            var created = await supplyGateway.CreateExternalOrderAsync(new CreateExternalOrderRequest(recipientId, NullIfBlank(externalDraftNoteBox?.Text), lines), CancellationToken.None);
             // The draft is reset before rendering, so the card shows an empty draft the next time
             // it is opened.
             ResetExternalDraft();
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
                 mpSelectedSupplier.Id,
                 storeId,
                 MarketplaceOrderRules.NormalizeNote(mpNoteBox?.Text),
-                lines));
+                lines), CancellationToken.None);
             ShowAction("Заказ отправлен поставщику. Он появится во входящих поставках после подтверждения.");
             ShowMarketplaceDirectory();
             await LoadMarketplaceDirectoryAsync();
@@ -280,7 +280,7 @@ public sealed partial class MainWindow : Window
             var created = await supplyGateway.CreateOrderAsync(new CreateDistributionOrderRequest(
                     storeId,
                     DistributionOrderRules.NormalizeNote(supplierDraftNoteBox?.Text),
-                    lines));
+                    lines), CancellationToken.None);
             // The draft is cleared only after the order was created. On failure the user keeps the
             // entered lines and can retry.
             ResetSupplierOrderDraft();

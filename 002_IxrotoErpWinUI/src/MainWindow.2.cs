@@ -83,7 +83,7 @@ public sealed partial class MainWindow
         supplierPartnersStatus.Text = "Загружаем аптеки-партнёры…";
         try
         {
-            supplierOwnLinks = await supplyGateway.ListLinksAsync();
+            supplierOwnLinks = await supplyGateway.ListLinksAsync(CancellationToken.None);
             // Renders only after the new list is assigned. If the fetch throws, the old list and
             // the cards already on screen stay in place.
             RenderSupplierOwnLinks();
@@ -203,7 +203,11 @@ public sealed partial class MainWindow
         marketButton.Click += (_, _) => ShowMarketplaceViewAsync();
         buttons.Children.Add(marketButton);
         var inviteButton = IxrotoErpUi.SoftButton("Пригласить поставщика");
-        inviteButton.Click += (_, _) => ShowSupplierInviteDialogAsync();
+        inviteButton.Click += async (_, _) =>
+        {
+            await OpenSupplierInviteDialogAsync(erpChain?.Stores.Select(s => (s.StoreId, s.Name)) ?? Enumerable.Empty<(Guid, string)>());
+            await LoadSuppliersPanelAsync();
+        };
         buttons.Children.Add(inviteButton);
         Grid.SetColumn(buttons, 2);
         action.Children.Add(buttons);
@@ -303,10 +307,10 @@ public sealed partial class MainWindow
             }
             // Links are fetched and rendered before deliveries are requested. If the deliveries
             // call fails, the links stay on screen. That error is shown in the links status line.
-            supplierLinks = await syncClient.ListSupplierLinksAsync();
+            supplierLinks = await syncClient.ListSupplierLinksAsync(CancellationToken.None);
             RenderSupplierLinks();
             // Only the first 100 deliveries are requested, starting at offset 0.
-            distributionOrders = await syncClient.ListDistributionOrdersAsync(100, 0);
+            distributionOrders = await syncClient.ListDistributionOrdersAsync(100, 0, CancellationToken.None);
             RenderDistributionOrders();
         }
         catch (Exception exception)

@@ -345,7 +345,7 @@ public sealed partial class MainWindow : Window
 
         // With no chain loaded, this is the same empty case as a chain with no stores: the panel
         // shows a hint and erpPriceStoreChecks stays empty.
-        var stores = erpChain?.Stores ?? Array.Empty<ChainStoreSummaryDto>();
+        var stores = erpChain?.Stores ?? [];
         if (stores.Count == 0)
         {
             erpPriceStoresPanel.Children.Add(new TextBlock
@@ -421,7 +421,7 @@ public sealed partial class MainWindow : Window
 
             erpPriceStatus.Foreground = IxrotoErpUi.Res("IxrotoMutedTextBrush");
             erpPriceStatus.Text = "Нажмите на товар, чтобы добавить его в список цен.";
-            ShowPriceProductPicker(products);
+            ShowAddPriceLineDialog(products);
         }
         catch (Exception ex)
         {

@@ -111,7 +111,7 @@ namespace Ixroto.Erp.WinUI
             // treated as unchecked.
             var storeIds = erpPriceStoreChecks
                 .Where(x => x.Check.IsChecked == true)
-                .Select(x => x.StoreId)
+                .Select(x => x.PharmacyId)
                 .ToList();
 
             if (storeIds.Count == 0)
@@ -134,7 +134,7 @@ namespace Ixroto.Erp.WinUI
                     return;
                 }
 
-                var result = await syncClient.PushPricesAsync(new PricePushRequest(storeIds, items));
+                var result = await syncClient.PushPricesAsync(new PricePushRequest(storeIds, items), CancellationToken.None);
                 erpPriceStatus.Foreground = IxrotoErpUi.Res("IxrotoSuccessBrush");
                 erpPriceStatus.Text = $"Готово: применено цен {result.TotalApplied} в {result.Stores.Count} аптеках.";
             }
@@ -205,7 +205,7 @@ namespace Ixroto.Erp.WinUI
                     erpTransfersStatus.Text = "Нужен вход на сервер, чтобы показать перемещения сети.";
                     return;
                 }
-                var transfers = await syncClient.GetTransfersAsync();
+                var transfers = await syncClient.GetTransfersAsync(CancellationToken.None);
                 RenderTransfers(transfers);
             }
             catch (Exception ex)
@@ -256,10 +256,10 @@ namespace Ixroto.Erp.WinUI
 
         private void UpdateTransfersBadge(int actionableCount)
         {
-            if (navButtons.TryGetValue(ErpNav.Transfers, out var button))
+            if (navLabels.TryGetValue(ErpNav.Transfers, out var label))
             {
                 // A button label with no count means there are no pending transfers.
-                button.Content = actionableCount > 0 ? $"Перемещения ({actionableCount})" : "Перемещения";
+                label.Text = actionableCount > 0 ? $"Перемещения ({actionableCount})" : "Перемещения";
             }
         }
 
@@ -394,7 +394,7 @@ namespace Ixroto.Erp.WinUI
                     erpTransfersStatus.Text = "Нужен вход на сервер, чтобы обработать перемещение сети.";
                     return;
                 }
-                var updated = await syncClient.ResolveTransferAsync(transfer.Id, accept);
+                var updated = await syncClient.ResolveTransferAsync(transfer.Id, new AcceptTransferRequest(accept), CancellationToken.None);
                 erpTransfersStatus.Foreground = IxrotoErpUi.Res("IxrotoSuccessBrush");
                 erpTransfersStatus.Text = accept
                     ? $"Перемещение принято: {FormatGoodsShort(updated.Lines.Sum(x => x.QuantityBase))} зачислено в «{updated.DestinationStoreName}»."

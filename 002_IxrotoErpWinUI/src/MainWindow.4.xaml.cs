@@ -13,8 +13,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Ixroto.Application.Erp;
 using Ixroto.Domain;
-using Ixroto.Domain.Entities;
-using Ixroto.Domain.Enums;
 using Ixroto.Infrastructure.Http;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;

@@ -77,7 +77,6 @@ public sealed partial class MainWindow
 
     private async Task RevokeSupplierLinkWithConfirmAsync(ErpSupplierLinkDto link, Button revokeButton)
     {
-        if (supplyGateway is null) return;
         var confirm = new ContentDialog
         {
             Title = "Отозвать связь?",
@@ -92,82 +91,17 @@ public sealed partial class MainWindow
         revokeButton.IsEnabled = false;
         try
         {
-            await supplyGateway.RevokeLinkAsync(link.Id, CancellationToken.None);
+            await syncClient.RevokeSupplierLinkAsync(link.Id, CancellationToken.None);
             // Reloads the whole list instead of patching this row, so the card is rebuilt with the
             // revoked status and without a revoke button.
-            supplierOwnLinks = await supplyGateway.ListLinksAsync(CancellationToken.None);
-            RenderSupplierOwnLinks();
+            await LoadSuppliersPanelAsync();
         }
         catch (Exception ex)
         {
             // Re-enabled only on failure; on success the row is replaced by
-            // RenderSupplierOwnLinks, so this button is gone.
+            // LoadSuppliersPanelAsync, so this button is gone.
             revokeButton.IsEnabled = true;
             await IxrotoErpUi.ErrorDialog(Content.XamlRoot, "Не удалось отозвать связь", ex.Message);
-        }
-    }
-
-    // ── Диалог «Пригласить поставщика» (code-behind, без .xaml) ─────
-
-    private async Task ShowSupplierInviteDialogAsync()
-    {
-        if (supplyGateway is null) return;
-        var panel = new StackPanel { Spacing = 12 };
-        panel.Children.Add(new TextBlock
-        {
-            Text = "Создайте приглашение и передайте код поставщику. Он активирует связь на своём ПК в разделе «Поставки» (введя код вручную).",
-            TextWrapping = TextWrapping.Wrap,
-            Foreground = IxrotoErpUi.Res("IxrotoTextBrush"),
-            MaxWidth = 420,
-        });
-        var nameBox = new TextBox { Header = "Название аптеки (необязательно)" };
-        var emailBox = new TextBox { Header = "Е-mail поставщика", PlaceholderText = "supplier@example.com" };
-        var phoneBox = new TextBox { Header = "Телефон", PlaceholderText = "+7(999)000-00-00" };
-        var noteBox = new TextBox { Header = "Комментарий (необязательно)", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 64 };
-        panel.Children.Add(nameBox);
-        var contactRow = new Grid { ColumnSpacing = 10 };
-        contactRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        contactRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        Grid.SetColumn(emailBox, 0);
-        contactRow.Children.Add(emailBox);
-        Grid.SetColumn(phoneBox, 1);
-        contactRow.Children.Add(phoneBox);
-        panel.Children.Add(contactRow);
-        panel.Children.Add(noteBox);
-        var dialog = new ContentDialog
-        {
-            Title = "Пригласить поставщика",
-            Content = panel,
-            PrimaryButtonText = "Создать код",
-            CloseButtonText = "Отмена",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = Content.XamlRoot,
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        var storeName = nameBox.Text.Trim();
-        var supplierEmail = emailBox.Text.Trim();
-        var supplierPhone = phoneBox.Text.Trim();
-        var note = noteBox.Text.Trim();
-        try
-        {
-            // Blank fields are sent as null rather than empty strings, so the gateway sees "not
-            // given" instead of "".
-            var invite = await supplyGateway.CreateInviteAsync(
-                string.IsNullOrWhiteSpace(storeName) ? null : storeName,
-                string.IsNullOrWhiteSpace(supplierEmail) ? null : supplierEmail,
-                string.IsNullOrWhiteSpace(supplierPhone) ? null : supplierPhone,
-                string.IsNullOrWhiteSpace(note) ? null : note,
-                CancellationToken.None);
-            // The code dialog is shown before the list reload, so the user sees the code even if
-            // the reload then fails; that failure reports as a failed invite, although the invite
-            // already exists.
-            await ShowInviteCodeAsync(invite, string.IsNullOrWhiteSpace(storeName) ? "вашего поставщика" : storeName);
-            supplierOwnLinks = await supplyGateway.ListLinksAsync(CancellationToken.None);
-            RenderSupplierOwnLinks();
-        }
-        catch (Exception ex)
-        {
-            await IxrotoErpUi.ErrorDialog(Content.XamlRoot, "Не удалось создать приглашение", ex.Message);
         }
     }
 
@@ -366,7 +300,6 @@ public sealed partial class MainWindow
 
     private async Task ResolveDistributionOrderWithConfirmAsync(DistributionOrderDto order, bool accept, Button acceptButton, Button rejectButton)
     {
-        if (supplyGateway is null) return;
         var confirm = new ContentDialog
         {
             Title = accept ? "Принять поставку?" : "Отклонить поставку?",
@@ -389,19 +322,12 @@ public sealed partial class MainWindow
         {
             // Resolve runs first and every reload follows it; if it throws, nothing is reloaded
             // and both buttons are re-enabled so the user can retry the same order.
-            await supplyGateway.ResolveOrderAsync(order.Id, accept, CancellationToken.None);
+            await syncClient.ResolveDistributionOrderAsync(order.Id, new ResolveDistributionOrderRequest(accept), CancellationToken.None);
             // Принятие создаёт приходную накладную и товар — обновляем связанные данные.
-            supplierOwnLinks = await supplyGateway.ListLinksAsync(CancellationToken.None);
-            distributionOrders = await supplyGateway.ListOrdersAsync(CancellationToken.None);
-            RenderSupplierOwnLinks();
-            // Rebuilds every card from the reloaded list, so this card and its buttons are
-            // replaced; the disabled buttons only guard the window between the click and this
-            // point.
-            RenderDistributionOrders();
-            // Accepting creates a purchase invoice and may add products or a counterparty, so
-            // those lists are reloaded too. This also runs after a rejection; both loads start
-            // together and a failure in either lands in the catch below.
-            await Task.WhenAll(LoadCounterpartiesAsync(), LoadProductsAsync());
+            // Links and deliveries are reloaded and every card is rebuilt, so this card and its
+            // buttons are replaced; the disabled buttons only guard the window between the click
+            // and this point.
+            await LoadSuppliersPanelAsync();
         }
         catch (Exception ex)
         {
@@ -480,7 +406,7 @@ public sealed partial class MainWindow
         headerText.Children.Add(new TextBlock { Text = "Ваш собственный прайс-лист: из него удобно собирать заказы аптекам. Удаление — мягкое (позиция скрывается, история заказов сохраняется).", Foreground = IxrotoErpUi.Res("IxrotoMutedTextBrush"), FontSize = 12, TextWrapping = TextWrapping.Wrap });
         header.Children.Add(headerText);
         var addButton = new Button { Content = "＋ Позиция", VerticalAlignment = VerticalAlignment.Center, Background = IxrotoErpUi.Res("IxrotoAccentBrush"), Foreground = new SolidColorBrush(Microsoft.UI.Colors.White) };
-        addButton.Click += (_, _) => _ = ShowSupplierOfferDialogAsync(null);
+        addButton.Click += async (_, _) => { if (await OpenSupplierOfferDialogAsync(null)) await LoadSupplierCatalogAsync(); };
         Grid.SetColumn(addButton, 1);
         header.Children.Add(addButton);
         panel.Children.Add(IxrotoErpUi.WrapCard(header));

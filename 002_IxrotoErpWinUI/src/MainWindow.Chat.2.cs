@@ -42,7 +42,7 @@ public sealed partial class MainWindow
                 {
                     // There is no local check on the title, so an empty title is left for the
                     // server to reject.
-                    created = await syncClient.CreateChatThreadAsync(new CreateChatThreadRequest(titleBox.Text ?? ""));
+                    created = await syncClient.CreateChatThreadAsync(new CreateChatThreadRequest(titleBox.Text ?? ""), CancellationToken.None);
                 }
                 catch (ApiRuleException ex)
                 {

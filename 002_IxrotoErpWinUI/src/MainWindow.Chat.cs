@@ -24,7 +24,7 @@ public sealed partial class MainWindow
         chatMessagesFetching = true;
         try
         {
-            var messages = await syncClient.ListChatMessagesAsync(threadId, chatMaxSeenSeq, ChatPageLimit);
+            var messages = await syncClient.ListChatMessagesAsync(threadId, chatMaxSeenSeq, ChatPageLimit, CancellationToken.None);
             // The user may have switched threads during the await. Appending this page would put
             // another thread's messages into the panel, so the page is dropped.
             if (chatSelectedThreadId != threadId)
@@ -51,7 +51,7 @@ public sealed partial class MainWindow
                 {
                     // A failed read mark is swallowed, so the messages just shown are not replaced
                     // by an error line.
-                    try { await syncClient.MarkChatReadAsync(threadId, new MarkChatReadRequest(chatMaxSeenSeq)); } catch { }
+                    try { await syncClient.MarkChatReadAsync(threadId, new MarkChatReadRequest(chatMaxSeenSeq), CancellationToken.None); } catch { }
                 }
             }
         }
@@ -144,7 +144,7 @@ public sealed partial class MainWindow
         chatSendButton.IsEnabled = false;
         try
         {
-            var sent = await syncClient.SendChatMessageAsync(threadId, new SendChatMessageRequest(text));
+            var sent = await syncClient.SendChatMessageAsync(threadId, new SendChatMessageRequest(text), CancellationToken.None);
             // The box is cleared only after the server accepts the message. On failure the text
             // stays there so it can be resent.
             chatMessageBox.Text = string.Empty;

@@ -80,7 +80,7 @@ public sealed partial class MainWindow
                 return;
             }
 
-            var summary = await syncClient.GetErpAnalyticsAsync(erpDashboardDays);
+            var summary = await syncClient.GetErpAnalyticsAsync(erpDashboardDays, CancellationToken.None);
             // Stored before payroll is fetched, so SetDashboardPeriod treats this period as loaded
             // even if rendering later fails.
             erpDashboardData = summary;
@@ -88,7 +88,7 @@ public sealed partial class MainWindow
             // если этот второй запрос упал.
             try
             {
-                erpDashboardPayroll = (await syncClient.GetErpDashboardAsync()).MonthlyPayroll;
+                erpDashboardPayroll = (await syncClient.GetErpDashboardAsync(CancellationToken.None)).MonthlyPayroll;
             }
             catch
             {

@@ -32,7 +32,7 @@ public sealed partial class MainWindow
         erpReplenishApplyButton.IsEnabled = false;
         try
         {
-            var result = await syncClient.ApplyReplenishmentAsync(new ApplyReplenishmentRequest(warehouseId, lines));
+            var result = await syncClient.ApplyReplenishmentAsync(new ApplyReplenishmentRequest(warehouseId, lines), CancellationToken.None);
             // A successful call can still create nothing; this is shown as a warning, and the
             // server message is appended only when it is not blank.
             if (result.TransfersCreated == 0)
@@ -50,7 +50,7 @@ public sealed partial class MainWindow
             ShowAction(message);
             // Not awaited, so the transfers list reloads alongside the replenishment reload below.
             LoadTransfersAsync();
-            await LoadReplenishmentAsync();
+            await CalculateReplenishmentAsync();
             // The status is written after the reload so the refreshed list cannot overwrite the
             // success message.
             erpReplenishStatus.Visibility = Visibility.Visible;

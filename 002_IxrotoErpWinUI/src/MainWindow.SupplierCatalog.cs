@@ -126,9 +126,9 @@ public sealed partial class MainWindow
                 try
                 {
                     if (existing is null)
-                        await supplyGateway.CreateOfferAsync(request);
+                        await supplyGateway.CreateOfferAsync(request, CancellationToken.None);
                     else
-                        await supplyGateway.UpdateOfferAsync(existing.Id, request);
+                        await supplyGateway.UpdateOfferAsync(existing.Id, request, CancellationToken.None);
                     saved = true;
                 }
                 catch (ApiRuleException ex)
@@ -159,7 +159,7 @@ public sealed partial class MainWindow
     {
         // With an empty catalog the combo would have nothing to select, so the dialog is not
         // opened.
-        if (supplierCatalog.Count == 0)
+        if (supplierOffers.Count == 0)
         {
             ShowAction("Сначала добавьте позиции в свой каталог поставщика.");
             return;
@@ -173,16 +173,16 @@ public sealed partial class MainWindow
             XamlRoot = this.Content.XamlRoot,
         };
         dialog.Content = IxrotoErpUi.DialogField("Позиция каталога", out ComboBox offerCombo);
-        foreach (var offer in supplierCatalog)
+        foreach (var offer in supplierOffers)
             offerCombo.Items.Add(new ComboBoxItem { Content = $"{offer.Name} — {offer.UnitPrice.ToString("0.##", CultureInfo.InvariantCulture)} ₽", Tag = offer });
         // Selecting the first item before the SelectionChanged handler is attached means the
         // purchase price is not prefilled for it; it stays empty until the selection changes.
         offerCombo.SelectedIndex = 0;
 
         IxrotoErpUi.AddRow((Panel)dialog.Content, "Серия / партия", out _, out TextBox batchBox, placeholder: "АВТО");
-        // The placeholder shows today plus one year in the expected yyyy-MM-dd form, e.g.
-        // 2025-03-10 gives "2026-03-10".
-        IxrotoErpUi.AddRow((Panel)dialog.Content, "Срок годности (ГГГГ-ММ-ДД)", out _, out TextBox expiryBox, placeholder: DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"));
+        // The placeholder shows today plus one year in the dd.MM.yyyy form TryBuildDraftLine
+        // reads, e.g. 10.03.2025 gives "10.03.2026".
+        IxrotoErpUi.AddRow((Panel)dialog.Content, "Срок годности (ДД.ММ.ГГГГ)", out _, out TextBox expiryBox, placeholder: DateTime.Today.AddYears(1).ToString("dd.MM.yyyy"));
         IxrotoErpUi.AddRow((Panel)dialog.Content, "Количество", out _, out TextBox qtyBox, placeholder: "10");
         IxrotoErpUi.AddRow((Panel)dialog.Content, "Цена закупки, ₽", out _, out TextBox costBox);
         IxrotoErpUi.AddRow((Panel)dialog.Content, "Цена продажи, ₽", out _, out TextBox saleBox);
@@ -221,6 +221,7 @@ public sealed partial class MainWindow
             args.Cancel = true;
         };
         await dialog.ShowAsync();
+        RenderSupplierDraftLines();
     }
 
     private async void OpenAddSupplierDraftLineManualDialog()
@@ -351,7 +352,7 @@ public sealed partial class MainWindow
                         NullIfBlank(addressBox.Text),
                         NullIfBlank(phoneBox.Text),
                         NullIfBlank(noteBox.Text),
-                        null));
+                        null), CancellationToken.None);
                 }
                 catch (ApiRuleException ex)
                 {
@@ -373,9 +374,9 @@ public sealed partial class MainWindow
 
         // After the reload the new recipient is selected by id; if it is missing from the reloaded
         // list, FirstOrDefault yields null and the selection is cleared.
-        if (created is null || externalRecipientCombo is null) return;
-        await ReloadExternalRecipientsAsync();
-        externalRecipientCombo.SelectedItem = externalRecipientCombo.Items
+        if (created is null || externalDraftRecipientCombo is null) return;
+        await LoadExternalDraftRecipientsAsync();
+        externalDraftRecipientCombo.SelectedItem = externalDraftRecipientCombo.Items
             .OfType<ComboBoxItem>()
             .FirstOrDefault(i => (Guid?)i.Tag == created.Id);
     }
@@ -428,7 +429,7 @@ public sealed partial class MainWindow
                 errorText.Visibility = Visibility.Collapsed;
                 try
                 {
-                    invite = await syncClient.CreateSupplierInviteAsync(new CreateSupplierLinkInviteRequest(storeId));
+                    invite = await syncClient.CreateSupplierInviteAsync(new CreateSupplierLinkInviteRequest(storeId), CancellationToken.None);
                     // The name is read after the call succeeds, so it matches the store the invite
                     // was created for.
                     storeName = (storeCombo.SelectedItem as ComboBoxItem)?.Content as string;

@@ -232,7 +232,7 @@ public sealed partial class MainWindow
 
         mpSubmitButton = IxrotoErpUi.PrimaryButton("Отправить заказ");
         // The click handler starts the submission without awaiting it.
-        mpSubmitButton.Click += (_, _) => SubmitMarketplaceOrderAsync();
+        mpSubmitButton.Click += (_, _) => SubmitMpOrderAsync();
         bar.Children.Add(mpSubmitButton);
 
         mpOrderBar = IxrotoErpUi.Card(bar, 18);
@@ -437,7 +437,7 @@ public sealed partial class MainWindow
 
         // The receiving-store list is filled before the catalog request, so a pharmacy can be
         // chosen while offers are still loading.
-        await PopulateMarketplaceStoreComboAsync();
+        await LoadMpStoresAsync();
 
         try
         {

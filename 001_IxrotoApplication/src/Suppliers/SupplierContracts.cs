@@ -95,12 +95,18 @@ public sealed record SupplierModeStatusDto(
     bool Suspended,
     SupplierProfileDto? Profile);
 
+/// <summary>
+/// ContactEmail and CreatedAtUtc are set for a supplier of the supplier portal, who signs in by
+/// email; a business in supplier mode has none.
+/// </summary>
 public sealed record SupplierProfileDto(
     Guid Id,
     string Name,
     string? Phone,
     string? Region,
-    decimal? MinOrderTotal);
+    decimal? MinOrderTotal,
+    string? ContactEmail = null,
+    DateTimeOffset CreatedAtUtc = default);
 
 public sealed record EnableSupplierModeRequest(
     string Name,
