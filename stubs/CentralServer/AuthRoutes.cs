@@ -1,6 +1,7 @@
 // Stand-in for the Ixroto central server, which is not in this repo: sign-in, bearer tokens and
-// error answers. Every /api route needs "Authorization: Bearer <token>" except the two logins and
-// GET /api/erp/plan-limits, which the client calls anonymously.
+// error answers. Every /api route needs "Authorization: Bearer <token>" except the two logins,
+// GET /api/erp/plan-limits, and the launcher's plans, register, login and latest release, which
+// their clients call anonymously.
 using System.Security.Cryptography;
 
 namespace Ixroto.Stubs.CentralServer;
@@ -23,7 +24,10 @@ public sealed record Caller(Account Account, Business Business, Guid SignedInSto
 public static class AuthRoutes
 {
     private static readonly HashSet<string> AnonymousRoutes =
-        ["POST /api/auth/login", "POST /api/erp/auth/login", "GET /api/erp/plan-limits"];
+    [
+        "POST /api/auth/login", "POST /api/erp/auth/login", "GET /api/erp/plan-limits",
+        "GET /api/launcher/plans", "POST /api/launcher/register", "POST /api/launcher/login", "GET /api/launcher/releases/latest",
+    ];
 
     /// <summary>
     /// Turns ApiError into {"message": ...} with its status, and answers 401 to an /api request
@@ -90,14 +94,14 @@ public static class AuthRoutes
         }));
     }
 
-    private static Account CheckPassword(Account? account, string? password)
+    internal static Account CheckPassword(Account? account, string? password)
     {
         if (account is null || !account.CheckPassword(password ?? "")) throw new ApiError(401, "Wrong login or password.");
         if (!account.IsActive) throw new ApiError(403, "This account is disabled.");
         return account;
     }
 
-    private static string IssueToken(ServerState state, Account account, Guid storeId)
+    internal static string IssueToken(ServerState state, Account account, Guid storeId)
     {
         var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         state.Tokens[token] = new SignIn(account.Id, storeId);

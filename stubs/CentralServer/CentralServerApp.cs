@@ -57,6 +57,7 @@ public static class CentralServerApp
         app.MapMobileRoutes();
         app.MapChatRoutes();
         app.MapSupplierRoutes();
+        app.MapLauncherRoutes();
         return app;
     }
 

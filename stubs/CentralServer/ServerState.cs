@@ -2,6 +2,7 @@
 // in memory. Handlers take the state's lock for each request (ServerState.Run), so the plain
 // collections below are only touched by one request at a time.
 using System.Security.Cryptography;
+using Ixroto.Application.Billing;
 
 namespace Ixroto.Stubs.CentralServer;
 
@@ -17,6 +18,12 @@ public sealed class ServerState
     public Dictionary<Guid, SupplierLink> Links { get; } = [];
     public Dictionary<Guid, DistributionOrderDto> DistributionOrders { get; } = [];
     public Dictionary<Guid, MarketplaceOrderDto> MarketplaceOrders { get; } = [];
+
+    // Billing, shared by all businesses. Plans and releases are published through the admin
+    // console's routes (not served yet; tests add them here); payment requests wait for its review.
+    public Dictionary<Guid, PlanDto> Plans { get; } = [];
+    public Dictionary<Guid, ManualPaymentRequestDto> ManualPayments { get; } = [];
+    public List<AppReleaseDto> Releases { get; } = [];
 
     public TimeProvider Clock { get; set; } = TimeProvider.System;
     public DateTimeOffset Now => Clock.GetUtcNow();
