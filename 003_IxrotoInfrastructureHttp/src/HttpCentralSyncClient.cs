@@ -135,7 +135,7 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
     /// </summary>
     public async Task<StartCashierSessionResult> StartSessionAsync(
         StartCashierSessionRequest request,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         using var response = await SendAuthorizedAsync(HttpMethod.Post, "/api/sessions/start", request, cancellationToken);
         if (!response.IsSuccessStatusCode)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Ixroto.Licensing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Markup;
 
@@ -61,7 +62,7 @@ internal static class StartupLog
     }
 }
 
-public partial class App : Application, IXamlMetadataProvider
+public partial class App : Microsoft.UI.Xaml.Application, IXamlMetadataProvider
 {
     private Window? window;
 

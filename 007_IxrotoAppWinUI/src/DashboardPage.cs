@@ -1,12 +1,6 @@
 using Ixroto.Application.ProductPresentation;
 using Ixroto.Domain;
-using Ixroto.Domain.HumanResources;
 using Ixroto.Domain.Inventory;
-using Ixroto.Domain.Parties;
-using Ixroto.Domain.Operations;
-using Ixroto.Application.RoleAccess;
-using Ixroto.Infrastructure.Sqlite.Assistant;
-using Ixroto.Domain.Purchases;
 using Ixroto.Domain.Sales;
 using Microsoft.UI;
 using Microsoft.UI.Input;
@@ -20,7 +14,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.AppNotifications.Builder;
-using QRCoder;
 using System.Data.Common;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -33,7 +26,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.Storage.Pickers;
-using LibVLCSharp.Shared;
 
 namespace Ixroto.App.WinUI;
 

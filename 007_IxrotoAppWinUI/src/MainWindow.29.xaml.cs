@@ -1,6 +1,3 @@
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -10,8 +7,6 @@ using Ixroto.Application;
 using Ixroto.Domain;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Infrastructure.Sqlite;
-using LibVLCSharp.Shared;
-using LibVLCSharp.WinUI;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -20,8 +15,6 @@ using Microsoft.UI.Xaml.Media;
 using Windows.Graphics;
 using Windows.UI;
 using WinRT.Interop;
-using SharpDxD3D11 = SharpDX.Direct3D11;
-using SharpDxDxgi = SharpDX.DXGI;
 
 namespace Ixroto.App.WinUI
 {
@@ -115,7 +108,7 @@ namespace Ixroto.App.WinUI
                 statusText.Text = "Создаём ключ…";
                 try
                 {
-                    var pairing = await syncClient.CreateAssistantPairingCodeAsync(CancellationToken.None);
+                    var pairing = await syncClient.GenerateAiPairingKeyAsync(storeId, CancellationToken.None);
                     // A failed request leaves the previous expiry and code in place, so the
                     // countdown keeps timing the older key.
                     expiresAt = pairing.ExpiresAt;

@@ -1,5 +1,4 @@
 using Ixroto.Application.ProductPresentation;
-using Ixroto.Application.RoleAccess;
 using Ixroto.Domain.Inventory;
 using Microsoft.UI;
 using Microsoft.UI.Input;

@@ -1,7 +1,5 @@
-using Ixroto.Application.RoleAccess;
 using Ixroto.Domain;
 using Ixroto.Domain.Inventory;
-using Ixroto.Domain.Operations;
 using Ixroto.Domain.Sales;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;

@@ -3,9 +3,10 @@ using Microsoft.Data.Sqlite;
 namespace Ixroto.Infrastructure.Sqlite;
 
 /// <summary>
-/// The till's local SQLite database.
+/// The till's local SQLite database. Ids are stored as hyphenated text, amounts as invariant
+/// text, times as round-trip ("O") text and enums by name; each call opens its own connection.
 /// </summary>
-public sealed class SqliteLocalIxrotoStore
+public sealed partial class SqliteLocalIxrotoStore
 {
     private readonly string _connectionString;
 
