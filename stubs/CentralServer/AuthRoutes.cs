@@ -1,7 +1,7 @@
 // Stand-in for the Ixroto central server, which is not in this repo: sign-in, bearer tokens and
-// error answers. Every /api route needs "Authorization: Bearer <token>" except the two logins,
+// error answers. Every /api route needs "Authorization: Bearer <token>" except the three logins,
 // GET /api/erp/plan-limits, and the launcher's plans, register, login and latest release, which
-// their clients call anonymously.
+// their clients call anonymously, and /api/admin routes, which need the admin key instead.
 using System.Security.Cryptography;
 
 namespace Ixroto.Stubs.CentralServer;
@@ -27,6 +27,7 @@ public static class AuthRoutes
     [
         "POST /api/auth/login", "POST /api/erp/auth/login", "GET /api/erp/plan-limits",
         "GET /api/launcher/plans", "POST /api/launcher/register", "POST /api/launcher/login", "GET /api/launcher/releases/latest",
+        "POST /api/supplier/auth/login",
     ];
 
     /// <summary>
@@ -38,7 +39,8 @@ public static class AuthRoutes
         try
         {
             var request = context.Request;
-            if (request.Path.StartsWithSegments("/api") && !AnonymousRoutes.Contains($"{request.Method} {request.Path.Value?.TrimEnd('/')}"))
+            if (request.Path.StartsWithSegments("/api/admin")) AdminRoutes.CheckAdminKey(context);
+            else if (request.Path.StartsWithSegments("/api") && !AnonymousRoutes.Contains($"{request.Method} {request.Path.Value?.TrimEnd('/')}"))
             {
                 var state = context.RequestServices.GetRequiredService<ServerState>();
                 var caller = Authenticate(state, request.Headers.Authorization.ToString());
@@ -103,6 +105,7 @@ public static class AuthRoutes
 
     internal static string IssueToken(ServerState state, Account account, Guid storeId)
     {
+        if (state.Businesses[account.BusinessId].IsSuspended) throw new ApiError(403, "This business is suspended by the platform administrator.");
         var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         state.Tokens[token] = new SignIn(account.Id, storeId);
         return token;

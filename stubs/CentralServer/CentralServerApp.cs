@@ -10,7 +10,10 @@ public static class CentralServerApp
     /// IXROTO_STUB_PASSWORD, IXROTO_STUB_BUSINESS, IXROTO_STUB_BUSINESS_NAME, IXROTO_STUB_OWNER_NAME).
     /// There is no built-in account: without a login and password it refuses to start. Optional:
     /// --shift-hours (default 8, for overtime and early closes) and --chat-attachment-days
-    /// (default 30, after which an attachment answers 410 Gone).
+    /// (default 30, after which an attachment answers 410 Gone). The admin console's routes need
+    /// --admin-key (IXROTO_STUB_ADMIN_KEY); without it they answer 403.
+    /// A supplier of the supplier portal, who signs in by e-mail, is named by --portal-supplier-email,
+    /// --portal-supplier-password and --portal-supplier-name (IXROTO_STUB_SUPPLIER_EMAIL / _PASSWORD / _NAME).
     /// </summary>
     public static WebApplication Build(string[] args)
     {
@@ -40,7 +43,9 @@ public static class CentralServerApp
         if (Option("shift-hours", "IXROTO_STUB_SHIFT_HOURS") is { } hours) state.ShiftLength = TimeSpan.FromHours(Number(hours, "--shift-hours"));
         if (Option("chat-attachment-days", "IXROTO_STUB_CHAT_ATTACHMENT_DAYS") is { } days)
             state.ChatAttachmentRetention = TimeSpan.FromDays(Number(days, "--chat-attachment-days"));
+        state.AdminKey = Option("admin-key", "IXROTO_STUB_ADMIN_KEY");
         var owner = state.AddBusiness(businessId, businessName, login, password, Option("owner-name", "IXROTO_STUB_OWNER_NAME") ?? login);
+        SupplierPortalRoutes.AddStartSupplier(state, Option);
         builder.Services.AddSingleton(state);
 
         var app = builder.Build();
@@ -49,6 +54,7 @@ public static class CentralServerApp
                 businessId, businessName, owner.UserName, owner.Id));
 
         app.UseApiErrorsAndBearerAuth();
+        app.MapSupplierPortalRoutes();
         app.MapAuthRoutes();
         app.MapSessionRoutes();
         app.MapNetworkRoutes();
@@ -58,6 +64,7 @@ public static class CentralServerApp
         app.MapChatRoutes();
         app.MapSupplierRoutes();
         app.MapLauncherRoutes();
+        app.MapAdminRoutes();
         return app;
     }
 

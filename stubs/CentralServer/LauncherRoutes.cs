@@ -47,25 +47,26 @@ public static class LauncherRoutes
                 cashier.UserName, cashierPassword, NoLicence, AuthRoutes.IssueToken(state, owner, Guid.Empty)));
         }));
 
-        // The owner signs in; with no paid subscription there is neither subscription nor licence.
+        // The owner signs in and sees the subscription an administrator set, if any; never a licence.
         app.MapPost("/api/launcher/login", (LauncherLoginRequest request, ServerState state) => state.Run(() =>
         {
             var owner = AuthRoutes.CheckPassword(state.FindAccount(request.Email ?? ""), request.Password);
             if (owner.Role != UserRole.Owner) throw new ApiError(403, "The launcher signs in the business owner's e-mail.");
             var store = state.Businesses[owner.BusinessId].Pharmacies.Values.OrderBy(p => p.CreatedAtUtc).FirstOrDefault();
             return Results.Ok(new LauncherLoginResult(AuthRoutes.IssueToken(state, owner, Guid.Empty), owner.BusinessId, store?.Id ?? Guid.Empty,
-                owner.DisplayName, null, null, "Signed in. Access is not active: the business has no paid subscription; choose a plan and send a payment request."));
+                owner.DisplayName, state.Businesses[owner.BusinessId].Subscription, null,
+                "Signed in. Access is not active: the stand-in issues no licence. Without a paid subscription, choose a plan and send a payment request."));
         }));
 
-        // Promo codes are created in the admin console, whose routes the stand-in does not serve
-        // yet, so it knows none; there is no online payment either.
+        // Promo codes are the admin console's (AdminRoutes.CheckoutPromo); none yields a licence or a
+        // payment, and there is no online payment either.
         app.MapPost("/api/launcher/checkout", (CheckoutRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             OwnBusiness(me, request.BusinessId);
-            Plan(state, request.PlanId);
+            var plan = Plan(state, request.PlanId);
             return Results.Ok(new CheckoutResult(string.IsNullOrWhiteSpace(request.PromoCode)
                 ? "Online payment is not available: send a manual payment request. Nothing was paid."
-                : $"Promo code '{request.PromoCode.Trim()}' is not known: nothing was applied or paid, and access stays inactive."));
+                : AdminRoutes.CheckoutPromo(state, me.Business, plan, request.PromoCode)));
         }));
 
         // Kept as pending: it stays unpaid until an administrator reviews it.

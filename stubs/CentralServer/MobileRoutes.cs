@@ -1,5 +1,6 @@
 // Stand-in for the Ixroto central server, which is not in this repo: the global medicine catalog
-// (filled by the tills' submissions), the camera registry and frame relay, and AI pairing keys.
+// (filled by the admin console and by the tills' submissions, which an administrator reviews), the
+// camera registry and frame relay, and AI pairing keys.
 using System.Text.RegularExpressions;
 
 namespace Ixroto.Stubs.CentralServer;
@@ -11,18 +12,18 @@ public static partial class MobileRoutes
 
     public static void MapMobileRoutes(this WebApplication app)
     {
-        // Every word of q must occur in the name; names starting with q come first.
+        // Approved entries only; every word of q must occur in the name; names starting with q come first.
         app.MapGet("/api/mobile/catalog/search", (string q, int? limit, Caller me, ServerState state) => state.Run(() =>
         {
             var query = Normalize(q);
             var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             return Results.Ok(state.Catalog.Values
-                .Where(e => words.Length > 0 && words.All(w => e.Name.Contains(w, StringComparison.OrdinalIgnoreCase)))
+                .Where(e => words.Length > 0 && words.All(w => e.Name.Contains(w, StringComparison.OrdinalIgnoreCase)) && state.IsApprovedCatalogEntry(e.Id))
                 .OrderBy(e => e.Name.StartsWith(query, StringComparison.OrdinalIgnoreCase) ? 0 : 1).ThenBy(e => e.Name)
                 .Take(Math.Clamp(limit ?? 20, 1, 100)).ToList());
         }));
 
-        // The same name (ignoring case and spacing) from the same manufacturer is one entry.
+        // The same name (ignoring case and spacing) from the same manufacturer is one entry; a new one waits for review.
         app.MapPost("/api/mobile/catalog/submit", (CatalogSubmitRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var name = Normalize(NetworkRoutes.Required(request.Name, "Name"));
@@ -32,7 +33,8 @@ public static partial class MobileRoutes
                 string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase) && string.Equals(e.Manufacturer, manufacturer, StringComparison.OrdinalIgnoreCase));
             if (existing is not null) return Results.Ok(new CatalogSubmitResult(existing, false));
             var entry = new CatalogSearchItemDto(Guid.NewGuid(), name, request.ReferencePrice, request.PackSize, manufacturer, Form: "", Dosage: "");
-            return Results.Ok(new CatalogSubmitResult(state.Catalog[entry.Id] = entry, true));
+            state.AddCatalogEntry(entry, CatalogReview.Pending, "store", $"{me.Name}, {me.Business.Name}");
+            return Results.Ok(new CatalogSubmitResult(entry, true));
         }));
 
         // The registry replaces the store's camera list.
@@ -69,7 +71,7 @@ public static partial class MobileRoutes
         }));
     }
 
-    private static string Normalize(string text) => Spaces().Replace(text.Trim(), " ");
+    internal static string Normalize(string text) => Spaces().Replace(text.Trim(), " ");
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex Spaces();

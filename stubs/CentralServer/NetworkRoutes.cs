@@ -6,9 +6,8 @@ public static class NetworkRoutes
 {
     public static void MapNetworkRoutes(this WebApplication app)
     {
-        // Plans and their limits belong to billing, which comes with a later issue; the stand-in
-        // has none configured.
-        app.MapGet("/api/erp/plan-limits", () => Results.Ok(Array.Empty<PlanLimitDto>()));
+        // Computed from the plans the admin console publishes (AdminRoutes.PlanLimits).
+        app.MapGet("/api/erp/plan-limits", (ServerState state) => state.Run(() => Results.Ok(AdminRoutes.PlanLimits(state))));
 
         app.MapGet("/api/erp/dashboard/summary", (Caller me, ServerState state) => state.Run(() =>
             Results.Ok(new ErpDashboardSummaryDto(me.Account.SeesSalaries ? Payroll(state, me.Business.Id, null) : null))));
@@ -37,24 +36,8 @@ public static class NetworkRoutes
 
         app.MapGet("/api/erp/pharmacies", (Caller me, ServerState state) => state.Run(() =>
             Results.Ok(me.Business.Pharmacies.Values.OrderBy(p => p.CreatedAtUtc).Select(p => p.ToDto()).ToList())));
-        app.MapPost("/api/erp/pharmacies", (CreatePharmacyRequest request, Caller me, ServerState state) => state.Run(() =>
-        {
-            DemandOwner(me);
-            if (request.RegionId is { } regionId && !me.Business.Regions.ContainsKey(regionId))
-                throw new ApiError(404, $"Region {regionId} does not exist.");
-            if (request.CityId is { } cityId && (!me.Business.Cities.TryGetValue(cityId, out var city) || request.RegionId is { } r && city.RegionId != r))
-                throw new ApiError(404, $"City {cityId} does not exist in that region.");
-            var store = new Pharmacy
-            {
-                Id = Guid.NewGuid(), Name = Required(request.Name, "Pharmacy name"), Kind = request.Kind,
-                RegionId = request.RegionId, CityId = request.CityId, CreatedAtUtc = state.Now,
-                Type = string.IsNullOrWhiteSpace(request.Type)
-                    ? request.Kind is PharmacyNodeKind.CentralWarehouse or PharmacyNodeKind.LocalWarehouse ? "warehouse" : "pharmacy"
-                    : request.Type.Trim(),
-            };
-            me.Business.Pharmacies[store.Id] = store;
-            return Results.Ok(store.ToDto());
-        }));
+        app.MapPost("/api/erp/pharmacies", (CreatePharmacyRequest request, Caller me, ServerState state) =>
+            state.Run(() => Results.Ok(AddPharmacy(me, request, state))));
         app.MapPut("/api/erp/pharmacies/{storeId:guid}/state", (Guid storeId, SetPharmacyStateRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             DemandOwner(me);
@@ -121,6 +104,26 @@ public static class NetworkRoutes
                 .Select(f => f.Trim()).Distinct().ToList();
             return Results.NoContent();
         }));
+    }
+
+    /// <summary>A pharmacy or warehouse of the caller's business (also added by the admin console).</summary>
+    internal static PharmacyDto AddPharmacy(Caller me, CreatePharmacyRequest request, ServerState state)
+    {
+        DemandOwner(me);
+        if (request.RegionId is { } regionId && !me.Business.Regions.ContainsKey(regionId))
+            throw new ApiError(404, $"Region {regionId} does not exist.");
+        if (request.CityId is { } cityId && (!me.Business.Cities.TryGetValue(cityId, out var city) || request.RegionId is { } r && city.RegionId != r))
+            throw new ApiError(404, $"City {cityId} does not exist in that region.");
+        var store = new Pharmacy
+        {
+            Id = Guid.NewGuid(), Name = Required(request.Name, "Pharmacy name"), Kind = request.Kind,
+            RegionId = request.RegionId, CityId = request.CityId, CreatedAtUtc = state.Now,
+            Type = string.IsNullOrWhiteSpace(request.Type)
+                ? request.Kind is PharmacyNodeKind.CentralWarehouse or PharmacyNodeKind.LocalWarehouse ? "warehouse" : "pharmacy"
+                : request.Type.Trim(),
+        };
+        me.Business.Pharmacies[store.Id] = store;
+        return store.ToDto();
     }
 
     public static string Required(string? value, string what) =>

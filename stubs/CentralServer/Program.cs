@@ -2,6 +2,8 @@
 // routes HttpCentralSyncClient (003) calls. Start it with
 //   dotnet run --project stubs/CentralServer -- --urls http://127.0.0.1:5133 \
 //       --owner-login owner --owner-password secret [--business <guid>] [--business-name <name>] [--owner-name <name>]
+//       [--admin-key <key>]   (the key the admin console sends; without it the /api/admin routes are off)
+//       [--portal-supplier-email <e-mail> --portal-supplier-password <password> [--portal-supplier-name <name>]]
 // or the environment variables IXROTO_STUB_LOGIN / IXROTO_STUB_PASSWORD / IXROTO_STUB_BUSINESS
 // (/ IXROTO_STUB_BUSINESS_NAME / IXROTO_STUB_OWNER_NAME). There is no built-in account.
 using Ixroto.Stubs.CentralServer;

@@ -6,7 +6,7 @@ using Ixroto.Application.Billing;
 
 namespace Ixroto.Stubs.CentralServer;
 
-public sealed class ServerState
+public sealed partial class ServerState
 {
     public Dictionary<Guid, Business> Businesses { get; } = [];
     public Dictionary<Guid, Account> Accounts { get; } = [];
@@ -20,7 +20,7 @@ public sealed class ServerState
     public Dictionary<Guid, MarketplaceOrderDto> MarketplaceOrders { get; } = [];
 
     // Billing, shared by all businesses. Plans and releases are published through the admin
-    // console's routes (not served yet; tests add them here); payment requests wait for its review.
+    // console's routes (AdminRoutes); payment requests wait for its review.
     public Dictionary<Guid, PlanDto> Plans { get; } = [];
     public Dictionary<Guid, ManualPaymentRequestDto> ManualPayments { get; } = [];
     public List<AppReleaseDto> Releases { get; } = [];
@@ -91,7 +91,7 @@ public sealed class ApiError(int status, string message) : Exception(message)
     public int Status { get; } = status;
 }
 
-public sealed class Account
+public sealed partial class Account
 {
     public Guid Id { get; init; }
     public Guid BusinessId { get; init; }
@@ -133,7 +133,7 @@ public sealed class Account
         withSalary ? Salary : null, withSalary ? SalaryCurrency : null, WorkSchedule, HireDate, Comment);
 }
 
-public sealed class Business
+public sealed partial class Business
 {
     public Guid Id { get; init; }
     public string Name { get; init; } = "";

@@ -90,13 +90,7 @@ public static class SessionRoutes
         }));
 
         app.MapGet("/api/users", (Guid storeId, Caller me, ServerState state) => state.Run(() =>
-        {
-            me.Demand(me.Account.ManagesStaff, "list users");
-            me.Business.Store(storeId);
-            return Results.Ok(state.Accounts.Values
-                .Where(a => a.BusinessId == me.Business.Id && a.StoreId == storeId)
-                .OrderBy(a => a.DisplayName).Select(a => a.ToDto()).ToList());
-        }));
+            Results.Ok(StoreUsers(state, me, storeId))));
         app.MapPost("/api/users", (CreateStoreUserRequest request, Caller me, ServerState state) =>
             state.Run(() => Results.Ok(CreateUser(state, me, request).ToDto())));
         app.MapPut("/api/users/{userId:guid}", (Guid userId, UpdateStoreUserRequest request, Caller me, ServerState state) =>
@@ -107,29 +101,48 @@ public static class SessionRoutes
             state.Run(() => Results.Ok(UpdateUser(state, me, userId, request).ToDto())));
 
         app.MapGet("/api/cashier-sessions", (Guid storeId, int days, Caller me, ServerState state) => state.Run(() =>
-            Results.Ok(SessionsOf(state, me, storeId, days).OrderByDescending(s => s.StartedAtUtc).ToList())));
-
-        // Worked time, overtime and early closes come from the stored shifts against the shift
-        // length; sales figures stay zero because no route carries sales yet.
+            Results.Ok(CashierSessions(state, me, storeId, days))));
         app.MapGet("/api/analytics/cashiers", (Guid storeId, int days, Caller me, ServerState state) => state.Run(() =>
-            Results.Ok(SessionsOf(state, me, storeId, days).GroupBy(s => s.UserId).Select(g =>
-            {
-                var lengths = g.Select(s => (s, length: (s.ClosedAtUtc ?? state.Now) - s.StartedAtUtc)).ToList();
-                return new CashierAnalyticsDto(g.Key, g.OrderByDescending(s => s.StartedAtUtc).First().CashierName, g.Count(),
-                    g.Count(s => s.Status == CashierSessionStatus.Active),
-                    TimeSpan.FromTicks(lengths.Sum(x => x.length.Ticks)),
-                    TimeSpan.FromTicks(lengths.Sum(x => Math.Max(0, (x.length - state.ShiftLength).Ticks))),
-                    lengths.Count(x => x.s.ClosedAtUtc is not null && x.length < state.ShiftLength),
-                    g.Count(s => s.Status == CashierSessionStatus.FailedClose),
-                    SaleCount: 0, Revenue: 0m, Discounts: 0m, AverageReceipt: 0m);
-            }).OrderBy(a => a.CashierName).ToList())));
-
-        // No route carries discounts, withdrawals or returns yet, so there is nothing to list.
+            Results.Ok(CashierAnalytics(state, me, storeId, days))));
         app.MapGet("/api/analytics/special-operations", (Guid storeId, int days, Caller me, ServerState state) => state.Run(() =>
+            Results.Ok(SpecialOperations(state, me, storeId, days))));
+    }
+
+    // A store's staff and shift reports, also served to the admin console (AdminRoutes).
+    internal static List<UserManagementDto> StoreUsers(ServerState state, Caller me, Guid storeId)
+    {
+        me.Demand(me.Account.ManagesStaff, "list users");
+        me.Business.Store(storeId);
+        return state.Accounts.Values
+            .Where(a => a.BusinessId == me.Business.Id && a.StoreId == storeId)
+            .OrderBy(a => a.DisplayName).Select(a => a.ToDto()).ToList();
+    }
+
+    internal static List<CashierSessionDto> CashierSessions(ServerState state, Caller me, Guid storeId, int days) =>
+        SessionsOf(state, me, storeId, days).OrderByDescending(s => s.StartedAtUtc).ToList();
+
+    /// <summary>
+    /// Worked time, overtime and early closes come from the stored shifts against the shift
+    /// length; sales figures stay zero because no route carries sales yet.
+    /// </summary>
+    internal static List<CashierAnalyticsDto> CashierAnalytics(ServerState state, Caller me, Guid storeId, int days) =>
+        SessionsOf(state, me, storeId, days).GroupBy(s => s.UserId).Select(g =>
         {
-            SessionsOf(state, me, storeId, days);
-            return Results.Ok(Array.Empty<SpecialOperationDto>());
-        }));
+            var lengths = g.Select(s => (s, length: (s.ClosedAtUtc ?? state.Now) - s.StartedAtUtc)).ToList();
+            return new CashierAnalyticsDto(g.Key, g.OrderByDescending(s => s.StartedAtUtc).First().CashierName, g.Count(),
+                g.Count(s => s.Status == CashierSessionStatus.Active),
+                TimeSpan.FromTicks(lengths.Sum(x => x.length.Ticks)),
+                TimeSpan.FromTicks(lengths.Sum(x => Math.Max(0, (x.length - state.ShiftLength).Ticks))),
+                lengths.Count(x => x.s.ClosedAtUtc is not null && x.length < state.ShiftLength),
+                g.Count(s => s.Status == CashierSessionStatus.FailedClose),
+                SaleCount: 0, Revenue: 0m, Discounts: 0m, AverageReceipt: 0m);
+        }).OrderBy(a => a.CashierName).ToList();
+
+    /// <summary>No route carries discounts, withdrawals or returns yet, so there is nothing to list.</summary>
+    internal static SpecialOperationDto[] SpecialOperations(ServerState state, Caller me, Guid storeId, int days)
+    {
+        SessionsOf(state, me, storeId, days);
+        return [];
     }
 
     private static CashierSessionDto OwnSession(Caller me, Guid sessionId) =>
@@ -157,7 +170,7 @@ public static class SessionRoutes
         return null;
     }
 
-    private static Account CreateUser(ServerState state, Caller me, CreateStoreUserRequest request)
+    internal static Account CreateUser(ServerState state, Caller me, CreateStoreUserRequest request)
     {
         CheckStaffAccess(me, request.StoreId, request.Role);
         var account = state.AddAccount(me.Business.Id, request.StoreId, request.UserName, request.DisplayName, request.Password, request.Role);
@@ -172,7 +185,7 @@ public static class SessionRoutes
     }
 
     /// <summary>Null profile fields keep their value; a blank NewPassword keeps the password.</summary>
-    private static Account UpdateUser(ServerState state, Caller me, Guid userId, UpdateStoreUserRequest request)
+    internal static Account UpdateUser(ServerState state, Caller me, Guid userId, UpdateStoreUserRequest request)
     {
         if (!state.Accounts.TryGetValue(userId, out var account) || account.BusinessId != me.Business.Id)
             throw new ApiError(404, $"User {userId} is not a user of this business.");

@@ -130,7 +130,9 @@ public static class SupplierRoutes
         app.MapPost("/api/supplier/orders", (CreateDistributionOrderRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var supplier = Supplier(me);
-            var link = state.Links.Values.FirstOrDefault(l => l.StoreId == request.StoreId && l.SupplierBusinessId == supplier.Id && l.Status == "active")
+            // StoreId names the pharmacy, or the link itself: the ERP's partner-delivery draft sends
+            // the link id (a supplier's SupplierLinkDto carries no store id).
+            var link = state.Links.Values.FirstOrDefault(l => (l.StoreId == request.StoreId || l.Id == request.StoreId) && l.SupplierBusinessId == supplier.Id && l.Status == "active")
                        ?? throw new ApiError(403, "No active link to this pharmacy.");
             var lines = request.Lines ?? [];
             if (lines.Count == 0 || lines.Any(l => string.IsNullOrWhiteSpace(l.ProductName) || l.QuantityBase <= 0 || l.UnitCost < 0 || l.SalePrice < 0))
@@ -296,7 +298,7 @@ public static class SupplierRoutes
     {
         var profile = link.SupplierBusinessId is { } id ? state.Businesses[id].SupplierProfile : null;
         return new ErpSupplierLinkDto(link.Id, link.StoreId, state.Businesses[link.BusinessId].StoreName(link.StoreId),
-            profile?.Name, SupplierEmail: null, profile?.Phone, link.Status, link.CreatedAtUtc, link.ActivatedAtUtc, link.RevokedAtUtc);
+            profile?.Name, profile?.ContactEmail, profile?.Phone, link.Status, link.CreatedAtUtc, link.ActivatedAtUtc, link.RevokedAtUtc);
     }
 
     private static SupplierLinkDto SupplierLinkDto(ServerState state, SupplierLink link)

@@ -21,6 +21,10 @@ public sealed class CentralServerFixture : IAsyncLifetime
 {
     public const string OwnerLogin = "owner";
     public const string OwnerPassword = "owner-secret";
+    public const string AdminKey = "admin-test-key";
+    /// <summary>The supplier of the supplier portal named at start (it signs in by e-mail).</summary>
+    public const string PortalSupplierEmail = "portal-supplier@mail.test";
+    public const string PortalSupplierPassword = "portal-secret";
     public Guid BusinessId { get; } = Guid.NewGuid();
     public Uri BaseAddress { get; private set; } = null!;
     /// <summary>The server's state, for what no client route reads back (camera frames) and for a second business.</summary>
@@ -36,7 +40,8 @@ public sealed class CentralServerFixture : IAsyncLifetime
         BaseAddress = new Uri($"http://127.0.0.1:{port}");
         app = CentralServerApp.Build([
             "--urls", BaseAddress.ToString(), "--owner-login", OwnerLogin, "--owner-password", OwnerPassword,
-            "--business", BusinessId.ToString(), "--business-name", "Test chain"]);
+            "--business", BusinessId.ToString(), "--business-name", "Test chain", "--admin-key", AdminKey,
+            "--portal-supplier-email", PortalSupplierEmail, "--portal-supplier-password", PortalSupplierPassword]);
         State = app.Services.GetRequiredService<ServerState>();
         await app.StartAsync();
     }

@@ -22,7 +22,6 @@ public class NetworkTests(CentralServerFixture server)
         Assert.Contains(city, await owner.GetCitiesAsync(default));
         var pharmacies = await owner.GetPharmaciesAsync(default);
         Assert.Equal("warehouse", pharmacies.Single(p => p.Id == warehouse.Id).Type);
-        Assert.Empty(await server.NewClient().GetPlanLimitsAsync(default));
 
         var health = await owner.UpdateSyncHealthAsync(new UpdateSyncHealthRequest(store.Id, SyncConnectionStatus.Warning, 4, null, null, "slow"), default);
         Assert.Equal("Apteka 1", health.StoreName);
@@ -84,7 +83,7 @@ public class NetworkTests(CentralServerFixture server)
     }
 
     [Fact]
-    public async Task Catalog_entries_are_submitted_once_and_found_by_name()
+    public async Task Catalog_entries_are_submitted_once_and_wait_for_review()
     {
         var client = await server.OwnerAsync();
         var name = "Ibuprofen " + Guid.NewGuid().ToString("N")[..6];
@@ -96,8 +95,7 @@ public class NetworkTests(CentralServerFixture server)
         Assert.True(created!.WasCreated);
         Assert.False(repeated!.WasCreated);
         Assert.Equal(created.Entry.Id, repeated.Entry.Id);
-        Assert.Equal(12.5m, Assert.Single(found).ReferencePrice);
-        Assert.Empty(await client.SearchCatalogAsync("no-such-medicine-" + Guid.NewGuid(), 10, default));
+        Assert.Empty(found);
     }
 
     [Fact]

@@ -40,7 +40,7 @@ public sealed class LauncherApi(CentralServerFixture server)
         return (request, result);
     }
 
-    /// <summary>An active plan, as the admin console would publish it (its routes are not served yet).</summary>
+    /// <summary>A plan put straight into the server's state (AdminTests publish plans through the admin route).</summary>
     public PlanDto AddPlan(bool isActive = true)
     {
         var plan = new PlanDto(Guid.NewGuid(), "plan-" + Guid.NewGuid().ToString("N")[..6], "Plan " + Guid.NewGuid().ToString("N")[..4],
