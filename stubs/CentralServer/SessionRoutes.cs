@@ -52,7 +52,7 @@ public static class SessionRoutes
         }));
 
         // Stores the pushed events once per idempotency key; VisitorHourlyAdded events feed the
-        // visitor counts. A PendingClose shift of this session closes.
+        // visitor counts. A PendingClose shift of this session, or of an event's session, closes.
         app.MapPost("/api/sync/logout", (SyncPushRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var business = me.Business;
@@ -83,8 +83,11 @@ public static class SessionRoutes
                 stored++;
             }
 
-            if (business.Sessions.TryGetValue(request.SessionId, out var session) && session.Status == CashierSessionStatus.PendingClose)
-                business.Sessions[session.Id] = session with { Status = CashierSessionStatus.Closed, PendingEventCount = 0 };
+            // The push's own session and the sessions its events were queued in (a later sign-in
+            // may carry an earlier shift's events).
+            foreach (var sessionId in (request.Events ?? []).Select(e => e.SessionId).Append(request.SessionId).Distinct())
+                if (business.Sessions.TryGetValue(sessionId, out var session) && session.Status == CashierSessionStatus.PendingClose)
+                    business.Sessions[session.Id] = session with { Status = CashierSessionStatus.Closed, PendingEventCount = 0 };
             messages.Insert(0, $"{stored} event(s) stored, {repeated} already received.");
             return Results.Ok(new SyncPushResult(true, state.Now, rejected, messages));
         }));
