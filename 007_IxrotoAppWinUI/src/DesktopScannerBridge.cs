@@ -7,8 +7,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.Networking;
-using Windows.Networking.Sockets;
 using static System.Text.Encoding;
 
 namespace Ixroto.App.WinUI;

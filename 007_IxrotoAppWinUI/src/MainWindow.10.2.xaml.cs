@@ -1,13 +1,8 @@
 using Ixroto.Domain;
-using Ixroto.Domain.Accounts;
-using Ixroto.Domain.Catalog;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain.Inventory;
-using Ixroto.Domain.Laboratory;
-using Ixroto.Domain.Licensing;
 using Ixroto.Domain.Network;
 using Ixroto.Domain.Sales;
-using Ixroto.Domain.Shifts;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Infrastructure.Sqlite;
 using Microsoft.UI.Xaml;

@@ -1,5 +1,5 @@
+using Ixroto.Application.Importing;
 using System.Collections.Concurrent;
-using Ixroto.App.WinUI.Desktop;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -7,12 +7,6 @@ using System.Text.RegularExpressions;
 using Ixroto.Application;
 using System.Linq;
 using Ixroto.Application.Catalog;
-using Ixroto.Application.Finance;
-using Ixroto.Application.Reporting;
-using Ixroto.Application.Sales;
-using Ixroto.Application.Shifts;
-using Ixroto.Application.Importing;
-using Ixroto.Application.Imaging;
 using Ixroto.Domain;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain.Inventory;
@@ -127,6 +121,8 @@ public sealed partial class MainWindow : Window
         await EditMeasurementsForProductAsync(product);
     }
 
+    // Another copy stands in MainWindow.28.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task EditMeasurementsForProductAsync(Product product)
     {
         var nameBox = new TextBox { Text = "новая единица", Header = "Единица", Width = 260 };
@@ -140,12 +136,13 @@ public sealed partial class MainWindow : Window
         if (!decimal.TryParse(factorBox.Text, out var factor) || factor <= 0) { ShowAction("Единицы не сохранены: размер упаковки должен быть больше 0."); return; }
         if (!TryParseMoney(priceBox.Text, out var price)) { ShowAction("Единицы не сохранены: цена должна быть числом."); return; }
         var updated = AddOrUpdateProductMeasurement(product, nameBox.Text, new Money(price), factor);
-        AddAudit(AuditAction.ProductUpdated, "Product", updated.Id, new { updated.Barcode, UnitName = updated.DisplayBaseUnit, BasePrice = updated.BasePrice.Amount });
+        AddAudit(AuditAction.Updated, "Product", updated.Id, new { updated.Barcode, UnitName = updated.DisplayBaseUnit, BasePrice = updated.BasePrice.Amount });
         selectedProduct = updated;
         await PersistChangesAsync();
         RefreshAll();
         ShowAction($"Единица сохранена: {updated.NameRu} · {nameBox.Text}.");
     }
+#endif
 
     private void InventoryList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -196,7 +193,7 @@ public sealed partial class MainWindow : Window
         // empty.
         var supplier = new Supplier(Guid.NewGuid(), storeId, nameBox.Text.Trim(), phoneBox.Text.Trim(), emailBox.Text.Trim(), addressBox.Text.Trim());
         suppliers.Add(supplier);
-        AddAudit(AuditAction.ProductUpdated, "Supplier", supplier.Id, new { supplier.Name, supplier.Phone });
+        AddAudit(AuditAction.Updated, "Supplier", supplier.Id, new { supplier.Name, supplier.Phone });
         await PersistReferenceDataChangeAsync();
         PlaySuccessAnimation("Поставщик добавлен");
         RefreshAll();
@@ -277,7 +274,7 @@ public sealed partial class MainWindow : Window
             product = AddOrUpdateProductMeasurement(product, measurementName, salePriceValue, measurementFactor);
         }
         var item = new SupplierCatalogItem(Guid.NewGuid(), supplier.Id, product.Id, product.NameRu, product.Barcode ?? string.Empty, measurementName, costMoney, referenceMoney, true, manufacturer.Text.Trim());
-        supplierItems.Add(item); AddAudit(AuditAction.ProductUpdated, "SupplierCatalogItem", item.Id, new { supplier.Name, item.ProductNameRu, item.CostPrice.Amount, item.ReferencePrice.Amount });
+        supplierItems.Add(item); AddAudit(AuditAction.Updated, "SupplierCatalogItem", item.Id, new { supplier.Name, item.ProductNameRu, item.CostPrice.Amount, item.ReferencePrice.Amount });
         // The cast truncates: 2.5 becomes 2, and 0.5 becomes 0, which SubmitNewProductToCatalog
         // sends as 1.
         SubmitNewProductToCatalog(productName.Text, referenceMoney.Amount > 0m ? referenceMoney.Amount : costMoney.Amount, (int)measurementFactor, manufacturer.Text.Trim());
@@ -307,7 +304,7 @@ public sealed partial class MainWindow : Window
         // Removal is soft: the record stays with IsActive = false, so import rows no longer see
         // the product as linked to this supplier.
         supplierItems[index] = row.Item with { IsActive = false };
-        AddAudit(AuditAction.ProductUpdated, "SupplierCatalogItem", row.Item.Id, new
+        AddAudit(AuditAction.Updated, "SupplierCatalogItem", row.Item.Id, new
         {
             Supplier = row.Supplier.Name,
             row.Item.ProductNameRu,
@@ -320,6 +317,8 @@ public sealed partial class MainWindow : Window
         ShowAction($"Товар удален из поставщика: {row.Supplier.Name} · {row.Item.ProductNameRu}.");
     }
 
+    // Another copy stands in MainWindow.20.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void EditSupplierItem_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDirectInventoryEdit()) return;
@@ -339,6 +338,7 @@ public sealed partial class MainWindow : Window
 
         await EditSupplierItemsAsync(selectedItems);
     }
+#endif
 
     private async void SupplierInfo_Click(object sender, RoutedEventArgs e)
     {
@@ -407,7 +407,7 @@ public sealed partial class MainWindow : Window
             var product = products.First(x => x.Id == row.ProductId);
             products = products.Select(x => x.Id == product.Id ? x with { StockOnHand = x.StockOnHand + 1 } : x).ToList();
         }
-        AddAudit(AuditAction.ProductUpdated, "SupplierReturn", supplier.Id, new { Supplier = supplier.Name, money.Amount, money.Currency, Rows = supplierRows.Count });
+        AddAudit(AuditAction.Updated, "SupplierReturn", supplier.Id, new { Supplier = supplier.Name, money.Amount, money.Currency, Rows = supplierRows.Count });
         await PersistChangesAsync();
         RefreshAll();
         PlaySuccessAnimation("Возврат принят");

@@ -13,23 +13,14 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using Ixroto.Application.Abstractions;
-using Ixroto.Application.Cash;
-using Ixroto.Application.Fiscal;
 using Ixroto.Application.Catalog;
-using Ixroto.Application.Exchange;
 using Ixroto.Domain;
-using Ixroto.Domain.Barcodes;
-using Ixroto.Domain.Exchange;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Sales;
-using Ixroto.Domain.Sync;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Infrastructure.Sqlite;
-using Ixroto.Domain.BackOffice;
 using Ixroto.Domain.Security;
-using Ixroto.Infrastructure.Exchange;
 using Ixroto.Licensing;
 
 namespace Ixroto.App.WinUI;
@@ -80,7 +71,7 @@ public sealed partial class MainWindow : Window
                 owner.selectedUnit = updatedProduct.Units.FirstOrDefault(x => x.IsSellable)?.Unit ?? updatedProduct.BaseUnit;
             }
 
-            owner.AddAudit(AuditAction.ProductUpdated, "Product", updatedProduct.Id, new { updatedProduct.Sku, Action = action });
+            owner.AddAudit(AuditAction.Updated, "Product", updatedProduct.Id, new { updatedProduct.Sku, Action = action });
             await owner.PersistReferenceDataChangeAsync();
             owner.PlaySuccessAnimation("Сохранено");
             owner.RefreshAll(owner.ScanBox.Text);

@@ -1,10 +1,10 @@
+using Ixroto.Application.Importing;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Ixroto.Application.Importing;
 using Ixroto.Domain.Inventory;
 
 namespace Ixroto.App.WinUI;

@@ -1,24 +1,11 @@
-using Ixroto.App.WinUI.Security;
-using Ixroto.Application.BarcodeScanner;
-using Ixroto.Application.DataIO;
-using Ixroto.Application.Finance;
-using Ixroto.Application.Inventory;
-using Ixroto.Application.Network;
-using Ixroto.Application.Pos;
-using Ixroto.Application.Products;
 using Ixroto.Application.Security;
-using Ixroto.Application.Shifts;
 using Ixroto.Application.Suppliers;
 using Ixroto.Domain;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Network;
 using Ixroto.Domain.Sales;
-using Ixroto.Domain.Shifts;
 using Ixroto.Infrastructure.Sqlite;
-using Ixroto.Licensing.Catalog;
-using Ixroto.Licensing.Core;
-using Ixroto.Licensing.Monitoring;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -43,6 +30,8 @@ public sealed partial class MainWindow : Window
         FinanceNetText.Text = $"{summary.Net.Amount:0.00} TJS";
     }
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private void RefreshSupplierPayableRows()
     {
         SupplierPayableRows.Clear();
@@ -58,7 +47,10 @@ public sealed partial class MainWindow : Window
             SupplierPayableRows.Add(new SupplierPayableRow(payable, supplier, invoice));
         }
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void AddFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
         // No selection counts as Income.
@@ -83,7 +75,10 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) { ShowAction(ex.Message); }
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
         // A per-row button supplies its row through DataContext. Otherwise the list selection is
@@ -95,17 +90,26 @@ public sealed partial class MainWindow : Window
         try { await operationalStore.DeleteFinanceEntryAsync(storeId, entry.Id, CancellationToken.None); RefreshFinanceFromSelectedRange(); }
         catch (Exception ex) { ShowAction(ex.Message); }
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void AcceptCustomerDebtPayment_Click(object sender, RoutedEventArgs e)
     {
         await AcceptCustomerDebtPaymentAsync((CustomerDebtList.SelectedItem as CustomerDebtRow)?.Debt);
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void OpenCustomerDebtPaymentFromPos_Click(object sender, RoutedEventArgs e)
     {
         await AcceptCustomerDebtPaymentAsync(null);
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void PaySupplierDebt_Click(object sender, RoutedEventArgs e)
     {
         if (SupplierPayableList.SelectedItem is not SupplierPayableRow row) { ShowAction("Выберите долг поставщику."); return; }
@@ -113,7 +117,10 @@ public sealed partial class MainWindow : Window
         if (row.Payable.RemainingAmount.Amount <= 0) { ShowAction("Эта накладная уже оплачена."); return; }
         await PaySupplierPayableAsync(row.Payable, row.SupplierText, row.InvoiceText);
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task AcceptCustomerDebtPaymentAsync(CustomerDebtAccount? selectedDebt)
     {
         if (currentUser is null) { ShowAction("Войдите в кассу перед оплатой долга."); return; }
@@ -286,7 +293,10 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) { ShowAction(ex.Message); }
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task LoadTransfersAsync()
     {
         try
@@ -297,13 +307,19 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) { ShowAction("Перемещения недоступны: " + ex.Message); }
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private void RefreshTransferRows()
     {
         TransferRows.Clear();
         foreach (var transfer in transfers.OrderByDescending(t => t.CreatedAtUtc)) TransferRows.Add(new TransferRow(transfer));
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void AddTransfer_Click(object sender, RoutedEventArgs e)
     {
         string? ItemText(object? item) => item is ComboBoxItem combo ? combo.Content?.ToString() : null;
@@ -322,7 +338,10 @@ public sealed partial class MainWindow : Window
         try { transfers.Add(await operationalStore.CreateTransferAsync(sourceStore, targetStore, sourceLocation, targetLocation, currentUser!.Id, Guid.NewGuid(), items, TransferCommentText.Text, CancellationToken.None)); RefreshTransferRows(); ReportOutput.Text = "Перемещение создано."; }
         catch (Exception ex) { ShowAction(ex.Message); }
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private void TogglePasswordReveal_Click(object sender, RoutedEventArgs e)
     {
         // The text is copied across before swapping, so the box that becomes visible holds the
@@ -342,13 +361,19 @@ public sealed partial class MainWindow : Window
             PasswordRevealIcon.Glyph = "\uED1A";
         }
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Reads whichever box is visible, since only that one has the latest input.
     /// </summary>
     private string CurrentLoginPassword =>
         LoginPasswordReveal.Visibility == Visibility.Visible ? LoginPasswordReveal.Text : LoginPasswordBox.Password;
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void ForgotPassword_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new ContentDialog
@@ -579,7 +604,10 @@ public sealed partial class MainWindow : Window
         catch (Exception exception)
         { LoginStatus.Text = exception.Message; }
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     internal static string SearchNormalize(string value)
     {
         if (string.IsNullOrEmpty(value)) return string.Empty;
@@ -590,11 +618,17 @@ public sealed partial class MainWindow : Window
         foreach (var c in mapped) if (char.IsLetterOrDigit(c)) builder.Append(c);
         return builder.ToString();
     }
+#endif
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// A query that normalizes to empty, such as "-" or "", matches every text.
     /// </summary>
     internal static bool SearchMatches(string text, string query) { var needle = SearchNormalize(query); return needle.Length == 0 || SearchNormalize(text).Contains(needle, StringComparison.Ordinal); }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static decimal ParseDecimal(string value)
     {
         // Both comma and dot act as the decimal separator. Blank or unparsable text yields 0, and
@@ -603,7 +637,10 @@ public sealed partial class MainWindow : Window
             ? 0m
             : decimal.TryParse(value.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount : 0m;
     }
+#endif
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     internal static (decimal Amount, string Currency) SafeSaleTotal(SaleTransaction sale)
     {
         // Only IxrotoDomainException falls back to the recount. Any other exception from Total
@@ -622,4 +659,5 @@ public sealed partial class MainWindow : Window
             return (Math.Round(total, 2), sale.Paid.Currency);
         }
     }
+#endif
 }

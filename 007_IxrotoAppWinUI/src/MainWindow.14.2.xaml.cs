@@ -1,14 +1,9 @@
 using System.Globalization;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using Ixroto.App.WinUI.Branding;
 using Ixroto.Domain;
 using Ixroto.Domain.Customers;
-using Ixroto.Domain.CustomServices;
-using Ixroto.Domain.Telvinix;
 using Ixroto.Domain.Finance;
-using Ixroto.Domain.Procurement;
-using Ixroto.Domain.Rbac;
 using Ixroto.Domain.Sales;
 using Ixroto.Licensing;
 using Microsoft.UI;

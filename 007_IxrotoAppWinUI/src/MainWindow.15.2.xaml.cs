@@ -15,7 +15,6 @@ using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
-using Ixroto.App.WinUI.Feedback;
 using Ixroto.Application.Catalog;
 using Ixroto.Application.ProductPresentation;
 using Windows.Foundation;

@@ -17,26 +17,58 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    // Another copy stands in MainWindow.Cameras.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly TimeSpan VisitorFlushInterval = TimeSpan.FromSeconds(60);
+#endif
     private static double chatVoicePreferredRate = 1.0;
+    // Another copy stands in MainWindow.Cameras.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly TimeSpan FaceSightingThrottle = TimeSpan.FromMinutes(1);
+#endif
+    // Another copy stands in MainWindow.Cameras.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly TimeSpan FacePresenceWindow = TimeSpan.FromMinutes(10);
+#endif
+    // Another copy stands in MainWindow.Cameras.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly FaceMatcher FaceIdentifier = new(null);
+#endif
     private static readonly SolidColorBrush MarketplaceMutedBrush = new(Color.FromArgb(255, 0x4B, 0x55, 0x63));
     private static readonly SolidColorBrush MarketplaceErrorBrush = new(Color.FromArgb(255, 0xB9, 0x1C, 0x1C));
     private static readonly SolidColorBrush MarketplaceOkBrush = new(Color.FromArgb(255, 0x04, 0x78, 0x57));
+    // Another copy stands in MainWindow.CatalogHome.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Equals DateOnly.MaxValue.
     /// </summary>
     private static readonly DateOnly LongTermExpirationDate = new(9999, 12, 31);
+#endif
 
+    // Another copy stands in MainWindow.CatalogHome.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly TimeSpan MinAutoFlushBackoff = TimeSpan.FromSeconds(30);
+#endif
+    // Another copy stands in MainWindow.CatalogHome.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly TimeSpan MaxAutoFlushBackoff = TimeSpan.FromMinutes(10);
+#endif
+    // Another copy stands in MainWindow.CatalogHome.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly TimeSpan ReferencePullInterval = TimeSpan.FromMinutes(5);
+#endif
+    // Another copy stands in MainWindow.CatalogHome.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly TimeSpan PoisonOutboxAge = TimeSpan.FromHours(24);
+#endif
 
+    // Another copy stands in MainWindow.Cameras.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed record CameraProbeResult(bool Ok, string Brand, string Message);
+#endif
 
+    // Another copy stands in MainWindow.CatalogHome.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static readonly (string Key, string Glyph, string Title, AppModule? Module)[] NavCatalog =
     {
         ("dashboard", "\uE80F", "Главная", null),
@@ -55,6 +87,7 @@ public sealed partial class MainWindow : Window
         ("settings", "\uE713", "Настройки", AppModule.Administration),
         ("backups", "\uE74E", "Резервные копии", AppModule.Administration)
     };
+#endif
 
     private static CameraProbeResult Probe(string url)
     {
@@ -63,15 +96,24 @@ public sealed partial class MainWindow : Window
         return new CameraProbeResult(true, brand, "Камера подключена (" + CameraStore.BrandLabel(brand) + ")");
     }
 
+    // Another copy stands in MainWindow.CatalogHome.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed record RecoOrderGroup(Guid? SupplierId, string SupplierName,
         IReadOnlyList<Ixroto.Application.Recommendations.ReorderSuggestion> Items, double TotalCost);
+#endif
 
+    // Another copy stands in MainWindow.CatalogHome.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed record RecoSummary(int Positions, double TotalCost, int Stockout,
         int Dead, int NearExpiry, int TrendingUp);
+#endif
 
+    // Another copy stands in MainWindow.Bindings.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed partial record RecoResult(IReadOnlyList<RecoOrderGroup> Groups, RecoSummary Summary,
         IReadOnlyList<Ixroto.Application.Recommendations.InsightRecommendation> Insights,
         Ixroto.Application.Recommendations.RecommendationSummaryResult Portfolio);
+#endif
 
     internal static decimal TransactionGross(SaleTransaction t)
     {
@@ -118,6 +160,8 @@ public sealed partial class MainWindow : Window
     private bool FilterPharmacySelfSeatExceptSelf(UserAccount x) =>
         x.Id == currentUser.Id || (x.StoreId == storeId && x.UserName.Equals(currentUser.UserName, StringComparison.OrdinalIgnoreCase));
 
+    // Another copy stands in MainWindow.Cameras.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed class CameraRelaySession : IDisposable
     {
         private HttpClient? http;
@@ -192,7 +236,10 @@ public sealed partial class MainWindow : Window
             http = null;
         }
     }
+#endif
 
+    // Another copy stands in MainWindow.Cameras.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed class FaceEnrollmentCapture
     {
         private readonly DispatcherQueue dispatcher;
@@ -228,6 +275,7 @@ public sealed partial class MainWindow : Window
         public void ReportCompleted() => dispatcher.TryEnqueue(() => OnCompleted?.Invoke());
         public void ReportFailed(string message) => dispatcher.TryEnqueue(() => OnFailed?.Invoke(message));
     }
+#endif
 
     private sealed class MarketplaceOfferEntry
     {

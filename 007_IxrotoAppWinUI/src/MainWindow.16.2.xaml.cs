@@ -105,6 +105,8 @@ public sealed partial class MainWindow : Window
         ShowAction($"Скидка применена вручную: {currentDiscount.Amount:0.00} TJS.");
     }
 
+    // Another copy stands in MainWindow.21.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ApplyReplenishmentAsync()
     {
         if (erpReplenishApplyButton is null || erpReplenishStatus is null || erpWarehouseCombo is null) return;
@@ -165,6 +167,7 @@ public sealed partial class MainWindow : Window
             UpdateReplenishApplyState();
         }
     }
+#endif
 
     private async void Backups_Click(object sender, RoutedEventArgs e)
     {

@@ -6,29 +6,13 @@ using System.Net.Http;
 using System.Linq;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using Ixroto.Application.Stores;
-using Ixroto.Application.Auth;
-using Ixroto.Application.Inventory;
-using Ixroto.Application.Printing;
-using Ixroto.Application.Reporting;
-using Ixroto.Application.Ai;
-using Ixroto.Application.Returns;
-using Ixroto.Application.Sales;
-using Ixroto.Application.System;
-using Ixroto.Domain.Ai;
-using Ixroto.Domain.Devices;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Network;
-using Ixroto.Domain.Returns;
 using Ixroto.Domain.Sales;
 using Ixroto.Domain.Security;
 using Ixroto.Domain.Finance;
-using DomainException = Ixroto.Domain.DomainException;
 using DomainAuditAction = Ixroto.Domain.AuditAction;
 using DomainModels = Ixroto.Domain;
-using Ixroto.Infrastructure.Http.Sync;
-using Ixroto.Infrastructure.Http.Server;
-using Ixroto.Infrastructure.Http.Client;
 using Ixroto.Licensing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -41,8 +25,6 @@ using Microsoft.Win32;
 using Microsoft.UI.Xaml.Media.Imaging;
 using QRCoder;
 using LibVLCSharp.Shared;
-using Ixroto.Licensing.Backup;
-using Ixroto.Domain.Backup;
 
 namespace Ixroto.App.WinUI;
 
@@ -159,7 +141,7 @@ public sealed partial class MainWindow : Window
                     .Select(movement => movement with { UnitCost = currentLineMovements.FirstOrDefault(item => item.Reference.ReferenceId == movement.ReferenceId)?.UnitCost ?? currentLineMovements.FirstOrDefault(item => item.Movement.ProductId == movement.ProductId)?.Movement.UnitCost })
                     .ToList();
                 var saleAudit = AddAudit(
-                    DomainAuditAction.Sale,
+                    DomainAuditAction.SaleCompleted,
                     nameof(SaleTransaction),
                     transaction.Id,
                     new { transaction.Total.Amount, LineCount = transaction.Lines.Count });

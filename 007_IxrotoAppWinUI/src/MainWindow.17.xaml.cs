@@ -176,6 +176,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another copy stands in MainWindow.30.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     // ─── Лицо: запись образов с встроенной камеры ───
     private async Task EnrollFaceAsync()
     {
@@ -336,6 +338,7 @@ public sealed partial class MainWindow : Window
         };
         await dialog.ShowAsync();
     }
+#endif
 
     // ─── Маркетплейс: выбор поставщика ───
     // Окончательный выбор поставщика всегда за пользователем: диалог перечисляет
@@ -372,6 +375,8 @@ public sealed partial class MainWindow : Window
         return picked;
     }
 
+    // Another copy stands in MainWindow.15.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Offer is fixed per entry; only Quantity can change, and the order total is derived from it.
     /// </summary>
@@ -383,6 +388,7 @@ public sealed partial class MainWindow : Window
         public MarketplaceOfferDto Offer { get; }
         public decimal Quantity { get; set; }
     }
+#endif
 
     // Возвращает true, если контактные данные сохранены.
     private async Task<bool> EditContactAsync()

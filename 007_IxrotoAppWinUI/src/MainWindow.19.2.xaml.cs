@@ -5,10 +5,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixroto.Application;
-using Ixroto.Application.Contracts;
-using Ixroto.Application.Fiscal;
-using Ixroto.Domain.Fiscal;
-using Ixroto.Application.Inventory;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Finance;
 using Ixroto.Infrastructure.Http;
@@ -53,6 +49,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
         // Only a clicked element whose Tag holds a FinanceEntry triggers a delete; any other
@@ -75,6 +73,7 @@ public sealed partial class MainWindow : Window
             ShowAction("Не удалось удалить запись: " + ex.Message);
         }
     }
+#endif
 
     private static async Task<IReadOnlyList<BitmapBounds>> DetectFaceBoxesAsync(byte[] grayFrame, FaceDetector detector)
     {

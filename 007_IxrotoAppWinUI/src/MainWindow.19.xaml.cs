@@ -1,3 +1,4 @@
+using Ixroto.Application.Importing;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -17,26 +18,13 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Ixroto.Application;
-using Ixroto.Application.Documents;
-using Ixroto.Application.Finance;
-using Ixroto.Application.Importing;
-using Ixroto.Application.Inventory;
 using Ixroto.Application.Security;
-using Ixroto.Application.Retail;
-using Ixroto.Application.Sales;
-using Ixroto.Application.Shift;
 using Ixroto.Domain;
 using Ixroto.Domain.Security;
-using Ixroto.Domain.Documents;
-using Ixroto.Domain.Pricing;
-using Ixroto.Domain.Importing;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Finance;
-using Ixroto.Domain.Returns;
 using Ixroto.Domain.Sales;
 using Sqlite = Ixroto.Infrastructure.Sqlite;
-using Sync = Ixroto.Infrastructure.Http.Sync;
-using Backups = Ixroto.Infrastructure.Http.Backups;
 using VlcMedia = LibVLCSharp.Shared.Media;
 using VlcMediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 using VlcMediaParseOptions = LibVLCSharp.Shared.MediaParseOptions;
@@ -293,6 +281,8 @@ public sealed partial class MainWindow
         }
     }
 
+    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task AcceptCustomerDebtPaymentAsync(CustomerDebtAccount? selectedDebt)
     {
         var debt = selectedDebt ?? await PickCustomerDebtAsync();
@@ -443,4 +433,5 @@ public sealed partial class MainWindow
             ShowAction("Оплата долга не сохранена: " + ex.Message);
         }
     }
+#endif
 }

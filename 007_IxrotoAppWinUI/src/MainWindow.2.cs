@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Ixroto.Application.Analytics;
 using Ixroto.Application.Security;
 using Ixroto.Domain;
 using Ixroto.Domain.Security;

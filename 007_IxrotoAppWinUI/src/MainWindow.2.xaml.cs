@@ -1,22 +1,9 @@
-using Ixroto.Domain.Cash;
 using Ixroto.Infrastructure.Sqlite;
 using Ixroto.Application;
 using Ixroto.Application.Chat;
 using Ixroto.Application.Sync;
-using Ixroto.Application.Updates;
-using Ixroto.Application.Marketplaces.Wb;
-using Ixroto.Application.Finance;
-using Ixroto.Application.Payroll;
-using Ixroto.Application.Payroll.Individuals;
 using Ixroto.Domain.Security;
-using Ixroto.Domain.Payroll;
-using Ixroto.Domain.Marketplaces;
-using Ixroto.Domain.Reporting;
-using Ixroto.Domain.Calculations;
-using Ixroto.Domain.Shares;
 using Ixroto.Infrastructure.Http;
-using Ixroto.Infrastructure.Sync.Outbox;
-using Ixroto.Infrastructure.Sync.Machines;
 using LibVLCSharp.Shared;
 using WinApp = Microsoft.UI.Xaml.Application;
 using Microsoft.UI;
@@ -49,9 +36,6 @@ using Ne = DocumentFormat.OpenXml.Drawing;
 using Nex = DocumentFormat.OpenXml.Office2010.Excel;
 using Nm = DocumentFormat.OpenXml.Math;
 using No = DocumentFormat.OpenXml.Office.Drawing;
-using Nes = DocumentFormat.OpenXml.Office2013.Excel.Sparkline;
-using Nsl = DocumentFormat.OpenXml.Office2013.ExcelSlicer;
-using Nss = DocumentFormat.OpenXml.Office2013.Slicer;
 using Nv = DocumentFormat.OpenXml.Vml;
 using Nw = DocumentFormat.OpenXml.Wordprocessing;
 using Nw14 = DocumentFormat.OpenXml.Office2010.Word;
@@ -601,6 +585,8 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static string ChatRateLabel(double rate) => rate >= 1.9 ? "2×" : rate >= 1.4 ? "1.5×" : "1×";
 
+    // Another copy stands in MainWindow.30.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task OpenChatAttachmentAsync(ChatMessageDto message, Button trigger, string idleLabel)
     {
         // A disabled trigger means a download for this button is already running. This blocks a
@@ -657,4 +643,5 @@ public sealed partial class MainWindow : Window
             trigger.IsEnabled = true;
         }
     }
+#endif
 }

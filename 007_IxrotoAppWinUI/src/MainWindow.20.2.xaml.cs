@@ -12,6 +12,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
 {
+    // Another copy stands in MainWindow.28.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Opens a dialog that lists the product's units and edits them one at a time. Each save or
     /// delete is persisted immediately, not when the dialog closes.
@@ -153,6 +155,7 @@ public sealed partial class MainWindow
         // Focus goes back to the scanner box so scanning can continue without a click.
         ScanBox.Focus(FocusState.Programmatic);
     }
+#endif
 
     private async void EditProduct_Click(object sender, RoutedEventArgs e)
     {
@@ -326,7 +329,7 @@ public sealed partial class MainWindow
         };
         supplierItems[index] = updated;
         AddAudit(
-            AuditAction.Update,
+            AuditAction.Updated,
             "SupplierCatalogItem",
             updated.Id,
             new

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using WinRT.Interop;
 using Ixroto.Application.Catalog;
-using Ixroto.Application.Customers;
 using Ixroto.Application.ProductPresentation;
 using Ixroto.Domain;
 using Ixroto.Domain.Customers;
@@ -375,7 +374,7 @@ public sealed partial class MainWindow
         // The supplier joins the in-memory list before persisting, so it stays in the list even if
         // persisting fails.
         suppliers.Add(supplier);
-        AddAudit(AuditAction.SupplierSaved, nameof(Supplier), supplier.Id, new { supplier.Name, supplier.Phone });
+        AddAudit(AuditAction.SupplierChanged, nameof(Supplier), supplier.Id, new { supplier.Name, supplier.Phone });
         await PersistReferenceDataChangeAsync();
         SuppliersList.SelectedItem = supplier;
         ShowAction($"Поставщик сохранен: {supplier.Name}.");

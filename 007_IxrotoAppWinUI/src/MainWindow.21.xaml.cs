@@ -1,25 +1,12 @@
 using System.Globalization;
-using Ixroto.App.WinUI.Theme;
 using Ixroto.Application;
-using Ixroto.Application.Abstractions;
-using Ixroto.Application.Collaboration;
 using Ixroto.Application.Erp;
-using Ixroto.Application.Notes;
 using Ixroto.Application.Sync;
-using Ixroto.Application.Sales;
 using Ixroto.Domain;
-using Ixroto.Domain.Exchange;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Network;
 using Ixroto.Domain.Sales;
-using Ixroto.Domain.Sync;
-using Ixroto.Application.Wolt;
-using Ixroto.Infrastructure.Exchange;
-using Ixroto.Infrastructure.Exchange.Morion;
-using Ixroto.Application.Package;
-using Ixroto.Infrastructure.Documents;
 using Ixroto.Infrastructure.Http;
-using Ixroto.Infrastructure.SecureStorage;
 using Ixroto.Infrastructure.Sqlite;
 using LibVLCSharp.Shared;
 using DocumentFormat.OpenXml.Packaging;
@@ -56,7 +43,7 @@ public sealed partial class MainWindow
         // The name is trimmed. A blank phone or contact is stored as null.
         var supplier = new Supplier(Guid.NewGuid(), storeId, nameBox.Text.Trim(), NullIfWhiteSpace(phoneBox.Text), NullIfWhiteSpace(contactBox.Text));
         suppliers.Add(supplier);
-        AddAudit(AuditAction.Create, nameof(Supplier), supplier.Id, new { supplier.Name });
+        AddAudit(AuditAction.Created, nameof(Supplier), supplier.Id, new { supplier.Name });
         await PersistReferenceDataChangeAsync();
         PlaySuccessAnimation("Поставщик сохранен");
         RefreshAll();
@@ -132,7 +119,7 @@ public sealed partial class MainWindow
         // exceed the subtotal, which the check held to at most 10.004 in that case.
         currentDiscount = new Discount(decimal.Round(amount, 2), reason, currentUser.Id);
         // The discount audit event is also kept with the current receipt's audit events.
-        currentCartAuditEvents.Add(AddAudit(AuditAction.Discount, "SaleTransaction", sessionId, new { currentDiscount.Amount, currentDiscount.Reason }));
+        currentCartAuditEvents.Add(AddAudit(AuditAction.DiscountApplied, "SaleTransaction", sessionId, new { currentDiscount.Amount, currentDiscount.Reason }));
         RefreshAll(ScanBox.Text);
         ShowAction($"Скидка применена вручную: {currentDiscount.Amount:0.00} TJS.");
     }

@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
         products[productIndex] = updatedProduct;
         lots[lotIndex] = updatedLot;
         selectedProduct = updatedProduct;
-        AddAudit(AuditAction.Update, "InventoryLot", lot.Id, new
+        AddAudit(AuditAction.Updated, "InventoryLot", lot.Id, new
         {
             Product = updatedProduct.NameRu,
             QuantityBefore = previousQuantity,

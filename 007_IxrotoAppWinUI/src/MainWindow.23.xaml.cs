@@ -5,23 +5,13 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
 using Ixroto.Application;
-using Ixroto.Application.Reporting;
-using Ixroto.Application.Backup;
-using Ixroto.Application.DataExchange;
-using Ixroto.Application.Import;
 using Ixroto.Application.Reports;
 using Ixroto.Application.Security;
-using Ixroto.Application.Security.Phone;
-using Ixroto.Application.Security.Qr;
-using Ixroto.Application.Updates;
 using Ixroto.Domain;
-using Ixroto.Domain.Backup;
-using Ixroto.Domain.Catalog;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Sales;
 using Ixroto.Domain.Security;
-using Ixroto.Domain.Sync;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Infrastructure.Sqlite;
 using Ixroto.Licensing;
@@ -37,8 +27,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Windows.AppLifecycle;
 using QRCoder;
-using SharpDX.Direct3D11;
-using SharpDX.DXGI;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
@@ -149,7 +137,7 @@ public sealed partial class MainWindow : Window
                 .SelectMany(BuildReturnMovements)
                 .ToList();
             var saleAudit = AddAudit(
-                AuditAction.PointOfSaleSale,
+                AuditAction.SaleCompleted,
                 nameof(SaleTransaction),
                 transaction.Id,
                 new { Total = transaction.Total.Amount, Lines = transaction.Lines.Count });

@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
             movements = movements.Select(movement => movement with { SaleTransactionId = transaction.Id }).ToList();
 
             var audit = AddAudit(
-                AuditAction.Create,
+                AuditAction.Created,
                 "SaleTransaction",
                 transaction.Id,
                 new { Total = transaction.Total.Amount, Lines = transaction.Lines.Count, Channel = "phone", sale.PaymentMethod });

@@ -17,7 +17,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Documents;
-using Ixroto.Application.Facade;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media.Animation;
@@ -28,13 +27,11 @@ using Windows.Graphics;
 using WinUiImage = Microsoft.UI.Xaml.Controls.Image;
 using System.Runtime.InteropServices;
 using Windows.Media.Core;
-using Ixroto.Application.UseCases;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Network;
 using Ixroto.Domain.Sales;
 using Ixroto.Domain;
-using Ixroto.Infrastructure.Hardware;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Licensing;
 using VlcCore = global::LibVLCSharp.Shared.Core;
@@ -548,7 +545,7 @@ public sealed partial class MainWindow : UiWindow
             var payable = new SupplierPayable(Guid.NewGuid(), storeId, supplier.Id, invoice.Id, total,
                 Money.Zero(total.Currency), total, InvoicePaymentStatus.Open, DateTimeOffset.UtcNow, $"Накладная {invoice.Number}");
             await PersistSupplierPayableWithInitialPaymentAsync(payable, supplier, $"Накладная {invoice.Number}");
-            AddAudit(AuditAction.PurchaseInvoiceRegistered, nameof(PurchaseInvoice), invoice.Id, new { supplier.Name, invoice.Number, lines = lines.Count, total = total.Amount, finalCost = total.Amount, transfer = transferCheck.IsChecked == true });
+            AddAudit(AuditAction.PurchaseInvoiceCreated, nameof(PurchaseInvoice), invoice.Id, new { supplier.Name, invoice.Number, lines = lines.Count, total = total.Amount, finalCost = total.Amount, transfer = transferCheck.IsChecked == true });
         }
         // Runs once after all supplier groups. Payables are then reloaded from the store so the
         // in-memory list matches what was persisted.

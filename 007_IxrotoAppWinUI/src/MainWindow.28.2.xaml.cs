@@ -1,15 +1,7 @@
-using Ixroto.Application.Abstractions;
-using Ixroto.Application.DTO;
 using Ixroto.Application.Importing;
-using Ixroto.Application.Services;
-using Ixroto.Application.Validation;
-using Ixroto.Application.ViewModels;
 using Ixroto.Domain;
 using Ixroto.Domain.Finance;
-using Ixroto.Domain.Identity;
 using Ixroto.Domain.Inventory;
-using Ixroto.Domain.Pharmacy;
-using Ixroto.Domain.Pricing;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Infrastructure.Sqlite;
 using Ixroto.Licensing;

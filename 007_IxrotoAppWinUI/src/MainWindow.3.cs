@@ -11,15 +11,7 @@ using LibVLCSharp.Shared;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Media.Core;
 using Windows.Storage.Pickers;
-using Ixroto.App.Branding;
-using Ixroto.App.Documents;
-using Ixroto.App.Pos;
-using Ixroto.App.Printing;
-using Ixroto.App.Shared;
-using Ixroto.App.Shared.Buddy;
-using Ixroto.App.Shared.Peers;
 using Ixroto.Application;
-using Ixroto.Application.Products;
 using Ixroto.Application.Suppliers;
 using Ixroto.Domain;
 using Ixroto.Domain.Inventory;
@@ -35,7 +27,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Ixroto.App.WinUI.Services;
 namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
@@ -216,6 +207,8 @@ public sealed partial class MainWindow
         return null;
     }
 
+    // Another copy stands in MainWindow.39.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Offers product names for the price list; the selected index maps back into products because
     /// the names list keeps the same order.
@@ -246,6 +239,7 @@ public sealed partial class MainWindow
             AddPriceLine(selected.Id, selected.Name);
         }
     }
+#endif
 
     /// <summary>
     /// Asks for a quantity in the chosen unit. Returns the parsed value, or null and a cancellation

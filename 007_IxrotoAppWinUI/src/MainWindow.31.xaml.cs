@@ -46,6 +46,8 @@ public sealed partial class MainWindow
         throw new InvalidOperationException("Поддерживаются файлы .xlsx и .csv.");
     }
 
+    // Another copy stands in MainWindow.25.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task<PhoneSaleAck> ApplyPhoneSaleAsync(PhoneSaleDto sale)
     {
         // Snapshot of the lots. The outer catch restores it, so FIFO deductions made for earlier
@@ -197,7 +199,7 @@ public sealed partial class MainWindow
             movements = movements.Select(m => m with { ReferenceId = transaction.Id }).ToList();
 
             AuditEvent audit = AddAudit(
-                AuditAction.Create,
+                AuditAction.Created,
                 "SaleTransaction",
                 transaction.Id,
                 new { Total = transaction.Total.Amount, Lines = transaction.Lines.Count, Source = "phone", sale.PaymentMethod });
@@ -243,6 +245,7 @@ public sealed partial class MainWindow
             return PhoneSaleAck.Failed;
         }
     }
+#endif
 
     /// <summary>
     /// This is an async void handler, so every exception is caught here and shown instead of

@@ -84,6 +84,8 @@ public sealed partial class MainWindow : Window
         return true;
     }
 
+    // Another copy stands in MainWindow.26.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void ResetDatabaseButton_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDirectInventoryEdit())
@@ -149,7 +151,10 @@ public sealed partial class MainWindow : Window
             ShowAction("Очистка не выполнена: " + ex.Message);
         }
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ResolveErpTransferAsync(TransferDto transfer, bool accept, Button acceptButton, Button rejectButton)
     {
         var confirmation = new ContentDialog
@@ -205,4 +210,5 @@ public sealed partial class MainWindow : Window
             rejectButton.IsEnabled = true;
         }
     }
+#endif
 }

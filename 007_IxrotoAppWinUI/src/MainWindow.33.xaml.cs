@@ -1,16 +1,12 @@
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Linq;
-using Ixroto.Application.Backup;
-using Ixroto.Application.Finance;
 using Ixroto.Application.Security;
 using Ixroto.Domain;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Sales;
 using Ixroto.Domain.Security;
-using Ixroto.Infrastructure.Sqlite.Repositories;
-using Ixroto.Infrastructure.Sqlite.Seeding;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -22,7 +18,6 @@ using Windows.Graphics;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using Ixroto.Application.Notifications;
 using System.Text.Json;
 
 namespace Ixroto.App.WinUI;

@@ -1,32 +1,13 @@
 using System.Text.Json;
 using Ixroto.Application;
 using Ixroto.Application.Catalog;
-using Ixroto.Application.Inventory;
-using Ixroto.Application.Medicines;
 using Ixroto.Application.Erp;
-using Ixroto.Application.Imports;
-using Ixroto.Application.Sales;
 using Ixroto.Application.Sessions;
-using Ixroto.Domain.Common;
-using Ixroto.Domain.Entities;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Sales;
 using Ixroto.Domain.Security;
-using Ixroto.Domain.Shifts;
-using Ixroto.Domain.Sync;
 using System.Threading;
-using Ixroto.Infrastructure.Http.Sync;
-using Ixroto.Infrastructure.Http.Erp;
 using Ixroto.Licensing;
-using Ixroto.Infrastructure.Sqlite.Catalog;
-using Ixroto.Infrastructure.Sqlite.Inventory;
-using Ixroto.Infrastructure.Sqlite.Sales;
-using Ixroto.Infrastructure.Sqlite.Session;
-using Ixroto.Infrastructure.Sqlite.Storage;
-using Ixroto.Infrastructure.Sqlite.Sync;
-using Ixroto.Infrastructure.Sqlite.Users;
-using Ixroto.Infrastructure.Sqlite.Warehouses;
-using Ixroto.Infrastructure.Sqlite.Shift;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -253,6 +234,8 @@ public sealed partial class MainWindow : Window
         ShowAction($"Итог показан: к оплате {Math.Max(0m, payable):0.00} TJS.");
     }
 
+    // Another copy stands in MainWindow.43.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowLoginDialogAsync()
     {
         var userBox = new TextBox { Header = "Пользователь" };
@@ -292,4 +275,5 @@ public sealed partial class MainWindow : Window
 
         await TryLoginWithCredentialsAsync(userBox.Text, passwordBox.Password);
     }
+#endif
 }

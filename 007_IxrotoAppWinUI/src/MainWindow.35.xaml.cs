@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Ixroto.Application.Pricing;
 using Ixroto.Domain;
 using Ixroto.Licensing;
 using LibVLCSharp.Shared;

@@ -1,5 +1,5 @@
-using System.Collections.ObjectModel;
 using Ixroto.Application.Importing;
+using System.Collections.ObjectModel;
 using Ixroto.Application.ProductPresentation;
 using Ixroto.Domain.Security;
 using Microsoft.UI.Text;
@@ -158,6 +158,8 @@ public sealed partial class MainWindow : Window
         ShowAction($"Остатки внесены: товаров {committed.ProductsTouched} (новых {committed.CreatedProducts}, обновлено {committed.UpdatedProducts}), партий {committed.LotsAdded}.{placement}");
     }
 
+    // Another copy stands in MainWindow.30.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task EnrollFaceAsync()
     {
         // This value sets both the progress bar maximum and the "0/10" counter text.
@@ -260,6 +262,7 @@ public sealed partial class MainWindow : Window
         enrollment.Dialog.Closed += enrollment.OnDialogClosed;
         await enrollment.Dialog.ShowAsync();
     }
+#endif
 
     private sealed partial class EnterStockForm(MainWindow owner)
     {

@@ -1,6 +1,6 @@
+using Ixroto.Application.Importing;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using Ixroto.Application.Importing;
 using Ixroto.Application.ProductPresentation;
 using Ixroto.Domain.Inventory;
 using Microsoft.UI.Xaml;

@@ -1,4 +1,3 @@
-using Ixroto.Application.Hybrid.Imports;
 using Ixroto.Application.Suppliers;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;

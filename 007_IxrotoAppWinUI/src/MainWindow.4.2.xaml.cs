@@ -14,21 +14,10 @@ using Windows.Graphics.Imaging;
 using Windows.Media;
 using Windows.Media.FaceAnalysis;
 using Windows.Storage.Streams;
-using Ixroto.App.WinUI.Http;
-using Ixroto.Application.Abstractions;
-using Ixroto.Application.Commands;
 using Ixroto.Application.Erp;
-using Ixroto.Application.ErpAccess;
 using Ixroto.Application.FaceRecognition;
-using Ixroto.Application.Offline;
-using Ixroto.Application.Printing;
-using Ixroto.Application.Queries;
-using Ixroto.Application.Scanning;
-using Ixroto.Application.Update;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Network;
-using Ixroto.Domain.People;
-using Ixroto.Domain.Printing;
 using Ixroto.Domain.Sales;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Infrastructure.Sqlite;
@@ -36,9 +25,6 @@ using Ixroto.Licensing;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using QRCoder;
-using SharpDX;
-using SharpDX.Direct3D11;
-using SharpDX.DXGI;
 
 namespace Ixroto.App.WinUI;
 
@@ -103,6 +89,8 @@ public sealed partial class MainWindow
     private string TransferProductName(Guid productId) =>
         products.FirstOrDefault(x => x.Id == productId)?.NameRu ?? $"Товар {productId.ToString("N")[..8]}";
 
+    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Statuses without a label fall back to the enum name.
     /// </summary>
@@ -111,7 +99,10 @@ public sealed partial class MainWindow
         TransferStatus.Requested => "Запрошено", TransferStatus.Accepted => "Принято",
         TransferStatus.Rejected => "Отклонено", TransferStatus.Cancelled => "Отменено", TransferStatus.Draft => "Черновик", _ => status.ToString()
     };
+#endif
 
+    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Any status without its own colour uses the muted brush.
     /// </summary>
@@ -120,6 +111,7 @@ public sealed partial class MainWindow
         TransferStatus.Requested => "IxrotoWarnBrush", TransferStatus.Accepted => "IxrotoSuccessBrush",
         TransferStatus.Rejected => "IxrotoDangerBrush", _ => "IxrotoMutedTextBrush"
     };
+#endif
 
     private async Task ResolveErpTransferAsync(TransferDto transfer, bool accept, Microsoft.UI.Xaml.Controls.Button acceptButton, Microsoft.UI.Xaml.Controls.Button rejectButton)
     {
@@ -159,6 +151,8 @@ public sealed partial class MainWindow
 
     // ---- "Мои аптеки": pharmacy network, developer/business admin only.
 
+    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     // Developer adds a pharmacy under an existing business by EDRPOU and seeds the first
     // business admin. If the tenant is new, the business is created here as well.
     private async Task ShowAddPharmacyDialogAsync()
@@ -182,7 +176,10 @@ public sealed partial class MainWindow
             await ShowTempPasswordAsync(tenant.BusinessName, login.Text.Trim(), password.Password.Length == 0 ? tempPassword! : string.Empty, $"{tenant.BusinessName} — {tenant.StoreName}");
         });
     }
+#endif
 
+    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowCreateEmployeeDialogAsync(Guid targetStoreId, string storeName, bool warehouse)
     {
         var (content, nameBox, login, password) = DevicePrompts.BuildCreateEmployeeForm(warehouse);
@@ -197,6 +194,7 @@ public sealed partial class MainWindow
             await LoadErpDataAsync();
         });
     }
+#endif
 
     private async Task ShowTempPasswordAsync(string displayName, string userName, string password, string storeName)
     {

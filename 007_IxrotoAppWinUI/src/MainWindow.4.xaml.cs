@@ -14,16 +14,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.Windows.Graphics.Printing.PrintSupport;
 using WinRT.Interop;
-using Ixroto.Application.Abstractions;
-using Ixroto.Application.Abstractions.Communications;
-using Ixroto.Application.Backup;
-using Ixroto.Application.Cash;
 using Ixroto.Application.Erp;
-using Ixroto.Application.Pricing;
-using Ixroto.Application.Sales;
-using Ixroto.Application.Snapshot;
 using Ixroto.Domain;
 using Ixroto.Infrastructure.Sqlite;
 

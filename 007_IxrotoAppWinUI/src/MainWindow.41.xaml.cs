@@ -22,7 +22,6 @@ using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain;
 using QRCoder;
-using SharpDX.Direct3D11;
 
 namespace Ixroto.App.WinUI;
 
@@ -31,6 +30,8 @@ namespace Ixroto.App.WinUI;
 /// </summary>
 public sealed partial class MainWindow
 {
+    // Another copy stands in MainWindow.34.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowSupplierDetailsAsync(Supplier supplier)
     {
         await LoadFinanceAsync();
@@ -145,6 +146,7 @@ public sealed partial class MainWindow
             await ReturnToSupplierAsync(supplier);
         }
     }
+#endif
 
     /// <summary>
     /// Asks how much of a new invoice was paid now. Returns null on cancel. The paid amount uses

@@ -1,4 +1,3 @@
-using Ixroto.Domain.Localization;
 using Ixroto.Domain.Security;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -223,6 +222,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private Border BuildTransferCard(Ixroto.Application.Erp.TransferDto transfer)
     {
         var body = new StackPanel { Spacing = 8 };
@@ -300,9 +301,13 @@ public sealed partial class MainWindow : Window
 
         return WrapCard(body);
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private string TransferProductName(Guid productId) =>
         products.FirstOrDefault(x => x.Id == productId)?.NameRu ?? "Товар " + productId.ToString("N")[..8];
+#endif
 
     /// <summary>
     /// Statuses not listed show their enum name.
@@ -325,6 +330,8 @@ public sealed partial class MainWindow : Window
         _ => "IxrotoMutedTextBrush"
     };
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ResolveErpTransferAsync(Ixroto.Application.Erp.TransferDto transfer, bool accept, Button acceptButton, Button rejectButton)
     {
         // Both buttons are disabled for the duration of the call, so one transfer cannot be sent
@@ -361,6 +368,7 @@ public sealed partial class MainWindow : Window
             rejectButton.IsEnabled = true;
         }
     }
+#endif
 
     private async Task ShowAddPharmacyDialogAsync()
     {
@@ -531,6 +539,8 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
     }
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowTempPasswordAsync(string displayName, string userName, string password, string storeName)
     {
         var panel = new StackPanel { Spacing = 14 };
@@ -546,7 +556,10 @@ public sealed partial class MainWindow : Window
         var dialog = new ContentDialog { XamlRoot = Content.XamlRoot, Title = null, Content = panel, CloseButtonText = "Готово", DefaultButton = ContentDialogButton.Close };
         await dialog.ShowAsync();
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Eight picks from a 32-symbol alphabet that leaves out 0, O, 1 and I, giving 32^8 = 2^40 ≈
     /// 1.1 trillion combinations. RandomNumberGenerator.GetInt32 makes each pick uniform.
@@ -556,7 +569,10 @@ public sealed partial class MainWindow : Window
         const string chars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
         return new string(Enumerable.Range(0, 8).Select(_ => chars[System.Security.Cryptography.RandomNumberGenerator.GetInt32(chars.Length)]).ToArray());
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Matching ignores case. Unknown values are shown as given, and null or blank shows a dash.
     /// </summary>
@@ -568,7 +584,10 @@ public sealed partial class MainWindow : Window
         "low" => "Низкий",
         _ => string.IsNullOrWhiteSpace(priority) ? "—" : priority!
     };
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static string UrgencyBrush(string? priority) => priority?.ToLowerInvariant() switch
     {
         "critical" => "IxrotoDangerBrush",
@@ -577,7 +596,10 @@ public sealed partial class MainWindow : Window
         "low" => "IxrotoMutedTextBrush",
         _ => "IxrotoMutedTextBrush"
     };
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private void LaunchErpApp()
     {
         // Only owners or administrators may open ERP.
@@ -629,7 +651,10 @@ public sealed partial class MainWindow : Window
             ShowAction($"Не удалось открыть IXROTO ERP: {exception.Message}");
         }
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private static string? FindErpApp()
     {
         // The first existing candidate wins, in the order given. Blank entries are skipped.
@@ -643,4 +668,5 @@ public sealed partial class MainWindow : Window
 
         return null;
     }
+#endif
 }

@@ -13,6 +13,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Yields candidate paths lazily, in a fixed order: a sibling folder of the parent, this
     /// folder, the LocalApplicationData install, then build outputs in every ancestor. Nothing here
@@ -44,14 +46,20 @@ public sealed partial class MainWindow : Window
             dir = dir.Parent;
         }
     }
+#endif
 
     // MARK: - Face recognition / attendance: detects faces on the camera feed,
     // matches each one against the enrolled templates and records
     // deduplicated attendance sightings (`SqliteFaceStore.RecordSightingAsync`).
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private SqliteFaceStore FaceStore =>
         faceStoreInstance ?? (faceStoreInstance = new SqliteFaceStore($"Data Source={localDbPath}"));
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private void StartFaceTracking()
     {
         // A non-null source means a loop was already started; this returns without starting a
@@ -65,13 +73,19 @@ public sealed partial class MainWindow : Window
         // the loop entirely.
         _ = Task.Run(() => FaceTrackingLoopAsync(token), token);
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private void StopFaceTracking()
     {
         // Cancel throws if the source was disposed; that is ignored here.
         try { faceTrackingCts?.Cancel(); } catch { }
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>Recompute which camera (if any) should drive face tracking after
     /// the admin changes per-camera settings, and flag a detector reset so the
     /// decoder/detector restart cleanly against that camera.</summary>
@@ -80,7 +94,10 @@ public sealed partial class MainWindow : Window
         faceCamera = cameras.FirstOrDefault(c => c.FaceTrackingEnabled);
         faceTrackingReset = true;
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ReloadFaceTemplatesIfDirtyAsync(CancellationToken token)
     {
         if (!faceTemplatesDirty) return;
@@ -98,7 +115,10 @@ public sealed partial class MainWindow : Window
         catch (OperationCanceledException) { throw; }
         catch { }
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>Crops the padded face box out of the gray frame, equalizes its
     /// histogram and computes its LBPH descriptor (null if that fails).</summary>
     private static float[]? ComputeFaceDescriptor(byte[] grayFrame, BitmapBounds box)
@@ -124,7 +144,10 @@ public sealed partial class MainWindow : Window
             return null;
         }
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>Identifies each detected face against the enrolled templates and
     /// records a sighting for every match, at most once per
     /// `FaceSightingThrottle` per person.</summary>
@@ -171,7 +194,10 @@ public sealed partial class MainWindow : Window
         if (wroteSighting)
             RefreshFaceAttendancePanel();
     }
+#endif
 
+    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>Sampling while an enroll dialog is open (`faceEnrollment` set by
     /// the UI thread): gathers spaced descriptors of a single face and, once
     /// enough are collected, saves them as that employee's templates.</summary>
@@ -239,6 +265,7 @@ public sealed partial class MainWindow : Window
             enrollment.ReportFailed("Не удалось сохранить шаблоны лица. Попробуйте ещё раз.");
         }
     }
+#endif
 
     // ——— AUDIT: attendance UI (модальное окно, жалы 3-6) ———
 

@@ -1,11 +1,6 @@
 using System.Runtime.InteropServices;
-using Ixroto.Application.Sales;
 using Ixroto.Domain;
-using Ixroto.Domain.Company;
-using Ixroto.Domain.Orders;
-using Ixroto.App.WinUI.Printing;
 using Ixroto.Domain.Security;
-using Ixroto.Domain.SignalR;
 using Ixroto.Licensing;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Infrastructure.Sqlite;

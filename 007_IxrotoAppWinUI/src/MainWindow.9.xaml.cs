@@ -21,16 +21,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using LibVLCSharp.Shared;
 using QRCoder;
 using Ixroto.Application;
-using Ixroto.Application.Batches;
-using Ixroto.Application.Expiry;
-using Ixroto.Application.Inventory;
-using Ixroto.Application.Purchasing;
-using Ixroto.Application.Expenses;
-using Ixroto.Application.Insights;
-using Ixroto.Application.Sales;
-using Ixroto.Application.Localization;
 using Ixroto.Application.Recommendations;
-using Ixroto.Application.Setup;
 using Ixroto.Domain;
 using Ixroto.Domain.Inventory;
 using Ixroto.Infrastructure.Http;
@@ -241,7 +232,7 @@ public sealed partial class MainWindow : Window
                 // The audit total is the sum of price × quantity per line, e.g. 12 × 3.5 + 4 × 10
                 // = 82.
                 var totalValue = lines.Sum(l => l.PurchasePrice * l.Quantity);
-                AddAudit(AuditAction.Create, nameof(PurchaseInvoice), invoice.Id, new { invoice.Number, SupplierId = supplierId, Draft = true, Positions = lines.Count, Total = totalValue });
+                AddAudit(AuditAction.Created, nameof(PurchaseInvoice), invoice.Id, new { invoice.Number, SupplierId = supplierId, Draft = true, Positions = lines.Count, Total = totalValue });
             }
             // When every supplier was skipped, nothing was added, so there is nothing to persist
             // or refresh.

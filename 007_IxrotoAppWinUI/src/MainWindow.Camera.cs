@@ -1,4 +1,3 @@
-using Ixroto.Domain.Cameras;
 using LibVLCSharp.Shared;
 using LibVLCSharp.Platforms.Windows;
 using Microsoft.UI;

@@ -120,6 +120,8 @@ public sealed partial class MainWindow
 
     private sealed record RecoSummary(int Positions, double TotalCost, int Stockout, int Dead, int NearExpiry, int TrendingUp);
 
+    // Another copy stands in MainWindow.Bindings.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed partial record RecoResult
     {
         private readonly IReadOnlyList<RecoOrderGroup> groups;
@@ -127,4 +129,5 @@ public sealed partial class MainWindow
         private readonly IReadOnlyList<InsightRecommendation> insights;
         private readonly RecommendationSummaryResult recommendationSummary;
     }
+#endif
 }

@@ -1,4 +1,3 @@
-using Ixroto.App.WinUI.Services;
 using Ixroto.Application.Erp;
 using Microsoft.UI;
 using Microsoft.UI.Input;

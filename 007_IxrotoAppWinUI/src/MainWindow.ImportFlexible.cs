@@ -285,6 +285,8 @@ public sealed partial class MainWindow
         (columns.Expiration is null ? 0 : 1) +
         (columns.Supplier is null ? 0 : 1);
 
+    // Another copy stands in MainWindow.38.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task<List<FlexibleImportReviewRow>?> ShowImportReviewDialogAsync(
         List<FlexibleImportReviewRow> parsedRows,
         IReadOnlyList<string> warnings)
@@ -409,6 +411,7 @@ public sealed partial class MainWindow
                 .ToList()
             : null;
     }
+#endif
 
     /// <summary>
     /// Each ready row creates a new lot every time, so importing the same file twice doubles the

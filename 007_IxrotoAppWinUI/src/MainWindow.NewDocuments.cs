@@ -14,6 +14,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
 {
+    // Another copy stands in MainWindow.25.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// These rows may be placeholders with a null Product, so callers check Product before using
     /// it.
@@ -23,13 +25,19 @@ public sealed partial class MainWindow
         public Product Product { get; set; } = null!;
         public string DisplayText { get; set; } = string.Empty;
     }
+#endif
 
+    // Another copy stands in MainWindow.25.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed class SupplierOfferChoice
     {
         public SupplierCatalogItem Offer { get; set; } = null!;
         public string DisplayText { get; set; } = string.Empty;
     }
+#endif
 
+    // Another copy stands in MainWindow.25.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private sealed class InvoiceDraftLineRow
     {
         public InvoiceDraftLine Line { get; set; } = null!;
@@ -44,6 +52,7 @@ public sealed partial class MainWindow
                 $"{line.QuantityBase:0.##} {measurement} · закупка {line.PurchaseUnitCost.Amount:0.00} · POS {line.SalePrice.Amount:0.00} TJS";
         }
     }
+#endif
 
     public async void OpenPurchaseInvoice()
     {
@@ -661,7 +670,7 @@ public sealed partial class MainWindow
             await PersistSupplierPayableWithInitialPaymentAsync(payable, supplier,
                 "Накладная " + invoice.Number);
 
-            AddAudit(AuditAction.PurchaseInvoice, "PurchaseInvoice", invoice.Id, new
+            AddAudit(AuditAction.PurchaseInvoiceCreated, "PurchaseInvoice", invoice.Id, new
             {
                 Supplier = supplier.Name,
                 invoice.Number,

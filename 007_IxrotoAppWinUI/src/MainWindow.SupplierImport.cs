@@ -1,9 +1,9 @@
+using Ixroto.Application.Importing;
 using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Ixroto.Application.Importing;
 using Ixroto.Domain.Inventory;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -1,6 +1,5 @@
 using Ixroto.Application.Importing;
 using Ixroto.Application.Security;
-using Ixroto.Application.Users;
 using Ixroto.Domain;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Finance;

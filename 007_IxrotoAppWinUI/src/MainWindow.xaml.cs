@@ -1,7 +1,3 @@
-using Ixroto.Application.UseCases;
-using Ixroto.Domain.Entities;
-using Ixroto.Domain.Models;
-using Ixroto.Domain.Validation;
 using Ixroto.Infrastructure.Sqlite;
 using Ixroto.Infrastructure.Http;
 using Ixroto.Licensing;
@@ -15,9 +11,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Win32;
 using Windows.Graphics;
-using SD = SharpDX;
-using SD3D11 = SharpDX.Direct3D11;
-using SDDXGI = SharpDX.DXGI;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.NetworkInformation;

@@ -13,7 +13,16 @@ public enum UserRole
     Warehouse,
     Distributor,
     Admin = Administrator,
-    Pharmacist = Cashier
+    Pharmacist = Cashier,
+    ErpOnly = Distributor + 1,
+    Courier,
+    StoreOwner = Owner,
+    StoreAdmin = Administrator,
+    CompanyAdministrator = Administrator,
+    Operations = Manager,
+    IntegrationManager = Manager,
+    WarehouseUser = Warehouse,
+    Deliverer = Courier
 }
 
 public enum Permission
@@ -44,7 +53,16 @@ public enum SaleLineKind
     OwnerWithdrawal,
     Return,
     Owner = OwnerWithdrawal,
-    Service = OwnerWithdrawal
+    Service = OwnerWithdrawal,
+    Sold = Sale,
+    Product = Sale,
+    Item = Sale,
+    Goods = Sale,
+    ChargedToIssuedBox = Sale,
+    ConsumeForward = OwnerWithdrawal,
+    FreeGoods = OwnerWithdrawal,
+    Writeoff = OwnerWithdrawal,
+    WriteOff = OwnerWithdrawal
 }
 
 public enum UnitKind
@@ -54,7 +72,8 @@ public enum UnitKind
     Tablet,
     Bottle,
     Milliliter,
-    Piece
+    Piece,
+    Ml = Milliliter
 }
 
 public enum ProductForm
@@ -74,7 +93,8 @@ public enum StorageCondition
     Refrigerated,
     Frozen,
     Controlled,
-    Other
+    Other,
+    Room = RoomTemperature
 }
 
 /// <summary>
@@ -130,5 +150,12 @@ public enum AuditAction
     UserChanged,
     SyncConflict,
     TransferTaskChanged,
-    UserUpdated = UserChanged
+    UserUpdated = UserChanged,
+    Updated = TransferTaskChanged + 1,
+    Created,
+    SupplierPaymentAdded,
+    SupplierCatalogImported,
+    ReturnCreated,
+    PurchaseReceived,
+    CustomerDebtPaymentAdded
 }

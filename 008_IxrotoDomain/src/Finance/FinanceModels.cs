@@ -3,7 +3,9 @@ namespace Ixroto.Domain.Finance;
 public enum FinanceEntryKind
 {
     Income,
-    Expense
+    Expense,
+    Transfer,
+    Outcome = Expense
 }
 
 /// <summary>
@@ -13,5 +15,7 @@ public enum InvoicePaymentStatus
 {
     Unpaid,
     PartiallyPaid,
-    Paid
+    Paid,
+    Partial = PartiallyPaid,
+    Open = Unpaid
 }

@@ -17,7 +17,12 @@ public enum StockLocation
 {
     Warehouse,
     SalesFloor,
-    Floor = SalesFloor
+    Floor = SalesFloor,
+    Vitrine = SalesFloor,
+    Sales = SalesFloor,
+    Store = Warehouse,
+    MainStore = Warehouse,
+    ReserveStock = Warehouse
 }
 
 /// <summary>
@@ -30,7 +35,9 @@ public enum TransferStatus
     Accepted,
     Rejected,
     Cancelled,
-    Completed = Accepted
+    Completed = Accepted,
+    Received = Accepted,
+    Pending = Requested
 }
 
 public enum SyncConnectionStatus
