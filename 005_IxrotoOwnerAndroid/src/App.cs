@@ -421,13 +421,13 @@ public sealed class SupplyRequestsPoller
     public void EnsureStarted()
     {
         if (started) return;
-        if (Application.Current is null) return;
+        if (Microsoft.Maui.Controls.Application.Current is null) return;
         // This is set only once Application.Current exists, so an earlier call does nothing and
         // can be repeated later.
         started = true;
         // Наблюдаем за активностью окна: когда приложение свёрнуто,
         // опрос пропускается и сетевой запрос не идёт.
-        var window = Application.Current.Windows.Count > 0 ? Application.Current.Windows[0] : null;
+        var window = Microsoft.Maui.Controls.Application.Current.Windows.Count > 0 ? Microsoft.Maui.Controls.Application.Current.Windows[0] : null;
         if (window is not null)
         {
             window.Stopped += (_, _) => foreground = false;
@@ -435,7 +435,7 @@ public sealed class SupplyRequestsPoller
         }
         // IDispatcherTimer стреляет в основном потоке — делать HTTP
         // из него безопасно и не трогает UI.
-        timer = Application.Current.Dispatcher.CreateTimer();
+        timer = Microsoft.Maui.Controls.Application.Current.Dispatcher.CreateTimer();
         timer.Interval = Interval;
         timer.Tick += (_, _) => _ = PollOnceAsync();
         timer.Start();

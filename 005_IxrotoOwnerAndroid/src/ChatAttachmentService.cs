@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using Android.Graphics;
+using Ixroto.Application.Chat;
 using Microsoft.Maui.Storage;
 
 namespace Ixroto.Owner.Android;

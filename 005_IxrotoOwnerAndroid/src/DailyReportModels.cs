@@ -22,7 +22,7 @@ public sealed record FinanceEntryCreateRequest(
     string Category,
     decimal Amount,
     string? Note,
-    DateTimeOffset? OccurredAtUtc);
+    DateTimeOffset? OccurredAtUtc = null);
 
 /// <summary>
 /// Record equality compares Lines by reference, so two sales with matching lines are equal only

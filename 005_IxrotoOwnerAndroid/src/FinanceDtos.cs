@@ -25,8 +25,8 @@ public sealed record DebtCreateRequest(
     string DebtorName,
     string? DebtorPhone,
     decimal Amount,
-    Guid? SaleId,
-    string? Note
+    Guid? SaleId = null,
+    string? Note = null
 );
 
 public sealed record PayableDto(
@@ -44,5 +44,5 @@ public sealed record PayableDto(
 
 public sealed record FinancePaymentRequest(
     decimal Amount,
-    string? Note
+    string? Note = null
 );

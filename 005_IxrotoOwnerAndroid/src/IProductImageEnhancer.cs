@@ -17,11 +17,11 @@ namespace Ixroto.Owner.Android
         /// <summary>
         /// Removes the background of a JPEG image.
         /// </summary>
-        System.Threading.Tasks.Task<byte[]> RemoveBackgroundAsync(byte[] jpeg, CancellationToken cancellationToken);
+        System.Threading.Tasks.Task<byte[]> RemoveBackgroundAsync(byte[] jpeg, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Automatically enhances a JPEG image.
         /// </summary>
-        System.Threading.Tasks.Task<byte[]> AutoEnhanceAsync(byte[] jpeg, CancellationToken cancellationToken);
+        System.Threading.Tasks.Task<byte[]> AutoEnhanceAsync(byte[] jpeg, CancellationToken cancellationToken = default);
     }
 }

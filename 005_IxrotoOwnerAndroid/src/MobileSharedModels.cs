@@ -40,6 +40,8 @@ namespace Ixroto.Owner.Android
         Downloading,
         ReadyToInstall,
         UpToDate,
-        Failed
+        Failed,
+        Verifying,
+        Ready = ReadyToInstall
     }
 }

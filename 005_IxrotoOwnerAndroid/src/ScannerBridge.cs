@@ -884,7 +884,7 @@ public sealed class ScannerBridge
     /// open/refused/timeout -> /ping -> discovery -> subnet scan) and surfaces the first concrete blocker
     /// instead of the generic "PC не отвечает". Mutates no saved state until a candidate actually pongs.
     /// </summary>
-    public async Task<SelfTestResult> RunPairingSelfTestAsync(PairingInfo info, Action<IReadOnlyList<SelfTestStep>>? onProgress, CancellationToken ct)
+    public async Task<SelfTestResult> RunPairingSelfTestAsync(PairingInfo info, Action<IReadOnlyList<SelfTestStep>>? onProgress, CancellationToken ct = default)
     {
         var steps = new List<SelfTestStep>();
         void Push(SelfTestStep step)

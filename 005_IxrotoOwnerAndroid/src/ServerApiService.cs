@@ -39,3 +39,5 @@ public sealed record TariffSubscriptionDto(
     DateTimeOffset CurrentPeriodEndsAtUtc,
     int PharmacySlots = 1,
     int ComplimentarySlots = 0);
+
+public sealed record PricePushItemReq(Guid ProductId, decimal SalePrice);

@@ -1,4 +1,3 @@
-using Ixroto.Owner.Shared;
 using Microsoft.Data.Sqlite;
 using System.Data.Common;
 using System.Text.Json;

@@ -43,8 +43,8 @@ namespace Ixroto.Owner.Android
         /// <summary>What the drawer badge shows — depends on the profile role.</summary>
         public int CountForRole => session.Role switch
         {
-            Ixroto.Domain.UserRole.Warehouseman => ToPick,
-            Ixroto.Domain.UserRole.Dispatcher => ToMove + InTransit,
+            Ixroto.Domain.UserRole.Warehouse => ToPick,
+            Ixroto.Domain.UserRole.Manager => ToMove + InTransit,
             _ => PendingApproval,
         };
 
@@ -53,7 +53,7 @@ namespace Ixroto.Owner.Android
         public void EnsureStarted()
         {
             if (timer is not null) return;
-            var app = Application.Current;
+            var app = Microsoft.Maui.Controls.Application.Current;
             // Without a dispatcher the method returns without creating the timer, so a later call
             // can still start it.
             if (app?.Dispatcher is null) return;

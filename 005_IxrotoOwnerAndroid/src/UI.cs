@@ -133,7 +133,7 @@ public static class UI
     public static Label Muted(string text) =>
         new() { Text = text, TextColor = Theme.TextSecondary, FontSize = 13, LineBreakMode = LineBreakMode.WordWrap };
 
-    public static Entry Entry(string placeholder, string text, bool isPassword = false) =>
+    public static Entry Entry(string placeholder, string text = "", bool isPassword = false) =>
         new() { Placeholder = placeholder, Text = text, IsPassword = isPassword, BackgroundColor = Colors.White, TextColor = Theme.TextPrimary, PlaceholderColor = Theme.TextPlaceholder, HeightRequest = 48 };
 
     /// Input, обёрнутый в pill-поле с иконкой слева и опциональным trailing-контентом справа

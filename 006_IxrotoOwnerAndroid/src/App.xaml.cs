@@ -4,7 +4,7 @@ using Ixroto.Owner.Android.Pages.Pos;
 
 namespace Ixroto.Owner.Android;
 
-public partial class App : Application
+public partial class App : Microsoft.Maui.Controls.Application
 {
     public App()
     {
@@ -54,7 +54,7 @@ public partial class App : Application
 
         // Drain anything recorded offline as soon as we're online with a token
         if (!string.IsNullOrWhiteSpace(session.AccessToken))
-            AppServices.Get<OfflineQueue>().FlushQueuesAsync(switchToOnline: true);
+            AppServices.Get<OfflineQueue>().FlushQueuesAsync(silent: true);
 
         if (string.IsNullOrWhiteSpace(session.AccessToken))
         {

@@ -6,7 +6,7 @@ namespace Ixroto.Owner.Android;
 /// <summary>
 /// This is the Android entry point; it hands app setup to MauiProgram.
 /// </summary>
-[Application]
+[global::Android.App.Application]
 public class MainApplication : MauiApplication
 {
     public MainApplication(IntPtr handle, JniHandleOwnership ownership)

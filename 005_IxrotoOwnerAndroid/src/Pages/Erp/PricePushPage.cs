@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Ixroto.Domain.Erp;
-using Ixroto.Domain.Mobile;
 using Ixroto.Owner.Android.Pages.Inventory;
 
 namespace Ixroto.Owner.Android.Pages.Erp;

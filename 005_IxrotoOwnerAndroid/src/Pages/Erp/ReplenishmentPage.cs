@@ -66,8 +66,8 @@ public sealed class ReplenishmentPage : OwnerSectionPage
             planHost.Children.Add(new EmptyStateView(
                 "\uE558",
                 "Склад не найден. Добавьте склад в разделе «Аптеки и склады».",
-                iconTint: Theme.AccentIndigo,
-                iconBackground: Theme.AccentIndigoSoft));
+                accentStrong: Theme.AccentIndigo,
+                accentSoft: Theme.AccentIndigoSoft));
             return;
         }
 
@@ -211,8 +211,8 @@ public sealed class ReplenishmentPage : OwnerSectionPage
                 "\uE627",
                 "Не удалось загрузить пополнение. Проверьте подключение.",
                 "Повторить", () => LoadAsync(false),
-                iconTint: Theme.AccentRose,
-                iconBackground: Theme.AccentRoseSoft));
+                accentStrong: Theme.AccentRose,
+                accentSoft: Theme.AccentRoseSoft));
         }
     }
 
@@ -236,8 +236,8 @@ public sealed class ReplenishmentPage : OwnerSectionPage
             host.Children.Add(new EmptyStateView(
                 "\uE86C",
                 "Все аптеки обеспечены — пополнение пока не требуется.",
-                iconTint: Theme.AccentEmerald,
-                iconBackground: Theme.AccentEmeraldSoft));
+                accentStrong: Theme.AccentEmerald,
+                accentSoft: Theme.AccentEmeraldSoft));
             return;
         }
 

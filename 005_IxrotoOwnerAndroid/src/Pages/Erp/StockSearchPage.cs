@@ -72,9 +72,9 @@ public sealed class StockSearchPage : ContentPage
             }
         };
 
-        Grid.SetRow(searchBar, 0);
-        Grid.SetRow(content.Children[1], 1);
-        Grid.SetRow(content.Children[2], 2);
+        content.SetRow(searchBar, 0);
+        content.SetRow(content.Children[1], 1);
+        content.SetRow(content.Children[2], 2);
 
         Content = content;
     }
@@ -128,7 +128,7 @@ public sealed class StockSearchPage : ContentPage
             // results or status with an error.
             if (cts.IsCancellationRequested) return;
             listHost.Children.Clear();
-            listHost.Children.Add(new EmptyStateView("\uE627", "Не удалось выполнить поиск. Проверьте подключение.", accent: Theme.AccentRose, iconBackground: Theme.AccentRoseSoft));
+            listHost.Children.Add(new EmptyStateView("\uE627", "Не удалось выполнить поиск. Проверьте подключение.", accentStrong: Theme.AccentRose, accentSoft: Theme.AccentRoseSoft));
             statusLabel.Text = "Ошибка поиска: " + Formats.Friendly(ex);
         }
     }

@@ -59,7 +59,7 @@ public sealed class ProductPickerPage : ContentPage
                 ProductDto? product = this.snapshots.FindOne(barcode);
                 if (product != null) this.Pick(product);
                 else this.searchEntry.Text = barcode;
-            }, showDescription: false);
+            });
 
         var topBar = new Grid
         {

@@ -15,9 +15,9 @@ public sealed class StoresPage : OwnerSectionPage
     // Роли, которых можно создать здесь: те же, что и на вебе.
     private static readonly (string Name, UserRole Role)[] EmployeeRoles =
     [
-        ("Кассир", UserRole.StoreCashier),
-        ("Менеджер", UserRole.StoreManager),
-        ("Склад", UserRole.StoreWarehouse),
+        ("Кассир", UserRole.Cashier),
+        ("Менеджер", UserRole.Manager),
+        ("Склад", UserRole.Warehouse),
         ("Доставщик", UserRole.Courier)
     ];
 
@@ -237,7 +237,7 @@ public sealed class StoresPage : OwnerSectionPage
             },
             ColumnSpacing = 8
         };
-        header.Add(new IconChip(kind, accent, soft, size: 36, icon: 18), column: 0);
+        header.Add(new IconChip(kind, accent, soft, size: 36, iconSize: 18), column: 0);
         header.Add(new VerticalStackLayout
         {
             Spacing = 0,
@@ -461,7 +461,7 @@ public sealed class StoresPage : OwnerSectionPage
                 save.IsEnabled = false;
                 save.Text = "Создаём...";
 
-                var kind = isWarehouse ? PharmacyNodeKind.Warehouse : PharmacyNodeKind.Standalone;
+                var kind = isWarehouse ? PharmacyNodeKind.Warehouse : PharmacyNodeKind.Pharmacy;
                 var type = isWarehouse ? "warehouse" : "pharmacy";
 
                 using var response = await api.PostAsJsonRawAsync("/api/erp/pharmacies",

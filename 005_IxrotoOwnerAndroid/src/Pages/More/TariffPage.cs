@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using Ixroto.Domain.Billing;
-using Ixroto.Mobile.Services;
 using Microsoft.Maui.Graphics;
 
 namespace Ixroto.Owner.Android.Pages.More;
@@ -293,7 +292,7 @@ public sealed class TariffPage : ContentPage
     /// <summary>
     /// Any interval other than Yearly is shown as monthly.
     /// </summary>
-    private static string IntervalRu(BillingInterval interval) => interval == BillingInterval.Yearly ? "в год" : "в месяц";
+    private static string IntervalRu(BillingInterval interval) => interval == BillingInterval.Annual ? "в год" : "в месяц";
 
     private static string PlanDisplay(TariffPlanDto plan) =>
         $"{plan.Name} — {plan.Amount:0.##} {plan.Currency} {IntervalRu(plan.Interval)}";
@@ -534,7 +533,7 @@ public sealed class TariffPage : ContentPage
             ? Badge.Success("Подтверждён")
             : request.Status switch
             {
-                ManualPaymentRequestStatus.Confirmed => Badge.Success("Подтверждён"),
+                ManualPaymentRequestStatus.Approved => Badge.Success("Подтверждён"),
                 ManualPaymentRequestStatus.Rejected => Badge.Danger("Отклонён"),
                 _ => Badge.Warning("Ожидает подтверждения")
             };

@@ -97,7 +97,7 @@ public sealed class TransfersPage : OwnerSectionPage
     private void RenderTransfers(List<TransferRow>? transfers)
     {
         // Inventory clerks see the list but get no button to start a transfer.
-        if (session.Role != UserRole.InventoryClerk)
+        if (session.Role != UserRole.Warehouse)
         {
             var newButton = UI.PrimaryButton("+ Новое перемещение");
             newButton.Clicked += async (_, _) =>

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net.Http.Json;
-using Ixroto.Contracts;
 using Microsoft.Maui.Controls;
 using Ixroto.Application.Suppliers;
 

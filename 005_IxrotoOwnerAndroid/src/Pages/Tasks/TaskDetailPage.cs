@@ -1,6 +1,5 @@
 using System.Globalization;
 using Ixroto.Domain;
-using Ixroto.Owner.Receiving;
 
 namespace Ixroto.Owner.Android.Pages.Tasks;
 

@@ -137,7 +137,7 @@ public sealed class GoodsReceiptPage : ContentPage
         // resend of the same receipt carries the same id; any edit to supplier or lines clears it
         // so changed content gets a new id.
         pendingReceiptId??=Guid.NewGuid();
-        var request=new GoodsReceiptRequest(session.StoreId,supplier.Id,invoice,DateOnly.FromDateTime(invoiceDatePicker.Date),lines.Select(x=>x.Line).ToList(),payableSwitch.IsToggled,null,pendingReceiptId);
+        var request=new GoodsReceiptRequest(session.StoreId,supplier.Id,invoice,DateOnly.FromDateTime(invoiceDatePicker.Date ?? DateTime.Today),lines.Select(x=>x.Line).ToList(),payableSwitch.IsToggled,null,pendingReceiptId);
         busy=true;submitButton.IsEnabled=false;
         try
         {

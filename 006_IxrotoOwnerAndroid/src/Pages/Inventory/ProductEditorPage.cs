@@ -61,14 +61,12 @@ public sealed class ProductEditorPage : ContentPage
         rxSwitch = new Switch { IsToggled = product?.PrescriptionRequired == true, OnColor = Theme.AccentRose };
         favoriteSwitch = new Switch { IsToggled = product?.IsFavorite == true, OnColor = Theme.Primary };
 
-        var scanButton = UI.IconButton("\uF206", Colors.White, Theme.Primary, size: 48, glyphSize: 24);
+        var scanButton = UI.IconButton("\uF206", Colors.White, Theme.Primary, size: 48, iconSize: 24);
         scanButton.Clicked += async (_, _) =>
         {
             await Pages.Pos.ScannerPage.ShowAsync(
                 this,
-                barcode => barcodeEntry.Text = barcode,
-                keepOpen: false,
-                onSell: false);
+                barcode => barcodeEntry.Text = barcode);
         };
 
         var barcodeRow = new Grid
@@ -219,7 +217,7 @@ public sealed class ProductEditorPage : ContentPage
         var p = UI.Entry("Цена TJS", price.ToString("0.##", CultureInfo.InvariantCulture));
         p.Keyboard = Keyboard.Numeric;
         var s = new Switch { IsToggled = sellable, OnColor = Theme.Primary, VerticalOptions = LayoutOptions.Center };
-        var delete = UI.IconButton("\uE872", Theme.AccentRose, Theme.AccentRoseSoft, size: 44, glyphSize: 20);
+        var delete = UI.IconButton("\uE872", Theme.AccentRose, Theme.AccentRoseSoft, size: 44, iconSize: 20);
         var topRow = new Grid
         {
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },

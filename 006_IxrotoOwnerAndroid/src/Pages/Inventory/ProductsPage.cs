@@ -40,7 +40,7 @@ public sealed class ProductsPage : ContentPage
 
         var search = UI.SearchBar("Поиск: название, штрихкод или SKU", out searchEntry);
         searchEntry.TextChanged += (_, _) => Refill();
-        refreshButton = UI.IconButton("\uE5D5", size: 48, glyph: 22);
+        refreshButton = UI.IconButton("\uE5D5", size: 48, iconSize: 22);
         refreshButton.Clicked += async (_, _) => await RefreshAsync();
 
         // Search field with the refresh button beside it.

@@ -517,7 +517,7 @@ public sealed class StockItemEditorPage : ContentPage
         draft.Batch = string.IsNullOrWhiteSpace(batchEntry.Text) ? null : batchEntry.Text.Trim();
         // Nothing is written to the draft until every check above has passed. A rejected save
         // leaves the draft exactly as it was.
-        draft.Expiration = DateOnly.FromDateTime(expiryPicker.Date);
+        draft.Expiration = DateOnly.FromDateTime(expiryPicker.Date ?? DateTime.Today);
         // The unit list is replaced as a whole, so a row removed in the editor is dropped from the
         // item.
         draft.Units = units;

@@ -117,7 +117,7 @@ public sealed class StockPage : ContentPage
 
     async Task RefreshThenRefillAsync()
     {
-        if ((await snapshots.RefreshAsync()).Ok) Refill();
+        if ((await snapshots.RefreshAsync()).ok) Refill();
     }
 
     async Task ManualRefreshAsync()

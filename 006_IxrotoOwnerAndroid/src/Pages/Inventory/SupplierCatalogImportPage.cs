@@ -520,8 +520,6 @@ public sealed class SupplierCatalogImportPage : ContentPage
             string.IsNullOrWhiteSpace(row.Category) ? null : row.Category.Trim(),
             row.SalePrice ?? 0m,
             measurement,
-            IsWeighted: null,
-            TrackStock: null,
             Units: null);
         using var response = await api.PostAsJsonRawAsync("/api/mobile/products/upsert", createRequest);
         if (!response.IsSuccessStatusCode)

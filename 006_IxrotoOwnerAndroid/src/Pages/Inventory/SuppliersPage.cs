@@ -34,7 +34,7 @@ public sealed class SuppliersPage : ContentPage
             await Navigation.PushAsync(new SupplierEditorPage(null));
 
         var role = AppServices.Get<SessionState>().Role;
-        showMarketplace = role != Ixroto.Domain.UserRole.Diller && role != Ixroto.Domain.UserRole.Pakhsakash;
+        showMarketplace = role != Ixroto.Domain.UserRole.Distributor;
         if (showMarketplace)
             RenderIxrotoSection(null);
 
@@ -160,7 +160,7 @@ public sealed class SuppliersPage : ContentPage
                     trailing: trailing,
                     showChevron: trailing == null,
                     onTap: () => Navigation.PushAsync(new IxrotoSuppliersPage(supplier)),
-                    leading: new IconChip("\uEA12", Theme.AccentTeal, Theme.AccentTealSoft, size: 44, glyphSize: 22)));
+                    leading: new IconChip("\uEA12", Theme.AccentTeal, Theme.AccentTealSoft, size: 44, iconSize: 22)));
             }
         }
         var all = SoftButton("Все поставщики IXROTO →");

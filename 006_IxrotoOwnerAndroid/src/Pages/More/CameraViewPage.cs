@@ -1,7 +1,6 @@
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
 using Ixroto.Mobile.Shared;
-using Ixroto.Owner.Android.Controls;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -531,7 +530,7 @@ public sealed class CameraViewPage : ContentPage
             }
             // The date and time are combined as local phone time. The sheet tells the user that
             // BuildPlaybackUri handles any UTC conversion (Dahua expects camera time).
-            var localStart = DateTime.SpecifyKind(datePicker.Date.Date + timePicker.Time, DateTimeKind.Local);
+            var localStart = DateTime.SpecifyKind((datePicker.Date ?? DateTime.Today).Date + (timePicker.Time ?? TimeSpan.Zero), DateTimeKind.Local);
             if (localStart > DateTime.Now)
             {
                 errorLabel.Text = "Нельзя выбрать время в будущем.";

@@ -95,7 +95,7 @@ public sealed class CamerasGridPage : ContentPage
             gridHost.Add(new EmptyStateView(
                 "\uE04C",
                 "Камеры не добавлены. Добавьте камеры на странице «Камеры аптеки».",
-                accent: Theme.AccentSky,
+                accentStrong: Theme.AccentSky,
                 accentSoft: Theme.AccentSkySoft), 0, 0);
             return;
         }

@@ -160,8 +160,8 @@ public sealed class CamerasPage : ContentPage
             listHost.Children.Add(new EmptyStateView(
                 "\uE04C",
                 "Камеры не добавлены. Найдите камеры в сети аптеки или добавьте вручную.",
-                tintColor: Theme.AccentSky,
-                tintSoftColor: Theme.AccentSkySoft));
+                accentStrong: Theme.AccentSky,
+                accentSoft: Theme.AccentSkySoft));
             return;
         }
 
@@ -171,7 +171,7 @@ public sealed class CamerasPage : ContentPage
                 "\uE3C9",
                 Theme.AccentSky,
                 Theme.AccentSkySoft,
-                width: 40);
+                size: 40);
             editButton.Clicked += async (_, _) =>
             {
                 try
@@ -189,7 +189,7 @@ public sealed class CamerasPage : ContentPage
                 "\uE872",
                 Theme.AccentRose,
                 Theme.AccentRoseSoft,
-                width: 40);
+                size: 40);
             deleteButton.Clicked += async (_, _) => await DeleteCameraAsync(camera);
 
             var actions = new HorizontalStackLayout
@@ -279,8 +279,8 @@ public sealed class CamerasPage : ContentPage
             remoteListHost.Children.Add(new EmptyStateView(
                 "\uE04C",
                 "Не удалось получить камеры с ПК. Проверьте интернет-соединение.",
-                tintColor: Theme.AccentIndigo,
-                tintSoftColor: Theme.AccentIndigoSoft));
+                accentStrong: Theme.AccentIndigo,
+                accentSoft: Theme.AccentIndigoSoft));
             return;
         }
 
@@ -289,8 +289,8 @@ public sealed class CamerasPage : ContentPage
             remoteListHost.Children.Add(new EmptyStateView(
                 "\uE04C",
                 "Компьютер аптеки пока не поделился ни одной камерой.",
-                tintColor: Theme.AccentIndigo,
-                tintSoftColor: Theme.AccentIndigoSoft));
+                accentStrong: Theme.AccentIndigo,
+                accentSoft: Theme.AccentIndigoSoft));
             return;
         }
 

@@ -126,12 +126,12 @@ public sealed class MorePage : ContentPage
             // Sales are synced first. An error only updates the status line and does not stop the
             // receipt and scan steps that follow.
             var result = await queue.SyncPendingSalesAsync(false);
-            if (result.error is not null) SetStatus(result.error);
+            if (result.Status is not null) SetStatus(result.Status);
             // The receipt sync is skipped entirely when no receipts are queued.
             if (queue.PendingReceipts.Count > 0)
             {
                 var receiptResult = await queue.SyncPendingReceiptsAsync(false);
-                if (receiptResult.error is not null) SetStatus(receiptResult.error);
+                if (receiptResult.Status is not null) SetStatus(receiptResult.Status);
             }
             await scanner.FlushPendingScansAsync();
             // The counts are re-read after all three steps so the line reflects whatever is still
@@ -283,7 +283,7 @@ public sealed class MorePage : ContentPage
             "\uE5CD",
             Color.FromArgb("#B45309"),
             Colors.Transparent,
-            sizeRequest: 36,
+            size: 36,
             iconSize: 18);
         closeButton.Clicked += (_, _) =>
         {
@@ -348,6 +348,6 @@ public sealed class MorePage : ContentPage
     private async Task LogoutAsync()
     {
         await session.ClearTokenAsync();
-        App.SetRoot(RootKind.Auth);
+        App.SetRoot(RootKind.Login);
     }
 }

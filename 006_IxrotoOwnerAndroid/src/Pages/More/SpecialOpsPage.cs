@@ -14,7 +14,7 @@ public sealed class SpecialOpsPage : OwnerSectionPage
         var days = PeriodDays();
         // The cache key carries both store and day count, so switching period never shows another
         // period's cached rows.
-        await LoadEndpointWithSkeletonAsync(
+        await LoadEndpointWithSkeletonAsync<List<SpecialOperationRow>>(
             $"/api/analytics/special-operations?storeId={session.StoreId}&days={days}",
             $"special_ops_{session.StoreId}_{days}",
             Render, useCacheFirst, 6);
@@ -34,7 +34,7 @@ public sealed class SpecialOpsPage : OwnerSectionPage
         if (operations.Count == 0)
         {
             body.Children.Add(new EmptyStateView("\uE86C", "Спецопераций за период нет.",
-                accent: Theme.AccentEmerald, iconSoft: Theme.AccentEmeraldSoft));
+                accentStrong: Theme.AccentEmerald, accentSoft: Theme.AccentEmeraldSoft));
             return;
         }
         // Grouping is by local calendar date, after a descending sort, so the newest day comes

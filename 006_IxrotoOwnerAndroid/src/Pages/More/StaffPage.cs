@@ -19,7 +19,7 @@ public sealed class StaffPage : OwnerSectionPage
         switch (mode)
         {
             case "users":
-                await LoadEndpointWithSkeletonAsync(
+                await LoadEndpointWithSkeletonAsync<List<MobileUserDto>>(
                     $"/api/mobile/users?storeId={session.StoreId}",
                     $"mobile_users_{session.StoreId}", RenderUsers, useCacheFirst, 4);
                 break;
@@ -27,14 +27,14 @@ public sealed class StaffPage : OwnerSectionPage
                 // Period buttons are added before loading so they show during the skeleton;
                 // RenderAnalytics adds them again after clearing.
                 body.Children.Add(PeriodButtons());
-                await LoadEndpointWithSkeletonAsync(
+                await LoadEndpointWithSkeletonAsync<List<CashierAnalyticsRow>>(
                     $"/api/analytics/cashiers?storeId={session.StoreId}&days={PeriodDays()}",
                     $"cashier_analytics_{session.StoreId}_{PeriodDays()}", RenderAnalytics, useCacheFirst, 4);
                 break;
             default:
                 // The shifts endpoint takes the raw period string, unlike the other two, which
                 // take a day count.
-                await LoadEndpointAsync("/api/mobile/owner/staff?period=" + OwnerState.Period,
+                await LoadEndpointAsync<MobileStaffResponse>("/api/mobile/owner/staff?period=" + OwnerState.Period,
                     "owner_staff_" + OwnerState.Period, RenderStaff, useCacheFirst);
                 break;
         }

@@ -14,7 +14,7 @@ public sealed class UserEditorPage : ContentPage
     private static readonly (string Label, UserRole Role)[] Roles =
     [
         ("Кассир", UserRole.Cashier),
-        ("Менеджер", UserRole.StoreManager),
+        ("Менеджер", UserRole.Manager),
         ("Склад", UserRole.Warehouse),
         ("Доставщик", UserRole.Courier),
         ("Администратор", UserRole.Admin)
@@ -81,7 +81,7 @@ public sealed class UserEditorPage : ContentPage
     {
         var loginEntry = UI.Entry("Логин");
         var nameEntry = UI.Entry("Отображаемое имя (необязательно)");
-        var passwordEntry = UI.Entry("Пароль (минимум 4 символа)", secure: true);
+        var passwordEntry = UI.Entry("Пароль (минимум 4 символа)", isPassword: true);
         var rolePicker = new Picker
         {
             Title = "Роль",

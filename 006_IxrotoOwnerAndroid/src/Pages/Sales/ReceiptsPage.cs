@@ -444,7 +444,7 @@ public sealed class ReceiptsPage : ContentPage
             var completion = new TaskCompletionSource<bool>();
             var sheetStatus = UI.Muted(string.Empty);
             // Returns are offered only to these roles; other roles see the receipt read-only.
-            var canReturn = session.Role is UserRole.Owner or UserRole.Admin or UserRole.Sales;
+            var canReturn = session.Role is UserRole.Owner or UserRole.Admin or UserRole.Manager;
 
             var content = new VerticalStackLayout { Spacing = 10 };
             foreach (var line in sale.Lines)
