@@ -1,5 +1,8 @@
 using Ixroto.Domain;
 using Ixroto.Domain.Inventory;
+using System.Reflection;
+using Ixroto.Domain.Finance;
+using Ixroto.Domain.Network;
 using Ixroto.Domain.Security;
 
 namespace Ixroto.Tests.Libraries;
@@ -103,5 +106,19 @@ public class DomainTests
         Assert.Matches("^[0-9A-F]{64}$", first);
         Assert.Equal(second, StableHash.Sha256(new { Action = "Sale" }, first));
         Assert.NotEqual(second, StableHash.Sha256(new { Action = "Sale" }, StableHash.Sha256(new { Action = "Logout" })));
+    }
+
+    [Fact]
+    public void Values_stored_by_name_keep_their_first_declared_name_beside_aliases()
+    {
+        // The stores write these enums as text; an alias added for another version's callers must
+        // not change the name a value is written under.
+        foreach (var type in new[] { typeof(UserRole), typeof(SaleLineKind), typeof(AuditAction), typeof(StockLocation), typeof(TransferStatus), typeof(FinanceEntryKind), typeof(InvoicePaymentStatus), typeof(UnitKind) })
+        {
+            foreach (var names in type.GetFields(BindingFlags.Public | BindingFlags.Static).GroupBy(f => f.GetValue(null)))
+            {
+                Assert.Equal(names.First().Name, names.Key!.ToString());
+            }
+        }
     }
 }
