@@ -20,6 +20,17 @@ public sealed record SaleLine(
     SaleLineKind Kind)
 {
     /// <summary>
+    /// On a return line, the sale line it takes goods back from (sale_lines.source_sale_line_id).
+    /// </summary>
+    public Guid? SourceSaleLineId { get; init; }
+
+    /// <summary>
+    /// On a sale line, how much of Quantity has been returned so far (sale_lines.refunded_quantity);
+    /// the store raises it when it records a return against the line.
+    /// </summary>
+    public decimal RefundedQuantity { get; init; }
+
+    /// <summary>
     /// What the line adds to the receipt: a sale adds price × quantity, a return takes it off, and an
     /// owner withdrawal adds nothing (the goods leave without payment).
     /// </summary>
@@ -44,6 +55,11 @@ public sealed record SaleTransaction(
     Discount? Discount,
     Money Paid)
 {
+    /// <summary>
+    /// The line totals before the discount (the sales table's subtotal).
+    /// </summary>
+    public Money Subtotal => Lines.Aggregate(Money.Zero(Paid.Currency), (sum, line) => sum.Add(line.LineTotal));
+
     /// <summary>
     /// The line totals less the discount. Lines in different currencies throw
     /// IxrotoDomainException (Money.Add).
