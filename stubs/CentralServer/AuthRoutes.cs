@@ -1,7 +1,8 @@
 // Stand-in for the Ixroto central server, which is not in this repo: sign-in, bearer tokens and
-// error answers. Every /api route needs "Authorization: Bearer <token>" except the three logins,
-// GET /api/erp/plan-limits, and the launcher's plans, register, login and latest release, which
-// their clients call anonymously, and /api/admin routes, which need the admin key instead.
+// error answers. Every /api route needs "Authorization: Bearer <token>" except the logins (till,
+// head office, supplier portal, phone), GET /api/erp/plan-limits, the health check, the ERP phone
+// app download, and the launcher's plans, register, login and latest release, which their clients
+// call anonymously, and /api/admin routes, which need the admin key instead.
 using System.Security.Cryptography;
 
 namespace Ixroto.Stubs.CentralServer;
@@ -27,7 +28,7 @@ public static class AuthRoutes
     [
         "POST /api/auth/login", "POST /api/erp/auth/login", "GET /api/erp/plan-limits",
         "GET /api/launcher/plans", "POST /api/launcher/register", "POST /api/launcher/login", "GET /api/launcher/releases/latest",
-        "POST /api/supplier/auth/login",
+        "POST /api/supplier/auth/login", "POST /api/mobile/auth/login", "GET /api/health", "GET /api/downloads/client/IXROTO-ERP-Android.apk",
     ];
 
     /// <summary>
@@ -75,7 +76,7 @@ public static class AuthRoutes
         // account (cashier, manager of one pharmacy...) signs in only at its own store.
         app.MapPost("/api/auth/login", (LoginRequest request, ServerState state) => state.Run(() =>
         {
-            var account = CheckPassword(state.FindAccount(request.UserName ?? ""), request.Password);
+            var account = CheckPassword(state.FindAccount(request.UserName ?? "", request.StoreId), request.Password);
             var business = state.Businesses[account.BusinessId];
             if (!business.Pharmacies.TryGetValue(request.StoreId, out var store))
                 throw new ApiError(403, $"Store {request.StoreId} is not a pharmacy of this account's business.");
@@ -89,8 +90,7 @@ public static class AuthRoutes
         // 002 also refuses it (ERP is for owner, administrator, manager, warehouse).
         app.MapPost("/api/erp/auth/login", (ErpLoginRequest request, ServerState state) => state.Run(() =>
         {
-            var found = state.FindAccount(request.Login ?? "");
-            var account = CheckPassword(found?.BusinessId == request.BusinessId ? found : null, request.Password);
+            var account = CheckPassword(state.FindAccounts(request.Login ?? "").FirstOrDefault(a => a.BusinessId == request.BusinessId), request.Password);
             if (account.Role == UserRole.Cashier) throw new ApiError(403, "ERP is not available to a cashier.");
             return Results.Ok(new LoginResult(IssueToken(state, account, Guid.Empty), account.ToDto()));
         }));

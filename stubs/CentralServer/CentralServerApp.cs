@@ -61,6 +61,7 @@ public static class CentralServerApp
         app.MapTransferRoutes();
         app.MapStockRoutes();
         app.MapMobileRoutes();
+        app.MapMobileOwnerRoutes();
         app.MapChatRoutes();
         app.MapSupplierRoutes();
         app.MapLauncherRoutes();

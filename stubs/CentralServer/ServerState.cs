@@ -58,7 +58,9 @@ public sealed partial class ServerState
     {
         if (string.IsNullOrWhiteSpace(userName) || string.IsNullOrEmpty(password))
             throw new ApiError(400, "Login and password are required.");
-        if (FindAccount(userName) is not null) throw new ApiError(409, $"Login '{userName}' is taken.");
+        // A store user's login is unique within its store; a business-level login is unique everywhere.
+        if (FindAccounts(userName).Any(a => a.StoreId == Guid.Empty || storeId == Guid.Empty || a.StoreId == storeId))
+            throw new ApiError(409, $"Login '{userName}' is taken.");
         var account = new Account
         {
             Id = Guid.NewGuid(), BusinessId = businessId, StoreId = storeId, UserName = userName.Trim(),

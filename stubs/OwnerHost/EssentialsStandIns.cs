@@ -1,7 +1,7 @@
 // Stands in for the device services of MAUI Essentials that the app uses (on a phone: Android
 // SharedPreferences, the Keystore-backed secure storage, the app's folders, the network state, the
-// device and app descriptions, the clipboard). Preferences and secure storage are kept as JSON
-// files in the data folder.
+// device and app descriptions, the clipboard, the browser). Preferences and secure storage are
+// kept as JSON files in the data folder.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -17,9 +17,8 @@ public static class EssentialsStandIns
 {
     /// <summary>
     /// Puts the stand-ins behind Preferences.Default, SecureStorage.Default, FileSystem.Current,
-    /// Connectivity.Current, DeviceInfo.Current, AppInfo.Current, Clipboard.Default and MainThread,
-    /// through the setters MAUI keeps
-    /// internal for the platform.
+    /// Connectivity.Current, DeviceInfo.Current, AppInfo.Current, Clipboard.Default, Launcher.Default
+    /// and MainThread, through the setters MAUI keeps internal for the platform.
     /// </summary>
     public static void Install(string dataFolder, MainLoop loop)
     {
@@ -31,9 +30,13 @@ public static class EssentialsStandIns
         SetInternal(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
         SetInternal(typeof(AppInfo), "SetCurrent", new HostAppInfo());
         SetInternal(typeof(Clipboard), "SetDefault", new MemoryClipboard());
+        SetInternal(typeof(Launcher), "SetDefault", new NotingLauncher());
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [new Func<bool>(() => loop.IsMainThread), new Action<Action>(action => loop.Dispatch(action))]);
     }
+
+    /// <summary>The last address the app handed to the browser (Launcher.Default), if any.</summary>
+    public static Uri? LastOpened { get; private set; }
 
     private static void SetInternal(Type owner, string method, object implementation) =>
         owner.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!
@@ -182,6 +185,22 @@ public static class EssentialsStandIns
         public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
 
         public void ShowSettingsUI() { }
+    }
+
+    /// <summary>No browser here: an address the app opens is only noted (<see cref="LastOpened"/>).</summary>
+    private sealed class NotingLauncher : ILauncher
+    {
+        public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+
+        public Task<bool> OpenAsync(Uri uri)
+        {
+            LastOpened = uri;
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> OpenAsync(OpenFileRequest request) => Task.FromResult(false);
+
+        public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
     }
 
     private sealed class MemoryClipboard : IClipboard
