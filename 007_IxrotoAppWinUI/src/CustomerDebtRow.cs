@@ -31,4 +31,12 @@ public sealed class CustomerDebtRow
     /// This is built from the other text properties, so format changes there carry into it.
     /// </summary>
     public string DisplayText => $"{DebtorText} · остаток {RemainingText} · оплачено {PaidText} · {CreatedText}";
+
+    /// <summary>
+    /// Whether the debtor's name or phone contains the query (the search the debt picker filters by).
+    /// </summary>
+    public bool Matches(string? query) =>
+        MainWindow.SearchMatches(DebtorText, query) || MainWindow.SearchMatches(Debt.DebtorPhone, query);
+
+    public override string ToString() => DisplayText;
 }

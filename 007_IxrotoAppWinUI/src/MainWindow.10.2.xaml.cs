@@ -35,6 +35,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another copy stands in MainWindow.14.2.xaml.cs (AddFinance_Click), the one built.
+#if IXROTO_OTHER_VERSION
     private async void AddFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new ContentDialog { XamlRoot = Content.XamlRoot, Title = "Финансы", PrimaryButtonText = "Сохранить", CloseButtonText = "Отмена", DefaultButton = ContentDialogButton.Primary };
@@ -54,7 +56,10 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) { ShowAction("Финансы недоступны: " + ex.Message); }
     }
+#endif
 
+    // Another copy stands in MainWindow.19.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
         // The entry id travels in the button's Tag. Without a string Tag nothing happens,
@@ -64,6 +69,7 @@ public sealed partial class MainWindow : Window
         try { await operationalStore.DeleteFinanceEntryAsync(storeId, "cash-owner", id); await LoadFinanceAsync(); ShowAction("Финансовая запись удалена."); }
         catch (Exception ex) { ShowAction("Финансы недоступны: " + ex.Message); }
     }
+#endif
 
     private async void AcceptCustomerDebtPayment_Click(object sender, RoutedEventArgs e)
     {
@@ -88,9 +94,11 @@ public sealed partial class MainWindow : Window
             ShowAction("Эта накладная уже оплачена.");
             return;
         }
-        await PaySupplierPayableAsync(row.Payable, row.SupplierText, row.InvoiceText);
+        await SettleSupplierPayableAsync(row.Payable, row.SupplierText, row.InvoiceText);
     }
 
+    // Another copy stands in MainWindow.19.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task AcceptCustomerDebtPaymentAsync(CustomerDebtAccount? selectedDebt)
     {
         // A null selection, which is the POS entry point, opens the picker. A null from the picker
@@ -148,6 +156,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) { ShowAction("Оплата долга недоступна: " + ex.Message); }
     }
+#endif
 
     private async Task<CustomerDebtAccount?> PickCustomerDebtAsync()
     {
@@ -181,6 +190,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another copy stands in MainWindow.30.xaml.cs (SettleSupplierPayableAsync), the one built.
+#if IXROTO_OTHER_VERSION
     private async Task PaySupplierPayableAsync(SupplierPayable payable, string supplierText, string invoiceText)
     {
         if (RequireCashier() is not { } author) return;
@@ -197,6 +208,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) { ShowAction("Оплата долга поставщику недоступна: " + ex.Message); }
     }
+#endif
 
     private async Task LoadTransfersAsync()
     {
@@ -217,6 +229,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another copy stands in MainWindow.15.2.xaml.cs (AddS_Click), the one built.
+#if IXROTO_OTHER_VERSION
     private async void AddTransfer_Click(object sender, RoutedEventArgs e)
     {
         if (RequireCatalogManager() is not { } author) return;
@@ -260,6 +274,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) { ShowAction("Перемещение недоступно: " + ex.Message); }
     }
+#endif
 
     private void TogglePasswordReveal_Click(object sender, RoutedEventArgs e)
     {
@@ -289,6 +304,8 @@ public sealed partial class MainWindow : Window
         ? LoginPasswordReveal.Text
         : LoginPasswordBox.Password;
 
+    // Another copy stands in MainWindow.Core.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async void ForgotPassword_Click(object sender, RoutedEventArgs e)
     {
         try
@@ -348,6 +365,7 @@ public sealed partial class MainWindow : Window
             ShowAction("Ошибка сброса пароля: " + ex.Message);
         }
     }
+#endif
 
     /// <summary>
     /// Search folds the listed Cyrillic letters to a base letter after lowercasing. For example,
@@ -397,6 +415,8 @@ public sealed partial class MainWindow : Window
         ? 0m
         : decimal.TryParse(value.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount : 0m;
 
+    // Another copy stands in MainWindow.13.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// If the domain total throws, the total is rebuilt from the lines so that history can still be
     /// displayed.
@@ -422,4 +442,5 @@ public sealed partial class MainWindow : Window
             return (Math.Round(amount, 2), sale.Paid.Currency);
         }
     }
+#endif
 }

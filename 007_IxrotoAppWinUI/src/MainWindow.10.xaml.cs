@@ -106,6 +106,8 @@ public sealed partial class MainWindow : Window
         RefreshSupplierPayableRows();
         RefreshReportsAndAnalytics();
         RefreshDashboardRows();
+        RefreshSalesHistoryRows();
+        RefreshTransferRows();
         AuditRows.Clear();
         foreach (var audit in auditEvents.OrderByDescending(x => x.OccurredAtUtc).Take(50))
             AuditRows.Add($"{audit.OccurredAtUtc:HH:mm:ss} {audit.Action} {audit.EntityType} {audit.Hash[..10]}");
@@ -131,7 +133,7 @@ public sealed partial class MainWindow : Window
                      .Where(x => x is not null)
                      .Select(x => x!)
                      .OrderBy(x => x.DaysLeft)
-                     .ThenBy(x => x.Name)
+                     .ThenBy(x => x.ProductName)
                      .Take(6)
                      .ToList())
         {
@@ -187,6 +189,8 @@ public sealed partial class MainWindow : Window
 
     private static string LocationName(StockLocation location) => location == StockLocation.SalesFloor ? "Витрина" : "Склад";
 
+    // Another copy stands in MainWindow.Features.cs (MoveToFloor), the one built.
+#if IXROTO_OTHER_VERSION
     private async void MoveToFloor_Click(object sender, RoutedEventArgs e)
     {
         try
@@ -209,6 +213,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) { ShowError(ex.Message); }
     }
+#endif
 
     private void RefreshDashboardRows()
     {

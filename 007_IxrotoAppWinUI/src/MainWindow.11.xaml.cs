@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
         await EditMeasurementsForProductAsync(product);
     }
 
-    // Another copy stands in MainWindow.28.xaml.cs, the one built.
+    // Another copy stands in MainWindow.20.2.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task EditMeasurementsForProductAsync(Product product)
     {
@@ -166,6 +166,8 @@ public sealed partial class MainWindow : Window
         RefreshSupplierItemRows();
     }
 
+    // Another copy stands in MainWindow.15.2.xaml.cs (AddSup_Click), the one built.
+#if IXROTO_OTHER_VERSION
     private async void AddSupplier_Click(object sender, RoutedEventArgs e)
     {
         var nameBox = new TextBox { Text = string.Empty, Header = "Поставщик" };
@@ -200,7 +202,10 @@ public sealed partial class MainWindow : Window
         ShowAction($"Поставщик добавлен: {supplier.Name}.");
         e.Handled = true;
     }
+#endif
 
+    // Another copy stands in MainWindow.15.2.xaml.cs (AddOrEditSupplierCatalogItem_Click), the one built.
+#if IXROTO_OTHER_VERSION
     private async void AddSupplierItem_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDirectInventoryEdit()) return;
@@ -284,6 +289,7 @@ public sealed partial class MainWindow : Window
         PlaySuccessAnimation("Товар добавлен");
         ShowAction($"Товар добавлен в каталог {supplier.Name}: {product.NameRu}. Назначьте каждой его единице тип: упаковка, штука, кг или другое.");
     }
+#endif
 
     private async void RemoveSupplierItem_Click(object sender, RoutedEventArgs e)
     {
@@ -348,9 +354,11 @@ public sealed partial class MainWindow : Window
             ShowAction("Выберите поставщика для просмотра информации.");
             return;
         }
-        await ShowSupplierInfoAsync(supplier);
+        await ShowSupplierDetailsAsync(supplier);
     }
 
+    // Another copy stands in MainWindow.34.2.xaml.cs (ShowSupplierDetailsAsync), the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowSupplierInfoAsync(Supplier supplier)
     {
         var payments = await localStore.ListSupplierPaymentsAsync(storeId, CancellationToken.None);
@@ -362,6 +370,7 @@ public sealed partial class MainWindow : Window
         var dialog = new ContentDialog { XamlRoot = Content.XamlRoot, Title = "Информация о поставщике", CloseButtonText = "Закрыть", Content = content };
         await dialog.ShowAsync();
     }
+#endif
 
     private IReadOnlyList<string> SupplierHistoryFor(Supplier supplier, IReadOnlyList<Ixroto.Domain.Finance.SupplierPayment> payments)
     {
@@ -387,6 +396,8 @@ public sealed partial class MainWindow : Window
         return value.Length <= 220 ? value : value[..220] + "...";
     }
 
+    // Another copy stands in MainWindow.xaml.SupplierReturn.cs (CreateSupplierReturnAsync), the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ReturnToSupplierAsync(Supplier supplier)
     {
         var supplierRows = supplierItems.Where(x => x.SupplierId == supplier.Id).OrderBy(x => x.ProductNameRu).ToList();
@@ -413,31 +424,34 @@ public sealed partial class MainWindow : Window
         PlaySuccessAnimation("Возврат принят");
         ShowAction($"Возврат поставщику зарегистрирован: {supplier.Name}, {money.Amount:0.00} {money.Currency}.");
     }
+#endif
 
     private async void ImportSupplierInvoice_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDirectInventoryEdit()) return;
-        var supplier = SelectedSupplier() ?? await ShowSupplierPickerDialogAsync();
+        var supplier = SelectedSupplier() ?? await PickSupplierForInvoiceAsync();
         if (supplier is null)
         {
             ShowAction("Импорт накладной отменен: сначала выберите или добавьте поставщика.");
             return;
         }
-        await RunSupplierInvoiceImportAsync(supplier, SupplierImportMode.CatalogOnly);
+        await RunSupplierImportAsync(SupplierImportMode.CatalogOnly, supplier);
     }
 
     private async void ImportIncomingPurchaseInvoice_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDirectInventoryEdit()) return;
-        var supplier = await ShowSupplierPickerDialogAsync();
+        var supplier = await PickSupplierForInvoiceAsync();
         if (supplier is null)
         {
             ShowAction("Импорт поставки отменен: сначала выберите поставщика.");
             return;
         }
-        await RunSupplierInvoiceImportAsync(supplier, SupplierImportMode.IncomingSupply);
+        await RunSupplierImportAsync(SupplierImportMode.IncomingSupply, supplier);
     }
 
+    // Another copy stands in MainWindow.34.xaml.cs (RunSupplierImportAsync), the one built.
+#if IXROTO_OTHER_VERSION
     private async Task RunSupplierInvoiceImportAsync(Supplier supplier, SupplierImportMode mode)
     {
         SupplierImportResult statement;
@@ -483,6 +497,7 @@ public sealed partial class MainWindow : Window
         var model = new SupplierImportModel(this, supplier, mode, knownCategories, startCategory: ChooseStartCategoryForRows(rows));
         await model.ShowAsync(rows);
     }
+#endif
 
     private void AnnotateSupplierImportRows(IEnumerable<ImportReviewRow> rows, Supplier supplier, SupplierImportMode mode)
     {

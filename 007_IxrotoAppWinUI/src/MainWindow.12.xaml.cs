@@ -75,6 +75,8 @@ public sealed partial class MainWindow : Window
         return $"SUP-{Guid.NewGuid():N}".Substring(0, CatalogPageSize).ToUpperInvariant();
     }
 
+    // Another copy stands in MainWindow.25.xaml.cs (RunInvoice), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Picks a supplier and builds the order rows. It saves a payable only when the computed total
     /// is above zero.
@@ -159,6 +161,7 @@ public sealed partial class MainWindow : Window
 
         StatusLine.Text = $"Заказ закупки от {supplier.Name} создан: {outcome.Rows.Count} поз. {(payable.OriginalAmount.Amount > 0 ? "Оплата записана" : "Сумма не указана")}";
     }
+#endif
 
     /// <summary>
     /// Returns null on cancel or when nothing is selected; callers treat null as stop. With no
@@ -810,6 +813,8 @@ public sealed partial class MainWindow : Window
         stream.Write(bytes);
     }
 
+    // Another copy stands in MainWindow.26.xaml.cs (ImportInventoryFromFile), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// The supplier is chosen before the file because the payable and catalog items are tied to it.
     /// </summary>
@@ -991,7 +996,10 @@ public sealed partial class MainWindow : Window
 
         StatusLine.Text = $"Создана накладная: обновлено {updatedProducts} товаров, новых партий {createdLots}, реименовано {renamedProducts}{outcomeText}.";
     }
+#endif
 
+    // Another copy stands in MainWindow.37.xaml.cs (ConfirmColumnMappingIfNeededAsync), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns null when cancelled. With no raw data it returns the detected mapping without
     /// asking.
@@ -1187,6 +1195,7 @@ public sealed partial class MainWindow : Window
 
         return updated;
     }
+#endif
 
     private static void AddImportField(Microsoft.UI.Xaml.Controls.Grid grid, Microsoft.UI.Xaml.FrameworkElement element, int row, int column)
     {

@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.14.2.xaml.cs (AddFinance_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.19.2.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.19.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task AcceptCustomerDebtPaymentAsync(CustomerDebtAccount? selectedDebt)
     {
@@ -318,7 +318,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.15.2.xaml.cs (AddS_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddTransfer_Click(object sender, RoutedEventArgs e)
     {
@@ -372,7 +372,7 @@ public sealed partial class MainWindow : Window
         LoginPasswordReveal.Visibility == Visibility.Visible ? LoginPasswordReveal.Text : LoginPasswordBox.Password;
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.Core.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void ForgotPassword_Click(object sender, RoutedEventArgs e)
     {
@@ -639,8 +639,6 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
-#if IXROTO_OTHER_VERSION
     internal static (decimal Amount, string Currency) SafeSaleTotal(SaleTransaction sale)
     {
         // Only IxrotoDomainException falls back to the recount. Any other exception from Total
@@ -659,5 +657,4 @@ public sealed partial class MainWindow : Window
             return (Math.Round(total, 2), sale.Paid.Currency);
         }
     }
-#endif
 }

@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
         // the name saved on the debt. The same label goes into the finance category and the audit
         // record.
         var debtorText = CustomerDebtRows.FirstOrDefault(row => row.Debt.Id == debt.Id)?.DebtorText
-            ?? customers.FirstOrDefault(customer => customer.Id == debt.DebtorCustomerId)?.Name
+            ?? customers.FirstOrDefault(customer => customer.Id == debt.CustomerId)?.Name
             ?? debt.DebtorName;
 
         var remaining = debt.RemainingAmount;
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
             {
                 hasError = true;
             }
-            if (!TryParseOperationDate(dateBox, out _, out _))
+            if (!TryParseOperationDate(dateBox, out DateTimeOffset _, out string _))
             {
                 hasError = true;
             }

@@ -23,6 +23,9 @@ using Windows.UI;
 using WinRT.Interop;
 using QRCoder;
 using Microsoft.UI.Xaml.Shapes;
+using Ixroto.Domain;
+using Ixroto.Domain.Inventory;
+using Ixroto.Domain.Network;
 
 namespace Ixroto.App.WinUI;
 
@@ -131,7 +134,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 // marshalled back to the UI thread. The path is written directly, and if the
                 // dialog has already closed when the download finishes, the result is simply not
                 // used.
-                _ = _productCatalog.DownloadImageAsync(item).ContinueWith(t =>
+                _productCatalog.DownloadImageAsync(item).ContinueWith(t =>
                 {
                     if (t.IsCompletedSuccessfully && t.Result is not null)
                     {
@@ -289,8 +292,8 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // The two combo boxes list the same two items in the same order, so index 1 always
             // means Display and anything else means Warehouse. Choosing the same place for both
             // ends is not rejected here.
-            var from = fromBox.SelectedIndex == 1 ? StockLocation.Display : StockLocation.Warehouse;
-            var to = toBox.SelectedIndex == 1 ? StockLocation.Display : StockLocation.Warehouse;
+            var from = fromBox.SelectedIndex == 1 ? StockLocation.SalesFloor : StockLocation.Warehouse;
+            var to = toBox.SelectedIndex == 1 ? StockLocation.SalesFloor : StockLocation.Warehouse;
             var now = DateTimeOffset.UtcNow;
             // A parse failure in ParseDecimal is caught below and shown as an unsaved transfer.
             // The transfer is marked completed, with the current user and time recorded as both

@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
 
         // The amount is rounded to two decimals only after validation, so 12.345 is stored as
         // 12.34 (banker's rounding) and is still within the subtotal.
-        currentDiscount = new Discount(decimal.Round(amount, 2), reason, currentUser.Id);
+        currentDiscount = new Discount(decimal.Round(amount, 2), reason);
         // Only applying a discount is audited here; removing one writes no audit event.
         currentCartAuditEvents.Add(AddAudit(AuditAction.DiscountApplied, "SaleTransaction", sessionId, new { currentDiscount.Amount, currentDiscount.Reason }));
         RefreshAll(ScanBox.Text);

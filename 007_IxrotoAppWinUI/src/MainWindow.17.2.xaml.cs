@@ -30,6 +30,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    // Another copy stands in MainWindow.23.xaml.cs (CheckoutAsync), the one built.
+#if IXROTO_OTHER_VERSION
     private async void Checkout_Click(object sender, RoutedEventArgs e)
     {
         // Защита от двойного клика / одновременного запуска двух оплат.
@@ -235,6 +237,7 @@ public sealed partial class MainWindow : Window
             SetCheckoutButtonsEnabled(true);
         }
     }
+#endif
 
     private async void OpenComparison_Click(object sender, RoutedEventArgs e)
     {

@@ -49,8 +49,6 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
-#if IXROTO_OTHER_VERSION
     private async void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
         // Only a clicked element whose Tag holds a FinanceEntry triggers a delete; any other
@@ -73,7 +71,6 @@ public sealed partial class MainWindow : Window
             ShowAction("Не удалось удалить запись: " + ex.Message);
         }
     }
-#endif
 
     private static async Task<IReadOnlyList<BitmapBounds>> DetectFaceBoxesAsync(byte[] grayFrame, FaceDetector detector)
     {

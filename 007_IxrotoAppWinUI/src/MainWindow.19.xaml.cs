@@ -281,8 +281,6 @@ public sealed partial class MainWindow
         }
     }
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
-#if IXROTO_OTHER_VERSION
     private async Task AcceptCustomerDebtPaymentAsync(CustomerDebtAccount? selectedDebt)
     {
         var debt = selectedDebt ?? await PickCustomerDebtAsync();
@@ -359,7 +357,7 @@ public sealed partial class MainWindow
                 issues.Add("укажите сумму больше 0");
             }
 
-            if (!TryParseOperationDate(dateBox, out _, out var dateError))
+            if (!TryParseOperationDate(dateBox, out DateTimeOffset _, out var dateError))
             {
                 issues.Add(dateError!);
             }
@@ -411,7 +409,7 @@ public sealed partial class MainWindow
                     payment.OccurredAtUtc,
                     currentUser.Id),
                 CancellationToken.None);
-            AddAudit(AuditAction.Payment, "CustomerDebtPayment", payment.Id, new
+            AddAudit(AuditAction.CustomerDebtPaymentAdded, "CustomerDebtPayment", payment.Id, new
             {
                 Action = "CustomerDebtPaymentAdded",
                 DebtId = debt.Id,
@@ -433,5 +431,4 @@ public sealed partial class MainWindow
             ShowAction("Оплата долга не сохранена: " + ex.Message);
         }
     }
-#endif
 }

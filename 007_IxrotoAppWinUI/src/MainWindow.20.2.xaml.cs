@@ -12,8 +12,6 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
 {
-    // Another copy stands in MainWindow.28.xaml.cs, the one built.
-#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Opens a dialog that lists the product's units and edits them one at a time. Each save or
     /// delete is persisted immediately, not when the dialog closes.
@@ -41,7 +39,7 @@ public sealed partial class MainWindow
             rows.Clear();
             foreach (var unit in currentProduct.Units)
             {
-                rows.Add(new MeasurementRow(unit));
+                rows.Add(new MeasurementRow(currentProduct, unit));
             }
 
             // Setting the selection raises SelectionChanged, which fills the editor from the first
@@ -56,11 +54,11 @@ public sealed partial class MainWindow
                 return;
             }
 
-            displayNameBox.Text = selected.DisplayNameRu;
+            displayNameBox.Text = selected.Unit.DisplayNameRu;
             // Invariant culture with "0.##" shows 12.50 as "12.5", with at most two decimals, for
             // TryParseDecimalInput to read back.
-            priceBox.Text = selected.SellPrice.Amount.ToString("0.##", CultureInfo.InvariantCulture);
-            sellableBox.IsChecked = selected.IsSellable;
+            priceBox.Text = selected.Unit.Price.Amount.ToString("0.##", CultureInfo.InvariantCulture);
+            sellableBox.IsChecked = selected.Unit.IsSellable;
         }
 
         saveButton.Click += async (_, _) =>
@@ -108,7 +106,7 @@ public sealed partial class MainWindow
             // The unit is removed by Id from a copy of the unit list. That copy is written back
             // into products so the save that follows includes it. If the product is not found
             // there, only this dialog's copy changes.
-            currentProduct = currentProduct with { Units = currentProduct.Units.Where(unit => !unit.Id.Equals(selected.Id)).ToList() };
+            currentProduct = currentProduct with { Units = currentProduct.Units.Where(unit => !unit.Id.Equals(selected.Unit.Id)).ToList() };
             var index = products.FindIndex(item => item.Id == currentProduct.Id);
             if (index >= 0)
             {
@@ -155,7 +153,6 @@ public sealed partial class MainWindow
         // Focus goes back to the scanner box so scanning can continue without a click.
         ScanBox.Focus(FocusState.Programmatic);
     }
-#endif
 
     private async void EditProduct_Click(object sender, RoutedEventArgs e)
     {

@@ -131,10 +131,10 @@ public sealed partial class MainWindow : Window
                 DateTimeOffset.UtcNow,
                 paymentPlan.RemainingDebt.Amount > 0);
             var saleLines = transaction.Lines.Where(line => line.Quantity > 0).ToList();
-            // Only return lines with no source sale line produce stock movements here.
+            // The stock each line took when it went into the cart (or, for a return, put back) is
+            // recorded with the sale.
             var stockMovements = currentLines
-                .Where(line => line.Quantity < 0 && line.SourceTransactionLineId is null)
-                .SelectMany(BuildReturnMovements)
+                .SelectMany(line => currentLineMovements.TryGetValue(line.Id, out var movements) ? movements : [])
                 .ToList();
             var saleAudit = AddAudit(
                 AuditAction.SaleCompleted,
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
             // Audit events gathered while building the cart are saved in the same call as the sale
             // audit.
             var auditEvents = currentCartAuditEvents.Append(saleAudit).ToList();
-            await salesJournal.RecordSaleAsync(transaction, stockMovements, auditEvents);
+            await localStore.RecordSaleAsync(transaction, stockMovements, auditEvents);
             // The debt account is written only after the sale is recorded, so it can refer to the
             // sale's id.
             if (paymentPlan.RemainingDebt.Amount > 0)
@@ -160,7 +160,8 @@ public sealed partial class MainWindow : Window
                     paymentPlan.PaidNow,
                     paymentPlan.RemainingDebt,
                     DateTimeOffset.UtcNow,
-                    CreatedBy: currentUser.Id);
+                    null,
+                    currentUser.Id);
                 await operationalStore.UpsertCustomerDebtAsync(debt);
                 customerDebts.Add(debt);
                 // The amount paid at the till is also booked as a payment against the new debt.
@@ -191,7 +192,7 @@ public sealed partial class MainWindow : Window
             {
                 // When the cart had sale lines, the stored sales replace the in-memory list,
                 // including the transaction added above.
-                var committedSales = await salesJournal.LoadSalesAsync(storeId);
+                var committedSales = await localStore.ListSalesAsync(storeId);
                 completedSales.Clear();
                 completedSales.AddRange(committedSales);
                 await EnsureReturnedStockOnSalesFloorAsync(saleLines);
@@ -212,6 +213,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another copy stands in MainWindow.12.xaml.cs (CompareProducts_Click), the one built.
+#if IXROTO_OTHER_VERSION
     private async void ComparePriceHistory_Click(object sender, RoutedEventArgs e)
     {
         if (products.Count < 2)
@@ -250,4 +253,5 @@ public sealed partial class MainWindow : Window
         else if (firstBox.SelectedItem is Product && secondBox.SelectedItem is Product)
             ShowAction("Сравнение не выполнено: выберите два разных товара.");
     }
+#endif
 }

@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
                 {
                     // The sales history is loaded at most once per receipt, and only when the
                     // first return line appears.
-                    history ??= (await salesJournal.LoadSalesAsync(storeId, CancellationToken.None)).ToList();
+                    history ??= (await localStore.ListSalesAsync(storeId, CancellationToken.None)).ToList();
                     // A return with no matching earlier sale line is dropped entirely, so it never
                     // appears on the saved transaction.
                     var sourceLine = FindRefundableSourceLine(history, line.ProductId, dto.Quantity);
@@ -153,11 +153,11 @@ public sealed partial class MainWindow : Window
                 throw new IxrotoDomainException(warnings.Count > 0 ? string.Join("; ", warnings) : "в чеке нет ни одной позиции");
             }
 
-            var subtotal = lines.Aggregate(Money.Zero("TJS"), (total, saleLine) => total + saleLine.Total);
+            var subtotal = lines.Aggregate(Money.Zero("TJS"), (total, saleLine) => total + saleLine.LineTotal);
             // The discount is rounded to 2 places and capped at the subtotal, e.g. 50 on a 30
             // subtotal becomes 30.
             var discount = sale.Discount > 0m && subtotal.Amount > 0m
-                ? new Discount(Math.Min(decimal.Round(sale.Discount, 2), subtotal.Amount), "Скидка с телефона", currentUser.Id)
+                ? new Discount(Math.Min(decimal.Round(sale.Discount, 2), subtotal.Amount), "Скидка с телефона")
                 : null;
 
             var transaction = saleService.Checkout(
@@ -170,17 +170,13 @@ public sealed partial class MainWindow : Window
                 completedAt,
                 true) with { Id = sale.Id };
 
-            // Movements are created before the transaction exists, so they are tied to its id only
-            // here, just before saving.
-            movements = movements.Select(movement => movement with { SaleTransactionId = transaction.Id }).ToList();
-
             var audit = AddAudit(
                 AuditAction.Created,
                 "SaleTransaction",
                 transaction.Id,
                 new { Total = transaction.Total.Amount, Lines = transaction.Lines.Count, Channel = "phone", sale.PaymentMethod });
 
-            await salesJournal.RecordSaleAsync(transaction, movements, [audit], CancellationToken.None);
+            await localStore.RecordSaleAsync(transaction, movements, [audit], CancellationToken.None);
             completedSales.Add(transaction);
 
             // Debt is written after the sale is saved; if it fails the sale stays recorded and
@@ -202,7 +198,7 @@ public sealed partial class MainWindow : Window
             {
                 // After a return the in-memory sales are reloaded from the journal so later
                 // returns see the updated state of the original lines.
-                var reloaded = await salesJournal.LoadSalesAsync(storeId, CancellationToken.None);
+                var reloaded = await localStore.ListSalesAsync(storeId, CancellationToken.None);
                 completedSales.Clear();
                 completedSales.AddRange(reloaded);
                 await EnsureReturnedStockOnSalesFloorAsync(returnedLines);

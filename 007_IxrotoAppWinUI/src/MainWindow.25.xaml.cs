@@ -27,6 +27,7 @@ using Windows.Graphics;
 using WinUiImage = Microsoft.UI.Xaml.Controls.Image;
 using System.Runtime.InteropServices;
 using Windows.Media.Core;
+using Ixroto.Application.Catalog;
 using Ixroto.Domain.Finance;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Network;
@@ -45,6 +46,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : UiWindow
 {
+    // Another version's member (for a Product with CareAttributes); nothing in this program calls it.
+#if IXROTO_OTHER_VERSION
     private static double GetProduceVolume(Product product)
     {
         // An explicit care attribute wins when it parses above 0.5. Values of 0.5 or less fall
@@ -58,6 +61,7 @@ public sealed partial class MainWindow : UiWindow
         var match = Regex.Match(product.NameRu, @"(\d+[,.]?\d*)\s*(?:кг|kg)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
         return match.Success && double.TryParse(match.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && value > .5 ? value : 40.0;
     }
+#endif
 
     private sealed class InvoiceProductChoice
     {
@@ -144,7 +148,7 @@ public sealed partial class MainWindow : UiWindow
     {
         public InvoiceDraftLineRow(InvoiceDraftLine line) => Line = line;
         public InvoiceDraftLine Line { get; }
-        public string DisplayText => $"{Line.Product.NameRu} — {Line.Supplier.Name}: {Line.Quantity:0.###} {Line.Product.Unit}; упаковка {Line.PurchasePackagePrice.Format()} → {Line.SalePrice.Format()}";
+        public string DisplayText => $"{Line.Product.NameRu} — {Line.Supplier.Name}: {Line.Quantity:0.###} {UnitLabel(Line.Product.BaseUnit)}; упаковка {Line.PurchasePackagePrice.Format()} → {Line.SalePrice.Format()}";
     }
 
     private static bool TryReadPositiveInt(TextBox source, out int value) =>
@@ -273,16 +277,16 @@ public sealed partial class MainWindow : UiWindow
             if (productList.SelectedItem is not InvoiceProductChoice product) return;
             // Only active catalog items are shown, highest package price first, so index 0 selects
             // the most expensive offer. Items whose supplier is not in `suppliers` are skipped.
-            foreach (var item in supplierItems.Where(x => x.ProductId == product.Product.Id && x.IsActive).OrderByDescending(x => x.PackagePrice.Amount))
+            foreach (var item in supplierItems.Where(x => x.ProductId == product.Product.Id && x.IsActive).OrderByDescending(x => x.PurchasePrice.Amount))
             {
                 var supplier = suppliers.FirstOrDefault(x => x.Id == item.SupplierId);
                 if (supplier is null) continue;
-                offerChoices.Add(new SupplierOfferChoice(supplier, item, $"{supplier.Name} — {item.PackagePrice.Format()}", true, item.PackagePrice.Amount));
+                offerChoices.Add(new SupplierOfferChoice(supplier, item, $"{supplier.Name} — {item.PurchasePrice.Format()}", true, item.PurchasePrice.Amount));
             }
             // The manual entry is always appended, so the list is never empty for a selected
             // product. It falls back to suppliers[0], which the earlier supplier check guarantees
             // exists.
-            offerChoices.Add(new SupplierOfferChoice(SelectedSupplier() ?? suppliers[0], null, "Указать поставщика вручную", false, product.Product.LastPurchaseCost.Amount));
+            offerChoices.Add(new SupplierOfferChoice(SelectedSupplier() ?? suppliers[0], null, "Указать поставщика вручную", false, ReferencePurchasePrice(product.Product.Id)));
             if (offerList.Items.Count > 0) offerList.SelectedIndex = 0;
         }
 
@@ -293,10 +297,10 @@ public sealed partial class MainWindow : UiWindow
             // Empty queries show only the first 80 products.
             var localMatches = string.IsNullOrWhiteSpace(query)
                 ? products.Take(80)
-                : products.Where(p => ProductMatches(p, query));
-            // ProductMatches intentionally returns true for an empty query. Show a compact list until
+                : products.Where(p => ProductMatchesFilter(p, query));
+            // ProductMatchesFilter intentionally returns true for an empty query. Show a compact list until
             // the operator starts searching, so the invoice opens instantly even with thousands of SKUs.
-            foreach (var p in localMatches) productChoices.Add(new InvoiceProductChoice(p, $"{p.NameRu} — {p.LastPurchaseCost.Format()}{(string.IsNullOrWhiteSpace(p.Barcode) ? string.Empty : " — " + p.Barcode)}"));
+            foreach (var p in localMatches) productChoices.Add(new InvoiceProductChoice(p, $"{p.NameRu} — {Money.Somoni(ReferencePurchasePrice(p.Id)).Format()}{(string.IsNullOrWhiteSpace(p.Barcode) ? string.Empty : " — " + p.Barcode)}"));
             if (productList.Items.Count > 0) productList.SelectedIndex = 0;
             RefreshOffers();
         }
@@ -390,7 +394,7 @@ public sealed partial class MainWindow : UiWindow
         offerList.SelectionChanged += (_, _) =>
         {
             if (offerList.SelectedItem is SupplierOfferChoice offer && offer.Item is not null)
-                purchasePriceBox.Text = offer.Item.PackagePrice.Amount.ToString("0.##", CultureInfo.InvariantCulture);
+                purchasePriceBox.Text = offer.Item.PurchasePrice.Amount.ToString("0.##", CultureInfo.InvariantCulture);
         };
         salePriceBox.TextChanged += (_, _) =>
         {
@@ -495,12 +499,13 @@ public sealed partial class MainWindow : UiWindow
         foreach (var supplierGroup in invoiceLines.Select(x => x.Line).GroupBy(x => x.Supplier.Id))
         {
             var supplier = supplierGroup.First().Supplier;
+            var invoiceId = Guid.NewGuid();
             var lines = supplierGroup.Select(line => new PurchaseInvoiceLine(
-                Guid.NewGuid(), line.Product.Id, line.BatchNumber, line.ExpirationDate, line.QuantityBase,
+                Guid.NewGuid(), invoiceId, line.Product.Id, line.BatchNumber, line.ExpirationDate ?? LongTermExpirationDate, line.QuantityBase,
                 line.PurchaseUnitCost, line.SalePrice)).ToList();
             // The number counts existing invoices plus those created in this loop. With 12
             // existing invoices, the second supplier here gets INV-0014.
-            var invoice = new PurchaseInvoice(Guid.NewGuid(), storeId, supplier.Id,
+            var invoice = new PurchaseInvoice(invoiceId, storeId, supplier.Id,
                 $"INV-{purchaseInvoices.Count + createdInvoices + 1:0000}", DateOnly.FromDateTime(DateTime.Today), DateTimeOffset.UtcNow, lines);
             purchaseInvoices.Add(invoice);
             createdInvoices++;
@@ -526,7 +531,7 @@ public sealed partial class MainWindow : UiWindow
                 products = products.Select(x => x.Id == updatedProduct.Id ? updatedProduct : x).ToList();
                 // The lot uses the same base-unit quantity and unit cost as the invoice line, so
                 // stock and invoice totals agree.
-                lots.Add(new InventoryLot(Guid.NewGuid(), storeId, line.Product.Id, line.BatchNumber, line.ExpirationDate, line.QuantityBase, line.PurchaseUnitCost, DateTimeOffset.UtcNow));
+                lots.Add(new InventoryLot(Guid.NewGuid(), storeId, line.Product.Id, line.BatchNumber, line.ExpirationDate ?? LongTermExpirationDate, line.QuantityBase, line.PurchaseUnitCost, DateTimeOffset.UtcNow));
                 // The checkbox applies to every line of every supplier. Each transfer is written
                 // to the store here, one line at a time, while reference data is saved only after
                 // the loop.

@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
         // only rows with a positive remaining quantity are kept.
         var rows = completedSales
             .OrderByDescending(sale => sale.CompletedAtUtc)
-            .SelectMany(sale => sale.Lines.Select(line => new SaleHistoryRow(sale, line, RefundableRemaining(line))))
+            .SelectMany(sale => sale.Lines.Select(line => new SaleHistoryRow(sale, line, products.FirstOrDefault(product => product.Id == line.ProductId), RefundableRemaining(line))))
             .Where(row => row.RemainingQuantity > 0)
             .ToList();
         if (rows.Count == 0) { ShowAction("Возврат невозможен: в истории нет доступных к возврату строк продажи."); return; }

@@ -91,6 +91,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another copy stands in MainWindow.20.2.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Builds the units-and-prices dialog in code. rows is the working copy; Save and Delete write
     /// the whole list back through SaveMeasurements and then reload it from product.Units.
@@ -337,6 +339,7 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
         ScanBox.Focus(FocusState.Programmatic);
     }
+#endif
 
     private async void EditSupplierItemAsync(object sender)
     {

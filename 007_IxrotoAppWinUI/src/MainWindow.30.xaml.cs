@@ -203,7 +203,7 @@ public sealed partial class MainWindow
                 return;
             }
 
-            if (!TryParseOperationDate(dateBox, out _, out var error))
+            if (!TryParseOperationDate(dateBox, out DateTimeOffset _, out var error))
             {
                 e.Cancel = true;
                 errorText.Text = error;

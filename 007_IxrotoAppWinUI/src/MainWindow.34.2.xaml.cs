@@ -69,8 +69,8 @@ public sealed partial class MainWindow : Window
             IEnumerable<SupplierPayableRow> sorted = sortBox.SelectedIndex switch
             {
                 1 => supplierPayableRows.OrderByDescending(x => x.Payable.RemainingAmount.Amount),
-                2 => supplierPayableRows.OrderByDescending(x => x.Payable.TotalAmount.Amount),
-                _ => supplierPayableRows.OrderByDescending(x => x.Payable.RecordedAtUtc)
+                2 => supplierPayableRows.OrderByDescending(x => x.Payable.OriginalAmount.Amount),
+                _ => supplierPayableRows.OrderByDescending(x => x.Payable.CreatedAtUtc)
             };
             payableList.ItemsSource = sorted.ToList();
         };
@@ -126,14 +126,16 @@ public sealed partial class MainWindow : Window
 
             // The chosen row can be one that is already fully paid, because the selection is not
             // checked for a remaining balance.
-            await PaySupplierPayableAsync(row.Payable, row.SupplierText, row.InvoiceText);
+            await SettleSupplierPayableAsync(row.Payable, row.SupplierText, row.InvoiceText);
         }
         else if (result == ContentDialogResult.Secondary)
         {
-            await ReturnToSupplierAsync(supplier);
+            await CreateSupplierReturnAsync(supplier);
         }
     }
 
+    // Another copy stands in MainWindow.12.xaml.cs (ShowSupplierPickerDialogAsync), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns the supplier for a new delivery invoice, or null if the user cancels or no suppliers
     /// exist. Each path that returns null also tells the user why.
@@ -213,7 +215,10 @@ public sealed partial class MainWindow : Window
         ShowAction("Накладная отменена.");
         return null;
     }
+#endif
 
+    // Another copy stands in MainWindow.12.xaml.cs (ShowSupplierInvoicePaymentStateDialogAsync), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Asks how much of the invoice is paid now and builds an unsaved SupplierPayable. Returns null
     /// on cancel.
@@ -339,4 +344,5 @@ public sealed partial class MainWindow : Window
             return true;
         }
     }
+#endif
 }

@@ -203,6 +203,8 @@ public sealed partial class MainWindow : Window
         return TryBuildPlan(out var plan, out _) ? plan : null;
     }
 
+    // Another copy stands in MainWindow.34.2.xaml.cs (ShowSupplierDetailsAsync), the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowSupplierPaymentHistoryAsync(Supplier supplier)
     {
         // Only the first 200 payments, in the order the broker returns them, are shown.
@@ -241,5 +243,6 @@ public sealed partial class MainWindow : Window
         };
         await dialog.ShowAsync();
     }
+#endif
 
 }

@@ -226,7 +226,10 @@ public sealed partial class MainWindow
                 paidNow = invoiceTotal.Amount;
             }
 
-            payable = SupplierPayable.Create(storeId, supplier.Id, invoiceTotal, new Money(paidNow, invoiceTotal.Currency), noteBox.Text);
+            payable = new SupplierPayable(Guid.NewGuid(), storeId, supplier.Id, Guid.Empty, invoiceTotal, new Money(paidNow, invoiceTotal.Currency),
+                new Money(invoiceTotal.Amount - paidNow, invoiceTotal.Currency),
+                paidNow == 0m ? InvoicePaymentStatus.Unpaid : paidNow == invoiceTotal.Amount ? InvoicePaymentStatus.Paid : InvoicePaymentStatus.PartiallyPaid,
+                DateTimeOffset.UtcNow, string.IsNullOrWhiteSpace(noteBox.Text) ? null : noteBox.Text.Trim());
             error = string.Empty;
             return true;
         }
@@ -242,7 +245,7 @@ public sealed partial class MainWindow
         };
         dialog.PrimaryButtonClick += (_, args) =>
         {
-            if (!TryBuildPayable(out _, out var error))
+            if (!TryBuildPayable(out SupplierPayable? _, out var error))
             {
                 // Keeps the dialog open and shows the error in place of the invoice-total hint.
                 args.Cancel = true;
@@ -272,7 +275,7 @@ public sealed partial class MainWindow
 
         var rows = suppliers
             .OrderBy(x => x.Name)
-            .Select(x => new SupplierRow(x, SupplierDisplayText(x)))
+            .Select(x => new SupplierRow(x, supplierItems.Count(item => item.SupplierId == x.Id && item.IsActive)))
             .ToList();
         var accepted = false;
         var list = new ListView

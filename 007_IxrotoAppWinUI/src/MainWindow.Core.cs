@@ -43,12 +43,9 @@ public sealed partial class MainWindow : Window
 
     private readonly DateTimeOffset? licenseGraceUntilUtc;
     private readonly Guid businessId;
-    private readonly Guid storeId;
     private readonly string localDbPath;
     private readonly string deviceId;
-    private readonly SqliteLocalIxrotoStore localStore;
     private readonly SqliteOperationalStore operationalStore;
-    private readonly HttpCentralSyncClient syncClient;
     private readonly SalesReportService reportService = new();
     private readonly PosFeatureSettings posFeatures;
     private readonly string posFeaturesPath;
@@ -58,11 +55,8 @@ public sealed partial class MainWindow : Window
     // ---- Session ----
     private Guid sessionId = Guid.NewGuid();
     private UserAccount currentUser = SignedOutUser;
-    private bool userLoggedIn;
     private bool cashierSessionStarted;
     private bool cashierSessionClosed;
-    private int lastKnownPendingSyncCount;
-    private bool autoFlushBusy;
     private TimeSpan autoFlushBackoff = TimeSpan.Zero;
     private DateTimeOffset nextAutoFlushUtc = DateTimeOffset.MinValue;
     private string lastActionMessage = string.Empty;
@@ -137,6 +131,7 @@ public sealed partial class MainWindow : Window
         BuildLayout();
         BindListSources();
         BindLayoutLists();
+        JoinListsToButtons();
         ApplyPosFeatureSettings();
         ShowLicenseGraceBanner();
         StoreContextText.Text = $"Бизнес {businessId.ToString("N")[..8]} · аптека {storeId.ToString("N")[..8]}";
@@ -182,6 +177,7 @@ public sealed partial class MainWindow : Window
         {
             await InitializeOfflineStoreAsync();
             await CreateLocalBackupAsync("startup");
+            StartScannerBridge();
         }
         catch (Exception ex)
         {
@@ -240,6 +236,7 @@ public sealed partial class MainWindow : Window
         lastKnownPendingSyncCount = summary.PendingCount;
         SetLastSyncIndicator(summary.LastSyncedAtUtc);
         UpdateNotificationBadge(summary);
+        await LoadStockAndFinanceDataAsync();
     }
 
     /// <summary>
@@ -284,8 +281,9 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Writes the reference data the window changed (its users) and the audit entries not yet
-    /// saved; each audit entry also goes to the sync outbox.
+    /// Writes the reference data the window changed (its users, and the products, suppliers, price
+    /// lists, invoices and lots SaveChangedReferenceDataAsync finds changed) and the audit entries
+    /// not yet saved; each audit entry also goes to the sync outbox.
     /// </summary>
     private async Task PersistReferenceDataChangeAsync()
     {
@@ -296,6 +294,7 @@ public sealed partial class MainWindow : Window
                 await localStore.UpsertUserAsync(user);
             }
 
+            await SaveChangedReferenceDataAsync();
             await SaveAuditEventsAsync();
             await RefreshPendingSyncCountAsync();
         }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using Ixroto.Application;
+using Ixroto.Application.Importing;
 using Ixroto.Application.Security;
 using Ixroto.Application.Sessions;
 using Ixroto.Domain;
@@ -9,49 +10,64 @@ using Ixroto.Domain.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+using Ixroto.Domain.Customers;
+using Ixroto.Domain.Finance;
+using Ixroto.Domain.Network;
 
 namespace Ixroto.App.WinUI;
 
 /// <summary>
-/// Interim part of the window for the jobs of the start (sign-in, shift, dashboard, settings,
-/// backups, wipe, sync). Each job's code stands in a MainWindow.N file whose other members reach,
-/// through the methods they call, nearly the whole program (ERP, cameras, chat, POS, imports), so
-/// those files stay out of the build until their own issues. Until then the members below are
-/// verbatim copies of the job's members (each names the file and line it copies); the copy goes
-/// when its file comes into the build. The handlers at the end belong to jobs whose files are all
-/// out of the build: they say so, and go when their jobs come in.
+/// Interim part of the window. The jobs in the build (sign-in, shift, dashboard, settings, backups,
+/// wipe, sync, the till, products, stock, suppliers and purchasing) need some members of files
+/// whose other members belong to later issues (reports, ERP, cameras, face attendance, chat,
+/// marketplace, staff) and reach, through the methods they call, code not in the build yet. Until
+/// those files come in, the members below are verbatim copies (each names the file and line it
+/// copies); a copy goes when its file comes into the build. The stand-in and the handlers at the
+/// end belong to jobs whose files are all out of the build: they say so, and go when their jobs
+/// come in.
 /// </summary>
 public sealed partial class MainWindow
 {
-    // ---- copy of MainWindow.CatalogHome.cs (also MainWindow.15.xaml.cs) ----
-    /// <summary>
-    /// 31 December 9999 is used as the expiration date for items that never expire in practice.
-    /// </summary>
-    private static readonly DateOnly LongTermExpirationDate = new(9999, 12, 31);
 
-    private static readonly TimeSpan MinAutoFlushBackoff = TimeSpan.FromSeconds(30);
+    // ---- copy of MainWindow.16.xaml.cs:18 (also MainWindow.Bindings.cs) ----
+    private sealed class CatalogSuggestionRow
+    {
+        public CatalogSuggestionRow(Ixroto.Application.Catalog.CatalogSearchItemDto item)
+        {
+            Item = item;
+        }
 
-    private static readonly TimeSpan MaxAutoFlushBackoff = TimeSpan.FromMinutes(10);
+        public Ixroto.Application.Catalog.CatalogSearchItemDto Item { get; }
+        public string Name => Item.Name;
 
-    // ---- copy of MainWindow.CatalogHome.cs:24 (MainWindow.15.xaml.cs:40 is the older copy, with other module names) ----
-    private static readonly (string Key, string Glyph, string Title, AppModule? Module)[] NavCatalog =
-    [
-        ("dashboard", "\uE80F", "Главная", null),
-        ("products", "\uE719", "Товары", AppModule.Products),
-        ("sales", "\uE7BF", "Продажи", AppModule.Sales),
-        ("pos", "\uE7BD", "Касса", AppModule.Pos),
-        ("purchases", "\uE7B8", "Поставки", AppModule.Purchases),
-        ("inventory", "\uE8F1", "Склад", AppModule.Inventory),
-        ("suppliers", "\uE8D6", "Поставщики", AppModule.Suppliers),
-        ("staff", "\uE902", "Сотрудники", AppModule.Staff),
-        ("chat", "\uE8BD", "Чат", null),
-        ("analytics", "\uE9D9", "Аналитика и финансы", AppModule.Analytics),
-        ("recommendations", "", "Рекомендации", AppModule.Analytics),
-        ("erp", "\uE825", "Аптеки и склады", AppModule.Erp),
-        ("cameras", "\uE714", "Камеры", AppModule.Settings),
-        ("settings", "\uE713", "Настройки", AppModule.Settings),
-        ("backups", "\uE74E", "Резервные копии", AppModule.Settings),
-    ];
+        public string Display
+        {
+            get
+            {
+                // A reference price of zero or below is left out, so only the name shows; 12.5
+                // renders as "12.50 TJS".
+                var display = Item.ReferencePrice > 0
+                    ? $"{Item.Name} · {Item.ReferencePrice:0.00} TJS"
+                    : Item.Name;
+                // A pack size of 1 adds nothing; 20 appends " · №20".
+                if (Item.PackSize > 1) display += $" · №{Item.PackSize}";
+                if (!string.IsNullOrWhiteSpace(Item.Manufacturer)) display += $" · {Item.Manufacturer}";
+                return display;
+            }
+        }
+
+        /// <summary>
+        /// Controls without an item template call ToString, so they show the same text as Display.
+        /// </summary>
+        public override string ToString() => Display;
+    }
+
+    // ---- copy of MainWindow.16.xaml.cs:50 (also MainWindow.Bindings.cs) ----
+    private sealed record ImportReviewOutcome(
+        List<Ixroto.Application.Importing.ImportReviewRow> Rows,
+        bool MoveToSalesFloor);
 
     // ---- copy of MainWindow.16.xaml.cs:54 (also MainWindow.Bindings.cs) ----
     private sealed record BackupChoice(
@@ -98,33 +114,6 @@ public sealed partial class MainWindow
         // attempt.
         await TryLoginWithCredentialsAsync(userBox.Text, passwordBox.Password);
     }
-
-    // ---- copy of MainWindow.13.xaml.cs:326 (also MainWindow.10.2.xaml.cs:269) ----
-    private void TogglePasswordReveal_Click(object sender, RoutedEventArgs e)
-    {
-        // The text is copied across before swapping, so the box that becomes visible holds the
-        // same password.
-        if (LoginPasswordReveal.Visibility == Visibility.Visible)
-        {
-            LoginPasswordBox.Password = LoginPasswordReveal.Text;
-            LoginPasswordReveal.Visibility = Visibility.Collapsed;
-            LoginPasswordBox.Visibility = Visibility.Visible;
-            PasswordRevealIcon.Glyph = "\uE7B3";
-        }
-        else
-        {
-            LoginPasswordReveal.Text = LoginPasswordBox.Password;
-            LoginPasswordBox.Visibility = Visibility.Collapsed;
-            LoginPasswordReveal.Visibility = Visibility.Visible;
-            PasswordRevealIcon.Glyph = "\uED1A";
-        }
-    }
-
-    /// <summary>
-    /// Reads whichever box is visible, since only that one has the latest input.
-    /// </summary>
-    private string CurrentLoginPassword =>
-        LoginPasswordReveal.Visibility == Visibility.Visible ? LoginPasswordReveal.Text : LoginPasswordBox.Password;
 
     // ---- copy of MainWindow.42.xaml.cs:13 (MainWindow.35.2.xaml.cs:45 OpenCashierSessionAsync is the same job) ----
     private async Task StartCashierSessionIfNeededAsync()
@@ -195,164 +184,6 @@ public sealed partial class MainWindow
             ShowAction($"Смена не начата: {ex.Message}. Кассир не может работать без подключения.");
         }
     }
-
-    // ---- copy of MainWindow.11.xaml.cs:57 ----
-    /// <summary>
-    /// Pushes the offline outbox. Only one push runs at a time, only while both the user and the
-    /// sync client are signed in, and not before nextAutoFlushUtc. Success clears the delay, while
-    /// a reported error or an exception grows it.
-    /// </summary>
-    private async Task TryAutoFlushPendingAsync()
-    {
-        if (autoFlushBusy || !userLoggedIn || !syncClient.IsAuthenticated) return;
-        if (DateTimeOffset.UtcNow < nextAutoFlushUtc) return;
-        autoFlushBusy = true;
-        try
-        {
-            var (signedIn, flushed, signInError, backedOff) = await PushPendingOutboxAsync();
-            // If the push did not get signed in, the delay is cleared unless the push reports it
-            // backed off itself, so the next call is not held back.
-            if (!signedIn)
-            {
-                if (!backedOff)
-                {
-                    autoFlushBackoff = TimeSpan.Zero;
-                    nextAutoFlushUtc = DateTimeOffset.MinValue;
-                }
-                return;
-            }
-            if (signInError is null)
-            {
-                autoFlushBackoff = TimeSpan.Zero;
-                nextAutoFlushUtc = DateTimeOffset.MinValue;
-                var summary = await localStore.GetPendingSyncSummaryAsync(storeId, CancellationToken.None);
-                lastKnownPendingSyncCount = summary.PendingCount;
-                SetLastSyncIndicator(summary.LastSyncedAtUtc);
-                SessionText.Text = summary.PendingCount == 0 ? "Онлайн" : "Онлайн · есть неотправленные";
-            }
-            else
-            {
-                // A failed push stretches the wait: zero becomes MinAutoFlushBackoff, and each
-                // further failure doubles it.
-                autoFlushBackoff = NextAutoFlushBackoff(autoFlushBackoff);
-                nextAutoFlushUtc = DateTimeOffset.UtcNow + autoFlushBackoff;
-                var summary = await localStore.GetPendingSyncSummaryAsync(storeId, CancellationToken.None);
-                lastKnownPendingSyncCount = summary.PendingCount;
-                SessionText.Text = $"Офлайн · {summary.PendingCount} неотправленных";
-            }
-        }
-        catch
-        {
-            autoFlushBackoff = NextAutoFlushBackoff(autoFlushBackoff);
-            nextAutoFlushUtc = DateTimeOffset.UtcNow + autoFlushBackoff;
-            SessionText.Text = $"Офлайн · {lastKnownPendingSyncCount} неотправленных";
-        }
-        finally { autoFlushBusy = false; }
-    }
-
-    /// <summary>
-    /// Doubles up to the cap. With a minimum of 5 s and a maximum of 60 s the sequence is 0 → 5 →
-    /// 10 → 20 → 40 → 60 → 60.
-    /// </summary>
-    private static TimeSpan NextAutoFlushBackoff(TimeSpan current)
-    {
-        if (current <= TimeSpan.Zero) return MinAutoFlushBackoff;
-        return TimeSpan.FromTicks(Math.Min(current.Ticks * 2, MaxAutoFlushBackoff.Ticks));
-    }
-
-    // ---- copy of MainWindow.10.xaml.cs:225 (MainWindow.8.2.xaml.cs:140 repeats it) ----
-    private void RefreshDashboardRows()
-    {
-        var now = DateTimeOffset.UtcNow;
-        // The day comes from the UTC date, so near midnight it can differ from the local day used
-        // for expiry reminders.
-        var today = DateOnly.FromDateTime(now.Date);
-        var report = reportService.DailySales(today, completedSales);
-        var cashierCount = users.Count(x => x.StoreId == storeId && x.IsActive && x.Role == UserRole.Cashier);
-        // Stock at or below 5 base units counts as low, including products with no lots at all
-        // (stock 0).
-        var lowStock = products
-            .Select(product => new { Product = product, Stock = lots.Where(lot => lot.ProductId == product.Id).Sum(lot => lot.QuantityBase) })
-            .Where(x => x.Stock <= 5)
-            .OrderBy(x => x.Stock)
-            .Take(8)
-            .ToList();
-
-        DashboardMetrics.Clear();
-        DashboardMetrics.Add(new DashboardMetricRow("Выручка сегодня", $"{report.NetSales.Amount:0.00} TJS", "по оплаченным чекам", "Revenue"));
-        DashboardMetrics.Add(new DashboardMetricRow("Продажи", report.ReceiptCount.ToString(CultureInfo.InvariantCulture), "чеков сегодня", "Sales"));
-        DashboardMetrics.Add(new DashboardMetricRow("Товары", products.Count.ToString(CultureInfo.InvariantCulture), "наименований", "Products"));
-        DashboardMetrics.Add(new DashboardMetricRow("Низкий остаток", lowStock.Count.ToString(CultureInfo.InvariantCulture), "товаров до 5 баз. ед.", "LowStock"));
-        DashboardMetrics.Add(new DashboardMetricRow("Кассиры", cashierCount.ToString(CultureInfo.InvariantCulture), "активных аккаунтов", "Cashiers"));
-        DashboardMetrics.Add(new DashboardMetricRow("Pending sync", lastKnownPendingSyncCount.ToString(CultureInfo.InvariantCulture), "ожидает отправки", "Sync"));
-
-        DashboardRecentSales.Clear();
-        foreach (var sale in completedSales.OrderByDescending(x => x.CompletedAtUtc).Take(8))
-        {
-            var firstLine = sale.Lines.FirstOrDefault();
-            var (total, currency) = SafeSaleTotal(sale);
-            DashboardRecentSales.Add(new DashboardTableRow(
-                sale.CompletedAtUtc.LocalDateTime.ToString("dd.MM HH:mm", CultureInfo.InvariantCulture),
-                firstLine?.ProductNameRu ?? "Чек",
-                $"{sale.Lines.Count} поз.",
-                $"{total:0.00} {currency}"));
-        }
-        // A placeholder row is shown so the table is never empty.
-        if (DashboardRecentSales.Count == 0)
-            DashboardRecentSales.Add(new DashboardTableRow("-", "Продаж пока нет", "0", "0.00 TJS"));
-
-        DashboardLowStock.Clear();
-        foreach (var item in lowStock)
-        {
-            DashboardLowStock.Add(new DashboardTableRow(
-                item.Product.Sku,
-                item.Product.NameRu,
-                $"{item.Stock:0.###}",
-                NextExpiration(item.Product.Id)?.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) ?? "нет партии"));
-        }
-        if (DashboardLowStock.Count == 0)
-            DashboardLowStock.Add(new DashboardTableRow("-", "Критичных остатков нет", "-", "-"));
-    }
-
-    // ---- copy of MainWindow.13.xaml.cs:607 (also MainWindow.10.2.xaml.cs:409) ----
-    internal static (decimal Amount, string Currency) SafeSaleTotal(SaleTransaction sale)
-    {
-        // Only IxrotoDomainException falls back to the recount. Any other exception from Total
-        // goes to the caller.
-        try { return (sale.Total.Amount, sale.Total.Currency); }
-        catch (IxrotoDomainException)
-        {
-            var total = 0m;
-            // If Total cannot be computed, it is rebuilt from the lines. Service lines add
-            // nothing, return lines subtract price × quantity, and all others add it. Example: 3 ×
-            // 10.00 plus a return of 1 × 5.00 with a 2.00 discount gives 30 − 5 − 2 = 23.00.
-            foreach (var line in sale.Lines) total += line.Kind switch { SaleLineKind.Service => 0m, SaleLineKind.Return => -line.UnitPrice.Amount * line.Quantity, _ => line.UnitPrice.Amount * line.Quantity };
-            total -= sale.Discount?.Amount ?? 0m;
-            // The recount is rounded to 2 decimals and takes its currency from Paid, not from the
-            // lines.
-            return (Math.Round(total, 2), sale.Paid.Currency);
-        }
-    }
-
-    // ---- copy of MainWindow.ReportsAnalytics.cs:211 (also MainWindow.SalesReports.cs:174) ----
-    private DateOnly? NextExpiration(Guid productId)
-    {
-        // Ignores empty lots and long-term dates. Returns null when no lot qualifies.
-        return lots
-            .Where(x => x.ProductId == productId && x.QuantityBase > 0 && !IsLongTermExpiration(x.ExpirationDate))
-            .OrderBy(x => x.ExpirationDate)
-            .Select(x => (DateOnly?)x.ExpirationDate)
-            .FirstOrDefault();
-    }
-
-    // ---- copy of MainWindow.ImportFlexible.cs:755 ----
-    internal static bool IsLongTermExpiration(DateOnly expirationDate)
-        => expirationDate >= LongTermExpirationDate;
-
-    internal static string FormatExpirationDate(DateOnly expirationDate)
-        => IsLongTermExpiration(expirationDate)
-            ? "Долгосрочно"
-            : expirationDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
 
     // ---- copy of MainWindow.22.xaml.cs:252 (MainWindow.2.cs:92 ChangeAdministratorPassword is the same job) ----
     private async void ChangeAdminPassword_Click(object sender, RoutedEventArgs e)
@@ -668,14 +499,788 @@ public sealed partial class MainWindow
             ShowAction("Очистка не выполнена: " + ex.Message);
         }
     }
-    /// <summary>
-    /// Stands in for MainWindow.10.xaml.cs:36 RefreshAll, which refreshes every panel; the panels
-    /// of this build are the dashboard and the status line.
-    /// </summary>
-    private void RefreshAll(string? filter = null)
+
+    // ---- copy of MainWindow.19.2.xaml.cs:52 ----
+    private async void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
-        RefreshDashboardRows();
-        ActionFeedbackText.Text = lastActionMessage;
+        // Only a clicked element whose Tag holds a FinanceEntry triggers a delete; any other
+        // sender is ignored.
+        if ((sender as FrameworkElement)?.Tag is not FinanceEntry entry)
+        {
+            return;
+        }
+
+        try
+        {
+            // The list is reloaded only after the delete succeeds. If the delete or the reload
+            // throws, the message is shown and the list may stay as it was.
+            await operationalStore.DeleteFinanceEntryAsync(entry.Id, CancellationToken.None);
+            await LoadFinanceAsync();
+            ShowAction("Запись удалена.");
+        }
+        catch (Exception ex)
+        {
+            ShowAction("Не удалось удалить запись: " + ex.Message);
+        }
+    }
+
+    // ---- copy of MainWindow.ReportsAnalytics.cs:14 ----
+    private string PurchaseSummaryText()
+    {
+        if (purchaseInvoices.Count == 0)
+            return "Накладных пока нет. Выберите поставщика и создайте первую закупку — товар поступит на склад.";
+
+        // Sums quantity times unit cost over every line of every invoice. The total is always
+        // labelled TJS, whatever currency the costs carry.
+        decimal total = purchaseInvoices.Sum(i => i.Lines.Sum(l => l.QuantityBase * l.UnitCost.Amount));
+        return $"Накладных: {purchaseInvoices.Count} · общая закупка {total:0.00} TJS. Новый приход поступает на склад и появляется в кассе после перемещения на витрину.";
+    }
+
+    // ---- copy of MainWindow.ReportsAnalytics.cs:175 ----
+    private string MeasurementSummary(Product product)
+    {
+        var sellable = product.Units.Where(x => x.IsSellable).Select(x => $"{x.DisplayNameRu} {x.Price.Amount:0.00}");
+        return string.Join(" / ", sellable);
+    }
+
+    // ---- copy of MainWindow.ReportsAnalytics.cs:198 ----
+    private decimal ReferencePurchasePrice(Guid productId)
+    {
+        // Uses the cheapest active supplier price at the time of the report, not the cost at the
+        // time of sale. Returns 0 when no active item exists.
+        var supplierCost = supplierItems
+            .Where(x => x.ProductId == productId && x.IsActive)
+            .Select(x => x.PurchasePrice.Amount)
+            .DefaultIfEmpty(0m)
+            .Min();
+
+        return supplierCost;
+    }
+
+    // ---- copy of MainWindow.ReportsAnalytics.cs:211 ----
+    private DateOnly? NextExpiration(Guid productId)
+    {
+        // Ignores empty lots and long-term dates. Returns null when no lot qualifies.
+        return lots
+            .Where(x => x.ProductId == productId && x.QuantityBase > 0 && !IsLongTermExpiration(x.ExpirationDate))
+            .OrderBy(x => x.ExpirationDate)
+            .Select(x => (DateOnly?)x.ExpirationDate)
+            .FirstOrDefault();
+    }
+
+    /// <summary>
+    /// Stands in for MainWindow.ReportsAnalytics.cs:29 RefreshReportsAndAnalytics, which fills the
+    /// reports panel; the panel comes in with the reports job. Here the report list shows the
+    /// day's receipts.
+    /// </summary>
+    private void RefreshReportsAndAnalytics()
+    {
+        var daily = reportService.DailySales(DateOnly.FromDateTime(DateTimeOffset.UtcNow.Date), completedSales);
+        ReportRows.Clear();
+        ReportRows.Add($"Сегодня: чеков {daily.ReceiptCount}, выручка {daily.NetSales.Amount:0.00} {daily.NetSales.Currency}");
+    }
+
+    // ---- copy of MainWindow.Features.cs:194 ----
+    private async void MoveToFloor(object sender, RoutedEventArgs ea)
+    {
+        if (!RequireDirectInventoryEdit()) return;
+        if ((sender as FrameworkElement)?.Tag is not Product product) return;
+        // Only stock not already on the sales floor can be moved.
+        var available = TotalStock(product.Id) - SalesFloorQuantity(product.Id);
+        if (available <= 0) { ShowAction($"«{product.NameRu}» уже на витрине."); return; }
+
+        TextBox quantityBox = new() { Header = "Количество на витрину (баз. ед.)", Text = available.ToString("0.###", CultureInfo.InvariantCulture) };
+        ContentDialog dialog = new() { Title = $"На витрину: {product.NameRu}", Content = quantityBox, PrimaryButtonText = "Переместить", CloseButtonText = "Отмена", DefaultButton = ContentDialogButton.Primary, XamlRoot = Content.XamlRoot };
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        // The entered amount is capped at what is available. Entering 50 when 12 are available
+        // moves 12.
+        var amount = Math.Min(ParseDecimal(quantityBox.Text), available);
+        if (amount <= 0) { ShowAction("Перемещение отменено: укажите положительное количество."); return; }
+        try
+        {
+            var now = DateTimeOffset.UtcNow;
+            var transfer = new StockTransfer(Guid.NewGuid(), storeId, product.Id, product.NameRu, StockLocation.Warehouse, StockLocation.SalesFloor, amount, TransferStatus.Completed, now, currentUser.Id, now);
+            // The transfer is added to the in-memory list only after the store accepts it. If the
+            // upsert fails, the local list stays unchanged.
+            await operationalStore.UpsertTransferAsync(transfer, CancellationToken.None);
+            transfers.Add(transfer);
+            await PersistReferenceDataChangeAsync();
+            // The current scan text is passed so the refreshed list keeps its filter.
+            RefreshAll(ScanBox?.Text);
+            ShowAction($"«{product.NameRu}»: {amount:0.###} перемещено на витрину. Теперь доступно в кассе.");
+        }
+        catch (Exception ex)
+        {
+            ShowAction($"Не удалось переместить: {ex.Message}");
+        }
+    }
+
+    // ---- copy of MainWindow.36.2.xaml.cs:27 ----
+    private enum SupplierImportMode { CatalogOnly, IncomingSupply }
+
+    // ---- copy of MainWindow.8.xaml.cs:37 ----
+    private const int RecoInsightsWindowDays = 30;
+
+    // ---- copy of MainWindow.18.2.xaml.cs:212 ----
+    private async void DeleteCustomer_OnClick(object? sender, RoutedEventArgs e)
+    {
+        // Only buttons whose Tag holds a Customer can trigger a delete; anything else is ignored
+        // silently.
+        if ((sender as FrameworkElement)?.Tag is not Customer customer) return;
+
+        try
+        {
+            await operationalStore.DeleteCustomerAsync(customer.Id, CancellationToken.None);
+            // The list is reloaded from the store rather than edited in place, so it always
+            // matches what was actually deleted.
+            await LoadCustomersAsync();
+            ShowAction($"Клиент «{customer.Name}» удалён.");
+        }
+        catch (Exception ex)
+        {
+            ShowAction("Не удалось удалить клиента: " + ex.Message);
+        }
+    }
+
+    // ---- copy of MainWindow.35.2.xaml.cs:126 ----
+    private async void ToggleFavorite_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is not Ixroto.Domain.Inventory.Product product) return;
+
+        var index = products.FindIndex(p => p.Id == product.Id);
+        if (index < 0) return;
+
+        // Products are records; the list entry is replaced with a copy rather than mutated, and
+        // the in-memory toggle stays even if saving fails below.
+        var updated = products[index] with { IsFavorite = !products[index].IsFavorite };
+        products[index] = updated;
+
+        try
+        {
+            // Image path is passed back unchanged because this call writes both presentation
+            // fields together.
+            await localStore.SetProductPresentationAsync(updated.Id, updated.IsFavorite, updated.ImagePath, CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            ShowAction($"Не удалось сохранить избранное: {ex.Message}");
+        }
+
+        // Runs after a failed save too, so the screen shows the toggled state and the later
+        // message overwrites the error text.
+        RefreshAll(ScanBox?.Text);
+        ShowAction(updated.IsFavorite
+            ? $"«{updated.NameRu}» добавлен в избранное."
+            : $"«{updated.NameRu}» убран из избранного.");
+    }
+
+    // ---- copy of MainWindow.25.2.xaml.cs:18 ----
+    /// <summary>
+    /// Проводит чек, присланный с телефона: списывает остатки, оформляет возвраты,
+    /// сохраняет продажу в журнал и, если оплата в долг, записывает долг.
+    /// </summary>
+    private async Task<PhoneSaleAck> ApplyPhoneSaleAsync(PhoneSaleDto sale)
+    {
+        // Snapshot of the lot list, restored in the catch below so a failure anywhere after a FIFO
+        // deduction leaves in-memory stock as it was before this receipt.
+        var lotsBefore = lots.ToList();
+        try
+        {
+            // The receipt id becomes the transaction id, so a resend of an already recorded
+            // receipt is acknowledged as a duplicate without touching stock again.
+            if (completedSales.Any(existing => existing.Id == sale.Id))
+            {
+                return PhoneSaleAck.Duplicate;
+            }
+
+            var now = DateTimeOffset.UtcNow;
+            // A receipt without a completion time is dated now; this same "now" stamps every stock
+            // movement.
+            var completedAt = sale.CompletedAtUtc == default ? now : sale.CompletedAtUtc;
+            var isRefund = string.Equals(sale.PaymentMethod, "Refund", StringComparison.OrdinalIgnoreCase);
+            var lines = new List<SaleLine>();
+            var movements = new List<InventoryMovement>();
+            var warnings = new List<string>();
+            List<SaleTransaction>? history = null;
+
+            foreach (var dto in sale.Lines ?? Array.Empty<PhoneSaleLineDto>())
+            {
+                var name = string.IsNullOrWhiteSpace(dto.ProductName) ? "Товар с телефона" : dto.ProductName.Trim();
+                if (dto.Quantity <= 0m)
+                {
+                    warnings.Add($"«{name}»: некорректное количество, позиция пропущена");
+                    continue;
+                }
+
+                var product = products.FirstOrDefault(p => p.Id == dto.ProductId);
+                if (product is null)
+                {
+                    // Lookup falls back from id to exact name, then to the first catalogue name
+                    // containing the phone's name, so a short name can match an unrelated product.
+                    product = string.IsNullOrWhiteSpace(dto.ProductName)
+                        ? null
+                        : products.FirstOrDefault(p => string.Equals(p.NameRu?.Trim(), dto.ProductName.Trim(), StringComparison.OrdinalIgnoreCase))
+                          ?? products.FirstOrDefault(p => p.NameRu is not null && p.NameRu.Contains(dto.ProductName.Trim(), StringComparison.OrdinalIgnoreCase));
+                }
+
+                var unit = product is null ? UnitKind.Piece : ResolvePhoneSaleUnit(product, dto);
+                // A base quantity sent by the phone wins; otherwise it is derived, e.g. 2 packs at
+                // factor 10 gives 20; unknown products count as 1:1 pieces.
+                var quantityBase = dto.QuantityBase > 0m
+                    ? dto.QuantityBase
+                    : dto.Quantity * (product is null ? 1m : UnitFactorToBase(product, unit));
+                // A refund payment method turns every line into a return, whatever each line's own
+                // kind says.
+                var isReturn = isRefund || string.Equals(dto.Kind, "Return", StringComparison.OrdinalIgnoreCase);
+
+                var line = new SaleLine(
+                    Guid.NewGuid(),
+                    product?.Id ?? dto.ProductId,
+                    product?.NameRu ?? name,
+                    unit,
+                    dto.Quantity,
+                    quantityBase,
+                    Money.Somoni(dto.UnitPrice),
+                    isReturn ? SaleLineKind.Return : SaleLineKind.Sale);
+
+                if (isReturn)
+                {
+                    // The sales history is loaded at most once per receipt, and only when the
+                    // first return line appears.
+                    history ??= (await localStore.ListSalesAsync(storeId, CancellationToken.None)).ToList();
+                    // A return with no matching earlier sale line is dropped entirely, so it never
+                    // appears on the saved transaction.
+                    var sourceLine = FindRefundableSourceLine(history, line.ProductId, dto.Quantity);
+                    if (sourceLine is null)
+                    {
+                        warnings.Add($"возврат «{line.ProductNameRu}» пропущен: исходная продажа не найдена");
+                        continue;
+                    }
+
+                    line = line with { SourceSaleLineId = sourceLine.Id };
+                    if (product is not null)
+                    {
+                        try
+                        {
+                            movements.AddRange(ApplyReturn(product, line));
+                        }
+                        catch (Exception ex)
+                        {
+                            // The return line is still saved when restocking fails; the stock gap
+                            // is only reported as a warning.
+                            warnings.Add($"«{line.ProductNameRu}»: возврат записан, но остатки не изменены ({ex.Message})");
+                        }
+                    }
+
+                    lines.Add(line);
+                    continue;
+                }
+
+                // Unknown products are still sold and charged, but no stock is deducted for them.
+                if (product is null)
+                {
+                    warnings.Add($"«{name}»: товар не найден в справочнике, остатки не изменены");
+                    lines.Add(line);
+                }
+                else
+                {
+                    try
+                    {
+                        var deduction = inventoryService.DeductFifo(
+                            product,
+                            lots,
+                            unit,
+                            dto.Quantity,
+                            InventoryMovementReason.Sale,
+                            null,
+                            currentUser.Id,
+                            now,
+                            true);
+                        // Each deduction works on the lots left by the previous line, so two lines
+                        // of one product draw down the same batches in order.
+                        lots = deduction.UpdatedLots.ToList();
+                        movements.AddRange(deduction.Movements);
+                    }
+                    catch (Exception ex)
+                    {
+                        warnings.Add($"«{product.NameRu}»: остатки не списаны ({ex.Message})");
+                    }
+
+                    lines.Add(line);
+                }
+            }
+
+            // A receipt where every line was skipped is not saved; the collected warnings become
+            // the failure message.
+            if (lines.Count == 0)
+            {
+                throw new IxrotoDomainException(warnings.Count > 0 ? string.Join("; ", warnings) : "в чеке нет ни одной позиции");
+            }
+
+            var subtotal = lines.Aggregate(Money.Zero("TJS"), (total, saleLine) => total + saleLine.LineTotal);
+            // The discount is rounded to 2 places and capped at the subtotal, e.g. 50 on a 30
+            // subtotal becomes 30.
+            var discount = sale.Discount > 0m && subtotal.Amount > 0m
+                ? new Discount(Math.Min(decimal.Round(sale.Discount, 2), subtotal.Amount), "Скидка с телефона")
+                : null;
+
+            var transaction = saleService.Checkout(
+                storeId,
+                currentUser.Id,
+                sessionId,
+                lines,
+                discount,
+                Money.Somoni(decimal.Round(sale.Paid, 2)),
+                completedAt,
+                true) with { Id = sale.Id };
+
+            var audit = AddAudit(
+                AuditAction.Created,
+                "SaleTransaction",
+                transaction.Id,
+                new { Total = transaction.Total.Amount, Lines = transaction.Lines.Count, Channel = "phone", sale.PaymentMethod });
+
+            await localStore.RecordSaleAsync(transaction, movements, [audit], CancellationToken.None);
+            completedSales.Add(transaction);
+
+            // Debt is written after the sale is saved; if it fails the sale stays recorded and
+            // staff are told to enter the debt by hand.
+            if (sale.PaymentMethod is not null && sale.PaymentMethod.StartsWith("Debt:", StringComparison.OrdinalIgnoreCase))
+            {
+                try
+                {
+                    await RecordPhoneDebtAsync(sale, transaction);
+                }
+                catch (Exception ex)
+                {
+                    warnings.Add($"долг НЕ записан ({ex.Message}) — оформите его вручную");
+                }
+            }
+
+            var returnedLines = transaction.Lines.Where(saleLine => saleLine.Kind == SaleLineKind.Return).ToList();
+            if (returnedLines.Count > 0)
+            {
+                // After a return the in-memory sales are reloaded from the journal so later
+                // returns see the updated state of the original lines.
+                var reloaded = await localStore.ListSalesAsync(storeId, CancellationToken.None);
+                completedSales.Clear();
+                completedSales.AddRange(reloaded);
+                await EnsureReturnedStockOnSalesFloorAsync(returnedLines);
+            }
+
+            RefreshAll(ScanBox?.Text);
+            PlaySuccessAnimation(isRefund ? "Возврат с телефона" : "Продажа с телефона");
+            var notes = warnings.Count > 0 ? $" Внимание: {string.Join("; ", warnings)}." : string.Empty;
+            ShowAction($"Продажа с телефона: {transaction.Lines.Count} поз. · {transaction.Total.Amount:0.##} TJS.{notes}");
+            return PhoneSaleAck.Persisted;
+        }
+        catch (Exception ex)
+        {
+            // Stock is rolled back, but anything already written to the journal before the failure
+            // stays.
+            lots = lotsBefore;
+            ShowAction($"Продажа с телефона не сохранена: {ex.Message}");
+            return PhoneSaleAck.Failed;
+        }
+    }
+
+    // ---- copy of MainWindow.3.xaml.cs:700 ----
+    // После коммита импорта прикладывает файлы строк к созданному товару. Строка может ссылаться
+    // по штрихкоду или по названию, как показывает обзор; надёжно сопоставляются только однозначные совпадения.
+    private async Task AttachEnterStockPhotosAsync(
+        IReadOnlyList<ImportReviewRow> committed,
+        IReadOnlyDictionary<ImportReviewRow, string> rowPhotos)
+    {
+        foreach (var row in committed)
+        {
+            if (!rowPhotos.TryGetValue(row, out var photoPath) || string.IsNullOrWhiteSpace(photoPath))
+            {
+                continue;
+            }
+            var barcode = row.Barcode?.Trim();
+            var name = row.Name?.Trim();
+            Product product = null;
+            if (!string.IsNullOrWhiteSpace(barcode))
+            {
+                // Matching tries the barcode first and falls back to the trimmed Russian name.
+                // Both comparisons ignore case. Zero or several matches leave the row without a
+                // photo, so an ambiguous row never gets someone else's image.
+                var matches = products.Where(p => string.Equals(p.Barcode, barcode, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (matches.Count == 1)
+                {
+                    product = matches[0];
+                }
+            }
+            if (product is null && !string.IsNullOrWhiteSpace(name))
+            {
+                var matches = products.Where(p => string.Equals(p.NameRu?.Trim(), name, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (matches.Count == 1)
+                {
+                    product = matches[0];
+                }
+            }
+            if (product is null)
+            {
+                continue;
+            }
+            // The product came from this list, so its index is found. The list holds records, and
+            // a new record replaces the old entry by index.
+            var index = products.FindIndex(p => p.Id == product.Id);
+            var stored = CopyProductImage(product.Id, photoPath);
+            // When the image copy returns null, the in-memory product is left unchanged.
+            if (stored is null)
+            {
+                continue;
+            }
+            products[index] = product with { ImagePath = stored };
+            // A failure to persist is swallowed; the in-memory product keeps the new image path
+            // for this session.
+            try
+            {
+                await localStore.SetProductPresentationAsync(product.Id, product.IsFavorite, stored);
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    // ---- copy of MainWindow.26.xaml.cs:16 ----
+    private async void ImportInventoryFromFile()
+    {
+        if (!RequireDirectInventoryEdit()) return;
+
+        var picker = new FileOpenPicker
+        {
+            SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
+            FileTypeFilter = { ".xlsx", ".xls", ".csv" }
+        };
+        // A WinUI 3 desktop picker needs the window handle before it can be shown.
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+        var file = await picker.PickSingleFileAsync();
+        if (file == null)
+        {
+            ShowAction("Импорт отменен.");
+            return;
+        }
+
+        try
+        {
+            await using (var stream = await file.OpenStreamForReadAsync())
+            {
+                var parse = await inventoryImportService.ParseInventoryImportAsync(stream, file.Name, products, suppliers, CancellationToken.None);
+                if (parse.DetectedMap.RequiresMapping)
+                {
+                    var map = await ShowImportColumnMappingDialogAsync(parse);
+                    if (map == null)
+                    {
+                        ShowAction("Импорт отменен.");
+                        return;
+                    }
+                    // This re-parses the already loaded workbook with the user's mapping, without
+                    // reading the file again.
+                    parse = inventoryImportService.ParseWorkbook(parse.Workbook, map, products, suppliers);
+                }
+
+                if (parse.Rows.Count == 0)
+                {
+                    ShowAction("Импорт не выполнен: не найдено строк с товарами.");
+                    return;
+                }
+
+                var review = await ShowImportReviewDialogAsync(parse.Rows, parse.Warnings, null, false);
+                // A review with no rows left counts as a cancel, like closing the dialog.
+                if (review == null || review.Rows.Count == 0)
+                {
+                    ShowAction("Импорт отменен.");
+                    return;
+                }
+
+                var result = await CommitFlexibleImportRowsAsync(review.Rows, file.Name, false);
+                PlaySuccessAnimation("Excel импортирован");
+                RefreshAll(null);
+                ShowAction($"Импорт завершен: товаров {result.ProductsTouched} (новых {result.CreatedProducts}, обновлено {result.UpdatedProducts}), партий {result.LotsAdded}, поставщиков {result.SuppliersTouched}. Пропущено строк: {result.SkippedRows}.");
+            }
+        }
+        catch (Exception ex)
+        {
+            ShowAction("Импорт не выполнен: " + ex.Message);
+        }
+    }
+
+    // ---- copy of MainWindow.34.xaml.cs:36 ----
+    private async Task RunSupplierImportAsync(SupplierImportMode mode, Supplier supplier)
+    {
+        var picker = new Windows.Storage.Pickers.FileOpenPicker
+        {
+            SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.Desktop
+        };
+
+        picker.FileTypeFilter.Add(".xlsx");
+        picker.FileTypeFilter.Add(".xls");
+        picker.FileTypeFilter.Add(".csv");
+
+        var hWnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
+        // WinUI 3 desktop pickers have no core window of their own, so the picker must be tied to
+        // this window's handle before it is shown, or it fails.
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, hWnd);
+
+        var file = await picker.PickSingleFileAsync();
+
+        // A null file means the picker was dismissed.
+        if (file == null)
+        {
+            ShowAction(mode == SupplierImportMode.IncomingSupply
+                ? "Импорт поставки отменен."
+                : "Импорт накладной отменен.");
+            return;
+        }
+
+        try
+        {
+            await using var stream = await file.OpenStreamForReadAsync();
+
+            var parse = await inventoryImportService.ParseSupplierInvoiceImportAsync(
+                stream,
+                file.Name,
+                products,
+                suppliers);
+
+            if (parse.DetectedMap.RequiresMapping)
+            {
+                var mappedMap = await ShowImportColumnMappingDialogAsync(parse);
+
+                // A null map means the mapping dialog was cancelled.
+                if (mappedMap == null)
+                {
+                    ShowAction("Импорт накладной отменен.");
+                    return;
+                }
+
+                // Parses the workbook already read, using the user's column map, so the file is
+                // not opened a second time.
+                parse = inventoryImportService.ParseWorkbook(
+                    parse.Workbook,
+                    mappedMap,
+                    products,
+                    suppliers);
+            }
+
+            AnnotateSupplierImportRows(parse.Rows, supplier, mode);
+
+            if (parse.Rows.Count == 0)
+            {
+                ShowAction("Импорт не выполнен: не найдено строк с товарами.");
+                return;
+            }
+
+            var reviewOutcome = await ShowImportReviewDialogAsync(
+                parse.Rows,
+                parse.Warnings,
+                mode == SupplierImportMode.IncomingSupply ? supplier : null,
+                mode == SupplierImportMode.IncomingSupply);
+
+            // A null outcome or an empty row list both count as a cancelled import.
+            if (reviewOutcome == null || reviewOutcome.Rows.Count == 0)
+            {
+                ShowAction("Импорт отменен.");
+                return;
+            }
+
+            var reviewedRows = reviewOutcome.Rows;
+            // Rows are annotated again after review because the dialog may have changed them. The
+            // partition below depends on this second annotation.
+            AnnotateSupplierImportRows(reviewedRows, supplier, mode);
+            var partition = inventoryImportService.PartitionSupplierImportRows(reviewedRows);
+            var invoiceRows = partition.Ready;
+            var warehouseRows = partition.Warehouse;
+            var catalogRows = partition.Catalog;
+
+            // An incoming supply with no quantity rows is refused rather than being recorded as a
+            // price list under the wrong mode.
+            if (mode == SupplierImportMode.IncomingSupply && warehouseRows.Count == 0)
+            {
+                var notReady = partition.HasNotReadyRows
+                    ? $" Не готово строк: {partition.NotReady.Count} — {InventoryImportService.DescribeNotReadyRows(partition.NotReady)}."
+                    : string.Empty;
+
+                ShowAction("Импорт поставки не выполнен: в файле нет количества. Это похоже на прайс поставщика — импортируйте его во вкладке «Поставщики», чтобы обновить цены без склада." + notReady);
+                return;
+            }
+
+            // The sales-floor choice only takes effect for an incoming supply and is ignored in
+            // other modes.
+            var moveToSalesFloor = mode == SupplierImportMode.IncomingSupply && reviewOutcome.MoveToSalesFloor;
+
+            // Catalog rows are committed first. An exception from the invoice commit therefore
+            // reaches the catch after the catalog commit has run.
+            SupplierCatalogImportCommitResult catalogResult = catalogRows.Count > 0
+                ? await CommitSupplierCatalogImportRowsAsync(catalogRows, supplier, file.Name)
+                : new SupplierCatalogImportCommitResult(0, 0, 0);
+
+            SupplierInvoiceImportCommitResult result = warehouseRows.Count > 0
+                ? await CommitSupplierInvoiceImportRowsAsync(warehouseRows, supplier, file.Name, moveToSalesFloor)
+                : new SupplierInvoiceImportCommitResult(0, 0, 0, 0, reviewedRows.Count - invoiceRows.Count);
+
+            PlaySuccessAnimation(warehouseRows.Count > 0
+                ? "Накладная импортирована"
+                : "Прайс импортирован");
+
+            RefreshAll();
+
+            if (warehouseRows.Count == 0)
+            {
+                // Skipped rows here are the catalog skips plus the reviewed rows that are not
+                // ready.
+                ShowAction($"Прайс поставщика импортирован: {supplier.Name}, товаров {catalogResult.ProductsTouched}, цен {catalogResult.SupplierItemsTouched}. Остатки, накладная и долг не добавлены. Пропущено строк: {catalogResult.SkippedRows + reviewedRows.Count(row => !row.IsReady)}.");
+            }
+            else
+            {
+                var salesFloorNote = moveToSalesFloor
+                    ? " Товар сразу поставлен на витрину."
+                    : string.Empty;
+
+                var catalogNote = catalogResult.SupplierItemsTouched > 0
+                    ? $" Также обновлено цен поставщика без остатков: {catalogResult.SupplierItemsTouched}."
+                    : string.Empty;
+
+                // For example, 2 invoice skips, 1 catalog skip and 3 not-ready rows report 5 + 1 =
+                // 6 skipped.
+                var skippedTotal = result.SkippedRows
+                    + catalogResult.SkippedRows
+                    + partition.NotReady.Count;
+
+                ShowAction($"Накладная импортирована: {supplier.Name}, строк {result.InvoiceLines}, партий {result.LotsAdded}, товаров {result.ProductsTouched}.{catalogNote}{salesFloorNote} Пропущено строк: {skippedTotal}.");
+            }
+        }
+        catch (Exception ex)
+        {
+            ShowAction($"Импорт не выполнен: {ex.Message}");
+        }
+    }
+
+    // ---- copy of MainWindow.12.xaml.cs:27 ----
+    /// <summary>
+    /// Price of the first sellable unit. If no unit is sellable, the base price is used, and a null
+    /// product gives 0, so callers never get null.
+    /// </summary>
+    private static decimal PrimarySellPrice(Ixroto.Domain.Inventory.Product? product) =>
+        product?.Units.FirstOrDefault(x => x.IsSellable)?.Price.Amount ?? product?.BasePrice.Amount ?? 0m;
+
+    // ---- copy of MainWindow.12.xaml.cs:34 ----
+    /// <summary>
+    /// Returns a new product and leaves the given one unchanged. It works on a copy of Units and
+    /// keeps BasePrice equal to the new sale price.
+    /// </summary>
+    private static Ixroto.Domain.Inventory.Product UpdatePrimarySellPrice(Ixroto.Domain.Inventory.Product product, Ixroto.Domain.Money salePrice)
+    {
+        var units = product.Units.ToList();
+        var sellableIndex = units.FindIndex(x => x.IsSellable);
+        if (sellableIndex >= 0)
+        {
+            units[sellableIndex] = units[sellableIndex] with { Price = salePrice };
+        }
+        else
+        {
+            // If no unit is sellable, one is added on the base unit with factor 1, so
+            // PrimarySellPrice then returns the new price.
+            units.Add(new Ixroto.Domain.Inventory.ProductUnit(
+                Guid.NewGuid(),
+                product.Id,
+                product.BaseUnit,
+                UnitLabel(product.BaseUnit),
+                1m,
+                true,
+                salePrice));
+        }
+
+        return product with { BasePrice = salePrice, Units = units };
+    }
+
+    // ---- copy of MainWindow.12.xaml.cs:63 ----
+    /// <summary>
+    /// Tries SUP-NNNN from the product count plus one upward, checking uniqueness
+    /// case-insensitively. With 42 products the first try is SUP-0043.
+    /// </summary>
+    private string NextSupplierSku()
+    {
+        for (var number = products.Count + 1; number < products.Count + 10_000; number++)
+        {
+            var sku = $"SUP-{number:0000}";
+            if (products.All(x => !string.Equals(x.Sku, sku, StringComparison.OrdinalIgnoreCase)))
+            {
+                return sku;
+            }
+        }
+
+        // Reached only after 9,999 candidates are all taken.
+        return $"SUP-{Guid.NewGuid():N}".Substring(0, CatalogPageSize).ToUpperInvariant();
+    }
+
+    // ---- copy of MainWindow.12.xaml.cs:567 ----
+    private static string? NullIfWhiteSpace(string? value) =>
+        string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
+    // ---- copy of MainWindow.12.xaml.cs:573 ----
+    /// <summary>
+    /// Whitespace-only imported values keep the existing field. Other values are trimmed.
+    /// </summary>
+    private static string DefaultIfEmpty(string? value, string fallback) =>
+        string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
+
+    // ---- copy of MainWindow.12.xaml.cs:317 ----
+    /// <summary>
+    /// The payable is always stored as fully unpaid. Any initial payment is then added as a
+    /// separate payment plus a finance outflow, so it is counted once, in the payments.
+    /// </summary>
+    private async Task PersistSupplierPayableWithInitialPaymentAsync(Ixroto.Domain.Finance.SupplierPayable payable, Ixroto.Domain.Inventory.Supplier supplier, string? note)
+    {
+        var initialPaid = payable.PaidAmount;
+        var normalizedPayable = payable with
+        {
+            PaidAmount = Ixroto.Domain.Money.Zero(payable.OriginalAmount.Currency),
+            RemainingAmount = payable.OriginalAmount,
+            Status = Ixroto.Domain.Finance.InvoicePaymentStatus.Unpaid,
+        };
+
+        // The payable is written before the payment that refers to its invoice id.
+        await operationalStore.UpsertSupplierPayableAsync(normalizedPayable, CancellationToken.None);
+        // No payment or finance entry is written for zero.
+        if (initialPaid.Amount <= 0)
+        {
+            return;
+        }
+
+        var payment = new Ixroto.Domain.Finance.SupplierPayment(
+            Guid.NewGuid(),
+            storeId,
+            supplier.Id,
+            payable.PurchaseInvoiceId,
+            initialPaid,
+            DateTimeOffset.UtcNow,
+            currentUser.Id,
+            note);
+
+        await operationalStore.AddSupplierPaymentAsync(payment, CancellationToken.None);
+        // The finance entry uses the payment's own timestamp so the two records line up.
+        await operationalStore.AddFinanceEntryAsync(new Ixroto.Domain.Finance.FinanceEntry(
+            Guid.NewGuid(),
+            storeId,
+            Ixroto.Domain.Finance.FinanceEntryKind.Outcome,
+            $"Оплата поставщику: {supplier.Name}",
+            initialPaid,
+            note,
+            payment.OccurredAtUtc,
+            currentUser.Id), CancellationToken.None);
+    }
+
+    // ---- copy of MainWindow.12.xaml.cs:1200 ----
+    private static void AddImportField(Microsoft.UI.Xaml.Controls.Grid grid, Microsoft.UI.Xaml.FrameworkElement element, int row, int column)
+    {
+        // Row and column are set before the element is added to the grid.
+        Microsoft.UI.Xaml.Controls.Grid.SetRow(element, row);
+        Microsoft.UI.Xaml.Controls.Grid.SetColumn(element, column);
+        grid.Children.Add(element);
     }
 
     // ---- Handlers InitializeLayoutElements wires for jobs whose files are not in the build yet ----
@@ -683,61 +1288,14 @@ public sealed partial class MainWindow
     private void LaterJob(string job) =>
         ShowAction($"«{job}» ещё не подключено в этой сборке IXROTO.");
 
-    private void AcceptCustomerDebtPayment_Click(object sender, RoutedEventArgs e) => LaterJob("Оплата долга клиента");
-    private void AddFinanceEntry_Click(object sender, RoutedEventArgs e) => LaterJob("Финансовая запись");
-    private void AddPharmacyFromSettings_Click(object sender, RoutedEventArgs e) => LaterJob("Добавить аптеку");
-    private void AddProduct_Click(object sender, RoutedEventArgs e) => LaterJob("Новый товар");
-    private void AddSupplierItem_Click(object sender, RoutedEventArgs e) => LaterJob("Товар поставщика");
-    private void AddSupplier_Click(object sender, RoutedEventArgs e) => LaterJob("Новый поставщик");
-    private void AddTransfer_Click(object sender, RoutedEventArgs e) => LaterJob("Перемещение");
-    private void ApplyDiscount_Click(object sender, RoutedEventArgs e) => LaterJob("Скидка");
-    private void CartQtyMinus_Click(object sender, RoutedEventArgs e) => LaterJob("Корзина");
-    private void CartQtyPlus_Click(object sender, RoutedEventArgs e) => LaterJob("Корзина");
-    private void CartRemove_Click(object sender, RoutedEventArgs e) => LaterJob("Корзина");
-    private void CatalogList_SelectionChanged(object sender, SelectionChangedEventArgs e) { }
-    private void CatalogNextPage_Click(object sender, RoutedEventArgs e) => LaterJob("Каталог кассы");
-    private void CatalogPrevPage_Click(object sender, RoutedEventArgs e) => LaterJob("Каталог кассы");
-    private void CategoryList_SelectionChanged(object sender, SelectionChangedEventArgs e) { }
-    private void Checkout_Click(object sender, RoutedEventArgs e) => LaterJob("Оплата чека");
-    private void ClearCart_Click(object sender, RoutedEventArgs e) => LaterJob("Корзина");
     private void CompareProducts_Click(object sender, RoutedEventArgs e) => LaterJob("Сравнение товаров");
-    private void CreatePurchaseInvoice_Click(object sender, RoutedEventArgs e) => LaterJob("Приходная накладная");
-    private void CsvImport_Click(object sender, RoutedEventArgs e) => LaterJob("Импорт остатков");
-    private void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e) => LaterJob("Финансовая запись");
-    private void EditInventoryMeasurements_Click(object sender, RoutedEventArgs e) => LaterJob("Единицы измерения");
-    private void EditProductMeasurements_Click(object sender, RoutedEventArgs e) => LaterJob("Единицы измерения");
-    private void EditSupplierItem_Click(object sender, RoutedEventArgs e) => LaterJob("Товар поставщика");
-    private void EnterStock_Click(object sender, RoutedEventArgs e) => LaterJob("Приём товара");
-    private void ExpiryReminderAdd_Click(object sender, RoutedEventArgs e) => LaterJob("Сроки годности");
     private void ExportExcelReport_Click(object sender, RoutedEventArgs e) => LaterJob("Отчёт Excel");
     private void ExportPdfReport_Click(object sender, RoutedEventArgs e) => LaterJob("Отчёт PDF");
-    private void ImportIncomingPurchaseInvoice_Click(object sender, RoutedEventArgs e) => LaterJob("Импорт накладной");
-    private void ImportSupplierInvoice_Click(object sender, RoutedEventArgs e) => LaterJob("Импорт прайса поставщика");
-    private void InventoryCorrection_Click(object sender, RoutedEventArgs e) => LaterJob("Коррекция остатка");
-    private void InventoryList_SelectionChanged(object sender, SelectionChangedEventArgs e) { }
-    private void MoveToFloor_Click(object sender, RoutedEventArgs e) => LaterJob("На витрину");
-    private void NewReceipt_Click(object sender, RoutedEventArgs e) => LaterJob("Новый чек");
-    private void NewSale_Click(object sender, RoutedEventArgs e) => LaterJob("Новая продажа");
-    private void OpenCustomerDebtPaymentFromPos_Click(object sender, RoutedEventArgs e) => LaterJob("Оплата долга клиента");
+    private void AddPharmacyFromSettings_Click(object sender, RoutedEventArgs e) => LaterJob("Добавить аптеку");
     private void OpenErpNetwork_Click(object sender, RoutedEventArgs e) => LaterJob("Сеть аптек (ERP)");
     private void OpenMarketplace_Click(object sender, RoutedEventArgs e) => LaterJob("Маркетплейс");
-    private void OwnerWithdrawal_Click(object sender, RoutedEventArgs e) => LaterJob("Изъятие владельцем");
-    private void PairPhoneScanner_Click(object sender, RoutedEventArgs e) => LaterJob("Телефон как сканер");
-    private void PaySupplierDebt_Click(object sender, RoutedEventArgs e) => LaterJob("Оплата поставщику");
-    private void PickProductImage_Click(object sender, RoutedEventArgs e) => LaterJob("Фото товара");
     private void PosChat_Click(object sender, RoutedEventArgs e) => LaterJob("Чат");
-    private void ProductSearch_TextChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args) { }
     private void RefreshCashierAdmin_Click(object sender, RoutedEventArgs e) => LaterJob("Кассиры");
-    private void RemoveSupplierItem_Click(object sender, RoutedEventArgs e) => LaterJob("Товар поставщика");
-    private void ReturnFromHistory_Click(object sender, RoutedEventArgs e) => LaterJob("Возврат");
-    private void ReturnSelected_Click(object sender, RoutedEventArgs e) => LaterJob("Возврат");
-    private void ScanBox_QuerySubmitted(AutoSuggestBox sender, AutoSuggestBoxQuerySubmittedEventArgs args) => LaterJob("Поиск и сканирование товара");
-    private void ScanBox_TextChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args) { }
-    private void Search_Click(object sender, RoutedEventArgs e) => LaterJob("Поиск и сканирование товара");
-    private void SupplierInfo_Click(object sender, RoutedEventArgs e) => LaterJob("Карточка поставщика");
-    private void SupplierItemSearch_TextChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args) { }
-    private void SupplierList_SelectionChanged(object sender, SelectionChangedEventArgs e) { }
-    private void ToggleFavorite_Click(object sender, RoutedEventArgs e) => LaterJob("Избранное");
     private void TransactionSummary_Click(object sender, RoutedEventArgs e) => LaterJob("Итог операций");
     private void Users_Click(object sender, RoutedEventArgs e) => LaterJob("Сотрудники");
 }

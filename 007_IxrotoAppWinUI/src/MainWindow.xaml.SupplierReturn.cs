@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
 
         var payableRows = supplierPayables
             .Where(x => x.SupplierId == supplier.Id)
-            .Select(x => new SupplierPayableRow(x))
+            .Select(x => BuildSupplierPayableRow(x))
             .ToList();
 
         var lotList = new ListView
@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            var amount = decimal.Min(Math.Round(quantity * selectedLot.ApproxCost, 2), selected.Payable.RemainingAmount.Amount);
+            var amount = decimal.Min(Math.Round(quantity * selectedLot.Lot.UnitCost.Amount, 2), selected.Payable.RemainingAmount.Amount);
             creditAmountBox.Text = amount > 0m ? amount.ToString("0.00", CultureInfo.CurrentCulture) : "0";
         }
 
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
             if (lotList.SelectedItem is not SupplierReturnLotRow
                 || !TryParseDecimalInput(quantityBox.Text, out var enteredQuantity)
                 || enteredQuantity <= 0m
-                || !TryParseOperationDate(dateBox, out _, out supplierReturnDateError))
+                || !TryParseOperationDate(dateBox, out DateTimeOffset _, out supplierReturnDateError))
             {
                 validationText.Text = supplierReturnDateError ?? "Проверьте партию и количество.";
                 validationText.Visibility = Visibility.Visible;

@@ -19,6 +19,9 @@ public sealed class PosFeatureSettings
 
     public bool LoanSalesEnabled { get; set; } = true;
 
+    /// <summary>How many days before expiry a lot on the sales floor shows in the reminders.</summary>
+    public int ExpiryReminderDays { get; set; } = 60;
+
     public static PosFeatureSettings Load(string path)
     {
         try

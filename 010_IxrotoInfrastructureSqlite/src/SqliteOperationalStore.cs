@@ -30,7 +30,7 @@ public sealed class SqliteOperationalStore
     private Task EnsureSchemaAsync(CancellationToken cancellationToken)
         => new SqliteLocalIxrotoStore(_connectionString).InitializeAsync(cancellationToken);
 
-    public Task<IReadOnlyList<Customer>> ListCustomersAsync(Guid storeId, CancellationToken cancellationToken) =>
+    public Task<IReadOnlyList<Customer>> ListCustomersAsync(Guid storeId, CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<Customer>>(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -61,7 +61,7 @@ order by name;
             return result;
         }, cancellationToken);
 
-    public Task UpsertCustomerAsync(Customer customer, CancellationToken cancellationToken) =>
+    public Task UpsertCustomerAsync(Customer customer, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             // Validation runs before the schema step and before a connection is opened, so invalid
@@ -90,7 +90,7 @@ on conflict(id) do update set
                 ("$created", customer.CreatedAtUtc.ToString("O")));
         }, cancellationToken);
 
-    public Task DeleteCustomerAsync(Guid customerId, CancellationToken cancellationToken) =>
+    public Task DeleteCustomerAsync(Guid customerId, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -103,7 +103,7 @@ on conflict(id) do update set
         Guid storeId,
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
-        CancellationToken cancellationToken) =>
+        CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<FinanceEntry>>(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -142,7 +142,7 @@ order by occurred_at_utc desc;
             return result;
         }, cancellationToken);
 
-    public Task AddFinanceEntryAsync(FinanceEntry entry, CancellationToken cancellationToken) =>
+    public Task AddFinanceEntryAsync(FinanceEntry entry, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             entry.Validate();
@@ -164,7 +164,7 @@ values($id, $store, $kind, $category, $amount, $currency, $note, $occurred, $use
                 ("$user", entry.UserId ?? (object)DBNull.Value));
         }, cancellationToken);
 
-    public Task DeleteFinanceEntryAsync(Guid entryId, CancellationToken cancellationToken) =>
+    public Task DeleteFinanceEntryAsync(Guid entryId, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -175,7 +175,7 @@ values($id, $store, $kind, $category, $amount, $currency, $note, $occurred, $use
 
     public Task<IReadOnlyList<CustomerDebtAccount>> ListCustomerDebtsAsync(
         Guid storeId,
-        CancellationToken cancellationToken) =>
+        CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<CustomerDebtAccount>>(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -216,7 +216,7 @@ order by cast(remaining_amount as real) desc, created_at_utc desc;
             return result;
         }, cancellationToken);
 
-    public Task UpsertCustomerDebtAsync(CustomerDebtAccount debt, CancellationToken cancellationToken) =>
+    public Task UpsertCustomerDebtAsync(CustomerDebtAccount debt, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             debt.Validate();
@@ -252,7 +252,7 @@ on conflict(id) do update set
                 ("$user", debt.CreatedByUserId));
         }, cancellationToken);
 
-    public Task AddCustomerDebtPaymentAsync(CustomerDebtPayment payment, CancellationToken cancellationToken) =>
+    public Task AddCustomerDebtPaymentAsync(CustomerDebtPayment payment, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -294,7 +294,7 @@ where id = $debt;
     public Task<IReadOnlyList<CustomerDebtPayment>> ListCustomerDebtPaymentsAsync(
         Guid storeId,
         Guid? debtId,
-        CancellationToken cancellationToken) =>
+        CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<CustomerDebtPayment>>(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -332,7 +332,7 @@ order by occurred_at_utc desc;
 
     public Task<IReadOnlyList<SupplierPayable>> ListSupplierPayablesAsync(
         Guid storeId,
-        CancellationToken cancellationToken) =>
+        CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<SupplierPayable>>(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -369,7 +369,7 @@ order by cast(remaining_amount as real) desc, created_at_utc desc;
             return result;
         }, cancellationToken);
 
-    public Task UpsertSupplierPayableAsync(SupplierPayable payable, CancellationToken cancellationToken) =>
+    public Task UpsertSupplierPayableAsync(SupplierPayable payable, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             payable.Validate();
@@ -400,7 +400,7 @@ on conflict(id) do update set
                 ("$note", payable.Note ?? (object)DBNull.Value));
         }, cancellationToken);
 
-    public Task AddSupplierPaymentAsync(SupplierPayment payment, CancellationToken cancellationToken) =>
+    public Task AddSupplierPaymentAsync(SupplierPayment payment, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -450,7 +450,7 @@ where purchase_invoice_id = $invoice
         Guid storeId,
         Guid? supplierId,
         Guid? purchaseInvoiceId,
-        CancellationToken cancellationToken) =>
+        CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<SupplierPayment>>(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -488,7 +488,7 @@ order by occurred_at_utc desc;
             return result;
         }, cancellationToken);
 
-    public Task<IReadOnlyList<StockTransfer>> ListTransfersAsync(Guid storeId, CancellationToken cancellationToken) =>
+    public Task<IReadOnlyList<StockTransfer>> ListTransfersAsync(Guid storeId, CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<StockTransfer>>(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -525,7 +525,7 @@ order by created_at_utc desc;
             return result;
         }, cancellationToken);
 
-    public Task UpsertTransferAsync(StockTransfer transfer, CancellationToken cancellationToken) =>
+    public Task UpsertTransferAsync(StockTransfer transfer, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -559,7 +559,7 @@ on conflict(id) do update set
         Guid? cameraId,
         DateTimeOffset hourUtc,
         int visitorsIn,
-        CancellationToken cancellationToken) =>
+        CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             // Buckets on the UTC hour so the key matches the one GetVisitorHourAsync looks up.
@@ -613,7 +613,7 @@ values($id, $store, $session, $type, $aggregateType, $aggregateId, $payload, $ke
     public Task<int> GetVisitorHourAsync(
         Guid storeId,
         DateTimeOffset hourUtc,
-        CancellationToken cancellationToken) =>
+        CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -630,7 +630,7 @@ select visitors_in from visitor_hourly where store_id = $store and hour_utc = $h
             return value is null or DBNull ? 0 : Convert.ToInt32(value);
         }, cancellationToken);
 
-    public Task<int> GetVisitorsTodayAsync(Guid storeId, CancellationToken cancellationToken) =>
+    public Task<int> GetVisitorsTodayAsync(Guid storeId, CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
@@ -660,7 +660,7 @@ where store_id = $store and hour_utc >= $from and hour_utc < $to;
     public Task<IReadOnlyList<VisitorHourPoint>> ListVisitorHoursAsync(
         Guid storeId,
         DateTimeOffset fromUtc,
-        CancellationToken cancellationToken) =>
+        CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<VisitorHourPoint>>(async () =>
         {
             await EnsureSchemaAsync(cancellationToken);
