@@ -34,7 +34,7 @@ public sealed partial class MainWindow
             Foreground = Res("IxrotoTextBrush"),
         };
         Grid.SetColumn(cameraViewHeaderName, 0);
-        (cameraHeaderBadge, cameraHeaderDot, cameraHeaderBadgeText) = CreateStatusBadge(compact: false);
+        (cameraHeaderBadge, cameraHeaderDot, cameraHeaderBadgeText) = CreateStatusBadge(overVideo: false);
         cameraHeaderBadge.Visibility = Visibility.Collapsed;
         Grid.SetColumn(cameraHeaderBadge, 1);
         var refreshButton = new Button { Content = "Обновить", VerticalAlignment = VerticalAlignment.Center };
@@ -161,6 +161,8 @@ public sealed partial class MainWindow
 
     // ----- Discovery / manual add / edit / remove (RTSP config).
 
+    // Another copy stands in MainWindow.19.2.xaml.cs (FindCameras_Click), the one built.
+#if IXROTO_OTHER_VERSION
     private async void DiscoverCameras_Click(object sender, RoutedEventArgs e)
     {
         var window = new ContentDialog
@@ -180,12 +182,13 @@ public sealed partial class MainWindow
         if (await window.ShowAsync() != ContentDialogResult.Primary) return;
         await RunDiscoveryAsync();
     }
+#endif
 
     private async void AddCamera_Click(object sender, RoutedEventArgs e)
     {
         // async void handlers must catch here, because an exception escaping them cannot be
         // awaited by the caller.
-        try { await ShowCameraEditorAsync(null); }
+        try { await ShowCameraDialogAsync(null); }
         catch (Exception error) { ShowAction("Не удалось добавить камеру: " + error.Message); }
     }
 
@@ -195,7 +198,7 @@ public sealed partial class MainWindow
         {
             var camera = SelectedCamera();
             if (camera is null) { ShowAction("Выберите камеру для изменения."); return; }
-            await ShowCameraEditorAsync(camera);
+            await ShowCameraDialogAsync(camera);
         }
         catch (Exception error) { ShowAction("Не удалось изменить камеру: " + error.Message); }
     }
@@ -213,6 +216,9 @@ public sealed partial class MainWindow
         }
     }
 
+    // Another copy stands in MainWindow.29.2.xaml.cs (ShowCameraDialogAsync), the one built; this one
+    // edits another version of the camera record (ports, trip line and zones).
+#if IXROTO_OTHER_VERSION
     /// <summary>Add (existing == null) or edit a camera: brand, host, channel, brand-derived
     /// RTSP/HTTP ports, analytics toggle (tripwire/intrusion/loitering).</summary>
     private async Task ShowCameraEditorAsync(PharmacyCamera? existing, string? prefillHost = null)
@@ -504,6 +510,7 @@ public sealed partial class MainWindow
         };
         await window.ShowAsync();
     }
+#endif
 
     /// <summary>Tries to reach the camera by stepping through the snapshot URL candidates
     /// with the given username/password. A candidate that answers "unauthorized" is retried
@@ -518,16 +525,16 @@ public sealed partial class MainWindow
         var best = FetchResult.None;
         foreach (var url in CameraStore.SnapshotCandidates(host, brand, channel))
         {
-            var result = await CameraPoller.FetchAsync(http, url, user, pwd, digest: false, CancellationToken.None);
+            var result = await CameraPoller.FetchAsync(http, url, user, pwd, explicitBasic: false, CancellationToken.None);
             // The first candidate that returns an image wins; its URL is reported back as the
             // working stream address.
-            if (result.Outcome == FetchOutcome.Image) return new(true, url, null);
+            if (result.Outcome == FetchOutcome.Image) return ProbeResultForSnapshotUrl(url);
             if (result.Outcome == FetchOutcome.Unauthorized)
             {
                 // An unauthorized reply gets exactly one retry with Digest; any other failure
                 // moves on to the next candidate.
-                var retry = await CameraPoller.FetchAsync(http, url, user, pwd, digest: true, CancellationToken.None);
-                if (retry.Outcome == FetchOutcome.Image) return new(true, url, null);
+                var retry = await CameraPoller.FetchAsync(http, url, user, pwd, explicitBasic: true, CancellationToken.None);
+                if (retry.Outcome == FetchOutcome.Image) return ProbeResultForSnapshotUrl(url);
                 result = CameraPoller.Worse(result, retry);
             }
             // Across all candidates, the most informative failure is kept, so the message reflects
@@ -541,9 +548,11 @@ public sealed partial class MainWindow
             FetchOutcome.HttpError => $"Ошибка камеры: HTTP {best.StatusCode}",
             _ => "Камера не отвечает по адресу " + host,
         };
-        return new(false, null, error);
+        return new(false, brand, error);
     }
 
+    // Another copy stands in MainWindow.25.2.xaml.cs (RemoveSelectedCamera), the one built.
+#if IXROTO_OTHER_VERSION
     private async void RemoveCamera_Click(object sender, RoutedEventArgs e)
     {
         var camera = SelectedCamera();
@@ -567,6 +576,7 @@ public sealed partial class MainWindow
         RefreshCameraList();
         ShowAction($"Камера «{camera.Name}» удалена.");
     }
+#endif
 
     private PharmacyCamera? SelectedCamera()
     {
@@ -700,7 +710,7 @@ public sealed partial class MainWindow
         var (overlay, ring, label) = CreateCenterOverlay();
         grid.Children.Add(overlay);
 
-        var (badge, dot, badgeText) = CreateStatusBadge(compact: true);
+        var (badge, dot, badgeText) = CreateStatusBadge(overVideo: true);
         var nameText = new Border
         {
             Background = new SolidColorBrush(Windows.UI.Color.FromArgb(0x99, 0, 0, 0)),

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
             // shows every product; avoidId keeps the product chosen on the left out of the right
             // list.
             foreach (var product in products
-                .Where(product => (!avoidId.HasValue || product.Id != avoidId.Value) && ProductMatchesSearch(product, filter))
+                .Where(product => (!avoidId.HasValue || product.Id != avoidId.Value) && ProductMatches(product, filter))
                 .OrderBy(product => product.NameRu)
                 .Take(80))
             {
@@ -430,7 +430,7 @@ public sealed partial class MainWindow : Window
                 errors.Add("укажите сумму больше 0");
             }
 
-            if (!TryParseOperationDate(dateBox, out _, out var dateError))
+            if (!TryParseOperationDate(dateBox, out DateTimeOffset _, out var dateError))
             {
                 errors.Add(dateError);
             }

@@ -287,7 +287,7 @@ public sealed partial class MainWindow : Window
         // other code reads it.
         CashierDaysBox = new TextBox();
         UsersButton = new Button();
-        UsersButton.Click += Users_Click;
+        UsersButton.Click += ManageUsersButton_Click;
         CashierAdminRefreshButton = new Button();
         CashierAdminRefreshButton.Click += RefreshCashierAdmin_Click;
         ComparisonTitleText = new TextBlock();
@@ -310,7 +310,7 @@ public sealed partial class MainWindow : Window
         FinanceAddButton = new Button();
         FinanceAddButton.Click += AddFinanceEntry_Click;
         CompareProductsButton = new Button();
-        CompareProductsButton.Click += CompareProducts_Click;
+        CompareProductsButton.Click += OpenComparison_Click;
         ExportPdfReportButton = new Button();
         ExportPdfReportButton.Click += ExportPdfReport_Click;
         ExportExcelReportButton = new Button();
@@ -369,7 +369,7 @@ public sealed partial class MainWindow : Window
         InventoryMeasurementsButton.Click += EditInventoryMeasurements_Click;
 
         TransactionSummaryButton = new Button();
-        TransactionSummaryButton.Click += TransactionSummary_Click;
+        TransactionSummaryButton.Click += ShowTotal_Click;
         PosDebtPaymentButton = new Button();
         // This opens the customer debt payment from the POS screen. It does not share a handler
         // with AcceptCustomerDebtPaymentButton.

@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
         int Dead, int NearExpiry, int TrendingUp);
 #endif
 
-    // Another copy stands in MainWindow.Bindings.cs, the one built.
+    // Another copy stands in MainWindow.16.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private sealed partial record RecoResult(IReadOnlyList<RecoOrderGroup> Groups, RecoSummary Summary,
         IReadOnlyList<Ixroto.Application.Recommendations.InsightRecommendation> Insights,
@@ -282,6 +282,7 @@ public sealed partial class MainWindow : Window
         public required SupplierCatalogOfferDto Offer { get; init; }
         public required NumberBox QuantityBox { get; init; }
         public required TextBlock MoqHint { get; init; }
+        public decimal UnitPrice => Offer.UnitPrice;
 
         public decimal Quantity
         {

@@ -286,7 +286,7 @@ public sealed partial class MainWindow : Window
             target.Clear();
             var filtered = products.Where(product =>
                 (!excludeId.HasValue || product.Id != excludeId.Value) &&
-                MainWindow.MatchesProductSearch(product, query));
+                MainWindow.ProductMatches(product, query));
             // At most 100 matches are shown in each list.
             foreach (var product in filtered.Take(100))
             {

@@ -176,14 +176,12 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.30.2.xaml.cs, the one built.
-#if IXROTO_OTHER_VERSION
     // ─── Лицо: запись образов с встроенной камеры ───
     private async Task EnrollFaceAsync()
     {
         // Sets both the progress bar maximum and the denominator in the counter text.
         const int requiredSamples = 10;
-        IReadOnlyList<Domain.Security.UserAccount> users = await userRepository.ListAllAsync();
+        IReadOnlyList<Domain.Security.UserAccount> users = this.users;
         List<Domain.Security.UserAccount> employees = users
             .Where(u => u.StoreId == storeId && u.IsActive)
             .Where(u => u.Id != currentUser.Id)
@@ -195,14 +193,14 @@ public sealed partial class MainWindow : Window
         }
         // Snapshot of enrolled templates, kept in step locally after each capture or deletion
         // rather than reloaded.
-        IReadOnlyList<FaceTemplateRecord> enrolledNow = await FaceStore.LoadAllAsync();
+        IReadOnlyList<FaceTemplateRecord> enrolledNow = await FaceStore.ListFaceTemplatesAsync(CancellationToken.None);
 
         ComboBox employeeBox = new() { Header = "Сотрудник", MinWidth = 320 };
         foreach (Domain.Security.UserAccount u in employees)
         {
             employeeBox.Items.Add(new ComboBoxItem
             {
-                Content = $"{u.DisplayName}{(u.HasFaceTemplates ? " · лицо записано" : string.Empty)}",
+                Content = $"{u.DisplayName}{(enrolledNow.Any(r => r.UserId == u.Id) ? " · лицо записано" : string.Empty)}",
                 Tag = u.Id
             });
         }
@@ -338,7 +336,6 @@ public sealed partial class MainWindow : Window
         };
         await dialog.ShowAsync();
     }
-#endif
 
     // ─── Маркетплейс: выбор поставщика ───
     // Окончательный выбор поставщика всегда за пользователем: диалог перечисляет

@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
                 // The list items are built from cameras in the same order, so the selected index
                 // also indexes cameras. The editor gets a null first argument together with the
                 // selected host.
-                await ShowCameraEditorAsync(null, cameras[list.SelectedIndex].Host);
+                await ShowCameraDialogAsync(null, cameras[list.SelectedIndex].Host);
             }
         }
         catch (Exception ex)

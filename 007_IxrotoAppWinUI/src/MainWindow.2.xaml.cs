@@ -585,8 +585,6 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static string ChatRateLabel(double rate) => rate >= 1.9 ? "2×" : rate >= 1.4 ? "1.5×" : "1×";
 
-    // Another copy stands in MainWindow.30.xaml.cs, the one built.
-#if IXROTO_OTHER_VERSION
     private async Task OpenChatAttachmentAsync(ChatMessageDto message, Button trigger, string idleLabel)
     {
         // A disabled trigger means a download for this button is already running. This blocks a
@@ -643,5 +641,4 @@ public sealed partial class MainWindow : Window
             trigger.IsEnabled = true;
         }
     }
-#endif
 }

@@ -82,8 +82,8 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            var result = await syncClient.LoginAsync(new LoginRequest(username.Text.Trim(), password.Password, storeId, Environment.MachineName));
-            currentUser = result.User;
+            var result = await syncClient.LoginAsync(new LoginRequest(username.Text.Trim(), password.Password, storeId, Environment.MachineName), CancellationToken.None);
+            currentUser = ToLocalUser(result.User);
             userLoggedIn = true;
             // Only cashiers must open a shift separately. Any other role is treated as already
             // having a started session.
@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
         {
             // A rule error from the server is shown and blocks the save. Any other failure, such
             // as a network error, lets work continue, because the contact cannot be checked.
-            contact = await syncClient.GetStoreContactAsync(storeId);
+            contact = await syncClient.GetStoreContactAsync(storeId, CancellationToken.None);
         }
         catch (ApiRuleException ex)
         {
@@ -200,7 +200,7 @@ public sealed partial class MainWindow : Window
 
             try
             {
-                await syncClient.SaveStoreContactAsync(storeId, new Ixroto.Application.Suppliers.StoreContactDto(address, phone));
+                await syncClient.UpdateStoreContactAsync(storeId, new Ixroto.Application.Suppliers.UpdateStoreContactRequest(address, phone), CancellationToken.None);
                 saved = true;
                 ShowAction("Адрес и телефон аптеки сохранены.");
             }
@@ -214,10 +214,13 @@ public sealed partial class MainWindow : Window
 
         await dialog.ShowAsync();
         // This is false if the user cancelled or closed the dialog without a successful save, and
-        // true only after SaveStoreContactAsync completed.
+        // true only after UpdateStoreContactAsync completed.
         return saved;
     }
 
+    // Another version of adding the chosen product to the receipt (through an item dialog this program
+    // lacks); the till adds it with AddProductToCart (MainWindow.Till.cs).
+#if IXROTO_OTHER_VERSION
     private async void AddSelectedProductButton_Click(object sender, RoutedEventArgs e)
     {
         // The product travels in the button's Tag. Clicks from any element without a Product tag
@@ -230,6 +233,7 @@ public sealed partial class MainWindow : Window
         selectedProduct = product;
         await ShowAddItemDialogAsync(product, SaleLineKind.Sale);
     }
+#endif
 
     private async void PdfReportButton_Click(object sender, RoutedEventArgs e)
     {
@@ -315,7 +319,7 @@ public sealed partial class MainWindow : Window
                         if (jpeg is { Length: > 0 })
                         {
                             noFrameFailures = 0;
-                            if (await DecodeGrayFrameAsync(jpeg, grayBuffer))
+                            if (await DecodeJpegToGrayAsync(jpeg, grayBuffer))
                             {
                                 var offsets = await DetectFacesAsync(detector!, grayBuffer);
                                 // Enrollment takes priority: while capturing a sample, frames are

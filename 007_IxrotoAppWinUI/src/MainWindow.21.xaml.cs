@@ -117,7 +117,7 @@ public sealed partial class MainWindow
         if (string.IsNullOrWhiteSpace(reason)) { ShowAction("Скидка не применена: укажите причину."); return; }
         // Rounding happens after the range check, so 10.004 becomes 10.00. The result still cannot
         // exceed the subtotal, which the check held to at most 10.004 in that case.
-        currentDiscount = new Discount(decimal.Round(amount, 2), reason, currentUser.Id);
+        currentDiscount = new Discount(decimal.Round(amount, 2), reason);
         // The discount audit event is also kept with the current receipt's audit events.
         currentCartAuditEvents.Add(AddAudit(AuditAction.DiscountApplied, "SaleTransaction", sessionId, new { currentDiscount.Amount, currentDiscount.Reason }));
         RefreshAll(ScanBox.Text);
@@ -159,7 +159,7 @@ public sealed partial class MainWindow
             PlaySuccessAnimation("Отправлено со склада");
             ShowAction(message);
             LoadErpTransfersAsync();
-            await LoadReplenishmentAsync();
+            await RefreshErpReplenishmentAsync();
             erpReplenishStatus.Visibility = Visibility.Visible;
             erpReplenishStatus.Foreground = Res("IxrotoSuccessBrush");
             erpReplenishStatus.Text = message;

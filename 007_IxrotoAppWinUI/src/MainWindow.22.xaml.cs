@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Ixroto.Application.Analytics;
 using Ixroto.Application.Security;
 using Ixroto.Application.Sync;
 using Ixroto.Domain;
@@ -172,7 +173,7 @@ public sealed partial class MainWindow : Window
                             }
 
                             decodeFailures = 0;
-                            var completed = await DecodeAndFeedAsync(frame, visitorCounter, decodeBuffer);
+                            var completed = await FeedVisitorCounterAsync(frame, decodeBuffer, visitorCounter);
                             if (completed > 0)
                             {
                                 // The hourly count is shared with the hour maintenance and flush

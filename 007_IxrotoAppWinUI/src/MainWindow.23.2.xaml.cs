@@ -60,7 +60,7 @@ public sealed partial class MainWindow
                 erpReplenishStatus.Text = "Нужен вход на сервер, чтобы рассчитать пополнение.";
                 return;
             }
-            var plan = await syncClient.GetReplenishmentPlanAsync(warehouseId, 90);
+            var plan = await syncClient.GetReplenishmentPlanAsync(warehouseId, 90, CancellationToken.None);
             RenderReplenishment(plan);
         }
         catch (Exception exc)
@@ -176,7 +176,7 @@ public sealed partial class MainWindow
         // an error instead of closing on bad input.
         dialog.PrimaryButtonClick += (_, args) =>
         {
-            if (!TryParseDecimalInput(amountBox.Text, out _) || !TryParseOperationDate(dateBox, out _, out var message))
+            if (!TryParseDecimalInput(amountBox.Text, out decimal _) || !TryParseOperationDate(dateBox, out DateTimeOffset _, out var message))
             {
                 args.Cancel = true;
                 errorText.Text = "Проверьте сумму и дату.";

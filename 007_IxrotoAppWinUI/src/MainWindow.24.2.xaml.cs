@@ -35,6 +35,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    // Another copy stands in MainWindow.30.xaml.cs (SelectCustomerDebtAsync), the one built.
+#if IXROTO_OTHER_VERSION
     private async Task<CustomerDebtAccount?> ChooseCustomerDebtAsync()
     {
         // An empty cache is treated as not yet loaded, so a store with no debts is queried again
@@ -85,6 +87,7 @@ public sealed partial class MainWindow : Window
         // SelectedIndex is -1 and this returns null just like Cancel.
         return await dialog.ShowAsync() == ContentDialogResult.Primary && list.SelectedItem is CustomerDebtRow row ? row.Debt : null;
     }
+#endif
 
     private async void ChangePhoto_Click(object sender, RoutedEventArgs e)
     {
@@ -125,6 +128,9 @@ public sealed partial class MainWindow : Window
         return await picker.PickSaveFileAsync();
     }
 
+    // Another version of reading an import file (through a spreadsheet reader this program lacks); the
+    // built import reads files with the importing service (ImportInventoryFromFile, MainWindow.26.xaml.cs).
+#if IXROTO_OTHER_VERSION
     private async Task<FlexibleImportParseResult> ParseFlexibleInventoryFileAsync(StorageFile file)
     {
         var extension = Path.GetExtension(file.Name).ToLowerInvariant();
@@ -139,4 +145,5 @@ public sealed partial class MainWindow : Window
         // Any other extension, including none, is rejected with a message shown to staff.
         throw new InvalidOperationException("Поддерживаются файлы .xlsx и .csv.");
     }
+#endif
 }

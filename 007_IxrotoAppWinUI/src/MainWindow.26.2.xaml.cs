@@ -18,6 +18,7 @@ using Ixroto.Domain.Network;
 using Ixroto.Domain.Inventory;
 using Ixroto.Domain.Security;
 using Ixroto.Domain.Sales;
+using Border = Microsoft.UI.Xaml.Controls.Border;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -40,11 +41,14 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    // Another copy stands in SaleSummaryRow.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Display row for one completed sale; every field is preformatted text, so sorting or summing
     /// needs the source values, not this record.
     /// </summary>
     public sealed record SaleSummaryRow(string Number, string Date, string Status, string Payment, string Reason, string Amount);
+#endif
 
     /// <summary>
     /// Rebuilds the supplier order list inside host. Returns false only when loading fails, and
@@ -55,7 +59,7 @@ public sealed partial class MainWindow : Window
         IReadOnlyList<MarketplaceOrderDto> incoming;
         try
         {
-            incoming = await syncClient.ListMarketplaceOrdersAsync(limit: 50);
+            incoming = await syncClient.ListMarketplaceOrdersAsync(50, 0, CancellationToken.None);
         }
         catch (ApiRuleException ex)
         {
@@ -136,7 +140,7 @@ public sealed partial class MainWindow : Window
 
                     try
                     {
-                        await syncClient.CancelMarketplaceOrderAsync(row.Id);
+                        await syncClient.CancelMarketplaceOrderAsync(row.Id, CancellationToken.None);
                         ShowAction($"Заявка «{row.SupplierName}» отменена.");
                         // The whole list is rebuilt, which discards this button and its row; that
                         // is why the button is re-enabled only on the failure paths.
@@ -292,7 +296,7 @@ public sealed partial class MainWindow : Window
             }
             // The accept flag selects the server action; one request type carries both accept and
             // reject.
-            await syncClient.ResolveTransferAsync(transfer.Id, new Ixroto.Application.Erp.AcceptTransferRequest(accept));
+            await syncClient.ResolveTransferAsync(transfer.Id, new Ixroto.Application.Erp.AcceptTransferRequest(accept), CancellationToken.None);
             if (accept)
             {
                 PlaySuccessAnimation("Перемещение принято");

@@ -1,3 +1,4 @@
+using Ixroto.Application.Chat;
 using Ixroto.Domain;
 using Ixroto.Licensing;
 using Microsoft.UI.Xaml;
@@ -174,7 +175,7 @@ public sealed partial class MainWindow
             DefaultButton = ContentDialogButton.Primary,
             XamlRoot = Content.XamlRoot
         };
-        ServerChatThread? created = null;
+        ChatThreadDto? created = null;
 
         // On failure, Cancel keeps the dialog open and the server error is shown in place. created
         // is set only on success.
@@ -202,6 +203,8 @@ public sealed partial class MainWindow
         }
     }
 
+    // Another copy stands in MainWindow.17.xaml.cs (CreateEmployeeAsync), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Creates an employee for a store. The warehouse flag only preselects the Warehouse role. A
     /// Guid.Empty targetStoreId falls back to the selected store.
@@ -295,4 +298,5 @@ public sealed partial class MainWindow
             await LoadChainAsync();
         }
     }
+#endif
 }

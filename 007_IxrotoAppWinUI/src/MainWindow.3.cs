@@ -39,7 +39,7 @@ public sealed partial class MainWindow
     private async Task ShowMarketplaceDialogAsync()
     {
         IReadOnlyList<MarketplaceSupplierDto> suppliers;
-        try { suppliers = await syncClient.ListMarketplaceSuppliersAsync(); }
+        try { suppliers = await syncClient.ListMarketplaceSuppliersAsync(CancellationToken.None); }
         catch (ApiRuleException ex) { ShowAction(ex.Message); return; }
         catch (Exception ex) { ShowAction($"Не удалось загрузить поставщиков IXROTO: {ex.Message}"); return; }
 
@@ -116,9 +116,12 @@ public sealed partial class MainWindow
         }
 
         if (picked is { } pickedSupplier)
-            await ShowMarketplaceOrderComposeDialogAsync(pickedSupplier);
+            await OpenMarketplaceSupplierAsync(pickedSupplier);
     }
 
+    // Another version of asking the unit and quantity of a product put on the receipt; nothing in the
+    // build calls it (the till adds products through AddProductToCart, MainWindow.Till.cs).
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Asks for the unit for a sale or write-off line. Returns null and reports cancellation when
     /// the dialog closes without a chosen unit.
@@ -206,6 +209,7 @@ public sealed partial class MainWindow
         ShowAction("Добавление отменено.");
         return null;
     }
+#endif
 
     // Another copy stands in MainWindow.39.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION
@@ -241,6 +245,9 @@ public sealed partial class MainWindow
     }
 #endif
 
+    // Another version of asking the unit and quantity of a product put on the receipt; nothing in the
+    // build calls it (the till adds products through AddProductToCart, MainWindow.Till.cs).
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Asks for a quantity in the chosen unit. Returns the parsed value, or null and a cancellation
     /// notice. The default text is 1.
@@ -308,4 +315,5 @@ public sealed partial class MainWindow
         ShowAction("Добавление отменено.");
         return null;
     }
+#endif
 }

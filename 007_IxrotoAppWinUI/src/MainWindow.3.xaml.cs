@@ -166,6 +166,8 @@ public sealed partial class MainWindow
         return local.Date == DateTimeOffset.Now.Date ? local.ToString("HH:mm") : local.ToString("dd.MM HH:mm");
     }
 
+    // Another copy stands in MainWindow.Stock.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// async void handler, so every failure must be caught here or it would escape to the
     /// dispatcher. The permission check runs before any dialog opens.
@@ -185,7 +187,12 @@ public sealed partial class MainWindow
             ShowAction("Не удалось внести остатки: " + ex.Message);
         }
     }
+#endif
 
+    // Another version of the stock intake (file, photo and phone-camera scans through helpers this
+    // program lacks); the build takes stock in with EnterStockAsync (MainWindow.36.xaml.cs), which
+    // EnterStock_Click in MainWindow.Stock.cs opens.
+#if IXROTO_OTHER_VERSION
     private async Task ShowEnterStockDialogAsync()
     {
             var panel = new StackPanel { Spacing = 16, MinWidth = 660 };
@@ -694,6 +701,7 @@ public sealed partial class MainWindow
             };
             await dialog.ShowAsync();
     }
+#endif
 
     // После коммита импорта прикладывает файлы строк к созданному товару. Строка может ссылаться
     // по штрихкоду или по названию, как показывает обзор; надёжно сопоставляются только однозначные совпадения.
@@ -791,7 +799,7 @@ public sealed partial class MainWindow
         {
             return true;
         }
-        return await EnsureAuthenticatedForSyncAsync(false);
+        return await EnsureSyncAuthenticatedAsync(false);
     }
 
     /// <summary>
@@ -843,7 +851,11 @@ public sealed partial class MainWindow
 
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         var addButton = new Button { Content = "＋ Добавить аптеку / склад" };
-        addButton.Click += (_, _) => _ = ShowAddPharmacyDialogAsync();
+        addButton.Click += async (_, _) =>
+        {
+            await CreatePharmacyAsync();
+            await LoadChainAsync();
+        };
         toolbar.Children.Add(addButton);
         var refreshButton = new Button { Content = "Обновить" };
         refreshButton.Click += (_, _) => _ = LoadChainAsync();
@@ -888,7 +900,7 @@ public sealed partial class MainWindow
         erpWarehouseCombo = new ComboBox { MinWidth = 240, PlaceholderText = "Выберите склад" };
         controls.Children.Add(erpWarehouseCombo);
         var calculate = new Button { Content = "Рассчитать" };
-        calculate.Click += (_, _) => LoadReplenishmentAsync();
+        calculate.Click += (_, _) => _ = RefreshErpReplenishmentAsync();
         controls.Children.Add(calculate);
 
         erpReplenishStatus = new TextBlock { Text = "Выберите склад и нажмите «Рассчитать», чтобы увидеть, что и куда отправить.", Foreground = Res("IxrotoMutedTextBrush"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };

@@ -52,6 +52,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
 {
+    // Another copy stands in MainWindow.17.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Runs the face-enrollment dialog for one employee. Enrollment and deletion both keep the
     /// dialog open, so one dialog can serve several employees in a row; closing it cancels any
@@ -203,7 +205,10 @@ public sealed partial class MainWindow
         dialog.Closed += (_, _) => { cts.Cancel(); cts.Dispose(); };
         await dialog.ShowAsync();
     }
+#endif
 
+    // Another copy stands in MainWindow.37.xaml.cs (ConfirmColumnMappingIfNeededAsync), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>Guided column choice for when IXROTO cannot identify the spreadsheet layout confidently.</summary>
     private async Task<DetectedColumnMap?> AskForColumnMapAsync(InventoryImportParseResult parseResult)
     {
@@ -252,7 +257,10 @@ public sealed partial class MainWindow
         // and given full confidence.
         return parseResult.DetectedMap with { Columns = map, FirstDataRow = firstDataRow, RequiresMapping = false, Confidence = 1m };
     }
+#endif
 
+    // Another copy stands in MainWindow.37.xaml.cs (ConfirmStructuredImportReviewAsync), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>Required confirmation before anything is persisted: documents, quantities, and why each line is doubtful.</summary>
     private async Task<ImportReviewOutcome> ReviewImportAsync(IReadOnlyList<Ixroto.Application.Importing.ImportReviewRow> parsedRows, Ixroto.Domain.Inventory.Supplier? selectedSupplier, IReadOnlyList<ImportWarning> warnings, bool requireIncomingSupply)
     {
@@ -298,7 +306,10 @@ public sealed partial class MainWindow
         if (scanScroll is not null) scanScroll.ViewChanged -= OnScanViewChanged;
         return new ImportReviewOutcome(UnclassifiedReceiving: false);
     }
+#endif
 
+    // Another copy stands in MainWindow.37.xaml.cs (ConfirmColumnMappingIfNeededAsync), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Asks the user only when the parser flagged the map as needing mapping. Otherwise the
     /// detected map is used as is.
@@ -308,4 +319,5 @@ public sealed partial class MainWindow
         if (!parseResult.DetectedMap.RequiresMapping) return parseResult.DetectedMap;
         return await AskForColumnMapAsync(parseResult);
     }
+#endif
 }

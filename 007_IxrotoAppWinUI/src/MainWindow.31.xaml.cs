@@ -26,6 +26,9 @@ public sealed partial class MainWindow
         return await picker.PickSaveFileAsync();
     }
 
+    // Another version of reading an import file (through a spreadsheet reader this program lacks); the
+    // built import reads files with the importing service (ImportInventoryFromFile, MainWindow.26.xaml.cs).
+#if IXROTO_OTHER_VERSION
     private async Task<FlexibleImportParseResult> ParseFlexibleImportFileAsync(StorageFile file)
     {
         var ext = Path.GetExtension(file.Name).ToLowerInvariant();
@@ -45,6 +48,7 @@ public sealed partial class MainWindow
         // passes.
         throw new InvalidOperationException("Поддерживаются файлы .xlsx и .csv.");
     }
+#endif
 
     // Another copy stands in MainWindow.25.2.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION

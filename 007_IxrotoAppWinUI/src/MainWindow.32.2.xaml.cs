@@ -24,13 +24,13 @@ public sealed partial class MainWindow : Window
         const int consentScopeVersion = 1;
         const int maxLines = HttpFetchConstants.MaxTotalCommercialOfferLines;
 
-        if (!await EnsurePharmacyContactAsync())
+        if (!await EnsureStoreContactAsync())
             return;
 
         IReadOnlyList<SupplierCatalogOfferDto> catalog;
         try
         {
-            catalog = await syncClient.ListMarketplaceSupplierOffersAsync(supplier.Id);
+            catalog = await syncClient.ListMarketplaceSupplierOffersAsync(supplier.Id, CancellationToken.None);
         }
         catch (ApiRuleException ex)
         {
@@ -211,13 +211,7 @@ public sealed partial class MainWindow : Window
                 // minimum checks below look at this filtered set, not the whole catalogue.
                 var picked = entries
                     .Where(e => e.QuantityBox.Value > 0)
-                    .Select(e => new PurchaseRequestLineDto(
-                        e.Offer.Name,
-                        (decimal)e.QuantityBox.Value,
-                        e.Offer.CatalogItemId,
-                        Notes: null,
-                        e.Offer.Barcode,
-                        e.Offer.Manufacturer))
+                    .Select(e => new MarketplaceOrderLineRequest(e.Offer.Id, (decimal)e.QuantityBox.Value))
                     .ToArray();
 
                 if (picked.Length == 0)
@@ -275,21 +269,9 @@ public sealed partial class MainWindow : Window
                 if (send is null)
                     return;
 
-                var request = new CreateMarketplacePurchaseRequestCommand(picked, noteBox.Text, send.DisclosureVersion);
-                var marketplaceResult = await syncClient.CreateMarketplacePurchaseRequestAsync(supplier.Id, request);
-
-                // The order exists on the server, but the consent confirmation did not go through.
-                // The dialog is closed instead of kept open, which matches the message that
-                // repeating the action will not create a duplicate.
-                if (marketplaceResult.PartiallyConfirmed)
-                {
-                    var prId = marketplaceResult.PurchaseRequest.Id;
-                    // The id is shortened to at most 8 characters. Math.Min keeps the range valid
-                    // for shorter ids.
-                    ShowAction($"Заявка {prId[..Math.Min(8, prId.Length)]} создана, но согласие на передачу текста не подтвердилось. Проверьте соединение и повторите — дубликат не создастся.");
-                    dialog.Hide();
-                    return;
-                }
+                var request = new CreateMarketplaceOrderRequest(supplier.Id, storeId, MarketplaceOrderRules.NormalizeNote(noteBox.Text), [.. picked]);
+                var order = await syncClient.CreateMarketplaceOrderAsync(request, CancellationToken.None);
+                ShowAction($"Заказ «{supplier.Name}» отправлен поставщику: {order.Lines.Count} поз. на {order.Total:0.##} {order.Currency}.");
             }
             catch (ApiRuleException ex)
             {
@@ -324,7 +306,7 @@ public sealed partial class MainWindow : Window
         };
         // The list dialog opens only when rendering reports success, so a failed load shows no
         // empty dialog.
-        if (await RenderMarketplaceOrdersAsync(panel))
+        if (await PopulateStockRequestItemsAsync(panel))
             await dialog.ShowAsync();
     }
 }

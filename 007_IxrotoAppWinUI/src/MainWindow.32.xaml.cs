@@ -11,6 +11,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
+    // Another copy stands in MainWindow.26.2.xaml.cs (PopulateStockRequestItemsAsync), the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns false when loading fails and leaves the current list on screen. Returns true on
     /// success, including when there are no orders.
@@ -83,6 +85,7 @@ public sealed partial class MainWindow : Window
         }
         return true;
     }
+#endif
 
     // Another copy stands in MainWindow.26.2.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION
@@ -153,8 +156,6 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
-#if IXROTO_OTHER_VERSION
     private async Task ResolveErpTransferAsync(TransferDto transfer, bool accept, Button acceptButton, Button rejectButton)
     {
         var confirmation = new ContentDialog
@@ -184,7 +185,7 @@ public sealed partial class MainWindow : Window
                 rejectButton.IsEnabled = true;
                 return;
             }
-            await syncClient.ResolveTransferAsync(transfer.Id, new AcceptTransferRequest(accept));
+            await syncClient.ResolveTransferAsync(transfer.Id, new AcceptTransferRequest(accept), CancellationToken.None);
             if (accept)
             {
                 PlaySuccessAnimation("Перемещение принято");
@@ -210,5 +211,4 @@ public sealed partial class MainWindow : Window
             rejectButton.IsEnabled = true;
         }
     }
-#endif
 }

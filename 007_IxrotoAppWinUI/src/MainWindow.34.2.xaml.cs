@@ -134,7 +134,8 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.12.xaml.cs (ShowSupplierPickerDialogAsync), the one built.
+    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.12.xaml.cs and
+    // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns the supplier for a new delivery invoice, or null if the user cancels or no suppliers
@@ -217,7 +218,8 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.12.xaml.cs (ShowSupplierInvoicePaymentStateDialogAsync), the one built.
+    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.12.xaml.cs and
+    // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Asks how much of the invoice is paid now and builds an unsaved SupplierPayable. Returns null

@@ -229,6 +229,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another copy stands in MainWindow.17.xaml.cs (CreatePharmacyAsync), the one built; this one calls a
+    // tenant API this program lacks.
+#if IXROTO_OTHER_VERSION
     private async Task OpenCreatePharmacyDialogAsync()
     {
         // The role check comes before the server sign-in, so users without the role are never
@@ -305,4 +308,5 @@ public sealed partial class MainWindow : Window
             return;
         await LoadChainAsync();
     }
+#endif
 }

@@ -138,6 +138,8 @@ public sealed partial class MainWindow : Window
         ShowAction($"{probe.Message}: {camera.Name}.");
     }
 
+    // Another copy stands in MainWindow.17.xaml.cs (CreateEmployeeAsync), the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowCreateStaffDialogAsync(Guid targetStoreId, string storeName, bool warehouse)
     {
         // The role check comes before server sign-in, so users without access get no sign-in
@@ -227,7 +229,10 @@ public sealed partial class MainWindow : Window
             await LoadChainAsync();
         }
     }
+#endif
 
+    // Another copy stands in MainWindow.29.2.xaml.cs (AddStoreAsync, which creates a chat), the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowCreateChatDialogAsync()
     {
         if (!await EnsureErpAuthAsync())
@@ -290,5 +295,6 @@ public sealed partial class MainWindow : Window
             await OpenChatThreadAsync(created);
         }
     }
+#endif
 
 }

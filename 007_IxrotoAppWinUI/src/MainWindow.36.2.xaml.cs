@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
     private enum ErpTab { Dashboard, Network, Replenishment, Search, Prices, Transfers }
 #endif
 
-    private enum SupplierImportMode { CatalogOnly, IncomingSupply }
+    private enum SupplierImportMode { CatalogOnly, IncomingSupply, PriceList = CatalogOnly }
 
     /// <summary>
     /// Only store owners and administrators may open this dialog. With the server available,
@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         // mode, failed authentication aborts the dialog.
         if (!AlphaMode.IsEnabled || syncClient.IsAuthenticated)
         {
-            var authenticated = await EnsureAuthenticatedForSyncAsync(false);
+            var authenticated = await EnsureSyncAuthenticatedAsync(false);
             if (!authenticated && !AlphaMode.IsEnabled)
             {
                 return;
@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
             {
                 try
                 {
-                    var remote = await syncClient.GetUsersAsync(storeId);
+                    var remote = await syncClient.GetUsersAsync(storeId, CancellationToken.None);
                     remoteUsers = [.. remote.Select(ToLocalUser)];
                     remoteLoaded = true;
                 }
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
             // whatever hash the server reply carries. A blank display name falls back to the
             // trimmed login.
             var localUser = remoteLoaded
-                ? ToLocalUser(await syncClient.CreateUserAsync(new CreateStoreUserRequest(storeId, login.Text.Trim(), string.IsNullOrWhiteSpace(displayName.Text) ? login.Text.Trim() : displayName.Text.Trim(), password.Password, UserRole.Cashier))) with { PasswordHash = PasswordHasher.Hash(password.Password) }
+                ? ToLocalUser(await syncClient.CreateUserAsync(new CreateStoreUserRequest(storeId, login.Text.Trim(), string.IsNullOrWhiteSpace(displayName.Text) ? login.Text.Trim() : displayName.Text.Trim(), password.Password, UserRole.Cashier), CancellationToken.None)) with { PasswordHash = PasswordHasher.Hash(password.Password) }
                 : new UserAccount(Guid.NewGuid(), storeId, login.Text.Trim(), string.IsNullOrWhiteSpace(displayName.Text) ? login.Text.Trim() : displayName.Text.Trim(), UserRole.Cashier, true, PasswordHasher.Hash(password.Password));
             UpsertLocalUser(localUser);
             await PersistReferenceDataChangeAsync();
@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
             // A blank password keeps the existing hash. Only a typed one replaces it.
             var nextPassword = string.IsNullOrWhiteSpace(password.Password) ? null : password.Password;
             var localUser = remoteLoaded
-                ? ToLocalUser(await syncClient.UpdateUserAsync(selected.Id, new UpdateStoreUserRequest(isActive.IsChecked ?? false, nextPassword))) with
+                ? ToLocalUser(await syncClient.UpdateUserAsync(selected.Id, new UpdateStoreUserRequest(isActive.IsChecked ?? false, nextPassword), CancellationToken.None)) with
                 {
                     PasswordHash = nextPassword is null ? selected.PasswordHash : PasswordHasher.Hash(nextPassword)
                 }

@@ -13,6 +13,8 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
 {
+    // Another copy stands in MainWindow.Stock.cs, the one built.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Lets staff edit or drop parsed import rows before they go into stock. Returns the edited
     /// rows on "Добавить в склад", or null if the dialog is cancelled.
@@ -132,7 +134,11 @@ public sealed partial class MainWindow
             ? reviewRows.ToList()
             : null;
     }
+#endif
 
+    // Another copy stands in MainWindow.32.2.xaml.cs (OpenMarketplaceSupplierAsync, with the consent to
+    // share the order text), the one built; this one sends through an order API this program lacks.
+#if IXROTO_OTHER_VERSION
     /// <summary>
     /// Builds an order from one supplier's catalogue. Minimum quantities and the minimum order
     /// total are checked here before sending.
@@ -141,7 +147,7 @@ public sealed partial class MainWindow
     {
         // A pharmacy contact must exist before the catalogue is even loaded. It is sent with the
         // order as phone and email.
-        if (!await EnsurePharmacyContactAsync())
+        if (!await EnsureStoreContactAsync())
         {
             return;
         }
@@ -420,6 +426,7 @@ public sealed partial class MainWindow
 
         await dialog.ShowAsync();
     }
+#endif
 
     private async Task ShowMyOrdersAsync()
     {
@@ -438,7 +445,7 @@ public sealed partial class MainWindow
         };
 
         // The dialog is not shown at all when rendering the orders returns false.
-        if (!await RenderMarketplaceOrdersAsync(root))
+        if (!await PopulateStockRequestItemsAsync(root))
         {
             return;
         }

@@ -123,10 +123,13 @@ public sealed partial class MainWindow : Window
 
         if (picked is not null)
         {
-            await ShowMarketplaceOrderComposeDialogAsync(picked);
+            await OpenMarketplaceSupplierAsync(picked);
         }
     }
 
+    // Another version of asking the unit and quantity of a product put on the receipt; nothing in the
+    // build calls it (the till adds products through AddProductToCart, MainWindow.Till.cs).
+#if IXROTO_OTHER_VERSION
     private async Task<UnitKind?> PromptUnitAsync(IReadOnlyList<UnitChoice> unitChoices, Product product, SaleLineKind kind)
     {
         var list = new ListView
@@ -226,6 +229,7 @@ public sealed partial class MainWindow : Window
         ShowAction("Добавление отменено.");
         return null;
     }
+#endif
 
     private async void ShowAddPriceProductDialog(IReadOnlyList<(Guid Id, string Name)> products)
     {
@@ -254,6 +258,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Another version of asking the unit and quantity of a product put on the receipt; nothing in the
+    // build calls it (the till adds products through AddProductToCart, MainWindow.Till.cs).
+#if IXROTO_OTHER_VERSION
     private async Task<decimal?> PromptQuantityAsync(Product product, UnitKind unit)
     {
         var unitName = UnitDisplayName(product, unit);
@@ -339,4 +346,5 @@ public sealed partial class MainWindow : Window
         ShowAction("Добавление отменено.");
         return null;
     }
+#endif
 }

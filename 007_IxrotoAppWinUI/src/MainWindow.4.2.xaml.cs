@@ -113,6 +113,8 @@ public sealed partial class MainWindow
     };
 #endif
 
+    // Another copy stands in MainWindow.32.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ResolveErpTransferAsync(TransferDto transfer, bool accept, Microsoft.UI.Xaml.Controls.Button acceptButton, Microsoft.UI.Xaml.Controls.Button rejectButton)
     {
         // Both buttons are disabled for the whole request so a second click cannot send a second
@@ -148,10 +150,11 @@ public sealed partial class MainWindow
         // these buttons may belong to a card that is no longer shown.
         acceptButton.IsEnabled = true; rejectButton.IsEnabled = true;
     }
+#endif
 
     // ---- "Мои аптеки": pharmacy network, developer/business admin only.
 
-    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+    // Another copy stands in MainWindow.17.xaml.cs (CreatePharmacyAsync), the one built.
 #if IXROTO_OTHER_VERSION
     // Developer adds a pharmacy under an existing business by EDRPOU and seeds the first
     // business admin. If the tenant is new, the business is created here as well.
@@ -178,7 +181,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+    // Another copy stands in MainWindow.17.xaml.cs (CreateEmployeeAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowCreateEmployeeDialogAsync(Guid targetStoreId, string storeName, bool warehouse)
     {
@@ -196,6 +199,8 @@ public sealed partial class MainWindow
     }
 #endif
 
+    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowTempPasswordAsync(string displayName, string userName, string password, string storeName)
     {
         var panel = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 8 };
@@ -232,6 +237,7 @@ public sealed partial class MainWindow
         panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = $"Аптека: {storeName}\nНа складе пароль обычно не нужен: оператор входит только в рамках сохранённой связки.", Margin = new Microsoft.UI.Xaml.Thickness(0, 6, 0, 0), TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap, Foreground = Res("IxrotoMutedTextBrush") });
         await BuildThemedDialog("Доступ создан", string.Empty, "Готово", content: panel).ShowAsync();
     }
+#endif
 
     // Temporary password fallback when the admin leaves the field blank; the operator can
     // sign in immediately without the admin dictating a password out loud.
@@ -384,7 +390,7 @@ public sealed partial class MainWindow
         var token = faceTrackingCts.Token;
         // The token is passed to Task.Run too, so a cancel that lands before the task starts keeps
         // it from running.
-        _ = Task.Run(() => FaceTrackingLoopAsync(token), token);
+        _ = Task.Run(() => RunLiveFaceAnalyticsAsync(token), token);
     }
 
     private void StopFaceTracking()
@@ -402,6 +408,9 @@ public sealed partial class MainWindow
         faceTrackingReset = true;
     }
 
+    // Another copy stands in MainWindow.21.2.xaml.cs (RunLiveFaceAnalyticsAsync, which reads the
+    // camera through CameraRelaySession), the one built; this one reads a recorder this program lacks.
+#if IXROTO_OTHER_VERSION
     // One loop for all recorded cameras. It parks while recording is off, a camera preview
     // is open or no tracking camera is set; otherwise it reads at most one frame per camera
     // per MinFrameInterval and feeds it to enrollment or identification.
@@ -520,6 +529,7 @@ public sealed partial class MainWindow
             RefreshFaceAttendancePanel();
         }
     }
+#endif
 
     // Reloads enrolled templates only when faceTemplatesDirty is set and caches them for
     // the frame loop, so the database is not read on every frame.

@@ -413,7 +413,7 @@ public sealed partial class MainWindow : Window
 
             var details = $"чеков: {member.Receipts} · средний чек: {FmtMoney((double)member.AvgReceipt)}";
             // A null ReceiptsPerVisitor leaves that part out of the line.
-            if (member.ReceiptsPerVisitor is decimal perVisitor)
+            if (member.ReceiptsPerVisitor is double perVisitor)
                 details += $" · чеков/посетителя: {perVisitor.ToString("0.00", CultureInfo.InvariantCulture)}";
             left.Children.Add(new TextBlock
             {
@@ -508,6 +508,6 @@ public sealed partial class MainWindow : Window
         SelectWarehouseInCombo(warehouseId);
         // Loading starts after the tab switch and warehouse selection and is not awaited, so this
         // method returns before data arrives.
-        _ = LoadReplenishmentAsync();
+        _ = RefreshErpReplenishmentAsync();
     }
 }

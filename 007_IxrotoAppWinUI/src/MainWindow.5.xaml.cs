@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
             }
 
             var result = await syncClient.PushPricesAsync(
-                new Ixroto.Application.Erp.PricePushRequest(storeIds, items));
+                new Ixroto.Application.Erp.PricePushRequest(storeIds, items), CancellationToken.None);
             erpPriceStatus.Foreground = Res("IxrotoSuccessBrush");
             erpPriceStatus.Text = $"Готово: применено цен {result.TotalApplied} в {result.Stores.Count} аптеках.";
             PlaySuccessAnimation("Цены обновлены");
@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            var transfers = await syncClient.GetTransfersAsync();
+            var transfers = await syncClient.GetTransfersAsync(CancellationToken.None);
             RenderErpTransfers(transfers);
         }
         catch (Exception exception)
@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
         _ => "IxrotoMutedTextBrush"
     };
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.32.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ResolveErpTransferAsync(Ixroto.Application.Erp.TransferDto transfer, bool accept, Button acceptButton, Button rejectButton)
     {
@@ -370,6 +370,9 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
+    // Another version of adding a pharmacy, written for a store API (CreateStoreRequest with a code)
+    // this program lacks; MainWindow.17.xaml.cs (CreatePharmacyAsync) is the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowAddPharmacyDialogAsync()
     {
         var nameBox = new TextBox { Header = "Название новой аптеки", PlaceholderText = "Например: IXROTO Pharmacy — Филиал 2" };
@@ -451,7 +454,11 @@ public sealed partial class MainWindow : Window
 
         await dialog.ShowAsync();
     }
+#endif
 
+    // Another version of adding an employee (another employee API, store picker and localisation);
+    // MainWindow.17.xaml.cs (CreateEmployeeAsync) is the one built.
+#if IXROTO_OTHER_VERSION
     private async Task ShowCreateEmployeeDialogAsync(Guid targetStoreId, string storeName, bool warehouse)
     {
         // The default name follows the store name. A change in the store picker overwrites
@@ -538,9 +545,8 @@ public sealed partial class MainWindow : Window
         };
         await dialog.ShowAsync();
     }
+#endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
-#if IXROTO_OTHER_VERSION
     private async Task ShowTempPasswordAsync(string displayName, string userName, string password, string storeName)
     {
         var panel = new StackPanel { Spacing = 14 };
@@ -556,7 +562,6 @@ public sealed partial class MainWindow : Window
         var dialog = new ContentDialog { XamlRoot = Content.XamlRoot, Title = null, Content = panel, CloseButtonText = "Готово", DefaultButton = ContentDialogButton.Close };
         await dialog.ShowAsync();
     }
-#endif
 
     // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
 #if IXROTO_OTHER_VERSION

@@ -312,7 +312,7 @@ public sealed partial class MainWindow : Window
         };
         enrollButton.Click += async (_, _) =>
         {
-            try { await ShowFaceEnrollmentDialogAsync(); }
+            try { await EnrollFaceAsync(); }
             catch (Exception ex) { ShowAction("Не удалось открыть запись лица: " + ex.Message); }
         };
 

@@ -18,7 +18,7 @@ public sealed partial class MainWindow
     private FrameworkElement BuildSummaryActionRow(SummaryAction action)
     {
         // The same priority brush drives the left stripe, the badge and the impact pill.
-        var accent = Res(PriorityBrush(action.Priority));
+        var accent = Res(UrgencyBrush(action.Priority));
         var grid = new Grid { ColumnSpacing = 10 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -39,7 +39,7 @@ public sealed partial class MainWindow
         var titleRow = new Grid { ColumnSpacing = 6 };
         titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var badge = MakeBadge(PriorityLabel(action.Priority), PriorityBrush(action.Priority));
+        var badge = MakeBadge(UrgencyLabel(action.Priority), UrgencyBrush(action.Priority));
         badge.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(badge, 0);
         titleRow.Children.Add(badge);
@@ -222,7 +222,7 @@ public sealed partial class MainWindow
 
         var chips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         // The urgency score is rounded half to even by Math.Round, so 2.5 shows as 2 and 3.5 as 4.
-        chips.Children.Add(MakeBadge($"{PriorityLabel(item.Priority)} · {Math.Round(item.UrgencyScore)}", PriorityBrush(item.Priority)));
+        chips.Children.Add(MakeBadge($"{UrgencyLabel(item.Priority)} · {Math.Round(item.UrgencyScore)}", UrgencyBrush(item.Priority)));
         foreach (var flag in item.Flags)
         {
             chips.Children.Add(MakeBadge(FlagLabel(flag), FlagBrush(flag)));
@@ -376,22 +376,24 @@ public sealed partial class MainWindow
                     continue;
                 }
 
+                var invoiceId = Guid.NewGuid();
                 var lines = group.Select(suggestion => new PurchaseInvoiceLine(
+                    Guid.NewGuid(),
+                    invoiceId,
                     suggestion.ProductId,
-                    null,
-                    null,
-                    suggestion.SuggestedQtyBase,
-                    suggestion.SalesPriceTjs,
-                    suggestion.CostPriceTjs,
-                    null)).ToList();
+                    string.Empty,
+                    LongTermExpirationDate,
+                    (decimal)suggestion.SuggestedQtyBase,
+                    Money.Somoni(suggestion.CostPriceTjs),
+                    Money.Somoni(suggestion.SalesPriceTjs))).ToList();
                 // The number is built from local time to the second plus a running index. Two
                 // groups in the same click differ only by the index, for example
                 // AI-20240101-120000-1 and -2. Clicks within the same second restart the index at
                 // 1.
                 var invoice = new PurchaseInvoice(
-                    Guid.NewGuid(),
+                    invoiceId,
                     storeId,
-                    group.Key,
+                    group.Key!.Value,
                     $"AI-{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{createdOrders + 1}",
                     DateOnly.FromDateTime(DateTime.Today),
                     DateTimeOffset.UtcNow,
@@ -399,7 +401,7 @@ public sealed partial class MainWindow
                 purchaseInvoices.Add(invoice);
                 createdOrders++;
                 totalPositions += lines.Count;
-                var total = lines.Sum(line => line.Total);
+                var total = lines.Sum(line => line.QuantityBase * line.UnitCost.Amount);
                 // Only groups that actually produced an invoice get an audit entry, and each entry
                 // marks it as a draft with its line count and total.
                 AddAudit(AuditAction.PurchaseReceived, "PurchaseInvoice", invoice.Id, new { invoice.Number, SupplierId = group.Key, Draft = true, Lines = lines.Count, Total = total });

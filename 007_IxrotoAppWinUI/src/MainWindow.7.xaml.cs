@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window
         marketplaceSuggestionsLoading = true;
         try
         {
-            var suppliers = await syncClient.ListMarketplaceSuppliersAsync();
+            var suppliers = await syncClient.ListMarketplaceSuppliersAsync(CancellationToken.None);
             // An empty supplier list hides the strip entirely instead of showing a header with
             // only the "all suppliers" button.
             if (suppliers.Count == 0)
@@ -295,7 +295,7 @@ public sealed partial class MainWindow : Window
             VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Stretch,
             VerticalContentAlignment = Microsoft.UI.Xaml.VerticalAlignment.Top,
         };
-        card.Click += async (_, _) => await ShowMarketplaceOrderComposeDialogAsync(supplier);
+        card.Click += async (_, _) => await OpenMarketplaceSupplierAsync(supplier);
         return card;
     }
 

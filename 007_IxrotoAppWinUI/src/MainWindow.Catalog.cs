@@ -192,7 +192,7 @@ public sealed partial class MainWindow
         // Counts only ticked lines with a positive suggested quantity; an indeterminate (null) box
         // counts as unticked. Example: three ticked lines, one suggesting 0 units, gives
         // "Отправить (2)".
-        var enabled = erpReplenishChecks.Count(c => (c.check.IsChecked ?? false) && c.line.SuggestQtyBase > 0);
+        var enabled = erpReplenishChecks.Count(c => (c.Check.IsChecked ?? false) && c.Line.SuggestQtyBase > 0);
         erpReplenishApplyButton.IsEnabled = enabled > 0;
         erpReplenishApplyButton.Content = enabled > 0 ? $"Отправить ({enabled})" : "Отправить";
     }
@@ -323,14 +323,14 @@ public sealed partial class MainWindow
         // Ticks are captured before the list is cleared so a rebuild keeps the user's choices.
         // Pharmacies are always ticked again after a rebuild; warehouses stay ticked only if they
         // were ticked before.
-        var previouslyChecked = erpPriceStoreChecks.Where(x => x.check.IsChecked ?? false).Select(x => x.storeId).ToHashSet();
+        var previouslyChecked = erpPriceStoreChecks.Where(x => x.Check.IsChecked ?? false).Select(x => x.Id).ToHashSet();
 
         erpPriceStoresPanel.Children.Clear();
         erpPriceStoreChecks.Clear();
 
         // With no chain loaded, this falls back to an empty list and shows the hint instead of
         // checkboxes.
-        var stores = erpChain?.Stores ?? Array.Empty<ChainStoreSummaryDto>();
+        var stores = erpChain?.Stores ?? [];
         if (stores.Count == 0)
         {
             erpPriceStoresPanel.Children.Add(new TextBlock
@@ -402,7 +402,7 @@ public sealed partial class MainWindow
             erpPriceStatus.Foreground = Res("IxrotoMutedTextBrush");
             erpPriceStatus.Text = "Нажмите на товар, чтобы добавить его в список цен.";
 
-            ShowPriceProductPicker(found.Select(x => new ValueTuple<Guid, string>(x.Id, x.Name)).ToList());
+            ShowAddPriceProductDialog(found.Select(x => new ValueTuple<Guid, string>(x.Id, x.Name)).ToList());
         }
         catch (Exception ex)
         {

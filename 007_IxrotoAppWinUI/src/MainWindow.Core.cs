@@ -63,13 +63,8 @@ public sealed partial class MainWindow : Window
     private string activeSection = "dashboard";
     private bool closeConfirmed;
 
-    // ---- Store data loaded from the local database ----
-    private List<Product> products = [];
-    private List<InventoryLot> lots = [];
-    private List<Supplier> suppliers = [];
-    private List<SupplierCatalogItem> supplierItems = [];
+    // ---- Store data loaded from the local database (products, lots, suppliers, price lists and users: MainWindow.8.xaml.cs) ----
     private List<PurchaseInvoice> purchaseInvoices = [];
-    private List<UserAccount> users = [];
     private List<Customer> customers = [];
     private List<FinanceEntry> financeEntries = [];
     private List<StockTransfer> transfers = [];
@@ -150,6 +145,7 @@ public sealed partial class MainWindow : Window
         {
             clockTimer.Stop();
             autoFlushTimer.Stop();
+            StopCameraServices();
         };
     }
 
@@ -178,6 +174,7 @@ public sealed partial class MainWindow : Window
             await InitializeOfflineStoreAsync();
             await CreateLocalBackupAsync("startup");
             StartScannerBridge();
+            StartCameraServices();
         }
         catch (Exception ex)
         {
@@ -1016,6 +1013,7 @@ public sealed partial class MainWindow : Window
         LogoutButton.Visibility = userLoggedIn ? Visibility.Visible : Visibility.Collapsed;
         ErpSettingsCard.Visibility = IsOwnerOrAdministrator ? Visibility.Visible : Visibility.Collapsed;
         ResetDatabaseButton.IsEnabled = userLoggedIn && currentUser.Role.Can(Permission.ManageInventory);
+        UpdateMarketplaceAccess();
 
         if (!NavItems.Any(x => x.Tag == activeSection))
         {
@@ -1060,6 +1058,7 @@ public sealed partial class MainWindow : Window
             entry = NavCatalog[0];
         }
 
+        var opening = entry.Key != activeSection;
         activeSection = entry.Key;
         var panel = SectionPanel(entry.Key);
         foreach (var child in ContentHost.Children)
@@ -1078,6 +1077,41 @@ public sealed partial class MainWindow : Window
         if (entry.Key == "dashboard" && userLoggedIn)
         {
             RefreshDashboardRows();
+        }
+
+        if (opening)
+        {
+            OpenSectionContent(entry.Key);
+        }
+    }
+
+    /// <summary>
+    /// When another section opens, the code-built ones fill their host: the chain (ERP) panel, the
+    /// recommendations, the chat and the cameras; the analytics section recomputes its reports and
+    /// the suppliers section shows the marketplace's suppliers.
+    /// </summary>
+    private void OpenSectionContent(string key)
+    {
+        switch (key)
+        {
+            case "erp":
+                InitErpPanel();
+                break;
+            case "recommendations":
+                InitRecommendationsPanel();
+                break;
+            case "chat":
+                InitChatPanel();
+                break;
+            case "cameras":
+                InitCamerasPanel();
+                break;
+            case "analytics":
+                RefreshReportsAndAnalytics();
+                break;
+            case "suppliers":
+                _ = RefreshMarketplaceSuggestionsAsync();
+                break;
         }
     }
 

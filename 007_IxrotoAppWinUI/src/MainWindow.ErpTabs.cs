@@ -157,13 +157,13 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            ChainSummaryDto summary = await syncClient.GetChainSummaryAsync(RecoInsightsWindowDays);
+            ChainSummaryDto summary = await syncClient.GetChainSummaryAsync(RecoInsightsWindowDays, CancellationToken.None);
             erpChain = summary;
             // A failure here is swallowed so the enabled stores from the summary still render,
             // just without cards for disabled stores.
             try
             {
-                IReadOnlyList<PharmacyDto> all = await syncClient.GetPharmaciesAsync();
+                IReadOnlyList<PharmacyDto> all = await syncClient.GetPharmaciesAsync(CancellationToken.None);
                 // Only disabled stores are kept. Enabled ones already come from the summary.
                 erpDisabledStores = all.Where(p => !p.IsEnabled).ToList();
             }
@@ -398,7 +398,7 @@ public sealed partial class MainWindow : Window
             Content = "＋ Сотрудник",
             Padding = new Thickness(8, 4, 8, 4)
         };
-        addEmployeeButton.Click += (_, _) => _ = ShowCreateEmployeeDialogAsync(store.StoreId, store.Name, IsWarehouse(store.Type));
+        addEmployeeButton.Click += (_, _) => _ = CreateEmployeeAsync(store.StoreId);
         actions.Children.Add(addEmployeeButton);
 
         inner.Children.Add(actions);
@@ -460,7 +460,11 @@ public sealed partial class MainWindow : Window
             VerticalContentAlignment = VerticalAlignment.Center
         };
 
-        addButton.Click += (_, _) => _ = ShowAddPharmacyDialogAsync();
+        addButton.Click += async (_, _) =>
+        {
+            await CreatePharmacyAsync();
+            await LoadChainAsync();
+        };
 
         return new Border { Child = addButton };
     }

@@ -131,7 +131,7 @@ public sealed partial class MainWindow
                     .Select(d => new DailySalesPoint(d.Key, (double)d.Sum(x => x.QuantityBase)))
                     .ToList());
 
-        var preview = ReorderEngine.Build(products, suppliers, supplierItems, lots, dailiesMap, ReorderPolicy.Default, asOf, null);
+        var preview = ReorderEngine.Build(products, suppliers, supplierItems, lots, dailiesMap, ReorderPolicy.Default, asOf);
         // Rows with zero quantity are kept when flagged, so a flag such as Dead still appears.
         var suggestions = preview.Where(s => s.SuggestedQtyBase > 0 || s.Flags.Count > 0).ToList();
 
@@ -152,10 +152,10 @@ public sealed partial class MainWindow
         var summary = new RecoSummary(
             suggestions.Count(s => s.SuggestedQtyPacks > 0),
             suggestions.Sum(s => s.EstimatedCost),
-            suggestions.Count(s => s.Flags.Contains(ReorderFlag.OutNow)),
-            suggestions.Count(s => s.Flags.Contains(ReorderFlag.RunningOut)),
-            suggestions.Count(s => s.Flags.Contains(ReorderFlag.Trend)),
-            suggestions.Count(s => s.Flags.Contains(ReorderFlag.Dead)));
+            suggestions.Count(s => s.Flags.Contains(ReorderFlag.Stockout)),
+            suggestions.Count(s => s.Flags.Contains(ReorderFlag.DeadStock)),
+            suggestions.Count(s => s.Flags.Contains(ReorderFlag.NearExpiry)),
+            suggestions.Count(s => s.Flags.Contains(ReorderFlag.TrendingUp)));
 
         var inputs = BuildInsightsInputs(asOf, products, suppliers, supplierItems, lots, sales, users, debts, visitorHours);
         var insights = BusinessInsights.Generate(inputs, 60, RecoInsightsWindowDays);

@@ -229,22 +229,14 @@ public sealed partial class MainWindow
                 // Falls back to the name stored on the sale line when the product is no longer in
                 // the catalogue.
                 var product = products.FirstOrDefault(x => x.Id == group.Key);
-                // Takes the first supplier in list order with any item for the product, active or
-                // not. The supplier analytics count active items only.
-                var supplierName = suppliers
-                    .Where(supplier => supplierItems.Any(x => x.ProductId == group.Key && x.SupplierId == supplier.Id))
-                    .Select(supplier => supplier.Name)
-                    .FirstOrDefault() ?? "Без поставщика";
                 var quantity = group.Sum(x => x.Quantity);
                 var revenue = group.Sum(x => x.LineTotal.Amount);
-                var cost = group.Sum(x => ReferencePurchasePrice(x.ProductId) * x.Quantity);
                 var profit = group.Sum(x => (x.UnitPrice.Amount - ReferencePurchasePrice(x.ProductId)) * x.Quantity);
                 return new ProductSalesMetric(
                     product?.NameRu ?? group.First().ProductNameRu,
-                    supplierName,
+                    group.Key,
                     quantity,
                     revenue,
-                    cost,
                     profit);
             })
             .OrderByDescending(x => x.Quantity)
@@ -294,8 +286,8 @@ public sealed partial class MainWindow
             yield return new MonthlySalesMetric(
                 monthStart.ToString("MM.yyyy"),
                 report.NetSales.Amount,
-                sales.Count,
-                profit);
+                profit,
+                sales.Count);
         }
     }
 }

@@ -141,6 +141,8 @@ namespace Ixroto.App.WinUI
             }
         }
 
+        // Another copy stands in MainWindow.17.xaml.cs (CreatePharmacyAsync), the one built.
+#if IXROTO_OTHER_VERSION
         private async Task AddPharmacyAsync()
         {
             // Role check comes before the server sign-in, so users without rights are never
@@ -200,5 +202,6 @@ namespace Ixroto.App.WinUI
             // the list.
             await LoadChainAsync();
         }
+#endif
     }
 }

@@ -73,7 +73,7 @@ public sealed partial class MainWindow
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = (Content as FrameworkElement)?.XamlRoot ?? RootGrid.XamlRoot
         };
-        var result = await ShowDialogSafeAsync(confirm);
+        var result = await confirm.ShowAsync();
         // Cancel and dismissing the dialog both end here. Close is the default button, so pressing
         // Enter also cancels.
         if (result != ContentDialogResult.Primary) return;
@@ -84,15 +84,12 @@ public sealed partial class MainWindow
                 Banner("Нужен вход на сервер, чтобы изменить статус аптеки.", warn: true);
                 return;
             }
-            // The request goes through the first available of the ERP-selected pharmacy, the sync
-            // client's store, or the local store id.
-            var adminStoreId = erpSelectedPharmacyId ?? syncClient.StoreId ?? storeId;
-            await syncClient.SetStoreStateAsync(adminStoreId, targetStoreId, enable, CancellationToken.None);
+            await syncClient.SetPharmacyStateAsync(targetStoreId, new Ixroto.Application.Erp.SetPharmacyStateRequest(enable), CancellationToken.None);
             Banner(enable
                 ? $"Аптека «{storeName}» снова в сети."
                 : $"Аптека «{storeName}» скрыта из сети (данные сохранены).");
             // The store list is reloaded so this card is rebuilt from the server's new state.
-            await LoadErpStoresAsync();
+            await LoadChainAsync();
         }
         catch (Exception ex)
         {
@@ -297,7 +294,7 @@ public sealed partial class MainWindow
         };
         // The visitors tile is active if any single store reports visitors; otherwise a
         // placeholder with a hint is shown.
-        if (data.Stores.Any(s => s.Visitors is not null))
+        if (data.Stores.Any(s => s.HasVisitorCamera))
         {
             // "0.#" keeps at most one decimal: 12.34 becomes "12.3", and 12.0 becomes "12".
             var conversionSubtitle = totals.ConversionPct is { } pct
