@@ -37,8 +37,10 @@ public sealed class AppUpdater
     public event Action? StateChanged;
 
     /// <summary>
-    /// A check the user did not ask for stays quiet on failure. With <paramref name="autoPrompt"/>
-    /// a found update starts downloading in the background.
+    /// A check the user did not ask for stays quiet on failure. A found update starts downloading
+    /// in the background, so the update gate, the settings page and the More tab's banner show its
+    /// progress and then offer to install it; <paramref name="autoPrompt"/> marks the check the
+    /// app's start runs by itself.
     /// </summary>
     public async Task CheckAsync(bool userInitiated = false, bool autoPrompt = false)
     {
@@ -54,7 +56,7 @@ public sealed class AppUpdater
             }
             Available = release;
             SetState(UpdateState.Available, $"Доступно обновление {release.Version}.");
-            if (autoPrompt) await DownloadAsync();
+            _ = DownloadAsync();
         }
         catch (Exception ex)
         {

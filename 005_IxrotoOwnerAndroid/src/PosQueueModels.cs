@@ -2,7 +2,7 @@ namespace Ixroto.Owner.Android;
 
 /// <summary>
 /// One line of the till's cart. Quantity is in the chosen unit, QuantityBase in base units;
-/// Kind is "Sale" or "Return".
+/// Kind is "Sale" or "Return"; a returned line's total is negative, money paid back.
 /// </summary>
 public sealed record CartLine(
     Guid ProductId,
@@ -13,7 +13,7 @@ public sealed record CartLine(
     decimal QuantityBase,
     string Kind)
 {
-    public decimal Total => Quantity * UnitPrice;
+    public decimal Total => (Kind == "Return" ? -1 : 1) * Quantity * UnitPrice;
 }
 
 /// <summary>

@@ -39,15 +39,28 @@ public sealed class ScannerBridge
 
     // Shared handler setup: proxy disabled (we talk to the LAN directly, no HTTP-proxy weirdness)
     // + connect timeout capped at 2 s so dead PC addresses fail fast instead of waiting minutes.
-    internal static readonly HttpClient BridgeHttp = new(new SocketsHttpHandler
+    internal static readonly HttpClient BridgeHttp = new(new BufferedBodyHandler(new SocketsHttpHandler
     {
         UseProxy = false,
         ConnectTimeout = TimeSpan.FromSeconds(2),
         PooledConnectionLifetime = TimeSpan.FromMinutes(2)
-    })
+    }))
     {
         Timeout = TimeSpan.FromSeconds(10)
     };
+
+    /// <summary>
+    /// The desktop bridge reads a body by its Content-Length and refuses one without it, so each
+    /// JSON body is buffered to carry its length instead of going out chunked.
+    /// </summary>
+    private sealed class BufferedBodyHandler(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.Content is not null) await request.Content.LoadIntoBufferAsync(cancellationToken);
+            return await base.SendAsync(request, cancellationToken);
+        }
+    }
 
     private readonly OfflineQueue queue;
     private readonly SessionState session;
@@ -99,13 +112,14 @@ public sealed class ScannerBridge
                 return null;
             }
 
-            if (!string.Equals(JsonStringProperty(root, "kind"), "ixroto-scanner", StringComparison.OrdinalIgnoreCase))
+            // The desktop till's QR names kind, host and token p, h and t.
+            if (!string.Equals(JsonStringProperty(root, "kind") ?? JsonStringProperty(root, "p"), "ixroto-scanner", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
 
             var port = JsonStringProperty(root, "port")?.Trim();
-            var token = JsonStringProperty(root, "token")?.Trim();
+            var token = (JsonStringProperty(root, "token") ?? JsonStringProperty(root, "t"))?.Trim();
             if (string.IsNullOrWhiteSpace(token))
             {
                 return null;
@@ -126,7 +140,7 @@ public sealed class ScannerBridge
 
             if (hosts.Count == 0)
             {
-                AddPairingHost(hosts, JsonStringProperty(root, "host"), port);
+                AddPairingHost(hosts, JsonStringProperty(root, "host") ?? JsonStringProperty(root, "h"), port);
             }
 
             return hosts.Count == 0 ? null : new PairingInfo(hosts, token);

@@ -13,6 +13,9 @@ public static class CameraDiscovery
 {
     private static readonly IPEndPoint MulticastGroup = new(IPAddress.Parse("239.255.255.250"), 3702);
 
+    /// <summary>Where the probe goes: the ONVIF multicast group; a host that has no LAN points it at its own stand-in.</summary>
+    public static IPEndPoint ProbeTarget { get; set; } = MulticastGroup;
+
     /// <summary>Each answering device once, with how it was found.</summary>
     public static async Task<List<(string Host, string Method)>> DiscoverAsync(TimeSpan timeout)
     {
@@ -28,7 +31,7 @@ public static class CameraDiscovery
             "<w:To>urn:schemas-xmlsoap-org:ws:2005:04:discovery</w:To>" +
             "<w:Action>http://schemas.xmlsoap.org/ws/2005/04/discovery/Probe</w:Action></e:Header>" +
             "<e:Body><d:Probe><d:Types>dn:NetworkVideoTransmitter</d:Types></d:Probe></e:Body></e:Envelope>");
-        await udp.SendAsync(probe, probe.Length, MulticastGroup);
+        await udp.SendAsync(probe, probe.Length, ProbeTarget);
 
         using var cancellation = new CancellationTokenSource(timeout);
         try

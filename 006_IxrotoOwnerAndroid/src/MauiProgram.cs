@@ -56,8 +56,10 @@ public static class MauiProgram
         builder.Services.AddSingleton<AppUpdater>();
         builder.Services.AddSingleton<CameraStore>();
         builder.Services.AddSingleton<CatalogAssist>();
-        // Code that asks for IProductImageEnhancer receives the on-device implementation.
-        builder.Services.AddSingleton<IProductImageEnhancer, OnDeviceImageEnhancer>();
+        // Code that asks for IProductImageEnhancer receives the on-device implementation where the
+        // app carries its model, and the one without image processing where it does not.
+        builder.Services.AddSingleton<IProductImageEnhancer>(_ =>
+            OnDeviceImageEnhancer.ModelPresent ? new OnDeviceImageEnhancer() : new NoopImageEnhancer());
         builder.Services.AddSingleton<ChatUnreadPoller>();
         builder.Services.AddSingleton<TransferTaskService>();
         builder.Services.AddSingleton<TransferTasksPoller>();

@@ -36,6 +36,12 @@ public sealed class OnDeviceImageEnhancer : IProductImageEnhancer
     private string? inputName;
     private string? outputName;
 
+    /// <summary>
+    /// Whether the app package carries the background-removal model; without it the app uses
+    /// NoopImageEnhancer (MauiProgram).
+    /// </summary>
+    public static bool ModelPresent => FileSystem.AppPackageFileExistsAsync(ModelAsset).GetAwaiter().GetResult();
+
     public string Engine => "На устройстве (Silueta AI)";
 
     public bool CanRemoveBackground => true;

@@ -40,7 +40,7 @@ public static class AdminRoutes
         app.MapGet("/api/admin/businesses", (ServerState state) => state.Run(() =>
             Results.Ok(state.Businesses.Values.OrderBy(b => b.Name).Select(b => ToDto(state, b)).ToList())));
 
-        // Revenue stays zero because no route carries sales yet (as in the shift analytics).
+        // Revenue stays zero: this overview counts no sales.
         app.MapGet("/api/admin/businesses/{businessId:guid}/overview", (Guid businessId, ServerState state) => state.Run(() =>
         {
             var business = Business(state, businessId);

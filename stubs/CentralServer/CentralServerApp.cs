@@ -62,6 +62,9 @@ public static class CentralServerApp
         app.MapStockRoutes();
         app.MapMobileRoutes();
         app.MapMobileOwnerRoutes();
+        app.MapMobileFinanceRoutes();
+        app.MapMobileInventoryRoutes();
+        app.MapMobileMoreRoutes();
         app.MapChatRoutes();
         app.MapSupplierRoutes();
         app.MapLauncherRoutes();

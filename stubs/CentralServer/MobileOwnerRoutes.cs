@@ -67,7 +67,8 @@ public static class MobileOwnerRoutes
                     : sale.Lines is not { Count: > 0 } ? $"Receipt {sale.Id} has no lines."
                     : sale.Lines.Any(l => l.ProductId == Guid.Empty || l.Quantity <= 0 || l.UnitPrice < 0) ? $"Receipt {sale.Id} has a line without product, quantity or price."
                     : string.IsNullOrWhiteSpace(sale.PaymentMethod) ? $"Receipt {sale.Id} has no payment method."
-                    : sale.Discount < 0 || sale.Paid < 0 ? $"Receipt {sale.Id} has a negative discount or payment."
+                    // A refund (a negative total) pays money back, so its payment is negative too.
+                    : sale.Discount < 0 || sale.Paid < 0 && sale.Total >= 0 ? $"Receipt {sale.Id} has a negative discount or payment."
                     : null;
                 if (problem is not null) throw new ApiError(400, problem);
             }

@@ -51,7 +51,7 @@ public sealed partial class Business
 }
 
 /// <summary>One store's data as the phone app sees it.</summary>
-public sealed class MobileStore
+public sealed partial class MobileStore
 {
     public Dictionary<Guid, MobileProduct> Products { get; } = [];
     public Dictionary<Guid, MobileSupplier> Suppliers { get; } = [];

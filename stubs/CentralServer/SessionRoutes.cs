@@ -11,20 +11,21 @@ public static class SessionRoutes
 
     public static void MapSessionRoutes(this WebApplication app)
     {
-        app.MapPost("/api/sessions/start", (StartCashierSessionRequest request, Caller me, ServerState state) => state.Run(() =>
+        app.MapPost("/api/sessions/start", (SessionStartRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             me.Business.Store(request.StoreId);
             if (me.Account.StoreId != Guid.Empty && me.Account.StoreId != request.StoreId)
                 throw new ApiError(403, "This account works at another store.");
-            if (request.SessionId == Guid.Empty) throw new ApiError(400, "SessionId is required.");
+            var sessionId = request.SessionId != Guid.Empty ? request.SessionId : request.LocalSessionId;
+            if (sessionId == Guid.Empty) throw new ApiError(400, "SessionId is required.");
             // The till picks the session id, so a repeated start returns the same shift.
-            if (me.Business.Sessions.TryGetValue(request.SessionId, out var existing))
+            if (me.Business.Sessions.TryGetValue(sessionId, out var existing))
             {
                 if (existing.UserId != me.UserId) throw new ApiError(409, "This session id belongs to another cashier.");
                 return Results.Ok(new StartCashierSessionResult(existing));
             }
 
-            var session = new CashierSessionDto(request.SessionId, request.StoreId, me.UserId, me.Name,
+            var session = new CashierSessionDto(sessionId, request.StoreId, me.UserId, me.Name,
                 request.DeviceName ?? "", state.Now, null, CashierSessionStatus.Active, 0, null);
             me.Business.Sessions[session.Id] = session;
             return Results.Ok(new StartCashierSessionResult(session));
@@ -126,11 +127,12 @@ public static class SessionRoutes
 
     /// <summary>
     /// Worked time, overtime and early closes come from the stored shifts against the shift
-    /// length; sales figures stay zero because no route carries sales yet.
+    /// length; sales figures from the receipts the phones posted (MobileMoreRoutes.SalesOf).
     /// </summary>
     internal static List<CashierAnalyticsDto> CashierAnalytics(ServerState state, Caller me, Guid storeId, int days) =>
         SessionsOf(state, me, storeId, days).GroupBy(s => s.UserId).Select(g =>
         {
+            var sold = MobileMoreRoutes.SalesOf(me.Business, storeId, state.Now.AddDays(-Math.Max(1, days))).Of(g.Key);
             var lengths = g.Select(s => (s, length: (s.ClosedAtUtc ?? state.Now) - s.StartedAtUtc)).ToList();
             return new CashierAnalyticsDto(g.Key, g.OrderByDescending(s => s.StartedAtUtc).First().CashierName, g.Count(),
                 g.Count(s => s.Status == CashierSessionStatus.Active),
@@ -138,14 +140,14 @@ public static class SessionRoutes
                 TimeSpan.FromTicks(lengths.Sum(x => Math.Max(0, (x.length - state.ShiftLength).Ticks))),
                 lengths.Count(x => x.s.ClosedAtUtc is not null && x.length < state.ShiftLength),
                 g.Count(s => s.Status == CashierSessionStatus.FailedClose),
-                SaleCount: 0, Revenue: 0m, Discounts: 0m, AverageReceipt: 0m);
+                sold.Receipts, sold.Revenue, sold.Discounts, sold.AverageReceipt);
         }).OrderBy(a => a.CashierName).ToList();
 
-    /// <summary>No route carries discounts, withdrawals or returns yet, so there is nothing to list.</summary>
+    /// <summary>The returns and discounts of the receipts the phones posted (MobileMoreRoutes.SpecialOperations).</summary>
     internal static SpecialOperationDto[] SpecialOperations(ServerState state, Caller me, Guid storeId, int days)
     {
         SessionsOf(state, me, storeId, days);
-        return [];
+        return [.. MobileMoreRoutes.SpecialOperations(me.Business, storeId, state.Now.AddDays(-Math.Max(1, days)))];
     }
 
     private static CashierSessionDto OwnSession(Caller me, Guid sessionId) =>
@@ -229,3 +231,9 @@ public static class SessionRoutes
             throw new ApiError(403, $"{my.Role} may not manage a user with role {role}.");
     }
 }
+
+/// <summary>
+/// A shift start as the tills send it (StartCashierSessionRequest, with SessionId) and as the
+/// phone's offline queue sends a shift opened offline (the id it opened it under as LocalSessionId).
+/// </summary>
+public sealed record SessionStartRequest(Guid StoreId, Guid SessionId, Guid LocalSessionId, string? DeviceId, string? DeviceName);

@@ -1,7 +1,7 @@
 // Stand-in for the Ixroto central server, which is not in this repo: chain stock (what the stores
 // received through accepted supplier orders and transfers), thresholds, replenishment, price push,
-// and the chain summary and analytics computed from it. No route carries sales yet, so revenue and
-// receipt figures are zero; visitors come from the tills' pushed VisitorHourlyAdded events.
+// and the chain summary and analytics computed from it. Revenue and receipts come from the receipts
+// the phones posted (MobileMoreRoutes.SalesOf); visitors from the tills' pushed VisitorHourlyAdded events.
 namespace Ixroto.Stubs.CentralServer;
 
 public static class StockRoutes
@@ -121,8 +121,10 @@ public static class StockRoutes
             var business = me.Business;
             var period = Math.Max(1, days);
             var soon = DateOnly.FromDateTime(state.Now.UtcDateTime).AddDays(ExpiringSoonDays);
+            var (today, from) = (MobileScope.Days(1, state.Now), MobileScope.Days(period, state.Now));
             var stores = NetworkRoutes.Stores(business).Select(s => new ChainStoreSummaryDto(s.Id, s.Name, s.Type,
-                RevenueToday: 0m, RevenuePeriod: 0m, ReceiptsCount: 0,
+                MobileMoreRoutes.SalesOf(business, s.Id, today).Revenue, MobileMoreRoutes.SalesOf(business, s.Id, from).Revenue,
+                MobileMoreRoutes.SalesOf(business, s.Id, from).Receipts,
                 LowStockCount: business.Thresholds.Values.Count(t => t.StoreId == s.Id && t.IsActive && business.StockOf(s.Id, t.ProductId) < t.MinimumQuantityBase),
                 ExpiringSoonCount: business.Stock.Count(i => i.StoreId == s.Id && i.QuantityBase > 0 && i.NearestExpiry <= soon),
                 StaffCount: state.Accounts.Values.Count(a => a.StoreId == s.Id && a.IsActive))).ToList();
@@ -140,21 +142,23 @@ public static class StockRoutes
             var business = me.Business;
             var period = Math.Max(1, days);
             var from = state.Now.AddDays(-period);
-            const int receipts = 0; // no route carries sales yet
             var stores = NetworkRoutes.Stores(business).Select(s =>
             {
+                var sold = MobileMoreRoutes.SalesOf(business, s.Id, from);
                 var hours = business.Visitors.Where(v => v.Key.StoreId == s.Id && v.Key.HourUtc >= from).ToList();
                 var hasCamera = business.Visitors.Keys.Any(k => k.StoreId == s.Id);
                 var visitors = hours.Sum(v => v.Value);
                 var staff = state.Accounts.Values.Where(a => a.StoreId == s.Id && a.IsActive).OrderBy(a => a.DisplayName)
-                    .Select(a => new ErpAnalyticsStaffDto(a.Id, a.DisplayName, 0m, receipts, 0m, hasCamera && visitors > 0 ? (double)receipts / visitors : null)).ToList();
-                return new ErpAnalyticsStoreDto(s.Id, s.Name, s.Type, Revenue: 0m, receipts, visitors, hasCamera,
-                    RevenueByDay: [], ReceiptsByHour: [.. new int[24]],
+                    .Select(a => (a, sold: sold.Of(a.Id))).Select(x => new ErpAnalyticsStaffDto(x.a.Id, x.a.DisplayName, x.sold.Revenue, x.sold.Receipts,
+                        x.sold.AverageReceipt, hasCamera && visitors > 0 ? (double)x.sold.Receipts / visitors : null)).ToList();
+                return new ErpAnalyticsStoreDto(s.Id, s.Name, s.Type, sold.Revenue, sold.Receipts, visitors, hasCamera,
+                    sold.ByDay(from, state.Now), sold.ReceiptsByHour(),
                     VisitorsByHour: hasCamera ? [.. Enumerable.Range(0, 24).Select(h => hours.Where(v => v.Key.HourUtc.Hour == h).Sum(v => v.Value))] : null,
-                    TopProducts: [], staff);
+                    sold.TopProducts(5), staff);
             }).ToList();
             var totalVisitors = stores.Sum(s => s.Visitors);
-            var totals = new ErpAnalyticsTotalsDto(0m, receipts, 0m, totalVisitors,
+            var receipts = stores.Sum(s => s.Receipts);
+            var totals = new ErpAnalyticsTotalsDto(stores.Sum(s => s.Revenue), receipts, receipts == 0 ? 0m : Math.Round(stores.Sum(s => s.Revenue) / receipts, 2), totalVisitors,
                 stores.Any(s => s.HasVisitorCamera) && totalVisitors > 0 ? receipts * 100d / totalVisitors : null);
             // The network is still collecting while it is younger than the asked period.
             var dayN = (int)(state.Now - business.CreatedAtUtc).TotalDays + 1;

@@ -18,7 +18,8 @@ public static class EssentialsStandIns
     /// <summary>
     /// Puts the stand-ins behind Preferences.Default, SecureStorage.Default, FileSystem.Current,
     /// Connectivity.Current, DeviceInfo.Current, AppInfo.Current, Clipboard.Default, Launcher.Default
-    /// and MainThread, through the setters MAUI keeps internal for the platform.
+    /// and MainThread, and the camera and file chooser (PhoneMedia) behind MediaPicker.Default and
+    /// FilePicker.Default, through the setters MAUI keeps internal for the platform.
     /// </summary>
     public static void Install(string dataFolder, MainLoop loop)
     {
@@ -26,14 +27,24 @@ public static class EssentialsStandIns
         SetInternal(typeof(Preferences), "SetDefault", new FolderPreferences(Path.Combine(dataFolder, "preferences.json")));
         SetInternal(typeof(SecureStorage), "SetDefault", new FolderSecureStorage(Path.Combine(dataFolder, "secure-storage.json")));
         SetInternal(typeof(FileSystem), "SetCurrent", new FolderFileSystem(dataFolder));
-        SetInternal(typeof(Connectivity), "SetCurrent", new OnlineConnectivity());
+        SetInternal(typeof(Connectivity), "SetCurrent", network = new WifiConnectivity());
         SetInternal(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
         SetInternal(typeof(AppInfo), "SetCurrent", new HostAppInfo());
         SetInternal(typeof(Clipboard), "SetDefault", new MemoryClipboard());
         SetInternal(typeof(Launcher), "SetDefault", new NotingLauncher());
+        PhoneMedia.Install(SetInternal);
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [new Func<bool>(() => loop.IsMainThread), new Action<Action>(action => loop.Dispatch(action))]);
     }
+
+    private static WifiConnectivity? network;
+
+    /// <summary>
+    /// Takes the phone off the network (airplane mode) or back onto Wi-Fi; the app hears of it
+    /// through Connectivity.ConnectivityChanged. A started phone is online.
+    /// </summary>
+    public static void SetOnline(bool online) =>
+        (network ?? throw new InvalidOperationException("No phone is started.")).SetOnline(online);
 
     /// <summary>The last address the app handed to the browser (Launcher.Default), if any.</summary>
     public static Uri? LastOpened { get; private set; }
@@ -150,14 +161,23 @@ public static class EssentialsStandIns
             Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
     }
 
-    /// <summary>Always on Wi-Fi with internet access.</summary>
-    private sealed class OnlineConnectivity : IConnectivity
+    /// <summary>On Wi-Fi with internet access, unless taken off the network.</summary>
+    private sealed class WifiConnectivity : IConnectivity
     {
-        public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.WiFi];
+        private bool online = true;
 
-        public NetworkAccess NetworkAccess => NetworkAccess.Internet;
+        public IEnumerable<ConnectionProfile> ConnectionProfiles => online ? [ConnectionProfile.WiFi] : [];
 
-        public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
+        public NetworkAccess NetworkAccess => online ? NetworkAccess.Internet : NetworkAccess.None;
+
+        public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged;
+
+        public void SetOnline(bool value)
+        {
+            if (online == value) return;
+            online = value;
+            ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles));
+        }
     }
 
     private sealed class HostDeviceInfo : IDeviceInfo

@@ -552,6 +552,10 @@ public sealed class IxrotoSuppliersPage : ContentPage
                     send.Text = "Отправить заказ";
                     return;
                 }
+                // Closing the sheet shows this page again, which reloads its tab: "My orders" is
+                // chosen first, so that reload lists the new order instead of the closed price list.
+                currentSupplier = null;
+                tab = 1;
                 completion.TrySetResult(true);
             }
             catch (Exception ex)

@@ -1,16 +1,19 @@
 using System.Net.Http.Json;
 using Ixroto.Application.Chat;
+using Microsoft.Maui.Media;
 
 namespace Ixroto.Owner.Android.Pages.Chat;
 
 /// <summary>
-/// The messages of one thread, oldest first, with a line to write a new one. Opening the thread
-/// marks what was shown as read.
+/// The messages of one thread, oldest first, with a line to write a new one and a button to send a
+/// photo or a file (ChatAttachmentService). Tapping a message with an attachment downloads it and
+/// hands it to the phone's viewer or player. Opening the thread marks what was shown as read.
 /// </summary>
 public sealed class ChatMessagesPage : ContentPage, IQueryAttributable
 {
     private readonly ApiClient api;
     private readonly SessionState session;
+    private readonly ChatAttachmentService attachments;
     private readonly VerticalStackLayout messagesHost = new() { Spacing = 8, Padding = 16 };
     private readonly ScrollView scroll;
     private readonly Entry messageEntry;
@@ -22,6 +25,7 @@ public sealed class ChatMessagesPage : ContentPage, IQueryAttributable
     {
         api = AppServices.Get<ApiClient>();
         session = AppServices.Get<SessionState>();
+        attachments = AppServices.Get<ChatAttachmentService>();
         Title = "Чат";
         BackgroundColor = Theme.Background;
         Shell.SetTabBarIsVisible(this, false);
@@ -29,14 +33,17 @@ public sealed class ChatMessagesPage : ContentPage, IQueryAttributable
         messageEntry = UI.Entry("Сообщение", string.Empty);
         var send = UI.IconButton("\uE163", Colors.White, Theme.Primary, 48, 22);
         send.Clicked += async (_, _) => await SendAsync();
+        var attach = UI.IconButton("\uE226", Theme.Primary, Theme.PrimarySoft, 48, 22);
+        attach.Clicked += async (_, _) => await AttachAsync();
         var composer = new Grid
         {
-            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
             ColumnSpacing = 8,
             Padding = new Thickness(12, 8)
         };
-        composer.Add(UI.InputField("\uE0B7", messageEntry), 0, 0);
-        composer.Add(send, 1, 0);
+        composer.Add(attach, 0, 0);
+        composer.Add(UI.InputField("\uE0B7", messageEntry), 1, 0);
+        composer.Add(send, 2, 0);
 
         scroll = new ScrollView { Content = messagesHost };
         var root = new Grid
@@ -106,6 +113,63 @@ public sealed class ChatMessagesPage : ContentPage, IQueryAttributable
         catch (Exception ex) { statusLabel.Text = "Нет связи: " + Formats.Friendly(ex); }
     }
 
+    /// <summary>A photo from the gallery (compressed to a readable JPEG) or any file up to the server's limit.</summary>
+    private async Task AttachAsync()
+    {
+        if (thread is null) return;
+        var choice = await DisplayActionSheet("Вложение", "Отмена", null, "Фото", "Файл");
+        var photo = choice == "Фото";
+        if (!photo && choice != "Файл") return;
+        try
+        {
+            var picked = photo ? await MediaPicker.Default.PickPhotoAsync() : await FilePicker.Default.PickAsync();
+            if (picked is null) return;
+            // The pickers hand over a copy in the app's cache folder.
+            var bytes = await File.ReadAllBytesAsync(picked.FullPath);
+
+            if (photo && ChatAttachmentService.CompressImage(bytes) is { } jpeg) bytes = jpeg;
+            else if (photo)
+            {
+                statusLabel.Text = "Фото не удалось подготовить к отправке.";
+                return;
+            }
+            else if (bytes.Length > ChatAttachmentService.MaxFileBytes)
+            {
+                statusLabel.Text = $"Файл больше {ChatAttachmentService.MaxFileBytes / (1024 * 1024)} МБ.";
+                return;
+            }
+
+            statusLabel.Text = "Отправляем...";
+            var (sent, error) = photo
+                ? await attachments.UploadAttachmentAsync(thread.Id, ChatAttachmentService.KindImage, Path.ChangeExtension(picked.FileName, ".jpg"), "image/jpeg", bytes)
+                : await attachments.UploadAttachmentAsync(thread.Id, ChatAttachmentService.KindFile, picked.FileName,
+                    string.IsNullOrWhiteSpace(picked.ContentType) ? "application/octet-stream" : picked.ContentType, bytes);
+            if (sent is not null) AddMessage(sent);
+            statusLabel.Text = error ?? string.Empty;
+        }
+        catch (Exception ex) { statusLabel.Text = "Вложение не отправлено: " + Formats.Friendly(ex); }
+    }
+
+    /// <summary>Downloads the attachment into the cache folder and opens it with the phone's viewer or player.</summary>
+    private async Task OpenAttachmentAsync(ChatMessageDto message)
+    {
+        statusLabel.Text = "Загружаем вложение...";
+        var (bytes, deleted) = await attachments.GetAttachmentBytesAsync(message.AttachmentId!.Value);
+        if (bytes is null)
+        {
+            statusLabel.Text = deleted ? "Вложение удалено: срок хранения истёк." : "Вложение не загружено. Проверьте подключение.";
+            return;
+        }
+        try
+        {
+            var path = Path.Combine(FileSystem.CacheDirectory, $"{message.AttachmentId:N}-{Path.GetFileName(message.AttachmentName)}");
+            await File.WriteAllBytesAsync(path, bytes);
+            statusLabel.Text = string.Empty;
+            await Launcher.Default.OpenAsync(new OpenFileRequest(message.AttachmentName, new ReadOnlyFile(path)));
+        }
+        catch (Exception ex) { statusLabel.Text = "Вложение не открыто: " + Formats.Friendly(ex); }
+    }
+
     private void AddMessage(ChatMessageDto message)
     {
         if (message.Seq <= lastSeq) return;
@@ -125,15 +189,28 @@ public sealed class ChatMessagesPage : ContentPage, IQueryAttributable
                 Children =
                 {
                     new Label { Text = mine ? "Вы" : message.SenderName, FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = Theme.TextSecondary },
-                    new Label { Text = message.AttachmentName is null ? message.Body : $"{message.Body} 📎 {message.AttachmentName}", FontSize = 15, TextColor = Theme.TextPrimary, LineBreakMode = LineBreakMode.WordWrap },
+                    new Label { Text = AttachmentCaption(message), FontSize = 15, TextColor = Theme.TextPrimary, LineBreakMode = LineBreakMode.WordWrap },
                     new Label { Text = message.CreatedAtUtc.ToLocalTime().ToString("dd.MM HH:mm"), FontSize = 11, TextColor = Theme.TextPlaceholder }
                 }
             }
         };
+        if (message.AttachmentId is not null)
+        {
+            var open = new TapGestureRecognizer();
+            open.Tapped += async (_, _) => await OpenAttachmentAsync(message);
+            bubble.GestureRecognizers.Add(open);
+        }
         messagesHost.Children.Add(bubble);
         Dispatcher.Dispatch(async () =>
         {
             try { await scroll.ScrollToAsync(bubble, ScrollToPosition.End, false); } catch { }
         });
     }
+
+    /// <summary>The message text, with a voice message's length or the attachment's name after it.</summary>
+    private static string AttachmentCaption(ChatMessageDto message) => message.AttachmentName is null
+        ? message.Body
+        : message.AttachmentKind == ChatAttachmentService.KindVoice
+            ? $"{message.Body} 🎤 Голосовое {TimeSpan.FromSeconds(message.AttachmentDuration ?? 0):m\\:ss}".TrimStart()
+            : $"{message.Body} 📎 {message.AttachmentName}".TrimStart();
 }

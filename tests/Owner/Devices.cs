@@ -1,0 +1,137 @@
+using System.Net;
+using System.Reflection;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Storage;
+
+namespace Ixroto.Tests.Owner;
+
+/// <summary>
+/// What the user and the phone do outside the app in these tests: the system's file handler
+/// (installer, viewer), the file and photo pickers. Each is put behind MAUI's Essentials the way
+/// the example host puts its stand-ins there (their internal setters), after the phone started.
+/// </summary>
+public static class Devices
+{
+    public static T Install<T>(Type essential, T implementation) where T : class
+    {
+        essential.GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, [implementation]);
+        return implementation;
+    }
+
+    /// <summary>Notes every file the app hands to the system (Launcher.OpenAsync(OpenFileRequest)), as the installer or a viewer receives it.</summary>
+    public sealed class FileHandler : ILauncher
+    {
+        public List<(string Path, string ContentType)> Opened { get; } = [];
+
+        public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(false);
+
+        public Task<bool> OpenAsync(Uri uri) => Task.FromResult(false);
+
+        public Task<bool> OpenAsync(OpenFileRequest request)
+        {
+            // A file given without its type has it looked up from its name by the platform, which is not here.
+            string type;
+            try { type = request.File!.ContentType; }
+            catch (NotImplementedException) { type = ""; }
+            Opened.Add((request.File!.FullPath, type));
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> TryOpenAsync(Uri uri) => Task.FromResult(false);
+    }
+
+    /// <summary>The user picks this file, of this type, in the system's file picker.</summary>
+    public sealed class PickedFile(string path, string contentType) : IFilePicker
+    {
+        public Task<FileResult?> PickAsync(PickOptions? options = null) => Task.FromResult<FileResult?>(new FileResult(path, contentType));
+
+        public Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null) =>
+            Task.FromResult<IEnumerable<FileResult?>>([new FileResult(path, contentType)]);
+    }
+
+    /// <summary>The user picks this photo in the gallery.</summary>
+    public sealed class PickedPhoto(string path) : Microsoft.Maui.Media.IMediaPicker
+    {
+        public bool IsCaptureSupported => false;
+
+        public Task<FileResult?> PickPhotoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(new FileResult(path));
+
+        public Task<List<FileResult>> PickPhotosAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult<List<FileResult>>([new FileResult(path)]);
+
+        public Task<FileResult?> CapturePhotoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => throw new NotSupportedException();
+
+        public Task<FileResult?> PickVideoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => throw new NotSupportedException();
+
+        public Task<List<FileResult>> PickVideosAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => throw new NotSupportedException();
+
+        public Task<FileResult?> CaptureVideoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => throw new NotSupportedException();
+    }
+
+    /// <summary>
+    /// A small HTTP server on a free loopback port that answers every GET with <paramref name="body"/>
+    /// (a camera's snapshot, a release package); with a user name it wants HTTP Basic credentials
+    /// first, as a camera does. Counts the answered requests.
+    /// </summary>
+    public sealed class LoopbackFiles : IDisposable
+    {
+        private readonly HttpListener listener = new();
+        private readonly CancellationTokenSource stop = new();
+
+        public LoopbackFiles(byte[] body, string contentType, string? user = null, string? password = null)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                listener.Prefixes.Clear();
+                listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+                if (user is not null) listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
+                try
+                {
+                    listener.Start();
+                    break;
+                }
+                catch (HttpListenerException) when (attempt < 3) { }
+            }
+
+            _ = Task.Run(async () =>
+            {
+                while (!stop.IsCancellationRequested)
+                {
+                    HttpListenerContext context;
+                    try { context = await listener.GetContextAsync(); }
+                    catch (Exception) { return; }
+                    var given = context.User?.Identity as HttpListenerBasicIdentity;
+                    if (user is not null && (given?.Name != user || given.Password != password))
+                    {
+                        context.Response.StatusCode = 401;
+                        context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"camera\"");
+                    }
+                    else
+                    {
+                        Interlocked.Increment(ref served);
+                        context.Response.ContentType = contentType;
+                        context.Response.ContentLength64 = body.Length;
+                        await context.Response.OutputStream.WriteAsync(body);
+                    }
+
+                    context.Response.Close();
+                }
+            });
+        }
+
+        private int served;
+
+        public int Port { get; }
+        public string Host => $"127.0.0.1:{Port}";
+        public int Served => Volatile.Read(ref served);
+
+        public void Dispose()
+        {
+            stop.Cancel();
+            listener.Close();
+        }
+    }
+}
