@@ -394,6 +394,12 @@ public sealed class ScannerBridge
     }
 
     /// <summary>
+    /// Where the discovery probe goes: the local network's broadcast address, unless a setting
+    /// points it at one machine.
+    /// </summary>
+    public static System.Net.IPAddress DiscoveryAddress { get; set; } = System.Net.IPAddress.Broadcast;
+
+    /// <summary>
     /// Broadcasts one UDP probe and waits up to 1.5 s for a IXROTO-HERE reply. Returns "host:port" or null.
     /// </summary>
     public async Task<string?> DiscoverDesktopAsync(CancellationToken cancellationToken)
@@ -403,7 +409,7 @@ public sealed class ScannerBridge
             using var udp = new System.Net.Sockets.UdpClient();
             udp.EnableBroadcast = true;
             var probe = System.Text.Encoding.ASCII.GetBytes(DiscoveryProbe);
-            await udp.SendAsync(probe, probe.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, DiscoveryPort));
+            await udp.SendAsync(probe, probe.Length, new System.Net.IPEndPoint(DiscoveryAddress, DiscoveryPort));
 
             using var listenCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             listenCts.CancelAfter(TimeSpan.FromMilliseconds(1500));
@@ -619,6 +625,12 @@ public sealed class ScannerBridge
                 "ПК не отвечает. Проверьте: 1) IXROTO открыт на ПК; 2) телефон в той же (не гостевой) Wi-Fi; 3) на роутере выключена «изоляция клиентов».");
     }
 
+    /// <summary>
+    /// The outside address whose route tells the phone its own Wi-Fi address (a UDP connect sends
+    /// nothing), unless a setting points it at this machine.
+    /// </summary>
+    public static string RouteProbeAddress { get; set; } = "8.8.8.8";
+
     private static string? GetLocalWifiIPv4()
     {
         string? localBridgeIp = null;
@@ -628,7 +640,7 @@ public sealed class ScannerBridge
                 System.Net.Sockets.AddressFamily.InterNetwork,
                 System.Net.Sockets.SocketType.Dgram,
                 System.Net.Sockets.ProtocolType.Udp);
-            socket.Connect("8.8.8.8", 65530);
+            socket.Connect(RouteProbeAddress, 65530);
             if (socket.LocalEndPoint is System.Net.IPEndPoint endpoint)
             {
                 localBridgeIp = endpoint.Address.ToString();

@@ -74,6 +74,9 @@ public sealed class OwnerPhone : IDisposable
         var folder = dataFolder ?? Directory.CreateTempSubdirectory("ixroto-owner-test-").FullName;
         // The period the owner pages share is process state: a newly started app begins on 7 days.
         OwnerState.Period = "7d";
+        // The phone's own-address lookup and the desktop discovery stay on this machine.
+        ScannerBridge.RouteProbeAddress = "127.0.0.1";
+        ScannerBridge.DiscoveryAddress = System.Net.IPAddress.Loopback;
         var phone = new OwnerPhone(PhoneHost.Start(server.BaseAddress.ToString().TrimEnd('/'), folder), folder, dataFolder is null, previous);
         phone.Wait(() => phone.Root != phone.Host.StartPage, "the app's start to pick its root");
         return phone;
