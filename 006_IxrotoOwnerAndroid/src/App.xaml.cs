@@ -52,6 +52,8 @@ public partial class App : Microsoft.Maui.Controls.Application
         await session.ReadTokenAsync();
         AppServices.Get<ConnectivityService>().EnsureHooked();
 
+        // The scanner bridge hooks its scan flush into the queue when it is created.
+        AppServices.Get<ScannerBridge>();
         // Drain anything recorded offline as soon as we're online with a token
         if (!string.IsNullOrWhiteSpace(session.AccessToken))
             AppServices.Get<OfflineQueue>().FlushQueuesAsync(silent: true);
