@@ -78,6 +78,7 @@ public static class MobileOwnerRoutes
             {
                 mobile.Sales[sale.Id] = new MobileSale(sale.Id, store.Id, sale.CompletedAtUtc, sale.Lines!, sale.Total, sale.SessionId,
                     sale.Paid, sale.PaymentMethod!.Trim(), sale.Discount, me.UserId, me.Name, state.Now);
+                foreach (var line in sale.Lines!) mobile.TakeFromLots(line.ProductId, line.IsReturn ? -line.QuantityBase : line.QuantityBase);
                 stored++;
             }
 

@@ -77,6 +77,20 @@ public sealed partial class MobileStore
         var held = lots.Sum(l => l.QuantityBase);
         return held > 0 ? lots.Sum(l => l.QuantityBase * l.UnitCost.Amount) / held : lots.Average(l => l.UnitCost.Amount);
     }
+
+    /// <summary>
+    /// Takes a sold quantity (base units) from the product's lots, earliest expiry first, none
+    /// below zero; a negative quantity (a return) goes back into the earliest-expiring lot.
+    /// </summary>
+    public void TakeFromLots(Guid productId, decimal quantityBase)
+    {
+        foreach (var (id, lot) in Lots.Where(l => l.Value.ProductId == productId).OrderBy(l => l.Value.ExpirationDate).ToList())
+        {
+            var taken = quantityBase < 0 ? quantityBase : Math.Min(quantityBase, Math.Max(lot.QuantityBase, 0m));
+            Lots[id] = lot with { QuantityBase = lot.QuantityBase - taken };
+            if ((quantityBase -= taken) <= 0) return;
+        }
+    }
 }
 
 public sealed record MobileMoney(decimal Amount, string Currency);

@@ -2,6 +2,7 @@
 // sync push, store users and employees, and the shift analytics computed from stored shifts.
 using System.Text.Json;
 using Ixroto.Application.Recommendations;
+using Ixroto.Domain.Sales;
 
 namespace Ixroto.Stubs.CentralServer;
 
@@ -53,7 +54,7 @@ public static class SessionRoutes
         }));
 
         // Stores the pushed events once per idempotency key; VisitorHourlyAdded events feed the
-        // visitor counts. A PendingClose shift of this session, or of an event's session, closes.
+        // visitor counts and SaleCompleted events become sales of their store. A PendingClose shift of this session, or of an event's session, closes.
         app.MapPost("/api/sync/logout", (SyncPushRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var business = me.Business;
@@ -73,6 +74,7 @@ public static class SessionRoutes
                 }
 
                 if (problem is null && e.Type == SyncEventType.VisitorHourlyAdded) problem = ApplyVisitors(business, e);
+                if (problem is null && e.Type == SyncEventType.SaleCompleted) problem = ApplySale(state, business, e);
                 if (problem is not null)
                 {
                     rejected.Add(e.Id);
@@ -172,6 +174,25 @@ public static class SessionRoutes
         var hour = sample.HourUtc.ToUniversalTime();
         // The till sends each hour's running total, so the count replaces the stored one.
         business.Visitors[(sample.StoreId, new DateTimeOffset(hour.Year, hour.Month, hour.Day, hour.Hour, 0, 0, TimeSpan.Zero))] = sample.VisitorsIn;
+        return null;
+    }
+
+    /// <summary>
+    /// The till's receipt (010 RecordSaleAsync's SaleTransaction) stored as a sale of its store,
+    /// beside the phone's, so the owner's dashboard reads both.
+    /// </summary>
+    private static string? ApplySale(ServerState state, Business business, SyncEventEnvelope e)
+    {
+        SaleTransaction? sale;
+        try { sale = JsonSerializer.Deserialize<SaleTransaction>(e.PayloadJson, PayloadJson); }
+        catch (JsonException) { sale = null; }
+        if (sale is null || sale.Id == Guid.Empty || sale.StoreId != e.StoreId || sale.Lines is not { Count: > 0 }) return $"Event {e.Id} has no valid sale.";
+        // The till records no payment method; a withdrawn line is worth nothing (SaleLine.LineTotal).
+        business.Mobile(sale.StoreId).Sales.TryAdd(sale.Id, new MobileSale(sale.Id, sale.StoreId, sale.CompletedAtUtc,
+            [.. sale.Lines.Select(l => new MobileSaleLine(l.ProductId, l.ProductNameRu, l.Unit.ToString(), l.Quantity,
+                l.Kind == SaleLineKind.OwnerWithdrawal ? 0m : l.UnitPrice.Amount, l.QuantityBase, l.Kind == SaleLineKind.Return ? "Return" : "Sale"))],
+            sale.Total.Amount, sale.SessionId, sale.Paid.Amount, "Cash", sale.Discount?.Amount ?? 0m, sale.CashierId,
+            state.Accounts.GetValueOrDefault(sale.CashierId)?.DisplayName ?? "", state.Now));
         return null;
     }
 

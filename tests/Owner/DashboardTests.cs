@@ -1,12 +1,14 @@
 using Ixroto.Application;
 using Ixroto.Application.Erp;
 using Ixroto.Application.Sessions;
+using Ixroto.Domain.Sales;
 using Ixroto.Owner.Android;
 using Ixroto.Owner.Android.Pages.Home;
 using Ixroto.Owner.Android.Pages.Sales;
 using Ixroto.Stubs.CentralServer;
 using Ixroto.Stubs.OwnerHost;
 using Ixroto.Tests.CentralServer;
+using Ixroto.Tests.Pos;
 using Microsoft.Maui.Controls;
 
 namespace Ixroto.Tests.Owner;
@@ -107,6 +109,29 @@ public sealed class DashboardTests(CentralServerFixture server)
         var texts = phone.Texts;
         Assert.Equal(["Paracetamol 500", "3 ед.", Formats.MoneyText(30m)], texts.Skip(texts.LastIndexOf("Paracetamol 500")).Take(3));
         Assert.Equal(["Cashier", "2 чеков", Formats.MoneyText(35m)], texts.Skip(texts.LastIndexOf("Cashier")).Take(3));
+    }
+
+    [Fact]
+    public void Sales_summary_counts_a_sale_the_till_recorded_and_pushed_at_logout()
+    {
+        var business = TestBusiness.Register(server);
+        // The till (007) records the sale in its local store, which queues SaleCompleted, and pushes its outbox.
+        OwnerPhone.Await(async () =>
+        {
+            using var till = await Till.OpenAsync(business.StoreId);
+            till.Client = server.NewClient();
+            var cashier = await till.Client.LoginAsync(new LoginRequest(business.Registered.CashierUserName, business.Registered.CashierTemporaryPassword, business.StoreId, "till"), default);
+            var price = new Ixroto.Domain.Money(10m, "TJS");
+            await till.Store.RecordSaleAsync(new SaleTransaction(Guid.NewGuid(), business.StoreId, cashier.User.Id, till.SessionId, DateTimeOffset.UtcNow,
+                [new SaleLine(Guid.NewGuid(), Paracetamol, "Paracetamol 500", Ixroto.Domain.UnitKind.Box, 3, 3, price, Ixroto.Domain.SaleLineKind.Sale)],
+                new Discount(5m, null), price with { Amount = 25m }), [], []);
+            return await till.SynchronizeAsync();
+        });
+
+        using var phone = SignedInOwner(business);
+        phone.ChooseTab("Продажи");
+        var tiles = Screen.Tiles(phone.Loaded<SalesPage>());
+        Assert.Equal((Formats.MoneyText(25m), "1"), (tiles["Выручка"], tiles["Чеки"]));
     }
 
     [Fact]

@@ -266,6 +266,20 @@ public sealed class InventoryTests(CentralServerFixture server)
     }
 
     [Fact]
+    public void Posted_sale_takes_its_quantity_from_the_earliest_expiring_lots()
+    {
+        var business = TestBusiness.Register(server);
+        var store = StoreData.Of(server, business);
+        var syrup = store.Stock("Сироп", 9m, 10, Today.AddYears(1));
+        var sooner = Guid.NewGuid();
+        store.Stored(m => m.Lots[sooner] = new Ixroto.Stubs.CentralServer.MobileLot(sooner, business.StoreId, syrup, "B-0", Today.AddMonths(1), 2,
+            new Ixroto.Stubs.CentralServer.MobileMoney(4m, "TJS"), DateTimeOffset.UtcNow));
+        server.PostSales(business, MoreNavigation.Receipt(business, DateTimeOffset.UtcNow, [MoreNavigation.Sold(syrup, "Сироп", 3, 9m)]));
+
+        Assert.Equal([0m, 9m], store.Snapshot().Lots.Where(l => l.ProductId == syrup).OrderBy(l => l.ExpirationDate).Select(l => l.QuantityBase));
+    }
+
+    [Fact]
     public void Movement_journal_lists_the_months_intake_correction_and_sales()
     {
         var business = TestBusiness.Register(server);

@@ -140,7 +140,7 @@ public sealed class MoreTests(CentralServerFixture server)
             mobile.Suppliers[supplier] = new(supplier, business.StoreId, "Фарм-Опт", null, null);
             var offer = Guid.NewGuid();
             mobile.SupplierItems[offer] = new(offer, business.StoreId, supplier, Paracetamol, "Paracetamol 500", new(6m, "TJS"), true);
-            foreach (var (product, quantity, received) in new[] { (Paracetamol, 4m, 20), (Analgin, 50m, 90) })
+            foreach (var (product, quantity, received) in new[] { (Paracetamol, 24m, 20), (Analgin, 50m, 90) })
             {
                 var lot = Guid.NewGuid();
                 mobile.Lots[lot] = new(lot, business.StoreId, product, "L-" + quantity, DateOnly.FromDateTime(today.UtcDateTime.AddYears(1)), quantity,
@@ -148,7 +148,8 @@ public sealed class MoreTests(CentralServerFixture server)
             }
         }
 
-        // Two packs of Paracetamol a day over the last ten days; Analgin has not sold for 90 days.
+        // Two packs of Paracetamol a day over the last ten days (taken from its lot, which keeps 4);
+        // Analgin has not sold for 90 days.
         server.PostSales(business, [.. Enumerable.Range(1, 10).Select(day => Receipt(business, today.AddDays(-day), [Sold(Paracetamol, "Paracetamol 500", 2, 10m)]))]);
 
         using var phone = server.OwnerPhoneOf(business);
