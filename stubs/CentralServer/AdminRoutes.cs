@@ -40,14 +40,14 @@ public static class AdminRoutes
         app.MapGet("/api/admin/businesses", (ServerState state) => state.Run(() =>
             Results.Ok(state.Businesses.Values.OrderBy(b => b.Name).Select(b => ToDto(state, b)).ToList())));
 
-        // Revenue stays zero: this overview counts no sales.
+        // Revenue is the total of every sale the business's stores posted or pushed.
         app.MapGet("/api/admin/businesses/{businessId:guid}/overview", (Guid businessId, ServerState state) => state.Run(() =>
         {
             var business = Business(state, businessId);
             var health = business.SyncHealth.Values.Select(h => h with { StoreName = business.StoreName(h.StoreId) }).OrderBy(h => h.StoreName).ToList();
             var dashboard = new AdminDashboardDto(business.Pharmacies.Count,
                 state.Accounts.Values.Count(a => a.BusinessId == business.Id && a.IsActive && a.Role != UserRole.Owner),
-                health.Count(h => h.PendingOperationCount > 0), Revenue: 0m,
+                health.Count(h => h.PendingOperationCount > 0), Revenue: business.SalesOf(business.Pharmacies.Keys, DateTimeOffset.MinValue).Sum(sale => sale.Total),
                 health.Where(h => !string.IsNullOrWhiteSpace(h.Alert)).Select(h => $"{h.StoreName}: {h.Alert}").ToList());
             return Results.Ok(new AdminBusinessOverviewDto(ToDto(state, business), dashboard,
                 business.Pharmacies.Values.OrderBy(p => p.CreatedAtUtc).Select(p => p.ToDto()).ToList(), health,
