@@ -103,30 +103,14 @@ values($id, $sale, $product, $name, $unit, $quantity, $quantityBase, $price, $ki
 
             foreach (var audit in auditEvents)
             {
-                await using var command = Command(transaction, """
-insert into audit_events(id, store_id, user_id, session_id, action, entity_type, entity_id, occurred_at_utc, payload_json, previous_hash, hash)
-values($id, $store, $user, $session, $action, $entityType, $entityId, $occurred, $payload, $previous, $hash)
-on conflict(id) do nothing;
-""",
-                    ("$id", audit.Id),
-                    ("$store", audit.StoreId),
-                    ("$user", audit.UserId),
-                    ("$session", audit.SessionId),
-                    ("$action", audit.Action.ToString()),
-                    ("$entityType", audit.EntityType),
-                    ("$entityId", audit.EntityId),
-                    ("$occurred", audit.OccurredAtUtc.ToString("O", CultureInfo.InvariantCulture)),
-                    ("$payload", audit.PayloadJson),
-                    ("$previous", audit.PreviousHash),
-                    ("$hash", audit.Hash));
-                await command.ExecuteNonQueryAsync(cancellationToken);
+                await InsertAuditEventAsync(transaction.Connection!, transaction, audit, cancellationToken);
             }
 
-            await EnqueueAsync(transaction, new SyncEventEnvelope(Guid.NewGuid(), sale.StoreId, sale.SessionId, SyncEventType.SaleCompleted,
+            await EnqueueAsync(transaction.Connection!, transaction, new SyncEventEnvelope(Guid.NewGuid(), sale.StoreId, sale.SessionId, SyncEventType.SaleCompleted,
                 nameof(SaleTransaction), sale.Id, JsonSerializer.Serialize(sale), "sale:" + sale.Id.ToString("N"), sale.CompletedAtUtc), cancellationToken);
             foreach (var movement in movements)
             {
-                await EnqueueAsync(transaction, new SyncEventEnvelope(Guid.NewGuid(), sale.StoreId, sale.SessionId, SyncEventType.InventoryMovement,
+                await EnqueueAsync(transaction.Connection!, transaction, new SyncEventEnvelope(Guid.NewGuid(), sale.StoreId, sale.SessionId, SyncEventType.InventoryMovement,
                     nameof(InventoryMovement), movement.Id, JsonSerializer.Serialize(movement with { SaleId = movement.SaleId ?? sale.Id }),
                     "movement:" + movement.Id.ToString("N"), movement.OccurredAtUtc), cancellationToken);
             }
@@ -134,7 +118,7 @@ on conflict(id) do nothing;
             // The same key as the window's SaveAuditEventsAsync, so an entry it saves again is not queued twice.
             foreach (var audit in auditEvents)
             {
-                await EnqueueAsync(transaction, new SyncEventEnvelope(Guid.NewGuid(), audit.StoreId, sale.SessionId, SyncEventType.AuditEvent,
+                await EnqueueAsync(transaction.Connection!, transaction, new SyncEventEnvelope(Guid.NewGuid(), audit.StoreId, sale.SessionId, SyncEventType.AuditEvent,
                     nameof(AuditEvent), audit.Id, JsonSerializer.Serialize(audit), "audit:" + audit.Id.ToString("N"), audit.OccurredAtUtc), cancellationToken);
             }
 
@@ -274,24 +258,5 @@ where l.id = $line and s.store_id = $store;
         await using var update = Command(transaction, "update inventory_lots set quantity_base = $quantity where id = $lot;",
             ("$lot", lotId), ("$quantity", onHand + quantityBase));
         await update.ExecuteNonQueryAsync(cancellationToken);
-    }
-
-    private static async Task EnqueueAsync(SqliteTransaction transaction, SyncEventEnvelope envelope, CancellationToken cancellationToken)
-    {
-        await using var command = Command(transaction, """
-insert into sync_outbox(id, store_id, session_id, type, aggregate_type, aggregate_id, payload_json, idempotency_key, status, created_at_utc)
-values($id, $store, $session, $type, $aggregateType, $aggregateId, $payload, $key, 'Pending', $created)
-on conflict(idempotency_key) do nothing;
-""",
-            ("$id", envelope.Id),
-            ("$store", envelope.StoreId),
-            ("$session", envelope.SessionId),
-            ("$type", envelope.Type.ToString()),
-            ("$aggregateType", envelope.AggregateType),
-            ("$aggregateId", envelope.AggregateId),
-            ("$payload", envelope.PayloadJson),
-            ("$key", envelope.IdempotencyKey),
-            ("$created", envelope.CreatedAtUtc.ToString("O", CultureInfo.InvariantCulture)));
-        await command.ExecuteNonQueryAsync(cancellationToken);
     }
 }
