@@ -157,16 +157,16 @@ public sealed partial class MainWindow : Window
                     paymentPlan.DebtorName,
                     paymentPlan.DebtorPhone,
                     transaction.Total,
-                    paymentPlan.PaidNow,
-                    paymentPlan.RemainingDebt,
+                    Money.Zero(transaction.Total.Currency),
+                    transaction.Total,
                     DateTimeOffset.UtcNow,
                     null,
                     currentUser.Id);
                 await operationalStore.UpsertCustomerDebtAsync(debt);
                 customerDebts.Add(debt);
-                // The amount paid at the till is also booked as a payment against the new debt.
-                // The debt list is then reloaded from the store, so the locally added entry is
-                // replaced.
+                // The debt is written wholly unpaid; the amount paid at the till is booked once, as a
+                // payment against it. The debt list is then reloaded from the store, so the locally
+                // added entry is replaced.
                 if (paymentPlan.PaidNow.Amount > 0)
                 {
                     await operationalStore.AddCustomerDebtPaymentAsync(new CustomerDebtPayment(
