@@ -101,6 +101,7 @@ public sealed partial class MainWindow : Window
             Header = "Клиент",
             ItemsSource = customerChoices,
             DisplayMemberPath = nameof(CustomerPaymentChoice.Label),
+            SelectedValuePath = nameof(CustomerPaymentChoice.CustomerId),
             SelectedIndex = 0
         };
         var debtorNameBox = new TextBox { Header = "Имя должника" };
