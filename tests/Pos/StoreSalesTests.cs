@@ -152,6 +152,16 @@ public sealed class StoreSalesTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_products_units_come_back_base_unit_first_so_its_pos_price_is_per_tablet()
+    {
+        await till.Store.UpsertProductAsync(Paracetamol());
+
+        // PrimarySellPrice (the comparison's POS price and margin) takes the first sellable unit.
+        var stored = Assert.Single(await till.Store.ListProductsAsync(till.StoreId));
+        Assert.Equal(3m, stored.Units.First(x => x.IsSellable).Price.Amount);
+    }
+
+    [Fact]
     public async Task Marking_a_favourite_with_a_photo_keeps_both_on_the_product()
     {
         var product = Paracetamol();
