@@ -198,6 +198,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
+            var deferral = args.GetDeferral();
             try
             {
                 await syncClient.UpdateStoreContactAsync(storeId, new Ixroto.Application.Suppliers.UpdateStoreContactRequest(address, phone), CancellationToken.None);
@@ -209,6 +210,10 @@ public sealed partial class MainWindow : Window
                 errorText.Text = ex.Message;
                 errorText.Visibility = Visibility.Visible;
                 args.Cancel = true;
+            }
+            finally
+            {
+                deferral.Complete();
             }
         };
 

@@ -181,16 +181,19 @@ public sealed partial class MainWindow
         // is set only on success.
         dialog.PrimaryButtonClick += async (_, args) =>
         {
+            var deferral = args.GetDeferral();
             var result = await CreateChatAsync(titleBox.Text);
             if (result.ok)
             {
                 created = result.thread;
+                deferral.Complete();
                 return;
             }
 
             args.Cancel = true;
             errorText.Text = result.error;
             errorText.Visibility = Visibility.Visible;
+            deferral.Complete();
         };
 
         // Both checks are needed: Primary alone can also mean a failed attempt that was later
