@@ -960,8 +960,8 @@ public sealed partial class MainWindow : Window
     };
 
     /// <summary>
-    /// Whether the signed-in user's role may open a section: ERP and settings are for the owner and
-    /// administrator, the others follow the role's permissions (RolePolicy).
+    /// Whether the signed-in user's role may open a section: staff, ERP and settings are for the
+    /// owner and administrator, the others follow the role's permissions (RolePolicy).
     /// </summary>
     private bool CanOpen(AppModule? module) => userLoggedIn && module switch
     {
@@ -969,7 +969,7 @@ public sealed partial class MainWindow : Window
         AppModule.Products or AppModule.Inventory => currentUser.Role.Can(Permission.ViewInventory),
         AppModule.Sales or AppModule.Pos => currentUser.Role.Can(Permission.RunPos),
         AppModule.Purchases or AppModule.Suppliers => currentUser.Role.Can(Permission.ManageSuppliers),
-        AppModule.Staff => currentUser.Role.Can(Permission.ManageUsers),
+        AppModule.Staff => IsOwnerOrAdministrator,
         AppModule.Analytics => currentUser.Role.Can(Permission.ViewAnalytics),
         _ => IsOwnerOrAdministrator
     };
