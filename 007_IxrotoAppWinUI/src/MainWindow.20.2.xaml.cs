@@ -154,6 +154,9 @@ public sealed partial class MainWindow
         ScanBox.Focus(FocusState.Programmatic);
     }
 
+    // Another copy stands in MainWindow.28.xaml.cs (EditProductMeasurementsAsync, behind the products
+    // panel's «Единицы измерения» button), the one built.
+#if IXROTO_OTHER_VERSION
     private async void EditProduct_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDirectInventoryEdit())
@@ -172,6 +175,7 @@ public sealed partial class MainWindow
         await EditMeasurementsForProductAsync(selectedForEdit);
         RefreshAll(ScanBox?.Text);
     }
+#endif
 
     /// <summary>
     /// Changes the quantity used for the next sale line. Only positive numbers are accepted.
