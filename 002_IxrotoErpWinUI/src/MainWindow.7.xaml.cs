@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window
             grid.Children.Add(sal);
         }
 
-        // The edit button only opens an informational dialog and changes no data.
+        // The edit button opens the employee editor, which saves the changes to the server.
         if (CanManage)
         {
             var edit = IxrotoErpUi.SoftButton("Изменить");
