@@ -87,8 +87,8 @@ public static class MobileInventoryRoutes
 
     private static void MapProducts(WebApplication app)
     {
-        // A new product sells in the one unit named; an edit replaces the units when it sends them.
-        // Rx and favourite are kept when not sent.
+        // A new product sells in the one unit named; an edit replaces the units when it sends them,
+        // and a changed price reaches the base unit. Rx and favourite are kept when not sent.
         app.MapPost("/api/mobile/products/upsert", (MobileProductUpsertRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var store = MobileScope.StoreOf(me, request.StoreId);
@@ -111,6 +111,7 @@ public static class MobileInventoryRoutes
                     Units = units is null ? current.Units : Units(id, units, current.Units),
                     IsFavorite = request.IsFavorite ?? current.IsFavorite,
                 };
+                if (request.Price != current.BasePrice.Amount) product = WithPrice(product, request.Price);
             }
             else
             {

@@ -90,7 +90,7 @@ public sealed class ProductTests(CentralServerFixture server)
 
         var product = Assert.Single(StoreData.Of(server, business).Snapshot().Products);
         Assert.Equal((11.5m, true), (product.BasePrice.Amount, product.PrescriptionRequired));
-        Assert.Equal([("Штука", 1m, 10m), ("Блистер", 10m, 100m)], product.Units.Select(u => (u.DisplayNameRu, u.FactorToBase, u.Price.Amount)));
+        Assert.Equal([("Штука", 1m, 11.5m), ("Блистер", 10m, 100m)], product.Units.Select(u => (u.DisplayNameRu, u.FactorToBase, u.Price.Amount)));
     }
 
     [Fact]
