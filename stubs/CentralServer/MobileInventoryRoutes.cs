@@ -32,7 +32,7 @@ public static class MobileInventoryRoutes
     private static void MapOverviewAndJournal(WebApplication app)
     {
         // Out of stock: a product of the catalogue (or under a threshold) that the store holds none
-        // of; low: under its active threshold. Expiry from the lots and stock lines still held.
+        // of; low: under its active threshold. Expiry from the lots still held.
         app.MapGet("/api/mobile/owner/inventory", (Caller me, ServerState state) => state.Run(() =>
         {
             var business = me.Business;
@@ -47,15 +47,13 @@ public static class MobileInventoryRoutes
                 var thresholds = business.Thresholds.Values.Where(t => t.StoreId == store.Id && t.IsActive).ToDictionary(t => t.ProductId);
                 foreach (var productId in (mobile?.Products.Keys ?? Enumerable.Empty<Guid>()).Union(thresholds.Keys))
                 {
-                    var held = business.QuantityOnHand(store.Id, productId);
+                    var held = business.StockOf(store.Id, productId);
                     var alert = new MobileStockAlert(store.Name, ProductName(business, state, store.Id, productId), held);
                     if (held <= 0) none.Add(alert);
                     else if (thresholds.TryGetValue(productId, out var threshold) && held < threshold.MinimumQuantityBase) low.Add(alert);
                 }
 
-                var dates = business.Stock.Where(i => i.StoreId == store.Id && i.QuantityBase > 0 && i.NearestExpiry is not null)
-                    .Select(i => (i.ProductId, Expires: i.NearestExpiry!.Value))
-                    .Concat((mobile?.Lots.Values ?? Enumerable.Empty<MobileLot>()).Where(l => l.QuantityBase > 0).Select(l => (l.ProductId, Expires: l.ExpirationDate)))
+                var dates = (mobile?.Lots.Values ?? Enumerable.Empty<MobileLot>()).Where(l => l.QuantityBase > 0).Select(l => (l.ProductId, Expires: l.ExpirationDate))
                     .GroupBy(x => x.ProductId).Select(g => (ProductId: g.Key, Expires: g.Min(x => x.Expires)));
                 foreach (var (productId, expires) in dates)
                 {
@@ -87,8 +85,9 @@ public static class MobileInventoryRoutes
 
     private static void MapProducts(WebApplication app)
     {
-        // A new product sells in the one unit named; an edit replaces the units when it sends them,
-        // and a changed price reaches the base unit. Rx and favourite are kept when not sent.
+        // A new product sells in the one unit named (with the id the product has at the business's
+        // other stores); an edit replaces the units when it sends them, and a changed price reaches
+        // the base unit. Rx and favourite are kept when not sent.
         app.MapPost("/api/mobile/products/upsert", (MobileProductUpsertRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var store = MobileScope.StoreOf(me, request.StoreId);
@@ -117,7 +116,7 @@ public static class MobileInventoryRoutes
             {
                 CheckBarcode(mobile, barcode, null);
                 var unitName = Trimmed(request.UnitName) ?? "Штука";
-                product = NewProduct(mobile, Guid.NewGuid(), store.Id, name, barcode, request.Price, unitName,
+                product = NewProduct(mobile, me.Business.ProductIdFor(store.Id, barcode, name) ?? Guid.NewGuid(), store.Id, name, barcode, request.Price, unitName,
                     units ?? [new UnitSpec(null, unitName, 1m, request.Price, true)]) with
                 {
                     PrescriptionRequired = request.PrescriptionRequired ?? false,
@@ -153,7 +152,7 @@ public static class MobileInventoryRoutes
     private static void MapStock(WebApplication app)
     {
         // All rows or none. A row's product is the one with its id or barcode, else a new product
-        // with the row's units; each row adds a lot, and the lot goes onto the sales floor when asked.
+        // with the row's units (under the id the business's other stores give it); each row adds a lot, and the lot goes onto the sales floor when asked.
         app.MapPost("/api/mobile/stock-intake", (MobileStockIntakeRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var store = MobileScope.StoreOf(me, request.StoreId);
@@ -179,8 +178,9 @@ public static class MobileInventoryRoutes
                 if (product is null)
                 {
                     var unitName = Trimmed(row.BaseUnitName) ?? "Штука";
-                    var id = row.ProductId != Guid.Empty ? row.ProductId : Guid.NewGuid();
-                    product = NewProduct(mobile, id, store.Id, MobileRoutes.Normalize(row.Name!), barcode, row.SalePrice, unitName,
+                    var name = MobileRoutes.Normalize(row.Name!);
+                    var id = me.Business.ProductIdFor(store.Id, barcode, name) ?? (row.ProductId != Guid.Empty ? row.ProductId : Guid.NewGuid());
+                    product = NewProduct(mobile, id, store.Id, name, barcode, row.SalePrice, unitName,
                         [new UnitSpec(null, unitName, 1m, row.SalePrice, true), .. (row.Units ?? []).Select(Spec)]);
                     mobile.Products[id] = product;
                     SetCategory(mobile, id, row.Category);
@@ -351,7 +351,7 @@ public static class MobileInventoryRoutes
                 if (product is null)
                 {
                     var unitName = Trimmed(row.Measurement) ?? "Штука";
-                    product = NewProduct(mobile, Guid.NewGuid(), store.Id, name, barcode, row.SalePrice ?? 0m, unitName,
+                    product = NewProduct(mobile, me.Business.ProductIdFor(store.Id, barcode, name) ?? Guid.NewGuid(), store.Id, name, barcode, row.SalePrice ?? 0m, unitName,
                         [new UnitSpec(null, unitName, 1m, row.SalePrice ?? 0m, true)]) with { Manufacturer = Trimmed(row.Manufacturer) };
                     created++;
                 }
@@ -420,7 +420,7 @@ public static class MobileInventoryRoutes
         }));
     }
 
-    private static MobileLot AddLot(MobileStore mobile, Guid productId, string batch, DateOnly expires, decimal quantity, decimal unitCost, string note, DateTimeOffset now)
+    internal static MobileLot AddLot(MobileStore mobile, Guid productId, string batch, DateOnly expires, decimal quantity, decimal unitCost, string note, DateTimeOffset now)
     {
         var lot = new MobileLot(Guid.NewGuid(), mobile.Product(productId).StoreId, productId, batch, expires, quantity, Money(unitCost), now);
         mobile.Lots[lot.Id] = lot;
@@ -443,7 +443,7 @@ public static class MobileInventoryRoutes
         return mobile.Suppliers[supplier.Id] = supplier;
     }
 
-    private static MobileProduct NewProduct(MobileStore mobile, Guid id, Guid storeId, string name, string? barcode, decimal price, string baseUnit, List<UnitSpec> units)
+    internal static MobileProduct NewProduct(MobileStore mobile, Guid id, Guid storeId, string name, string? barcode, decimal price, string baseUnit, List<UnitSpec> units)
     {
         CheckBarcode(mobile, barcode, null);
         return new MobileProduct(id, storeId, $"M{mobile.Products.Count + 1:D5}", name, barcode, UnitKindOf(baseUnit), Money(price), false, null, null,
@@ -451,7 +451,7 @@ public static class MobileInventoryRoutes
     }
 
     /// <summary>The price of the base unit (and of each unit of factor 1).</summary>
-    private static MobileProduct WithPrice(MobileProduct product, decimal price) => product with
+    internal static MobileProduct WithPrice(MobileProduct product, decimal price) => product with
     {
         BasePrice = Money(price),
         Units = [.. product.Units.Select(u => u.FactorToBase == 1m ? u with { Price = Money(price) } : u)],
@@ -511,7 +511,7 @@ public static class MobileInventoryRoutes
             ? product.NameRu
             : business.ProductName(productId, state) is { Length: > 0 } name ? name : productId.ToString();
 
-    private sealed record UnitSpec(Guid? Id, string Name, decimal Factor, decimal Price, bool Sellable);
+    internal sealed record UnitSpec(Guid? Id, string Name, decimal Factor, decimal Price, bool Sellable);
 }
 
 public sealed record MobileStockAlert(string StoreName, string ProductName, decimal QuantityBase);

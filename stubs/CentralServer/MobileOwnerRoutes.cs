@@ -128,8 +128,8 @@ public static class MobileOwnerRoutes
 
     /// <summary>
     /// Revenue and receipts from the stored sales of the period; staff online and pending events
-    /// from the open shifts; low stock from the active thresholds; expiring soon from stock lines
-    /// and lots within <see cref="StockRoutes.ExpiringSoonDays"/> days.
+    /// from the open shifts; low stock from the active thresholds; expiring soon from the lots
+    /// within <see cref="StockRoutes.ExpiringSoonDays"/> days.
     /// </summary>
     private static MobileHomeResponse Home(ServerState state, Caller me, string? period)
     {
@@ -148,7 +148,7 @@ public static class MobileOwnerRoutes
             alerts.Add(new("warning", "Not yet synced", $"{shift.CashierName} at {business.StoreName(shift.StoreId)}: {shift.PendingEventCount} event(s) waiting to be sent."));
         var low = business.Thresholds.Values
             .Where(t => t.IsActive && storeIds.Contains(t.StoreId))
-            .Select(t => (t, held: business.QuantityOnHand(t.StoreId, t.ProductId)))
+            .Select(t => (t, held: business.StockOf(t.StoreId, t.ProductId)))
             .Where(x => x.held < x.t.MinimumQuantityBase).ToList();
         foreach (var (t, held) in low)
             alerts.Add(new(held <= 0 ? "critical" : "warning", held <= 0 ? "Out of stock" : "Low stock",
@@ -198,10 +198,8 @@ public static class MobileOwnerRoutes
 
     /// <summary>Products of these stores with stock expiring by <paramref name="soon"/>: the earliest date of each.</summary>
     private static List<(Guid StoreId, Guid ProductId, DateOnly Expires)> Expiring(Business business, HashSet<Guid> storeIds, DateOnly soon) =>
-        business.Stock.Where(i => storeIds.Contains(i.StoreId) && i.QuantityBase > 0 && i.NearestExpiry is { } e && e <= soon)
-            .Select(i => (i.StoreId, i.ProductId, Expires: i.NearestExpiry!.Value))
-            .Concat(business.MobileStores.Where(m => storeIds.Contains(m.Key)).SelectMany(m => m.Value.Lots.Values)
-                .Where(l => l.QuantityBase > 0 && l.ExpirationDate <= soon).Select(l => (l.StoreId, l.ProductId, Expires: l.ExpirationDate)))
+        business.MobileStores.Where(m => storeIds.Contains(m.Key)).SelectMany(m => m.Value.Lots.Values)
+            .Where(l => l.QuantityBase > 0 && l.ExpirationDate <= soon).Select(l => (l.StoreId, l.ProductId, Expires: l.ExpirationDate))
             .GroupBy(x => (x.StoreId, x.ProductId)).Select(g => (g.Key.StoreId, g.Key.ProductId, g.Min(x => x.Expires)))
             .OrderBy(x => x.Item3).ToList();
 

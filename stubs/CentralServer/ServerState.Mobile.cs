@@ -35,15 +35,6 @@ public sealed partial class Business
         return mobile;
     }
 
-    /// <summary>
-    /// What a store holds of a product: the ERP's stock line (received supplier orders,
-    /// transfers) plus the phone's lots (stock intake, goods receipts). They are separate records
-    /// of the store's goods, so a route writes one of them, never both.
-    /// </summary>
-    public decimal QuantityOnHand(Guid storeId, Guid productId) =>
-        StockOf(storeId, productId)
-        + (MobileStores.TryGetValue(storeId, out var mobile) ? mobile.Lots.Values.Where(l => l.ProductId == productId).Sum(l => l.QuantityBase) : 0m);
-
     /// <summary>The stored sales of these stores completed at or after <paramref name="from"/>.</summary>
     public IEnumerable<MobileSale> SalesOf(IEnumerable<Guid> storeIds, DateTimeOffset from) =>
         storeIds.SelectMany(id => MobileStores.TryGetValue(id, out var mobile) ? mobile.Sales.Values : Enumerable.Empty<MobileSale>())

@@ -149,7 +149,6 @@ public sealed partial class Business
     public Dictionary<Guid, TransferDto> Transfers { get; } = [];
     public Dictionary<Guid, TransferTaskDto> Tasks { get; } = [];
     public Dictionary<Guid, TaskPhoto> TaskPhotos { get; } = [];
-    public List<StockItem> Stock { get; } = [];
     public Dictionary<Guid, StockThresholdDto> Thresholds { get; } = [];
 
     /// <summary>Events pushed by the tills, keyed by idempotency key so a repeat is dropped.</summary>
@@ -177,20 +176,21 @@ public sealed partial class Business
 
     public string StoreName(Guid storeId) => Pharmacies.TryGetValue(storeId, out var store) ? store.Name : "";
 
+    /// <summary>What a store holds of a product: its lots (Business.Mobile), the one stock every route reads and moves.</summary>
     public decimal StockOf(Guid storeId, Guid productId) =>
-        Stock.Where(s => s.StoreId == storeId && s.ProductId == productId).Sum(s => s.QuantityBase);
+        MobileStores.TryGetValue(storeId, out var mobile) ? mobile.HeldInLots(productId) : 0m;
 
-    /// <summary>The stock line of a product in a store, created on first use.</summary>
-    public StockItem StockItem(Guid storeId, Guid productId, string name)
-    {
-        var item = Stock.FirstOrDefault(s => s.StoreId == storeId && s.ProductId == productId);
-        if (item is null) Stock.Add(item = new StockItem { StoreId = storeId, ProductId = productId, Name = name });
-        return item;
-    }
+    /// <summary>
+    /// The id another store of this business gives a product of this barcode (else of this name),
+    /// so one product keeps one id across the stores; null when none has it.
+    /// </summary>
+    public Guid? ProductIdFor(Guid storeId, string? barcode, string name) =>
+        MobileStores.Where(m => m.Key != storeId).SelectMany(m => m.Value.Products.Values)
+            .FirstOrDefault(p => barcode is { Length: > 0 } ? p.Barcode == barcode : string.Equals(p.NameRu, name, StringComparison.OrdinalIgnoreCase))?.Id;
 
-    /// <summary>A product's name as this business knows it: its stock, else the global catalog.</summary>
+    /// <summary>A product's name as this business knows it: a store's catalogue, else the global catalog.</summary>
     public string ProductName(Guid productId, ServerState state) =>
-        Stock.FirstOrDefault(s => s.ProductId == productId)?.Name
+        MobileStores.Values.Select(m => m.Products.GetValueOrDefault(productId)?.NameRu).FirstOrDefault(n => n is not null)
         ?? (state.Catalog.TryGetValue(productId, out var entry) ? entry.Name : "");
 }
 
@@ -209,18 +209,6 @@ public sealed class Pharmacy
 
     public bool IsWarehouse => Kind is PharmacyNodeKind.CentralWarehouse or PharmacyNodeKind.LocalWarehouse;
     public PharmacyDto ToDto() => new(Id, Name, Kind, IsEnabled, Type);
-}
-
-/// <summary>What one store holds of one product, as the server learns it (received orders, transfers).</summary>
-public sealed class StockItem
-{
-    public Guid StoreId { get; init; }
-    public Guid ProductId { get; init; }
-    public string Name { get; set; } = "";
-    public string Barcode { get; set; } = "";
-    public decimal QuantityBase { get; set; }
-    public DateOnly? NearestExpiry { get; set; }
-    public decimal? SalePrice { get; set; }
 }
 
 public sealed record TaskPhoto(Guid TaskId, string Kind, byte[] Jpeg, DateTimeOffset UploadedAtUtc);

@@ -1,6 +1,6 @@
-// Stand-in for the Ixroto central server, which is not in this repo: chain stock (what the stores
-// received through accepted supplier orders and transfers), thresholds, replenishment, price push,
-// and the chain summary and analytics computed from it. Revenue and receipts come from the receipts
+// Stand-in for the Ixroto central server, which is not in this repo: chain stock (each store's lots
+// and catalogue, Business.Mobile), thresholds, replenishment, price push, and the chain summary and
+// analytics computed from it. Revenue and receipts come from the receipts
 // the phones posted (MobileMoreRoutes.SalesOf); visitors from the tills' pushed VisitorHourlyAdded events.
 namespace Ixroto.Stubs.CentralServer;
 
@@ -27,14 +27,15 @@ public static class StockRoutes
         {
             var business = me.Business;
             var words = q.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            return Results.Ok(business.Stock
-                .Where(s => business.Pharmacies.ContainsKey(s.StoreId) && s.QuantityBase > 0
-                    && (words.All(w => s.Name.Contains(w, StringComparison.OrdinalIgnoreCase)) || s.Barcode == q.Trim()))
-                .OrderBy(s => s.Name).ThenBy(s => business.StoreName(s.StoreId)).Take(Math.Clamp(limit ?? 50, 1, 500))
+            return Results.Ok(business.MobileStores.Values.SelectMany(m => m.Products.Values.Select(p => (p, m, held: m.HeldInLots(p.Id))))
+                .Where(s => business.Pharmacies.ContainsKey(s.p.StoreId) && s.held > 0
+                    && (words.All(w => s.p.NameRu.Contains(w, StringComparison.OrdinalIgnoreCase)) || s.p.Barcode == q.Trim()))
+                .OrderBy(s => s.p.NameRu).ThenBy(s => business.StoreName(s.p.StoreId)).Take(Math.Clamp(limit ?? 50, 1, 500))
                 .Select(s =>
                 {
-                    var store = business.Pharmacies[s.StoreId];
-                    return new StockSearchItemDto(s.ProductId, s.Name, store.Id, store.Name, store.Type, s.QuantityBase, s.NearestExpiry);
+                    var store = business.Pharmacies[s.p.StoreId];
+                    return new StockSearchItemDto(s.p.Id, s.p.NameRu, store.Id, store.Name, store.Type, s.held,
+                        s.m.Lots.Values.Where(l => l.ProductId == s.p.Id && l.QuantityBase > 0).Min(l => (DateOnly?)l.ExpirationDate));
                 }).ToList());
         }));
 
@@ -90,7 +91,7 @@ public static class StockRoutes
             return Results.Ok(new ApplyReplenishmentResult(groups.Count, lines.Count, $"{groups.Count} transfer(s) requested."));
         }));
 
-        // Sets the sale price of the named stores' stock items of each product.
+        // Sets the selling price (base unit) of each product in the named stores' catalogues.
         app.MapPost("/api/erp/price-push", (PricePushRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             NetworkRoutes.DemandOwner(me);
@@ -104,11 +105,10 @@ public static class StockRoutes
                 var applied = 0;
                 foreach (var item in request.Items!)
                 {
-                    foreach (var stock in business.Stock.Where(s => s.StoreId == storeId && s.ProductId == item.ProductId))
-                    {
-                        stock.SalePrice = item.SalePrice;
-                        applied++;
-                    }
+                    var mobile = business.Mobile(storeId);
+                    if (!mobile.Products.TryGetValue(item.ProductId, out var product)) continue;
+                    mobile.Products[item.ProductId] = MobileInventoryRoutes.WithPrice(product, item.SalePrice);
+                    applied++;
                 }
 
                 return new PricePushStoreResult(storeId, applied);
@@ -126,7 +126,7 @@ public static class StockRoutes
                 MobileMoreRoutes.SalesOf(business, s.Id, today).Revenue, MobileMoreRoutes.SalesOf(business, s.Id, from).Revenue,
                 MobileMoreRoutes.SalesOf(business, s.Id, from).Receipts,
                 LowStockCount: business.Thresholds.Values.Count(t => t.StoreId == s.Id && t.IsActive && business.StockOf(s.Id, t.ProductId) < t.MinimumQuantityBase),
-                ExpiringSoonCount: business.Stock.Count(i => i.StoreId == s.Id && i.QuantityBase > 0 && i.NearestExpiry <= soon),
+                ExpiringSoonCount: business.Mobile(s.Id).Lots.Values.Where(l => l.QuantityBase > 0 && l.ExpirationDate <= soon).Select(l => l.ProductId).Distinct().Count(),
                 StaffCount: state.Accounts.Values.Count(a => a.StoreId == s.Id && a.IsActive))).ToList();
             // Only stores with revenue are ranked.
             var ranked = stores.Where(s => s.RevenuePeriod > 0).OrderByDescending(s => s.RevenuePeriod).ToList();

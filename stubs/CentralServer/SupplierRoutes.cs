@@ -50,7 +50,7 @@ public static class SupplierRoutes
             if (state.Links[order.LinkId].Status != "active") throw new ApiError(409, "The supplier link is no longer active.");
             if (request.Accept)
             {
-                foreach (var line in order.Lines) Receive(me.Business, order.StoreId, line);
+                foreach (var line in order.Lines) Receive(state, me.Business, order.StoreId, line);
             }
 
             return Results.Ok(state.DistributionOrders[orderId] = order with
@@ -309,16 +309,21 @@ public static class SupplierRoutes
         return new SupplierLinkDto(link.Id, link.Status, store.Name, business.Name, city, link.CreatedAtUtc, link.ActivatedAtUtc, link.RevokedAtUtc);
     }
 
-    /// <summary>Adds a received line to the store's stock, matched by product id, barcode or name.</summary>
-    private static void Receive(Business business, Guid storeId, DistributionOrderLineDto line)
+    /// <summary>
+    /// Adds a received line to the store's stock as a lot of its catalogue product, matched by
+    /// product id, barcode or name (a new product when none matches); its sale price becomes the product's.
+    /// </summary>
+    private static void Receive(ServerState state, Business business, Guid storeId, DistributionOrderLineDto line)
     {
-        var known = business.Stock.FirstOrDefault(s => s.StoreId == storeId && (line.ProductId is { } id ? s.ProductId == id
-            : line.Barcode.Length > 0 ? s.Barcode == line.Barcode : string.Equals(s.Name, line.ProductName, StringComparison.OrdinalIgnoreCase)));
-        var item = known ?? business.StockItem(storeId, line.ProductId ?? Guid.NewGuid(), line.ProductName);
-        item.QuantityBase += line.QuantityBase;
-        if (item.Barcode.Length == 0) item.Barcode = line.Barcode;
-        if (line.SalePrice is { } price) item.SalePrice = price;
-        if (line.ExpirationDate is { } expiry && (item.NearestExpiry is null || expiry < item.NearestExpiry)) item.NearestExpiry = expiry;
+        var mobile = business.Mobile(storeId);
+        var barcode = line.Barcode.Length > 0 ? line.Barcode : null;
+        var product = mobile.Products.Values.FirstOrDefault(p => line.ProductId is { } id ? p.Id == id
+                : barcode is not null ? p.Barcode == barcode : string.Equals(p.NameRu, line.ProductName, StringComparison.OrdinalIgnoreCase))
+            ?? MobileInventoryRoutes.NewProduct(mobile, line.ProductId ?? business.ProductIdFor(storeId, barcode, line.ProductName) ?? Guid.NewGuid(), storeId,
+                line.ProductName, barcode, line.SalePrice ?? 0m, "Штука", [new(null, "Штука", 1m, line.SalePrice ?? 0m, true)]);
+        mobile.Products[product.Id] = line.SalePrice is { } price ? MobileInventoryRoutes.WithPrice(product, price) : product;
+        MobileInventoryRoutes.AddLot(mobile, product.Id, line.BatchNumber.Length > 0 ? line.BatchNumber : "-", line.ExpirationDate ?? DateOnly.MaxValue,
+            line.QuantityBase, line.UnitCost, "Поставка поставщика", state.Now);
     }
 
     private static List<T> Page<T>(IEnumerable<T> items, Func<T, DateTimeOffset> createdAt, int? limit, int? offset) =>

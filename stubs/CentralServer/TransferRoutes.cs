@@ -121,19 +121,24 @@ public static class TransferRoutes
     }
 
     /// <summary>
-    /// Takes the quantity from the source (never below zero; the tills hold stock the server has
-    /// not heard of) and adds it to the destination, with the source's name, barcode, expiry and
-    /// price.
+    /// Takes the quantity from the source's lots (earliest expiry first, as far as they hold it)
+    /// into lots of the same batch, expiry and cost at the destination, whose catalogue gets the
+    /// source's product when it lacks it.
     /// </summary>
     public static void MoveStock(Business business, ServerState state, Guid sourceId, Guid destinationId, Guid productId, decimal quantity)
     {
-        var source = business.Stock.FirstOrDefault(s => s.StoreId == sourceId && s.ProductId == productId);
-        if (source is not null) source.QuantityBase = Math.Max(0, source.QuantityBase - quantity);
-        var target = business.StockItem(destinationId, productId, source?.Name ?? business.ProductName(productId, state));
-        target.QuantityBase += quantity;
-        if (target.Barcode.Length == 0) target.Barcode = source?.Barcode ?? "";
-        target.SalePrice ??= source?.SalePrice;
-        if (source?.NearestExpiry is { } expiry && (target.NearestExpiry is null || expiry < target.NearestExpiry)) target.NearestExpiry = expiry;
+        var (source, target) = (business.Mobile(sourceId), business.Mobile(destinationId));
+        if (source.Products.TryGetValue(productId, out var product) && !target.Products.ContainsKey(productId))
+            target.Products[productId] = product with { StoreId = destinationId, ImagePath = null };
+        foreach (var lot in source.Lots.Values.Where(l => l.ProductId == productId && l.QuantityBase > 0).OrderBy(l => l.ExpirationDate).ToList())
+        {
+            var moved = Math.Min(quantity, lot.QuantityBase);
+            if (moved <= 0) break;
+            source.Lots[lot.Id] = lot with { QuantityBase = lot.QuantityBase - moved };
+            var arrived = lot with { Id = Guid.NewGuid(), StoreId = destinationId, QuantityBase = moved, ReceivedAtUtc = state.Now };
+            target.Lots[arrived.Id] = arrived;
+            quantity -= moved;
+        }
     }
 
     public static async Task<byte[]> ReadBodyAsync(HttpRequest http, int maxBytes)

@@ -149,6 +149,6 @@ public class SupplyTests(CentralServerFixture server)
         var prices = await owner.PushPricesAsync(new PricePushRequest([store.Id, warehouse.Id], [new PricePushItem(product, 7.5m)]), default);
         Assert.Equal(2, prices.TotalApplied);
         var business = server.State.Businesses[server.BusinessId];
-        lock (server.State) Assert.All(business.Stock.Where(s => s.ProductId == product), s => Assert.Equal(7.5m, s.SalePrice));
+        lock (server.State) Assert.All([store.Id, warehouse.Id], id => Assert.Equal(7.5m, business.Mobile(id).Products[product].BasePrice.Amount));
     }
 }

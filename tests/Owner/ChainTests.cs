@@ -20,14 +20,17 @@ namespace Ixroto.Tests.Owner;
 public sealed class ChainTests(CentralServerFixture server)
 {
     private static readonly Guid Ibuprofen = Guid.NewGuid();
+    private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
 
     private PharmacyDto NewStore(TestBusiness business, string name, PharmacyNodeKind kind = PharmacyNodeKind.Pharmacy) =>
         OwnerPhone.Await(() => business.Owner.CreatePharmacyAsync(new CreatePharmacyRequest(null, null, name, kind), default));
 
-    /// <summary>What the server knows a store holds of Ibuprofen (its chain stock line).</summary>
+    /// <summary>What a store holds of Ibuprofen: one lot of it in the store's catalogue.</summary>
     private void Hold(TestBusiness business, Guid storeId, decimal quantity)
     {
-        lock (server.State) server.State.Businesses[business.Id].StockItem(storeId, Ibuprofen, "Ибупрофен 200").QuantityBase = quantity;
+        InCatalogue(business, storeId);
+        var lot = new Stubs.CentralServer.MobileLot(Guid.NewGuid(), storeId, Ibuprofen, "-", Today.AddYears(1), quantity, new(4m, "TJS"), DateTimeOffset.UtcNow);
+        lock (server.State) server.State.Businesses[business.Id].Mobile(storeId).Lots[lot.Id] = lot;
     }
 
     private decimal Held(TestBusiness business, Guid storeId)
@@ -35,13 +38,14 @@ public sealed class ChainTests(CentralServerFixture server)
         lock (server.State) return server.State.Businesses[business.Id].StockOf(storeId, Ibuprofen);
     }
 
-    /// <summary>Ibuprofen in the store's own catalogue, so the product picker offers it.</summary>
-    private void InCatalogue(TestBusiness business)
+    /// <summary>Ibuprofen in the store's own catalogue (the business's store unless named), so the product picker offers it.</summary>
+    private void InCatalogue(TestBusiness business, Guid? storeId = null)
     {
+        var id = storeId ?? business.StoreId;
         lock (server.State)
         {
-            server.State.Businesses[business.Id].Mobile(business.StoreId).Products[Ibuprofen] = new Stubs.CentralServer.MobileProduct(
-                Ibuprofen, business.StoreId, "IBU", "Ибупрофен 200", null, 0, new(8m, "TJS"), false, null, null, 0, 0, []);
+            server.State.Businesses[business.Id].Mobile(id).Products[Ibuprofen] = new Stubs.CentralServer.MobileProduct(
+                Ibuprofen, id, "IBU", "Ибупрофен 200", null, 0, new(8m, "TJS"), false, null, null, 0, 0, []);
         }
     }
 
@@ -129,8 +133,8 @@ public sealed class ChainTests(CentralServerFixture server)
     {
         var business = TestBusiness.Register(server);
         var warehouse = NewStore(business, "Склад", PharmacyNodeKind.CentralWarehouse);
-        Hold(business, business.StoreId, 4);
-        Hold(business, warehouse.Id, 40);
+        StoreData.Of(server, business).Stock("Ибупрофен 200", 8m, 4, Today.AddYears(1));
+        StoreData.Of(server, business, warehouse.Id).Stock("Ибупрофен 200", 8m, 40, Today.AddYears(1));
 
         using var phone = server.OwnerPhoneOf(business);
         phone.Shell().GoToAsync("erpstocksearch");
@@ -138,7 +142,8 @@ public sealed class ChainTests(CentralServerFixture server)
         Screen.Find<Entry>(search).Text = "ибупро";
         phone.WaitForText("Готово.");
         var rows = Screen.All(search).OfType<ListRow>().Select(Screen.Texts).ToList();
-        Assert.Equal([["Склад", "Склад", "40"], [server.State.Businesses[business.Id].StoreName(business.StoreId), "Аптека", "4"]], rows);
+        var expires = $" · срок {Today.AddYears(1):dd.MM.yyyy}";
+        Assert.Equal([["Склад", "Склад" + expires, "40"], [server.State.Businesses[business.Id].StoreName(business.StoreId), "Аптека" + expires, "4"]], rows);
     }
 
     [Fact]
@@ -146,7 +151,6 @@ public sealed class ChainTests(CentralServerFixture server)
     {
         var business = TestBusiness.Register(server);
         var second = NewStore(business, "Аптека 2");
-        InCatalogue(business);
         Hold(business, business.StoreId, 5);
         Hold(business, second.Id, 7);
 
@@ -161,10 +165,7 @@ public sealed class ChainTests(CentralServerFixture server)
         foreach (var check in Screen.All(push).OfType<CheckBox>()) check.IsChecked = true;
         phone.Press("Отправить (1)");
         Assert.Equal("Цены обновлены: 2 позиций в 2 точках.", phone.Alert().Message);
-        lock (server.State)
-        {
-            Assert.All(server.State.Businesses[business.Id].Stock.Where(s => s.ProductId == Ibuprofen), s => Assert.Equal(9.5m, s.SalePrice));
-        }
+        Assert.All([business.StoreId, second.Id], id => Assert.Equal(9.5m, StoreData.Of(server, business, id).Snapshot().Products.Single().BasePrice.Amount));
     }
 
     [Fact]

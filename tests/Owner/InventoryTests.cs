@@ -309,25 +309,27 @@ public sealed class StoreData
     private readonly CentralServerFixture server;
     private readonly HttpClient http;
 
-    private StoreData(CentralServerFixture server, TestBusiness business, HttpClient http)
+    private StoreData(CentralServerFixture server, TestBusiness business, HttpClient http, Guid storeId)
     {
         this.server = server;
         Business = business;
         this.http = http;
+        StoreId = storeId;
     }
 
     public TestBusiness Business { get; }
 
-    private Guid StoreId => Business.StoreId;
+    private Guid StoreId { get; }
 
-    public static StoreData Of(CentralServerFixture server, TestBusiness business) => OwnerPhone.Await(async () =>
+    /// <summary>The business's store, or another of its stores when <paramref name="storeId"/> is given.</summary>
+    public static StoreData Of(CentralServerFixture server, TestBusiness business, Guid? storeId = null) => OwnerPhone.Await(async () =>
     {
         var http = new HttpClient { BaseAddress = server.BaseAddress };
         using var login = await http.PostAsJsonAsync(AuthFlow.LoginPath, new MobileLoginRequest(business.OwnerEmail, business.OwnerPassword,
             business.StoreId, "tests", "tests", "owner"), ApiClient.JsonOptions);
         var token = (await login.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<MobileLoginResponse>(ApiClient.JsonOptions))!.AccessToken;
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return new StoreData(server, business, http);
+        return new StoreData(server, business, http, storeId ?? business.StoreId);
     });
 
     /// <summary>A product sold by the piece.</summary>
@@ -338,6 +340,10 @@ public sealed class StoreData
     public Guid Stock(string name, decimal price, decimal quantity, DateOnly expires, string? batch = null, bool toSalesFloor = false) =>
         Post<StockIntakeResult>("/api/mobile/stock-intake", new StockIntakeRequest(StoreId,
             [new StockIntakeRow(name, price, quantity, expires, null, null, "Штука", price / 2, batch, null, Guid.NewGuid(), toSalesFloor)])).ProductIds.Single();
+
+    /// <summary>Posts receipts of this store, as its till does.</summary>
+    public void Sell(params Ixroto.Stubs.CentralServer.MobileSaleRequest[] sales) => Post<Ixroto.Stubs.CentralServer.MobileSaleBatchResult>("/api/mobile/pos/sales",
+        new Ixroto.Stubs.CentralServer.MobileSaleBatchRequest(StoreId, [.. sales.Select(s => s with { StoreId = StoreId })]));
 
     public Guid Supplier(string name) =>
         Post<SupplierUpsertResult>("/api/mobile/suppliers/upsert", new SupplierUpsertRequest(StoreId, null, name, null, null)).SupplierId;
