@@ -39,9 +39,9 @@ public static class StockRoutes
                 }).ToList());
         }));
 
-        // For each enabled pharmacy under an active threshold: bring it back up (to at least the
-        // suggested reorder quantity), as far as the warehouse holds the product. days would weigh
-        // sales velocity, which no route feeds yet.
+        // For each enabled pharmacy: what it sold (net of returns) in the last days beyond what it
+        // holds, and under an active threshold at least enough to bring it back up (to at least the
+        // suggested reorder quantity), as far as the warehouse holds the product.
         app.MapGet("/api/erp/replenishment", (Guid warehouseId, int days, Caller me, ServerState state) => state.Run(() =>
         {
             var business = me.Business;
@@ -51,14 +51,20 @@ public static class StockRoutes
             foreach (var store in NetworkRoutes.Stores(business).Where(s => s.Id != warehouseId && s.IsEnabled && !s.IsWarehouse))
             {
                 var lines = new List<ReplenishmentLineDto>();
-                foreach (var threshold in business.Thresholds.Values.Where(t => t.StoreId == store.Id && t.IsActive))
+                var sold = business.SalesOf([store.Id], MobileScope.Days(days, state.Now)).SelectMany(s => s.Lines)
+                    .GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.IsReturn ? -l.QuantityBase : l.QuantityBase));
+                var thresholds = business.Thresholds.Values.Where(t => t.StoreId == store.Id && t.IsActive).ToDictionary(t => t.ProductId);
+                foreach (var productId in sold.Keys.Union(thresholds.Keys))
                 {
-                    var stock = business.StockOf(store.Id, threshold.ProductId);
-                    var available = business.StockOf(warehouseId, threshold.ProductId);
-                    if (stock >= threshold.MinimumQuantityBase || available <= 0) continue;
-                    var suggest = Math.Min(Math.Max(threshold.SuggestedReorderQuantityBase, threshold.MinimumQuantityBase - stock), available);
-                    var urgency = threshold.MinimumQuantityBase == 0 ? 1d : (double)((threshold.MinimumQuantityBase - stock) / threshold.MinimumQuantityBase);
-                    lines.Add(new ReplenishmentLineDto(threshold.ProductId, business.ProductName(threshold.ProductId, state), suggest, stock, available,
+                    var stock = business.StockOf(store.Id, productId);
+                    var available = business.StockOf(warehouseId, productId);
+                    var minimum = thresholds.GetValueOrDefault(productId)?.MinimumQuantityBase ?? 0m;
+                    var need = Math.Max(sold.GetValueOrDefault(productId) - stock,
+                        stock < minimum ? Math.Max(thresholds[productId].SuggestedReorderQuantityBase, minimum - stock) : 0m);
+                    if (need <= 0 || available <= 0) continue;
+                    var target = Math.Max(sold.GetValueOrDefault(productId), minimum);
+                    var urgency = target <= 0 ? 1d : (double)((target - stock) / target);
+                    lines.Add(new ReplenishmentLineDto(productId, business.ProductName(productId, state), Math.Min(need, available), stock, available,
                         urgency, stock <= 0 ? "Critical" : urgency >= 0.5 ? "High" : "Medium"));
                 }
 

@@ -109,23 +109,32 @@ public sealed class ChainTests(CentralServerFixture server)
     }
 
     [Fact]
-    public void Replenishment_sends_a_transfer_from_the_warehouse_to_the_pharmacy_below_its_minimum()
+    public void Replenishment_sends_what_two_pharmacies_sold_from_the_warehouse_as_named_transfers()
     {
         var business = TestBusiness.Register(server);
+        var second = NewStore(business, "Аптека 2");
         var warehouse = NewStore(business, "Склад", PharmacyNodeKind.CentralWarehouse);
-        Hold(business, warehouse.Id, 50);
-        OwnerPhone.Await(() => business.Owner.UpsertThresholdAsync(new UpsertStockThresholdRequest(business.StoreId, Ibuprofen, 10, 20, true), default));
+        var ibuprofen = StoreData.Of(server, business, warehouse.Id).Stock("Ибупрофен 200", 8m, 50, Today.AddYears(1));
+        foreach (var (storeId, held, sold) in new[] { (business.StoreId, 5m, 4m), (second.Id, 4m, 3m) })
+        {
+            var store = StoreData.Of(server, business, storeId);
+            store.Stock("Ибупрофен 200", 8m, held, Today.AddYears(1));
+            store.Sell(Receipt(business, DateTimeOffset.UtcNow.AddDays(-3), [Sold(ibuprofen, "Ибупрофен 200", sold - 1, 8m)]),
+                Receipt(business, DateTimeOffset.UtcNow, [Sold(ibuprofen, "Ибупрофен 200", 1, 8m)]));
+        }
 
         using var phone = server.OwnerPhoneOf(business);
         phone.Shell().GoToAsync("erpreplenishment");
         phone.WaitFor<ReplenishmentPage>(page => Screen.Texts(page).Contains("Данные обновлены."));
-        Assert.Contains("отправить 20 · в аптеке 0 · на складе 50", phone.Texts);
+        Assert.Contains("отправить 3 · в аптеке 1 · на складе 50", phone.Texts);
+        Assert.Contains("отправить 2 · в аптеке 1 · на складе 50", phone.Texts);
         phone.Press("Отправить выбранное");
         Assert.Equal("Пополнение отправлено", phone.Alert().Title);
+        Assert.Equal(2, server.State.Businesses[business.Id].Transfers.Values.Count(t => t.SourceStoreId == warehouse.Id && t.Lines.Single().ProductId == ibuprofen));
 
-        var transfer = Assert.Single(server.State.Businesses[business.Id].Transfers.Values);
-        Assert.Equal((warehouse.Id, business.StoreId, TransferStatus.Requested, 20m),
-            (transfer.SourceStoreId, transfer.DestinationStoreId, transfer.Status, transfer.Lines.Single().QuantityBase));
+        phone.OpenFromMore<TransfersPage>("Перемещения между аптеками");
+        phone.TapRow($"Склад → {phone.Session.StoreName}");
+        phone.Wait(() => phone.Texts.Contains("Ибупрофен 200"), "the transfer's line named");
     }
 
     [Fact]
