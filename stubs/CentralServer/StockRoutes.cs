@@ -128,7 +128,7 @@ public static class StockRoutes
             var period = Math.Max(1, days);
             var soon = DateOnly.FromDateTime(state.Now.UtcDateTime).AddDays(ExpiringSoonDays);
             var (today, from) = (MobileScope.Days(1, state.Now), MobileScope.Days(period, state.Now));
-            var stores = NetworkRoutes.Stores(business).Select(s => new ChainStoreSummaryDto(s.Id, s.Name, s.Type,
+            var stores = NetworkRoutes.Stores(business).Where(s => s.IsEnabled).Select(s => new ChainStoreSummaryDto(s.Id, s.Name, s.Type,
                 MobileMoreRoutes.SalesOf(business, s.Id, today).Revenue, MobileMoreRoutes.SalesOf(business, s.Id, from).Revenue,
                 MobileMoreRoutes.SalesOf(business, s.Id, from).Receipts,
                 LowStockCount: business.Thresholds.Values.Count(t => t.StoreId == s.Id && t.IsActive && business.StockOf(s.Id, t.ProductId) < t.MinimumQuantityBase),

@@ -30,6 +30,7 @@ public class NetworkTests(CentralServerFixture server)
         var (_, cashier) = await server.StaffAsync(owner, store.Id, UserRole.Cashier);
         var off = await owner.SetPharmacyStateAsync(store.Id, new SetPharmacyStateRequest(false), default);
         Assert.False(off.IsEnabled);
+        Assert.DoesNotContain((await owner.GetChainSummaryAsync(7, default)).Stores, s => s.StoreId == store.Id);
         await Assert.ThrowsAsync<CentralSyncException>(() =>
             server.NewClient().LoginAsync(new LoginRequest(cashier.UserName, "pass-1", store.Id, "till"), default));
     }
