@@ -237,8 +237,8 @@ public static class SessionRoutes
 
     /// <summary>
     /// Owners and administrators manage every store; a manager bound to a store manages that
-    /// store only. Only an administrator grants the administrator role, and a manager cannot grant
-    /// owner.
+    /// store only. Only an owner or administrator grants the administrator role, and a manager
+    /// cannot grant owner.
     /// </summary>
     private static void CheckStaffAccess(Caller me, Guid storeId, UserRole role)
     {
@@ -247,7 +247,7 @@ public static class SessionRoutes
         if (storeId != Guid.Empty) me.Business.Store(storeId);
         else me.Demand(my.Role is UserRole.Owner or UserRole.Administrator, "manage business-level accounts");
         if (my.StoreId != Guid.Empty && my.StoreId != storeId) throw new ApiError(403, "You manage another store.");
-        if (role == UserRole.Administrator && my.Role != UserRole.Administrator
+        if (role == UserRole.Administrator && my.Role is not (UserRole.Owner or UserRole.Administrator)
             || role == UserRole.Owner && my.Role == UserRole.Manager)
             throw new ApiError(403, $"{my.Role} may not manage a user with role {role}.");
     }

@@ -1,5 +1,6 @@
 using Ixroto.Application;
 using Ixroto.Application.Sessions;
+using Ixroto.Domain;
 using Ixroto.Owner.Android;
 using Ixroto.Owner.Android.Pages.More;
 using Ixroto.Stubs.OwnerHost;
@@ -54,7 +55,7 @@ public sealed class MoreTests(CentralServerFixture server)
     }
 
     [Fact]
-    public void Owner_creates_a_user_resets_its_password_and_deactivates_it()
+    public void Owner_creates_an_administrator_resets_its_password_and_deactivates_it()
     {
         var business = TestBusiness.Register(server);
         using var phone = server.OwnerPhoneOf(business);
@@ -62,18 +63,19 @@ public sealed class MoreTests(CentralServerFixture server)
         phone.Press("Пользователи");
         phone.Press("+ Добавить сотрудника");
         var editor = phone.WaitFor<UserEditorPage>();
-        Screen.Entry(editor, "Логин").Text = "kassa-2";
-        Screen.Entry(editor, "Отображаемое имя").Text = "Второй кассир";
+        Screen.Entry(editor, "Логин").Text = "admin-2";
+        Screen.Entry(editor, "Отображаемое имя").Text = "Второй администратор";
         Screen.Entry(editor, "Пароль").Text = "pass-22";
+        Screen.Find<Picker>(editor).SelectedItem = "Администратор";
         phone.Press("Создать сотрудника");
 
         // Back on the list, which was loaded a moment ago, the owner pulls it to refresh.
         phone.WaitFor<StaffPage>();
         phone.PullToRefresh();
-        phone.TapRow("Второй кассир");
+        phone.TapRow("Второй администратор");
         editor = phone.WaitFor<UserEditorPage>();
-        var account = server.State.FindAccount("kassa-2", business.StoreId)!;
-        Assert.True(account.CheckPassword("pass-22"));
+        var account = server.State.FindAccount("admin-2", business.StoreId)!;
+        Assert.Equal((UserRole.Administrator, true), (account.Role, account.CheckPassword("pass-22")));
 
         phone.Press("Сбросить пароль");
         phone.Alert(accept: true);
