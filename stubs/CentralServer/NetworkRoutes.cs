@@ -66,8 +66,7 @@ public static class NetworkRoutes
         app.MapPut("/api/erp/store-contact/{storeId:guid}", (Guid storeId, UpdateStoreContactRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var store = OwnStore(me, storeId);
-            store.Address = Required(request.Address, "Address");
-            store.Phone = Required(request.Phone, "Phone");
+            (store.Address, store.Phone) = (Required(request.Address, "Address"), Required(request.Phone, "Phone"));
             return Results.Ok(new StoreContactDto(store.Address, store.Phone));
         }));
 

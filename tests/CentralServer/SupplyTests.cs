@@ -110,6 +110,7 @@ public class SupplyTests(CentralServerFixture server)
             (mine[confirmed.Id].Status, mine[declined.Id].Status, mine[declined.Id].DeclineReason, mine[cancelled.Id].Status));
         Assert.Equal(3, (await supplier.ListMarketplaceRequestsAsync(10, 0, default)).Count);
         await Assert.ThrowsAsync<CentralSyncException>(() => owner.CancelMarketplaceOrderAsync(confirmed.Id, default));
+        await Assert.ThrowsAsync<CentralSyncException>(() => owner.UpdateStoreContactAsync(store.Id, new UpdateStoreContactRequest("Rudaki 1", " "), default));
         Assert.Equal(new StoreContactDto("Somoni 5", "+992 3"), await owner.GetStoreContactAsync(store.Id, default));
     }
 
