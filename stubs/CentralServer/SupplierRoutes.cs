@@ -96,8 +96,13 @@ public static class SupplierRoutes
                 Description = current.Description, NomenclatureItemId = current.NomenclatureItemId,
             });
         }));
+        // Deleting hides the offer: it leaves the marketplace and can be switched on again by editing it.
         app.MapDelete("/api/supplier/catalog/{offerId:guid}", (Guid offerId, Caller me, ServerState state) => state.Run(() =>
-            Supplier(me).Offers.Remove(offerId) ? Results.NoContent() : throw new ApiError(404, $"Offer {offerId} does not exist.")));
+        {
+            var offers = Supplier(me).Offers;
+            offers[offerId] = (offers.GetValueOrDefault(offerId) ?? throw new ApiError(404, $"Offer {offerId} does not exist.")) with { IsActive = false };
+            return Results.NoContent();
+        }));
 
         // Redeeming an invite code activates the link between the pharmacy and this supplier.
         app.MapPost("/api/supplier/links", (RedeemSupplierInviteRequest request, Caller me, ServerState state) => state.Run(() =>

@@ -60,7 +60,7 @@ public class SupplyTests(CentralServerFixture server)
         var dropped = await supplier.CreateSupplyOfferAsync(new SupplierCatalogOfferUpsertRequest("Old", null, null, 1m, null, null, null), default);
         await supplier.DeleteSupplyOfferAsync(dropped.Id, default);
         Assert.Equal((28m, false), (changed.UnitPrice, changed.IsActive));
-        Assert.Equal(new[] { "Nurofen 200" }, (await supplier.ListSupplyCatalogAsync(default)).Select(o => o.Name));
+        Assert.Equal(new[] { ("Nurofen 200", false), ("Old", false) }, (await supplier.ListSupplyCatalogAsync(default)).Select(o => (o.Name, o.IsActive)));
 
         var clinic = await supplier.CreateExternalRecipientAsync(new ExternalRecipientUpsertRequest("Clinic 3", "Rudaki 1", null, null, null), default);
         await supplier.UpdateExternalRecipientAsync(clinic.Id, new ExternalRecipientUpsertRequest("Clinic No. 3", null, "+992 2", null, null), default);

@@ -105,7 +105,8 @@ public class ErpTests(CentralServerFixture server)
     }
 
     /// <summary>
-    /// The supply panels' jobs as the ERP runs them on either gateway: the catalog; a partner pharmacy
+    /// The supply panels' jobs as the ERP runs them on either gateway: the catalog, an offer hidden and
+    /// switched on again; a partner pharmacy
     /// redeemed by its invite code; deliveries drafted on the link (the draft's pharmacy is the link
     /// id), one cancelled; incoming marketplace requests with the badge, confirmed and declined; the
     /// link revoked.
@@ -118,8 +119,11 @@ public class ErpTests(CentralServerFixture server)
         var offer = await gateway.CreateOfferAsync(new SupplierCatalogOfferUpsertRequest("Smecta", "55", null, 8m, 10, null, null), default);
         var dropped = await gateway.CreateOfferAsync(new SupplierCatalogOfferUpsertRequest("Old", null, null, 1m, null, null, null), default);
         await gateway.UpdateOfferAsync(offer.Id, new SupplierCatalogOfferUpsertRequest("Smecta 3g", "55", null, 9m, 10, null, null), default);
-        await gateway.DeleteOfferAsync(dropped.Id, default);
-        Assert.Equal(("Smecta 3g", 9m), (await gateway.ListCatalogAsync(default)).Select(o => (o.Name, o.UnitPrice)).Single());
+        await gateway.DeleteOfferAsync(dropped.Id, default); // «Скрыть»
+        Assert.Equal(new[] { ("Old", 1m, false), ("Smecta 3g", 9m, true) }, (await gateway.ListCatalogAsync(default)).Select(o => (o.Name, o.UnitPrice, o.IsActive)));
+        Assert.Equal(offer.Id, Assert.Single(await owner.ListMarketplaceSupplierOffersAsync(profileId, default)).Id);
+        await gateway.UpdateOfferAsync(dropped.Id, new SupplierCatalogOfferUpsertRequest("Old", null, null, 1m, null, true, null), default); // «Изменить», switched on
+        Assert.Equal(2, (await owner.ListMarketplaceSupplierOffersAsync(profileId, default)).Count);
 
         var invite = await owner.CreateSupplierInviteAsync(new CreateSupplierLinkInviteRequest(store.Id), default);
         var link = await gateway.RedeemInviteAsync(invite.InviteCode, default);
