@@ -2,7 +2,7 @@
 // supplier links (invite -> redeem by code -> revoke), distribution orders from a linked supplier
 // to a pharmacy (offered -> accepted/rejected/cancelled; accepting receives the goods into the
 // store's stock), the supplier portal (offers, external recipients and orders) and the marketplace
-// (requested -> confirmed/declined/cancelled).
+// (requested -> confirmed/declined/cancelled; confirming offers the pharmacy a delivery).
 namespace Ixroto.Stubs.CentralServer;
 
 public static class SupplierRoutes
@@ -139,15 +139,7 @@ public static class SupplierRoutes
             // the link id (a supplier's SupplierLinkDto carries no store id).
             var link = state.Links.Values.FirstOrDefault(l => (l.StoreId == request.StoreId || l.Id == request.StoreId) && l.SupplierBusinessId == supplier.Id && l.Status == "active")
                        ?? throw new ApiError(403, "No active link to this pharmacy.");
-            var lines = request.Lines ?? [];
-            if (lines.Count == 0 || lines.Any(l => string.IsNullOrWhiteSpace(l.ProductName) || l.QuantityBase <= 0 || l.UnitCost < 0 || l.SalePrice < 0))
-                throw new ApiError(400, "Each line needs a product name, a positive quantity and non-negative prices.");
-            var order = new DistributionOrderDto(Guid.NewGuid(), link.Id, link.StoreId, state.Businesses[link.BusinessId].StoreName(link.StoreId),
-                supplier.SupplierProfile!.Name, "offered", request.Note ?? "", Money.SomoniCode, lines.Sum(l => l.QuantityBase * l.UnitCost),
-                state.Now, null, null,
-                lines.Select(l => new DistributionOrderLineDto(Guid.NewGuid(), l.ProductId, l.ProductName.Trim(), l.Barcode ?? "", l.BatchNumber ?? "",
-                    l.ExpirationDate, l.QuantityBase, l.UnitCost, l.SalePrice)).ToList());
-            return Results.Ok(state.DistributionOrders[order.Id] = order);
+            return Results.Ok(Deliver(state, supplier, link, request.Note, request.Lines ?? []));
         }));
         app.MapGet("/api/supplier/orders", (int? limit, int? offset, Caller me, ServerState state) => state.Run(() =>
         {
@@ -242,8 +234,21 @@ public static class SupplierRoutes
             Results.Ok(Page(Requests(state, me), o => o.CreatedAtUtc, limit, offset))));
         app.MapGet("/api/supplier/marketplace/requests/badge", (Caller me, ServerState state) => state.Run(() =>
             Results.Ok(new MarketplaceBadgeDto(Requests(state, me).Count(o => o.Status == "requested")))));
+        // Confirming creates the supplier's delivery to the ordering pharmacy, on their active link
+        // (one is activated if they have none), which the pharmacy accepts like any other.
         app.MapPost("/api/supplier/marketplace/requests/{orderId:guid}/confirm", (Guid orderId, Caller me, ServerState state) => state.Run(() =>
-            Results.Ok(Resolve(state, Request(state, me, orderId), "confirmed", null))));
+        {
+            var (supplier, order) = (Supplier(me), Resolve(state, Request(state, me, orderId), "confirmed", null));
+            var link = state.Links.Values.FirstOrDefault(l => l.StoreId == order.StoreId && l.SupplierBusinessId == supplier.Id && l.Status == "active")
+                       ?? new SupplierLink
+                       {
+                           Id = Guid.NewGuid(), BusinessId = state.BusinessOfStore(order.StoreId)!.Id, StoreId = order.StoreId,
+                           Status = "active", SupplierBusinessId = supplier.Id, CreatedAtUtc = state.Now, ActivatedAtUtc = state.Now,
+                       };
+            Deliver(state, supplier, state.Links[link.Id] = link, order.Note, order.Lines.Select(l =>
+                new DistributionOrderLineRequest(null, l.ProductName, l.Barcode, null, null, l.QuantityBase, l.UnitPrice, null)).ToList());
+            return Results.Ok(order);
+        }));
         app.MapPost("/api/supplier/marketplace/requests/{orderId:guid}/decline", (Guid orderId, DeclineMarketplaceOrderRequest request, Caller me, ServerState state) => state.Run(() =>
             Results.Ok(Resolve(state, Request(state, me, orderId), "declined", string.IsNullOrWhiteSpace(request.Reason) ? null : request.Reason.Trim()))));
     }
@@ -312,6 +317,19 @@ public static class SupplierRoutes
         var store = business.Store(link.StoreId);
         var city = store.CityId is { } cityId && business.Cities.TryGetValue(cityId, out var c) ? c.Name : null;
         return new SupplierLinkDto(link.Id, link.Status, store.Name, business.Name, city, link.CreatedAtUtc, link.ActivatedAtUtc, link.RevokedAtUtc);
+    }
+
+    /// <summary>The supplier's delivery to the pharmacy of an active link, offered until the pharmacy resolves it.</summary>
+    private static DistributionOrderDto Deliver(ServerState state, Business supplier, SupplierLink link, string? note, IReadOnlyList<DistributionOrderLineRequest> lines)
+    {
+        if (lines.Count == 0 || lines.Any(l => string.IsNullOrWhiteSpace(l.ProductName) || l.QuantityBase <= 0 || l.UnitCost < 0 || l.SalePrice < 0))
+            throw new ApiError(400, "Each line needs a product name, a positive quantity and non-negative prices.");
+        var order = new DistributionOrderDto(Guid.NewGuid(), link.Id, link.StoreId, state.Businesses[link.BusinessId].StoreName(link.StoreId),
+            supplier.SupplierProfile!.Name, "offered", note ?? "", Money.SomoniCode, lines.Sum(l => l.QuantityBase * l.UnitCost),
+            state.Now, null, null,
+            lines.Select(l => new DistributionOrderLineDto(Guid.NewGuid(), l.ProductId, l.ProductName.Trim(), l.Barcode ?? "", l.BatchNumber ?? "",
+                l.ExpirationDate, l.QuantityBase, l.UnitCost, l.SalePrice)).ToList());
+        return state.DistributionOrders[order.Id] = order;
     }
 
     /// <summary>

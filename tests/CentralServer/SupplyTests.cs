@@ -79,7 +79,7 @@ public class SupplyTests(CentralServerFixture server)
     }
 
     [Fact]
-    public async Task Marketplace_order_is_requested_confirmed_declined_or_cancelled()
+    public async Task Marketplace_order_is_requested_confirmed_into_a_delivery_declined_or_cancelled()
     {
         var owner = await server.OwnerAsync();
         var store = await server.NewStoreAsync(owner);
@@ -103,6 +103,9 @@ public class SupplyTests(CentralServerFixture server)
         await supplier.ConfirmMarketplaceRequestAsync(confirmed.Id, default);
         await supplier.DeclineMarketplaceRequestAsync(declined.Id, new DeclineMarketplaceOrderRequest("out of stock"), default);
         await owner.CancelMarketplaceOrderAsync(cancelled.Id, default);
+        var delivery = Assert.Single(await owner.ListDistributionOrdersAsync(100, 0, default), o => o.StoreId == store.Id);
+        Assert.Equal(("offered", 60m, "Analgin"), (delivery.Status, delivery.TotalCost, Assert.Single(delivery.Lines).ProductName));
+        Assert.Equal("accepted", (await owner.ResolveDistributionOrderAsync(delivery.Id, new ResolveDistributionOrderRequest(true), default)).Status);
 
         Assert.Equal(0, (await supplier.GetMarketplaceRequestsBadgeAsync(default)).Requested);
         var mine = (await owner.ListMarketplaceOrdersAsync(100, 0, default)).Where(o => o.SupplierId == profileId).ToDictionary(o => o.Id);
