@@ -179,7 +179,7 @@ public static class SessionRoutes
 
     /// <summary>
     /// The till's receipt (010 RecordSaleAsync's SaleTransaction) stored as a sale of its store,
-    /// beside the phone's, so the owner's dashboard reads both.
+    /// beside the phone's, so the owner's dashboard reads both; its lines take from the store's lots.
     /// </summary>
     private static string? ApplySale(ServerState state, Business business, SyncEventEnvelope e)
     {
@@ -188,11 +188,13 @@ public static class SessionRoutes
         catch (JsonException) { sale = null; }
         if (sale is null || sale.Id == Guid.Empty || sale.StoreId != e.StoreId || sale.Lines is not { Count: > 0 }) return $"Event {e.Id} has no valid sale.";
         // The till records no payment method; a withdrawn line is worth nothing (SaleLine.LineTotal).
-        business.Mobile(sale.StoreId).Sales.TryAdd(sale.Id, new MobileSale(sale.Id, sale.StoreId, sale.CompletedAtUtc,
+        var mobile = business.Mobile(sale.StoreId);
+        if (mobile.Sales.TryAdd(sale.Id, new MobileSale(sale.Id, sale.StoreId, sale.CompletedAtUtc,
             [.. sale.Lines.Select(l => new MobileSaleLine(l.ProductId, l.ProductNameRu, l.Unit.ToString(), l.Quantity,
                 l.Kind == SaleLineKind.OwnerWithdrawal ? 0m : l.UnitPrice.Amount, l.QuantityBase, l.Kind == SaleLineKind.Return ? "Return" : "Sale"))],
             sale.Total.Amount, sale.SessionId, sale.Paid.Amount, "Cash", sale.Discount?.Amount ?? 0m, sale.CashierId,
-            state.Accounts.GetValueOrDefault(sale.CashierId)?.DisplayName ?? "", state.Now));
+            state.Accounts.GetValueOrDefault(sale.CashierId)?.DisplayName ?? "", state.Now)))
+            foreach (var line in sale.Lines) mobile.TakeFromLots(line.ProductId, line.Kind == SaleLineKind.Return ? -line.QuantityBase : line.QuantityBase);
         return null;
     }
 

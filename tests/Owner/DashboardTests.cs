@@ -115,6 +115,8 @@ public sealed class DashboardTests(CentralServerFixture server)
     public void Sales_summary_counts_a_sale_the_till_recorded_and_pushed_at_logout()
     {
         var business = TestBusiness.Register(server);
+        var store = StoreData.Of(server, business);
+        var paracetamol = store.Stock("Paracetamol 500", 10m, 5, DateOnly.FromDateTime(DateTime.Today).AddYears(1));
         // The till (007) records the sale in its local store, which queues SaleCompleted, and pushes its outbox.
         OwnerPhone.Await(async () =>
         {
@@ -123,7 +125,7 @@ public sealed class DashboardTests(CentralServerFixture server)
             var cashier = await till.Client.LoginAsync(new LoginRequest(business.Registered.CashierUserName, business.Registered.CashierTemporaryPassword, business.StoreId, "till"), default);
             var price = new Ixroto.Domain.Money(10m, "TJS");
             await till.Store.RecordSaleAsync(new SaleTransaction(Guid.NewGuid(), business.StoreId, cashier.User.Id, till.SessionId, DateTimeOffset.UtcNow,
-                [new SaleLine(Guid.NewGuid(), Paracetamol, "Paracetamol 500", Ixroto.Domain.UnitKind.Box, 3, 3, price, Ixroto.Domain.SaleLineKind.Sale)],
+                [new SaleLine(Guid.NewGuid(), paracetamol, "Paracetamol 500", Ixroto.Domain.UnitKind.Box, 3, 3, price, Ixroto.Domain.SaleLineKind.Sale)],
                 new Discount(5m, null), price with { Amount = 25m }), [], []);
             return await till.SynchronizeAsync();
         });
@@ -132,6 +134,7 @@ public sealed class DashboardTests(CentralServerFixture server)
         phone.ChooseTab("Продажи");
         var tiles = Screen.Tiles(phone.Loaded<SalesPage>());
         Assert.Equal((Formats.MoneyText(25m), "1"), (tiles["Выручка"], tiles["Чеки"]));
+        Assert.Equal(2m, store.Snapshot().Lots.Where(l => l.ProductId == paracetamol).Sum(l => l.QuantityBase));
     }
 
     [Fact]
