@@ -32,6 +32,9 @@ public static class BottomSheet
             {
                 if (host.Navigation.ModalStack.Count > 0 && host.Navigation.ModalStack[^1] == sheet)
                     await host.Navigation.PopModalAsync(false);
+                // Over a Shell, a modal push from a page in a modal NavigationPage lands on that NavigationPage's stack.
+                else if (host.Navigation.NavigationStack.Count > 0 && host.Navigation.NavigationStack[^1] == sheet)
+                    await host.Navigation.PopAsync(false);
             }
             catch { /* страница-хозяин уже ушла с экрана */ }
         }

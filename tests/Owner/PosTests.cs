@@ -340,6 +340,21 @@ public sealed class PosTests(CentralServerFixture server)
     }
 
     [Fact]
+    public void Owner_sells_from_his_own_till_opened_over_the_shell()
+    {
+        var business = TestBusiness.Register(server);
+        Product(server, business, "Paracetamol 500", 12m);
+        using var phone = OwnerAtTill(business);
+
+        AddToCart(phone, "Paracetamol", "2");
+        Pay(phone, "Наличные");
+
+        phone.WaitForText("Мобильные продажи синхронизированы.");
+        var sale = Assert.Single(Sales(server, business));
+        Assert.Equal((24m, 24m, "Cash"), (sale.Total, sale.Paid, sale.PaymentMethod));
+    }
+
+    [Fact]
     public void Owner_withdrawal_from_the_till_is_booked_as_an_expense()
     {
         var business = TestBusiness.Register(server);
