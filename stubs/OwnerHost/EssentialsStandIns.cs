@@ -1,6 +1,6 @@
 // Stands in for the device services of MAUI Essentials that the app uses (on a phone: Android
 // SharedPreferences, the Keystore-backed secure storage, the app's folders, the network state, the
-// device and app descriptions, the clipboard, the browser). Preferences and secure storage are
+// device and app descriptions, the clipboard, the browser, the share sheet). Preferences and secure storage are
 // kept as JSON files in the data folder.
 using System.Globalization;
 using System.Reflection;
@@ -17,8 +17,8 @@ public static class EssentialsStandIns
 {
     /// <summary>
     /// Puts the stand-ins behind Preferences.Default, SecureStorage.Default, FileSystem.Current,
-    /// Connectivity.Current, DeviceInfo.Current, AppInfo.Current, Clipboard.Default, Launcher.Default
-    /// and MainThread, and the camera and file chooser (PhoneMedia) behind MediaPicker.Default and
+    /// Connectivity.Current, DeviceInfo.Current, AppInfo.Current, Clipboard.Default, Launcher.Default,
+    /// Share.Default and MainThread, and the camera and file chooser (PhoneMedia) behind MediaPicker.Default and
     /// FilePicker.Default, through the setters MAUI keeps internal for the platform.
     /// </summary>
     public static void Install(string dataFolder, MainLoop loop)
@@ -32,6 +32,7 @@ public static class EssentialsStandIns
         SetInternal(typeof(AppInfo), "SetCurrent", new HostAppInfo());
         SetInternal(typeof(Clipboard), "SetDefault", new MemoryClipboard());
         SetInternal(typeof(Launcher), "SetDefault", new NotingLauncher());
+        SetInternal(typeof(Share), "SetDefault", new NotingShare());
         PhoneMedia.Install(SetInternal);
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [new Func<bool>(() => loop.IsMainThread), new Action<Action>(action => loop.Dispatch(action))]);
@@ -48,6 +49,9 @@ public static class EssentialsStandIns
 
     /// <summary>The last address the app handed to the browser (Launcher.Default), if any.</summary>
     public static Uri? LastOpened { get; private set; }
+
+    /// <summary>The last request the app handed to the share sheet (Share.Default), if any.</summary>
+    public static ShareRequestBase? LastShared { get; private set; }
 
     private static void SetInternal(Type owner, string method, object implementation) =>
         owner.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!
@@ -221,6 +225,22 @@ public static class EssentialsStandIns
         public Task<bool> OpenAsync(OpenFileRequest request) => Task.FromResult(false);
 
         public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
+    }
+
+    /// <summary>No share sheet here: what the app shares is only noted (<see cref="LastShared"/>).</summary>
+    private sealed class NotingShare : IShare
+    {
+        public Task RequestAsync(ShareTextRequest request) => Note(request);
+
+        public Task RequestAsync(ShareFileRequest request) => Note(request);
+
+        public Task RequestAsync(ShareMultipleFilesRequest request) => Note(request);
+
+        private static Task Note(ShareRequestBase request)
+        {
+            LastShared = request;
+            return Task.CompletedTask;
+        }
     }
 
     private sealed class MemoryClipboard : IClipboard

@@ -9,6 +9,7 @@ using Ixroto.Stubs.CentralServer;
 using Ixroto.Stubs.OwnerHost;
 using Ixroto.Tests.CentralServer;
 using Ixroto.Tests.Pos;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Controls;
 
 namespace Ixroto.Tests.Owner;
@@ -83,7 +84,7 @@ public sealed class DashboardTests(CentralServerFixture server)
     }
 
     [Fact]
-    public void Sales_summary_shows_revenue_profit_top_products_and_cashiers()
+    public void Sales_summary_shows_revenue_profit_top_products_and_cashiers_and_shares_them()
     {
         var business = TestBusiness.Register(server);
         // Paracetamol's cost comes from a lot of the store (no mobile stock route sets one yet);
@@ -109,6 +110,10 @@ public sealed class DashboardTests(CentralServerFixture server)
         var texts = phone.Texts;
         Assert.Equal(["Paracetamol 500", "3 ед.", Formats.MoneyText(30m)], texts.Skip(texts.LastIndexOf("Paracetamol 500")).Take(3));
         Assert.Equal(["Cashier", "2 чеков", Formats.MoneyText(35m)], texts.Skip(texts.LastIndexOf("Cashier")).Take(3));
+
+        phone.TapRow("Поделиться отчётом");
+        phone.Wait(() => EssentialsStandIns.LastShared is ShareTextRequest { Title: "Отчёт IXROTO" }, "the report to be shared");
+        Assert.Contains($"1. Paracetamol 500 — 3 ед., {Formats.MoneyText(30m)}", ((ShareTextRequest)EssentialsStandIns.LastShared!).Text);
     }
 
     [Fact]
