@@ -1,12 +1,14 @@
 // Stands in for the phone's camera and its file chooser behind MAUI's MediaPicker and FilePicker
 // (on Android the camera app and the system document picker): what the user shoots or chooses is
-// handed in first (PhoneCamera.Shoot, PhoneFiles.Choose); when nothing is, the user cancels.
+// handed in first (PhoneCamera.Shoot, PhoneFiles.Choose; the gallery picks the chosen file too);
+// when nothing is, the user cancels. A file's content type is taken from its name.
 // A FileResult reads its content through a platform part that MAUI keeps internal and leaves
 // unimplemented on plain net10.0; PhoneFile supplies it, as Android's file result opens its
 // content URI, in a type built at run time in an assembly allowed to see MAUI's internals.
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Reflection.Emit;
+using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
 
@@ -27,8 +29,13 @@ public static class PhoneMedia
         setInternal(typeof(FilePicker), "SetDefault", Files);
     }
 
-    /// <summary>A file result whose content is the file at <paramref name="path"/>.</summary>
-    internal static FileResult File(string path) => (FileResult)Activator.CreateInstance(PhoneFileType.Value, path)!;
+    /// <summary>A file result whose content is the file at <paramref name="path"/>, of the type its name tells.</summary>
+    internal static FileResult File(string path)
+    {
+        var file = (FileResult)Activator.CreateInstance(PhoneFileType.Value, path)!;
+        file.ContentType = new FileExtensionContentTypeProvider().TryGetContentType(path, out var type) ? type : "application/octet-stream";
+        return file;
+    }
 
     private static readonly Lazy<Type> PhoneFileType = new(BuildPhoneFile);
 
@@ -95,7 +102,8 @@ public sealed class PhoneCamera : IMediaPicker
         return Task.FromResult<FileResult?>(PhoneMedia.File(path));
     }
 
-    public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => throw NotHere();
+    /// <summary>The gallery: the user picks the file chosen next (<see cref="PhoneFiles.Choose"/>).</summary>
+    public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => PhoneMedia.Files.PickAsync();
 
     public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions? options = null) => throw NotHere();
 
@@ -105,7 +113,7 @@ public sealed class PhoneCamera : IMediaPicker
 
     public Task<FileResult?> CaptureVideoAsync(MediaPickerOptions? options = null) => throw NotHere();
 
-    private static NotSupportedException NotHere() => new("The phone's stand-in camera only takes photos.");
+    private static NotSupportedException NotHere() => new("The phone's stand-in camera only takes and picks single photos.");
 }
 
 /// <summary>The document picker: <see cref="Choose"/> is the file the user picks next.</summary>

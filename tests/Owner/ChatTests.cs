@@ -62,12 +62,12 @@ public sealed class ChatTests(CentralServerFixture server)
         Screen.Click(Screen.Find<Button>(messages, b => b.Text == "\uE163"));
         phone.WaitForText("Закажу сегодня");
 
-        Devices.Install(typeof(Microsoft.Maui.Media.MediaPicker), new Devices.PickedPhoto(photoPath));
-        Devices.Install(typeof(Microsoft.Maui.Storage.FilePicker), new Devices.PickedFile(filePath, "application/pdf"));
         var attach = Screen.Find<Button>(messages, b => b.Text == "\uE226");
+        PhoneMedia.Files.Choose(photoPath);
         Screen.Click(attach);
         phone.Dialog<ActionSheetArguments>().SetResult("Фото");
         phone.WaitForText("📎 shelf.jpg");
+        PhoneMedia.Files.Choose(filePath);
         Screen.Click(attach);
         phone.Dialog<ActionSheetArguments>().SetResult("Файл");
         phone.WaitForText("📎 накладная.pdf");

@@ -7,8 +7,8 @@ namespace Ixroto.Tests.Owner;
 
 /// <summary>
 /// What the user and the phone do outside the app in these tests: the system's file handler
-/// (installer, viewer), the file and photo pickers. Each is put behind MAUI's Essentials the way
-/// the example host puts its stand-ins there (their internal setters), after the phone started.
+/// (installer, viewer). It is put behind MAUI's Essentials the way the example host puts its
+/// stand-ins there (their internal setters), after the phone started.
 /// </summary>
 public static class Devices
 {
@@ -38,33 +38,6 @@ public static class Devices
         }
 
         public Task<bool> TryOpenAsync(Uri uri) => Task.FromResult(false);
-    }
-
-    /// <summary>The user picks this file, of this type, in the system's file picker.</summary>
-    public sealed class PickedFile(string path, string contentType) : IFilePicker
-    {
-        public Task<FileResult?> PickAsync(PickOptions? options = null) => Task.FromResult<FileResult?>(new FileResult(path, contentType));
-
-        public Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null) =>
-            Task.FromResult<IEnumerable<FileResult?>>([new FileResult(path, contentType)]);
-    }
-
-    /// <summary>The user picks this photo in the gallery.</summary>
-    public sealed class PickedPhoto(string path) : Microsoft.Maui.Media.IMediaPicker
-    {
-        public bool IsCaptureSupported => false;
-
-        public Task<FileResult?> PickPhotoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(new FileResult(path));
-
-        public Task<List<FileResult>> PickPhotosAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => Task.FromResult<List<FileResult>>([new FileResult(path)]);
-
-        public Task<FileResult?> CapturePhotoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => throw new NotSupportedException();
-
-        public Task<FileResult?> PickVideoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => throw new NotSupportedException();
-
-        public Task<List<FileResult>> PickVideosAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => throw new NotSupportedException();
-
-        public Task<FileResult?> CaptureVideoAsync(Microsoft.Maui.Media.MediaPickerOptions? options = null) => throw new NotSupportedException();
     }
 
     /// <summary>
