@@ -22,7 +22,9 @@ public enum UserRole
     Operations = Manager,
     IntegrationManager = Manager,
     WarehouseUser = Warehouse,
-    Deliverer = Courier
+    Deliverer = Courier,
+    WarehouseKeeper = Warehouse,
+    Driver = Courier
 }
 
 public enum Permission

@@ -56,12 +56,11 @@ public sealed class TaskDetailPage : ContentPage
         AppServices.Get<TransferTasksPoller>().PollOnceAsync();
     }
 
-    private bool IsManagement => session.Role is UserRole.ADMIN or UserRole.WAREHOUSE_MANAGER
-        or UserRole.SYSTEM_ADMIN;
+    private bool IsManagement => session.Role is UserRole.Administrator or UserRole.Manager;
 
-    private bool CanPickHere => session.Role == UserRole.PICKER || IsManagement;
+    private bool CanPickHere => session.Role == UserRole.Warehouse || IsManagement;
 
-    private bool CanTransportHere => session.Role == UserRole.TRANSPORTER || IsManagement;
+    private bool CanTransportHere => session.Role == UserRole.Courier || IsManagement;
 
     private void Render()
     {
@@ -280,7 +279,7 @@ public sealed class TaskDetailPage : ContentPage
             // Only the store admin who created the request can withdraw it, and only while it
             // awaits approval.
             case "pending_approval" when task.CreatedByUserId is { } creator
-                && (session.Role == UserRole.STORE_ADMIN && creator == session.UserId):
+                && (session.Role == UserRole.StoreAdmin && creator == session.UserId):
                 yield return SoftActionButton("Отозвать заявку", async () => Report(await tasks.CancelAsync(taskId)));
                 break;
             case "approved" when CanPickHere:

@@ -15,9 +15,11 @@ public sealed class TaskListPage : OwnerSectionPage
 {
     private const string CacheKey = "transfer_tasks";
 
-    private readonly TransferTaskService tasks = new();
+    private readonly TransferTaskService tasks = new(AppServices.Get<ApiClient>());
     private readonly VerticalStackLayout listHost = new() { Spacing = 10 };
     private string segment;
+
+    public TaskListPage() : base(TitleFor(AppServices.Get<SessionState>().Role)) => segment = DefaultSegment(session.Role);
 
     private static string TitleFor(UserRole role) => role switch
     {
