@@ -50,7 +50,8 @@ public sealed partial class MainWindow
         // would close before the server replies. The dialog stays open so a failure can be shown
         // inline, and it closes only through Hide after a successful create.
         dialog.PrimaryButtonClick += async (_, args) => { args.Cancel = true; try { var store = await syncClient.CreateStoreAsync(nameBox.Text, typeCombo.SelectedItem is ComboBoxItem { Tag: string type } ? type : null); StoreSelector.SelectedItem = new BranchSelectionItem(store); created = true; ShowAction($"Аптека «{store.Name}» создана."); dialog.Hide(); } catch (Exception exception) { errorText.Text = exception.Message; errorText.Visibility = Visibility.Visible; } };
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary && created)
+        await dialog.ShowAsync();
+        if (created)
         {
             await LoadNetworkAsync();
         }
@@ -133,10 +134,11 @@ public sealed partial class MainWindow
                 errorText.Visibility = Visibility.Visible;
             }
         };
-        // All three conditions must hold: the dialog closed via the primary button and the handler
-        // stored both the profile and the password. Cancelling or a failed call leaves them null,
+        // Both conditions must hold: the handler stored both the profile and the password.
+        // Cancelling or a failed call leaves them null,
         // so nothing is reloaded.
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary && created is not null && createdPassword is not null)
+        await dialog.ShowAsync();
+        if (created is not null && createdPassword is not null)
         {
             await ShowTempPasswordAsync(created.DisplayName, created.UserName, createdPassword, storeName);
             await LoadNetworkAsync();
