@@ -89,11 +89,11 @@ public sealed partial class MainWindow : Window
         };
 
         var saved = false;
-        // The handler is async, but ContentDialog reads args.Cancel when the handler first yields
-        // at the await. Setting Cancel after the update call may therefore come too late to keep
-        // the dialog open. The saved flag is what records a real success.
+        // The handler is async, so it takes a deferral; ContentDialog waits for it to complete
+        // before reading args.Cancel. The saved flag is what records a real success.
         dialog.PrimaryButtonClick += async (_, args) =>
         {
+            var deferral = args.GetDeferral();
             errorText.Visibility = Visibility.Collapsed;
             try
             {
@@ -126,6 +126,10 @@ public sealed partial class MainWindow : Window
                 errorText.Text = "Проверьте заполнение формы.";
                 errorText.Visibility = Visibility.Visible;
                 args.Cancel = true;
+            }
+            finally
+            {
+                deferral.Complete();
             }
         };
 
@@ -172,6 +176,7 @@ public sealed partial class MainWindow : Window
         var saved = false;
         dialog.PrimaryButtonClick += async (_, args) =>
         {
+            var deferral = args.GetDeferral();
             errorText.Visibility = Visibility.Collapsed;
             try
             {
@@ -202,6 +207,10 @@ public sealed partial class MainWindow : Window
                 errorText.Text = "Проверьте заполнение формы.";
                 errorText.Visibility = Visibility.Visible;
                 args.Cancel = true;
+            }
+            finally
+            {
+                deferral.Complete();
             }
         };
 
@@ -258,6 +267,7 @@ public sealed partial class MainWindow : Window
         MaybeBuildResult? result = null;
         dialog.PrimaryButtonClick += async (_, args) =>
         {
+            var deferral = args.GetDeferral();
             errorText.Visibility = Visibility.Collapsed;
             try
             {
@@ -290,6 +300,8 @@ public sealed partial class MainWindow : Window
                 errorText.Visibility = Visibility.Visible;
                 args.Cancel = true;
             }
+
+            deferral.Complete();
         };
 
         if (await dialog.ShowAsync() != ContentDialogResult.Primary || result is null)
