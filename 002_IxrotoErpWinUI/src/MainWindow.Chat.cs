@@ -36,10 +36,10 @@ public sealed partial class MainWindow
             {
                 // Skips any Seq already shown. This covers a message that was appended right after
                 // sending and then comes back in the next fetch.
+                chatMaxSeenSeq = Math.Max(chatMaxSeenSeq, message.Seq);
                 if (!chatSeenSeqs.Add(message.Seq))
                     continue;
                 chatMessagesPanel.Children.Add(BuildChatBubble(message));
-                chatMaxSeenSeq = Math.Max(chatMaxSeenSeq, message.Seq);
                 appended = true;
             }
             // Scrolling and the read mark happen only when something new was shown. A fetch that
@@ -154,7 +154,6 @@ public sealed partial class MainWindow
             if (chatSelectedThreadId == threadId && chatSeenSeqs.Add(sent.Seq) && chatMessagesPanel is not null)
             {
                 chatMessagesPanel.Children.Add(BuildChatBubble(sent));
-                chatMaxSeenSeq = Math.Max(chatMaxSeenSeq, sent.Seq);
                 ScrollChatToBottom();
             }
             // Сразу обновляем превью в списке чатов.
