@@ -444,10 +444,18 @@ public sealed partial class MainWindow
             // A failed catalog request leaves the offer panel empty and shows the error in the
             // status line; the title and selection keep pointing at this supplier.
             var offers = await syncClient.ListMarketplaceSupplierOffersAsync(supplier.Id, CancellationToken.None);
+            if (!ReferenceEquals(mpSelectedSupplier, supplier))
+            {
+                return;
+            }
             RenderMarketplaceOffers(offers);
         }
         catch (Exception ex)
         {
+            if (!ReferenceEquals(mpSelectedSupplier, supplier))
+            {
+                return;
+            }
             mpOffersStatus.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
             mpOffersStatus.Foreground = IxrotoErpUi.Res("IxrotoDangerBrush");
             mpOffersStatus.Text = "Не удалось загрузить каталог: " + ex.Message;
