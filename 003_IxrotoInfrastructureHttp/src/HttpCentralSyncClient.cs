@@ -308,16 +308,19 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
     }
 
     /// <summary>
-    /// This is the only read built on GetFromJsonAsync. It adds no per-request bearer header, so it
-    /// sends a token only if one was set as a default header. On a non-success status it throws the
-    /// library's HttpRequestException rather than CentralSyncException, so callers catching only
-    /// CentralSyncException will miss it.
+    /// Reads plan limits with the same per-request bearer header as the other reads. A
+    /// non-success status is reported through EnsureSuccessAsync like the other head-office calls.
     /// </summary>
     public async Task<IReadOnlyList<PlanLimitDto>> GetPlanLimitsAsync(CancellationToken cancellationToken)
     {
-        var result = await _httpClient.GetFromJsonAsync<IReadOnlyList<PlanLimitDto>>(
+        using var response = await SendAuthorizedAsync<object?>(
+            HttpMethod.Get,
             "/api/erp/plan-limits",
+            null,
             cancellationToken);
+        await EnsureSuccessAsync(response, "Get plan limits", cancellationToken);
+
+        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<PlanLimitDto>>(cancellationToken);
         return result ?? Array.Empty<PlanLimitDto>();
     }
 
