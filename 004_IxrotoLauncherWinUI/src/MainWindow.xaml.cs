@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
         {
             content.Children.Add(new TextBlock
             {
-                Text = "Пароль launcher еще не меняли. Временный пароль для выхода из режима кассира: admin123",
+                Text = "Пароль launcher еще не меняли. Для выхода из режима кассира используйте стандартный пароль администратора.",
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 82, 97, 116))
             });
@@ -187,7 +187,7 @@ public sealed partial class MainWindow : Window
 
         SetStatus(HasCustomLauncherPassword()
             ? "Настройки не открыты: неверный пароль администратора."
-            : "Настройки не открыты: неверный пароль. Если его еще не меняли, используйте admin123.");
+            : "Настройки не открыты: неверный пароль. Если его еще не меняли, используйте стандартный пароль администратора.");
         return false;
     }
 
