@@ -497,10 +497,11 @@ public sealed class OfflineQueue
         // creates on the server.
         if (authenticated && PendingSessionEvents.Any(e => e.Kind == "start"))
             await SyncPendingSessionEventsAsync("start", silent);
+        var startsPending = PendingSessionEvents.Any(e => e.Kind == "start");
 
-        // A failed or partial sales sync does not stop the later steps. Receipts and session ends
-        // are still attempted.
-        if (PendingSales.Count > 0 && authenticated)
+        // Sales wait while any session start is still queued. A failed or partial sales sync does
+        // not stop receipts; session ends wait until no sales remain queued.
+        if (PendingSales.Count > 0 && authenticated && !startsPending)
         {
             var (_, status) = await SyncPendingSalesAsync(silent);
             if (status is not null)
@@ -516,7 +517,7 @@ public sealed class OfflineQueue
 
         // Ends run after sales and receipts so that a session is not closed on the server before
         // its queued sales arrive.
-        if (authenticated && PendingSessionEvents.Any(e => e.Kind == "end"))
+        if (authenticated && PendingSales.Count == 0 && PendingSessionEvents.Any(e => e.Kind == "end"))
             await SyncPendingSessionEventsAsync("end", silent);
 
         // Scans are flushed through the delegate even without a token. The delegate decides what
