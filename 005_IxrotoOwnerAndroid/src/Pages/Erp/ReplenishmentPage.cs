@@ -180,7 +180,7 @@ public sealed class ReplenishmentPage : OwnerSectionPage
                 // becomes the next cache-first view, even if it parses to null.
                 localStore.SetCache(cacheKey, json);
                 var plan = JsonSerializer.Deserialize<ReplenishmentPlanRow>(json, ApiClient.JsonOptions);
-                if (plan is not null)
+                if (plan is not null && selectedWarehouseId == warehouseId)
                 {
                     rendered = true;
                     RenderPlan(warehouseId, plan, resultHost);
