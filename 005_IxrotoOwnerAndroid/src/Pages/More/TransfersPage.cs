@@ -18,6 +18,7 @@ public sealed class TransfersPage : OwnerSectionPage
     private Guid draftTargetId;
     private string? draftTargetName;
     private readonly List<DraftLine> draftLines = [];
+    private bool sendingDraft;
 
     public TransfersPage() : base("Перемещения")
     {
@@ -353,8 +354,11 @@ public sealed class TransfersPage : OwnerSectionPage
         var send = UI.PrimaryButton("Отправить");
         send.Clicked += async (_, _) =>
         {
+            if (sendingDraft) return;
+            sendingDraft = true;
             try { await SendDraftAsync(); }
             catch (Exception failure) { SetStatus("Перемещение не создано: " + Formats.Friendly(failure)); }
+            finally { sendingDraft = false; }
         };
         var cancel = UI.SoftButton("Отмена");
         cancel.BackgroundColor = Theme.AccentRoseSoft;
