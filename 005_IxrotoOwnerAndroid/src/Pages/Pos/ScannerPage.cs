@@ -57,6 +57,11 @@ public sealed class ScannerPage : ContentPage
     long lastSeenAt;
     long cooldownUntil;
     /// <summary>
+    /// True when the current linear read is EAN-8, EAN-13 or UPC-A, whose value carries a GTIN
+    /// check digit. Read and written only under gateLock.
+    /// </summary>
+    bool gtinFormat;
+    /// <summary>
     /// Set once by CloseAsync or AcceptSingleShotAsync and never cleared; it stops further accepts,
     /// the laser loop and hint restores.
     /// </summary>
@@ -274,6 +279,7 @@ public sealed class ScannerPage : ContentPage
         bool accepted;
         lock (gateLock)
         {
+            gtinFormat = result.Format is BarcodeFormat.Ean8 or BarcodeFormat.Ean13 or BarcodeFormat.UpcA;
             accepted = direct ? TryPassCooldown() : TryPassGates(value);
         }
         if (!accepted) return;
@@ -303,7 +309,7 @@ public sealed class ScannerPage : ContentPage
         // With two reads required, the first matching repeat already passes.
         if (sameCount < 2) return false;
         // GTIN-контрольная сумма: чтение с неверной контрольной цифрой отбрасывается
-        if (IsGtinCandidate(value) && !HasValidGtinCheckDigit(value))
+        if (gtinFormat && IsGtinCandidate(value) && !HasValidGtinCheckDigit(value))
         {
             // A failed checksum clears the state, so two new matching reads are needed.
             lastValue = null;
