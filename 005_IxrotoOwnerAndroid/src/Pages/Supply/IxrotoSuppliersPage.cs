@@ -24,10 +24,11 @@ public sealed class IxrotoSuppliersPage : ContentPage
     /// </summary>
     private int tab;
     /// <summary>
-    /// One flag guards every loader on both tabs. A load started while another is running returns
-    /// at once without rendering anything.
+    /// One flag covers every loader on both tabs. A load started while another is running takes
+    /// over, and the older load discards its result without rendering anything.
     /// </summary>
     private bool loading;
+    private int loadGeneration;
     private MarketplaceSupplierDto? currentSupplier;
     /// <summary>
     /// Keyed by offer Id, so adding the same offer again replaces its quantity instead of adding a
@@ -234,7 +235,7 @@ public sealed class IxrotoSuppliersPage : ContentPage
 
     private async Task LoadSuppliersAsync()
     {
-        if (loading) return;
+        var generation = ++loadGeneration;
         loading = true;
         try
         {
@@ -243,6 +244,7 @@ public sealed class IxrotoSuppliersPage : ContentPage
             // Any failure becomes null here, so the user gets the retry view instead of an
             // exception.
             try { suppliers = await supply.GetMarketplaceSuppliersAsync(); } catch { /* офлайн */ }
+            if (generation != loadGeneration) return;
             if (suppliers == null)
             {
                 ShowLoadError();
@@ -254,7 +256,7 @@ public sealed class IxrotoSuppliersPage : ContentPage
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 
@@ -314,13 +316,15 @@ public sealed class IxrotoSuppliersPage : ContentPage
         var supplier = currentSupplier;
         // The supplier is captured first, so the request and the rendered header refer to the same
         // supplier even if the field changes during the await.
-        if (supplier == null || loading) return;
+        if (supplier == null) return;
+        var generation = ++loadGeneration;
         loading = true;
         try
         {
             BeginLoading(6);
             List<SupplyCatalogOfferDto>? offers = null;
             try { offers = await supply.GetMarketplaceSupplierOffersAsync(supplier.Id); } catch { /* офлайн */ }
+            if (generation != loadGeneration || !ReferenceEquals(supplier, currentSupplier)) return;
             if (offers == null)
             {
                 ShowLoadError();
@@ -335,7 +339,7 @@ public sealed class IxrotoSuppliersPage : ContentPage
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 
@@ -646,7 +650,7 @@ public sealed class IxrotoSuppliersPage : ContentPage
 
     private async Task LoadMyOrdersAsync()
     {
-        if (loading) return;
+        var generation = ++loadGeneration;
         loading = true;
         try
         {
@@ -654,6 +658,7 @@ public sealed class IxrotoSuppliersPage : ContentPage
             List<MarketplaceOrderDto>? orders = null;
             // Only the latest 100 orders are requested.
             try { orders = await supply.GetMarketplaceOrdersAsync(limit: 100); } catch { /* офлайн */ }
+            if (generation != loadGeneration) return;
             if (orders == null)
             {
                 ShowLoadError();
@@ -665,7 +670,7 @@ public sealed class IxrotoSuppliersPage : ContentPage
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 
