@@ -27,6 +27,7 @@ public sealed class NewSupplyOrderPage : ContentPage
     private ExternalRecipientDto? externalRecipient;
     private string? note;
     private bool submitted;
+    private bool submitting;
 
     public NewSupplyOrderPage(Action<string>? onCompleted = null)
     {
@@ -101,6 +102,7 @@ public sealed class NewSupplyOrderPage : ContentPage
         // On steps 1 and 2 the hardware back button walks one step back instead of leaving the
         // page; this stops once the order is submitted. An open bottom sheet is closed first and
         // consumes the press.
+        if (submitting) return true;
         if (step > 0 && !submitted) { GoToStep(step - 1); return true; }
         return base.OnBackButtonPressed();
     }
@@ -554,6 +556,7 @@ public sealed class NewSupplyOrderPage : ContentPage
                 submit.IsEnabled = false;
                 submit.Text = "Отправляем...";
                 back.IsEnabled = false;
+                submitting = true;
 
                 // A whitespace-only comment is sent as null, and any other comment is trimmed.
                 var normalizedNote = string.IsNullOrWhiteSpace(note) ? null : note!.Trim();
@@ -578,6 +581,7 @@ public sealed class NewSupplyOrderPage : ContentPage
                     submit.IsEnabled = true;
                     submit.Text = "Отправить поставку";
                     back.IsEnabled = true;
+                    submitting = false;
                     return;
                 }
 
@@ -597,6 +601,7 @@ public sealed class NewSupplyOrderPage : ContentPage
                 submit.IsEnabled = true;
                 submit.Text = "Отправить поставку";
                 back.IsEnabled = true;
+                submitting = false;
             }
         };
 
