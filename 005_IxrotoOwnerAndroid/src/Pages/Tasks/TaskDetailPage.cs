@@ -121,7 +121,11 @@ public sealed class TaskDetailPage : ContentPage
         if (pickingNow)
         {
             Button bulk = UI.SoftButton("Собрано всё — заполнить по плану");
-            bulk.Clicked += async (_, _) => await FillAllPickedAsync();
+            bulk.Clicked += async (_, _) =>
+            {
+                try { await FillAllPickedAsync(); }
+                catch (Exception e) { SetStatus($"Не выполнено: {Formats.Friendly(e)}"); }
+            };
             linesCard.Children.Add(bulk);
         }
         host.Children.Add(UI.Card(linesCard));
@@ -179,7 +183,11 @@ public sealed class TaskDetailPage : ContentPage
         if (picking)
         {
             var tap = new TapGestureRecognizer();
-            tap.Tapped += async (_, _) => await PromptPickedAsync(line);
+            tap.Tapped += async (_, _) =>
+            {
+                try { await PromptPickedAsync(line); }
+                catch (Exception e) { SetStatus($"Не выполнено: {Formats.Friendly(e)}"); }
+            };
             row.GestureRecognizers.Add(tap);
         }
         return row;
