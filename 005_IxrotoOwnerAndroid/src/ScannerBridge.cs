@@ -507,6 +507,11 @@ public sealed class ScannerBridge
                 return null;
             }
 
+            if (await PingProbeAsync(found, CurrentToken()) != PingProbeOutcome.Ok200)
+            {
+                return null;
+            }
+
             Preferences.Default.Set("pcScannerHost", found);
             DesktopRediscovered?.Invoke(found);
             return found;
