@@ -160,8 +160,8 @@ public sealed class CameraStore
     {
         return camera.Brand switch
         {
-            BrandHikvision => BuildHikvisionPlaybackUri(camera.Host, camera.RtspPort, camera.Channel, camera.UserName, camera.Password, start.ToUniversalTime(), end.ToUniversalTime()),
-            BrandDahua => BuildDahuaPlaybackUri(camera.Host, camera.RtspPort, camera.Channel, camera.UserName, camera.Password, start, end),
+            BrandHikvision => BuildHikvisionPlaybackUri(camera.Host, camera.RtspPort, camera.Channel, camera.UserName ?? string.Empty, camera.Password ?? string.Empty, start.ToUniversalTime(), end.ToUniversalTime()),
+            BrandDahua => BuildDahuaPlaybackUri(camera.Host, camera.RtspPort, camera.Channel, camera.UserName ?? string.Empty, camera.Password ?? string.Empty, start, end),
             _ => null,
         };
     }
