@@ -103,7 +103,11 @@ namespace Ixroto.Owner.Android.Pages.Auth
             Dispatcher.Dispatch(async () =>
             {
                 var leave = await DisplayAlert("Внимание", "Вы сохранили логины? Они больше не будут показаны.", "Да, сохранил", "Остаться");
-                if (leave) await Navigation.PopToRootAsync();
+                if (leave)
+                {
+                    Preferences.Default.Remove("registrationCredentials");
+                    await Navigation.PopToRootAsync();
+                }
             });
             return true;
         }
