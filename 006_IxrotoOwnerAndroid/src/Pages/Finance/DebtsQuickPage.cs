@@ -265,9 +265,16 @@ public sealed class DebtsQuickPage : ContentPage
             // The date is shown in device local time.
             listHost.Children.Add(new ListRow(item.DebtorName, $"{item.StoreName} · {item.CreatedAtUtc.LocalDateTime:dd.MM.yyyy}",
                 null, Formats.MoneyText(item.RemainingAmount), Theme.Danger, null, false,
-                () => Navigation.PushAsync(new DebtDetailPage(item)),
+                () => OpenDetail(item),
                 tile: new Avatar(item.DebtorName, 40)));
         }
+    }
+
+    // A payment on the detail page can change the list, so the next appearance loads from the server.
+    private Task OpenDetail(DebtDto item)
+    {
+        lastFreshUtc = default;
+        return Navigation.PushAsync(new DebtDetailPage(item));
     }
 
     private void SetStatus(string message) => statusLabel.Text = message;
