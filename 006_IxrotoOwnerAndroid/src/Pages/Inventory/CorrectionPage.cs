@@ -251,6 +251,7 @@ public sealed class CorrectionPage : ContentPage
         }
 
         busy = true;
+        var posted = false;
         try
         {
             // Reuse the previous sync id only when the same lot and the same delta are retried
@@ -280,6 +281,7 @@ public sealed class CorrectionPage : ContentPage
             // Success clears the pending id before the body is read, so a later correction of the
             // same size gets a new id.
             pendingAdjust = null;
+            posted = true;
             var result = await response.Content.ReadFromJsonAsync<InventoryAdjustResult>(ApiClient.JsonOptions);
             // The server message wins when present; otherwise the delta is shown with an explicit
             // sign, e.g. +3 or -2.5.
@@ -292,8 +294,14 @@ public sealed class CorrectionPage : ContentPage
         }
         catch (Exception ex)
         {
-            // Any exception here, including one from parsing or the refresh, is reported as a lost
-            // connection; the pending id stays set.
+            // An exception after the server accepted the correction (parsing or the refresh) is
+            // reported as an applied correction with a stale catalogue; any other exception is
+            // reported as a lost connection and the pending id stays set.
+            if (posted)
+            {
+                SetStatus($"Коррекция проведена: {delta:+0.###;-0.###}, но справочник не обновлён. Обновите его перед следующей коррекцией. " + Formats.Friendly(ex));
+                return;
+            }
             SetStatus("Нет связи с сервером — коррекция доступна только онлайн. " + Formats.Friendly(ex));
         }
         finally
