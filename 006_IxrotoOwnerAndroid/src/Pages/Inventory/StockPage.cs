@@ -287,7 +287,7 @@ public sealed class StockPage : ContentPage
             // Floor is clamped into [0, Stock] so the shelf/warehouse split never goes negative;
             // e.g. Stock 10, Floor 14 gives floor 10, warehouse 0, and Floor -2 gives floor 0,
             // warehouse 10.
-            var floor = System.Math.Clamp(row.Floor, 0m, row.Stock);
+            var floor = System.Math.Clamp(row.Floor, 0m, System.Math.Max(row.Stock, 0m));
             var warehouse = row.Stock - floor;
             if (row.Stock <= 0)
             {
