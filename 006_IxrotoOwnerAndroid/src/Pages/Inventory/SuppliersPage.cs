@@ -17,7 +17,7 @@ public sealed class SuppliersPage : ContentPage
     private readonly bool showMarketplace;
     private bool ixrotoLoading;
     private bool refreshing;
-    private static DateTime lastIxrotoFetchUtc = DateTime.MinValue;
+    private DateTime lastIxrotoFetchUtc = DateTime.MinValue;
 
     public SuppliersPage()
     {
@@ -93,9 +93,8 @@ public sealed class SuppliersPage : ContentPage
         // network.
         snapshots.TryLoadCached();
         Refill();
-        // The fetch timestamp is static, so the freshness window is shared by every instance of
-        // this page; reopening the screen within the window reuses whatever section was rendered
-        // and does not refetch.
+        // The fetch timestamp belongs to this instance, so a newly opened screen always fetches;
+        // reappearing within the window reuses whatever section was rendered and does not refetch.
         if (DateTime.UtcNow - lastIxrotoFetchUtc >= SnapshotStore.FreshnessWindow)
             _ = LoadIxrotoSuppliersAsync();
     }
