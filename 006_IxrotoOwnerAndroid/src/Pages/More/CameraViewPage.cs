@@ -824,8 +824,11 @@ public sealed class CameraViewPage : ContentPage
         if (e.Status == GestureStatus.Started)
         {
             zoomStartScale = videoHost.Scale;
-            videoHost.AnchorX = 0;
-            videoHost.AnchorY = 0;
+            if (videoHost.Scale <= 1)
+            {
+                videoHost.AnchorX = 0;
+                videoHost.AnchorY = 0;
+            }
         }
         else if (e.Status == GestureStatus.Running)
         {
