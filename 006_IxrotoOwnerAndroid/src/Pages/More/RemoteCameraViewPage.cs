@@ -402,14 +402,14 @@ public sealed class RemoteCameraViewPage : ContentPage
                 return;
             }
 
-            var renderedX = imageHost.X + (imageHost.Width * imageHost.AnchorX);
+            var renderedX = imageHost.X + xOffset;
             var deltaX = renderedX / imageHost.Width;
             // This reduces to 1 / zoomStartScale, which converts the on-screen pinch origin into
             // the unscaled image's 0..1 coordinates.
             var deltaWidth = imageHost.Width / (imageHost.Width * zoomStartScale);
             var originX = (e.ScaleOrigin.X - deltaX) * deltaWidth;
 
-            var renderedY = imageHost.Y + (imageHost.Height * imageHost.AnchorY);
+            var renderedY = imageHost.Y + yOffset;
             var deltaY = renderedY / imageHost.Height;
             var deltaHeight = imageHost.Height / (imageHost.Height * zoomStartScale);
             var originY = (e.ScaleOrigin.Y - deltaY) * deltaHeight;
@@ -433,8 +433,9 @@ public sealed class RemoteCameraViewPage : ContentPage
                 imageHost.TranslationY = 0;
             }
 
-            imageHost.AnchorX = originX;
-            imageHost.AnchorY = originY;
+            // The translation above is worked out for a top-left anchor, so the anchor stays 0.
+            imageHost.AnchorX = 0;
+            imageHost.AnchorY = 0;
             imageHost.Scale = currentScale;
         }
         else
