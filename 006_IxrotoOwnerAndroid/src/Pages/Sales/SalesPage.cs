@@ -11,6 +11,11 @@ public sealed class SalesPage : OwnerSectionPage
     /// </summary>
     private MobileSalesResponse? lastSales;
 
+    /// <summary>
+    /// Period title of the data in lastSales, set together with it by RenderSales.
+    /// </summary>
+    private string? lastSalesPeriodTitle;
+
     public SalesPage() : base("Продажи")
     {
         Shell.SetNavBarIsVisible(this, false);
@@ -48,6 +53,7 @@ public sealed class SalesPage : OwnerSectionPage
             // Copied to a local so a render that lands mid-build cannot mix two responses in one
             // report.
             MobileSalesResponse? sales = lastSales;
+            string? periodTitle = lastSalesPeriodTitle;
             if (sales is null)
             {
                 SetStatus("Отчёт ещё не загружен. Дождитесь данных и повторите.");
@@ -56,7 +62,7 @@ public sealed class SalesPage : OwnerSectionPage
 
             var text = new StringBuilder();
             text.AppendLine($"Отчёт IXROTO — {session.StoreName ?? "Аптека"}");
-            text.AppendLine($"Период: {Formats.PeriodTitle(OwnerState.Period)}");
+            text.AppendLine($"Период: {periodTitle}");
             text.AppendLine($"Выручка: {Formats.MoneyText(sales.Metrics.Revenue)}");
             text.AppendLine($"Чеки: {sales.Metrics.ReceiptCount}");
             text.AppendLine($"Средний чек: {Formats.MoneyText(sales.Metrics.AverageReceipt)}");
@@ -89,6 +95,7 @@ public sealed class SalesPage : OwnerSectionPage
     {
         // Stored before any UI work so the share action matches what is on screen.
         lastSales = sales;
+        lastSalesPeriodTitle = Formats.PeriodTitle(OwnerState.Period);
         BeginRestyledSection($"Период: {Formats.PeriodTitle(OwnerState.Period)}");
         body.Children.Add(PeriodButtons());
         body.Children.Add(ActionRows());
