@@ -275,14 +275,14 @@ internal sealed class DesktopScannerBridge : IAsyncDisposable
                     return;
                 }
 
-                // Content-Length counts bytes but this buffer and the reads count UTF-8 chars, so
-                // a body with multi-byte characters can leave the loop waiting for more chars than
-                // the sender will send, until the peer closes.
+                // Content-Length counts bytes while the reads count chars, so the loop tracks the
+                // UTF-8 byte size of the chars read and stops once it reaches the declared length.
                 char[] buffer = new char[contentLength];
                 int read = 0;
-                while (read < contentLength)
+                int bytesRead = 0;
+                while (bytesRead < contentLength)
                 {
-                    int n = await reader.ReadAsync(buffer.AsMemory(read, contentLength - read)).ConfigureAwait(false);
+                    int n = await reader.ReadAsync(buffer.AsMemory(read, contentLength - bytesRead)).ConfigureAwait(false);
                     // A peer that closes early ends the loop and the short body is parsed as is,
                     // which usually fails as JSON or as a token check.
                     if (n == 0)
@@ -291,6 +291,7 @@ internal sealed class DesktopScannerBridge : IAsyncDisposable
                     }
 
                     read += n;
+                    bytesRead = UTF8.GetByteCount(buffer, 0, read);
                 }
 
                 string body = new string(buffer, 0, read);
