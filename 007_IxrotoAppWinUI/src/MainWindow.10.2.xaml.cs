@@ -234,7 +234,9 @@ public sealed partial class MainWindow : Window
     private async void AddTransfer_Click(object sender, RoutedEventArgs e)
     {
         if (RequireCatalogManager() is not { } author) return;
-        var branches = await operationalStore.ListBranchesAsync();
+        List<Branch> branches;
+        try { branches = (await operationalStore.ListBranchesAsync()).ToList(); }
+        catch (Exception ex) { ShowAction("Перемещения недоступны: " + ex.Message); return; }
         // A transfer needs distinct source and target branches, so fewer than two branches ends
         // the flow before the dialog.
         if (branches.Count < 2) { ShowAction("Нужно минимум два филиала для перемещения."); return; }
