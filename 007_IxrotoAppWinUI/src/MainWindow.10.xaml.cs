@@ -196,10 +196,10 @@ public sealed partial class MainWindow : Window
         try
         {
             var product = SelectedProduct;
-            if (product is null || TotalStock(product.Id) <= 0) throw new DomainException("Выберите товар со складским остатком.");
+            if (product is null || TotalStock(product.Id) - SalesFloorQuantity(product.Id) <= 0) throw new DomainException("Выберите товар со складским остатком.");
             if (!reportService.CanManage(currentActor, product)) { ShowError("Нет права перемещать остаток."); return; }
-            // The prompt is capped at 999 or the product's total stock, whichever is smaller.
-            var maximum = Math.Min(999m, TotalStock(product.Id));
+            // The prompt is capped at 999 or the product's warehouse remainder, whichever is smaller.
+            var maximum = Math.Min(999m, TotalStock(product.Id) - SalesFloorQuantity(product.Id));
             var quantity = await AskNumberWithDefaultUnitAsync("Переместить", $"Сколько {maximum:0.###} {product.Unit} на витрину?", 1m, 0m, maximum);
             // Zero or less means nothing is moved and nothing is recorded.
             if (quantity <= 0) return;
