@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
                                 transaction.Id,
                                 currentUser.Id)
                         ])
-                    .Select(movement => movement with { UnitCost = currentLineMovements.FirstOrDefault(item => item.Reference.ReferenceId == movement.ReferenceId)?.UnitCost ?? currentLineMovements.FirstOrDefault(item => item.Movement.ProductId == movement.ProductId)?.Movement.UnitCost })
+                    .Select(movement => movement with { UnitCost = movement.UnitCost ?? currentLineMovements.FirstOrDefault(item => item.Reference.ReferenceId == movement.ReferenceId)?.UnitCost ?? currentLineMovements.FirstOrDefault(item => item.Movement.ProductId == movement.ProductId)?.Movement.UnitCost })
                     .ToList();
                 var saleAudit = AddAudit(
                     DomainAuditAction.SaleCompleted,
@@ -151,6 +151,12 @@ public sealed partial class MainWindow : Window
                 // The cart's audit events and the sale audit go into the journal in the same call
                 // as the transaction and its movements.
                 await salesJournal.RecordSaleAsync(transaction, movements, auditEvents);
+                // The cart is cleared as soon as the sale is journaled. If the journal write fails,
+                // the lines, movements and discount stay in place so the sale can be tried again.
+                currentLines.Clear();
+                currentLineMovements.Clear();
+                currentCartAuditEvents.Clear();
+                currentDiscount = null;
 
                 // Создаём аккаунт должника, если запрошен хоть какой-то долг.
                 if (paymentPlan.RemainingDebt.Amount > 0m)
@@ -200,13 +206,6 @@ public sealed partial class MainWindow : Window
                 // completedSales.Add обеспечивает мгновенный refresh
                 // ListRecentSales и CompletedSales (без перечитывания SQLite).
                 completedSales.Add(transaction);
-                // The cart is cleared only after every save has succeeded. If a save fails
-                // earlier, the lines, movements and discount stay in place so the sale can be
-                // tried again.
-                currentLines.Clear();
-                currentLineMovements.Clear();
-                currentCartAuditEvents.Clear();
-                currentDiscount = null;
                 // Если в чеке были позиции из возвратного остатка — перечитываем
                 // журнал продаж и возвращаем остаток в торговый зал.
                 if (linesUsingExistingReturnStock.Count > 0)
