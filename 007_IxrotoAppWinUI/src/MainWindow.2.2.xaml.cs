@@ -147,6 +147,7 @@ public sealed partial class MainWindow
             {
                 if (!chatSeenSeqs.Add(message.Seq))
                 {
+                    chatMaxSeenSeq = Math.Max(chatMaxSeenSeq, message.Seq);
                     continue;
                 }
                 chatMessagesPanel.Children.Add(BuildChatBubble(message));
@@ -254,6 +255,10 @@ public sealed partial class MainWindow
         {
             return;
         }
+        if (!chatSendButton.IsEnabled)
+        {
+            return;
+        }
         // Whitespace-only input is ignored silently. The length limit is checked against the
         // trimmed text, which is also the text that gets sent.
         string body = (chatMessageBox.Text ?? string.Empty).Trim();
@@ -267,7 +272,7 @@ public sealed partial class MainWindow
             return;
         }
         // The button stays disabled during the request to block double sends by click. Enter in
-        // the box is not blocked, so that path is not guarded by this.
+        // the box is checked against the same state above.
         chatSendButton.IsEnabled = false;
         try
         {
@@ -278,7 +283,6 @@ public sealed partial class MainWindow
             if (chatSelectedThreadId == threadId && chatSeenSeqs.Add(sent.Seq) && chatMessagesPanel is not null)
             {
                 chatMessagesPanel.Children.Add(BuildChatBubble(sent));
-                chatMaxSeenSeq = Math.Max(chatMaxSeenSeq, sent.Seq);
                 ScrollChatToBottom();
             }
             // The thread row is updated from the send response instead of reloading the list. The
