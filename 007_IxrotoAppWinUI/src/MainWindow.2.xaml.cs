@@ -263,6 +263,11 @@ public sealed partial class MainWindow : Window
         finally
         {
             chatMessagesFetching = false;
+            // A thread opened while this request was running skipped its own fetch; load it now.
+            if (chatSelectedThreadId is { } current && current != threadId)
+            {
+                await FetchChatMessagesAsync(markRead: true);
+            }
         }
     }
 
@@ -343,7 +348,7 @@ public sealed partial class MainWindow : Window
 
     private async Task SendChatMessageFromBoxAsync()
     {
-        if (chatMessageBox is null || chatSendButton is null || chatSelectedThreadId is not { } threadId)
+        if (chatMessageBox is null || chatSendButton is null || !chatSendButton.IsEnabled || chatSelectedThreadId is not { } threadId)
         {
             return;
         }
@@ -409,7 +414,10 @@ public sealed partial class MainWindow : Window
         if (chatSelectedThreadId == threadId && chatSeenSeqs.Add(sent.Seq) && chatMessagesPanel is not null)
         {
             chatMessagesPanel.Children.Add(BuildChatBubble(sent));
-            chatMaxSeenSeq = Math.Max(chatMaxSeenSeq, sent.Seq);
+            if (sent.Seq == chatMaxSeenSeq + 1)
+            {
+                chatMaxSeenSeq = sent.Seq;
+            }
             ScrollChatToBottom();
         }
         // Math.Max keeps LastSeq from moving backwards if the list already holds a newer seq.
