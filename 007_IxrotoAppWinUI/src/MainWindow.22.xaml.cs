@@ -302,7 +302,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        if (!PasswordHasher.Verify(currentPassword.Password, currentUser.PasswordHash) && !string.Equals(currentPassword.Password, currentUser.PasswordHash, StringComparison.Ordinal))
+        if (!PasswordHasher.Verify(currentPassword.Password, currentUser.PasswordHash))
         {
             ShowAction("Пароль не изменен: текущий пароль указан неверно.");
             return;
