@@ -97,17 +97,18 @@ public sealed partial class MainWindow : Window
         };
         // Resets the offset amount to the selected debt's full remaining amount, rounded to 2
         // decimals in invariant culture; for example, 1234.5678 shows as "1234.57". The box is
-        // editable only while offsetting is ticked and a debt is selected.
-        void SyncCredit()
+        // editable only while offsetting is ticked and a debt is selected. With resetAmount false
+        // the typed amount is kept.
+        void SyncCredit(bool resetAmount = true)
         {
             var selected = payableBox.SelectedItem as SupplierPayableRow;
             creditAmountBox.IsEnabled = reduceDebtBox.IsChecked == true && selected is not null;
-            creditAmountBox.Text = selected is null
+            if (resetAmount) creditAmountBox.Text = selected is null
                 ? "0"
                 : Math.Round(selected.Payable.RemainingAmount.Amount, 2).ToString("0.00", CultureInfo.InvariantCulture);
         }
-        lotList.SelectionChanged += (_, _) => SyncCredit();
-        quantityBox.TextChanged += (_, _) => SyncCredit();
+        lotList.SelectionChanged += (_, _) => SyncCredit(false);
+        quantityBox.TextChanged += (_, _) => SyncCredit(false);
         reduceDebtBox.Checked += (_, _) => SyncCredit();
         reduceDebtBox.Unchecked += (_, _) => SyncCredit();
         SyncCredit();
@@ -130,12 +131,13 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content.XamlRoot,
         };
         // Setting args.Cancel keeps the dialog open with the message shown. Only the lot, the
-        // quantity's format and the date are checked here.
+        // quantity's format and range, and the date are checked here.
         dialog.PrimaryButtonClick += (_, args) =>
         {
             var lot = (lotList.SelectedItem as SupplierReturnLotRow);
             if (lot is null) { validationText.Text = "Выберите остаток для возврата."; validationText.Visibility = Visibility.Visible; args.Cancel = true; return; }
             if (!TryParseDecimalInput(quantityBox.Text, out var quantity)) { validationText.Text = "Количество не является числом."; validationText.Visibility = Visibility.Visible; args.Cancel = true; return; }
+            if (quantity <= 0m || quantity > lot.Lot.QuantityBase) { validationText.Text = "Количество должно быть больше нуля и не больше остатка партии."; validationText.Visibility = Visibility.Visible; args.Cancel = true; return; }
             if (!TryParseOperationDate(dateBox, out var createdAt, out var dateError)) { validationText.Text = dateError!; validationText.Visibility = Visibility.Visible; args.Cancel = true; return; }
         };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
@@ -149,6 +151,7 @@ public sealed partial class MainWindow : Window
         // open.
         var index = lots.FindIndex(x => x.Id == selectedLot.Lot.Id);
         if (index < 0) { ShowAction("Возврат не сохранен: партия уже отсутствует."); return; }
+        if (returnQuantity <= 0m || returnQuantity > lots[index].QuantityBase) { ShowAction("Возврат не сохранен: количество больше остатка партии."); return; }
         // Lots are immutable records, so the list entry is replaced with a copy that holds the
         // reduced quantity.
         lots[index] = lots[index] with { QuantityBase = lots[index].QuantityBase - returnQuantity };
