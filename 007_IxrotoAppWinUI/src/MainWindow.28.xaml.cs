@@ -258,9 +258,9 @@ public sealed partial class MainWindow : Window
                     return;
                 }
 
-                // This check applies only while the checkbox is ticked. It counts sellable rows in
-                // the whole list, whether or not the selected row is one of them.
-                if (sellableBox.IsChecked == true && rows.Count(x => x.Sellable) <= 1)
+                // This check applies only when the selected row is sellable. It counts sellable
+                // rows in the whole list.
+                if (selected.Sellable && rows.Count(x => x.Sellable) <= 1)
                 {
                     ShowAction("Нельзя удалить последнюю активную единицу. Добавьте новую единицу или отметьте её чекбоксом.");
                     return;
