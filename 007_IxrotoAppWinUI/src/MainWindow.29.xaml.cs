@@ -129,6 +129,7 @@ namespace Ixroto.App.WinUI
             // The first key is requested before the dialog opens. RequestCode is async void, so
             // the dialog shows at once with "Создаём ключ…".
             RequestCode();
+            countdown.Start();
             await dialog.ShowAsync();
             countdown.Stop();
         }
