@@ -669,6 +669,7 @@ public sealed partial class MainWindow
                                         if (!string.IsNullOrWhiteSpace(status)) ShowAction(status);
                                     });
                                 }
+                                continueImport = false;
                             }
                         }
                         else
