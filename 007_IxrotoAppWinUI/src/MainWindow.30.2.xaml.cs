@@ -304,6 +304,7 @@ public sealed partial class MainWindow
         dialog.IsPrimaryButtonEnabled = true;
         var result = await dialog.ShowAsync();
         if (scanScroll is not null) scanScroll.ViewChanged -= OnScanViewChanged;
+        if (result != ContentDialogResult.Primary) throw new OperationCanceledException();
         return new ImportReviewOutcome(UnclassifiedReceiving: false);
     }
 #endif
