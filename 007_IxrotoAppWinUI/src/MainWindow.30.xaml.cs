@@ -223,6 +223,7 @@ public sealed partial class MainWindow
         // An overpayment is cut down to what is still owed; for example, 200 typed against 150.00
         // remaining records 150.00.
         paymentAmount = Math.Min(paymentAmount, payable.RemainingAmount.Amount);
+        var paymentSaved = false;
         try
         {
             var payment = new SupplierPayment(
@@ -235,6 +236,7 @@ public sealed partial class MainWindow
                 currentUser.Id,
                 NullIfWhiteSpace(noteBox.Text));
             await operationalStore.AddSupplierPaymentAsync(payment);
+            paymentSaved = true;
             // The same payment is also booked as an expense, using the amount, note and time from
             // the saved payment.
             await operationalStore.AddFinanceEntryAsync(new FinanceEntry(
@@ -268,7 +270,9 @@ public sealed partial class MainWindow
         }
         catch (Exception ex)
         {
-            ShowAction($"Оплата поставщику не сохранена: {ex.Message}");
+            ShowAction(paymentSaved
+                ? $"Оплата поставщику сохранена, но запись расхода или обновление данных не завершены: {ex.Message}"
+                : $"Оплата поставщику не сохранена: {ex.Message}");
         }
     }
 
