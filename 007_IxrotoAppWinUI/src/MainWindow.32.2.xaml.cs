@@ -106,8 +106,13 @@ public sealed partial class MainWindow : Window
             entries.Add(entry);
             quantityBox.ValueChanged += (_, _) =>
             {
-                // This handler only toggles the per-row hint. The submit checks re-read every box,
-                // so the hint is advisory and cannot block a submit.
+                // This handler toggles the per-row hint and puts an emptied box back to zero. The
+                // submit checks re-read every box, so the hint is advisory and cannot block a submit.
+                if (double.IsNaN(quantityBox.Value))
+                {
+                    quantityBox.Value = 0;
+                    return;
+                }
                 var quantity = (decimal)quantityBox.Value;
                 var short_ = entry.Offer.Moq is > 0 && quantity < entry.Offer.Moq.Value;
                 moqHint.Visibility = short_ ? Visibility.Visible : Visibility.Collapsed;
