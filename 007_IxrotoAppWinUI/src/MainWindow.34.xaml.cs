@@ -288,6 +288,7 @@ public sealed partial class MainWindow : Window
                 args.Cancel = true;
                 return;
             }
+            var deferral = args.GetDeferral();
             try
             {
                 await tenantApi.CreatePharmacyAsync(
@@ -300,6 +301,10 @@ public sealed partial class MainWindow : Window
                 errorText.Text = ex.Message;
                 // The server error is shown inside the dialog, which stays open.
                 args.Cancel = true;
+            }
+            finally
+            {
+                deferral.Complete();
             }
         };
 
