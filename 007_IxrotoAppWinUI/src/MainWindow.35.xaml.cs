@@ -222,7 +222,8 @@ public sealed partial class MainWindow : Window
             }
         };
 
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary && created is not null && createdPassword is not null)
+        await dialog.ShowAsync();
+        if (created is not null && createdPassword is not null)
         {
             PlaySuccessAnimation("Сотрудник создан");
             await ShowTempPasswordAsync(created.DisplayName, created.UserName, createdPassword, storeName);
@@ -287,7 +288,8 @@ public sealed partial class MainWindow : Window
             }
         };
 
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary && created is not null)
+        await dialog.ShowAsync();
+        if (created is not null)
         {
             ShowAction($"Чат «{created.Title}» создан.");
             // The thread list is reloaded before the new thread is opened.
