@@ -485,7 +485,7 @@ public sealed partial class MainWindow
                     if (!decoded || token.IsCancellationRequested) continue;
                     // The fullscreen view receives the same gray frame only while it shows the
                     // tracking camera.
-                    if (cameraFullscreenId == faceCamera.Id) FeedFullscreenAnalyticsFrame(grayFrame);
+                    if (cameraFullscreenId == faceCamera.Id && id == faceCamera.Id) FeedFullscreenAnalyticsFrame(grayFrame);
 
                     var faces = await DetectFacesAsync(faceDetector, grayFrame);
                     if (token.IsCancellationRequested) break;
