@@ -85,7 +85,7 @@ public sealed partial class MainWindow
             return;
         }
         var product = products.FirstOrDefault(item => item.Id == productId);
-        var availableStorage = TotalStock(productId);
+        var availableStorage = TotalStock(productId) - SalesFloorQuantity(productId);
         // A missing product and zero or negative storage stock share one message. Both stop before
         // any dialog is shown.
         if (product is null || availableStorage <= 0)
@@ -97,7 +97,7 @@ public sealed partial class MainWindow
         // The quantity is scaled by BaseQuantityPerRetailUnit and rounded through Round10 before
         // flooring. Whole units come from dividing that result by 10, so anything under one full
         // unit gives 0 and the move is refused.
-        var base10 = IxrotoMeasurement.Round10(availableStorage * product.BaseQuantityPerRetailUnit);
+        var base10 = IxrotoMeasurement.Round10(availableStorage / product.BaseQuantityPerRetailUnit);
         var units = decimal.Floor(base10 / 10m);
         if (units <= 0)
         {
@@ -108,8 +108,8 @@ public sealed partial class MainWindow
         // values if the user cancels.
         UnitComboBox.SelectedItem = product;
         QuantityTextBox.Text = units.ToString(CultureInfo.InvariantCulture);
-        // The shown remainder divides availableStorage by BaseQuantityPerRetailUnit, while units
-        // above multiplies by it. The two figures are in different scales.
+        // The shown remainder divides availableStorage by BaseQuantityPerRetailUnit, as units
+        // above does. The two figures are in the same scale.
         var memo = new TextBox { Text = $"Витрина: +{units:0.0} {target}; остаток {availableStorage / product.BaseQuantityPerRetailUnit:0.000} {target}", IsReadOnly = true };
         var confirmed = await ConfirmAsync("Переместить на витрину?", memo);
         if (!confirmed) return;
