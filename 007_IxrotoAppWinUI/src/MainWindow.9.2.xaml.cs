@@ -459,23 +459,27 @@ public sealed partial class MainWindow : Window
         }
 
         bool statePicked = false;
+        bool promptOpen = false;
+        var pickCompletion = new TaskCompletionSource<bool>();
 
         void finishPicked(IxrotoTouchDialogResult pickResult)
         {
             statePicked = true;
             closeStateDialog(pickResult);
+            pickCompletion.TrySetResult(true);
         }
 
         paidNowButton.Click += (_, _) => finishPicked(new IxrotoTouchDialogResult(true, invoiceTotal.Amount, null, null));
         partialButton.Click += async (_, _) =>
         {
+            promptOpen = true;
             var amount = await PromptDecimal("Сумма оплаты при приходе", 0d);
+            promptOpen = false;
             if (amount is null)
             {
                 ShowAction("Сумма частичной оплаты не указана.");
-                // The state dialog is reopened without awaiting. The outer ShowAsync has already
-                // returned by this point, so a value picked in the reopened dialog does not reach
-                // the caller.
+                // The state dialog is reopened without awaiting. The caller keeps waiting until a
+                // value is picked in the reopened dialog or it is cancelled.
                 stateDialog.ShowAsync();
                 return;
             }
@@ -503,6 +507,10 @@ public sealed partial class MainWindow : Window
             if (!statePicked)
             {
                 result = null;
+                if (!promptOpen)
+                {
+                    pickCompletion.TrySetResult(false);
+                }
             }
         };
 
@@ -510,6 +518,7 @@ public sealed partial class MainWindow : Window
         // cases the Closed handler clears result unless a button set statePicked, so cancelling
         // yields null.
         var state = await stateDialog.ShowAsync();
+        await pickCompletion.Task;
         if (state != ContentDialogResult.Secondary && state != ContentDialogResult.None)
         {
             return null;
