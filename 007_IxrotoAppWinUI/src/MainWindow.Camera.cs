@@ -418,7 +418,7 @@ public sealed partial class MainWindow
         foreach (var (label, minutes) in new[]
         {
             ("5 мин", 5), ("10 мин", 10), ("15 мин", 15),
-            ("30 мин", RecoInsightsWindowDays), ("60 мин", 60)
+            ("30 мин", 30), ("60 мин", 60)
         })
         {
             durationBox.Items.Add(new ComboBoxItem { Content = label, Tag = minutes });
