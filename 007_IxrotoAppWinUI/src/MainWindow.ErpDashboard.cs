@@ -18,6 +18,9 @@ namespace Ixroto.App.WinUI;
 /// </summary>
 public sealed partial class MainWindow : Window
 {
+    // Period that the data held in erpDashboardData was loaded for.
+    private int erpDashboardDataDays;
+
     private Border BuildStoreCard(ChainStoreSummaryDto store)
     {
         var warehouse = IsWarehouse(store.Type);
@@ -300,7 +303,7 @@ public sealed partial class MainWindow : Window
         // Toggle states are reset before this check, so clicking the already active period
         // re-checks its button instead of leaving it unchecked. A reload is skipped only when data
         // for that period is already loaded; with no data yet, the same period loads again.
-        if (erpDashboardDays == days && erpDashboardData is not null)
+        if (erpDashboardDays == days && erpDashboardData is not null && erpDashboardDataDays == days)
         {
             return;
         }
@@ -310,15 +313,15 @@ public sealed partial class MainWindow : Window
 
     private async Task LoadErpDashboardAsync()
     {
-        // Only one load runs at a time: a period click during a load is dropped, though
-        // erpDashboardDays already holds the new value, so the shown data may belong to the old
-        // period. The null checks cover calls made before BuildDashboardSection has created the
+        // Only one load runs at a time: a period click during a load is picked up when that load
+        // ends. The null checks cover calls made before BuildDashboardSection has created the
         // status and content panels.
         if (erpDashboardLoading || erpDashboardStatus is null || erpDashboardContent is null)
         {
             return;
         }
         erpDashboardLoading = true;
+        var requestedDays = erpDashboardDays;
         erpDashboardStatus.Visibility = Visibility.Visible;
         erpDashboardStatus.Foreground = Res("IxrotoMutedTextBrush");
         erpDashboardStatus.Text = "Загружаем аналитику сети…";
@@ -335,10 +338,15 @@ public sealed partial class MainWindow : Window
 
             // The request uses CancellationToken.None, so it cannot be cancelled and always runs
             // to completion or failure.
-            var data = await syncClient.GetErpAnalyticsAsync(erpDashboardDays, CancellationToken.None);
+            var data = await syncClient.GetErpAnalyticsAsync(requestedDays, CancellationToken.None);
+            if (requestedDays != erpDashboardDays)
+            {
+                return;
+            }
             // The result is cached before rendering, which lets SetDashboardPeriod skip a reload
             // for the same period.
             erpDashboardData = data;
+            erpDashboardDataDays = requestedDays;
             RenderErpDashboard(data);
         }
         catch (Exception ex)
@@ -353,6 +361,10 @@ public sealed partial class MainWindow : Window
         {
             // Cleared in finally so a failed or unauthorised load does not block later loads.
             erpDashboardLoading = false;
+            if (requestedDays != erpDashboardDays)
+            {
+                _ = LoadErpDashboardAsync();
+            }
         }
     }
 
