@@ -85,7 +85,7 @@ public sealed partial class MainWindow
         if (erpPriceStoresPanel is null) return;
         // Checked stores are read before the panel and list are cleared, so a rebuild keeps what
         // the user ticked; without this every rebuild would reset to the defaults.
-        var selected = erpPriceStoreChecks.Where(x => x.Item1.IsChecked == true).Select(x => x.Item2).ToHashSet();
+        var previous = erpPriceStoreChecks.DistinctBy(x => x.Item2).ToDictionary(x => x.Item2, x => x.Item1.IsChecked == true);
         erpPriceStoresPanel.Children.Clear();
         erpPriceStoreChecks.Clear();
         var stores = erpChain?.Stores ?? Array.Empty<ChainStoreSummaryDto>();
@@ -99,7 +99,7 @@ public sealed partial class MainWindow
         foreach (var s in stores)
         {
             // По умолчанию — все аптеки; склады выключены (им цену обычно не выставляют).
-            var cb = new CheckBox { IsChecked = selected.Contains(s.StoreId) || !IsWarehouse(s.Type) };
+            var cb = new CheckBox { IsChecked = previous.TryGetValue(s.StoreId, out var was) ? was : !IsWarehouse(s.Type) };
             cb.Content = $"{s.Name} ({(IsWarehouse(s.Type) ? "склад" : "аптека")})";
             erpPriceStoreChecks.Add((cb, s.StoreId));
             erpPriceStoresPanel.Children.Add(cb);
