@@ -382,6 +382,14 @@ public sealed partial class MainWindow
         // all is ready. Rows that are not ready are then filtered out, not rejected.
         dialog.Closing += (_, args) =>
         {
+            if (args.Result == ContentDialogResult.Secondary)
+            {
+                args.Cancel = true;
+                rows.Add(new FlexibleImportReviewRow { Status = "Проверьте: название, количество, срок" });
+                table.Refresh();
+                return;
+            }
+
             if (args.Result != ContentDialogResult.Primary)
             {
                 return;
@@ -580,14 +588,30 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Semicolon, comma and tab all separate fields, so one parser handles the common export
-    /// styles. Inside quotes, a doubled quote gives a literal quote: "a""b" becomes a"b.
+    /// Semicolon and tab separate fields; comma separates them only on a line with no unquoted
+    /// semicolon or tab, so one parser handles the common export styles and decimal commas.
+    /// Inside quotes, a doubled quote gives a literal quote: "a""b" becomes a"b.
     /// </summary>
     private static IReadOnlyList<string> SplitFlexibleCsvLine(string line)
     {
         var values = new List<string>();
         var current = new StringBuilder();
         var inQuotes = false;
+        var splitOnComma = true;
+        foreach (var c in line)
+        {
+            if (c == '"')
+            {
+                inQuotes = !inQuotes;
+            }
+            else if ((c == ';' || c == '\t') && !inQuotes)
+            {
+                splitOnComma = false;
+                break;
+            }
+        }
+
+        inQuotes = false;
         for (var i = 0; i < line.Length; i++)
         {
             var ch = line[i];
@@ -606,7 +630,7 @@ public sealed partial class MainWindow
                 continue;
             }
 
-            if ((ch == ';' || ch == ',' || ch == '\t') && !inQuotes)
+            if ((ch == ';' || (ch == ',' && splitOnComma) || ch == '\t') && !inQuotes)
             {
                 values.Add(current.ToString());
                 current.Clear();
@@ -625,7 +649,8 @@ public sealed partial class MainWindow
         // Every character except digits, comma, dot and minus is removed first, so "12,50 сом."
         // becomes "12,50.". Then: "1.234.567,89" has one comma and several dots, so the dots are
         // dropped. "1,234,567.89" has one dot and several commas, so the commas are dropped. Any
-        // comma left becomes the decimal point: "12,5" parses as 12.5.
+        // comma left becomes the decimal point: "12,5" parses as 12.5. Trailing separators are
+        // trimmed, and with both kinds present the last one is the decimal separator.
         var cleaned = Regex.Replace(value ?? string.Empty, @"[^\d,\.\-]", string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(cleaned))
         {
@@ -633,12 +658,13 @@ public sealed partial class MainWindow
             return false;
         }
 
-        if (cleaned.Count(x => x == ',') == 1 && cleaned.Count(x => x == '.') > 1)
+        cleaned = cleaned.TrimEnd('.', ',');
+        if (cleaned.Count(x => x == ',') == 1 && cleaned.Count(x => x == '.') > 0 && cleaned.LastIndexOf(',') > cleaned.LastIndexOf('.'))
         {
             cleaned = cleaned.Replace(".", string.Empty);
         }
 
-        if (cleaned.Count(x => x == '.') == 1 && cleaned.Count(x => x == ',') > 1)
+        if (cleaned.Count(x => x == '.') == 1 && cleaned.Count(x => x == ',') > 0 && cleaned.LastIndexOf('.') > cleaned.LastIndexOf(','))
         {
             cleaned = cleaned.Replace(",", string.Empty);
         }
