@@ -48,8 +48,8 @@ public sealed partial class MainWindow
         var yearTotal = currentYearSales
             .Aggregate(Money.Zero("TJS"), (sum, sale) => sum.Add(sale.Total));
 
-        // Covers every completed sale of any year, not only the current one.
-        var estimatedTotalProfit = EstimateProfit(completedSales);
+        // Covers the completed sales of the current year only.
+        var estimatedTotalProfit = EstimateProfit(currentYearSales);
         var estimatedMonthProfit = EstimateProfit(completedSales
             .Where(x => x.CompletedAtUtc.Year == now.Year &&
                         x.CompletedAtUtc.Month == now.Month));
