@@ -452,7 +452,7 @@ public sealed partial class MainWindow
 
             var suggestedPackageCount = SuggestedPackageCount(selectedProduct.Product);
             // A pack count must be a whole number above 1; otherwise the suggested count from the
-            // name or units is used and written back into the box.
+            // name or units is used and written back into the box unless the user is editing it.
             if (!TryParseDecimalInput(packageCountBox.Text, out var packageCount) || packageCount <= 1 || packageCount != decimal.Truncate(packageCount))
             {
                 if (suggestedPackageCount is null)
@@ -463,7 +463,10 @@ public sealed partial class MainWindow
                 }
 
                 packageCount = suggestedPackageCount.Value;
-                packageCountBox.Text = suggestedPackageCount.Value.ToString(CultureInfo.InvariantCulture);
+                if (packageCountBox.FocusState == FocusState.Unfocused)
+                {
+                    packageCountBox.Text = suggestedPackageCount.Value.ToString(CultureInfo.InvariantCulture);
+                }
             }
 
             // Guards the int cast below; a count above int.MaxValue would overflow.
