@@ -158,6 +158,7 @@ public sealed partial class MainWindow
         erpDashboardStatus.Visibility = Visibility.Visible;
         erpDashboardStatus.Foreground = Res("IxrotoMutedTextBrush");
         erpDashboardStatus.Text = "Загружаем аналитику сети…";
+        var requestedDays = erpDashboardDays;
         try
         {
             if (!await EnsureErpAuthAsync())
@@ -166,7 +167,9 @@ public sealed partial class MainWindow
                 erpDashboardStatus.Text = "Нужен вход на сервер, чтобы показать главный дашборд.";
                 return;
             }
-            var summary = await syncClient.GetErpAnalyticsAsync(erpDashboardDays, CancellationToken.None);
+            var summary = await syncClient.GetErpAnalyticsAsync(requestedDays, CancellationToken.None);
+            // The period changed while this request was in flight, so this result is discarded.
+            if (requestedDays != erpDashboardDays) return;
             // The summary is cached before rendering so that chip clicks can re-render it without
             // reloading.
             erpDashboardData = summary;
@@ -185,6 +188,7 @@ public sealed partial class MainWindow
             // This is reset in finally so that a failed load, or an early return for missing auth,
             // does not block every later load.
             erpDashboardLoading = false;
+            if (requestedDays != erpDashboardDays) _ = LoadErpDashboardAsync();
         }
     }
 
