@@ -147,9 +147,10 @@ public sealed partial class MainWindow : Window
         dialog.PrimaryButtonClick += (_, args) =>
         {
             string? supplierReturnDateError = null;
-            if (lotList.SelectedItem is not SupplierReturnLotRow
+            if (lotList.SelectedItem is not SupplierReturnLotRow validatedLot
                 || !TryParseDecimalInput(quantityBox.Text, out var enteredQuantity)
                 || enteredQuantity <= 0m
+                || enteredQuantity > validatedLot.Lot.QuantityBase
                 || !TryParseOperationDate(dateBox, out DateTimeOffset _, out supplierReturnDateError))
             {
                 validationText.Text = supplierReturnDateError ?? "Проверьте партию и количество.";
