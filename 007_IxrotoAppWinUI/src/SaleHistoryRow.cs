@@ -24,7 +24,7 @@ public sealed class SaleHistoryRow
     /// When the product is missing, this falls back to a generic label for the unit kind.
     /// </summary>
     private string UnitText => product is null ? MainWindow.UnitLabel(Line.Unit) : MainWindow.UnitDisplayName(product, Line.Unit);
-    public string DisplayText => $"{Sale.CompletedAtUtc:dd.MM HH:mm} · {Line.ProductNameRu} · продано {Line.Quantity:0.###}, доступно {RemainingQuantity:0.###} {UnitText} · {Line.LineTotal.Amount:0.00} {Line.LineTotal.Currency}";
+    public string DisplayText => $"{Sale.CompletedAtUtc.ToLocalTime():dd.MM HH:mm} · {Line.ProductNameRu} · продано {Line.Quantity:0.###}, доступно {RemainingQuantity:0.###} {UnitText} · {Line.LineTotal.Amount:0.00} {Line.LineTotal.Currency}";
     /// <summary>
     /// Controls that render items through ToString show the same text as DisplayText.
     /// </summary>
