@@ -93,7 +93,8 @@ public sealed partial class MainWindow : Window
             // decimal.ToInt32, which drops the fraction, so 2.7 becomes 2.
             if (!TryParsePrice(priceBox.Text, out var amount)
                 || !decimal.TryParse(packBox.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var packSize)
-                || packSize <= 0)
+                || packSize < 1
+                || packSize > int.MaxValue)
             {
                 errorText.Text = "Проверьте цену и количество в упаковке.";
                 errorText.Visibility = Visibility.Visible;
