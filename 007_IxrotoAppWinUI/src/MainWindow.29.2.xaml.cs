@@ -272,6 +272,7 @@ public sealed partial class MainWindow
         string? createdPassword = null;
         dialog.PrimaryButtonClick += async (_, args) =>
         {
+            var deferral = args.GetDeferral();
             // The role mapping must follow the order of the items added above. Any other index
             // falls back to Cashier.
             var result = await CreateEmployeeAsync(displayBox.Text, loginBox.Text, passwordBox.Text, roleCombo.SelectedIndex switch
@@ -284,12 +285,14 @@ public sealed partial class MainWindow
             {
                 created = result.user;
                 createdPassword = result.password;
+                deferral.Complete();
                 return;
             }
 
             args.Cancel = true;
             errorText.Text = result.error;
             errorText.Visibility = Visibility.Visible;
+            deferral.Complete();
         };
 
         // The password comes from the server result rather than the text box. It is shown once
