@@ -168,6 +168,12 @@ public sealed class OfflineQueue
                 : (false, silent ? null : "Продажи в очереди. Войдите в IXROTO для отправки.");
         }
 
+        // Sales wait until every queued session start has reached the server.
+        if (PendingSessionEvents.Any(e => e.Kind == "start"))
+            await SyncPendingSessionEventsAsync("start", silent);
+        if (PendingSessionEvents.Any(e => e.Kind == "start"))
+            return (false, silent ? null : "Продажи остались в очереди: начало смены ещё не отправлено.");
+
         await salesFlushGate.WaitAsync();
         try
         {
