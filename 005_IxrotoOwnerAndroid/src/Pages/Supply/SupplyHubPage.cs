@@ -20,6 +20,7 @@ public sealed class SupplyHubPage : ContentPage
 
     private int tab;
     private bool loading;
+    private int loadGeneration;
 
     public SupplyHubPage()
     {
@@ -114,8 +115,7 @@ public sealed class SupplyHubPage : ContentPage
         chip.FontSize = 13;
         chip.Padding = new Thickness(2, 0);
         chip.CornerRadius = 21;
-        // The handler sets the tab before loading, so even if the load is skipped because another
-        // load is running, the selected tab is remembered for the next OnAppearing.
+        // The handler sets the tab before loading, so LoadTabAsync picks the loader for the new tab.
         chip.Clicked += async (_, _) =>
         {
             try
@@ -171,10 +171,9 @@ public sealed class SupplyHubPage : ContentPage
     /// <summary>Loads paired and external orders separately; one failing source still shows the other.</summary>
     private async Task LoadOrdersAsync()
     {
-        // One shared flag guards all four loaders, so a tab switch made while another tab is still
-        // loading is dropped rather than queued; the chip highlight then moves but the content
-        // stays on the old tab until the next load.
-        if (loading) return;
+        // One counter covers all four loaders: a load started while another is running takes over,
+        // and the older load discards its result without rendering anything.
+        var generation = ++loadGeneration;
         loading = true;
         try
         {
@@ -187,6 +186,7 @@ public sealed class SupplyHubPage : ContentPage
             catch { }
             try { external = await supply.GetExternalOrdersAsync(100, 0); }
             catch { }
+            if (generation != loadGeneration) return;
             // The error view appears only when both sources failed; if one of them answered, its
             // rows are shown and the status line reports the partial load instead.
             if (paired == null && external == null)
@@ -204,7 +204,7 @@ public sealed class SupplyHubPage : ContentPage
         {
             // Reset in finally so that an early return or an exception thrown while rendering
             // never leaves every tab locked out of loading.
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 
@@ -489,7 +489,7 @@ public sealed class SupplyHubPage : ContentPage
 
     private async Task LoadCatalogAsync()
     {
-        if (loading) return;
+        var generation = ++loadGeneration;
         loading = true;
         try
         {
@@ -497,6 +497,7 @@ public sealed class SupplyHubPage : ContentPage
             List<SupplyCatalogOfferDto>? offers = null;
             try { offers = await supply.GetCatalogAsync(); }
             catch { }
+            if (generation != loadGeneration) return;
             if (offers == null)
             {
                 ShowLoadError();
@@ -508,7 +509,7 @@ public sealed class SupplyHubPage : ContentPage
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 
@@ -672,7 +673,7 @@ public sealed class SupplyHubPage : ContentPage
 
     private async Task LoadPartnersAsync()
     {
-        if (loading) return;
+        var generation = ++loadGeneration;
         loading = true;
         try
         {
@@ -680,6 +681,7 @@ public sealed class SupplyHubPage : ContentPage
             List<SupplyLinkDto>? links = null;
             try { links = await supply.GetLinksAsync(); }
             catch { }
+            if (generation != loadGeneration) return;
             if (links == null)
             {
                 ShowLoadError();
@@ -691,7 +693,7 @@ public sealed class SupplyHubPage : ContentPage
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 
@@ -843,7 +845,7 @@ public sealed class SupplyHubPage : ContentPage
 
     private async Task LoadRequestsAsync()
     {
-        if (loading) return;
+        var generation = ++loadGeneration;
         loading = true;
         try
         {
@@ -851,6 +853,7 @@ public sealed class SupplyHubPage : ContentPage
             List<MarketplaceOrderDto>? requests = null;
             try { requests = await supply.GetMarketplaceRequestsAsync(100, 0); }
             catch { }
+            if (generation != loadGeneration) return;
             if (requests == null)
             {
                 ShowLoadError();
@@ -862,7 +865,7 @@ public sealed class SupplyHubPage : ContentPage
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 
