@@ -98,14 +98,14 @@ public sealed class PosTests(CentralServerFixture server)
     }
 
     /// <summary>Presses the camera button and lets the camera read <paramref name="code"/> in the scanner page.</summary>
-    public static void ScanWithCamera(OwnerPhone phone, string code)
+    public static void ScanWithCamera(OwnerPhone phone, string code, BarcodeFormat format = BarcodeFormat.Ean13)
     {
         Screen.Click(Screen.Button(phone.Page, "\uF206"));
         var scanner = phone.WaitFor<ScannerPage>();
         var camera = Screen.Find<CameraBarcodeReaderView>(scanner);
         // A linear code counts once two frames in a row read it the same.
-        camera.Detect(new BarcodeResult(code, BarcodeFormat.Ean13));
-        camera.Detect(new BarcodeResult(code, BarcodeFormat.Ean13));
+        camera.Detect(new BarcodeResult(code, format));
+        camera.Detect(new BarcodeResult(code, format));
         phone.Press("Готово (1)");
         phone.WaitFor<PosPage>();
     }
@@ -169,6 +169,19 @@ public sealed class PosTests(CentralServerFixture server)
 
         Assert.Equal("Итого: 12 TJS", CartTotal(phone));
         Assert.Contains("1 уп · 12 TJS", phone.Texts);
+    }
+
+    [Fact]
+    public void Camera_scan_of_a_numeric_Code_128_label_adds_the_product_to_the_cart()
+    {
+        var business = TestBusiness.Register(server);
+        // Eight digits whose last one is no GTIN check digit: a plain Code 128 label.
+        Product(server, business, "Analgin", 5m, "12345678");
+        using var phone = Cashier(server, business);
+
+        ScanWithCamera(phone, "12345678", BarcodeFormat.Code128);
+
+        Assert.Equal("Итого: 5 TJS", CartTotal(phone));
     }
 
     [Fact]
@@ -337,6 +350,27 @@ public sealed class PosTests(CentralServerFixture server)
         {
             phone.Dispose();
         }
+    }
+
+    [Fact]
+    public void Sale_made_after_a_shift_opened_offline_reaches_the_server_after_its_shift()
+    {
+        var business = TestBusiness.Register(server);
+        Product(server, business, "Paracetamol 500", 12m);
+        using var phone = Cashier(server, business);
+        var address = phone.Session.ApiUrl;
+        phone.Session.ApiUrl = ClosedAddress();
+        phone.Press("Начать смену");
+        phone.Wait(() => phone.Texts.Any(t => t.StartsWith("Сервер недоступен: смена открыта офлайн.", StringComparison.Ordinal)), "the offline start");
+
+        // The server is back when the first receipt of the shift is paid.
+        phone.Session.ApiUrl = address;
+        AddToCart(phone, "Paracetamol");
+        Pay(phone, "Наличные");
+        phone.WaitForText("Мобильные продажи синхронизированы.");
+        var sale = Assert.Single(Sales(server, business));
+        Assert.Equal(phone.Session.CurrentSessionId, sale.SessionId);
+        lock (server.State) Assert.True(server.State.Businesses[business.Id].Sessions.ContainsKey(sale.SessionId!.Value), "the shift of the sale");
     }
 
     [Fact]
