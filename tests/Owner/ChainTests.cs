@@ -207,4 +207,29 @@ public sealed class ChainTests(CentralServerFixture server)
         var requested = server.State.Businesses[business.Id].Transfers.Values.Single(t => t.Status == TransferStatus.Requested);
         Assert.Equal((business.StoreId, second.Id, 3m), (requested.SourceStoreId, requested.DestinationStoreId, requested.Lines.Single().QuantityBase));
     }
+
+    [Fact]
+    public void Transfer_sent_with_two_quick_taps_is_requested_once()
+    {
+        var business = TestBusiness.Register(server);
+        NewStore(business, "Аптека 2");
+        InCatalogue(business);
+
+        using var phone = server.OwnerPhoneOf(business);
+        phone.OpenFromMore<TransfersPage>("Перемещения между аптеками");
+        phone.Press("+ Новое перемещение");
+        phone.TapRow("Аптека 2");
+        phone.Press("+ Товар");
+        phone.WaitFor<ProductPickerPage>();
+        phone.TapRow("Ибупрофен 200");
+        phone.Prompt("3");
+        phone.WaitFor<TransfersPage>();
+        var send = Screen.All(phone.Page).OfType<Button>().First(b => b.Text == "Отправить");
+        Screen.Click(send);
+        Screen.Click(send);
+        phone.WaitForText("Перемещение создано и ожидает подтверждения получателем.");
+        int Requested() { lock (server.State) return server.State.Businesses[business.Id].Transfers.Values.Count(t => t.SourceStoreId == business.StoreId); }
+        phone.Host.RunUntil(() => Requested() > 1, TimeSpan.FromSeconds(2));
+        Assert.Equal(1, Requested());
+    }
 }
