@@ -850,9 +850,9 @@ public sealed class CameraViewPage : ContentPage
             // The pinch origin and anchor are fractions of the host's size (0..1). Dividing by
             // zoomStartScale maps a point on the scaled picture back to unscaled host coordinates,
             // so the zoom centres on the user's fingers.
-            var renderedX = (videoHost.X + width * videoHost.AnchorX) / width;
+            var renderedX = (videoHost.X + xOffset) / width;
             var targetX = (e.ScaleOrigin.X - renderedX) * (width / (width * zoomStartScale));
-            var renderedY = (videoHost.Y + height * videoHost.AnchorY) / height;
+            var renderedY = (videoHost.Y + yOffset) / height;
             var targetY = (e.ScaleOrigin.Y - renderedY) * (height / (height * zoomStartScale));
 
             if (currentScale > 1)
@@ -873,10 +873,10 @@ public sealed class CameraViewPage : ContentPage
                 videoHost.TranslationY = 0;
             }
 
-            // The anchor is set after the translation so the new scale grows from the pinch point.
-            // A pinch always leaves anchor and offsets consistent for the next gesture.
-            videoHost.AnchorX = targetX;
-            videoHost.AnchorY = targetY;
+            // The translation above is worked out for a top-left anchor, so the anchor stays 0 and
+            // a pinch leaves anchor and offsets consistent for the next gesture.
+            videoHost.AnchorX = 0;
+            videoHost.AnchorY = 0;
             videoHost.Scale = currentScale;
         }
         else
