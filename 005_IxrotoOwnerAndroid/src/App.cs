@@ -265,7 +265,7 @@ public sealed class SnapshotStore
         }
         // Only completed transfers count. The sum is kept between 0 and the total of all lots, so
         // with 10 moved in, 3 moved out and lots totalling 5, the result is 5 rather than 7.
-        return Math.Clamp(qty, 0m, StockBase(productId));
+        return Math.Clamp(qty, 0m, Math.Max(StockBase(productId), 0m));
     }
 
     // Остаток на складе: общий запас за вычетом того, что лежит в торговом зале.
