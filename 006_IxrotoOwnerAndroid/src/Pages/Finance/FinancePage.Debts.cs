@@ -43,7 +43,8 @@ public sealed partial class FinancePage
                 trailingColor: Theme.Danger,
                 badge: closed ? Badge.Success("Закрыт") : null,
                 underline: false,
-                onTap: () => Navigation.PushAsync(new DebtDetailPage(debt)),
+                // A payment on the detail page changes the list, so the return loads from the server.
+                onTap: () => { OwnerState.ForceNetworkOnce = true; Navigation.PushAsync(new DebtDetailPage(debt)); },
                 leading: new Avatar(debt.DebtorName, 40)));
         }
     }
