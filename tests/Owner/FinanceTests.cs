@@ -172,4 +172,26 @@ public sealed class FinanceTests(CentralServerFixture server)
         Assert.DoesNotContain("Принять оплату", phone.Texts);
         lock (server.State) Assert.Equal((0m, true), (debt.RemainingAmount, debt.ClosedAtUtc is not null));
     }
+
+    [Fact]
+    public void Quick_debts_list_shows_the_new_remainder_after_a_payment_on_the_debt_page()
+    {
+        var business = TestBusiness.Register(server);
+        DebtOf(business, "Farrukh", 100m);
+        using var phone = server.OwnerPhoneOf(business);
+        PosPage.ResetSharedState();
+        phone.OpenFromMore<PosPage>("Открыть POS");
+        Screen.Click(Screen.Button(phone.Page, "\uE7FD"));
+        phone.WaitFor<DebtsQuickPage>(page => Screen.Texts(page).Contains("Данные обновлены."));
+
+        phone.TapRow("Farrukh");
+        var detail = phone.WaitFor<DebtDetailPage>();
+        phone.Press("Принять оплату");
+        phone.Prompt("30");
+        phone.WaitForText($"Оплата принята: {Formats.MoneyText(30m)}.");
+        phone.Host.Run(() => detail.Navigation.PopAsync());
+
+        phone.Wait(() => phone.Page is DebtsQuickPage && Screen.All(phone.Page).OfType<ListRow>()
+            .Any(r => Screen.Texts(r) is var texts && texts.Contains("Farrukh") && texts.Contains(Formats.MoneyText(70m))), "the new remainder");
+    }
 }
