@@ -71,6 +71,22 @@ public sealed class InventoryTests(CentralServerFixture server)
     }
 
     [Fact]
+    public void Stock_list_tells_that_a_product_below_zero_has_nothing_to_move()
+    {
+        var business = TestBusiness.Register(server);
+        var store = StoreData.Of(server, business);
+        var ointment = store.Product("Мазь", 12m);
+        var lot = Guid.NewGuid();
+        store.Stored(m => m.Lots[lot] = new Ixroto.Stubs.CentralServer.MobileLot(lot, business.StoreId, ointment, "M-1", Today.AddYears(1), -2,
+            new Ixroto.Stubs.CentralServer.MobileMoney(6m, "TJS"), DateTimeOffset.UtcNow));
+
+        using var phone = server.OwnerPhoneOf(business);
+        var page = phone.OpenFromInventory<StockPage>("Остатки");
+        phone.Select<StockPage.StockRow>(page, row => row.Name == "Мазь" && row.Stock == -2);
+        Assert.Equal("Нет остатка для перемещения. Внесите остатки или примите товар.", phone.Alert().Message);
+    }
+
+    [Fact]
     public void Opening_stock_saves_a_product_with_its_units_expiry_lot_photo_and_shelf()
     {
         var business = TestBusiness.Register(server);
