@@ -147,4 +147,19 @@ public sealed class SupplierTests(CentralServerFixture server)
         phone.Wait(() => phone.Page == page, "the order sheet to close");
         Assert.Equal("cancelled", OwnerPhone.Await(() => business.Owner.ListMarketplaceOrdersAsync(10, 0, default)).Single().Status);
     }
+
+    [Fact]
+    public void Marketplace_suppliers_show_again_when_the_suppliers_screen_is_opened_anew()
+    {
+        var business = TestBusiness.Register(server);
+        OwnerPhone.Await(() => server.SupplierAsync());
+        using var phone = server.OwnerPhoneOf(business);
+        static bool ListsMarketplace(Page page) => Screen.All(page).OfType<ListRow>().Any(r => Screen.Texts(r).Any(t => t.EndsWith(" позиций")));
+
+        var first = phone.OpenFromInventory<SuppliersPage>("Поставщики");
+        phone.Wait(() => ListsMarketplace(first), "the marketplace suppliers");
+        phone.Host.Run(() => first.Navigation.PopAsync());
+        var second = phone.OpenFromInventory<SuppliersPage>("Поставщики");
+        phone.Wait(() => ListsMarketplace(second), "the marketplace suppliers on the screen opened anew");
+    }
 }
