@@ -145,6 +145,12 @@ public sealed partial class MainWindow : Window
             // audit.
             var auditEvents = currentCartAuditEvents.Append(saleAudit).ToList();
             await localStore.RecordSaleAsync(transaction, stockMovements, auditEvents);
+            // The cart and its pending movements and audit events are cleared as soon as the sale
+            // is recorded, so a failure before that keeps the cart for another try.
+            currentLines.Clear();
+            currentLineMovements.Clear();
+            currentCartAuditEvents.Clear();
+            this.currentDiscount = null;
             // The debt account is written only after the sale is recorded, so it can refer to the
             // sale's id.
             if (paymentPlan.RemainingDebt.Amount > 0)
@@ -182,12 +188,6 @@ public sealed partial class MainWindow : Window
             }
             PlaySuccessAnimation(paymentPlan.RemainingDebt.Amount > 0 ? "Продано в долг" : "Оплачено");
             completedSales.Add(transaction);
-            // The cart and its pending movements and audit events are cleared only after saving
-            // works, so a failure keeps the cart for another try.
-            currentLines.Clear();
-            currentLineMovements.Clear();
-            currentCartAuditEvents.Clear();
-            this.currentDiscount = null;
             if (saleLines.Count > 0)
             {
                 // When the cart had sale lines, the stored sales replace the in-memory list,
