@@ -54,8 +54,8 @@ public sealed partial class MainWindow
     {
         if (products.Count == 0) { ShowAction("Нет товаров для перемещения."); return; }
         var productBox = new ComboBox { Header = "Товар", ItemsSource = products.OrderBy(p => p.NameRu).ToList(), DisplayMemberPath = nameof(Product.NameRu), SelectedIndex = 0 };
-        var fromBox = new ComboBox { Header = "Откуда", SelectedIndex = 0 }; fromBox.Items.Add("Склад"); fromBox.Items.Add("Витрина");
-        var toBox = new ComboBox { Header = "Куда", SelectedIndex = 1 }; toBox.Items.Add("Склад"); toBox.Items.Add("Витрина");
+        var fromBox = new ComboBox { Header = "Откуда" }; fromBox.Items.Add("Склад"); fromBox.Items.Add("Витрина"); fromBox.SelectedIndex = 0;
+        var toBox = new ComboBox { Header = "Куда" }; toBox.Items.Add("Склад"); toBox.Items.Add("Витрина"); toBox.SelectedIndex = 1;
         var qtyBox = new TextBox { Header = "Количество (баз. ед.)", Text = "1" };
         var panel = new StackPanel { Spacing = 10 };
         panel.Children.Add(productBox); panel.Children.Add(fromBox); panel.Children.Add(toBox); panel.Children.Add(qtyBox);
