@@ -106,7 +106,8 @@ public sealed class ChatMessagesPage : ContentPage, IQueryAttributable
                 return;
             }
             var sent = await response.Content.ReadFromJsonAsync<ChatMessageDto>(ApiClient.JsonOptions);
-            if (sent is not null) AddMessage(sent);
+            // A message posted since the last load comes before this one: both are loaded in order.
+            if (sent?.Seq == lastSeq + 1) AddMessage(sent); else await LoadAsync();
             messageEntry.Text = string.Empty;
             statusLabel.Text = string.Empty;
         }
@@ -144,7 +145,7 @@ public sealed class ChatMessagesPage : ContentPage, IQueryAttributable
                 ? await attachments.UploadAttachmentAsync(thread.Id, ChatAttachmentService.KindImage, Path.ChangeExtension(picked.FileName, ".jpg"), "image/jpeg", bytes)
                 : await attachments.UploadAttachmentAsync(thread.Id, ChatAttachmentService.KindFile, picked.FileName,
                     string.IsNullOrWhiteSpace(picked.ContentType) ? "application/octet-stream" : picked.ContentType, bytes);
-            if (sent is not null) AddMessage(sent);
+            if (sent?.Seq == lastSeq + 1) AddMessage(sent); else if (sent is not null) await LoadAsync();
             statusLabel.Text = error ?? string.Empty;
         }
         catch (Exception ex) { statusLabel.Text = "Вложение не отправлено: " + Formats.Friendly(ex); }
