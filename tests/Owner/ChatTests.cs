@@ -87,4 +87,33 @@ public sealed class ChatTests(CentralServerFixture server)
         Assert.Equal(voice, File.ReadAllBytes(player.Opened[0].Path));
         Directory.Delete(folder, true);
     }
+
+    [Fact]
+    public void A_message_the_cashier_posts_while_the_thread_is_open_is_shown_when_the_owner_writes_back()
+    {
+        var business = TestBusiness.Register(server);
+        var cashier = server.NewClient();
+        var thread = OwnerPhone.Await(async () =>
+        {
+            var thread = await business.Owner.CreateChatThreadAsync(new CreateChatThreadRequest("Смена"), default);
+            await cashier.LoginAsync(new LoginRequest(business.Registered.CashierUserName, business.Registered.CashierTemporaryPassword, business.StoreId, "till"), default);
+            await cashier.SendChatMessageAsync(thread.Id, new SendChatMessageRequest("Закончился парацетамол"), default);
+            return thread;
+        });
+
+        using var phone = server.OwnerPhoneOf(business);
+        phone.ChooseTab("Ещё");
+        phone.WaitFor<MorePage>();
+        phone.TapRow("Чат");
+        phone.WaitFor<ChatThreadsPage>();
+        phone.WaitForText("Смена");
+        phone.TapRow("Смена");
+        var messages = phone.WaitFor<ChatMessagesPage>(page => Screen.Texts(page).Contains("Закончился парацетамол"));
+        OwnerPhone.Await(() => cashier.SendChatMessageAsync(thread.Id, new SendChatMessageRequest("Ибупрофен тоже"), default));
+
+        Screen.Entry(messages, "Сообщение").Text = "Закажу сегодня";
+        Screen.Click(Screen.Find<Button>(messages, b => b.Text == "\uE163"));
+        phone.WaitForText("Закажу сегодня");
+        Assert.Contains("Ибупрофен тоже", phone.Texts);
+    }
 }
