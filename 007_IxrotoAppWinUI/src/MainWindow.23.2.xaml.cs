@@ -192,12 +192,14 @@ public sealed partial class MainWindow
         // gives a payment of 150.00.
         amount = Math.Min(amount, payable.RemainingAmount.Amount);
 
+        var paymentSaved = false;
         try
         {
             // The amount is rounded to two decimals here, but the final message prints the
             // unrounded amount with the same format.
             var payment = new SupplierPayment(Guid.NewGuid(), storeId, payable.SupplierId, payable.PurchaseInvoiceId, Money.Somoni(decimal.Round(amount, 2)), occurredAt, currentUser.Id, NullIfWhiteSpace(noteBox.Text));
             await operationalStore.AddSupplierPaymentAsync(payment);
+            paymentSaved = true;
             // The payment, the expense entry and the audit record are written in sequence without
             // a shared transaction. If a later step throws, the earlier writes stay saved.
             await operationalStore.AddFinanceEntryAsync(new FinanceEntry(
@@ -213,6 +215,6 @@ public sealed partial class MainWindow
             PlaySuccessAnimation("Поставщик оплачен");
             ShowAction($"Оплачено поставщику: {amount:0.00} TJS.");
         }
-        catch (Exception ex) { ShowAction($"Оплата поставщику не сохранена: {ex.Message}"); }
+        catch (Exception ex) { ShowAction(paymentSaved ? $"Оплата поставщику сохранена, но запись расхода или обновление данных не завершены: {ex.Message}" : $"Оплата поставщику не сохранена: {ex.Message}"); }
     }
 }
