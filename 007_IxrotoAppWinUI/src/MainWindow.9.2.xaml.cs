@@ -491,7 +491,9 @@ public sealed partial class MainWindow : Window
         dueDateButton.Click += (_, _) => finishPicked(new IxrotoTouchDialogResult(true, null, DateTime.Now.AddDays(14), null));
         customDateButton.Click += async (_, _) =>
         {
+            promptOpen = true;
             var date = await PromptToday("Когда оплачивать поставщику?", 14);
+            promptOpen = false;
             if (date is null)
             {
                 ShowAction("Дата погашения долга поставщику не указана.");
