@@ -12,6 +12,9 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
 {
+    // Period that the data held in erpDashboardData was loaded for.
+    private int erpDashboardDataDays;
+
     // Карточка аптеки, выключенной из сети (точки продаж). Очень приглушённая,
     // плитка не кликабельна; кнопка «Включить» возвращает точку в сеть.
     private Border BuildDisabledStoreCard(Ixroto.Application.Erp.PharmacyDto store)
@@ -141,8 +144,8 @@ public sealed partial class MainWindow
 
         // Button states are reset before this check because clicking an already checked
         // ToggleButton unchecks it. A reload is skipped only when the period is unchanged and data
-        // is already loaded.
-        if (erpDashboardDays == days && erpDashboardData is not null) return;
+        // for it is already loaded.
+        if (erpDashboardDays == days && erpDashboardData is not null && erpDashboardDataDays == days) return;
         erpDashboardDays = days;
         _ = LoadErpDashboardAsync();
     }
@@ -173,6 +176,7 @@ public sealed partial class MainWindow
             // The summary is cached before rendering so that chip clicks can re-render it without
             // reloading.
             erpDashboardData = summary;
+            erpDashboardDataDays = requestedDays;
             RenderErpDashboard(summary);
         }
         catch (Exception ex)
