@@ -321,9 +321,8 @@ public sealed partial class MainWindow
         }
 
         // Ticks are captured before the list is cleared so a rebuild keeps the user's choices.
-        // Pharmacies are always ticked again after a rebuild; warehouses stay ticked only if they
-        // were ticked before.
-        var previouslyChecked = erpPriceStoreChecks.Where(x => x.Check.IsChecked ?? false).Select(x => x.Id).ToHashSet();
+        // Stores new to the list start ticked for pharmacies and unticked for warehouses.
+        var previouslyChecked = erpPriceStoreChecks.DistinctBy(x => x.Id).ToDictionary(x => x.Id, x => x.Check.IsChecked ?? false);
 
         erpPriceStoresPanel.Children.Clear();
         erpPriceStoreChecks.Clear();
@@ -347,7 +346,7 @@ public sealed partial class MainWindow
             var check = new CheckBox
             {
                 Content = store.Name + " (" + (IsWarehouse(store.Type) ? "склад" : "аптека") + ")",
-                IsChecked = previouslyChecked.Contains(store.StoreId) || !IsWarehouse(store.Type),
+                IsChecked = previouslyChecked.TryGetValue(store.StoreId, out var was) ? was : !IsWarehouse(store.Type),
             };
             erpPriceStoreChecks.Add((check, store.StoreId));
             erpPriceStoresPanel.Children.Add(check);
