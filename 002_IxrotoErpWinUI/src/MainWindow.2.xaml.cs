@@ -336,9 +336,8 @@ public sealed partial class MainWindow : Window
         // The ticked set has to be read before the checkbox list is cleared below, or every
         // earlier choice is lost. Matching is by StoreId, so a renamed store keeps its tick.
         var previouslyChecked = erpPriceStoreChecks
-            .Where(x => x.Item1.IsChecked.GetValueOrDefault())
-            .Select(x => x.Item2)
-            .ToHashSet();
+            .DistinctBy(x => x.Item2)
+            .ToDictionary(x => x.Item2, x => x.Item1.IsChecked.GetValueOrDefault());
 
         erpPriceStoresPanel.Children.Clear();
         erpPriceStoreChecks.Clear();
@@ -363,7 +362,7 @@ public sealed partial class MainWindow : Window
             var check = new CheckBox
             {
                 Content = store.Name + " (" + (isWarehouse ? "склад" : "аптека") + ")",
-                IsChecked = previouslyChecked.Contains(store.StoreId) || !isWarehouse
+                IsChecked = previouslyChecked.TryGetValue(store.StoreId, out var was) ? was : !isWarehouse
             };
             erpPriceStoreChecks.Add((check, store.StoreId));
             erpPriceStoresPanel.Children.Add(check);
