@@ -13,6 +13,9 @@ namespace Ixroto.Erp.WinUI;
 
 public sealed partial class MainWindow
 {
+    // Period that the data held in erpDashboardData was loaded for.
+    private int erpDashboardDataDays;
+
     private FrameworkElement BuildDashboardSection()
     {
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -50,9 +53,9 @@ public sealed partial class MainWindow
     {
         foreach (var entry in erpDashboardPeriodButtons)
             entry.Item1.IsChecked = entry.Item2 == days;
-        // Clicking the active period reloads nothing, unless no data has loaded yet. In that case
-        // a retry is allowed.
-        if (erpDashboardDays == days && erpDashboardData is not null)
+        // Clicking the active period reloads nothing, unless no data for it has loaded yet. In that
+        // case a retry is allowed.
+        if (erpDashboardDays == days && erpDashboardData is not null && erpDashboardDataDays == days)
             return;
         erpDashboardDays = days;
         // Fire-and-forget. LoadDashboardAsync shows its own errors in the status line.
@@ -62,10 +65,11 @@ public sealed partial class MainWindow
     private async Task LoadDashboardAsync()
     {
         // A load already in progress makes later requests return without queuing. If the period
-        // changes mid-load, the new period is not fetched until another click.
+        // changes mid-load, the new period is fetched when that load ends.
         if (erpDashboardLoading || erpDashboardStatus is null || erpDashboardContent is null)
             return;
         erpDashboardLoading = true;
+        var requestedDays = erpDashboardDays;
 
         erpDashboardStatus.Visibility = Visibility.Visible;
         erpDashboardStatus.Foreground = IxrotoErpUi.Res("IxrotoMutedTextBrush");
@@ -80,10 +84,13 @@ public sealed partial class MainWindow
                 return;
             }
 
-            var summary = await syncClient.GetErpAnalyticsAsync(erpDashboardDays, CancellationToken.None);
+            var summary = await syncClient.GetErpAnalyticsAsync(requestedDays, CancellationToken.None);
+            if (requestedDays != erpDashboardDays)
+                return;
             // Stored before payroll is fetched, so SetDashboardPeriod treats this period as loaded
             // even if rendering later fails.
             erpDashboardData = summary;
+            erpDashboardDataDays = requestedDays;
             // Лучше показать аналитику без плитки фонда зарплат, чем не показать её вовсе,
             // если этот второй запрос упал.
             try
@@ -107,6 +114,8 @@ public sealed partial class MainWindow
         finally
         {
             erpDashboardLoading = false;
+            if (requestedDays != erpDashboardDays)
+                _ = LoadDashboardAsync();
         }
     }
 
