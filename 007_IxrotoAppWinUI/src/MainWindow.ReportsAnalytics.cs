@@ -109,12 +109,12 @@ public sealed partial class MainWindow
         {
             // The property pattern also skips sales whose Discount is null.
             if (sale.Discount is { Amount: > 0 })
-                SpecialOperationRows.Add($"{sale.CompletedAtUtc:dd.MM HH:mm} · скидка · {sale.Discount.Amount:0.00} TJS · {sale.Discount.Reason} · кассир {CashierLabel(sale.CashierId)}");
+                SpecialOperationRows.Add($"{sale.CompletedAtUtc.ToLocalTime():dd.MM HH:mm} · скидка · {sale.Discount.Amount:0.00} TJS · {sale.Discount.Reason} · кассир {CashierLabel(sale.CashierId)}");
 
             foreach (var line in sale.Lines.Where(x => x.Kind is SaleLineKind.Return or SaleLineKind.ConsumeForward))
             {
                 var title = line.Kind == SaleLineKind.ConsumeForward ? "взято владельцем" : "возврат";
-                SpecialOperationRows.Add($"{sale.CompletedAtUtc:dd.MM HH:mm} · {title} · {line.ProductNameRu} · {line.Quantity:0.###} {SaleLineUnitDisplay(line)} · кассир {CashierLabel(sale.CashierId)}");
+                SpecialOperationRows.Add($"{sale.CompletedAtUtc.ToLocalTime():dd.MM HH:mm} · {title} · {line.ProductNameRu} · {line.Quantity:0.###} {SaleLineUnitDisplay(line)} · кассир {CashierLabel(sale.CashierId)}");
             }
         }
         if (SpecialOperationRows.Count == 0)
