@@ -78,13 +78,13 @@ public sealed partial class MainWindow
             // nothing.
             if (sale.Discount is not null && sale.Discount.Amount > 0)
             {
-                SpecialOperationRows.Add($"{sale.CompletedAtUtc:dd.MM HH:mm} · скидка · {sale.Discount.Amount:0.00} TJS · {sale.Discount.Reason} · кассир {CashierLabel(sale.CashierId)}");
+                SpecialOperationRows.Add($"{sale.CompletedAtUtc.ToLocalTime():dd.MM HH:mm} · скидка · {sale.Discount.Amount:0.00} TJS · {sale.Discount.Reason} · кассир {CashierLabel(sale.CashierId)}");
             }
 
             foreach (var line in sale.Lines.Where(x => x.Kind is SaleLineKind.OwnerConsumption or SaleLineKind.Return))
             {
                 var kind = line.Kind == SaleLineKind.OwnerConsumption ? "взято владельцем" : "возврат";
-                SpecialOperationRows.Add($"{sale.CompletedAtUtc:dd.MM HH:mm} · {kind} · {line.ProductNameRu} · {line.Quantity:0.###} {SaleLineUnitDisplay(line)} · кассир {CashierLabel(sale.CashierId)}");
+                SpecialOperationRows.Add($"{sale.CompletedAtUtc.ToLocalTime():dd.MM HH:mm} · {kind} · {line.ProductNameRu} · {line.Quantity:0.###} {SaleLineUnitDisplay(line)} · кассир {CashierLabel(sale.CashierId)}");
             }
         }
 
