@@ -87,7 +87,7 @@ public sealed partial class MainWindow
 
     // ── Заявки на ручную оплату ──
 
-#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy of the manual-payment review (PUT /api/admin/manual-payments/{id}); ReviewSelectedManualPaymentAsync in MainWindow.2.xaml.cs is the one built and hooked.
+#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy of the manual-payment review (PUT /api/admin/manual-payments/{id}); ReviewSelectedManualPaymentAsync in MainWindow.StateAndEventHandlers.cs is the one built and hooked.
     private Task ReviewManualPaymentAsync(bool approve) => RunAsync(async () =>
     {
         var payment = ManualPaymentsList.SelectedItem as ManualPaymentView

@@ -290,7 +290,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async void ExtendYear_Click(object sender, RoutedEventArgs e) => await ExtendSubscriptionAsync(12);
 
-#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy: it saves through SaveSubscription_ClickCore and SubscriptionEndBox, which this window does not read; ExtendSubscriptionAsync in MainWindow.6.xaml.cs is the one built.
+#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy: it saves through SaveSubscription_ClickCore and SubscriptionEndBox, which this window does not read; ExtendSubscriptionAsync in MainWindow.CatalogActionsAndSubscription.cs is the one built.
     private async Task ExtendSubscriptionAsync(int months) =>
         await RunAsync(async () =>
         {

@@ -704,7 +704,7 @@ public sealed partial class MainWindow
         CatalogEmptyText.Visibility = catalogViews.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy (retail fields: category, prices, SKU, image); ShowCatalogEditorAsync in MainWindow.7.xaml.cs, which fits the medicine catalog and CatalogItemView, is the one built.
+#if IXROTO_ADMIN_OTHER_VERSION // Another version's copy (retail fields: category, prices, SKU, image); ShowCatalogEditorAsync in MainWindow.CatalogEditorAndViews.cs, which fits the medicine catalog and CatalogItemView, is the one built.
     private async Task<AdminCatalogUpsertRequest?> ShowCatalogEditorAsync(string title, AdminCatalogItemDto? existing)
     {
         var status = new ComboBox

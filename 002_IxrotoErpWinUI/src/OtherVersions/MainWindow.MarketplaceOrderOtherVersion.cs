@@ -1,6 +1,6 @@
-// Members of MainWindow.5.xaml.cs written against another version of the program (other client APIs,
-// types or UI helpers). Nothing in the build calls them; this file
-// is kept for reference and is excluded from the build.
+// Members of MainWindow.MarketplaceOffersAndNetwork.cs written against another version of the
+// program (other client APIs, types or UI helpers). Nothing in the build calls them; this file is
+// kept for reference and is excluded from the build.
 using Ixroto.Application.Erp;
 using Ixroto.Infrastructure.Http;
 using Microsoft.UI.Text;

@@ -1,6 +1,6 @@
-// Members of MainWindow.18.xaml.cs written against another version of the program (other client APIs,
-// types or UI helpers). Nothing in the build calls them; this file
-// is kept for reference and is excluded from the build.
+// Members of MainWindow.AddPriceLineDialog.cs written against another version of the program (other
+// client APIs, types or UI helpers). Nothing in the build calls them; this file is kept for
+// reference and is excluded from the build.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,6 +1,6 @@
-// Members of MainWindow.7.xaml.cs written against another version of the program (other client APIs,
-// types or UI helpers). Nothing in the build calls them; this file
-// is kept for reference and is excluded from the build.
+// Members of MainWindow.SettingsCardsAndStaff.cs written against another version of the program
+// (other client APIs, types or UI helpers). Nothing in the build calls them; this file is kept for
+// reference and is excluded from the build.
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
