@@ -161,7 +161,7 @@ public sealed partial class MainWindow
 
     // ----- Discovery / manual add / edit / remove (RTSP config).
 
-    // Another copy stands in MainWindow.19.2.xaml.cs (FindCameras_Click), the one built.
+    // Another copy stands in MainWindow.FinanceDeleteDiagnosticsCameras.cs (FindCameras_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void DiscoverCameras_Click(object sender, RoutedEventArgs e)
     {

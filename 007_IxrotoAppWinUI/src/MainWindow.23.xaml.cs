@@ -213,7 +213,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.17.2.xaml.cs (OpenComparison_Click), the one built.
+    // Another copy stands in MainWindow.CheckoutAndComparison.cs (OpenComparison_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void ComparePriceHistory_Click(object sender, RoutedEventArgs e)
     {

@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.20.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.UnitsQuantitySupplierItemEdits.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Builds the units-and-prices dialog in code. rows is the working copy; Save and Delete write

@@ -206,7 +206,7 @@ public sealed partial class MainWindow
         }
     }
 
-    // Another copy stands in MainWindow.17.xaml.cs (CreateEmployeeAsync), the one built.
+    // Another copy stands in MainWindow.SetupAndMarketplaceDialogs.cs (CreateEmployeeAsync), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Creates an employee for a store. The warehouse flag only preselects the Warehouse role. A

@@ -52,7 +52,7 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
 {
-    // Another copy stands in MainWindow.17.xaml.cs, the one built.
+    // Another copy stands in MainWindow.SetupAndMarketplaceDialogs.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Runs the face-enrollment dialog for one employee. Enrollment and deletion both keep the

@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.12.xaml.cs and
+    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.PurchaseComparisonExport.cs and
     // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.12.xaml.cs and
+    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.PurchaseComparisonExport.cs and
     // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>

@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.17.xaml.cs (CreatePharmacyAsync), the one built; this one calls a
+    // Another copy stands in MainWindow.SetupAndMarketplaceDialogs.cs (CreatePharmacyAsync), the one built; this one calls a
     // tenant API this program lacks.
 #if IXROTO_OTHER_VERSION
     private async Task OpenCreatePharmacyDialogAsync()

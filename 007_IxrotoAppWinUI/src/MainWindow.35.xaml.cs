@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
         ShowAction($"{probe.Message}: {camera.Name}.");
     }
 
-    // Another copy stands in MainWindow.17.xaml.cs (CreateEmployeeAsync), the one built.
+    // Another copy stands in MainWindow.SetupAndMarketplaceDialogs.cs (CreateEmployeeAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowCreateStaffDialogAsync(Guid targetStoreId, string storeName, bool warehouse)
     {

@@ -19,7 +19,7 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    // Another copy stands in MainWindow.3.xaml.cs, the one built.
+    // Another copy stands in MainWindow.ChatAttachmentsErpPanel.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private enum ErpTab { Dashboard, Network, Replenishment, Search, Prices, Transfers }
 #endif

@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
         ShowAction($"Остатки внесены: товаров {committed.ProductsTouched} (новых {committed.CreatedProducts}, обновлено {committed.UpdatedProducts}), партий {committed.LotsAdded}.{placement}");
     }
 
-    // Another copy stands in MainWindow.17.xaml.cs, the one built.
+    // Another copy stands in MainWindow.SetupAndMarketplaceDialogs.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task EnrollFaceAsync()
     {

@@ -11,7 +11,7 @@ namespace Ixroto.App.WinUI;
 
 /// <summary>
 /// The cameras section and the camera services behind it: the list with its buttons, the view
-/// pane (MainPage.xaml.cs), the face attendance card (MainWindow.6.xaml.cs); the visitor loop
+/// pane (MainPage.xaml.cs), the face attendance card (MainWindow.FaceAttendanceCard.cs); the visitor loop
 /// (RunAnalyticsCameraLoopAsync) with the hourly counts it writes to the store and the outbox; the
 /// face loop (StartFaceTracking); and the focused video (MainWindow.Camera.cs) played through
 /// LibVLC. Cameras are reached only at the addresses the user entered or picked from discovery.

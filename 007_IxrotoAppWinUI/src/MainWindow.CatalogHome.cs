@@ -120,7 +120,7 @@ public sealed partial class MainWindow
 
     private sealed record RecoSummary(int Positions, double TotalCost, int Stockout, int Dead, int NearExpiry, int TrendingUp);
 
-    // Another copy stands in MainWindow.16.xaml.cs, the one built.
+    // Another copy stands in MainWindow.NestedRecords.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private sealed partial record RecoResult
     {

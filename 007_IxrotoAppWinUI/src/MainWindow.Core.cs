@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
     private string activeSection = "dashboard";
     private bool closeConfirmed;
 
-    // ---- Store data loaded from the local database (products, lots, suppliers, price lists and users: MainWindow.8.xaml.cs) ----
+    // ---- Store data loaded from the local database (products, lots, suppliers, price lists and users: MainWindow.StoreListsInsightsSummary.cs) ----
     private List<PurchaseInvoice> purchaseInvoices = [];
     private List<Customer> customers = [];
     private List<FinanceEntry> financeEntries = [];

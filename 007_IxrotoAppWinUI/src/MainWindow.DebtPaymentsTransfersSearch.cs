@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.14.2.xaml.cs (AddFinance_Click), the one built.
+    // Another copy stands in MainWindow.NewCustomerDebtAndFinance.cs (AddFinance_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.19.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.FinanceDeleteDiagnosticsCameras.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         await SettleSupplierPayableAsync(row.Payable, row.SupplierText, row.InvoiceText);
     }
 
-    // Another copy stands in MainWindow.19.xaml.cs, the one built.
+    // Another copy stands in MainWindow.ReviewAndDebtDialogStates.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task AcceptCustomerDebtPaymentAsync(CustomerDebtAccount? selectedDebt)
     {
@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.15.2.xaml.cs (AddS_Click), the one built.
+    // Another copy stands in MainWindow.NewSupplierItemAndTransfer.cs (AddS_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddTransfer_Click(object sender, RoutedEventArgs e)
     {
@@ -417,7 +417,7 @@ public sealed partial class MainWindow : Window
         ? 0m
         : decimal.TryParse(value.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount : 0m;
 
-    // Another copy stands in MainWindow.13.xaml.cs, the one built.
+    // Another copy stands in MainWindow.FinanceRowsAndSaleTotal.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// If the domain total throws, the total is rebuilt from the lines so that history can still be

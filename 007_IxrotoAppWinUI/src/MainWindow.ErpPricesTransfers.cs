@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private Border BuildTransferCard(Ixroto.Application.Erp.TransferDto transfer)
     {
@@ -303,7 +303,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private string TransferProductName(Guid productId) =>
         products.FirstOrDefault(x => x.Id == productId)?.NameRu ?? "Товар " + productId.ToString("N")[..8];
@@ -371,7 +371,7 @@ public sealed partial class MainWindow : Window
 #endif
 
     // Another version of adding a pharmacy, written for a store API (CreateStoreRequest with a code)
-    // this program lacks; MainWindow.17.xaml.cs (CreatePharmacyAsync) is the one built.
+    // this program lacks; MainWindow.SetupAndMarketplaceDialogs.cs (CreatePharmacyAsync) is the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowAddPharmacyDialogAsync()
     {
@@ -457,7 +457,7 @@ public sealed partial class MainWindow : Window
 #endif
 
     // Another version of adding an employee (another employee API, store picker and localisation);
-    // MainWindow.17.xaml.cs (CreateEmployeeAsync) is the one built.
+    // MainWindow.SetupAndMarketplaceDialogs.cs (CreateEmployeeAsync) is the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowCreateEmployeeDialogAsync(Guid targetStoreId, string storeName, bool warehouse)
     {
@@ -563,7 +563,7 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
     }
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Eight picks from a 32-symbol alphabet that leaves out 0, O, 1 and I, giving 32^8 = 2^40 ≈
@@ -576,7 +576,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Matching ignores case. Unknown values are shown as given, and null or blank shows a dash.
@@ -591,7 +591,7 @@ public sealed partial class MainWindow : Window
     };
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private static string UrgencyBrush(string? priority) => priority?.ToLowerInvariant() switch
     {
@@ -603,7 +603,7 @@ public sealed partial class MainWindow : Window
     };
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private void LaunchErpApp()
     {
@@ -658,7 +658,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private static string? FindErpApp()
     {

@@ -13,7 +13,7 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Yields candidate paths lazily, in a fixed order: a sibling folder of the parent, this
@@ -52,13 +52,13 @@ public sealed partial class MainWindow : Window
     // matches each one against the enrolled templates and records
     // deduplicated attendance sightings (`SqliteFaceStore.RecordSightingAsync`).
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private SqliteFaceStore FaceStore =>
         faceStoreInstance ?? (faceStoreInstance = new SqliteFaceStore($"Data Source={localDbPath}"));
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private void StartFaceTracking()
     {
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private void StopFaceTracking()
     {
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>Recompute which camera (if any) should drive face tracking after
     /// the admin changes per-camera settings, and flag a detector reset so the
@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ReloadFaceTemplatesIfDirtyAsync(CancellationToken token)
     {
@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>Crops the padded face box out of the gray frame, equalizes its
     /// histogram and computes its LBPH descriptor (null if that fails).</summary>
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>Identifies each detected face against the enrolled templates and
     /// records a sighting for every match, at most once per
@@ -196,7 +196,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.4.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransferCardsErpLaunchFaceTracking.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>Sampling while an enroll dialog is open (`faceEnrollment` set by
     /// the UI thread): gathers spaced descriptors of a single face and, once

@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
         int Dead, int NearExpiry, int TrendingUp);
 #endif
 
-    // Another copy stands in MainWindow.16.xaml.cs, the one built.
+    // Another copy stands in MainWindow.NestedRecords.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private sealed partial record RecoResult(IReadOnlyList<RecoOrderGroup> Groups, RecoSummary Summary,
         IReadOnlyList<Ixroto.Application.Recommendations.InsightRecommendation> Insights,

@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         FinanceNetText.Text = $"{summary.Net.Amount:0.00} TJS";
     }
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private void RefreshSupplierPayableRows()
     {
@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.14.2.xaml.cs (AddFinance_Click), the one built.
+    // Another copy stands in MainWindow.NewCustomerDebtAndFinance.cs (AddFinance_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.19.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.FinanceDeleteDiagnosticsCameras.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void DeleteFinanceEntry_Click(object sender, RoutedEventArgs e)
     {
@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void AcceptCustomerDebtPayment_Click(object sender, RoutedEventArgs e)
     {
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void OpenCustomerDebtPaymentFromPos_Click(object sender, RoutedEventArgs e)
     {
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void PaySupplierDebt_Click(object sender, RoutedEventArgs e)
     {
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.19.xaml.cs, the one built.
+    // Another copy stands in MainWindow.ReviewAndDebtDialogStates.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task AcceptCustomerDebtPaymentAsync(CustomerDebtAccount? selectedDebt)
     {
@@ -295,7 +295,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task LoadTransfersAsync()
     {
@@ -309,7 +309,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private void RefreshTransferRows()
     {
@@ -318,7 +318,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.15.2.xaml.cs (AddS_Click), the one built.
+    // Another copy stands in MainWindow.NewSupplierItemAndTransfer.cs (AddS_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddTransfer_Click(object sender, RoutedEventArgs e)
     {
@@ -340,7 +340,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private void TogglePasswordReveal_Click(object sender, RoutedEventArgs e)
     {
@@ -363,7 +363,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Reads whichever box is visible, since only that one has the latest input.
@@ -606,7 +606,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     internal static string SearchNormalize(string value)
     {
@@ -619,7 +619,7 @@ public sealed partial class MainWindow : Window
         return builder.ToString();
     }
 #endif
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// A query that normalizes to empty, such as "-" or "", matches every text.
@@ -627,7 +627,7 @@ public sealed partial class MainWindow : Window
     internal static bool SearchMatches(string text, string query) { var needle = SearchNormalize(query); return needle.Length == 0 || SearchNormalize(text).Contains(needle, StringComparison.Ordinal); }
 #endif
 
-    // Another copy stands in MainWindow.10.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.DebtPaymentsTransfersSearch.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private static decimal ParseDecimal(string value)
     {

@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.12.xaml.cs and
+    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.PurchaseComparisonExport.cs and
     // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
@@ -231,7 +231,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.12.xaml.cs and
+    // Another version of the supplier choice and payment dialog of an invoice (MainWindow.PurchaseComparisonExport.cs and
     // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
@@ -363,7 +363,7 @@ public sealed partial class MainWindow : Window
             currentUser.Id), CancellationToken.None);
     }
 
-    // Another copy stands in MainWindow.17.2.xaml.cs (OpenComparison_Click), the one built.
+    // Another copy stands in MainWindow.CheckoutAndComparison.cs (OpenComparison_Click), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Offers only the top six sellers of the last 30 days, and needs at least two of them.

@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace Ixroto.App.WinUI;
 
 /// <summary>
-/// The pieces of the recommendations section (MainWindow.7.2.xaml.cs renders it) that no file
+/// The pieces of the recommendations section (MainWindow.RecommendationsRendering.cs renders it) that no file
 /// defines: a supplier's card of reorder suggestions, the severity of an advice, and a receipt's
 /// item revenue for the insights.
 /// </summary>

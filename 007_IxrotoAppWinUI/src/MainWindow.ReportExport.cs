@@ -6,7 +6,7 @@ namespace Ixroto.App.WinUI;
 
 /// <summary>
 /// The report export of the analytics section (ExportPdfReport_Click and ExportExcelReport_Click in
-/// MainWindow.12.xaml.cs): the workbook and the window's own PDF writer. Plain .NET, apart from the
+/// MainWindow.PurchaseComparisonExport.cs): the workbook and the window's own PDF writer. Plain .NET, apart from the
 /// window, so the tests build it too.
 /// </summary>
 public sealed partial class MainWindow

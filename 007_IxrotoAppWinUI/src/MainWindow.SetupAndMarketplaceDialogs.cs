@@ -372,7 +372,7 @@ public sealed partial class MainWindow : Window
         return picked;
     }
 
-    // Another copy stands in MainWindow.15.xaml.cs, the one built.
+    // Another copy stands in MainWindow.FieldsAndSmallHelpers.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Offer is fixed per entry; only Quantity can change, and the order total is derived from it.

@@ -603,7 +603,7 @@ public sealed partial class MainWindow
         }
     }
 
-    /// <summary>The fields the review-list editor keeps (the other half of MainWindow.19's class).</summary>
+    /// <summary>The fields the review-list editor keeps (the other half of its class in MainWindow.ReviewAndDebtDialogStates.cs).</summary>
     private sealed partial class ImportReviewListState
     {
         public ObservableCollection<ImportReviewRow> reviewRows = null!;

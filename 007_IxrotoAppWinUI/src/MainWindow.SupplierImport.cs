@@ -141,7 +141,7 @@ namespace Ixroto.App.WinUI
             }
         }
 
-        // Another copy stands in MainWindow.17.xaml.cs (CreatePharmacyAsync), the one built.
+        // Another copy stands in MainWindow.SetupAndMarketplaceDialogs.cs (CreatePharmacyAsync), the one built.
 #if IXROTO_OTHER_VERSION
         private async Task AddPharmacyAsync()
         {

@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
         await EditMeasurementsForProductAsync(product);
     }
 
-    // Another copy stands in MainWindow.20.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.UnitsQuantitySupplierItemEdits.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task EditMeasurementsForProductAsync(Product product)
     {
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
         RefreshSupplierItemRows();
     }
 
-    // Another copy stands in MainWindow.15.2.xaml.cs (AddSup_Click), the one built.
+    // Another copy stands in MainWindow.NewSupplierItemAndTransfer.cs (AddSup_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddSupplier_Click(object sender, RoutedEventArgs e)
     {
@@ -204,7 +204,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.15.2.xaml.cs (AddOrEditSupplierCatalogItem_Click), the one built.
+    // Another copy stands in MainWindow.NewSupplierItemAndTransfer.cs (AddOrEditSupplierCatalogItem_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddSupplierItem_Click(object sender, RoutedEventArgs e)
     {
@@ -323,7 +323,7 @@ public sealed partial class MainWindow : Window
         ShowAction($"Товар удален из поставщика: {row.Supplier.Name} · {row.Item.ProductNameRu}.");
     }
 
-    // Another copy stands in MainWindow.20.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.UnitsQuantitySupplierItemEdits.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void EditSupplierItem_Click(object sender, RoutedEventArgs e)
     {

@@ -89,7 +89,7 @@ public sealed partial class MainWindow
     private string TransferProductName(Guid productId) =>
         products.FirstOrDefault(x => x.Id == productId)?.NameRu ?? $"Товар {productId.ToString("N")[..8]}";
 
-    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+    // Another copy stands in MainWindow.ErpPricesTransfers.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Statuses without a label fall back to the enum name.
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
     };
 #endif
 
-    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+    // Another copy stands in MainWindow.ErpPricesTransfers.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Any status without its own colour uses the muted brush.
@@ -154,7 +154,7 @@ public sealed partial class MainWindow
 
     // ---- "Мои аптеки": pharmacy network, developer/business admin only.
 
-    // Another copy stands in MainWindow.17.xaml.cs (CreatePharmacyAsync), the one built.
+    // Another copy stands in MainWindow.SetupAndMarketplaceDialogs.cs (CreatePharmacyAsync), the one built.
 #if IXROTO_OTHER_VERSION
     // Developer adds a pharmacy under an existing business by EDRPOU and seeds the first
     // business admin. If the tenant is new, the business is created here as well.
@@ -181,7 +181,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.17.xaml.cs (CreateEmployeeAsync), the one built.
+    // Another copy stands in MainWindow.SetupAndMarketplaceDialogs.cs (CreateEmployeeAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowCreateEmployeeDialogAsync(Guid targetStoreId, string storeName, bool warehouse)
     {
@@ -199,7 +199,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.5.xaml.cs, the one built.
+    // Another copy stands in MainWindow.ErpPricesTransfers.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowTempPasswordAsync(string displayName, string userName, string password, string storeName)
     {
