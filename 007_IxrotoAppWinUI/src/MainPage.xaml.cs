@@ -216,7 +216,7 @@ public sealed partial class MainWindow
         }
     }
 
-    // Another copy stands in MainWindow.29.2.xaml.cs (ShowCameraDialogAsync), the one built; this one
+    // Another copy stands in MainWindow.CameraEditNewChat.cs (ShowCameraDialogAsync), the one built; this one
     // edits another version of the camera record (ports, trip line and zones).
 #if IXROTO_OTHER_VERSION
     /// <summary>Add (existing == null) or edit a camera: brand, host, channel, brand-derived
@@ -551,7 +551,7 @@ public sealed partial class MainWindow
         return new(false, brand, error);
     }
 
-    // Another copy stands in MainWindow.25.2.xaml.cs (RemoveSelectedCamera), the one built.
+    // Another copy stands in MainWindow.PhoneSaleApply.cs (RemoveSelectedCamera), the one built.
 #if IXROTO_OTHER_VERSION
     private async void RemoveCamera_Click(object sender, RoutedEventArgs e)
     {

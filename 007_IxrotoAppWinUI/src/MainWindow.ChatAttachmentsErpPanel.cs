@@ -190,7 +190,7 @@ public sealed partial class MainWindow
 #endif
 
     // Another version of the stock intake (file, photo and phone-camera scans through helpers this
-    // program lacks); the build takes stock in with EnterStockAsync (MainWindow.36.xaml.cs), which
+    // program lacks); the build takes stock in with EnterStockAsync (MainWindow.EnterStockDialog.cs), which
     // EnterStock_Click in MainWindow.Stock.cs opens.
 #if IXROTO_OTHER_VERSION
     private async Task ShowEnterStockDialogAsync()

@@ -13,7 +13,7 @@ namespace Ixroto.App.WinUI;
 
 /// <summary>
 /// The team chat section: the panel the chat files (MainWindow.ChatMessages.cs renders threads and
-/// messages, MainWindow.42.xaml.cs records voice, MainWindow.ChatAttachmentsErpPanel.cs opens attachments) draw
+/// messages, MainWindow.ShiftStartChatVoice.cs records voice, MainWindow.ChatAttachmentsErpPanel.cs opens attachments) draw
 /// into, and the loads they call. Chats live on the server, so the section needs a server sign-in.
 /// </summary>
 public sealed partial class MainWindow

@@ -30,7 +30,7 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    // Another copy stands in MainWindow.23.xaml.cs (CheckoutAsync), the one built.
+    // Another copy stands in MainWindow.CheckoutClipboard.cs (CheckoutAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async void Checkout_Click(object sender, RoutedEventArgs e)
     {

@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Another copy stands in MainWindow.30.xaml.cs (SettleSupplierPayableAsync), the one built.
+    // Another copy stands in MainWindow.DebtSettlement.cs (SettleSupplierPayableAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task PaySupplierPayableAsync(SupplierPayable payable, string supplierText, string invoiceText)
     {

@@ -27,7 +27,7 @@ public sealed partial class MainWindow
     }
 
     // Another version of reading an import file (through a spreadsheet reader this program lacks); the
-    // built import reads files with the importing service (ImportInventoryFromFile, MainWindow.26.xaml.cs).
+    // built import reads files with the importing service (ImportInventoryFromFile, MainWindow.FileImportGrayFrames.cs).
 #if IXROTO_OTHER_VERSION
     private async Task<FlexibleImportParseResult> ParseFlexibleImportFileAsync(StorageFile file)
     {
@@ -50,7 +50,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.25.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.PhoneSaleApply.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task<PhoneSaleAck> ApplyPhoneSaleAsync(PhoneSaleDto sale)
     {

@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
         _ => "IxrotoMutedTextBrush"
     };
 
-    // Another copy stands in MainWindow.32.xaml.cs, the one built.
+    // Another copy stands in MainWindow.ErpTransferDecision.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ResolveErpTransferAsync(Ixroto.Application.Erp.TransferDto transfer, bool accept, Button acceptButton, Button rejectButton)
     {

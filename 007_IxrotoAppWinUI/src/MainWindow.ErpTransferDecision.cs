@@ -11,7 +11,7 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    // Another copy stands in MainWindow.26.2.xaml.cs (PopulateStockRequestItemsAsync), the one built.
+    // Another copy stands in MainWindow.MarketplaceOrdersDbReset.cs (PopulateStockRequestItemsAsync), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns false when loading fails and leaves the current list on screen. Returns true on
@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.26.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.MarketplaceOrdersDbReset.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async void ResetDatabaseButton_Click(object sender, RoutedEventArgs e)
     {

@@ -207,7 +207,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.37.xaml.cs (ConfirmColumnMappingIfNeededAsync), the one built.
+    // Another copy stands in MainWindow.ImportMappingReview.cs (ConfirmColumnMappingIfNeededAsync), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>Guided column choice for when IXROTO cannot identify the spreadsheet layout confidently.</summary>
     private async Task<DetectedColumnMap?> AskForColumnMapAsync(InventoryImportParseResult parseResult)
@@ -259,7 +259,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.37.xaml.cs (ConfirmStructuredImportReviewAsync), the one built.
+    // Another copy stands in MainWindow.ImportMappingReview.cs (ConfirmStructuredImportReviewAsync), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>Required confirmation before anything is persisted: documents, quantities, and why each line is doubtful.</summary>
     private async Task<ImportReviewOutcome> ReviewImportAsync(IReadOnlyList<Ixroto.Application.Importing.ImportReviewRow> parsedRows, Ixroto.Domain.Inventory.Supplier? selectedSupplier, IReadOnlyList<ImportWarning> warnings, bool requireIncomingSupply)
@@ -309,7 +309,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.37.xaml.cs (ConfirmColumnMappingIfNeededAsync), the one built.
+    // Another copy stands in MainWindow.ImportMappingReview.cs (ConfirmColumnMappingIfNeededAsync), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Asks the user only when the parser flagged the map as needing mapping. Otherwise the

@@ -285,7 +285,7 @@ public sealed partial class MainWindow
         (columns.Expiration is null ? 0 : 1) +
         (columns.Supplier is null ? 0 : 1);
 
-    // Another copy stands in MainWindow.38.xaml.cs, the one built.
+    // Another copy stands in MainWindow.MarketplaceMyOrders.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task<List<FlexibleImportReviewRow>?> ShowImportReviewDialogAsync(
         List<FlexibleImportReviewRow> parsedRows,

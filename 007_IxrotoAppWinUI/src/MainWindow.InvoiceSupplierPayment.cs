@@ -30,7 +30,7 @@ namespace Ixroto.App.WinUI;
 /// </summary>
 public sealed partial class MainWindow
 {
-    // Another copy stands in MainWindow.34.2.xaml.cs, the one built.
+    // Another copy stands in MainWindow.SupplierCard.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowSupplierDetailsAsync(Supplier supplier)
     {

@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
         ShowAction($"Скидка применена вручную: {currentDiscount.Amount:0.00} TJS.");
     }
 
-    // Another copy stands in MainWindow.21.xaml.cs, the one built.
+    // Another copy stands in MainWindow.TransfersDiscount.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ApplyReplenishmentAsync()
     {

@@ -211,7 +211,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.39.xaml.cs, the one built.
+    // Another copy stands in MainWindow.MarketplaceSuppliersDialog.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Offers product names for the price list; the selected index maps back into products because

@@ -136,7 +136,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.32.2.xaml.cs (OpenMarketplaceSupplierAsync, with the consent to
+    // Another copy stands in MainWindow.MarketplaceSupplierOrder.cs (OpenMarketplaceSupplierAsync, with the consent to
     // share the order text), the one built; this one sends through an order API this program lacks.
 #if IXROTO_OTHER_VERSION
     /// <summary>

@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.29.2.xaml.cs (AddStoreAsync, which creates a chat), the one built.
+    // Another copy stands in MainWindow.CameraEditNewChat.cs (AddStoreAsync, which creates a chat), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowCreateChatDialogAsync()
     {

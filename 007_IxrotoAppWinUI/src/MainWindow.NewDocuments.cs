@@ -14,7 +14,7 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow
 {
-    // Another copy stands in MainWindow.25.xaml.cs, the one built.
+    // Another copy stands in MainWindow.IncomingInvoice.cs, the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// These rows may be placeholders with a null Product, so callers check Product before using
@@ -27,7 +27,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.25.xaml.cs, the one built.
+    // Another copy stands in MainWindow.IncomingInvoice.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private sealed class SupplierOfferChoice
     {
@@ -36,7 +36,7 @@ public sealed partial class MainWindow
     }
 #endif
 
-    // Another copy stands in MainWindow.25.xaml.cs, the one built.
+    // Another copy stands in MainWindow.IncomingInvoice.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private sealed class InvoiceDraftLineRow
     {

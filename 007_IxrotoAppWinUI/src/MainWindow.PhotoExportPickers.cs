@@ -35,7 +35,7 @@ namespace Ixroto.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    // Another copy stands in MainWindow.30.xaml.cs (SelectCustomerDebtAsync), the one built.
+    // Another copy stands in MainWindow.DebtSettlement.cs (SelectCustomerDebtAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task<CustomerDebtAccount?> ChooseCustomerDebtAsync()
     {
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
     }
 
     // Another version of reading an import file (through a spreadsheet reader this program lacks); the
-    // built import reads files with the importing service (ImportInventoryFromFile, MainWindow.26.xaml.cs).
+    // built import reads files with the importing service (ImportInventoryFromFile, MainWindow.FileImportGrayFrames.cs).
 #if IXROTO_OTHER_VERSION
     private async Task<FlexibleImportParseResult> ParseFlexibleInventoryFileAsync(StorageFile file)
     {

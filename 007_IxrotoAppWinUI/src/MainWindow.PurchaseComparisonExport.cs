@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         return $"SUP-{Guid.NewGuid():N}".Substring(0, CatalogPageSize).ToUpperInvariant();
     }
 
-    // Another copy stands in MainWindow.25.xaml.cs (RunInvoice), the one built.
+    // Another copy stands in MainWindow.IncomingInvoice.cs (RunInvoice), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Picks a supplier and builds the order rows. It saves a payable only when the computed total
@@ -164,7 +164,7 @@ public sealed partial class MainWindow : Window
 #endif
 
     // Another version of the supplier choice and payment dialog of an invoice (MainWindow.PurchaseComparisonExport.cs and
-    // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
+    // MainWindow.SupplierCard.cs each hold one); the built purchase invoice asks in MainWindow.IncomingInvoice.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns null on cancel or when nothing is selected; callers treat null as stop. With no
@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
 #endif
 
     // Another version of the supplier choice and payment dialog of an invoice (MainWindow.PurchaseComparisonExport.cs and
-    // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
+    // MainWindow.SupplierCard.cs each hold one); the built purchase invoice asks in MainWindow.IncomingInvoice.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns null when cancelled or when the upfront payment exceeds the total; in that case the
@@ -656,7 +656,7 @@ public sealed partial class MainWindow : Window
         WriteExcelReport(stream, rows);
     }
 
-    // Another copy stands in MainWindow.26.xaml.cs (ImportInventoryFromFile), the one built.
+    // Another copy stands in MainWindow.FileImportGrayFrames.cs (ImportInventoryFromFile), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// The supplier is chosen before the file because the payable and catalog items are tied to it.
@@ -841,7 +841,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.37.xaml.cs (ConfirmColumnMappingIfNeededAsync), the one built.
+    // Another copy stands in MainWindow.ImportMappingReview.cs (ConfirmColumnMappingIfNeededAsync), the one built.
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns null when cancelled. With no raw data it returns the detected mapping without

@@ -204,7 +204,7 @@ public sealed partial class MainWindow : Window
         return TryBuildPlan(out var plan, out _) ? plan : null;
     }
 
-    // Another copy stands in MainWindow.34.2.xaml.cs (ShowSupplierDetailsAsync), the one built.
+    // Another copy stands in MainWindow.SupplierCard.cs (ShowSupplierDetailsAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowSupplierPaymentHistoryAsync(Supplier supplier)
     {

@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window
         ShowAction($"Итог показан: к оплате {Math.Max(0m, payable):0.00} TJS.");
     }
 
-    // Another copy stands in MainWindow.43.xaml.cs, the one built.
+    // Another copy stands in MainWindow.PharmacyStateLogin.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowLoginDialogAsync()
     {

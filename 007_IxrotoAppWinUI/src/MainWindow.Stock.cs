@@ -308,7 +308,7 @@ public sealed partial class MainWindow
         ShowAction($"Напоминание о сроке: за {days} дн. Сейчас в списке: {ExpiringSoonRows.Count}.");
     }
 
-    // ---- Purchase invoice (MainWindow.25 RunInvoice) ----
+    // ---- Purchase invoice (MainWindow.IncomingInvoice.cs RunInvoice) ----
 
     private static bool TryParseMoney(string? text, out Money money)
     {
@@ -611,7 +611,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The enter-stock form's behaviour (its fields stand in MainWindow.36): a list of rows edited
+    /// The enter-stock form's behaviour (its fields stand in MainWindow.EnterStockDialog.cs): a list of rows edited
     /// one at a time in the boxes below it, each with an optional photo, saved to stock together.
     /// </summary>
     private sealed partial class EnterStockForm

@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
     }
 
     // Another version of the supplier choice and payment dialog of an invoice (MainWindow.PurchaseComparisonExport.cs and
-    // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
+    // MainWindow.SupplierCard.cs each hold one); the built purchase invoice asks in MainWindow.IncomingInvoice.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Returns the supplier for a new delivery invoice, or null if the user cancels or no suppliers
@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
 #endif
 
     // Another version of the supplier choice and payment dialog of an invoice (MainWindow.PurchaseComparisonExport.cs and
-    // MainWindow.34.2.xaml.cs each hold one); the built purchase invoice asks in MainWindow.25.xaml.cs (RunInvoice).
+    // MainWindow.SupplierCard.cs each hold one); the built purchase invoice asks in MainWindow.IncomingInvoice.cs (RunInvoice).
 #if IXROTO_OTHER_VERSION
     /// <summary>
     /// Asks how much of the invoice is paid now and builds an unsaved SupplierPayable. Returns null

@@ -357,7 +357,7 @@ public sealed partial class MainWindow : Window
         await ShowSupplierDetailsAsync(supplier);
     }
 
-    // Another copy stands in MainWindow.34.2.xaml.cs (ShowSupplierDetailsAsync), the one built.
+    // Another copy stands in MainWindow.SupplierCard.cs (ShowSupplierDetailsAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ShowSupplierInfoAsync(Supplier supplier)
     {
@@ -450,7 +450,7 @@ public sealed partial class MainWindow : Window
         await RunSupplierImportAsync(SupplierImportMode.IncomingSupply, supplier);
     }
 
-    // Another copy stands in MainWindow.34.xaml.cs (RunSupplierImportAsync), the one built.
+    // Another copy stands in MainWindow.SupplierImportAttachments.cs (RunSupplierImportAsync), the one built.
 #if IXROTO_OTHER_VERSION
     private async Task RunSupplierInvoiceImportAsync(Supplier supplier, SupplierImportMode mode)
     {

@@ -113,7 +113,7 @@ public sealed partial class MainWindow
     };
 #endif
 
-    // Another copy stands in MainWindow.32.xaml.cs, the one built.
+    // Another copy stands in MainWindow.ErpTransferDecision.cs, the one built.
 #if IXROTO_OTHER_VERSION
     private async Task ResolveErpTransferAsync(TransferDto transfer, bool accept, Microsoft.UI.Xaml.Controls.Button acceptButton, Microsoft.UI.Xaml.Controls.Button rejectButton)
     {
@@ -408,7 +408,7 @@ public sealed partial class MainWindow
         faceTrackingReset = true;
     }
 
-    // Another copy stands in MainWindow.21.2.xaml.cs (RunLiveFaceAnalyticsAsync, which reads the
+    // Another copy stands in MainWindow.SyncSignInFaceLoop.cs (RunLiveFaceAnalyticsAsync, which reads the
     // camera through CameraRelaySession), the one built; this one reads a recorder this program lacks.
 #if IXROTO_OTHER_VERSION
     // One loop for all recorded cameras. It parks while recording is off, a camera preview

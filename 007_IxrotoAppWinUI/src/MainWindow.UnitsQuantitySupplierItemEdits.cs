@@ -154,7 +154,7 @@ public sealed partial class MainWindow
         ScanBox.Focus(FocusState.Programmatic);
     }
 
-    // Another copy stands in MainWindow.28.xaml.cs (EditProductMeasurementsAsync, behind the products
+    // Another copy stands in MainWindow.MeasurementsSupplierItems.cs (EditProductMeasurementsAsync, behind the products
     // panel's «Единицы измерения» button), the one built.
 #if IXROTO_OTHER_VERSION
     private async void EditProduct_Click(object sender, RoutedEventArgs e)
