@@ -12,7 +12,7 @@ using Ixroto.Domain.Sales;
 namespace Ixroto.Tests.Pos;
 
 /// <summary>
-/// The till's jobs of issue 9 that the store tests don't already follow, each through the non-UI
+/// The till's jobs that the store tests don't already follow, each through the non-UI
 /// code its handler calls: the checkout's sale (SaleService), the manual discount, the owner
 /// withdrawal (DeductFifo and RecordSaleAsync), the finance summary, a new customer, and the phone
 /// bridge on loopback.
