@@ -11,52 +11,51 @@ public sealed class InventoryService
 
     public InventoryDeduction DeductFifo(Product product, IReadOnlyCollection<InventoryLot> lots, UnitKind saleUnit, decimal saleQuantity, InventoryMovementReason reason, Guid? saleId, Guid? userId, DateTimeOffset nowUtc, bool blockExpiredLots = false)
     {
-        decimal num = units.ToBase(product, saleUnit, saleQuantity);
+        decimal requiredBase = units.ToBase(product, saleUnit, saleQuantity);
         DateOnly today = DateOnly.FromDateTime(nowUtc.UtcDateTime);
-        List<InventoryLot> list = lots.Where((InventoryLot x) => x.ProductId == product.Id).ToList();
-        decimal num2 = list.Where((InventoryLot x) => !blockExpiredLots || !x.IsExpired(today)).Sum((InventoryLot x) => x.QuantityBase);
-        if (num2 < num)
+        List<InventoryLot> productLots = lots.Where((InventoryLot x) => x.ProductId == product.Id).ToList();
+        decimal availableBase = productLots.Where((InventoryLot x) => !blockExpiredLots || !x.IsExpired(today)).Sum((InventoryLot x) => x.QuantityBase);
+        if (availableBase < requiredBase)
         {
             if (blockExpiredLots)
             {
-                decimal num3 = list.Sum((InventoryLot x) => x.QuantityBase);
-                if (num3 >= num)
+                if (productLots.Sum((InventoryLot x) => x.QuantityBase) >= requiredBase)
                 {
                     // The expired error is raised only when expired stock would have covered the
                     // sale, so the cashier sees the real cause rather than a shortage.
                     throw new ExpiredInventoryException("Товар просрочен — продажа заблокирована: " + product.NameRu + ".");
                 }
             }
-            throw new InsufficientInventoryException($"Insufficient inventory for {product.NameRu}. Required {num}, available {num2}.");
+            throw new InsufficientInventoryException($"Insufficient inventory for {product.NameRu}. Required {requiredBase}, available {availableBase}.");
         }
-        decimal num4 = num;
+        decimal remainingBase = requiredBase;
         // Keyed by lot id over every lot passed in, including other products, so the result
         // returns all lots with only the drawn ones replaced.
-        Dictionary<Guid, InventoryLot> dictionary = lots.ToDictionary((InventoryLot x) => x.Id);
-        List<InventoryMovement> list2 = new List<InventoryMovement>();
+        Dictionary<Guid, InventoryLot> lotsById = lots.ToDictionary((InventoryLot x) => x.Id);
+        List<InventoryMovement> movements = new List<InventoryMovement>();
         // Lots are drawn earliest expiry first, and received time breaks ties. Empty lots, and
         // expired ones when blocking, are skipped; this matches the filter on the total checked
         // above.
-        foreach (InventoryLot lot in from x in list
+        foreach (InventoryLot lot in from x in productLots
             where x.QuantityBase > 0m && (!blockExpiredLots || !x.IsExpired(today))
             orderby x.ExpirationDate, x.ReceivedAtUtc
             select x)
         {
-            if (num4 <= 0m)
+            if (remainingBase <= 0m)
             {
                 break;
             }
             // Worked example: needing 7 base units from lots of 5 and 4 takes 5, then 2, leaving
             // the second lot at 2.
-            decimal num5 = Math.Min(lot.QuantityBase, num4);
-            num4 -= num5;
-            dictionary[lot.Id] = lot with
+            decimal taken = Math.Min(lot.QuantityBase, remainingBase);
+            remainingBase -= taken;
+            lotsById[lot.Id] = lot with
             {
-                QuantityBase = lot.QuantityBase - num5
+                QuantityBase = lot.QuantityBase - taken
             };
-            list2.Add(new InventoryMovement(Guid.NewGuid(), product.StoreId, product.Id, lot.Id, -num5, reason, saleId, userId, nowUtc, (reason == InventoryMovementReason.OwnerWithdrawal) ? "Taken by owner" : "FIFO deduction"));
+            movements.Add(new InventoryMovement(Guid.NewGuid(), product.StoreId, product.Id, lot.Id, -taken, reason, saleId, userId, nowUtc, (reason == InventoryMovementReason.OwnerWithdrawal) ? "Taken by owner" : "FIFO deduction"));
         }
-        return new InventoryDeduction(dictionary.Values.ToList(), list2);
+        return new InventoryDeduction(lotsById.Values.ToList(), movements);
     }
 
     public InventoryReconciliation Reconcile(Guid storeId, Guid productId, decimal localQuantityBase, decimal serverQuantityBase, DateTimeOffset nowUtc)
