@@ -202,8 +202,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             throw new CentralSyncException($"Get users failed: {(int)response.StatusCode} {response.ReasonPhrase}");
         }
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<UserManagementDto>>(cancellationToken);
-        return result ?? Array.Empty<UserManagementDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<UserManagementDto>>(cancellationToken)
+               ?? Array.Empty<UserManagementDto>();
     }
 
     /// <summary>
@@ -258,8 +258,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             throw new CentralSyncException($"Get cashier sessions failed: {(int)response.StatusCode} {response.ReasonPhrase}");
         }
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<CashierSessionDto>>(cancellationToken);
-        return result ?? Array.Empty<CashierSessionDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<CashierSessionDto>>(cancellationToken)
+               ?? Array.Empty<CashierSessionDto>();
     }
 
     /// <summary>
@@ -280,8 +280,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             throw new CentralSyncException($"Get cashier analytics failed: {(int)response.StatusCode} {response.ReasonPhrase}");
         }
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<CashierAnalyticsDto>>(cancellationToken);
-        return result ?? Array.Empty<CashierAnalyticsDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<CashierAnalyticsDto>>(cancellationToken)
+               ?? Array.Empty<CashierAnalyticsDto>();
     }
 
     /// <summary>
@@ -303,8 +303,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             throw new CentralSyncException($"Get special operations failed: {(int)response.StatusCode} {response.ReasonPhrase}");
         }
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<SpecialOperationDto>>(cancellationToken);
-        return result ?? Array.Empty<SpecialOperationDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<SpecialOperationDto>>(cancellationToken)
+               ?? Array.Empty<SpecialOperationDto>();
     }
 
     /// <summary>
@@ -320,8 +320,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             cancellationToken);
         await EnsureSuccessAsync(response, "Get plan limits", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<PlanLimitDto>>(cancellationToken);
-        return result ?? Array.Empty<PlanLimitDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<PlanLimitDto>>(cancellationToken)
+               ?? Array.Empty<PlanLimitDto>();
     }
 
     /// <summary>
@@ -353,8 +353,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             cancellationToken);
         await EnsureSuccessAsync(response, "Get regions", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<RegionDto>>(cancellationToken);
-        return result ?? Array.Empty<RegionDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<RegionDto>>(cancellationToken)
+               ?? Array.Empty<RegionDto>();
     }
 
     public async Task<RegionDto> CreateRegionAsync(CreateRegionRequest request, CancellationToken cancellationToken)
@@ -375,8 +375,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             cancellationToken);
         await EnsureSuccessAsync(response, "Get cities", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<CityDto>>(cancellationToken);
-        return result ?? Array.Empty<CityDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<CityDto>>(cancellationToken)
+               ?? Array.Empty<CityDto>();
     }
 
     /// <summary>
@@ -401,8 +401,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             cancellationToken);
         await EnsureSuccessAsync(response, "Get pharmacies", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<PharmacyDto>>(cancellationToken);
-        return result ?? Array.Empty<PharmacyDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<PharmacyDto>>(cancellationToken)
+               ?? Array.Empty<PharmacyDto>();
     }
 
     public async Task<PharmacyDto> CreatePharmacyAsync(CreatePharmacyRequest request, CancellationToken cancellationToken)
@@ -439,8 +439,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/erp/sync-health", null, cancellationToken);
         await EnsureSuccessAsync(response, "Get sync health", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<SyncHealthDto>>(cancellationToken);
-        return result ?? Array.Empty<SyncHealthDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<SyncHealthDto>>(cancellationToken)
+               ?? Array.Empty<SyncHealthDto>();
     }
 
     public async Task<SyncHealthDto> UpdateSyncHealthAsync(
@@ -460,8 +460,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/erp/transfers", null, cancellationToken);
         await EnsureSuccessAsync(response, "Get transfers", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<TransferDto>>(cancellationToken);
-        return result ?? Array.Empty<TransferDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<TransferDto>>(cancellationToken)
+               ?? Array.Empty<TransferDto>();
     }
 
     public async Task<TransferDto> CreateTransferAsync(
@@ -501,8 +501,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/erp/transfer-tasks", null, cancellationToken);
         await EnsureSuccessAsync(response, "Get transfer tasks", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<TransferTaskDto>>(cancellationToken);
-        return result ?? Array.Empty<TransferTaskDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<TransferTaskDto>>(cancellationToken)
+               ?? Array.Empty<TransferTaskDto>();
     }
 
     /// <summary>
@@ -651,8 +651,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/erp/staff/manager-features", null, cancellationToken);
         await EnsureSuccessAsync(response, "Manager features", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<ManagerFeaturesDto>>(cancellationToken);
-        return result ?? Array.Empty<ManagerFeaturesDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<ManagerFeaturesDto>>(cancellationToken)
+               ?? Array.Empty<ManagerFeaturesDto>();
     }
 
     public async Task SetManagerFeaturesAsync(
@@ -669,8 +669,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/erp/thresholds", null, cancellationToken);
         await EnsureSuccessAsync(response, "Get thresholds", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<StockThresholdDto>>(cancellationToken);
-        return result ?? Array.Empty<StockThresholdDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<StockThresholdDto>>(cancellationToken)
+               ?? Array.Empty<StockThresholdDto>();
     }
 
     /// <summary>
@@ -711,8 +711,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             {
                 return Array.Empty<CatalogSearchItemDto>();
             }
-            var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<CatalogSearchItemDto>>(cancellationToken);
-            return result ?? Array.Empty<CatalogSearchItemDto>();
+            return await response.Content.ReadFromJsonAsync<IReadOnlyList<CatalogSearchItemDto>>(cancellationToken)
+                   ?? Array.Empty<CatalogSearchItemDto>();
         }
         catch
         {
@@ -836,8 +836,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, path, null, cancellationToken);
         await EnsureSuccessAsync(response, "Chain stock search", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<StockSearchItemDto>>(cancellationToken);
-        return result ?? Array.Empty<StockSearchItemDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<StockSearchItemDto>>(cancellationToken)
+               ?? Array.Empty<StockSearchItemDto>();
     }
 
     /// <summary>
@@ -897,8 +897,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/erp/staff", null, cancellationToken);
         await EnsureSuccessAsync(response, "Get staff by store", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<StoreStaffDto>>(cancellationToken);
-        return result ?? Array.Empty<StoreStaffDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<StoreStaffDto>>(cancellationToken)
+               ?? Array.Empty<StoreStaffDto>();
     }
 
     public async Task<StaffRosterDto> GetStaffRosterAsync(int days, CancellationToken cancellationToken)
@@ -956,8 +956,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/chat/threads", null, cancellationToken);
         await EnsureSuccessAsync(response, "List chat threads", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<ChatThreadDto>>(cancellationToken);
-        return result ?? Array.Empty<ChatThreadDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<ChatThreadDto>>(cancellationToken)
+               ?? Array.Empty<ChatThreadDto>();
     }
 
     public async Task<ChatThreadDto> CreateChatThreadAsync(
@@ -984,8 +984,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, query, null, cancellationToken);
         await EnsureSuccessAsync(response, "List chat messages", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<ChatMessageDto>>(cancellationToken);
-        return result ?? Array.Empty<ChatMessageDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<ChatMessageDto>>(cancellationToken)
+               ?? Array.Empty<ChatMessageDto>();
     }
 
     public async Task<ChatMessageDto> SendChatMessageAsync(
@@ -1106,8 +1106,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/erp/supplier-links", null, cancellationToken);
         await EnsureSuccessAsync(response, "List supplier links", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<ErpSupplierLinkDto>>(cancellationToken);
-        return result ?? Array.Empty<ErpSupplierLinkDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<ErpSupplierLinkDto>>(cancellationToken)
+               ?? Array.Empty<ErpSupplierLinkDto>();
     }
 
     public async Task<ErpSupplierLinkDto> RevokeSupplierLinkAsync(Guid linkId, CancellationToken cancellationToken)
@@ -1132,8 +1132,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             null, cancellationToken);
         await EnsureSuccessAsync(response, "List distribution orders", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<DistributionOrderDto>>(cancellationToken);
-        return result ?? Array.Empty<DistributionOrderDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<DistributionOrderDto>>(cancellationToken)
+               ?? Array.Empty<DistributionOrderDto>();
     }
 
     public async Task<DistributionOrderDto> ResolveDistributionOrderAsync(
@@ -1189,8 +1189,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/supplier/catalog", null, cancellationToken);
         await EnsureSuccessAsync(response, "List supply catalog", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<SupplierCatalogOfferDto>>(cancellationToken);
-        return result ?? Array.Empty<SupplierCatalogOfferDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<SupplierCatalogOfferDto>>(cancellationToken)
+               ?? Array.Empty<SupplierCatalogOfferDto>();
     }
 
     public async Task<SupplierCatalogOfferDto> CreateSupplyOfferAsync(
@@ -1245,8 +1245,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/supplier/links", null, cancellationToken);
         await EnsureSuccessAsync(response, "List supply links", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<SupplierLinkDto>>(cancellationToken);
-        return result ?? Array.Empty<SupplierLinkDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<SupplierLinkDto>>(cancellationToken)
+               ?? Array.Empty<SupplierLinkDto>();
     }
 
     public async Task RevokeSupplyLinkAsync(Guid linkId, CancellationToken cancellationToken)
@@ -1274,8 +1274,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, $"/api/supplier/orders?limit={limit}&offset={offset}", null, cancellationToken);
         await EnsureSuccessAsync(response, "List supply orders", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<DistributionOrderDto>>(cancellationToken);
-        return result ?? Array.Empty<DistributionOrderDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<DistributionOrderDto>>(cancellationToken)
+               ?? Array.Empty<DistributionOrderDto>();
     }
 
     public async Task CancelSupplyOrderAsync(Guid orderId, CancellationToken cancellationToken)
@@ -1292,8 +1292,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/supplier/external-recipients", null, cancellationToken);
         await EnsureSuccessAsync(response, "List external recipients", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<ExternalRecipientDto>>(cancellationToken);
-        return result ?? Array.Empty<ExternalRecipientDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<ExternalRecipientDto>>(cancellationToken)
+               ?? Array.Empty<ExternalRecipientDto>();
     }
 
     public async Task<ExternalRecipientDto> CreateExternalRecipientAsync(
@@ -1340,8 +1340,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, $"/api/supplier/external-orders?limit={limit}&offset={offset}", null, cancellationToken);
         await EnsureSuccessAsync(response, "List external orders", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<ExternalOrderDto>>(cancellationToken);
-        return result ?? Array.Empty<ExternalOrderDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<ExternalOrderDto>>(cancellationToken)
+               ?? Array.Empty<ExternalOrderDto>();
     }
 
     public async Task<ExternalOrderDto> DeliverExternalOrderAsync(Guid orderId, CancellationToken cancellationToken)
@@ -1375,8 +1375,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, "/api/erp/marketplace/suppliers", null, cancellationToken);
         await EnsureSuccessAsync(response, "List marketplace suppliers", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<MarketplaceSupplierDto>>(cancellationToken);
-        return result ?? Array.Empty<MarketplaceSupplierDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<MarketplaceSupplierDto>>(cancellationToken)
+               ?? Array.Empty<MarketplaceSupplierDto>();
     }
 
     public async Task<IReadOnlyList<SupplierCatalogOfferDto>> ListMarketplaceSupplierOffersAsync(
@@ -1386,8 +1386,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, $"/api/erp/marketplace/suppliers/{supplierId}/offers", null, cancellationToken);
         await EnsureSuccessAsync(response, "List marketplace supplier offers", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<SupplierCatalogOfferDto>>(cancellationToken);
-        return result ?? Array.Empty<SupplierCatalogOfferDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<SupplierCatalogOfferDto>>(cancellationToken)
+               ?? Array.Empty<SupplierCatalogOfferDto>();
     }
 
     public async Task<MarketplaceOrderDto> CreateMarketplaceOrderAsync(
@@ -1408,8 +1408,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, $"/api/erp/marketplace/orders?limit={limit}&offset={offset}", null, cancellationToken);
         await EnsureSuccessAsync(response, "List marketplace orders", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<MarketplaceOrderDto>>(cancellationToken);
-        return result ?? Array.Empty<MarketplaceOrderDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<MarketplaceOrderDto>>(cancellationToken)
+               ?? Array.Empty<MarketplaceOrderDto>();
     }
 
     public async Task<MarketplaceOrderDto> CancelMarketplaceOrderAsync(Guid orderId, CancellationToken cancellationToken)
@@ -1463,8 +1463,8 @@ public sealed class HttpCentralSyncClient : ICentralSyncClient
             HttpMethod.Get, $"/api/supplier/marketplace/requests?limit={limit}&offset={offset}", null, cancellationToken);
         await EnsureSuccessAsync(response, "List marketplace requests", cancellationToken);
 
-        var result = await response.Content.ReadFromJsonAsync<IReadOnlyList<MarketplaceOrderDto>>(cancellationToken);
-        return result ?? Array.Empty<MarketplaceOrderDto>();
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<MarketplaceOrderDto>>(cancellationToken)
+               ?? Array.Empty<MarketplaceOrderDto>();
     }
 
     /// <summary>
