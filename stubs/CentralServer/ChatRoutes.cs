@@ -86,7 +86,7 @@ public static class ChatRoutes
     private static ChatThreadDto ToDto(ChatThread thread, Guid userId)
     {
         var last = thread.Messages.LastOrDefault();
-        var preview = last is null ? null : last.AttachmentName is { } name ? $"📎 {name}" : last.Body.Length > 80 ? last.Body[..80] + "…" : last.Body;
+        var preview = last is null ? null : last.AttachmentName is { } name ? $"📎 {name}" : last.Body.Length > ChatPolicy.PreviewLength ? last.Body[..ChatPolicy.PreviewLength] + "…" : last.Body;
         return new ChatThreadDto(thread.Id, thread.Title, thread.UnreadFor(userId), preview, last?.SenderName, last?.CreatedAtUtc, thread.LastSeq);
     }
 }
