@@ -9,8 +9,8 @@ using Ixroto.Application.FaceRecognition;
 namespace Ixroto.Tests.Pos;
 
 /// <summary>
-/// The camera jobs that need no camera: staff faces recognised on gray frames (jobs 55-56), the
-/// door counter (57), the saved camera list and its addresses (52) and the LAN search (53), through
+/// The camera jobs that need no camera: staff faces recognised on gray frames, the
+/// door counter, the saved camera list and its addresses and the LAN search, through
 /// the calls MainWindow makes. Frames are drawn here; no test reaches a camera.
 /// </summary>
 public sealed class FaceAndCameraTests

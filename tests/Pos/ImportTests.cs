@@ -21,7 +21,7 @@ public sealed class ImportTests
         new(Guid.NewGuid(), StoreId, "SKU-" + name, name, barcode, UnitKind.Piece, Money.Somoni(10m), false, null, null, ProductForm.Tablet, StorageCondition.Room, []);
 
     /// <summary>
-    /// Job 26: a stock list whose expiry column has a header the detector doesn't know, so the user
+    /// A stock list whose expiry column has a header the detector doesn't know, so the user
     /// maps it; the rows are then read again from the same workbook.
     /// </summary>
     [Fact]
@@ -65,7 +65,7 @@ public sealed class ImportTests
     }
 
     /// <summary>
-    /// Jobs 29 and 31: a supplier's Excel file with a plain "Цена" (the supplier's price), a
+    /// A supplier's Excel file with a plain "Цена" (the supplier's price), a
     /// quantity on one row only and a date-formatted expiry cell. The row with a quantity goes to
     /// the warehouse, the price-only row to the supplier's price list.
     /// </summary>

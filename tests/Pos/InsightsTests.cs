@@ -5,7 +5,7 @@ using Ixroto.Domain.Inventory;
 namespace Ixroto.Tests.Pos;
 
 /// <summary>
-/// The recommendations page (job 39): the reorder list, the advice and the summary card, as
+/// The recommendations page: the reorder list, the advice and the summary card, as
 /// MainWindow.ComputeRecommendations builds them.
 /// </summary>
 public sealed class InsightsTests

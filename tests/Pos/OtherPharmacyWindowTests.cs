@@ -3,7 +3,7 @@ using Ixroto.App.WinUI;
 namespace Ixroto.Tests.Pos;
 
 /// <summary>
-/// Opening another pharmacy's POS window from the chain panel (job 50): OpenStorePos starts this
+/// Opening another pharmacy's POS window from the chain panel: OpenStorePos starts this
 /// program again with IXROTO_BUSINESS_ID and IXROTO_STORE_ID, and the new window's
 /// RuntimeStoreContext.Load takes the store from them and opens that store's own database.
 /// </summary>

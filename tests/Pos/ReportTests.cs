@@ -9,7 +9,7 @@ using Ixroto.Domain.Sales;
 namespace Ixroto.Tests.Pos;
 
 /// <summary>
-/// The reports and analytics section (job 35) and its export (job 36): the month and day figures
+/// The reports and analytics section and its export: the month and day figures
 /// RefreshReportsAndAnalytics takes from SalesReportService, and the files ExportPdfReport_Click
 /// and ExportExcelReport_Click write from the report rows (MainWindow.ReportExport.cs).
 /// </summary>
