@@ -31,8 +31,7 @@ public sealed class TillLocalTests : IAsyncLifetime
         new(Guid.NewGuid(), till.StoreId, userName, userName + " display", role, true, PasswordHasher.Hash(password));
 
     /// <summary>
-    /// A completed receipt written to the sales tables (the checkout that writes them is not in the
-    /// build yet).
+    /// A completed receipt written to the sales tables.
     /// </summary>
     private async Task AddSaleAsync(Guid storeId, DateTimeOffset completedAtUtc, decimal discount, params (decimal Qty, decimal Price, SaleLineKind Kind)[] lines)
     {
