@@ -87,7 +87,7 @@ public sealed class DashboardTests(CentralServerFixture server)
     public void Sales_summary_shows_revenue_profit_top_products_and_cashiers_and_shares_them()
     {
         var business = TestBusiness.Register(server);
-        // Paracetamol's cost comes from a lot of the store (no mobile stock route sets one yet);
+        // Paracetamol's cost comes from a lot of the store;
         // Analgin has none, so only Paracetamol's margin counts.
         lock (server.State)
         {
