@@ -696,7 +696,7 @@ public sealed partial class MainWindow
         CatalogList.ItemsSource = catalogViews;
 
         // For example, 120 items give 3 pages, and zero items still show "page 1 of 1".
-        var pages = Math.Max(1, (int)Math.Ceiling(result.Total / 50d));
+        var pages = Math.Max(1, (int)Math.Ceiling(result.Total / (double)CatalogPageSize));
         CatalogSummaryText.Text = $"Найдено: {result.Total} · показано на странице: {catalogViews.Count}";
         CatalogPageText.Text = $"Стр. {catalogPage} из {pages}";
         CatalogPrevButton.IsEnabled = catalogPage > 1;
