@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Only horizontal scrolling is enabled so many stores stay on a single line.
-        var scroll = new ScrollViewer
+        return new ScrollViewer
         {
             Content = panel,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -87,8 +87,6 @@ public sealed partial class MainWindow : Window
             HorizontalScrollMode = ScrollMode.Enabled,
             VerticalScrollMode = ScrollMode.Disabled,
         };
-
-        return scroll;
     }
 
     /// <summary>
