@@ -157,7 +157,7 @@ public sealed partial class MainWindow
         {
             // Blank, unparseable, zero or negative quantities are skipped, not treated as errors,
             // so half-typed input never blocks the total. This filter must match the one in
-            // SubmitMarketplaceOrderAsync, or the shown total would differ from what is sent.
+            // SubmitMpOrderAsync, or the shown total would differ from what is sent.
             if (string.IsNullOrWhiteSpace(input.Text) || !TryParseMoney(input.Text, out var q) || q <= 0)
             {
                 continue;
@@ -189,7 +189,7 @@ public sealed partial class MainWindow
         if (mpSubmitButton is not null)
         {
             // With no quantities the total is 0, so submit is disabled only when a positive
-            // minimum exists; otherwise SubmitMarketplaceOrderAsync reports the empty selection
+            // minimum exists; otherwise SubmitMpOrderAsync reports the empty selection
             // itself.
             mpSubmitButton.IsEnabled = !belowMin;
         }

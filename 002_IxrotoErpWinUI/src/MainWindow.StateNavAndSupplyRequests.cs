@@ -263,7 +263,7 @@ public sealed partial class MainWindow
             var confirmButton = IxrotoErpUi.PrimaryButton("Подтвердить");
             var declineButton = IxrotoErpUi.SoftButton("Отклонить");
             // The handlers discard the returned task, so any failure must be handled inside
-            // RunActionAsync.
+            // ConfirmSupplyRequestAsync and DeclineSupplyRequestAsync.
             confirmButton.Click += (_, _) => _ = ConfirmSupplyRequestAsync(request, confirmButton, declineButton);
             declineButton.Click += (_, _) => _ = DeclineSupplyRequestAsync(request, confirmButton, declineButton);
             actions.Children.Add(confirmButton);
