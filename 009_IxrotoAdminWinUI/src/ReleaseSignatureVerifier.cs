@@ -14,7 +14,7 @@ internal static class ReleaseSignatureVerifier
     {
         // The digest must be exactly 32 bytes, the size of a SHA-256 hash, and other lengths are
         // rejected before any key work.
-        if (sha256Digest == null || sha256Digest.Length != 32 || string.IsNullOrWhiteSpace(signatureBase64))
+        if (sha256Digest == null || sha256Digest.Length != SHA256.HashSizeInBytes || string.IsNullOrWhiteSpace(signatureBase64))
             return false;
         try
         {
