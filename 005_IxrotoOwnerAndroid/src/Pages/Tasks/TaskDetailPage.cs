@@ -74,9 +74,9 @@ public sealed class TaskDetailPage : ContentPage
             return;
         }
 
-        (Color fg, Color bg) = TaskStatus2.Accent(task.Status);
+        (Color fg, Color bg) = TransferTaskStatus.Accent(task.Status);
         var head = new VerticalStackLayout { Spacing = 8 };
-        head.Children.Add(Badge.Custom(TaskStatus2.Label(task.Status), fg, bg));
+        head.Children.Add(Badge.Custom(TransferTaskStatus.Label(task.Status), fg, bg));
         head.Children.Add(new Label
         {
             Text = $"{task.SourceStoreName} → {task.DestinationStoreName}",

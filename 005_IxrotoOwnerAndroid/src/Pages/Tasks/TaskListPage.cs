@@ -184,16 +184,16 @@ public sealed class TaskListPage : OwnerSectionPage
 
     /// <summary>
     /// The same "active" key means different statuses by role: for drivers only "ready" and
-    /// "in_transit", for everyone else whatever `TaskStatus2.IsActiveForWarehouse` accepts.
+    /// "in_transit", for everyone else whatever `TransferTaskStatus.IsActiveForWarehouse` accepts.
     /// </summary>
     private List<TransferTaskRow> Filter(List<TransferTaskRow> all) => segment switch
     {
         "approval" => all.Where(x => x.Status == "pending_approval").ToList(),
-        "history" => all.Where(x => TaskStatus2.IsHistory(x.Status)).ToList(),
+        "history" => all.Where(x => TransferTaskStatus.IsHistory(x.Status)).ToList(),
         _ when session.Role == UserRole.Driver =>
             all.Where(x => x.Status == "ready"
                 || x.Status == "in_transit").ToList(),
-        _ => all.Where(x => TaskStatus2.IsActiveForWarehouse(x.Status)).ToList(),
+        _ => all.Where(x => TransferTaskStatus.IsActiveForWarehouse(x.Status)).ToList(),
     };
 
     private void RenderTasks(List<TransferTaskRow> rows)
@@ -220,7 +220,7 @@ public sealed class TaskListPage : OwnerSectionPage
 
     private View BuildTaskCard(TransferTaskRow task)
     {
-        (var accent, var soft) = TaskStatus2.Accent(task.Status);
+        (var accent, var soft) = TransferTaskStatus.Accent(task.Status);
 
         // The route label takes the star column and truncates, while the badge keeps its own width
         // in the auto column.
@@ -235,7 +235,7 @@ public sealed class TaskListPage : OwnerSectionPage
             TextColor = Theme.TextPrimary,
             LineBreakMode = LineBreakMode.TailTruncation,
         }, 0, 0);
-        route.Add(Badge.Custom(TaskStatus2.Label(task.Status), accent, soft), 1, 0);
+        route.Add(Badge.Custom(TransferTaskStatus.Label(task.Status), accent, soft), 1, 0);
 
         // The card shows the line count, the creation time converted to local time as day.month
         // hour:minute, and the creator when one is set. For example, three lines give "3 поз. · "

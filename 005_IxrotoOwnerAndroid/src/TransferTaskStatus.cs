@@ -6,7 +6,7 @@ namespace Ixroto.Owner.Android
     /// Status codes and their labels for the warehouse queue. Kept as a separate
     /// static class so the screens reuse one mapping instead of scattering magic strings.
     /// </summary>
-    public static class TaskStatus2
+    public static class TransferTaskStatus
     {
         /// <summary>
         /// These values must match the status strings the server sends; Label, Accent and the
