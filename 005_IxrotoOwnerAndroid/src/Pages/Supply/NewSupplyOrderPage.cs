@@ -292,8 +292,7 @@ public sealed class NewSupplyOrderPage : ContentPage
 
         // Resolves false when the sheet is dismissed without saving; in that case the selection is
         // left unchanged.
-        var created2 = await BottomSheet.ShowAsync(this, "Аптека не в IXROTO", content, completion);
-        if (created2)
+        if (await BottomSheet.ShowAsync(this, "Аптека не в IXROTO", content, completion))
         {
             // externalRecipient is non-null here because the sheet only completes with true after
             // assigning it.
