@@ -105,10 +105,10 @@ public sealed class OnDeviceImageEnhancer : IProductImageEnhancer
                 {
                     maxVal = r;
                 }
-                var gg = (p >> 8) & 0xFF;
-                if (gg > maxVal)
+                var g = (p >> 8) & 0xFF;
+                if (g > maxVal)
                 {
-                    maxVal = gg;
+                    maxVal = g;
                 }
                 var b = p & 0xFF;
                 if (b > maxVal)
