@@ -175,7 +175,7 @@ public sealed class SuppliersPage : ContentPage
         var suppliers = snapshots.Suppliers.OrderBy(x => x.Name).ToList();
         if (suppliers.Count == 0)
         {
-            // rt7: пустое состояние с иконкой.
+            // Пустое состояние с иконкой.
             listHost.Children.Add(new EmptyStateView("\uE558",
                 "Поставщиков пока нет. Добавьте первого поставщика."));
             return;

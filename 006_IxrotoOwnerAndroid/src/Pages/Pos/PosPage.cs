@@ -594,7 +594,7 @@ public sealed class PosPage : ContentPage
         Size = 20
     };
 
-    // ---------- Сканер (T-10) ----------
+    // ---------- Сканер ----------
 
     private async Task ShowCameraScannerAsync()
     {
@@ -714,7 +714,7 @@ public sealed class PosPage : ContentPage
         }
     }
 
-    // ---------- Товары и I-06 ----------
+    // ---------- Товары ----------
 
     private VerticalStackLayout ProductListView()
     {
