@@ -77,7 +77,7 @@ namespace Ixroto.Owner.Android
         public static Badge Success(string text) => new(text, Theme.SuccessSoft, Theme.Success);
         public static Badge Warning(string text) => new(text, Theme.WarningSoft, Color.FromArgb("#B45309"));
         public static Badge Danger(string text) => new(text, Theme.DangerSoft, Theme.Danger);
-        public static Badge Info(string text) => new(text, Color.FromArgb("#E0F2FE"), Color.FromArgb("#0369A1"));
+        public static Badge Info(string text) => new(text, Color.FromArgb("#E0F2FE"), Theme.Info);
         public static Badge Neutral(string text) => new(text, Color.FromArgb("#F1F5F9"), Theme.TextSecondary);
         public static Badge Teal(string text) => new(text, Theme.AccentTealSoft, Theme.AccentTeal);
 

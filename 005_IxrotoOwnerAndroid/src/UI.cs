@@ -90,7 +90,7 @@ public static class UI
     public static LinearGradientBrush HeaderGradient() =>
         new(new GradientStopCollection
         {
-            new GradientStop(Color.FromArgb("#0F766E"), 0.0f),
+            new GradientStop(Theme.Primary, 0.0f),
             new GradientStop(Color.FromArgb("#0B5A54"), 1.0f),
         }, new Microsoft.Maui.Graphics.Point(0, 0), new Microsoft.Maui.Graphics.Point(1, 1));
 
