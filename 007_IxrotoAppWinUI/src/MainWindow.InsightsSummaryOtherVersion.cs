@@ -55,8 +55,8 @@ public sealed partial class MainWindow : Window
         var costByProduct = lots
             .GroupBy(l => l.ProductId)
             .ToDictionary(g => g.Key, g => (
-                ExpectedCostBase: g.Sum(l => (double)l.QuantityBase),
-                ExpectedCogs: g.Sum(l => (double)(l.QuantityBase * l.UnitCost.Amount)),
+                QtyOnHand: g.Sum(l => (double)l.QuantityBase),
+                StockValue: g.Sum(l => (double)(l.QuantityBase * l.UnitCost.Amount)),
                 AvgUnitCost: g.Sum(l => (double)l.QuantityBase) > 0
                     ? g.Sum(l => (double)(l.QuantityBase * l.UnitCost.Amount))
                         / g.Sum(l => (double)l.QuantityBase)
@@ -77,10 +77,10 @@ public sealed partial class MainWindow : Window
             var revenue = s.Revenue;
             var unitsBase = s.UnitsBase;
 
-            // costByProduct tuple = (ExpectedCostBase, ExpectedCogs, AvgUnitCost).
+            // costByProduct tuple = (QtyOnHand, StockValue, AvgUnitCost).
             var costTuple = costByProduct.TryGetValue(p.Id, out var c) ? c : (0d, 0d, 0d);
             var remainingQty = costTuple.Item1;
-            var avgCostTjs = costTuple.Item2;
+            var stockValueTjs = costTuple.Item2;
 
             // The cheapest active supplier price wins over the lot average. With neither, the cost
             // is 0, so COGS for that product is 0.
@@ -96,13 +96,13 @@ public sealed partial class MainWindow : Window
                 ? Math.Max(window, 999)
                 : Math.Max(0, asOf.DayNumber - DateOnly.FromDateTime(lastMove.LocalDateTime).DayNumber);
 
-            aggs.Add(new ProductAggregate(p.Id, p.NameRu, revenue, cogs, unitsBase, (double)remainingQty, (double)avgCostTjs, daysSince));
+            aggs.Add(new ProductAggregate(p.Id, p.NameRu, revenue, cogs, unitsBase, (double)remainingQty, (double)stockValueTjs, daysSince));
 
             // A lot counts as dead stock only if stock remains, nothing sold in the window, and
             // its summed lot cost is positive.
-            if (remainingQty > 0 && unitsBase <= 0 && avgCostTjs > 0)
+            if (remainingQty > 0 && unitsBase <= 0 && stockValueTjs > 0)
             {
-                deadStock.Add(new DeadStockItem(p.Id, p.NameRu, (double)remainingQty, (double)avgCostTjs, daysSince));
+                deadStock.Add(new DeadStockItem(p.Id, p.NameRu, (double)remainingQty, (double)stockValueTjs, daysSince));
             }
         }
 
@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
         var unitsByProduct = aggs.ToDictionary(a => a.ProductId, a => a.UnitsSoldBase);
         var supplierByProduct = supplierItems.Where(i => i.IsActive).GroupBy(i => i.ProductId);
         var priceDeltas = new List<SupplierPriceDelta>();
-        var leadWeeksPerit = 30d;
+        var windowDays = 30d;
         foreach (var g in supplierByProduct)
         {
             var entries = g.ToList();
@@ -143,12 +143,12 @@ public sealed partial class MainWindow : Window
             if (entries.Count < 2) continue;
             var avgPricing = entries.Average(e => (double)e.PurchasePrice.Amount);
             var cheapest = entries.OrderBy(e => e.PurchasePrice.Amount).First();
-            var chSupp = suppliers.FirstOrDefault(s => s.Id == cheapest.SupplierId)?.Name ?? "Поставщик";
-            var unitsPerWeek = unitsByProduct.TryGetValue(g.Key, out var su) ? su : 0d;
+            var cheapestSupplierName = suppliers.FirstOrDefault(s => s.Id == cheapest.SupplierId)?.Name ?? "Поставщик";
+            var unitsInWindow = unitsByProduct.TryGetValue(g.Key, out var su) ? su : 0d;
             // This scales units sold in the window by 365 / 30. For example, 60 units gives 730.
-            var estSAW = unitsPerWeek * 365d / (double)leadWeeksPerit;
+            var annualUnits = unitsInWindow * 365d / (double)windowDays;
             priceDeltas.Add(new SupplierPriceDelta(g.Key, products.FirstOrDefault(p => p.Id == g.Key)?.NameRu ?? "Товар",
-                avgPricing, (double)cheapest.PurchasePrice.Amount, chSupp, estSAW));
+                avgPricing, (double)cheapest.PurchasePrice.Amount, cheapestSupplierName, annualUnits));
         }
 
         // 7) Overdue debts: unpaid for at least the window length.
