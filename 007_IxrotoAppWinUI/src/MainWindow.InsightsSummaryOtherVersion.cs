@@ -96,13 +96,13 @@ public sealed partial class MainWindow : Window
                 ? Math.Max(window, 999)
                 : Math.Max(0, asOf.DayNumber - DateOnly.FromDateTime(lastMove.LocalDateTime).DayNumber);
 
-            aggs.Add(new ProductAggregate(p.Id, p.NameRu, revenue, cogs, unitsBase, (double)remainingQty, (double)stockValueTjs, daysSince));
+            aggs.Add(new ProductAggregate(p.Id, p.NameRu, revenue, cogs, unitsBase, remainingQty, stockValueTjs, daysSince));
 
             // A lot counts as dead stock only if stock remains, nothing sold in the window, and
             // its summed lot cost is positive.
             if (remainingQty > 0 && unitsBase <= 0 && stockValueTjs > 0)
             {
-                deadStock.Add(new DeadStockItem(p.Id, p.NameRu, (double)remainingQty, (double)stockValueTjs, daysSince));
+                deadStock.Add(new DeadStockItem(p.Id, p.NameRu, remainingQty, stockValueTjs, daysSince));
             }
         }
 
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
             var cheapestSupplierName = suppliers.FirstOrDefault(s => s.Id == cheapest.SupplierId)?.Name ?? "Поставщик";
             var unitsInWindow = unitsByProduct.TryGetValue(g.Key, out var su) ? su : 0d;
             // This scales units sold in the window by 365 / 30. For example, 60 units gives 730.
-            var annualUnits = unitsInWindow * 365d / (double)windowDays;
+            var annualUnits = unitsInWindow * 365d / windowDays;
             priceDeltas.Add(new SupplierPriceDelta(g.Key, products.FirstOrDefault(p => p.Id == g.Key)?.NameRu ?? "Товар",
                 avgPricing, (double)cheapest.PurchasePrice.Amount, cheapestSupplierName, annualUnits));
         }
