@@ -176,8 +176,8 @@ public sealed partial class MainWindow : Window
             var avg = offers.Average(e => (double)e.PurchasePrice.Amount);
             var cheapest = offers.OrderBy(e => e.PurchasePrice.Amount).First();
             var supplierName = suppliers.FirstOrDefault(s => s.Id == cheapest.SupplierId)?.Name ?? "Поставщик";
-            var perDay = (unitsLookup.TryGetValue(group.Key, out var u) ? u : 0d) * 365d / 30d;
-            priceDeltas.Add(new SupplierPriceDelta(group.Key, ProductName(group.Key), avg, (double)cheapest.PurchasePrice.Amount, supplierName, perDay));
+            var annualUnits = (unitsLookup.TryGetValue(group.Key, out var u) ? u : 0d) * 365d / 30d;
+            priceDeltas.Add(new SupplierPriceDelta(group.Key, ProductName(group.Key), avg, (double)cheapest.PurchasePrice.Amount, supplierName, annualUnits));
         }
 
         // Debts
