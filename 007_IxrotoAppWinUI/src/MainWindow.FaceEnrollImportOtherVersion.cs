@@ -91,8 +91,8 @@ public sealed partial class MainWindow
         var guidance = new TextBlock { Text = "Нажмите «Начать запись», встаньте перед камерой и смотрите в объектив.", TextWrapping = TextWrapping.Wrap };
         // The maximum of 10 matches the "0/10" starting text. Both are overwritten by the counts
         // reported during enrollment.
-        var progressBar = new ProgressBar { Minimum = 0, Maximum = 10, Value = 0 };
-        var progressText = new TextBlock { Text = $"0/{10}", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Right };
+        var progressBar = new ProgressBar { Minimum = 0, Maximum = FaceEnrollmentCapture.TargetSamples, Value = 0 };
+        var progressText = new TextBlock { Text = $"0/{FaceEnrollmentCapture.TargetSamples}", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Right };
         var privacy = new TextBlock
         {
             Text = "Фото не сохраняются: IXROTO хранит только математический шаблон лица, восстановить по нему фотографию невозможно. Данные не покидают этот компьютер.",

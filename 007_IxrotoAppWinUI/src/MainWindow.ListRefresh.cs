@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
             filteredCatalogProducts.AddRange(reserveProducts.Select(x => (x.Product, x.Qty, true)));
         // There is always at least one page, so an empty list reads "1 / 1". For example, 25 items
         // make 3 pages.
-        var catalogPageCount = Math.Max(1, (int)Math.Ceiling(filteredCatalogProducts.Count / 12d));
+        var catalogPageCount = Math.Max(1, (int)Math.Ceiling(filteredCatalogProducts.Count / (double)CatalogPageSize));
         // The stored page may be past the end after the filter narrows the list, so it is pulled
         // back into range.
         if (catalogPage >= catalogPageCount)

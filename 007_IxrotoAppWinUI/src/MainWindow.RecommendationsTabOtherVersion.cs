@@ -171,7 +171,7 @@ public sealed partial class MainWindow
             if (DataCollectionPolicy.IsCollecting(observedDays))
             {
                 recoStatusText.Foreground = Res("IxrotoWarnBrush");
-                recoStatusText.Text = $"Собираем данные: день {DataCollectionPolicy.DayN(observedDays)} из {7} — рекомендации появятся после недели наблюдений";
+                recoStatusText.Text = $"Собираем данные: день {DataCollectionPolicy.DayN(observedDays)} из {DataCollectionPolicy.RequiredDays} — рекомендации появятся после недели наблюдений";
                 if (recoOrderSummaryCard is not null)
                 {
                     recoOrderSummaryCard.Child = null;

@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
             var avg = offers.Average(e => (double)e.PurchasePrice.Amount);
             var cheapest = offers.OrderBy(e => e.PurchasePrice.Amount).First();
             var supplierName = suppliers.FirstOrDefault(s => s.Id == cheapest.SupplierId)?.Name ?? "Поставщик";
-            var annualUnits = (unitsLookup.TryGetValue(group.Key, out var u) ? u : 0d) * 365d / 30d;
+            var annualUnits = (unitsLookup.TryGetValue(group.Key, out var u) ? u : 0d) * 365d / RecoInsightsWindowDays;
             priceDeltas.Add(new SupplierPriceDelta(group.Key, ProductName(group.Key), avg, (double)cheapest.PurchasePrice.Amount, supplierName, annualUnits));
         }
 

@@ -95,8 +95,8 @@ internal static class ScannerPairingDialog
         panel.Children.Add(new TextBlock
         {
             Text = bridge.DiscoveryEnabled
-                ? $"Автопоиск в сети: включен (порт {51338})"
-                : $"Автопоиск в сети: недоступен (порт {51338} занят) — телефон использует сохранённый адрес",
+                ? $"Автопоиск в сети: включен (порт {DesktopScannerBridge.DiscoveryPort})"
+                : $"Автопоиск в сети: недоступен (порт {DesktopScannerBridge.DiscoveryPort} занят) — телефон использует сохранённый адрес",
             TextWrapping = TextWrapping.Wrap,
             FontSize = 12,
             Foreground = new SolidColorBrush(Colors.Gray)
