@@ -156,7 +156,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        var titleBox = new TextBox { Header = "Название чата", MaxLength = AnalyticsFrameHeight };
+        var titleBox = new TextBox { Header = "Название чата", MaxLength = 120 };
         var errorText = new TextBlock
         {
             Foreground = Res("IxrotoDangerBrush"),

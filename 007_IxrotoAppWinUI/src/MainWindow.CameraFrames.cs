@@ -1,8 +1,7 @@
 namespace Ixroto.App.WinUI;
 
 /// <summary>
-/// The sizes of the gray frames (one byte per pixel) the camera analytics work on. The report's PDF
-/// writer cuts each line to AnalyticsFrameHeight characters.
+/// The sizes of the gray frames (one byte per pixel) the camera analytics work on.
 /// </summary>
 public sealed partial class MainWindow
 {

@@ -164,7 +164,7 @@ public sealed partial class MainWindow : Window
         var noteBox = new TextBox
         {
             PlaceholderText = "Комментарий поставщику (необязательно)",
-            MaxLength = FaceTrackingTickMs,
+            MaxLength = 1000,
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             Height = 64

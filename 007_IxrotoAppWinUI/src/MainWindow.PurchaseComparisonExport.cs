@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Reached only after 9,999 candidates are all taken.
-        return $"SUP-{Guid.NewGuid():N}".Substring(0, CatalogPageSize).ToUpperInvariant();
+        return $"SUP-{Guid.NewGuid():N}".Substring(0, 12).ToUpperInvariant();
     }
 
     // Another copy stands in MainWindow.IncomingInvoice.cs (RunInvoice), the one built.

@@ -129,8 +129,8 @@ public sealed partial class MainWindow
         content.Append("BT\n/F1 10 Tf\n50 800 Td\n14 TL\n");
         foreach (var line in lines)
         {
-            // Each line is cut to AnalyticsFrameHeight characters.
-            content.Append(ToPdfHex(line.Length <= AnalyticsFrameHeight ? line : line[..AnalyticsFrameHeight]));
+            // Each line is cut to 120 characters.
+            content.Append(ToPdfHex(line.Length <= 120 ? line : line[..120]));
             content.Append(" Tj\nT*\n");
         }
 

@@ -121,8 +121,8 @@ public sealed partial class MainWindow
             SpecialOperationRows.Add("Пока нет скидок, возвратов или списаний владельцу.");
 
         MonthlySalesRows.Clear();
-        // ToList runs the lazy iterator once. The bar count is CatalogPageSize months.
-        var monthlyMetrics = MonthlySalesMetrics(CatalogPageSize).ToList();
+        // ToList runs the lazy iterator once. The bar count is 12 months.
+        var monthlyMetrics = MonthlySalesMetrics(12).ToList();
         // DefaultIfEmpty keeps Max from throwing when there are no months.
         var maxMonthly = monthlyMetrics.Select(x => x.Revenue).DefaultIfEmpty(0m).Max();
         foreach (var item in monthlyMetrics)

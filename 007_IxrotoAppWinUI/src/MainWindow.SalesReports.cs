@@ -95,7 +95,7 @@ public sealed partial class MainWindow
         }
 
         MonthlySalesRows.Clear();
-        var monthlyLast = MonthlySalesMetrics(CatalogPageSize).ToList();
+        var monthlyLast = MonthlySalesMetrics(12).ToList();
         // DefaultIfEmpty keeps Max from throwing on an empty sequence; a maximum of 0 then reaches
         // Percent.
         var monthlyRevenueMax = monthlyLast.Select(x => x.Revenue).DefaultIfEmpty(0m).Max();

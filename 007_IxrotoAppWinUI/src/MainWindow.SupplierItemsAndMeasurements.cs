@@ -380,7 +380,7 @@ public sealed partial class MainWindow : Window
             .Where(x => x.PayloadJson.Contains(supplier.Id.ToString(), StringComparison.OrdinalIgnoreCase)
                      || x.PayloadJson.Contains(supplier.Name, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(x => x.OccurredAtUtc)
-            .Take(RecoInsightsWindowDays)
+            .Take(30)
             .Select(audit => $"{audit.OccurredAtUtc.LocalDateTime:dd.MM.yyyy HH:mm} · {audit.Action} · {ShortJson(audit.PayloadJson)}");
         var paymentLines = payments.OrderByDescending(x => x.OccurredAtUtc).Take(20).Select(payment => $"{payment.OccurredAtUtc.LocalDateTime:dd.MM.yyyy HH:mm} · оплата/зачет · {payment.Amount.Amount:0.00} {payment.Amount.Currency} · {payment.Note ?? "без заметки"}");
         var result = events.Concat(paymentLines).OrderByDescending(x => x).ToList();

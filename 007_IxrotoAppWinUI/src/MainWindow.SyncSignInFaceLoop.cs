@@ -314,7 +314,7 @@ public sealed partial class MainWindow : Window
                         if (detector is null && detectorBackoffTicks <= 0)
                         {
                             try { detector = await FaceDetector.CreateAsync(); }
-                            catch { detectorBackoffTicks = AnalyticsFrameHeight; }
+                            catch { detectorBackoffTicks = 120; }
                         }
                         if (detectorBackoffTicks > 0) detectorBackoffTicks--;
 
