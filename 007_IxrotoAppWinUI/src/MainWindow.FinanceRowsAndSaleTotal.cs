@@ -318,7 +318,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-    // Another copy stands in MainWindow.NewSupplierItemAndTransfer.cs (AddS_Click), the one built.
+    // Another copy stands in MainWindow.NewSupplierItemAndTransfer.cs (AddStockTransfer_Click), the one built.
 #if IXROTO_OTHER_VERSION
     private async void AddTransfer_Click(object sender, RoutedEventArgs e)
     {

@@ -254,7 +254,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
     /// <summary>
     /// Records a completed stock move between warehouse and display for a single product.
     /// </summary>
-    private async void AddS_Click(object s, RoutedEventArgs e)
+    private async void AddStockTransfer_Click(object s, RoutedEventArgs e)
     {
         if (products.Count == 0) { ShowAction("Нет товаров для перемещения."); return; }
         var product = new ComboBox { Header = "Товар", ItemsSource = products.OrderBy(p => p.NameRu).ToList(), DisplayMemberPath = nameof(Product.NameRu), SelectedIndex = 0 };

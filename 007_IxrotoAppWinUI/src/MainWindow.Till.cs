@@ -323,7 +323,7 @@ public sealed partial class MainWindow
 
     private void AddFinanceEntry_Click(object sender, RoutedEventArgs e) => AddFinance_Click(sender, e);
 
-    private void AddTransfer_Click(object sender, RoutedEventArgs e) => AddS_Click(sender, e);
+    private void AddTransfer_Click(object sender, RoutedEventArgs e) => AddStockTransfer_Click(sender, e);
 
     private Task<SalePaymentPlan?> ShowSalePaymentDialogAsync(decimal totalDue) => AskSalePaymentPlanAsync(totalDue);
 
