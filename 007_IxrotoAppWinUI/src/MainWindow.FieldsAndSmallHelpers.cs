@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window
     /// Matches the current user by Id, or any account in this store whose user name equals the
     /// current one ignoring case.
     /// </summary>
-    private bool FilterPharmacySelfSeatExceptSelf(UserAccount x) =>
+    private bool FilterPharmacySelfSeat(UserAccount x) =>
         x.Id == currentUser.Id || (x.StoreId == storeId && x.UserName.Equals(currentUser.UserName, StringComparison.OrdinalIgnoreCase));
 
     // Another copy stands in MainWindow.Cameras.cs, the one built.
