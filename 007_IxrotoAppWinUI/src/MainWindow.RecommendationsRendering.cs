@@ -273,10 +273,10 @@ public sealed partial class MainWindow
 
         // The quantity test repeats the one at draft creation, so the count on the button equals
         // the number of lines that would be ordered.
-        var checked0 = recoOrderChecks.Count(x => x.Check.IsChecked == true && x.Suggestion.SuggestedQtyBase > 0);
+        var checkedCount = recoOrderChecks.Count(x => x.Check.IsChecked == true && x.Suggestion.SuggestedQtyBase > 0);
         // The button stays disabled while recommendations are loading, even with ticks.
-        recoCreateDraftButton.IsEnabled = checked0 > 0 && !recommendationsLoading;
-        recoCreateDraftButton.Content = checked0 > 0 ? $"Создать черновик заказа ({checked0})" : "Создать черновик заказа";
+        recoCreateDraftButton.IsEnabled = checkedCount > 0 && !recommendationsLoading;
+        recoCreateDraftButton.Content = checkedCount > 0 ? $"Создать черновик заказа ({checkedCount})" : "Создать черновик заказа";
     }
 
     private void RenderInsights(IReadOnlyList<InsightRecommendation> insights)
