@@ -114,9 +114,9 @@ public sealed partial class MainWindow : Window
                     return;
                 }
                 var quantity = (decimal)quantityBox.Value;
-                var short_ = entry.Offer.Moq is > 0 && quantity < entry.Offer.Moq.Value;
-                moqHint.Visibility = short_ ? Visibility.Visible : Visibility.Collapsed;
-                if (short_)
+                var belowMoq = entry.Offer.Moq is > 0 && quantity < entry.Offer.Moq.Value;
+                moqHint.Visibility = belowMoq ? Visibility.Visible : Visibility.Collapsed;
+                if (belowMoq)
                     moqHint.Text = $"Минимальный заказ: {entry.Offer.Moq.Value.ToString("0.###", CultureInfo.InvariantCulture)}";
                 UpdateTotal();
             };
