@@ -352,7 +352,7 @@ public sealed partial class MainWindow : UiWindow
                     return;
                 }
                 // Today's date is accepted and earlier dates are rejected.
-                if (!TryParseAlmanacExpiryDate(expiryBox.Text, out var parsedExpiry) || parsedExpiry < DateOnly.FromDateTime(DateTime.Today))
+                if (!TryParseDisplayExpiryDate(expiryBox.Text, out var parsedExpiry) || parsedExpiry < DateOnly.FromDateTime(DateTime.Today))
                 {
                     validationText.Text = "Срок партии: 31/12/2028 от сегодняшней даты, либо бирка «Долгосрочно / нет срока».";
                     validationText.Visibility = Visibility.Visible;

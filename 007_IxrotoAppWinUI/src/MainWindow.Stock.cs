@@ -317,9 +317,6 @@ public sealed partial class MainWindow
         return parsed;
     }
 
-    /// <summary>An expiry typed as dd/mm/yyyy (or dd.mm.yyyy).</summary>
-    private static bool TryParseAlmanacExpiryDate(string? text, out DateOnly date) => TryParseDisplayExpiryDate(text, out date);
-
     private static string Normalize(string? text) => CatalogNormalization.Normalize(text);
 
     /// <summary>
