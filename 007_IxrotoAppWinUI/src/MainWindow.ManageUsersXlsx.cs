@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
-using Textbox = Microsoft.UI.Xaml.Controls.TextBox;
 using Window = Microsoft.UI.Xaml.Window;
 
 namespace Ixroto.App.WinUI;
@@ -80,8 +79,8 @@ public sealed partial class MainWindow : Window
             ItemsSource = remoteUsers.Select(x => $"{x.DisplayName} · {x.UserName} · {RoleLabel(x.Role)} · {(x.IsActive ? "активен" : "выключен")}").ToList(),
             Height = 180
         };
-        var login = new Textbox { Header = "Логин кассира" };
-        var displayName = new Textbox { Header = "Имя на экране" };
+        var login = new TextBox { Header = "Логин кассира" };
+        var displayName = new TextBox { Header = "Имя на экране" };
         var password = new PasswordBox { Header = "Временный пароль" };
         // Not synced to the selection. Saving applies this box's state to whichever user is
         // selected, and an unknown state counts as inactive.
