@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
             // A choice with no customer id, or with an id missing from the customer list, leaves
             // the typed debtor fields untouched.
             if (customerBox.SelectedItem is CustomerPaymentChoice { CustomerId: Guid id }
-                && bwo.customers.FirstOrDefault(x => x.Id == id) is { } customer)
+                && window.customers.FirstOrDefault(x => x.Id == id) is { } customer)
             {
                 debtorNameBox.Text = customer.Name;
                 debtorPhoneBox.Text = customer.Phone ?? string.Empty;

@@ -46,13 +46,13 @@ namespace Ixroto.App.WinUI;
 public sealed partial class MainWindow : Window
 {
     /// <summary>Handlers of the employee face enrollment dialog.</summary>
-    private sealed partial class dg
+    private sealed partial class FaceEnrollmentDialog
     {
         private const int TargetSamples = 10;
 
         internal void OnEmployeeSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            boo();
+            UpdateState();
         }
 
         internal void OnStartCaptureClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
@@ -62,11 +62,11 @@ public sealed partial class MainWindow : Window
             args.Cancel = true;
             // Needs a selected employee. A second start is refused while an enrollment is already
             // running on the owner window.
-            if (employeeBox.SelectedIndex < 0 || boj.faceEnrollment != null)
+            if (employeeBox.SelectedIndex < 0 || Owner.faceEnrollment != null)
                 return;
 
             var selected = employees[employeeBox.SelectedIndex];
-            var capture = new FaceEnrollmentCapture(selected.Id, selected.DisplayName, boj.DispatcherQueue)
+            var capture = new FaceEnrollmentCapture(selected.Id, selected.DisplayName, Owner.DispatcherQueue)
             {
                 OnProgress = ReportCaptureProgress,
                 OnFailed = ReportCaptureFailed,
@@ -92,8 +92,8 @@ public sealed partial class MainWindow : Window
                         new PersonTemplates(capture.UserId, capture.Samples),
                         DateTimeOffset.UtcNow))
                     .ToList();
-                boo();
-                boj.ShowAction($"Лицо записано: {capture.DisplayName}.");
+                UpdateState();
+                Owner.ShowAction($"Лицо записано: {capture.DisplayName}.");
             };
 
             progressBar.Value = 0;
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
             employeeBox.IsEnabled = false;
             // Assigned last, after the UI is reset. From this point the window routes frames to
             // this capture and blocks further starts.
-            boj.faceEnrollment = capture;
+            Owner.faceEnrollment = capture;
         }
 
         internal void ReportCaptureProgress(int captured, string text)
@@ -133,14 +133,14 @@ public sealed partial class MainWindow : Window
             var selected = employees[employeeBox.SelectedIndex];
             try
             {
-                await boj.FaceStore.DeleteFaceTemplatesAsync(selected.Id, CancellationToken.None);
+                await Owner.FaceStore.DeleteFaceTemplatesAsync(selected.Id, CancellationToken.None);
                 // Marks the cached templates stale so the next recognition reloads them. This is
                 // set only after the store delete succeeds.
-                boj.faceTemplatesDirty = true;
+                Owner.faceTemplatesDirty = true;
                 enrolledNow = enrolledNow.Where(r => r.UserId != selected.Id).ToList();
-                boo();
+                UpdateState();
                 guidance.Text = $"Данные лица сотрудника «{selected.DisplayName}» удалены.";
-                boj.ShowAction($"Данные лица удалены: {selected.DisplayName}.");
+                Owner.ShowAction($"Данные лица удалены: {selected.DisplayName}.");
             }
             catch (Exception ex)
             {
@@ -156,13 +156,13 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void OnDialogClosed(ContentDialog sender, ContentDialogClosedEventArgs e)
         {
-            var capture = boj.faceEnrollment;
+            var capture = Owner.faceEnrollment;
             if (capture != null)
             {
                 // Flags the capture as cancelled rather than discarding it. Code that still holds
                 // the object can see the cancellation and stop.
                 capture.Cancelled = true;
-                boj.faceEnrollment = null;
+                Owner.faceEnrollment = null;
             }
         }
     }
