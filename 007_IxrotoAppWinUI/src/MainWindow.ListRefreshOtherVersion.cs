@@ -187,8 +187,7 @@ public sealed partial class MainWindow
         SupplierItemRows.Clear();
         // With nothing selected, this falls back to the first supplier by name, matching the
         // default chosen in RefreshSupplierRows.
-        var selectedSupplier = SupplierList?.SelectedItem is SupplierRow row ? row.Supplier : suppliers.OrderBy(x => x.Name).FirstOrDefault();
-        var supplier = selectedSupplier;
+        var supplier = SupplierList?.SelectedItem is SupplierRow row ? row.Supplier : suppliers.OrderBy(x => x.Name).FirstOrDefault();
         if (supplier is null)
         {
             // Payable rows are refreshed even when there are no suppliers, so stale rows from an

@@ -175,8 +175,7 @@ public sealed partial class MainWindow : Window
         const string CreateSupplierOption = "+ Новый поставщик";
         if (suppliers.Count == 0)
         {
-            var firstSupplier = await CreateOrEditSupplierAsync();
-            return firstSupplier;
+            return await CreateOrEditSupplierAsync();
         }
 
         var dialog = ContentDialogHost.Create();
@@ -216,8 +215,7 @@ public sealed partial class MainWindow : Window
         var choice = await DialogRoot.ShowDialogAsync(dialog);
         if (choice == ContentDialogResult.Secondary)
         {
-            var nextSupplier = await CreateOrEditSupplierAsync();
-            return nextSupplier;
+            return await CreateOrEditSupplierAsync();
         }
 
         if (choice == ContentDialogResult.Primary)

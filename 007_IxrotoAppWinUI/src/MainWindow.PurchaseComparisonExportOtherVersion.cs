@@ -766,8 +766,7 @@ public sealed partial class MainWindow : Window
         // A picker in a desktop WinUI window must be bound to the window handle before it is
         // shown.
         WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
-        var file = await picker.PickSaveFileAsync();
-        return file;
+        return await picker.PickSaveFileAsync();
     }
 
     private List<ReportExportRow> BuildReportExportRows()
