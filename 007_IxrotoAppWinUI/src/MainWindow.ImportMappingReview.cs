@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window
             amountBox.Text = row.Amount ?? ""; matchBox.SelectedItem = row.MatchProductId is { } productId ? matchChoices.FirstOrDefault(x => x.ProductId == productId) ?? matchChoices[0] : matchChoices[0];
             expirationBox.Text = row.ExpirationDate ?? ""; supplierBox.Text = row.Supplier ?? "";
             measurementBox.Text = row.Measurement ?? ""; barcodeBox.Text = row.Barcode ?? ""; batchBox.Text = row.Batch ?? "";
-            characteristicsBox.Text = row.Characteristics ?? ""; packageCountBox.Text = row.PackageTakBilegiCount?.ToString(CultureInfo.InvariantCulture) ?? "";
+            characteristicsBox.Text = row.Characteristics ?? ""; packageCountBox.Text = row.PackageCount?.ToString(CultureInfo.InvariantCulture) ?? "";
             manufacturerBox.Text = row.Manufacturer ?? ""; categoryBox.Text = row.Category ?? "";
             supplierLinkText.Text = selectedSupplier is null ? "" : $"Поставщик будет связан: {selectedSupplier.Name}";
             addToSupplierBox.IsChecked = selectedSupplier is not null;
@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
             selectedRow.Characteristics = string.IsNullOrWhiteSpace(characteristicsBox.Text) ? null : characteristicsBox.Text.Trim();
             // Leading zeros are dropped before parsing, e.g. "007" becomes 7 and "0.5" becomes
             // ".5", which still parses as 0.5. All zeros or unparseable text gives null.
-            selectedRow.PackageTakBilegiCount = string.IsNullOrWhiteSpace(packageCountBox.Text) ? null
+            selectedRow.PackageCount = string.IsNullOrWhiteSpace(packageCountBox.Text) ? null
                 : packageCountBox.Text.Trim().AsSpan().TrimStart('0').ToString() is { Length: > 0 } normalized && decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out var count) ? count : null;
             selectedRow.Manufacturer = string.IsNullOrWhiteSpace(manufacturerBox.Text) ? null : manufacturerBox.Text.Trim();
             selectedRow.Category = string.IsNullOrWhiteSpace(categoryBox.Text) ? null : categoryBox.Text.Trim();

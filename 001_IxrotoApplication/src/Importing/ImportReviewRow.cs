@@ -87,7 +87,7 @@ public sealed class ImportReviewRow
 
     public Guid? MatchProductId { get => MatchedProductId; set => MatchedProductId = value; }
 
-    public decimal? PackageTakBilegiCount
+    public decimal? PackageCount
     {
         get => ImportValues.TryParseDecimal(PackageCountText, out var count) ? count : null;
         set => PackageCountText = value?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
