@@ -560,7 +560,7 @@ public sealed record MobileInventoryAdjustResult(Guid MovementId, string Message
 
 public sealed record MobileImportParseRequest(Guid StoreId, string? FileName, string? ContentBase64);
 
-/// <summary>A file row as the phone reviews it (005 ImportRowDto).</summary>
+/// <summary>A file row as the phone reviews it (the owner app's ImportRowDto).</summary>
 public sealed record MobileImportRow(
     int Index, string? Name, string? Barcode, string? Measurement, string? Category, string? Manufacturer, string? SupplierName, string? BatchNumber,
     decimal? SalePrice, decimal? PurchasePrice, decimal? Quantity, DateOnly? Expiration, Guid? MatchedProductId, string? MatchText, bool IsReady,

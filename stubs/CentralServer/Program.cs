@@ -1,5 +1,5 @@
 // Stand-in for the Ixroto central server, which is not in this repo. It serves, from memory, the
-// routes HttpCentralSyncClient (003) calls. Start it with
+// routes HttpCentralSyncClient calls. Start it with
 //   dotnet run --project stubs/CentralServer -- --urls http://127.0.0.1:5133 \
 //       --owner-login owner --owner-password secret [--business <guid>] [--business-name <name>] [--owner-name <name>]
 //       [--admin-key <key>]   (the key the admin console sends; without it the /api/admin routes are off)

@@ -2,7 +2,7 @@
 // app's routes (MobileOwnerRoutes.cs and the mobile route files after it) keep beside the rest —
 // each store's mobile catalogue (what the POS snapshot hands the phone) and the sales the phones
 // post — and how a mobile request finds its store and period. JSON is shaped as the app's own
-// DTOs (005 ProductDto, LotDto, PendingMobileSale, RecentSaleDto...) shape it.
+// DTOs (the owner app's ProductDto, LotDto, PendingMobileSale, RecentSaleDto...) shape it.
 namespace Ixroto.Stubs.CentralServer;
 
 public sealed partial class ServerState
@@ -110,7 +110,7 @@ public sealed record MobileSnapshot(
     public static MobileSnapshot Empty => new([], [], [], [], []);
 }
 
-/// <summary>A receipt line as the phone's cart holds it (005 CartLine); Kind is "Sale" or "Return".</summary>
+/// <summary>A receipt line as the phone's cart holds it (the owner app's CartLine); Kind is "Sale" or "Return".</summary>
 public sealed record MobileSaleLine(Guid ProductId, string ProductName, string UnitName, decimal Quantity, decimal UnitPrice, decimal QuantityBase, string Kind)
 {
     public bool IsReturn => string.Equals(Kind, "Return", StringComparison.OrdinalIgnoreCase);
@@ -120,7 +120,7 @@ public sealed record MobileSaleLine(Guid ProductId, string ProductName, string U
 }
 
 /// <summary>
-/// A receipt as the phone posts it (005 PendingMobileSale). PaymentMethod is Cash, Card, Refund or
+/// A receipt as the phone posts it (the owner app's PendingMobileSale). PaymentMethod is Cash, Card, Refund or
 /// "Debt:&lt;debtor&gt;"; Total is what the till charged, after the discount.
 /// </summary>
 public sealed record MobileSaleRequest(

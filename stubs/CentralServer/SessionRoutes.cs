@@ -178,7 +178,7 @@ public static class SessionRoutes
     }
 
     /// <summary>
-    /// The till's receipt (010 RecordSaleAsync's SaleTransaction) stored as a sale of its store,
+    /// The till's receipt (the local store's RecordSaleAsync SaleTransaction) stored as a sale of its store,
     /// beside the phone's, so the owner's dashboard reads both; its lines take from the store's lots.
     /// </summary>
     private static string? ApplySale(ServerState state, Business business, SyncEventEnvelope e)

@@ -6,7 +6,7 @@ public static class TransferRoutes
 {
     public const int MaxPhotoBytes = 5 * 1024 * 1024;
 
-    // Transfer-task statuses as the owner app (005 TransferTaskStatus) reads them.
+    // Transfer-task statuses as the owner app (TransferTaskStatus) reads them.
     private const string PendingApproval = "pending_approval", Approved = "approved", Rejected = "rejected",
         Picking = "picking", Ready = "ready", InTransit = "in_transit", Delivered = "delivered",
         Completed = "completed", Cancelled = "cancelled";

@@ -12,7 +12,7 @@ using Ixroto.Tests.CentralServer;
 namespace Ixroto.Tests.Erp;
 
 /// <summary>
-/// The head-office ERP's (002) jobs that tests/CentralServer does not already follow, through what
+/// The head-office ERP's jobs that tests/CentralServer does not already follow, through what
 /// its handlers call: HttpCentralSyncClient, the supply gateways and the supplier portal client.
 /// </summary>
 [Collection(CentralServerCollection.Name)]

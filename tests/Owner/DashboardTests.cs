@@ -122,7 +122,7 @@ public sealed class DashboardTests(CentralServerFixture server)
         var business = TestBusiness.Register(server);
         var store = StoreData.Of(server, business);
         var paracetamol = store.Stock("Paracetamol 500", 10m, 5, DateOnly.FromDateTime(DateTime.Today).AddYears(1));
-        // The till (007) records the sale in its local store, which queues SaleCompleted, and pushes its outbox.
+        // The till records the sale in its local store, which queues SaleCompleted, and pushes its outbox.
         OwnerPhone.Await(async () =>
         {
             using var till = await Till.OpenAsync(business.StoreId);

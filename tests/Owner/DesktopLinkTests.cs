@@ -12,7 +12,7 @@ using ZXing.Net.Maui.Controls;
 namespace Ixroto.Tests.Owner;
 
 /// <summary>
-/// The desktop till's end of the phone's Wi-Fi link: the till's own DesktopScannerBridge (007)
+/// The desktop till's end of the phone's Wi-Fi link: the till's own DesktopScannerBridge
 /// listening on a free port of this machine, keeping the scans and sales the phone sends it.
 /// </summary>
 internal sealed class DesktopTill : IDisposable
