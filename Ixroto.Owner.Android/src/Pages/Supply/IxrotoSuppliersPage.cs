@@ -24,10 +24,9 @@ public sealed class IxrotoSuppliersPage : ContentPage
     /// </summary>
     private int tab;
     /// <summary>
-    /// One flag covers every loader on both tabs. A load started while another is running takes
+    /// One counter covers every loader on both tabs. A load started while another is running takes
     /// over, and the older load discards its result without rendering anything.
     /// </summary>
-    private bool loading;
     private int loadGeneration;
     private MarketplaceSupplierDto? currentSupplier;
     /// <summary>
@@ -236,28 +235,20 @@ public sealed class IxrotoSuppliersPage : ContentPage
     private async Task LoadSuppliersAsync()
     {
         var generation = ++loadGeneration;
-        loading = true;
-        try
+        BeginLoading(5);
+        List<MarketplaceSupplierDto>? suppliers = null;
+        // Any failure becomes null here, so the user gets the retry view instead of an
+        // exception.
+        try { suppliers = await supply.GetMarketplaceSuppliersAsync(); } catch { /* офлайн */ }
+        if (generation != loadGeneration) return;
+        if (suppliers == null)
         {
-            BeginLoading(5);
-            List<MarketplaceSupplierDto>? suppliers = null;
-            // Any failure becomes null here, so the user gets the retry view instead of an
-            // exception.
-            try { suppliers = await supply.GetMarketplaceSuppliersAsync(); } catch { /* офлайн */ }
-            if (generation != loadGeneration) return;
-            if (suppliers == null)
-            {
-                ShowLoadError();
-                SetStatus("Нет связи с сервером.");
-                return;
-            }
-            RenderSuppliers(suppliers);
-            SetStatus("Данные обновлены.");
+            ShowLoadError();
+            SetStatus("Нет связи с сервером.");
+            return;
         }
-        finally
-        {
-            if (generation == loadGeneration) loading = false;
-        }
+        RenderSuppliers(suppliers);
+        SetStatus("Данные обновлены.");
     }
 
     private void RenderSuppliers(List<MarketplaceSupplierDto> suppliers)
@@ -318,29 +309,21 @@ public sealed class IxrotoSuppliersPage : ContentPage
         // supplier even if the field changes during the await.
         if (supplier == null) return;
         var generation = ++loadGeneration;
-        loading = true;
-        try
+        BeginLoading(6);
+        List<SupplyCatalogOfferDto>? offers = null;
+        try { offers = await supply.GetMarketplaceSupplierOffersAsync(supplier.Id); } catch { /* офлайн */ }
+        if (generation != loadGeneration || !ReferenceEquals(supplier, currentSupplier)) return;
+        if (offers == null)
         {
-            BeginLoading(6);
-            List<SupplyCatalogOfferDto>? offers = null;
-            try { offers = await supply.GetMarketplaceSupplierOffersAsync(supplier.Id); } catch { /* офлайн */ }
-            if (generation != loadGeneration || !ReferenceEquals(supplier, currentSupplier)) return;
-            if (offers == null)
-            {
-                ShowLoadError();
-                SetStatus("Нет связи с сервером.");
-                return;
-            }
-            // The list is replaced only on success. After a failure the previous offers stay in
-            // memory.
-            currentOffers = offers;
-            RenderOffers();
-            SetStatus("Данные обновлены.");
+            ShowLoadError();
+            SetStatus("Нет связи с сервером.");
+            return;
         }
-        finally
-        {
-            if (generation == loadGeneration) loading = false;
-        }
+        // The list is replaced only on success. After a failure the previous offers stay in
+        // memory.
+        currentOffers = offers;
+        RenderOffers();
+        SetStatus("Данные обновлены.");
     }
 
     private void RenderOffers()
@@ -651,27 +634,19 @@ public sealed class IxrotoSuppliersPage : ContentPage
     private async Task LoadMyOrdersAsync()
     {
         var generation = ++loadGeneration;
-        loading = true;
-        try
+        BeginLoading(5);
+        List<MarketplaceOrderDto>? orders = null;
+        // Only the latest 100 orders are requested.
+        try { orders = await supply.GetMarketplaceOrdersAsync(limit: 100); } catch { /* офлайн */ }
+        if (generation != loadGeneration) return;
+        if (orders == null)
         {
-            BeginLoading(5);
-            List<MarketplaceOrderDto>? orders = null;
-            // Only the latest 100 orders are requested.
-            try { orders = await supply.GetMarketplaceOrdersAsync(limit: 100); } catch { /* офлайн */ }
-            if (generation != loadGeneration) return;
-            if (orders == null)
-            {
-                ShowLoadError();
-                SetStatus("Нет связи с сервером.");
-                return;
-            }
-            RenderMyOrders(orders);
-            SetStatus("Данные обновлены.");
+            ShowLoadError();
+            SetStatus("Нет связи с сервером.");
+            return;
         }
-        finally
-        {
-            if (generation == loadGeneration) loading = false;
-        }
+        RenderMyOrders(orders);
+        SetStatus("Данные обновлены.");
     }
 
     private void RenderMyOrders(List<MarketplaceOrderDto> orders)

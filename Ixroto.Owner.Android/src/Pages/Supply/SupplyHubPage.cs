@@ -19,7 +19,6 @@ public sealed class SupplyHubPage : ContentPage
     private readonly Button ordersChip, catalogChip, partnersChip, requestsChip;
 
     private int tab;
-    private bool loading;
     private int loadGeneration;
 
     public SupplyHubPage()
@@ -174,38 +173,28 @@ public sealed class SupplyHubPage : ContentPage
         // One counter covers all four loaders: a load started while another is running takes over,
         // and the older load discards its result without rendering anything.
         var generation = ++loadGeneration;
-        loading = true;
-        try
+        BeginLoading(5);
+        List<SupplyOrderDto>? paired = null;
+        List<ExternalOrderDto>? external = null;
+        // Each source swallows its own failure and stays null, which is how the code below
+        // tells "failed" apart from "loaded but empty".
+        try { paired = await supply.GetOrdersAsync(100, 0); }
+        catch { }
+        try { external = await supply.GetExternalOrdersAsync(100, 0); }
+        catch { }
+        if (generation != loadGeneration) return;
+        // The error view appears only when both sources failed; if one of them answered, its
+        // rows are shown and the status line reports the partial load instead.
+        if (paired == null && external == null)
         {
-            BeginLoading(5);
-            List<SupplyOrderDto>? paired = null;
-            List<ExternalOrderDto>? external = null;
-            // Each source swallows its own failure and stays null, which is how the code below
-            // tells "failed" apart from "loaded but empty".
-            try { paired = await supply.GetOrdersAsync(100, 0); }
-            catch { }
-            try { external = await supply.GetExternalOrdersAsync(100, 0); }
-            catch { }
-            if (generation != loadGeneration) return;
-            // The error view appears only when both sources failed; if one of them answered, its
-            // rows are shown and the status line reports the partial load instead.
-            if (paired == null && external == null)
-            {
-                ShowLoadError();
-                SetStatus("Нет связи с сервером.");
-                return;
-            }
-            // A failed source is rendered as an empty list, so an order list that is empty because
-            // a request failed looks the same as a real empty one, apart from the status text.
-            RenderOrders(paired ?? new List<SupplyOrderDto>(), external ?? new List<ExternalOrderDto>());
-            SetStatus(paired == null || external == null ? "Часть данных не загрузилась — потяните позже." : "Данные обновлены.");
+            ShowLoadError();
+            SetStatus("Нет связи с сервером.");
+            return;
         }
-        finally
-        {
-            // Reset in finally so that an early return or an exception thrown while rendering
-            // never leaves every tab locked out of loading.
-            if (generation == loadGeneration) loading = false;
-        }
+        // A failed source is rendered as an empty list, so an order list that is empty because
+        // a request failed looks the same as a real empty one, apart from the status text.
+        RenderOrders(paired ?? new List<SupplyOrderDto>(), external ?? new List<ExternalOrderDto>());
+        SetStatus(paired == null || external == null ? "Часть данных не загрузилась — потяните позже." : "Данные обновлены.");
     }
 
     private void RenderOrders(List<SupplyOrderDto> paired, List<ExternalOrderDto> external)
@@ -490,27 +479,19 @@ public sealed class SupplyHubPage : ContentPage
     private async Task LoadCatalogAsync()
     {
         var generation = ++loadGeneration;
-        loading = true;
-        try
+        BeginLoading(5);
+        List<SupplyCatalogOfferDto>? offers = null;
+        try { offers = await supply.GetCatalogAsync(); }
+        catch { }
+        if (generation != loadGeneration) return;
+        if (offers == null)
         {
-            BeginLoading(5);
-            List<SupplyCatalogOfferDto>? offers = null;
-            try { offers = await supply.GetCatalogAsync(); }
-            catch { }
-            if (generation != loadGeneration) return;
-            if (offers == null)
-            {
-                ShowLoadError();
-                SetStatus("Нет связи с сервером.");
-                return;
-            }
-            RenderCatalog(offers);
-            SetStatus("Данные обновлены.");
+            ShowLoadError();
+            SetStatus("Нет связи с сервером.");
+            return;
         }
-        finally
-        {
-            if (generation == loadGeneration) loading = false;
-        }
+        RenderCatalog(offers);
+        SetStatus("Данные обновлены.");
     }
 
     private void RenderCatalog(List<SupplyCatalogOfferDto> offers)
@@ -674,27 +655,19 @@ public sealed class SupplyHubPage : ContentPage
     private async Task LoadPartnersAsync()
     {
         var generation = ++loadGeneration;
-        loading = true;
-        try
+        BeginLoading(4);
+        List<SupplyLinkDto>? links = null;
+        try { links = await supply.GetLinksAsync(); }
+        catch { }
+        if (generation != loadGeneration) return;
+        if (links == null)
         {
-            BeginLoading(4);
-            List<SupplyLinkDto>? links = null;
-            try { links = await supply.GetLinksAsync(); }
-            catch { }
-            if (generation != loadGeneration) return;
-            if (links == null)
-            {
-                ShowLoadError();
-                SetStatus("Нет связи с сервером.");
-                return;
-            }
-            RenderPartners(links);
-            SetStatus("Данные обновлены.");
+            ShowLoadError();
+            SetStatus("Нет связи с сервером.");
+            return;
         }
-        finally
-        {
-            if (generation == loadGeneration) loading = false;
-        }
+        RenderPartners(links);
+        SetStatus("Данные обновлены.");
     }
 
     private void RenderPartners(List<SupplyLinkDto> links)
@@ -846,27 +819,19 @@ public sealed class SupplyHubPage : ContentPage
     private async Task LoadRequestsAsync()
     {
         var generation = ++loadGeneration;
-        loading = true;
-        try
+        BeginLoading(5);
+        List<MarketplaceOrderDto>? requests = null;
+        try { requests = await supply.GetMarketplaceRequestsAsync(100, 0); }
+        catch { }
+        if (generation != loadGeneration) return;
+        if (requests == null)
         {
-            BeginLoading(5);
-            List<MarketplaceOrderDto>? requests = null;
-            try { requests = await supply.GetMarketplaceRequestsAsync(100, 0); }
-            catch { }
-            if (generation != loadGeneration) return;
-            if (requests == null)
-            {
-                ShowLoadError();
-                SetStatus("Нет связи с сервером.");
-                return;
-            }
-            RenderRequests(requests);
-            SetStatus("Данные обновлены.");
+            ShowLoadError();
+            SetStatus("Нет связи с сервером.");
+            return;
         }
-        finally
-        {
-            if (generation == loadGeneration) loading = false;
-        }
+        RenderRequests(requests);
+        SetStatus("Данные обновлены.");
     }
 
     private void RenderRequests(List<MarketplaceOrderDto> requests)
