@@ -135,20 +135,12 @@ public sealed class TillJobsTests : IAsyncLifetime
     [Fact]
     public async Task The_phone_bridge_takes_a_sale_whose_body_holds_unescaped_cyrillic()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var sales = new List<PhoneSaleDto>();
-        await using var bridge = DesktopScannerBridge.Start(port, "K7PAIR9X", _ => { },
-            sale => { lock (sales) sales.Add(sale); return Task.FromResult(PhoneSaleAck.Persisted); });
-        Assert.True(bridge.IsListening, bridge.StartError);
-
-        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(10) };
+        using var till = Ixroto.Tests.Owner.DesktopTill.Start();
+        using var http = new HttpClient { BaseAddress = new Uri($"http://{till.LoopbackHost}"), Timeout = TimeSpan.FromSeconds(10) };
         var sale = new PhoneSaleDto(Guid.NewGuid(), Guid.NewGuid(), DateTimeOffset.UtcNow, [new PhoneSaleLineDto(Guid.NewGuid(), "Ибупрофен", "Штука", 1m, 9m, 1m, "Sale")], 9m, 9m, "Cash", 0m);
-        var body = JsonSerializer.Serialize(new { token = "K7PAIR9X", sale }, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+        var body = JsonSerializer.Serialize(new { token = till.Token, sale }, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 
         Assert.Equal(HttpStatusCode.OK, (await http.PostAsync("/sale", new StringContent(body, Encoding.UTF8, "application/json"))).StatusCode);
-        Assert.Equal("Ибупрофен", Assert.Single(Assert.Single(sales).Lines).ProductName);
+        Assert.Equal("Ибупрофен", Assert.Single(Assert.Single(till.Sales).Lines).ProductName);
     }
 }
