@@ -1,5 +1,5 @@
 // Stand-in for the Ixroto central server, which is not in this repo: the admin console's routes
-// (/api/admin/...; the admin console). Every request carries X-IXROTO-ADMIN-KEY, checked against the key the
+// (/api/admin/...). Every request carries X-IXROTO-ADMIN-KEY, checked against the key the
 // stand-in was started with (--admin-key or IXROTO_STUB_ADMIN_KEY); without one the routes are
 // off. The admin sets subscriptions and reviews payments, but nothing here issues a licence: the
 // launcher's licence routes still refuse every request.

@@ -87,7 +87,7 @@ public static class AuthRoutes
         }));
 
         // Head-office sign-in: the account must belong to the business; a cashier is refused, as
-        // The ERP also refuses it (ERP is for owner, administrator, manager, warehouse).
+        // the ERP also refuses it (ERP is for owner, administrator, manager, warehouse).
         app.MapPost("/api/erp/auth/login", (ErpLoginRequest request, ServerState state) => state.Run(() =>
         {
             var account = CheckPassword(state.FindAccounts(request.Login ?? "").FirstOrDefault(a => a.BusinessId == request.BusinessId), request.Password);
