@@ -15,7 +15,7 @@ public sealed class TaskListPage : OwnerSectionPage
 {
     private const string CacheKey = "transfer_tasks";
 
-    private readonly TransferTaskService tasks = new(AppServices.Get<ApiClient>());
+    private readonly TransferTaskService tasks = AppServices.Get<TransferTaskService>();
     private readonly VerticalStackLayout listHost = new() { Spacing = 10 };
     private string segment;
 
