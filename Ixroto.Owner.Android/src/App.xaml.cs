@@ -70,6 +70,6 @@ public partial class App : Microsoft.Maui.Controls.Application
         }
 
         // Runs on every start, whichever root was chosen, without being awaited.
-        AppServices.Get<AppUpdater>().CheckAsync(autoPrompt: true);
+        AppServices.Get<AppUpdater>().CheckAsync();
     }
 }

@@ -39,10 +39,9 @@ public sealed class AppUpdater
     /// <summary>
     /// A check the user did not ask for stays quiet on failure. A found update starts downloading
     /// in the background, so the update gate, the settings page and the More tab's banner show its
-    /// progress and then offer to install it; <paramref name="autoPrompt"/> marks the check the
-    /// app's start runs by itself.
+    /// progress and then offer to install it.
     /// </summary>
-    public async Task CheckAsync(bool userInitiated = false, bool autoPrompt = false)
+    public async Task CheckAsync(bool userInitiated = false)
     {
         if (CurrentState is UpdateState.Downloading or UpdateState.Verifying) return;
         try
