@@ -24,6 +24,7 @@ public static class EssentialsStandIns
     public static void Install(string dataFolder, MainLoop loop)
     {
         Directory.CreateDirectory(dataFolder);
+        LastOpenedFile = null;
         SetInternal(typeof(Preferences), "SetDefault", new FolderPreferences(Path.Combine(dataFolder, "preferences.json")));
         SetInternal(typeof(SecureStorage), "SetDefault", new FolderSecureStorage(Path.Combine(dataFolder, "secure-storage.json")));
         SetInternal(typeof(FileSystem), "SetCurrent", new FolderFileSystem(dataFolder));
@@ -49,6 +50,12 @@ public static class EssentialsStandIns
 
     /// <summary>The last address the app handed to the browser (Launcher.Default), if any.</summary>
     public static Uri? LastOpened { get; private set; }
+
+    /// <summary>
+    /// The last file the app handed to the system's installer or viewer (Launcher.Default), with its
+    /// type ("" when given without one), if any since the phone started.
+    /// </summary>
+    public static (string Path, string ContentType)? LastOpenedFile { get; private set; }
 
     /// <summary>The last request the app handed to the share sheet (Share.Default), if any.</summary>
     public static ShareRequestBase? LastShared { get; private set; }
@@ -211,7 +218,10 @@ public static class EssentialsStandIns
         public void ShowSettingsUI() { }
     }
 
-    /// <summary>No browser here: an address the app opens is only noted (<see cref="LastOpened"/>).</summary>
+    /// <summary>
+    /// No browser, installer or viewer here: an address the app opens is only noted (<see cref="LastOpened"/>),
+    /// and so is a file (<see cref="LastOpenedFile"/>).
+    /// </summary>
     private sealed class NotingLauncher : ILauncher
     {
         public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
@@ -222,7 +232,15 @@ public static class EssentialsStandIns
             return Task.FromResult(true);
         }
 
-        public Task<bool> OpenAsync(OpenFileRequest request) => Task.FromResult(false);
+        public Task<bool> OpenAsync(OpenFileRequest request)
+        {
+            // A file given without its type has it looked up from its name by the platform, which is not here.
+            string type;
+            try { type = request.File!.ContentType; }
+            catch (NotImplementedException) { type = ""; }
+            LastOpenedFile = (request.File!.FullPath, type);
+            return Task.FromResult(true);
+        }
 
         public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
     }

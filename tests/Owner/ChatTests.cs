@@ -81,10 +81,9 @@ public sealed class ChatTests(CentralServerFixture server)
         Assert.Equal("application/pdf", file.ContentType);
         Assert.Equal(File.ReadAllBytes(filePath), file.Bytes);
 
-        var player = Devices.Install(typeof(Microsoft.Maui.ApplicationModel.Launcher), new Devices.FileHandler());
         Screen.Tap(Screen.All(messages).OfType<Border>().First(b => Screen.Texts(b).Contains("🎤 Голосовое 0:07")));
-        phone.Wait(() => player.Opened.Count == 1, "the voice message to open");
-        Assert.Equal(voice, File.ReadAllBytes(player.Opened[0].Path));
+        phone.Wait(() => EssentialsStandIns.LastOpenedFile is not null, "the voice message to open");
+        Assert.Equal(voice, File.ReadAllBytes(EssentialsStandIns.LastOpenedFile!.Value.Path));
         Directory.Delete(folder, true);
     }
 

@@ -1,45 +1,13 @@
 using System.Net;
-using System.Reflection;
-using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Storage;
 
 namespace Ixroto.Tests.Owner;
 
 /// <summary>
-/// What the user and the phone do outside the app in these tests: the system's file handler
-/// (installer, viewer). It is put behind MAUI's Essentials the way the example host puts its
-/// stand-ins there (their internal setters), after the phone started.
+/// What the phone reaches outside the app in these tests. The system's file handler (installer,
+/// viewer) is the example host's stand-in, which notes the file opened (EssentialsStandIns.LastOpenedFile).
 /// </summary>
 public static class Devices
 {
-    public static T Install<T>(Type essential, T implementation) where T : class
-    {
-        essential.GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, [implementation]);
-        return implementation;
-    }
-
-    /// <summary>Notes every file the app hands to the system (Launcher.OpenAsync(OpenFileRequest)), as the installer or a viewer receives it.</summary>
-    public sealed class FileHandler : ILauncher
-    {
-        public List<(string Path, string ContentType)> Opened { get; } = [];
-
-        public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(false);
-
-        public Task<bool> OpenAsync(Uri uri) => Task.FromResult(false);
-
-        public Task<bool> OpenAsync(OpenFileRequest request)
-        {
-            // A file given without its type has it looked up from its name by the platform, which is not here.
-            string type;
-            try { type = request.File!.ContentType; }
-            catch (NotImplementedException) { type = ""; }
-            Opened.Add((request.File!.FullPath, type));
-            return Task.FromResult(true);
-        }
-
-        public Task<bool> TryOpenAsync(Uri uri) => Task.FromResult(false);
-    }
-
     /// <summary>
     /// A small HTTP server on a free loopback port that answers every GET with <paramref name="body"/>
     /// (a camera's snapshot, a release package); with a user name it wants HTTP Basic credentials

@@ -208,7 +208,6 @@ public sealed class MoreTests(CentralServerFixture server)
         var package = System.Text.Encoding.UTF8.GetBytes("IXROTO owner app package " + Guid.NewGuid());
         using var downloads = new Devices.LoopbackFiles(package, "application/vnd.android.package-archive");
         using var phone = server.OwnerPhoneOf(business);
-        var installer = Devices.Install(typeof(Microsoft.Maui.ApplicationModel.Launcher), new Devices.FileHandler());
         phone.OpenFromMore<SettingsPage>("Настройки");
         phone.WaitForText("У вас последняя версия");
 
@@ -220,9 +219,9 @@ public sealed class MoreTests(CentralServerFixture server)
             phone.Press("Проверить обновления");
             phone.WaitForText("Скачано 99.1.0");
             phone.Press("Установить");
-            phone.Wait(() => installer.Opened.Count == 1, "the installer");
-            Assert.Equal("application/vnd.android.package-archive", installer.Opened[0].ContentType);
-            Assert.Equal(package, File.ReadAllBytes(installer.Opened[0].Path));
+            phone.Wait(() => EssentialsStandIns.LastOpenedFile is not null, "the installer");
+            Assert.Equal("application/vnd.android.package-archive", EssentialsStandIns.LastOpenedFile!.Value.ContentType);
+            Assert.Equal(package, File.ReadAllBytes(EssentialsStandIns.LastOpenedFile!.Value.Path));
         }
         finally
         {
