@@ -13,7 +13,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
 using ZXing.Net.Maui;
-using ZXing.Net.Maui.Controls;
 using static Ixroto.Tests.Owner.MoreNavigation;
 
 namespace Ixroto.Tests.Owner;
@@ -100,12 +99,9 @@ public sealed class PosTests(CentralServerFixture server)
     /// <summary>Presses the camera button and lets the camera read <paramref name="code"/> in the scanner page.</summary>
     public static void ScanWithCamera(OwnerPhone phone, string code, BarcodeFormat format = BarcodeFormat.Ean13)
     {
-        Screen.Click(Screen.Button(phone.Page, "\uF206"));
-        var scanner = phone.WaitFor<ScannerPage>();
-        var camera = Screen.Find<CameraBarcodeReaderView>(scanner);
-        // A linear code counts once two frames in a row read it the same.
-        camera.Detect(new BarcodeResult(code, format));
-        camera.Detect(new BarcodeResult(code, format));
+        Screen.Click(Screen.Button(phone.Page, Glyphs.Scan));
+        phone.WaitFor<ScannerPage>();
+        phone.Scan(code, format);
         phone.Press("Готово (1)");
         phone.WaitFor<PosPage>();
     }
