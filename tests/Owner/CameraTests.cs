@@ -24,15 +24,6 @@ public sealed class CameraTests(CentralServerFixture server)
 {
     private const string CameraPassword = "cam-pass";
 
-    private static byte[] Jpeg(SKColor color)
-    {
-        using var bitmap = new SKBitmap(64, 48);
-        bitmap.Erase(color);
-        using var image = SKImage.FromBitmap(bitmap);
-        using var data = image.Encode(SKEncodedImageFormat.Jpeg, 80);
-        return data.ToArray();
-    }
-
     private static async Task<byte[]> Bytes(ImageSource? source)
     {
         await using var stream = await ((StreamImageSource)source!).Stream(CancellationToken.None);
@@ -56,7 +47,7 @@ public sealed class CameraTests(CentralServerFixture server)
     public void A_camera_found_on_the_lan_is_checked_saved_online_and_deleted()
     {
         var business = TestBusiness.Register(server);
-        using var camera = new Devices.LoopbackFiles(Jpeg(SKColors.OrangeRed), "image/jpeg", "admin", CameraPassword);
+        using var camera = new Devices.LoopbackFiles(Photos.Jpeg(64, 48, SKColors.OrangeRed), "image/jpeg", "admin", CameraPassword);
         // Stands for the ONVIF camera answering the phone's WS-Discovery probe, on loopback.
         using var onvif = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var answered = Task.Run(async () =>
@@ -134,7 +125,7 @@ public sealed class CameraTests(CentralServerFixture server)
     public void Camera_view_shows_http_snapshots_when_no_stream_opens_and_saves_one_to_the_gallery()
     {
         var business = TestBusiness.Register(server);
-        var frame = Jpeg(SKColors.SeaGreen);
+        var frame = Photos.Jpeg(64, 48, SKColors.SeaGreen);
         using var camera = new Devices.LoopbackFiles(frame, "image/jpeg", "admin", CameraPassword);
         var gallery = Directory.CreateTempSubdirectory("ixroto-gallery-").FullName;
         var previous = global::Android.App.Application.Context;
@@ -167,7 +158,7 @@ public sealed class CameraTests(CentralServerFixture server)
     public void Camera_grid_shows_a_snapshot_tile_of_each_camera_that_answers()
     {
         var business = TestBusiness.Register(server);
-        var frame = Jpeg(SKColors.SteelBlue);
+        var frame = Photos.Jpeg(64, 48, SKColors.SteelBlue);
         using var hall = new Devices.LoopbackFiles(frame, "image/jpeg", "admin", CameraPassword);
         var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
@@ -188,7 +179,7 @@ public sealed class CameraTests(CentralServerFixture server)
     {
         var business = TestBusiness.Register(server);
         var entry = new CameraRegistryEntry(Guid.NewGuid(), "Касса ПК", CameraStore.BrandDahua, 2);
-        var frame = Jpeg(SKColors.Gold);
+        var frame = Photos.Jpeg(64, 48, SKColors.Gold);
         OwnerPhone.Await(async () =>
         {
             await business.Owner.PushCameraRegistryAsync(business.StoreId, [entry], default);
