@@ -45,13 +45,6 @@ public sealed class DashboardTests(CentralServerFixture server)
         Assert.Empty(queue.PendingSales);
     }
 
-    private OwnerPhone SignedInOwner(TestBusiness business)
-    {
-        var phone = OwnerPhone.Start(server);
-        phone.SignIn(business.OwnerEmail, business.OwnerPassword);
-        return phone;
-    }
-
     [Fact]
     public void Home_dashboard_shows_the_period_revenue_online_staff_and_stock_problems()
     {
@@ -69,7 +62,7 @@ public sealed class DashboardTests(CentralServerFixture server)
             return await business.Owner.UpsertThresholdAsync(new UpsertStockThresholdRequest(business.StoreId, Guid.NewGuid(), 5, 10, true), default);
         });
 
-        using var phone = SignedInOwner(business);
+        using var phone = server.OwnerPhoneOf(business);
         var home = phone.Loaded<HomePage>();
         Assert.Equal(new Dictionary<string, string>
         {
@@ -99,7 +92,7 @@ public sealed class DashboardTests(CentralServerFixture server)
             Sale(business, now, [Line(Paracetamol, 2, 10m), Line(Analgin, 1, 5m)]),
             Sale(business, now, [Line(Paracetamol, 1, 10m)]));
 
-        using var phone = SignedInOwner(business);
+        using var phone = server.OwnerPhoneOf(business);
         phone.ChooseTab("Продажи");
         var sales = phone.Loaded<SalesPage>();
 
@@ -135,7 +128,7 @@ public sealed class DashboardTests(CentralServerFixture server)
             return await till.SynchronizeAsync();
         });
 
-        using var phone = SignedInOwner(business);
+        using var phone = server.OwnerPhoneOf(business);
         phone.ChooseTab("Продажи");
         var tiles = Screen.Tiles(phone.Loaded<SalesPage>());
         Assert.Equal((Formats.MoneyText(25m), "1"), (tiles["Выручка"], tiles["Чеки"]));
@@ -150,7 +143,7 @@ public sealed class DashboardTests(CentralServerFixture server)
         at = at.AddTicks(-(at.Ticks % TimeSpan.TicksPerSecond));
         PostSales(business, Sale(business, at, [Line(Paracetamol, 2, 10m), Line(Analgin, 1, 5m)], discount: 2m, payment: "Card"));
 
-        using var phone = SignedInOwner(business);
+        using var phone = server.OwnerPhoneOf(business);
         phone.ChooseTab("Продажи");
         var sales = phone.Loaded<SalesPage>();
         Screen.Tap(Screen.Find<ListRow>(sales, row => Screen.Texts(row).Contains("Чеки и возвраты")));

@@ -14,12 +14,8 @@ public sealed class SettingsTests(CentralServerFixture server)
     /// <summary>The owner signs in and opens Settings from the More tab.</summary>
     private OwnerPhone OnSettings(TestBusiness business)
     {
-        var phone = OwnerPhone.Start(server);
-        phone.SignIn(business.OwnerEmail, business.OwnerPassword);
-        phone.ChooseTab("Ещё");
-        phone.Wait(() => phone.Host.CurrentPage is MorePage, "the More tab");
-        Screen.Tap(Screen.Find<ListRow>(phone.Page, row => Screen.Texts(row).FirstOrDefault() == "Настройки"));
-        phone.Wait(() => phone.Host.CurrentPage is SettingsPage, "the settings page");
+        var phone = server.OwnerPhoneOf(business);
+        phone.OpenFromMore<SettingsPage>("Настройки");
         return phone;
     }
 
