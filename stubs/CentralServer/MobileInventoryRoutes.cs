@@ -48,7 +48,7 @@ public static class MobileInventoryRoutes
                 foreach (var productId in (mobile?.Products.Keys ?? Enumerable.Empty<Guid>()).Union(thresholds.Keys))
                 {
                     var held = business.StockOf(store.Id, productId);
-                    var alert = new MobileStockAlert(store.Name, ProductName(business, state, store.Id, productId), held);
+                    var alert = new MobileStockAlert(store.Name, MobileOwnerRoutes.ProductName(business, state, store.Id, productId), held);
                     if (held <= 0) none.Add(alert);
                     else if (thresholds.TryGetValue(productId, out var threshold) && held < threshold.MinimumQuantityBase) low.Add(alert);
                 }
@@ -57,7 +57,7 @@ public static class MobileInventoryRoutes
                     .GroupBy(x => x.ProductId).Select(g => (ProductId: g.Key, Expires: g.Min(x => x.Expires)));
                 foreach (var (productId, expires) in dates)
                 {
-                    var alert = new MobileExpiryAlert(ProductName(business, state, store.Id, productId), expires.ToDateTime(TimeOnly.MinValue), expires.DayNumber - today.DayNumber);
+                    var alert = new MobileExpiryAlert(MobileOwnerRoutes.ProductName(business, state, store.Id, productId), expires.ToDateTime(TimeOnly.MinValue), expires.DayNumber - today.DayNumber);
                     if (expires < today) expired.Add(alert);
                     else if (alert.DaysLeft <= StockRoutes.ExpiringSoonDays) expiring.Add(alert);
                 }
@@ -75,7 +75,7 @@ public static class MobileInventoryRoutes
             var mobile = me.Business.Mobile(store.Id);
             var from = MobileScope.Days(Math.Clamp(days ?? 30, 1, 90), state.Now);
             var booked = mobile.Movements.Where(m => m.OccurredAtUtc >= from).Select(m => new MobileMovementDto(m.Id, m.ProductId,
-                ProductName(me.Business, state, store.Id, m.ProductId), m.LotId, m.QuantityBase, m.Reason, m.OccurredAtUtc, m.Note));
+                MobileOwnerRoutes.ProductName(me.Business, state, store.Id, m.ProductId), m.LotId, m.QuantityBase, m.Reason, m.OccurredAtUtc, m.Note));
             var sold = me.Business.SalesOf([store.Id], from).SelectMany(sale => sale.Lines.Select((line, index) => new MobileMovementDto(
                 LineId(sale.Id, index), line.ProductId, line.ProductName, null, line.IsReturn ? line.QuantityBase : -line.QuantityBase,
                 "Sale", sale.CompletedAtUtc, sale.CashierName)));
@@ -505,11 +505,6 @@ public static class MobileInventoryRoutes
     /// <summary>A stable id for one line of a receipt.</summary>
     private static Guid LineId(Guid saleId, int index) =>
         new(MD5.HashData(Encoding.UTF8.GetBytes($"{saleId:N}/{index}")));
-
-    private static string ProductName(Business business, ServerState state, Guid storeId, Guid productId) =>
-        business.MobileStores.TryGetValue(storeId, out var mobile) && mobile.Products.TryGetValue(productId, out var product)
-            ? product.NameRu
-            : business.ProductName(productId, state) is { Length: > 0 } name ? name : productId.ToString();
 
     internal sealed record UnitSpec(Guid? Id, string Name, decimal Factor, decimal Price, bool Sellable);
 }

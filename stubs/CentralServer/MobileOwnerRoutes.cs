@@ -203,7 +203,8 @@ public static class MobileOwnerRoutes
             .GroupBy(x => (x.StoreId, x.ProductId)).Select(g => (g.Key.StoreId, g.Key.ProductId, g.Min(x => x.Expires)))
             .OrderBy(x => x.Item3).ToList();
 
-    private static string ProductName(Business business, ServerState state, Guid storeId, Guid productId) =>
+    /// <summary>The product's name in the store's catalogue, else its name elsewhere in the business, else its id.</summary>
+    internal static string ProductName(Business business, ServerState state, Guid storeId, Guid productId) =>
         business.MobileStores.TryGetValue(storeId, out var mobile) && mobile.Products.TryGetValue(productId, out var product)
             ? product.NameRu
             : business.ProductName(productId, state) is { Length: > 0 } name ? name : productId.ToString();
