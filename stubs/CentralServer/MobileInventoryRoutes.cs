@@ -53,13 +53,11 @@ public static class MobileInventoryRoutes
                     else if (thresholds.TryGetValue(productId, out var threshold) && held < threshold.MinimumQuantityBase) low.Add(alert);
                 }
 
-                var dates = (mobile?.Lots.Values ?? Enumerable.Empty<MobileLot>()).Where(l => l.QuantityBase > 0).Select(l => (l.ProductId, Expires: l.ExpirationDate))
-                    .GroupBy(x => x.ProductId).Select(g => (ProductId: g.Key, Expires: g.Min(x => x.Expires)));
-                foreach (var (productId, expires) in dates)
+                foreach (var (_, productId, expires) in MobileOwnerRoutes.Expiring(business, [store.Id], today.AddDays(StockRoutes.ExpiringSoonDays)))
                 {
                     var alert = new MobileExpiryAlert(MobileOwnerRoutes.ProductName(business, state, store.Id, productId), expires.ToDateTime(TimeOnly.MinValue), expires.DayNumber - today.DayNumber);
                     if (expires < today) expired.Add(alert);
-                    else if (alert.DaysLeft <= StockRoutes.ExpiringSoonDays) expiring.Add(alert);
+                    else expiring.Add(alert);
                 }
             }
 

@@ -197,7 +197,7 @@ public static class MobileOwnerRoutes
     }
 
     /// <summary>Products of these stores with stock expiring by <paramref name="soon"/>: the earliest date of each.</summary>
-    private static List<(Guid StoreId, Guid ProductId, DateOnly Expires)> Expiring(Business business, HashSet<Guid> storeIds, DateOnly soon) =>
+    internal static List<(Guid StoreId, Guid ProductId, DateOnly Expires)> Expiring(Business business, HashSet<Guid> storeIds, DateOnly soon) =>
         business.MobileStores.Where(m => storeIds.Contains(m.Key)).SelectMany(m => m.Value.Lots.Values)
             .Where(l => l.QuantityBase > 0 && l.ExpirationDate <= soon).Select(l => (l.StoreId, l.ProductId, Expires: l.ExpirationDate))
             .GroupBy(x => (x.StoreId, x.ProductId)).Select(g => (g.Key.StoreId, g.Key.ProductId, g.Min(x => x.Expires)))

@@ -132,7 +132,7 @@ public static class StockRoutes
                 MobileMoreRoutes.SalesOf(business, s.Id, today).Revenue, MobileMoreRoutes.SalesOf(business, s.Id, from).Revenue,
                 MobileMoreRoutes.SalesOf(business, s.Id, from).Receipts,
                 LowStockCount: business.Thresholds.Values.Count(t => t.StoreId == s.Id && t.IsActive && business.StockOf(s.Id, t.ProductId) < t.MinimumQuantityBase),
-                ExpiringSoonCount: business.Mobile(s.Id).Lots.Values.Where(l => l.QuantityBase > 0 && l.ExpirationDate <= soon).Select(l => l.ProductId).Distinct().Count(),
+                ExpiringSoonCount: MobileOwnerRoutes.Expiring(business, [s.Id], soon).Count,
                 StaffCount: state.Accounts.Values.Count(a => a.StoreId == s.Id && a.IsActive))).ToList();
             // Only stores with revenue are ranked.
             var ranked = stores.Where(s => s.RevenuePeriod > 0).OrderByDescending(s => s.RevenuePeriod).ToList();
