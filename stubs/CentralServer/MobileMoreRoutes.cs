@@ -30,11 +30,8 @@ public static class MobileMoreRoutes
             me.Demand(me.Account.ManagesStaff, "view shifts");
             var (_, from) = MobileScope.Period(period, state.Now);
             var storeIds = MobileScope.VisibleStores(me).Select(s => s.Id).ToHashSet();
-            var shifts = me.Business.Sessions.Values
-                .Where(s => storeIds.Contains(s.StoreId) && (s.Status is CashierSessionStatus.Active or CashierSessionStatus.PendingClose || s.StartedAtUtc >= from))
-                .OrderByDescending(s => s.Status == CashierSessionStatus.Active).ThenByDescending(s => s.StartedAtUtc);
-            return Results.Ok(new MobileStaffListResponse([.. shifts.Select(s => new MobileStaffStatus(me.Business.StoreName(s.StoreId), s.CashierName,
-                s.Status == CashierSessionStatus.Active, s.StartedAtUtc, s.PendingEventCount))]));
+            return Results.Ok(new MobileStaffListResponse([.. MobileOwnerRoutes.Shifts(me.Business, storeIds, from)
+                .Select(s => MobileOwnerRoutes.StaffStatus(me.Business, s))]));
         }));
 
         app.MapGet("/api/mobile/ai/insights", (Guid? storeId, Caller me, ServerState state) => state.Run(() =>

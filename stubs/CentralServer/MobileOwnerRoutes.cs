@@ -138,9 +138,7 @@ public static class MobileOwnerRoutes
         var stores = MobileScope.VisibleStores(me);
         var storeIds = stores.Select(s => s.Id).ToHashSet();
         var sales = business.SalesOf(storeIds, from).ToList();
-        var shifts = business.Sessions.Values
-            .Where(s => storeIds.Contains(s.StoreId) && (s.Status is CashierSessionStatus.Active or CashierSessionStatus.PendingClose || s.StartedAtUtc >= from))
-            .OrderByDescending(s => s.Status == CashierSessionStatus.Active).ThenByDescending(s => s.StartedAtUtc).ToList();
+        var shifts = Shifts(business, storeIds, from);
         var open = shifts.Where(s => s.Status is CashierSessionStatus.Active or CashierSessionStatus.PendingClose).ToList();
 
         var alerts = new List<MobileAlert>();
@@ -163,8 +161,17 @@ public static class MobileOwnerRoutes
             new MobileHomeMetrics(sales.Sum(s => s.Total), sales.Count, open.Where(s => s.Status == CashierSessionStatus.Active).Select(s => s.UserId).Distinct().Count(),
                 low.Count, expiring.Count, open.Sum(s => s.PendingEventCount)),
             [.. alerts.OrderBy(a => a.Severity == "critical" ? 0 : 1)],
-            [.. shifts.Select(s => new MobileStaffStatus(business.StoreName(s.StoreId), s.CashierName, s.Status == CashierSessionStatus.Active, s.StartedAtUtc, s.PendingEventCount))]);
+            [.. shifts.Select(s => StaffStatus(business, s))]);
     }
+
+    /// <summary>The shifts of these stores still open or started since <paramref name="from"/>: active ones first, then the latest started.</summary>
+    internal static List<CashierSessionDto> Shifts(Business business, HashSet<Guid> storeIds, DateTimeOffset from) =>
+        business.Sessions.Values
+            .Where(s => storeIds.Contains(s.StoreId) && (s.Status is CashierSessionStatus.Active or CashierSessionStatus.PendingClose || s.StartedAtUtc >= from))
+            .OrderByDescending(s => s.Status == CashierSessionStatus.Active).ThenByDescending(s => s.StartedAtUtc).ToList();
+
+    internal static MobileStaffStatus StaffStatus(Business business, CashierSessionDto s) =>
+        new(business.StoreName(s.StoreId), s.CashierName, s.Status == CashierSessionStatus.Active, s.StartedAtUtc, s.PendingEventCount);
 
     /// <summary>
     /// Totals, top products, cashiers and the daily trend of the period's stored sales. The profit
