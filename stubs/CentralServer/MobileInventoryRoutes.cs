@@ -75,7 +75,7 @@ public static class MobileInventoryRoutes
             var booked = mobile.Movements.Where(m => m.OccurredAtUtc >= from).Select(m => new MobileMovementDto(m.Id, m.ProductId,
                 MobileOwnerRoutes.ProductName(me.Business, state, store.Id, m.ProductId), m.LotId, m.QuantityBase, m.Reason, m.OccurredAtUtc, m.Note));
             var sold = me.Business.SalesOf([store.Id], from).SelectMany(sale => sale.Lines.Select((line, index) => new MobileMovementDto(
-                LineId(sale.Id, index), line.ProductId, line.ProductName, null, line.IsReturn ? line.QuantityBase : -line.QuantityBase,
+                LineId(sale.Id, index), line.ProductId, line.ProductName, null, -line.NetQuantityBase,
                 "Sale", sale.CompletedAtUtc, sale.CashierName)));
             return Results.Ok(booked.Concat(sold).OrderByDescending(m => m.OccurredAtUtc).ToList());
         }));

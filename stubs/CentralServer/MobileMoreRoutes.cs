@@ -152,7 +152,7 @@ public static class MobileMoreRoutes
         var sold = allSales.SelectMany(s => s.Lines.Select(l => (s.CompletedAtUtc, Line: l))).ToList();
         var daily = sold.GroupBy(x => x.Line.ProductId).ToDictionary(g => g.Key, g => (IReadOnlyList<DailySalesPoint>)g
             .GroupBy(x => DateOnly.FromDateTime(x.CompletedAtUtc.UtcDateTime))
-            .Select(d => new DailySalesPoint(d.Key, (double)d.Sum(x => x.Line.IsReturn ? -x.Line.QuantityBase : x.Line.QuantityBase))).ToList());
+            .Select(d => new DailySalesPoint(d.Key, (double)d.Sum(x => x.Line.NetQuantityBase))).ToList());
 
         var reorder = ReorderEngine.Build(products, suppliers, offers, lots, daily, ReorderPolicy.Default, asOf);
         var inputs = InsightsInputs(business, mobile, store.Id, products, suppliers, offers, lots, allSales, asOf);
@@ -168,7 +168,7 @@ public static class MobileMoreRoutes
         var aggregates = products.Select(p =>
         {
             var lines = sales.SelectMany(s => s.Lines.Where(l => l.ProductId == p.Id).Select(l => (s.CompletedAtUtc, Line: l))).ToList();
-            var units = lines.Sum(x => x.Line.IsReturn ? -x.Line.QuantityBase : x.Line.QuantityBase);
+            var units = lines.Sum(x => x.Line.NetQuantityBase);
             var cost = mobile.UnitCost(p.Id) ?? 0m;
             var held = lots.Where(l => l.ProductId == p.Id && l.QuantityBase > 0).ToList();
             var last = lines.Where(x => !x.Line.IsReturn).Select(x => (DateTimeOffset?)x.CompletedAtUtc).Max();

@@ -58,7 +58,6 @@ public static class MobileOwnerRoutes
         app.MapPost("/api/mobile/pos/sales", (MobileSaleBatchRequest request, Caller me, ServerState state) => state.Run(() =>
         {
             var store = MobileScope.StoreOf(me, request.StoreId);
-            var mobile = me.Business.Mobile(store.Id);
             var sales = request.Sales ?? [];
             foreach (var sale in sales)
             {
@@ -74,12 +73,11 @@ public static class MobileOwnerRoutes
             }
 
             var stored = 0;
-            foreach (var sale in sales.DistinctBy(s => s.Id).Where(s => !mobile.Sales.ContainsKey(s.Id)))
+            foreach (var sale in sales.DistinctBy(s => s.Id))
             {
-                mobile.Sales[sale.Id] = new MobileSale(sale.Id, store.Id, sale.CompletedAtUtc, sale.Lines!, sale.Total, sale.SessionId,
-                    sale.Paid, sale.PaymentMethod!.Trim(), sale.Discount, me.UserId, me.Name, state.Now);
-                foreach (var line in sale.Lines!) mobile.TakeFromLots(line.ProductId, line.IsReturn ? -line.QuantityBase : line.QuantityBase);
-                stored++;
+                if (me.Business.RecordSale(new MobileSale(sale.Id, store.Id, sale.CompletedAtUtc, sale.Lines!, sale.Total, sale.SessionId,
+                    sale.Paid, sale.PaymentMethod!.Trim(), sale.Discount, me.UserId, me.Name, state.Now)))
+                    stored++;
             }
 
             return Results.Ok(new MobileSaleBatchResult(stored, sales.Count - stored));
@@ -185,7 +183,7 @@ public static class MobileOwnerRoutes
         var sales = business.SalesOf(MobileScope.VisibleStores(me).Select(s => s.Id), from).ToList();
         var revenue = sales.Sum(s => s.Total);
         var profit = sales.Sum(s => s.Total - s.Lines.Sum(l =>
-            business.Mobile(s.StoreId).UnitCost(l.ProductId) is { } cost ? (l.IsReturn ? -1 : 1) * l.QuantityBase * cost : l.Amount));
+            business.Mobile(s.StoreId).UnitCost(l.ProductId) is { } cost ? l.NetQuantityBase * cost : l.Amount));
         var lines = sales.SelectMany(s => s.Lines).ToList();
         var top = lines.GroupBy(l => l.ProductId).Select(g => new MobileTopProduct(g.First().ProductName,
                 g.Sum(l => l.IsReturn ? -l.Quantity : l.Quantity), g.Sum(l => l.Amount)))

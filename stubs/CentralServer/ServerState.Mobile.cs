@@ -35,6 +35,18 @@ public sealed partial class Business
         return mobile;
     }
 
+    /// <summary>
+    /// Stores a sale of one of this business's stores, phone receipt or till sale, unless its id is
+    /// stored already; a new one's lines take from the store's lots. False for a sale stored before.
+    /// </summary>
+    public bool RecordSale(MobileSale sale)
+    {
+        var mobile = Mobile(sale.StoreId);
+        if (!mobile.Sales.TryAdd(sale.Id, sale)) return false;
+        foreach (var line in sale.Lines) mobile.TakeFromLots(line.ProductId, line.NetQuantityBase);
+        return true;
+    }
+
     /// <summary>The stored sales of these stores completed at or after <paramref name="from"/>.</summary>
     public IEnumerable<MobileSale> SalesOf(IEnumerable<Guid> storeIds, DateTimeOffset from) =>
         storeIds.SelectMany(id => MobileStores.TryGetValue(id, out var mobile) ? mobile.Sales.Values : Enumerable.Empty<MobileSale>())
@@ -117,6 +129,9 @@ public sealed record MobileSaleLine(Guid ProductId, string ProductName, string U
 
     /// <summary>The line's amount, negative for a returned line.</summary>
     public decimal Amount => (IsReturn ? -1 : 1) * Quantity * UnitPrice;
+
+    /// <summary>The line's quantity in base units, negative for a returned line.</summary>
+    public decimal NetQuantityBase => IsReturn ? -QuantityBase : QuantityBase;
 }
 
 /// <summary>

@@ -188,13 +188,11 @@ public static class SessionRoutes
         catch (JsonException) { sale = null; }
         if (sale is null || sale.Id == Guid.Empty || sale.StoreId != e.StoreId || sale.Lines is not { Count: > 0 }) return $"Event {e.Id} has no valid sale.";
         // The till records no payment method; a withdrawn line is worth nothing (SaleLine.LineTotal).
-        var mobile = business.Mobile(sale.StoreId);
-        if (mobile.Sales.TryAdd(sale.Id, new MobileSale(sale.Id, sale.StoreId, sale.CompletedAtUtc,
+        business.RecordSale(new MobileSale(sale.Id, sale.StoreId, sale.CompletedAtUtc,
             [.. sale.Lines.Select(l => new MobileSaleLine(l.ProductId, l.ProductNameRu, l.Unit.ToString(), l.Quantity,
                 l.Kind == SaleLineKind.OwnerWithdrawal ? 0m : l.UnitPrice.Amount, l.QuantityBase, l.Kind == SaleLineKind.Return ? "Return" : "Sale"))],
             sale.Total.Amount, sale.SessionId, sale.Paid.Amount, "Cash", sale.Discount?.Amount ?? 0m, sale.CashierId,
-            state.Accounts.GetValueOrDefault(sale.CashierId)?.DisplayName ?? "", state.Now)))
-            foreach (var line in sale.Lines) mobile.TakeFromLots(line.ProductId, line.Kind == SaleLineKind.Return ? -line.QuantityBase : line.QuantityBase);
+            state.Accounts.GetValueOrDefault(sale.CashierId)?.DisplayName ?? "", state.Now));
         return null;
     }
 

@@ -52,7 +52,7 @@ public static class StockRoutes
             {
                 var lines = new List<ReplenishmentLineDto>();
                 var sold = business.SalesOf([store.Id], MobileScope.Days(days, state.Now)).SelectMany(s => s.Lines)
-                    .GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.IsReturn ? -l.QuantityBase : l.QuantityBase));
+                    .GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.NetQuantityBase));
                 var thresholds = business.Thresholds.Values.Where(t => t.StoreId == store.Id && t.IsActive).ToDictionary(t => t.ProductId);
                 foreach (var productId in sold.Keys.Union(thresholds.Keys))
                 {
