@@ -131,10 +131,13 @@ public static class SessionRoutes
     /// Worked time, overtime and early closes come from the stored shifts against the shift
     /// length; sales figures from the receipts the phones posted (MobileMoreRoutes.SalesOf).
     /// </summary>
-    internal static List<CashierAnalyticsDto> CashierAnalytics(ServerState state, Caller me, Guid storeId, int days) =>
-        SessionsOf(state, me, storeId, days).GroupBy(s => s.UserId).Select(g =>
+    internal static List<CashierAnalyticsDto> CashierAnalytics(ServerState state, Caller me, Guid storeId, int days)
+    {
+        var sessions = SessionsOf(state, me, storeId, days);
+        var storeSales = MobileMoreRoutes.SalesOf(me.Business, storeId, state.Now.AddDays(-Math.Max(1, days)));
+        return sessions.GroupBy(s => s.UserId).Select(g =>
         {
-            var sold = MobileMoreRoutes.SalesOf(me.Business, storeId, state.Now.AddDays(-Math.Max(1, days))).Of(g.Key);
+            var sold = storeSales.Of(g.Key);
             var lengths = g.Select(s => (s, length: (s.ClosedAtUtc ?? state.Now) - s.StartedAtUtc)).ToList();
             return new CashierAnalyticsDto(g.Key, g.OrderByDescending(s => s.StartedAtUtc).First().CashierName, g.Count(),
                 g.Count(s => s.Status == CashierSessionStatus.Active),
@@ -144,6 +147,7 @@ public static class SessionRoutes
                 g.Count(s => s.Status == CashierSessionStatus.FailedClose),
                 sold.Receipts, sold.Revenue, sold.Discounts, sold.AverageReceipt);
         }).OrderBy(a => a.CashierName).ToList();
+    }
 
     /// <summary>The returns and discounts of the receipts the phones posted (MobileMoreRoutes.SpecialOperations).</summary>
     internal static SpecialOperationDto[] SpecialOperations(ServerState state, Caller me, Guid storeId, int days)

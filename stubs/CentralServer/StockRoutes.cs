@@ -128,12 +128,14 @@ public static class StockRoutes
             var period = Math.Max(1, days);
             var soon = DateOnly.FromDateTime(state.Now.UtcDateTime).AddDays(ExpiringSoonDays);
             var (today, from) = (MobileScope.Days(1, state.Now), MobileScope.Days(period, state.Now));
-            var stores = NetworkRoutes.Stores(business).Where(s => s.IsEnabled).Select(s => new ChainStoreSummaryDto(s.Id, s.Name, s.Type,
-                MobileMoreRoutes.SalesOf(business, s.Id, today).Revenue, MobileMoreRoutes.SalesOf(business, s.Id, from).Revenue,
-                MobileMoreRoutes.SalesOf(business, s.Id, from).Receipts,
-                LowStockCount: business.Thresholds.Values.Count(t => t.StoreId == s.Id && t.IsActive && business.StockOf(s.Id, t.ProductId) < t.MinimumQuantityBase),
-                ExpiringSoonCount: MobileOwnerRoutes.Expiring(business, [s.Id], soon).Count,
-                StaffCount: state.Accounts.Values.Count(a => a.StoreId == s.Id && a.IsActive))).ToList();
+            var stores = NetworkRoutes.Stores(business).Where(s => s.IsEnabled).Select(s =>
+            {
+                var sold = MobileMoreRoutes.SalesOf(business, s.Id, from);
+                return new ChainStoreSummaryDto(s.Id, s.Name, s.Type, MobileMoreRoutes.SalesOf(business, s.Id, today).Revenue, sold.Revenue, sold.Receipts,
+                    LowStockCount: business.Thresholds.Values.Count(t => t.StoreId == s.Id && t.IsActive && business.StockOf(s.Id, t.ProductId) < t.MinimumQuantityBase),
+                    ExpiringSoonCount: MobileOwnerRoutes.Expiring(business, [s.Id], soon).Count,
+                    StaffCount: state.Accounts.Values.Count(a => a.StoreId == s.Id && a.IsActive));
+            }).ToList();
             // Only stores with revenue are ranked.
             var ranked = stores.Where(s => s.RevenuePeriod > 0).OrderByDescending(s => s.RevenuePeriod).ToList();
             var best = ranked.FirstOrDefault();
