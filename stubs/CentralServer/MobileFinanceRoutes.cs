@@ -7,8 +7,6 @@ namespace Ixroto.Stubs.CentralServer;
 
 public static class MobileFinanceRoutes
 {
-    public const string Currency = "TJS";
-
     /// <summary>The summary's hand-made income and expense cover this many days up to today.</summary>
     public const int SummaryDays = 30;
 
@@ -23,7 +21,7 @@ public static class MobileFinanceRoutes
             return Results.Ok(new MobileFinanceSummaryDto(state.Now,
                 finances.SelectMany(f => f.Debts.Values).Sum(d => Math.Max(0, d.RemainingAmount)),
                 finances.SelectMany(f => f.Payables.Values).Sum(p => Math.Max(0, p.RemainingAmount)),
-                entries.Where(e => e.Kind == "Income").Sum(e => e.Amount), entries.Where(e => e.Kind == "Expense").Sum(e => e.Amount), Currency));
+                entries.Where(e => e.Kind == "Income").Sum(e => e.Amount), entries.Where(e => e.Kind == "Expense").Sum(e => e.Amount), Money.SomoniCode));
         }));
 
         app.MapGet("/api/mobile/finance/entries", (int? days, Caller me, ServerState state) => state.Run(() =>
@@ -44,7 +42,7 @@ public static class MobileFinanceRoutes
                 var k => throw new ApiError(400, $"Kind must be Income or Expense, not '{k}'."),
             };
             var entry = new MobileFinanceEntry(Guid.NewGuid(), store.Id, kind, NetworkRoutes.Required(request.Category, "Category"),
-                Positive(request.Amount), Blank(request.Note), request.OccurredAtUtc ?? state.Now, me.UserId);
+                Positive(request.Amount), MobileInventoryRoutes.Trimmed(request.Note), request.OccurredAtUtc ?? state.Now, me.UserId);
             me.Business.Finance(store.Id).Entries[entry.Id] = entry;
             return Results.Ok(ToDto(entry));
         }));
@@ -67,8 +65,8 @@ public static class MobileFinanceRoutes
         {
             DemandFinance(me);
             var store = MobileScope.StoreOf(me, request.StoreId);
-            var debt = new MobileDebt(Guid.NewGuid(), store.Id, NetworkRoutes.Required(request.DebtorName, "DebtorName"), Blank(request.DebtorPhone),
-                Positive(request.Amount), state.Now, request.SaleId, Blank(request.Note));
+            var debt = new MobileDebt(Guid.NewGuid(), store.Id, NetworkRoutes.Required(request.DebtorName, "DebtorName"), MobileInventoryRoutes.Trimmed(request.DebtorPhone),
+                Positive(request.Amount), state.Now, request.SaleId, MobileInventoryRoutes.Trimmed(request.Note));
             me.Business.Finance(store.Id).Debts[debt.Id] = debt;
             return Results.Ok(ToDto(me.Business, debt));
         }));
@@ -130,21 +128,19 @@ public static class MobileFinanceRoutes
     private static MobileFinancePayment Payment(MobilePaymentRequest request, decimal remaining, DateTimeOffset now)
     {
         if (remaining <= 0) throw new ApiError(409, "Nothing is left to pay.");
-        if (Positive(request.Amount) > remaining) throw new ApiError(400, $"The payment is more than the {remaining:0.##} {Currency} left.");
-        return new MobileFinancePayment(request.Amount, Blank(request.Note), now);
+        if (Positive(request.Amount) > remaining) throw new ApiError(400, $"The payment is more than the {remaining:0.##} {Money.SomoniCode} left.");
+        return new MobileFinancePayment(request.Amount, MobileInventoryRoutes.Trimmed(request.Note), now);
     }
 
     private static decimal Positive(decimal amount) => amount > 0 ? amount : throw new ApiError(400, "The amount must be more than zero.");
 
-    private static string? Blank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
-
-    private static MobileFinanceEntryDto ToDto(MobileFinanceEntry e) => new(e.Id, e.StoreId, e.Kind, e.Category, e.Amount, Currency, e.Note, e.OccurredAtUtc);
+    private static MobileFinanceEntryDto ToDto(MobileFinanceEntry e) => new(e.Id, e.StoreId, e.Kind, e.Category, e.Amount, Money.SomoniCode, e.Note, e.OccurredAtUtc);
 
     private static MobileDebtDto ToDto(Business business, MobileDebt d) => new(d.Id, d.StoreId, business.StoreName(d.StoreId), d.DebtorName, d.DebtorPhone,
-        d.OriginalAmount, d.PaidAmount, d.RemainingAmount, Currency, d.CreatedAtUtc, d.ClosedAtUtc);
+        d.OriginalAmount, d.PaidAmount, d.RemainingAmount, Money.SomoniCode, d.CreatedAtUtc, d.ClosedAtUtc);
 
     private static MobilePayableDto ToDto(Business business, MobilePayable p) => new(p.Id, p.StoreId, business.StoreName(p.StoreId), p.SupplierName,
-        p.OriginalAmount, p.PaidAmount, p.RemainingAmount, Currency, p.Status, p.CreatedAtUtc);
+        p.OriginalAmount, p.PaidAmount, p.RemainingAmount, Money.SomoniCode, p.Status, p.CreatedAtUtc);
 }
 
 public sealed record MobileFinanceSummaryDto(

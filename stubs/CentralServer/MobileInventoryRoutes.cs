@@ -296,7 +296,7 @@ public static class MobileInventoryRoutes
             {
                 var mobile = me.Business.Mobile(MobileScope.StoreOf(me, request.StoreId).Id);
                 products = [.. mobile.Products.Values.Select(ToDomain)];
-                suppliers = [.. mobile.Suppliers.Values.Select(s => new DomainSupplier(s.Id, s.StoreId, s.Name, s.Phone, s.ContactPerson))];
+                suppliers = [.. mobile.Suppliers.Values.Select(s => s.ToDomain())];
             }
 
             var import = new InventoryImportService();
@@ -498,7 +498,7 @@ public static class MobileInventoryRoutes
 
     private static UnitSpec Spec(MobileStockIntakeUnit unit) => new(null, unit.Name ?? "", unit.FactorToBase, unit.Price, unit.IsSellable);
 
-    private static string? Trimmed(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+    internal static string? Trimmed(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 
     /// <summary>A stable id for one line of a receipt.</summary>
     private static Guid LineId(Guid saleId, int index) =>

@@ -11,8 +11,6 @@ namespace Ixroto.Stubs.CentralServer;
 
 public static class MobileMoreRoutes
 {
-    public const string Currency = "TJS";
-
     /// <summary>Sales over this many days feed the advice; expiry is weighed this far ahead.</summary>
     public const int InsightsWindowDays = 30, InsightsHistoryDays = 60;
 
@@ -64,7 +62,7 @@ public static class MobileMoreRoutes
         app.MapGet("/api/mobile/ai/summary", (Guid? storeId, Caller me, ServerState state) => state.Run(() =>
         {
             var advice = Advise(state, me, storeId);
-            var result = RecommendationSummary.Build(advice.Reorder, advice.Insights, Currency, 5);
+            var result = RecommendationSummary.Build(advice.Reorder, advice.Insights, Ixroto.Domain.Money.SomoniCode, 5);
             return Results.Ok(new AiSummaryResponse(result.TotalItemsToReorder, Round(result.TotalOrderCost), Round(result.TotalOpportunityTjs),
                 [.. result.TopActions.Select(a => new AiSummaryAction(a.Kind == SummaryActionKind.Reorder ? "reorder" : Category(a.Title), a.Title, a.Detail, a.Priority, Round(a.ImpactTjs)))],
                 advice.Collection));
@@ -86,7 +84,7 @@ public static class MobileMoreRoutes
                 [.. lines.Select(l => new AdvisorOrderLine(l.ProductId, mobile.Products[l.ProductId].NameRu, l.QuantityBase, l.UnitPrice))], me.UserId, state.Now);
             mobile.AdvisorOrders[order.Id] = order;
             return Results.Ok(new AiReorderApplyResult(order.Id,
-                $"Draft order to {supplier.Name}: {order.Lines.Count} line(s), {order.Total:0.##} {Currency}."));
+                $"Draft order to {supplier.Name}: {order.Lines.Count} line(s), {order.Total:0.##} {Ixroto.Domain.Money.SomoniCode}."));
         }));
 
         app.MapGet("/api/mobile/cameras/registry", (Guid? storeId, Caller me, ServerState state) => state.Run(() =>
@@ -144,7 +142,7 @@ public static class MobileMoreRoutes
         var products = mobile.Products.Values.Select(p => new Product(p.Id, p.StoreId, p.Sku, p.NameRu, p.Barcode, (UnitKind)p.BaseUnit,
             Money(p.BasePrice), p.PrescriptionRequired, p.Dosage, p.Manufacturer, (ProductForm)p.Form, (StorageCondition)p.Storage,
             [.. p.Units.Select(u => new ProductUnit(u.Id, u.ProductId, (UnitKind)u.Unit, u.DisplayNameRu, u.FactorToBase, u.IsSellable, Money(u.Price)))])).ToList();
-        var suppliers = mobile.Suppliers.Values.Select(s => new Supplier(s.Id, s.StoreId, s.Name, s.Phone, s.ContactPerson)).ToList();
+        var suppliers = mobile.Suppliers.Values.Select(s => s.ToDomain()).ToList();
         var offers = mobile.SupplierItems.Values.Select(i => new SupplierCatalogItem(i.Id, i.StoreId, i.SupplierId, i.ProductId, i.ProductNameRu,
             Money(i.PurchasePrice), i.IsActive)).ToList();
         var lots = mobile.Lots.Values.Select(l => new InventoryLot(l.Id, l.StoreId, l.ProductId, l.BatchNumber, l.ExpirationDate, l.QuantityBase,
@@ -196,7 +194,7 @@ public static class MobileMoreRoutes
             deltas,
             [.. sales.GroupBy(s => (int)s.CompletedAtUtc.UtcDateTime.DayOfWeek).Select(g => new WeekdayRevenue(g.Key, (double)g.Sum(s => s.Total), g.Count()))],
             // Customer debts are not among the stored data these routes read.
-            0d, [], Currency, null, null,
+            0d, [], Ixroto.Domain.Money.SomoniCode, null, null,
             visitors.Count > 0 ? visitors : null,
             visitors.Count > 0 ? [.. sales.GroupBy(s => Hour(s.CompletedAtUtc)).Select(g => new ReceiptHourPoint(g.Key, g.Count()))] : null);
     }

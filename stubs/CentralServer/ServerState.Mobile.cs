@@ -108,7 +108,11 @@ public sealed record MobileProduct(
     public string? ImagePath { get; init; }
 }
 
-public sealed record MobileSupplier(Guid Id, Guid StoreId, string Name, string? Phone, string? ContactPerson);
+public sealed record MobileSupplier(Guid Id, Guid StoreId, string Name, string? Phone, string? ContactPerson)
+{
+    /// <summary>The supplier as the till's own code (import, advisor) takes it.</summary>
+    public Ixroto.Domain.Inventory.Supplier ToDomain() => new(Id, StoreId, Name, Phone, ContactPerson);
+}
 
 public sealed record MobileSupplierItem(Guid Id, Guid StoreId, Guid SupplierId, Guid ProductId, string ProductNameRu, MobileMoney PurchasePrice, bool IsActive);
 
