@@ -84,15 +84,20 @@ public sealed partial class MobileStore
     /// <summary>
     /// Takes a sold quantity (base units) from the product's lots, earliest expiry first, none
     /// below zero; a negative quantity (a return) goes back into the earliest-expiring lot.
+    /// Returns each lot touched, as it was, with what was taken from it (negative when put back).
     /// </summary>
-    public void TakeFromLots(Guid productId, decimal quantityBase)
+    public List<(MobileLot Lot, decimal Taken)> TakeFromLots(Guid productId, decimal quantityBase)
     {
+        var touched = new List<(MobileLot Lot, decimal Taken)>();
         foreach (var (id, lot) in Lots.Where(l => l.Value.ProductId == productId).OrderBy(l => l.Value.ExpirationDate).ToList())
         {
             var taken = quantityBase < 0 ? quantityBase : Math.Min(quantityBase, Math.Max(lot.QuantityBase, 0m));
             Lots[id] = lot with { QuantityBase = lot.QuantityBase - taken };
-            if ((quantityBase -= taken) <= 0) return;
+            if (taken != 0) touched.Add((lot, taken));
+            if ((quantityBase -= taken) <= 0) break;
         }
+
+        return touched;
     }
 }
 

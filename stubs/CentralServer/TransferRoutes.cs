@@ -121,23 +121,20 @@ public static class TransferRoutes
     }
 
     /// <summary>
-    /// Takes the quantity from the source's lots (earliest expiry first, as far as they hold it)
-    /// into lots of the same batch, expiry and cost at the destination, whose catalogue gets the
-    /// source's product when it lacks it.
+    /// Takes the quantity from the source's lots (earliest expiry first, as far as they hold it;
+    /// MobileStore.TakeFromLots) into lots of the same batch, expiry and cost at the destination,
+    /// whose catalogue gets the source's product when it lacks it. No quantity, nothing moves.
     /// </summary>
     public static void MoveStock(Business business, ServerState state, Guid sourceId, Guid destinationId, Guid productId, decimal quantity)
     {
         var (source, target) = (business.Mobile(sourceId), business.Mobile(destinationId));
         if (source.Products.TryGetValue(productId, out var product) && !target.Products.ContainsKey(productId))
             target.Products[productId] = product with { StoreId = destinationId, ImagePath = null };
-        foreach (var lot in source.Lots.Values.Where(l => l.ProductId == productId && l.QuantityBase > 0).OrderBy(l => l.ExpirationDate).ToList())
+        if (quantity <= 0) return;
+        foreach (var (lot, moved) in source.TakeFromLots(productId, quantity))
         {
-            var moved = Math.Min(quantity, lot.QuantityBase);
-            if (moved <= 0) break;
-            source.Lots[lot.Id] = lot with { QuantityBase = lot.QuantityBase - moved };
             var arrived = lot with { Id = Guid.NewGuid(), StoreId = destinationId, QuantityBase = moved, ReceivedAtUtc = state.Now };
             target.Lots[arrived.Id] = arrived;
-            quantity -= moved;
         }
     }
 
