@@ -232,7 +232,7 @@ public static class MobileMoreRoutes
     }
 }
 
-/// <summary>One store's sales of a period, as the summaries count them.</summary>
+/// <summary>One store's sales of a period (or the owner's stores', for the sales page), as the summaries count them.</summary>
 public sealed class StoreSales(IReadOnlyList<MobileSale> sales)
 {
     public IReadOnlyList<MobileSale> Sales { get; } = sales;

@@ -178,26 +178,18 @@ public static class MobileOwnerRoutes
     /// </summary>
     private static MobileSalesResponse Sales(ServerState state, Caller me, string? period)
     {
-        var (days, from) = MobileScope.Period(period, state.Now);
+        var (_, from) = MobileScope.Period(period, state.Now);
         var business = me.Business;
-        var sales = business.SalesOf(MobileScope.VisibleStores(me).Select(s => s.Id), from).ToList();
-        var revenue = sales.Sum(s => s.Total);
+        var sold = new StoreSales([.. business.SalesOf(MobileScope.VisibleStores(me).Select(s => s.Id), from)]);
+        var sales = sold.Sales;
         var profit = sales.Sum(s => s.Total - s.Lines.Sum(l =>
             business.Mobile(s.StoreId).UnitCost(l.ProductId) is { } cost ? l.NetQuantityBase * cost : l.Amount));
-        var lines = sales.SelectMany(s => s.Lines).ToList();
-        var top = lines.GroupBy(l => l.ProductId).Select(g => new MobileTopProduct(g.First().ProductName,
-                g.Sum(l => l.IsReturn ? -l.Quantity : l.Quantity), g.Sum(l => l.Amount)))
-            .OrderByDescending(p => p.Revenue).ThenBy(p => p.ProductName).ToList();
+        var top = sold.TopProducts(int.MaxValue).Select(p => new MobileTopProduct(p.Name, p.Qty, p.Revenue)).ToList();
         var cashiers = sales.GroupBy(s => s.CashierId).Select(g => new MobileCashierSales(g.First().CashierName, g.Count(), g.Sum(s => s.Total)))
             .OrderByDescending(c => c.Revenue).ToList();
-        var first = DateOnly.FromDateTime(from.UtcDateTime);
-        var trend = Enumerable.Range(0, days).Select(i => first.AddDays(i)).Select(day =>
-        {
-            var ofDay = sales.Where(s => DateOnly.FromDateTime(s.CompletedAtUtc.UtcDateTime) == day).ToList();
-            return new MobileTrendPoint(day, ofDay.Sum(s => s.Total), ofDay.Count);
-        }).ToList();
+        var trend = sold.ByDay(from, state.Now).Select(d => new MobileTrendPoint(d.Day, d.Revenue, d.Receipts)).ToList();
         return new MobileSalesResponse(state.Now, period ?? "7d",
-            new MobileSalesMetrics(revenue, Math.Round(profit, 2), sales.Count, sales.Count == 0 ? 0m : Math.Round(revenue / sales.Count, 2)),
+            new MobileSalesMetrics(sold.Revenue, Math.Round(profit, 2), sold.Receipts, sold.AverageReceipt),
             top, cashiers, trend);
     }
 
