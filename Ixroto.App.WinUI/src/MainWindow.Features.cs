@@ -208,12 +208,9 @@ public sealed partial class MainWindow
         if (amount <= 0) { ShowAction("Перемещение отменено: укажите положительное количество."); return; }
         try
         {
-            var now = DateTimeOffset.UtcNow;
-            var transfer = new StockTransfer(Guid.NewGuid(), storeId, product.Id, product.NameRu, StockLocation.Warehouse, StockLocation.SalesFloor, amount, TransferStatus.Completed, now, currentUser.Id, now);
             // The transfer is added to the in-memory list only after the store accepts it. If the
             // upsert fails, the local list stays unchanged.
-            await operationalStore.UpsertTransferAsync(transfer, CancellationToken.None);
-            transfers.Add(transfer);
+            await MoveToSalesFloorAsync(product.Id, product.NameRu, amount, TransferStatus.Completed, DateTimeOffset.UtcNow);
             await PersistReferenceDataChangeAsync();
             // The current scan text is passed so the refreshed list keeps its filter.
             RefreshAll(ScanBox?.Text);

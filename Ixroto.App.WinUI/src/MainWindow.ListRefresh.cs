@@ -178,13 +178,33 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private decimal SalesFloorQuantity(Guid productId)
     {
+        return Math.Clamp(MovedToSalesFloor(productId) - NetSold(productId), 0, TotalStock(productId));
+    }
+
+    /// <summary>
+    /// What accepted transfers moved onto the sales floor less what they moved off it, before any
+    /// sale is taken off and unclamped.
+    /// </summary>
+    private decimal MovedToSalesFloor(Guid productId)
+    {
         decimal floor = 0;
         foreach (var transfer in transfers.Where(t => t.Status == TransferStatus.Accepted && t.ProductId == productId))
         {
             if (transfer.ToLocation == StockLocation.SalesFloor) floor += transfer.QuantityBase;
             if (transfer.FromLocation == StockLocation.SalesFloor) floor -= transfer.QuantityBase;
         }
-        return Math.Clamp(floor - NetSold(productId), 0, TotalStock(productId));
+        return floor;
+    }
+
+    /// <summary>
+    /// Records goods moved from the warehouse to the sales floor: the transfer is written to the
+    /// operational store, then added to the in-memory list (not added when the write fails).
+    /// </summary>
+    private async Task MoveToSalesFloorAsync(Guid productId, string productName, decimal quantity, TransferStatus status, DateTimeOffset now)
+    {
+        var transfer = new StockTransfer(Guid.NewGuid(), storeId, productId, productName, StockLocation.Warehouse, StockLocation.SalesFloor, quantity, status, now, currentUser.Id, now);
+        await operationalStore.UpsertTransferAsync(transfer);
+        transfers.Add(transfer);
     }
 
     private static string LocationName(StockLocation location) => location == StockLocation.SalesFloor ? "Витрина" : "Склад";

@@ -432,11 +432,7 @@ public sealed partial class MainWindow
         {
             foreach (var lot in newLots)
             {
-                var now = DateTimeOffset.UtcNow;
-                var transfer = new StockTransfer(Guid.NewGuid(), storeId, lot.ProductId, products.First(x => x.Id == lot.ProductId).NameRu,
-                    StockLocation.Warehouse, StockLocation.SalesFloor, lot.QuantityBase, TransferStatus.Accepted, now, currentUser.Id, now);
-                await operationalStore.UpsertTransferAsync(transfer);
-                transfers.Add(transfer);
+                await MoveToSalesFloorAsync(lot.ProductId, products.First(x => x.Id == lot.ProductId).NameRu, lot.QuantityBase, TransferStatus.Accepted, DateTimeOffset.UtcNow);
             }
         }
 
@@ -552,9 +548,7 @@ public sealed partial class MainWindow
             lines.Add(new PurchaseInvoiceLine(Guid.NewGuid(), invoiceId, product.Id, batch, expiration, quantity, lot.UnitCost, product.BasePrice));
             if (moveToSalesFloor)
             {
-                var transfer = new StockTransfer(Guid.NewGuid(), storeId, product.Id, product.NameRu, StockLocation.Warehouse, StockLocation.SalesFloor, quantity, TransferStatus.Accepted, now, currentUser.Id, now);
-                await operationalStore.UpsertTransferAsync(transfer);
-                transfers.Add(transfer);
+                await MoveToSalesFloorAsync(product.Id, product.NameRu, quantity, TransferStatus.Accepted, now);
             }
         }
 

@@ -400,10 +400,7 @@ public sealed partial class MainWindow
     {
         foreach (var productId in soldLines.Select(x => x.ProductId).Distinct())
         {
-            var movedToFloor = transfers
-                .Where(t => t.Status == Ixroto.Domain.Network.TransferStatus.Accepted && t.ProductId == productId)
-                .Sum(t => (t.ToLocation == Ixroto.Domain.Network.StockLocation.SalesFloor ? t.QuantityBase : 0m) - (t.FromLocation == Ixroto.Domain.Network.StockLocation.SalesFloor ? t.QuantityBase : 0m));
-            var shortfall = NetSold(productId) - movedToFloor;
+            var shortfall = NetSold(productId) - MovedToSalesFloor(productId);
             if (shortfall <= 0m)
             {
                 continue;
@@ -411,11 +408,7 @@ public sealed partial class MainWindow
 
             var now = DateTimeOffset.UtcNow;
             var name = products.FirstOrDefault(x => x.Id == productId)?.NameRu ?? soldLines.First(x => x.ProductId == productId).ProductNameRu;
-            var transfer = new Ixroto.Domain.Network.StockTransfer(Guid.NewGuid(), storeId, productId, name,
-                Ixroto.Domain.Network.StockLocation.Warehouse, Ixroto.Domain.Network.StockLocation.SalesFloor, shortfall,
-                Ixroto.Domain.Network.TransferStatus.Accepted, now, currentUser.Id, now);
-            await operationalStore.UpsertTransferAsync(transfer);
-            transfers.Add(transfer);
+            await MoveToSalesFloorAsync(productId, name, shortfall, Ixroto.Domain.Network.TransferStatus.Accepted, now);
         }
     }
 
