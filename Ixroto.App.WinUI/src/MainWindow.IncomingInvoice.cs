@@ -232,7 +232,7 @@ public sealed partial class MainWindow : UiWindow
         AddImportField(form, piecePriceHintBox, 3, 1);
         var totalPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { addLine, removeLine, totalText } };
         var panel = new StackPanel { Spacing = 10, Width = 640, Children = { new TextBlock { Text = "Накладная строится быстро: найдите товар, выберите предложение поставщика, заполните количество и добавьте строку. Окно останется открытым для следующих позиций.", Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 75, 85, 99)) }, searchBox, catalogHeader, catalogList, productList, new TextBlock { Text = "Предложения поставщиков для выбранного товара", FontWeight = FontWeights.SemiBold }, offerList, form, transferCheck, validationText, totalPanel, new TextBlock { Text = "Строки текущей накладной", FontWeight = FontWeights.SemiBold }, lineList } };
-        searchBox.TextChanged += (_, args) => UpdateInventoryAutoCompleteSuggestions(null, searchBox, productChoices, args.Reason, includeStoreProducts: false, includeSubProducts: false);
+        searchBox.TextChanged += (_, args) => UpdateInventoryAutoCompleteSuggestions(searchBox, productChoices, args.Reason);
         var catalogSearchTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         string pendingCatalogQuery = string.Empty;
         catalogSearchTimer.Tick += (_, _) =>
@@ -292,15 +292,7 @@ public sealed partial class MainWindow : UiWindow
 
         void RefreshProductChoices()
         {
-            var query = searchBox.Text;
-            productChoices.Clear();
-            // Empty queries show only the first 80 products.
-            var localMatches = string.IsNullOrWhiteSpace(query)
-                ? products.Take(80)
-                : products.Where(p => ProductMatchesFilter(p, query));
-            // ProductMatchesFilter intentionally returns true for an empty query. Show a compact list until
-            // the operator starts searching, so the invoice opens instantly even with thousands of SKUs.
-            foreach (var p in localMatches) productChoices.Add(new InvoiceProductChoice(p, $"{p.NameRu} — {Money.Somoni(ReferencePurchasePrice(p.Id)).Format()}{(string.IsNullOrWhiteSpace(p.Barcode) ? string.Empty : " — " + p.Barcode)}"));
+            FillInvoiceProductChoices(productChoices, searchBox.Text);
             if (productList.Items.Count > 0) productList.SelectedIndex = 0;
             RefreshOffers();
         }

@@ -320,22 +320,33 @@ public sealed partial class MainWindow
     private static string Normalize(string? text) => CatalogNormalization.Normalize(text);
 
     /// <summary>
-    /// Fills the invoice's product choices with the store's products matching the search box (the
-    /// first 80 while it is empty).
+    /// Refills the invoice's product choices from the search box when the user typed (text set by
+    /// code is left alone); no row is selected.
     /// </summary>
-    private void UpdateInventoryAutoCompleteSuggestions(object? owner, AutoSuggestBox searchBox, ObservableCollection<InvoiceProductChoice> choices, AutoSuggestionBoxTextChangeReason reason, bool includeStoreProducts, bool includeSubProducts)
+    private void UpdateInventoryAutoCompleteSuggestions(AutoSuggestBox searchBox, ObservableCollection<InvoiceProductChoice> choices, AutoSuggestionBoxTextChangeReason reason)
     {
         if (reason != AutoSuggestionBoxTextChangeReason.UserInput)
         {
             return;
         }
 
-        var query = searchBox.Text;
-        choices.Clear();
-        foreach (var product in string.IsNullOrWhiteSpace(query) ? products.Take(80) : products.Where(p => ProductMatchesFilter(p, query)))
-        {
-            choices.Add(new InvoiceProductChoice(product, $"{product.NameRu} — {Money.Somoni(ReferencePurchasePrice(product.Id)).Format()}{(string.IsNullOrWhiteSpace(product.Barcode) ? string.Empty : " — " + product.Barcode)}"));
-        }
+        FillInvoiceProductChoices(choices, searchBox.Text);
+    }
+
+    /// <summary>
+    /// Fills the invoice's product choices with the store's products matching the query (the first
+    /// 80 while it is empty), each labelled with its reference purchase price and barcode.
+    /// </summary>
+    private void FillInvoiceProductChoices(ObservableCollection<InvoiceProductChoice> productChoices, string query)
+    {
+        productChoices.Clear();
+        // Empty queries show only the first 80 products.
+        var localMatches = string.IsNullOrWhiteSpace(query)
+            ? products.Take(80)
+            : products.Where(p => ProductMatchesFilter(p, query));
+        // ProductMatchesFilter intentionally returns true for an empty query. Show a compact list until
+        // the operator starts searching, so the invoice opens instantly even with thousands of SKUs.
+        foreach (var p in localMatches) productChoices.Add(new InvoiceProductChoice(p, $"{p.NameRu} — {Money.Somoni(ReferencePurchasePrice(p.Id)).Format()}{(string.IsNullOrWhiteSpace(p.Barcode) ? string.Empty : " — " + p.Barcode)}"));
     }
 
     /// <summary>
