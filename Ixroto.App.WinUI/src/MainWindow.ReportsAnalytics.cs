@@ -208,13 +208,14 @@ public sealed partial class MainWindow
         return supplierCost;
     }
 
-    private DateOnly? NextExpiration(Guid productId)
+    private DateOnly? NextExpiration(Guid productId) => NextExpiringLot(productId)?.ExpirationDate;
+
+    private InventoryLot? NextExpiringLot(Guid productId)
     {
         // Ignores empty lots and long-term dates. Returns null when no lot qualifies.
         return lots
             .Where(x => x.ProductId == productId && x.QuantityBase > 0 && !IsLongTermExpiration(x.ExpirationDate))
             .OrderBy(x => x.ExpirationDate)
-            .Select(x => (DateOnly?)x.ExpirationDate)
             .FirstOrDefault();
     }
 

@@ -253,18 +253,20 @@ public sealed partial class MainWindow
     /// </summary>
     private ExpiryReminderRow? ExpiryReminderForProduct(Product product, DateOnly today)
     {
-        var lot = lots
-            .Where(x => x.ProductId == product.Id && x.QuantityBase > 0m && !IsLongTermExpiration(x.ExpirationDate))
-            .OrderBy(x => x.ExpirationDate)
-            .FirstOrDefault();
+        var lot = NextExpiringLot(product.Id);
         if (lot is null)
         {
             return null;
         }
 
         var daysLeft = lot.ExpirationDate.DayNumber - today.DayNumber;
+        if (daysLeft > posFeatures.ExpiryReminderDays)
+        {
+            return null;
+        }
+
         var floor = SalesFloorQuantity(product.Id);
-        return daysLeft <= posFeatures.ExpiryReminderDays && floor > 0m ? new ExpiryReminderRow(product, lot, floor, daysLeft) : null;
+        return floor > 0m ? new ExpiryReminderRow(product, lot, floor, daysLeft) : null;
     }
 
     /// <summary>
