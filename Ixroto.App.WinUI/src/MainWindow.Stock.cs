@@ -362,7 +362,8 @@ public sealed partial class MainWindow
         var hits = canLoadCatalog && syncClient.IsAuthenticated
             ? await syncClient.SearchCatalogAsync(query.Trim(), 12, CancellationToken.None)
             : [];
-        foreach (var hit in hits.Where(hit => products.All(p => CatalogNormalization.Normalize(p.NameRu) != CatalogNormalization.Normalize(hit.Name))))
+        var localNames = products.Select(p => CatalogNormalization.Normalize(p.NameRu)).ToHashSet();
+        foreach (var hit in hits.Where(hit => !localNames.Contains(CatalogNormalization.Normalize(hit.Name))))
         {
             choices.Add(new CatalogSuggestionRow(hit));
         }
