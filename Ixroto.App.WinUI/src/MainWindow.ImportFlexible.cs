@@ -423,9 +423,10 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Each ready row creates a new lot every time, so importing the same file twice doubles the
-    /// stock. Products and suppliers are reused by name or barcode.
+    /// stock. Products and suppliers are reused by name or barcode. Without persist the caller
+    /// saves what changed itself.
     /// </summary>
-    private async Task<FlexibleImportCommitResult> CommitFlexibleImportRowsAsync(IReadOnlyList<FlexibleImportReviewRow> rows, string sourceFileName)
+    private async Task<FlexibleImportCommitResult> CommitFlexibleImportRowsAsync(IReadOnlyList<FlexibleImportReviewRow> rows, string sourceFileName, bool persist = true)
     {
         var touchedProducts = new HashSet<Guid>();
         var touchedSuppliers = new HashSet<Guid>();
@@ -498,7 +499,11 @@ public sealed partial class MainWindow
             AddAudit(AuditAction.Updated, "Product", touchedProducts.First(), new { file = sourceFileName, products = touchedProducts.Count, lots = addedLots, suppliers = touchedSuppliers.Count });
         }
         // Persists even when no row was committed.
-        await PersistReferenceDataChangeAsync();
+        if (persist)
+        {
+            await PersistReferenceDataChangeAsync();
+        }
+
         return new FlexibleImportCommitResult(touchedProducts.Count, touchedSuppliers.Count, addedLots, 0);
     }
 

@@ -431,7 +431,7 @@ public sealed partial class MainWindow
             SupplierName = string.IsNullOrWhiteSpace(row.SupplierName) ? "Excel импорт" : row.SupplierName,
             BatchNumber = row.BatchNumber
         }).ToList();
-        var result = await CommitFlexibleImportRowsAsync(flexibleRows, sourceFileName);
+        var result = await CommitFlexibleImportRowsAsync(flexibleRows, sourceFileName, persist: false);
         foreach (var row in rows.Where(x => !string.IsNullOrWhiteSpace(x.Category)))
         {
             var index = products.FindIndex(x => string.Equals(x.NameRu, row.Name.Trim(), StringComparison.OrdinalIgnoreCase));
@@ -442,6 +442,9 @@ public sealed partial class MainWindow
         }
 
         var newLots = lots.Where(x => !lotsBefore.Contains(x.Id)).ToList();
+        // The one save of this import (the inner commit leaves it here), so the products go out
+        // with their categories; the moves below are written to the operational store.
+        await PersistReferenceDataChangeAsync();
         if (moveToSalesFloor)
         {
             foreach (var lot in newLots)
@@ -450,7 +453,6 @@ public sealed partial class MainWindow
             }
         }
 
-        await PersistReferenceDataChangeAsync();
         var touched = newLots.Select(x => x.ProductId).Distinct().ToList();
         var created = touched.Count(x => !productsBefore.Contains(x));
         return result with { CreatedProducts = created, UpdatedProducts = touched.Count - created };
