@@ -531,10 +531,17 @@ public sealed partial class MainWindow
             string.Equals(product.NameRu, name, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static string BuildImportReviewSummary(IEnumerable<FlexibleImportReviewRow> rows, IReadOnlyList<string> warnings)
+    private static string BuildImportReviewSummary(IEnumerable<FlexibleImportReviewRow> rows, IReadOnlyList<string> warnings) =>
+        BuildImportReviewSummary(rows, IsImportRowReady, warnings);
+
+    /// <summary>
+    /// The review's summary line: rows found, ready and to fix (isReady tells them apart), and the
+    /// first three warnings.
+    /// </summary>
+    private static string BuildImportReviewSummary<TRow>(IEnumerable<TRow> rows, Func<TRow, bool> isReady, IReadOnlyList<string> warnings)
     {
         var list = rows.ToList();
-        var bad = list.Count(row => !IsImportRowReady(row));
+        var bad = list.Count(row => !isReady(row));
         var text = $"Найдено строк: {list.Count}. Готово: {list.Count - bad}. Нужно исправить: {bad}.";
         return warnings.Count == 0 ? text : text + " Предупреждения: " + string.Join("; ", warnings.Take(3));
     }

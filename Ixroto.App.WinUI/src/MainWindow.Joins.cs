@@ -2,7 +2,6 @@ using Ixroto.Application.Sessions;
 using Ixroto.Domain.Security;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Windows.UI;
 
 namespace Ixroto.App.WinUI;
 
@@ -11,12 +10,6 @@ namespace Ixroto.App.WinUI;
 /// </summary>
 public sealed partial class MainWindow
 {
-    /// <summary>The red of error texts in the marketplace and staff dialogs (MarketplaceErrorBrush).</summary>
-    private static readonly Color WarnRed = Color.FromArgb(255, 0xB9, 0x1C, 0x1C);
-
-    /// <summary>The grey of hints in the staff dialogs (MarketplaceMutedBrush).</summary>
-    private static readonly Color Dim = Color.FromArgb(255, 0x4B, 0x55, 0x63);
-
     /// <summary>Opens the store's address and phone (EditStoreContact_Click); the supplier delivers marketplace orders there.</summary>
     private readonly Button StoreContactButton = new() { Content = "Контакты аптеки" };
 

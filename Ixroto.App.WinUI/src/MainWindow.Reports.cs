@@ -132,7 +132,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async void RefreshCashierAdmin_Click(object sender, RoutedEventArgs e)
     {
-        if (currentUser.Role is not (UserRole.Owner or UserRole.Administrator))
+        if (!IsOwnerOrAdministrator)
         {
             ShowAction("Отчёт по кассирам доступен владельцу или администратору.");
             return;

@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
         typeCombo.Items.Add(new ComboBoxItem { Content = "Аптека", Tag = "pharmacy" });
         typeCombo.Items.Add(new ComboBoxItem { Content = "Склад", Tag = "warehouse" });
         typeCombo.SelectedIndex = 0;
-        TextBlock errorText = new() { Foreground = new SolidColorBrush(WarnRed), Visibility = Visibility.Collapsed };
+        TextBlock errorText = new() { Foreground = MarketplaceErrorBrush, Visibility = Visibility.Collapsed };
         ContentDialog dialog = new()
         {
             Title = "Новая аптека или склад",
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
         roleCombo.Items.Add(new ComboBoxItem { Content = "Кассир", Tag = Domain.UserRole.Pharmacist });
         roleCombo.SelectedIndex = 1;
         TextBox displayBox = new() { Header = "Отображаемое имя", PlaceholderText = "Кассир №2" };
-        TextBlock errorText = new() { Foreground = new SolidColorBrush(WarnRed), Visibility = Visibility.Collapsed };
+        TextBlock errorText = new() { Foreground = MarketplaceErrorBrush, Visibility = Visibility.Collapsed };
         // Set only after the server accepts the employee, so a non-null value after the dialog
         // closes means creation succeeded.
         UserManagementDto? created = null;
@@ -206,12 +206,12 @@ public sealed partial class MainWindow : Window
         }
         employeeBox.SelectedIndex = 0;
 
-        TextBlock enrollmentState = new() { Foreground = new SolidColorBrush(Dim), TextWrapping = TextWrapping.Wrap };
+        TextBlock enrollmentState = new() { Foreground = MarketplaceMutedBrush, TextWrapping = TextWrapping.Wrap };
 
         StackPanel stage = new() { Spacing = 8, Width = 420 };
         ProgressBar progressBar = new() { Maximum = requiredSamples, Value = 0 };
         TextBlock progressText = new() { Text = $"0/{requiredSamples}", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
-        TextBlock guidance = new() { Foreground = new SolidColorBrush(Dim), TextWrapping = TextWrapping.Wrap };
+        TextBlock guidance = new() { Foreground = MarketplaceMutedBrush, TextWrapping = TextWrapping.Wrap };
         stage.Children.Add(employeeBox);
         stage.Children.Add(enrollmentState);
         stage.Children.Add(new StackPanel
@@ -405,7 +405,7 @@ public sealed partial class MainWindow : Window
         TextBlock errorText = new()
         {
             Text = "Права на редактирование контактов пока нет — нужно мягкое подтверждение вакансии.",
-            Foreground = new SolidColorBrush(WarnRed),
+            Foreground = MarketplaceErrorBrush,
             TextWrapping = TextWrapping.Wrap,
             Visibility = Visibility.Collapsed
         };
@@ -469,14 +469,14 @@ public sealed partial class MainWindow : Window
         TextBlock totalText = new() { FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
         TextBlock minTotalHint = new()
         {
-            Foreground = new SolidColorBrush(WarnRed),
+            Foreground = MarketplaceErrorBrush,
             TextWrapping = TextWrapping.Wrap,
             Visibility = Visibility.Collapsed
         };
         TextBox noteBox = new() { Header = "Комментарий для поставщика", AcceptsReturn = true };
         TextBlock errorText = new()
         {
-            Foreground = new SolidColorBrush(WarnRed),
+            Foreground = MarketplaceErrorBrush,
             TextWrapping = TextWrapping.Wrap,
             Visibility = Visibility.Collapsed
         };

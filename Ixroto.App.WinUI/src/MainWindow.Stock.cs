@@ -460,13 +460,8 @@ public sealed partial class MainWindow
 
     private bool HasPositiveImportQuantity(ImportReviewRow row) => inventoryImportService.HasPositiveQuantity(row);
 
-    private static string BuildImportReviewSummary(IEnumerable<ImportReviewRow> rows, IReadOnlyList<ImportWarning> warnings)
-    {
-        var list = rows.ToList();
-        var bad = list.Count(row => !row.IsReady);
-        var text = $"Найдено строк: {list.Count}. Готово: {list.Count - bad}. Нужно исправить: {bad}.";
-        return warnings.Count == 0 ? text : text + " Предупреждения: " + string.Join("; ", warnings.Take(3).Select(x => x.Message));
-    }
+    private static string BuildImportReviewSummary(IEnumerable<ImportReviewRow> rows, IReadOnlyList<ImportWarning> warnings) =>
+        BuildImportReviewSummary(rows, row => row.IsReady, warnings.Select(x => x.Message).ToList());
 
     /// <summary>
     /// The product a reviewed supplier row stands for: the one the review matched it to, else one
