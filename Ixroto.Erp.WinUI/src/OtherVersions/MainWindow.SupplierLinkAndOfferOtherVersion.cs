@@ -119,9 +119,10 @@ public sealed partial class MainWindow
         dialog.PrimaryButtonClick += async (_, args) =>
         {
             // The deferral keeps the dialog open while the code is redeemed; without it the
-            // handler's first await lets the dialog close before the result is known.
+            // handler's first await lets the dialog close before the result is known. A code that
+            // was not redeemed keeps the dialog open with the error written to it.
             var deferral = args.GetDeferral();
-            try { redeemed = await RedeemAsync(codeBox.Text, errorText); }
+            try { redeemed = await RedeemAsync(codeBox.Text, errorText); args.Cancel = redeemed is null; }
             finally { deferral.Complete(); }
         };
         var result = await dialog.ShowAsync();
