@@ -499,6 +499,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(error);
 
         var dialog = new ContentDialog { XamlRoot = Content.XamlRoot, Content = panel, PrimaryButtonText = "Создать сотрудника", CloseButtonText = "Отмена", DefaultButton = ContentDialogButton.Primary };
+        (string DisplayName, string UserName, string Password)? createdEmployee = null;
         dialog.PrimaryButtonClick += async (sender, e) =>
         {
             var deferral = e.GetDeferral();
@@ -532,9 +533,9 @@ public sealed partial class MainWindow : Window
                 }
 
                 RenderStoreCardsAsync();
-                // Not awaited, so the handler goes on to refresh and report without waiting for
-                // the password dialog to close.
-                _ = ShowTempPasswordAsync(displayName, userName, password, storeName);
+                // The password card opens once this dialog has closed, as two dialogs can't be
+                // open at once.
+                createdEmployee = (displayName, userName, password);
                 ShowAction($"{F(Lk.Saved)} · {displayName}");
             }
             finally
@@ -544,6 +545,10 @@ public sealed partial class MainWindow : Window
             }
         };
         await dialog.ShowAsync();
+        if (createdEmployee is { } employee)
+        {
+            await ShowTempPasswordAsync(employee.DisplayName, employee.UserName, employee.Password, storeName);
+        }
     }
 #endif
 
