@@ -93,7 +93,9 @@ public sealed partial class MainWindow
         // The index mapping must follow the ItemsSource order above. The third item is shown in
         // Russian but stored as "Other".
         var declaredBrand = brandBox.SelectedIndex switch { 1 => "Dahua", 2 => "Other", _ => "Hikvision" };
-        var channel = (int)Math.Max(1, channelBox.Value);
+        // A cleared box holds NaN, which would cast to a garbage number; it counts as the first
+        // channel, and a cleared port as the RTSP default 554.
+        var channel = (int)Math.Max(1, double.IsNaN(channelBox.Value) ? 1 : channelBox.Value);
         var user = userBox.Text.Trim();
         var pass = passBox.Password;
 
@@ -109,7 +111,7 @@ public sealed partial class MainWindow
             existing?.Id ?? Guid.NewGuid(),
             string.IsNullOrWhiteSpace(nameBox.Text) ? host : nameBox.Text.Trim(),
             host,
-            (int)Math.Max(1, portBox.Value),
+            (int)Math.Max(1, double.IsNaN(portBox.Value) ? 554 : portBox.Value),
             resolvedBrand,
             channel,
             user,

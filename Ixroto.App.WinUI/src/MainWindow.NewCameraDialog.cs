@@ -90,8 +90,9 @@ public sealed partial class MainWindow : Window
         }
 
         var selectedBrand = brand.SelectedIndex switch { 1 => "Dahua", 2 => "Other", _ => "Hikvision" };
-        // Values below 1 become 1, and fractions are truncated, e.g. 2.7 gives channel 2.
-        var channelValue = (int)Math.Max(1, channel.Value);
+        // Values below 1 become 1, and fractions are truncated, e.g. 2.7 gives channel 2. A cleared
+        // box holds NaN and counts as channel 1, and a cleared port as the RTSP default 554.
+        var channelValue = (int)Math.Max(1, double.IsNaN(channel.Value) ? 1 : channel.Value);
         var loginValue = login.Text.Trim();
         var passwordValue = password.Password;
 
@@ -106,7 +107,7 @@ public sealed partial class MainWindow : Window
             existing?.Id ?? Guid.NewGuid(),
             string.IsNullOrWhiteSpace(name.Text) ? hostValue : name.Text.Trim(),
             hostValue,
-            (int)Math.Max(1, port.Value),
+            (int)Math.Max(1, double.IsNaN(port.Value) ? 554 : port.Value),
             brandToSave,
             channelValue,
             loginValue,
