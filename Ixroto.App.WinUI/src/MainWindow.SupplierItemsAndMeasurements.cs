@@ -596,7 +596,7 @@ public sealed partial class MainWindow : Window
         return product;
     }
 
-    private Product AddOrUpdateProductMeasurement(Product product, string measurementName, Money salePrice, decimal factorToBase = 1m)
+    private Product AddOrUpdateProductMeasurement(Product product, string measurementName, Money salePrice, decimal factorToBase = 1m, bool isSellable = true)
     {
         // A blank unit name throws. ChooseMeasurementSlot also throws when no unit kind is free.
         if (string.IsNullOrWhiteSpace(measurementName)) throw new InvalidOperationException("Введите название единицы.");
@@ -610,8 +610,8 @@ public sealed partial class MainWindow : Window
         // ChooseMeasurementSlot can change the Unit of another entry in this list to free a kind,
         // so it must run on the same list that is written back below.
         var unitKind = ChooseMeasurementSlot(units, index, measurementName, factorToBase);
-        if (index >= 0) units[index] = units[index] with { Unit = unitKind, DisplayNameRu = measurementName.Trim(), FactorToBase = factorToBase, IsSellable = true, Price = salePrice };
-        else units.Add(new ProductUnit(Guid.NewGuid(), product.Id, unitKind, measurementName.Trim(), factorToBase, true, salePrice));
+        if (index >= 0) units[index] = units[index] with { Unit = unitKind, DisplayNameRu = measurementName.Trim(), FactorToBase = factorToBase, IsSellable = isSellable, Price = salePrice };
+        else units.Add(new ProductUnit(Guid.NewGuid(), product.Id, unitKind, measurementName.Trim(), factorToBase, isSellable, salePrice));
         // BasePrice follows the first sellable unit, which need not be the unit just edited.
         var updated = product with { BasePrice = units.FirstOrDefault(x => x.IsSellable)?.Price ?? salePrice, Units = units };
         products = products.Select(x => x.Id == updated.Id ? updated : x).ToList();

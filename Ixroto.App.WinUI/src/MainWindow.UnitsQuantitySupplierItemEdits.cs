@@ -77,8 +77,8 @@ public sealed partial class MainWindow
 
             // The returned product replaces currentProduct, so later saves and deletes build on
             // this version. The price is rounded to two places with the default to-even rule, so
-            // 12.345 becomes 12.34. The factor is always one.
-            currentProduct = AddOrUpdateProductMeasurement(currentProduct, displayNameBox.Text.Trim(), Ixroto.Domain.Money.Somoni(decimal.Round(price, 2)), decimal.One);
+            // 12.345 becomes 12.34. The factor is always one; the till checkbox sets IsSellable.
+            currentProduct = AddOrUpdateProductMeasurement(currentProduct, displayNameBox.Text.Trim(), Ixroto.Domain.Money.Somoni(decimal.Round(price, 2)), decimal.One, sellableBox.IsChecked == true);
             await PersistReferenceDataChangeAsync();
             ReloadRows();
         };
