@@ -64,8 +64,9 @@ public sealed partial class MainWindow : Window
         float opaque = 0;
         // This holds the largest alpha found in the image, from 0 to 255.
         for (var i = 0; i < bytes.Length; i += 4) opaque = Math.Max(opaque, bytes[i + 3]);
-        // If any pixel has alpha 245 or more, no PNG is produced and the caller gets null.
-        if (opaque >= 245)
+        // Only an image with no pixel at alpha 245 or more, nothing solid to show, gives no PNG and
+        // the caller gets null; an opaque subject on a transparent background is kept.
+        if (opaque < 245)
             return null;
         using var memory = new InMemoryRandomAccessStream();
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, memory);
