@@ -841,13 +841,15 @@ public sealed partial class MainWindow : Window
         const int linesPerPage = 38;
         var pages = lines.Chunk(linesPerPage).ToList();
         // Object numbers are fixed: 1 is the catalog, 2 is the page tree (added once every page id
-        // is known), 3 and 4 are the font pair, and pages start at 5. The xref writer needs every
-        // id from 1 to the maximum to be present.
+        // is known), 3 and 4 are the font and its encoding, and pages start at 5. The xref writer
+        // needs every id from 1 to the maximum to be present.
         var objects = new SortedDictionary<int, byte[]>
         {
             [1] = PdfAscii("<< /Type /Catalog /Pages 2 0 R >>"),
-            [3] = PdfAscii("<< /Type /Font /Subtype /Type0 /BaseFont /ArialMT /Encoding /Identity-H /DescendantFonts [4 0 R] >>"),
-            [4] = PdfAscii("<< /Type /Font /Subtype /CIDFontType2 /BaseFont /ArialMT /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /DW 500 >>"),
+            [3] = PdfAscii("<< /Type /Font /Subtype /TrueType /BaseFont /ArialMT /Encoding 4 0 R >>"),
+            // Codes 128–255 name the Windows-1251 characters, so the font draws Cyrillic by name.
+            [4] = PdfAscii("<< /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [128 " +
+                string.Join(' ', Enumerable.Range(128, 128).Select(code => $"/uni{(int)PdfTextEncoding.GetChars([(byte)code])[0]:X4}")) + "] >>"),
         };
         var pageObjectIds = new List<string>();
         var objectNumber = 5;
@@ -917,12 +919,14 @@ public sealed partial class MainWindow : Window
         return stream.ToArray();
     }
 
+    private static readonly Encoding PdfTextEncoding = CodePagesEncodingProvider.Instance.GetEncoding(1251)!;
+
     private static string ToPdfHex(string text)
     {
-        // Text is emitted as UTF-16 big-endian with a leading byte-order mark, which lets the
-        // Identity-H font take Cyrillic without a custom encoding. CR and LF become spaces so one
-        // report row stays on one Tj line.
-        var bytes = Encoding.BigEndianUnicode.GetBytes("\uFEFF" + text.Replace('\r', ' ').Replace('\n', ' '));
+        // Text is emitted in the font's Windows-1251 codes, whose upper half the encoding object
+        // names, so the font draws Cyrillic; a character outside the code page becomes "?". CR and
+        // LF become spaces so one report row stays on one Tj line.
+        var bytes = PdfTextEncoding.GetBytes(text.Replace('\r', ' ').Replace('\n', ' '));
         return "<" + Convert.ToHexString(bytes) + ">";
     }
 

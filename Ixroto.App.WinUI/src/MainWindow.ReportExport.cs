@@ -80,7 +80,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Objects 1–4 are fixed: catalog, page tree, Type0 font and CID font. Each page then takes two
+    /// Objects 1–4 are fixed: catalog, page tree, font and its encoding. Each page then takes two
     /// numbers, content then page. With 3 pages, contents are 5, 7, 9 and pages are 6, 8, 10.
     /// </summary>
     internal static byte[] BuildPdfReport(IReadOnlyList<ReportExportRow> rows)
@@ -96,8 +96,10 @@ public sealed partial class MainWindow
         var objects = new SortedDictionary<int, byte[]>
         {
             [1] = PdfAscii("<< /Type /Catalog /Pages 2 0 R >>"),
-            [3] = PdfAscii("<< /Type /Font /Subtype /Type0 /BaseFont /ArialMT /Encoding /Identity-H /DescendantFonts [4 0 R] >>"),
-            [4] = PdfAscii("<< /Type /Font /Subtype /CIDFontType2 /BaseFont /ArialMT /CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> /DW 500 >>"),
+            [3] = PdfAscii("<< /Type /Font /Subtype /TrueType /BaseFont /ArialMT /Encoding 4 0 R >>"),
+            // Codes 128–255 name the Windows-1251 characters, so the font draws Cyrillic by name.
+            [4] = PdfAscii("<< /Type /Encoding /BaseEncoding /WinAnsiEncoding /Differences [128 " +
+                string.Join(' ', Enumerable.Range(128, 128).Select(code => $"/uni{(int)PdfTextEncoding.GetChars([(byte)code])[0]:X4}")) + "] >>"),
         };
 
         var pageRefs = new List<string>();
@@ -170,12 +172,15 @@ public sealed partial class MainWindow
         return stream.ToArray();
     }
 
+    private static readonly Encoding PdfTextEncoding = CodePagesEncodingProvider.Instance.GetEncoding(1251)!;
+
     private static string ToPdfHex(string text)
     {
-        // Text is written as big-endian UTF-16 in a hex string, so the content stream stays ASCII
-        // and no character can end the string early. Example: "A" becomes <FEFF0041>. CR and LF
-        // become spaces so one entry stays on one text line.
-        var bytes = Encoding.BigEndianUnicode.GetBytes("\uFEFF" + text.Replace('\r', ' ').Replace('\n', ' '));
+        // Text is written in the font's Windows-1251 codes in a hex string, so the content stream
+        // stays ASCII and no character can end the string early. Example: "Aя" becomes <41FF>; a
+        // character outside the code page becomes "?". CR and LF become spaces so one entry stays
+        // on one text line.
+        var bytes = PdfTextEncoding.GetBytes(text.Replace('\r', ' ').Replace('\n', ' '));
         return "<" + Convert.ToHexString(bytes) + ">";
     }
 

@@ -53,8 +53,11 @@ public sealed class ReportTests
 
         Assert.StartsWith("%PDF-1.7", text);
         Assert.EndsWith("%%EOF", text);
-        // The row is written as UTF-16 hex in the page's text.
-        Assert.Contains(Convert.ToHexString(Encoding.BigEndianUnicode.GetBytes("Лучшие товары | Парацетамол | 120.00 TJS | продано 24")), text);
+        // The row is written in Windows-1251 codes, and the font's encoding names each upper code's letter.
+        var codePage = CodePagesEncodingProvider.Instance.GetEncoding(1251)!;
+        Assert.Contains(Convert.ToHexString(codePage.GetBytes("Лучшие товары | Парацетамол | 120.00 TJS | продано 24")), text);
+        var names = text[(text.IndexOf("/Differences [128 ", StringComparison.Ordinal) + 18)..].Split(']')[0].Split(' ');
+        Assert.All("ЛучшиеПарацетамол", letter => Assert.Equal($"/uni{(int)letter:X4}", names[codePage.GetBytes([letter])[0] - 128]));
         var xref = int.Parse(text[(text.LastIndexOf("startxref\n", StringComparison.Ordinal) + 10)..].Split('\n')[0]);
         Assert.StartsWith("xref", text[xref..]);
         var fifthObject = long.Parse(text[xref..].Split('\n')[7][..10]);
