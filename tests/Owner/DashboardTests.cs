@@ -77,6 +77,21 @@ public sealed class DashboardTests(CentralServerFixture server)
     }
 
     [Fact]
+    public void Home_dashboard_keeps_its_saved_figures_when_the_server_answers_with_a_body_it_cannot_read()
+    {
+        var business = TestBusiness.Register(server);
+        PostSales(business, Sale(business, DateTimeOffset.UtcNow, [Line(Paracetamol, 3, 10m)]));
+        using var phone = server.OwnerPhoneOf(business);
+        var home = phone.Loaded<HomePage>();
+        using var proxyPage = new Devices.LoopbackFiles("<html>Сервис недоступен</html>"u8.ToArray(), "text/html");
+        phone.Session.ApiUrl = "http://" + proxyPage.Host;
+
+        phone.PullToRefresh();
+        phone.Wait(() => phone.Texts.Any(t => t.StartsWith("Нет связи — показаны сохранённые данные", StringComparison.Ordinal)), "the saved figures");
+        Assert.Equal(Formats.MoneyText(30m), Screen.Tiles(home)["Выручка"]);
+    }
+
+    [Fact]
     public void Sales_summary_shows_revenue_profit_top_products_and_cashiers_and_shares_them()
     {
         var business = TestBusiness.Register(server);

@@ -325,13 +325,12 @@ public abstract class OwnerSectionPage : ContentPage
                 return LoadOutcome.ServerError;
             }
             var json = await response.Content.ReadAsStringAsync();
-            // The raw JSON is cached before deserializing, so the cache holds the server text even
-            // when deserialization throws; that exception then falls to the catch below, which
-            // renders the cached copy.
-            localStore.SetCache(cacheKey, json);
             // Deserialization runs off the UI thread; render and SetStatus run after the await,
             // back on the calling context.
             var model = await Task.Run(() => JsonSerializer.Deserialize<T>(json, ApiClient.JsonOptions));
+            // The JSON is cached only once it has deserialized, so a body that throws falls to the
+            // catch below with the earlier cached copy intact, and that copy is rendered.
+            localStore.SetCache(cacheKey, json);
             // A null model, such as a "null" body, still returns Fresh but renders nothing and
             // does not mark network success, so the freshness window is not refreshed.
             if (model is not null)

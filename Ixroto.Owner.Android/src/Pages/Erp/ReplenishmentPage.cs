@@ -176,10 +176,10 @@ public sealed class ReplenishmentPage : OwnerSectionPage
             if (response.IsSuccessStatusCode)
             {
                 string json = await response.Content.ReadAsStringAsync();
-                // The raw response is cached before it is parsed, so whatever the server returned
-                // becomes the next cache-first view, even if it parses to null.
-                localStore.SetCache(cacheKey, json);
                 var plan = JsonSerializer.Deserialize<ReplenishmentPlanRow>(json, ApiClient.JsonOptions);
+                // Cached only once it has deserialized, so a body that fails to parse leaves the
+                // earlier copy for the cache reads.
+                localStore.SetCache(cacheKey, json);
                 if (plan is not null && selectedWarehouseId == warehouseId)
                 {
                     rendered = true;

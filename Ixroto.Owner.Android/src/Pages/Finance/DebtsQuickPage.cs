@@ -178,12 +178,12 @@ public sealed class DebtsQuickPage : ContentPage
             if (response.IsSuccessStatusCode)
             {
                 var json = await response.Content.ReadAsStringAsync();
-                // The raw response is stored before parsing, so a body that fails to deserialize
-                // is still kept and TryRenderCache will later return false for it.
-                localStore.SetCache("finance_debts", json);
                 // Deserialized off the UI thread; the await returns to the UI thread before
                 // RenderAll touches the layout.
                 var debts = await Task.Run(() => System.Text.Json.JsonSerializer.Deserialize<List<DebtDto>>(json, ApiClient.JsonOptions));
+                // Cached only once it has deserialized, so a body that fails to parse leaves the
+                // earlier copy for the cache reads.
+                localStore.SetCache("finance_debts", json);
                 if (debts is not null)
                 {
                     RenderAll(debts);

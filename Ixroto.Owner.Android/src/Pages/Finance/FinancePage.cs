@@ -238,13 +238,13 @@ public sealed partial class FinancePage : OwnerSectionPage
             if (response.IsSuccessStatusCode)
             {
                 var json = await response.Content.ReadAsStringAsync();
-                // The raw body is cached before it is deserialized. A body that fails to parse is
-                // still saved, and later cache reads see the same text.
-                localStore.SetCache(cacheKey, json);
                 // Deserialization runs off the UI thread. The continuation resumes on the captured
                 // context before `renderTracked` touches the views.
                 var value = await Task.Run(() =>
                     System.Text.Json.JsonSerializer.Deserialize<T>(json, ApiClient.JsonOptions));
+                // Cached only once it has deserialized, so a body that fails to parse leaves the
+                // earlier copy for the cache reads.
+                localStore.SetCache(cacheKey, json);
                 // If the body deserializes to null, nothing is rendered and no status is set. The
                 // skeleton then stays until the retry placeholder below replaces it.
                 if (value is not null)

@@ -155,12 +155,12 @@ public sealed class AdvisorPage : OwnerSectionPage
             if (response.IsSuccessStatusCode)
             {
                 var json = await response.Content.ReadAsStringAsync();
-                // The raw text is cached before deserializing. If it later fails to parse, the
-                // cache already holds that text and the catch branch below will try to render it.
-                localStore.SetCache(cacheKey, json);
                 // Parsing runs off the UI thread. Rendering happens after the await, back on the
                 // caller's context.
                 var dto = await Task.Run(() => JsonSerializer.Deserialize<T>(json, ApiClient.JsonOptions));
+                // Cached only once it has deserialized, so a body that fails to parse leaves the
+                // earlier copy for the cache reads.
+                localStore.SetCache(cacheKey, json);
                 // A null result neither renders nor sets a status. If nothing was shown before,
                 // the empty state below takes over.
                 if (dto is not null)

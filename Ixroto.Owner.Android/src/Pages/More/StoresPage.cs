@@ -95,10 +95,10 @@ public sealed class StoresPage : OwnerSectionPage
             if (response.IsSuccessStatusCode)
             {
                 var payload = await response.Content.ReadAsStringAsync();
-                // The raw payload is cached before it is deserialized, so the cache holds exactly
-                // what the server sent, including a body that deserializes to null.
-                localStore.SetCache(ChainCacheKey, payload);
                 var data = JsonSerializer.Deserialize<ChainSummaryResponse>(payload, ApiClient.JsonOptions);
+                // Cached only once it has deserialized, so a body that fails to parse leaves the
+                // earlier copy for the cache reads.
+                localStore.SetCache(ChainCacheKey, payload);
                 if (data is not null)
                 {
                     RenderChain(data);

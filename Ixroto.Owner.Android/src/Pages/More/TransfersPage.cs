@@ -63,10 +63,10 @@ public sealed class TransfersPage : OwnerSectionPage
             if (response.IsSuccessStatusCode)
             {
                 var text = await response.Content.ReadAsStringAsync();
-                // The raw response is cached before parsing, so the next cache-first or offline
-                // open can show exactly this list.
-                localStore.SetCache("transfers", text);
                 var transfers = JsonSerializer.Deserialize<List<TransferRow>>(text, ApiClient.JsonOptions);
+                // Cached once it has deserialized, so the next cache-first or offline open can show
+                // exactly this list, and a body that fails to parse leaves the earlier copy.
+                localStore.SetCache("transfers", text);
                 if (transfers is not null)
                 {
                     RenderCached(transfers);

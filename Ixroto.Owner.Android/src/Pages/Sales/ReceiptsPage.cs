@@ -251,15 +251,14 @@ public sealed class ReceiptsPage : ContentPage
                 if (response.IsSuccessStatusCode)
                 {
                     var json = await response.Content.ReadAsStringAsync();
-                    // The raw response text is stored before parsing, so a body that fails to
-                    // deserialize is still cached; TryRenderCache catches that case and returns
-                    // false.
-                    localStore.SetCache(cacheKey, json);
                     // Parsing runs off the UI thread; a large month of receipts would otherwise
                     // stall scrolling. The continuation returns to the UI thread before the list
                     // is touched.
                     var sales = await Task.Run(() =>
                         JsonSerializer.Deserialize<List<RecentSaleDto>>(json, ApiClient.JsonOptions));
+                    // Cached only once it has deserialized, so a body that fails to parse leaves the
+                    // earlier copy for the cache reads.
+                    localStore.SetCache(cacheKey, json);
                     // A JSON literal null gives a null list; then nothing is rendered here and the
                     // status text stays as it was.
                     if (sales != null)

@@ -143,10 +143,11 @@ public sealed class TaskListPage : OwnerSectionPage
             if (response.IsSuccessStatusCode)
             {
                 var raw = await response.Content.ReadAsStringAsync();
-                // The raw body is cached before parsing and unfiltered, so any tab can later
-                // filter the same cached list without a new request.
-                localStore.SetCache(CacheKey, raw);
                 var value = JsonSerializer.Deserialize<List<TransferTaskRow>>(raw, ApiClient.JsonOptions);
+                // The body is cached unfiltered, so any tab can later filter the same cached list
+                // without a new request, and only once it has deserialized, so a body that fails
+                // to parse leaves the earlier copy.
+                localStore.SetCache(CacheKey, raw);
                 if (value is not null)
                 {
                     Render(value);
