@@ -199,8 +199,9 @@ public sealed class StockIntakePage : ContentPage
             return;
         }
         // The key is created once and kept across failed or thrown attempts, so a retry after a
-        // lost response resends the same key and the server can treat it as the same intake. It is
-        // cleared only after a successful save, so the next save gets a fresh key.
+        // lost response, or after a later step threw once the rows were saved, resends the same key
+        // and the server can treat it as the same intake. It is cleared only once the page closes
+        // after a successful save.
         var idempotencyKey = intakeId ??= Guid.NewGuid();
         var rows = items.Select(x =>
             new StockIntakeRow(x.Name, x.SalePrice, x.Quantity, x.Expiration, x.Barcode,
@@ -217,10 +218,6 @@ public sealed class StockIntakePage : ContentPage
                 SetStatus(error);
                 return;
             }
-            // Cleared before photo uploads: from here the rows are saved, and a later save from
-            // this page must count as a new intake rather than a replay.
-            intakeId = null;
-
             var resolvedIds = result?.ProductIds;
             var failedPhotos = 0;
             for (var i = 0; i < items.Count; i++)
@@ -256,11 +253,12 @@ public sealed class StockIntakePage : ContentPage
             }
             await DisplayAlert("Готово", message, "OK");
             await Navigation.PopAsync();
+            intakeId = null;
         }
         catch (Exception exception)
         {
             // On an exception the page stays open with its rows and the same idempotency key, so
-            // pressing save again retries the same intake.
+            // pressing save again retries the same intake, or replays it if it was saved.
             SetStatus("Не сохранено: " + Formats.Friendly(exception));
         }
         finally
