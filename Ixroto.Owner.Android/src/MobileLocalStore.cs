@@ -30,10 +30,12 @@ public static class MobileLocalStore
         {
             var store = new SqliteMobileLocalStore();
             // The storageVersion marker is written only after migration succeeds, so a failed
-            // migration runs again on the next launch.
+            // migration runs again on the next launch. Migration runs on every start: once the
+            // keys are cleaned up it finds nothing, but a launch that fell back to the preferences
+            // store left its queued sales there, and they move before the cleanup below.
+            MigrateFromPreferences(store);
             if (store.GetValue("storageVersion") is null)
             {
-                MigrateFromPreferences(store);
                 store.SetValue("storageVersion", "2");
             }
             // Runs on every successful start, not only right after migration. Preference keys are
@@ -56,15 +58,16 @@ public static class MobileLocalStore
         {
             store.SaveProducts(products);
         }
+        // Queued sales and scans join those already in SQLite; a sale already there is kept once.
         var pendingSales = prefs.LoadPendingSales();
         if (pendingSales.Count > 0)
         {
-            store.SavePendingSales(pendingSales);
+            store.SavePendingSales([.. store.LoadPendingSales().UnionBy(pendingSales, sale => sale.Id)]);
         }
         var pendingScans = prefs.LoadPendingScans();
         if (pendingScans.Count > 0)
         {
-            store.SavePendingScans(pendingScans);
+            store.SavePendingScans([.. store.LoadPendingScans().Union(pendingScans)]);
         }
         // Only cache keys listed in OwnerAnalyticsCacheKeys are copied; the cleanup removes the
         // same list, so the two must stay in sync.

@@ -288,6 +288,23 @@ public sealed class PosTests(CentralServerFixture server)
     }
 
     [Fact]
+    public void Sale_kept_in_preferences_by_a_launch_whose_database_would_not_open_stays_queued_when_it_opens_again()
+    {
+        var phone = OwnerPhone.Start(server);
+        try
+        {
+            var sale = new PendingMobileSale(Guid.NewGuid(), Guid.NewGuid(), DateTimeOffset.UtcNow, [], 12m, null, 12m, "Cash", 0m);
+            new PreferencesMobileLocalStore().SavePendingSales([sale]);
+            phone = phone.Restart(server);
+            Assert.Equal(sale.Id, Assert.Single(AppServices.Get<OfflineQueue>().PendingSales).Id);
+        }
+        finally
+        {
+            phone.Dispose();
+        }
+    }
+
+    [Fact]
     public void Shift_opens_beats_with_the_queue_length_and_closes()
     {
         var business = TestBusiness.Register(server);
