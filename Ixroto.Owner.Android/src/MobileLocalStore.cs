@@ -29,10 +29,10 @@ public static class MobileLocalStore
         try
         {
             var store = new SqliteMobileLocalStore();
-            // The storageVersion marker is written only after migration succeeds, so a failed
-            // migration runs again on the next launch. Migration runs on every start: once the
-            // keys are cleaned up it finds nothing, but a launch that fell back to the preferences
-            // store left its queued sales there, and they move before the cleanup below.
+            // Migration runs on every start: once the keys are cleaned up it finds nothing, but a
+            // launch that fell back to the preferences store left its queued sales there, and they
+            // move before the cleanup below. The storageVersion marker is written after the first
+            // migration has succeeded.
             MigrateFromPreferences(store);
             if (store.GetValue("storageVersion") is null)
             {
